@@ -1,0 +1,56 @@
+namespace TorvoLia.Localization
+{
+	/// <summary>
+	/// None is the zero value, so an unset language field reads as None.
+	/// </summary>
+	public enum LanguageEnum
+	{
+		None,
+		English,
+		Danish,
+		Hungarian,
+		Serbian,
+		Chinese,
+		Swedish,
+		German,
+		Japanese,
+		Norwegian,
+		Finnish,
+		Spanish,
+		French,
+		Arabic,
+		Berber,
+		Belarusian,
+		Bulgarian,
+		Croatian,
+		Czech,
+		Dutch,
+		Filipino,
+		Estonian,
+		Greek,
+		Hebrew,
+		Hindi,
+		Icelandic,
+		Indonesian,
+		Italian,
+		Kazakh,
+		Korean,
+		Khmer,
+		Lao,
+		Latvian,
+		Lithuanian,
+		Malaysian,
+		Mandarin,
+		Polish,
+		Portuguese,
+		Romanian,
+		Russian,
+		Slovak,
+		Slovene,
+		Thai,
+		Turkish,
+		Ukrainian,
+		Urdu,
+		Vietnamese
+	}
+}

@@ -1,0 +1,16 @@
+using TMPro;
+
+namespace BelvoTo.InternalBackend.Analytics
+{
+    [System.Serializable]
+    public class TMPTextAnalyticsEntry : BaseExposedAnalyticsEntry<TMP_Text>
+    {
+        public TMPTextAnalyticsEntry(string key) : base(key) { }
+    }
+    
+    [System.Serializable]
+    public class TMPTextAnalyticsEntryCollection : AnalyticsExposedEntryCollection<TMPTextAnalyticsEntry>
+    {
+        
+    }
+}

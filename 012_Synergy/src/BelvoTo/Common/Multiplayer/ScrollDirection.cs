@@ -1,0 +1,11 @@
+namespace BelvoTo.Common.Multiplayer
+{
+    /// <summary>
+    /// Stored values; keep them stable.
+    /// </summary>
+    public enum ScrollDirection
+    {
+        Natural = 0,
+        Inverted = 1,
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+namespace BelvoTo.Telemetry
+{
+    /// <summary>
+    /// Turns endpoint strings into Telemetry and TelemetryAlarm objects.
+    /// </summary>
+    public interface ITelemetryParser
+    {
+        void InitializeParser(string data, Action OnInitialized);
+        void ParseNewestTelemetryForAll(string telemetry, Action<List<Telemetry>> OnTelemetryParsed);
+        void ParseNewestTelemetryForSingleData(string telemetry, Action<Telemetry> OnTelemetryParsed);
+        void ParseTimespanForSingleData(string telemetry, Action<List<Telemetry>> OnTelemetryParsed);
+        void ParseActiveAlarms(string alarms, Action<List<TelemetryAlarm>> OnAlarmsParsed);
+    }
+
+}

@@ -1,0 +1,13 @@
+using TMPro;
+using Unity.Collections.LowLevel.Unsafe;
+using Unity.XR.PXR;
+using UnityEngine;
+using UnityEngine.Profiling;
+using UnityEngine.Rendering;
+
+/// <summary>
+/// Empty component; it has no behaviour and only pulls in its namespaces.
+/// </summary>
+public class VelbebexCameraFrameTest : MonoBehaviour
+{
+}
