@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine.StandIn
 {
-    public static class Engine
+    public static partial class Engine
     {
         /// <summary>Seconds a frame advances the clock (when RealTime, also the least a frame lasts).</summary>
         public static float FrameTime = 1f / 60;
@@ -418,7 +418,7 @@ namespace UnityEngine
 {
     using UnityEngine.StandIn;
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }

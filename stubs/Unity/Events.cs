@@ -9,7 +9,7 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
-    public class UnityEvent
+    public partial class UnityEvent
     {
         [NonSerialized] UnityAction _calls;
         public void AddListener(UnityAction call) => _calls += call;
@@ -20,7 +20,7 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0>
+    public partial class UnityEvent<T0>
     {
         [NonSerialized] UnityAction<T0> _calls;
         public void AddListener(UnityAction<T0> call) => _calls += call;

@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float PI = MathF.PI, Infinity = float.PositiveInfinity;
         public const float Deg2Rad = PI / 180, Rad2Deg = 180 / PI, Epsilon = float.Epsilon;
@@ -45,7 +45,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Color : IEquatable<Color>
+    public partial struct Color : IEquatable<Color>
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -74,7 +74,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Color32 : IEquatable<Color32>
+    public partial struct Color32 : IEquatable<Color32>
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -89,7 +89,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Bounds : IEquatable<Bounds>
+    public partial struct Bounds : IEquatable<Bounds>
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
@@ -110,7 +110,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Rect : IEquatable<Rect>
+    public partial struct Rect : IEquatable<Rect>
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
@@ -135,14 +135,14 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct RectInt
+    public partial struct RectInt
     {
         public int x, y, width, height;
         public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public override string ToString() => $"(x:{x}, y:{y}, width:{width}, height:{height})";
     }
 
-    public struct Ray
+    public partial struct Ray
     {
         Vector3 _direction;
         public Vector3 origin;
@@ -151,7 +151,7 @@ namespace UnityEngine
         public override string ToString() => $"Origin: {origin}, Dir: {direction}";
     }
 
-    public struct Plane
+    public partial struct Plane
     {
         Vector3 _normal;
         float _distance;
@@ -159,7 +159,7 @@ namespace UnityEngine
         public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(_normal, p) + _distance;
     }
 
-    public static class Random
+    public static partial class Random
     {
         static System.Random _random = new System.Random();
         public static void InitState(int seed) => _random = new System.Random(seed);
@@ -168,7 +168,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Keyframe
+    public partial struct Keyframe
     {
         public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) : this(time, value, 0, 0) { }
@@ -177,7 +177,7 @@ namespace UnityEngine
 
     // Between two keys the curve is the cubic Hermite spline of their values and tangents; outside the keys it holds the end value.
     [Serializable]
-    public class AnimationCurve
+    public partial class AnimationCurve
     {
         [SerializeField] List<Keyframe> _keys = new List<Keyframe>();
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
@@ -219,7 +219,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Pose
+    public partial struct Pose
     {
         public Vector3 position;
         public Quaternion rotation;
@@ -229,7 +229,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct LayerMask
+    public partial struct LayerMask
     {
         [SerializeField] int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }

@@ -4,12 +4,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class AudioClip : Object
+    public partial class AudioClip : Object
     {
         public bool GetData(float[] data, int offsetSamples) => true;
     }
 
-    public class AudioSource : Behaviour
+    public partial class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
         public float maxDistance { get; set; } = 500;
@@ -18,12 +18,12 @@ namespace UnityEngine
         public void Play() { }
     }
 
-    public struct AnimatorStateInfo
+    public partial struct AnimatorStateInfo
     {
         public float normalizedTime { get; set; }
     }
 
-    public class Animator : Behaviour
+    public partial class Animator : Behaviour
     {
         readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();
         public static int StringToHash(string name) => name.GetHashCode();

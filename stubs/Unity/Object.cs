@@ -10,7 +10,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class Object
+    public partial class Object
     {
         static int _lastId;
         [NonSerialized] internal int _id = NextId();
@@ -57,7 +57,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Cylinder, Cube, Plane }
 
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> _components = new List<Component>();
         [NonSerialized] internal bool _active = true, _dontDestroy, _dying;
@@ -183,7 +183,7 @@ namespace UnityEngine
         }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         [NonSerialized] internal GameObject _go;
         public GameObject gameObject => _go;
@@ -199,7 +199,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool _enabled = true;
         [NonSerialized] internal bool _awake;
@@ -218,7 +218,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => _enabled && _awake && !_destroyed && _go.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool _started;
         [NonSerialized] internal int _order;
@@ -238,7 +238,7 @@ namespace UnityEngine
         public void CancelInvoke() => Engine.CancelInvoke(this);
     }
 
-    public class ScriptableObject : Object
+    public partial class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
 

@@ -12,7 +12,7 @@ namespace UnityEngine
     [Flags]
     public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
-    public struct RaycastHit
+    public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
@@ -21,7 +21,7 @@ namespace UnityEngine
         public Transform transform => collider ? collider.transform : null;
     }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
@@ -32,35 +32,35 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 
-    public class BoxCollider : Collider
+    public partial class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds Local => new Bounds(center, size);
     }
 
-    public class SphereCollider : Collider
+    public partial class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         internal override Bounds Local => new Bounds(center, Vector3.one * radius * 2);
     }
 
-    public class MeshCollider : Collider
+    public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
         public MeshColliderCookingOptions cookingOptions { get; set; }
         internal override Bounds Local => sharedMesh ? sharedMesh.bounds : default;
     }
 
-    public class Rigidbody : Component
+    public partial class Rigidbody : Component
     {
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public RigidbodyConstraints constraints { get; set; }
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
         static readonly RaycastHit[] None = new RaycastHit[0];

@@ -25,7 +25,7 @@ namespace UnityEngine
         ASTC_HDR_4x4, ASTC_HDR_5x5, ASTC_HDR_6x6, ASTC_HDR_8x8, ASTC_HDR_10x10, ASTC_HDR_12x12
     }
 
-    public class Shader : Object
+    public partial class Shader : Object
     {
         static readonly List<string> _ids = new List<string>();
 
@@ -46,7 +46,7 @@ namespace UnityEngine
     }
 
     // Properties are kept by name; an int id is the name's Shader.PropertyToID.
-    public class Material : Object
+    public partial class Material : Object
     {
         Dictionary<string, object> _props = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
@@ -76,12 +76,12 @@ namespace UnityEngine
         public string[] GetTexturePropertyNames() => _props.Where(p => p.Value is Texture).Select(p => p.Key).ToArray();
     }
 
-    public struct BoneWeight
+    public partial struct BoneWeight
     {
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
     }
 
-    public class Mesh : Object
+    public partial class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
         List<int[]> _subMeshes = new List<int[]> { new int[0] };
@@ -149,7 +149,7 @@ namespace UnityEngine
         }
     }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -160,7 +160,7 @@ namespace UnityEngine
     }
 
     // Pixels are kept bottom row first, as in Unity.
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
         Color32[] _pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -263,7 +263,7 @@ namespace UnityEngine
         public byte[] EncodeToJPG(int quality = 75) => Encode((w, s) => w.WriteJpg(TopDownRgba(), width, height, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, s, quality));
     }
 
-    public class RenderTexture : Texture
+    public partial class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.format = format; }
@@ -279,13 +279,13 @@ namespace UnityEngine
         public void MarkRestoreExpected() { }
     }
 
-    public class Sprite : Object
+    public partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100) => new Sprite { texture = texture, name = texture ? texture.name : "" };
     }
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         Material[] _materials = new Material[0];
         [NonSerialized] bool _ownMaterials;
@@ -314,15 +314,15 @@ namespace UnityEngine
         }
     }
 
-    public class MeshRenderer : Renderer { }
+    public partial class MeshRenderer : Renderer { }
 
-    public class SpriteRenderer : Renderer
+    public partial class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
     }
 
-    public class SkinnedMeshRenderer : Renderer
+    public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
@@ -330,7 +330,7 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
     }
 
-    public class MeshFilter : Component
+    public partial class MeshFilter : Component
     {
         Mesh _mesh;
         [NonSerialized] bool _own;
@@ -351,7 +351,7 @@ namespace UnityEngine
     public enum LineAlignment { View }
     public enum LineTextureMode { Stretch }
 
-    public class LineRenderer : Renderer
+    public partial class LineRenderer : Renderer
     {
         Vector3[] _positions = new Vector3[0];
         public bool useWorldSpace { get; set; } = true;
@@ -369,7 +369,7 @@ namespace UnityEngine
     }
 
     // A camera renders nothing; its projection maths (screen and world points, rays) are real.
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
         public static Camera current => main;

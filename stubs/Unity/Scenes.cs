@@ -9,7 +9,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene : IEquatable<Scene>
+    public partial struct Scene : IEquatable<Scene>
     {
         internal int handle;
         SceneManager.Data Info { get { int h = handle; return SceneManager.Find(d => d.Handle == h); } }
@@ -28,7 +28,7 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handle;
     }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         internal class Data
         {

@@ -17,7 +17,7 @@ namespace UnityEngine
 {
     public enum LogType { Error, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static bool isDebugBuild => false;
         public static void Log(object message) => Write(LogType.Log, message);
@@ -41,7 +41,7 @@ namespace UnityEngine
         }
     }
 
-    public static class PlayerPrefs
+    public static partial class PlayerPrefs
     {
         static Dictionary<string, object> _prefs;
         static string FilePath => Path.Combine(Engine.PersistentDataPath, "PlayerPrefs.json");
@@ -77,7 +77,7 @@ namespace UnityEngine
     public enum RuntimePlatform { OSXEditor, OSXPlayer, WindowsPlayer, WindowsEditor, IPhonePlayer, Android, LinuxPlayer, VisionOS }
     public enum NetworkReachability { NotReachable, ReachableViaLocalAreaNetwork }
 
-    public static class Application
+    public static partial class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
@@ -121,7 +121,7 @@ namespace UnityEngine
         }
     }
 
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         static string Read(string path) { try { return File.ReadAllText(path).Trim(); } catch { return ""; } }
 
@@ -135,19 +135,19 @@ namespace UnityEngine
         public static bool SupportsBlendingOnRenderTextureFormat(RenderTextureFormat format) => true;
     }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width => 1920;
         public static int height => 1080;
     }
 
-    public class TextAsset : Object
+    public partial class TextAsset : Object
     {
         public TextAsset(string text) { this.text = text; }
         public string text { get; }
     }
 
-    public static class Resources
+    public static partial class Resources
     {
         static IEnumerable<T> Match<T>(IEnumerable<Object> assets) =>
             assets.Select(a => a is T t ? t : a is GameObject g && typeof(Component).IsAssignableFrom(typeof(T)) ? g.GetComponent<T>() : default)
@@ -175,7 +175,7 @@ namespace UnityEngine
         public static void UnloadAsset(Object asset) { }
     }
 
-    public static class JsonUtility
+    public static partial class JsonUtility
     {
         // Unity serializes public fields and [SerializeField] private ones, never properties.
         sealed class UnityFields : DefaultContractResolver

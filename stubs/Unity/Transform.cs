@@ -7,7 +7,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform _parent;
         [NonSerialized] internal readonly List<Transform> _children = new List<Transform>();
@@ -160,7 +160,7 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0 ? a : a / b;
     }
 
-    public class RectTransform : Transform
+    public partial class RectTransform : Transform
     {
         public enum Axis { Horizontal, Vertical }
 
