@@ -4,6 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using BelvoTo.Secrets;
+using BelvoTo.UnityHook;
+using MessageSystem.Util;
 using UnityEngine;
 using UnityEngine.StandIn;
 
@@ -17,11 +20,13 @@ namespace Host
         static volatile bool _interrupted;
 
         // Arguments: --frames N (default: until Application.Quit or Ctrl+C), --backend URL, --data DIR
-        // (default host/run); the rest is the program's command line.
+        // (default host/run), --hmac-key KEY (the request-signing secret the build would carry);
+        // the rest is the program's command line.
         public static int Main(string[] args)
         {
             int frames = -1;
             string data = "host/run";
+            string hmacKey = null;
             var rest = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -30,6 +35,7 @@ namespace Host
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--backend": BackendUrl = args[++i]; break;
                     case "--data": data = args[++i]; break;
+                    case "--hmac-key": hmacKey = args[++i]; break;
                     default: rest.Add(args[i]); break;
                 }
             }
@@ -39,7 +45,16 @@ namespace Host
             Engine.RealTime = true;
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; _interrupted = true; };
 
+            if (hmacKey != null)
+            {
+                var secret = ScriptableObject.CreateInstance<SecretHolder>();
+                secret.Value = hmacKey;
+                Engine.RegisterResource("Secrets/HmacKey", secret);
+            }
+
             Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
+            // The scene's system object: the coroutine host and the message bus's dispatcher.
+            new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();

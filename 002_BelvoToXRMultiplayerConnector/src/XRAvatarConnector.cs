@@ -40,7 +40,7 @@ namespace BelvoTo.XRMultiplayerConnector
 
         private async void Start()
         {
-            _messageHandler = MessageManager.SubscribeToMessage(MessageID.LocalPlayerAvatarSpawned, OnLocalAvatarSpawned);
+            _messageHandler = MessageManager.SubscribeToMessage(MessageID.LocalAvatarSpawned, OnLocalAvatarSpawned);
             // Subscription to the sub-state waits for the platform state; until then
             // UpdateAvatarPoseProvider would dereference a null _platformState if an avatar
             // spawned first.
@@ -50,7 +50,7 @@ namespace BelvoTo.XRMultiplayerConnector
 
         private void OnDestroy()
         {
-            MessageManager.UnsubscribeFromMessage(MessageID.LocalPlayerAvatarSpawned, _messageHandler);
+            MessageManager.UnsubscribeFromMessage(MessageID.LocalAvatarSpawned, _messageHandler);
         }
 
         private void OnEnable()

@@ -14,7 +14,7 @@ public class TestStateFunc : MonoBehaviour
             
             () =>
             {
-                var synergyUserState = SynergyStateManager.GetSingleton<SynergyUserState>(needThisState: true);
+                var synergyUserState = SynergyStateManager.GetSingleton<SynergyUserState>(silent: false);
                 if (synergyUserState == null)
                     return false;
 
@@ -34,11 +34,11 @@ public class TestStateFunc : MonoBehaviour
             false,
             () =>
             {
-                var myStateHolder = SynergyStateManager.GetSingleton<MyStateHolder>(needThisState: true);
+                var myStateHolder = SynergyStateManager.GetSingleton<MyStateHolder>(silent: false);
                 if (myStateHolder == null)
                     return false;
                 
-                var sessionState = SynergyStateManager.GetSingleton<SynergySessionState>(needThisState: true);
+                var sessionState = SynergyStateManager.GetSingleton<SynergySessionState>(silent: false);
                 if (sessionState == null)
                     return false;
 
@@ -61,8 +61,8 @@ public class TestStateFunc : MonoBehaviour
 
             () =>
             {
-                // needThisState is false here, unlike the holders' lambdas, which pass true.
-                var synergyUserState = SynergyStateManager.GetSingleton<SynergyUserState>(needThisState: false);
+                // silent is true here, unlike the holders' lambdas, which pass false.
+                var synergyUserState = SynergyStateManager.GetSingleton<SynergyUserState>(silent: true);
                 if (synergyUserState == null)
                     return false;
 

@@ -275,7 +275,7 @@ namespace BelvoTo.Telemetry
 
             //Endpoint and parser are Initialized, so now we start other stuff
 
-            USCoroutines.StartCoroutine(ContinouslyGetNewestTelemetry(), ThreadType.MainThread);
+            USCoroutines.StartCoroutine(ContinouslyGetNewestTelemetry(), ThreadType.UnityThread);
         }
 
         private void PreloadTelemetry()

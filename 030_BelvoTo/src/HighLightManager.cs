@@ -96,16 +96,16 @@ public class HighLightManager : MonoSingleton<HighLightManager>
     public void SetupConnections()
     {
         oHighLightLayerAddObserver = new MessageObserverHandler(OnAddToHighLightLayer);
-        MessageManager.SetSubscribeToMessageState(MessageID.AddToHighLightingLayer, true, oHighLightLayerAddObserver);
+        MessageManager.SetSubscribeToMessageState(MessageID.OnAddToHighLightLayer, true, oHighLightLayerAddObserver);
         oHighLightLayerRemoveObserver = new MessageObserverHandler(OnRemoveFromHighLightLayer);
-        MessageManager.SetSubscribeToMessageState(MessageID.RemoveFromHighLightingLayer, true, oHighLightLayerRemoveObserver);
+        MessageManager.SetSubscribeToMessageState(MessageID.OnRemoveFromHighLightLayer, true, oHighLightLayerRemoveObserver);
     }
 
     public void TearDownConnections()
     {
-        MessageManager.SetSubscribeToMessageState(MessageID.AddToHighLightingLayer, false, oHighLightLayerAddObserver);
+        MessageManager.SetSubscribeToMessageState(MessageID.OnAddToHighLightLayer, false, oHighLightLayerAddObserver);
         oHighLightLayerAddObserver = null;
-        MessageManager.SetSubscribeToMessageState(MessageID.RemoveFromHighLightingLayer, false, oHighLightLayerRemoveObserver);
+        MessageManager.SetSubscribeToMessageState(MessageID.OnRemoveFromHighLightLayer, false, oHighLightLayerRemoveObserver);
         oHighLightLayerRemoveObserver = null;
     }
 

@@ -366,6 +366,16 @@ namespace Synergy.StateManager
             return result as T;
         }
 
+        /// <summary>
+        /// The lookup of GetSingleton&lt;T&gt;() for a caller that names itself, as it does for
+        /// GetSingletonAsync.
+        /// </summary>
+        public static T GetSingleton<T>(System.Object subscriber)
+            where T : StateHolderBase
+        {
+            return GetSingleton<T>();
+        }
+
         private static void NotifySingletonWatchers(Type type)
         {
             // Combined before invoking, so callbacks that record new interest do not change the

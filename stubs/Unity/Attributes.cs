@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): the attributes the project's classes carry. Inspector-only
 // ones are inert; SerializeField (Instantiate, JsonUtility), RequireComponent (AddComponent),
 // DefaultExecutionOrder (update order) and RuntimeInitializeOnLoadMethod (the start) are honoured.
+// GarbageCollector (UnityEngine.Scripting) keeps its mode.
 using System;
 
 namespace UnityEngine
@@ -75,4 +76,11 @@ namespace UnityEngine.Serialization
 namespace UnityEngine.Scripting
 {
     public partial class PreserveAttribute : Attribute { }
+
+    /// <summary>The mode is kept; .NET's collector is not switched off.</summary>
+    public static partial class GarbageCollector
+    {
+        public enum Mode { Disabled, Enabled }
+        public static Mode GCMode { get; set; } = Mode.Enabled;
+    }
 }

@@ -426,4 +426,5 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum LightProbeUsage { Off, BlendProbes }
     public enum TextureDimension { Tex2D, Cube }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Direct3D12 = 18 }
 }

@@ -15,7 +15,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum LogType { Error, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception, Assert }
 
     public static partial class Debug
     {
@@ -25,8 +25,12 @@ namespace UnityEngine
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void LogAssertion(object message) => Write(LogType.Assert, message);
+        public static void LogAssertionFormat(string format, params object[] args) => Write(LogType.Assert, string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().FullName + ": " + e.Message, e.StackTrace);
         public static void LogException(Exception e, Object context) => LogException(e);
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
@@ -130,6 +134,8 @@ namespace UnityEngine
         public static string deviceUniqueIdentifier { get; } = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
             Read("/etc/machine-id") is var id && id != "" ? id : Environment.MachineName))).ToLowerInvariant();
 
+        /// <summary>No graphics device: nothing is drawn.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
         public static bool supportsImageEffects => true;
         public static bool SupportsRenderTextureFormat(RenderTextureFormat format) => true;
         public static bool SupportsBlendingOnRenderTextureFormat(RenderTextureFormat format) => true;

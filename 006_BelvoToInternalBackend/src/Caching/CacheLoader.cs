@@ -483,17 +483,17 @@ namespace BelvoTo.InternalBackend.Caching
 
             if (cacheOperation.OperationType == OperationType.CacheFile)
             {
-                USCoroutines.StartCoroutine(CacheFile(cacheOperation, filepath), ThreadType.Background);
+                USCoroutines.StartCoroutine(CacheFile(cacheOperation, filepath), ThreadType.BackgroundThread);
             }
 
             if (cacheOperation.OperationType == OperationType.DeleteFile)
             {
-                USCoroutines.StartCoroutine(DeleteFile(cacheOperation, filepath), ThreadType.Background);
+                USCoroutines.StartCoroutine(DeleteFile(cacheOperation, filepath), ThreadType.BackgroundThread);
             }
 
             if (cacheOperation.OperationType == OperationType.GetPath)
             {
-                USCoroutines.StartCoroutine(GetPath(cacheOperation, filepath), ThreadType.Background);
+                USCoroutines.StartCoroutine(GetPath(cacheOperation, filepath), ThreadType.BackgroundThread);
             }
         }
 

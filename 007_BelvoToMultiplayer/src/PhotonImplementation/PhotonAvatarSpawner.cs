@@ -73,7 +73,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
 
             if (!player.IsLocal)
             {
-                MessageManager.SendMessage(MessageID.ClientPlayerJoined, avatar.GetTransform().gameObject);
+                MessageManager.SendMessage(MessageID.NonLocalAvatarSpawned, avatar.GetTransform().gameObject);
             }
         }
 
@@ -99,7 +99,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
 
                 avatarReference = _spawnedLocalPlayer;
 
-                MessageManager.SendMessage(MessageID.OnLocalPlayerSpawned, _spawnedLocalPlayer);
+                MessageManager.SendMessage(MessageID.LocalAvatarSpawned, _spawnedLocalPlayer);
             }
             else
             {

@@ -62,7 +62,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                 USCoroutines.StartCoroutine(PerformLoadImage(path, cancellationToken, (success, texture) =>
                 {
                     tcs.SetResult((success, texture));
-                }, onProgress, generateMipMaps, shiftMipmapBias), ThreadType.Main);
+                }, onProgress, generateMipMaps, shiftMipmapBias), ThreadType.UnityThread);
 
                 return await tcs.Task;
             }

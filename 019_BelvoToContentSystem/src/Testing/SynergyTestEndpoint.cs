@@ -74,7 +74,7 @@ namespace BelvoTo.ContentSystem.Testing
 
                 OnParserDataReady(webRequest.downloadHandler.text);
 
-            }), ThreadType.Worker);
+            }), ThreadType.BackgroundThread);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace BelvoTo.ContentSystem.Testing
                     Debug.Log("get all returned " + webRequest.downloadHandler.text);
 
                 dataRecieved(webRequest.downloadHandler.text);
-            }), ThreadType.Worker);
+            }), ThreadType.BackgroundThread);
 
         }
 
@@ -128,7 +128,7 @@ namespace BelvoTo.ContentSystem.Testing
                 // Prepends the value key and '¤' so the parser can split the name off the response
                 // body.
                 dataRecieved(deviceName[1] + "¤" + webRequest.downloadHandler.text);
-            }), ThreadType.Worker);
+            }), ThreadType.BackgroundThread);
         }
 
         public void GetTimespanForSingleData(string telemetryName, DateTime fromTime, DateTime toTime, TimeSpan telementryFrequency, Action<string> dataRecieved)
@@ -151,7 +151,7 @@ namespace BelvoTo.ContentSystem.Testing
             USCoroutines.StartCoroutine(ExecuteWebrequest(request, delegate (UnityWebRequest webRequest)
             {
                 dataRecieved(deviceName[1] + "¤" + webRequest.downloadHandler.text);
-            }), ThreadType.Worker);
+            }), ThreadType.BackgroundThread);
         }
 
         public void GetActiveAlarms(Action<string> dataRecieved)

@@ -26,7 +26,7 @@ namespace BelvoTo.ContentSystem.UI
             // available.
             SynergyStateManager.WaitForSingleton<ToolInteractionState>(this, () =>
             {
-                _toolState = SynergyStateManager.GetSingleton<ToolInteractionState>(throwIfNull: false);
+                _toolState = SynergyStateManager.GetSingleton<ToolInteractionState>(silent: true);
                 SynergyStateManager.Subscribe<ContentDrawingUI>(this, OnAnyToolGrabbedChanged, _toolState.AnyToolGrabbed);
             });
             _rootViewer = rootViewer;

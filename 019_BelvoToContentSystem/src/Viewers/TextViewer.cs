@@ -108,7 +108,7 @@ namespace BelvoTo.ContentSystem.Viewers
             SynergyStateManager.WaitForSingleton<PlatformState>(this, () =>
             {
                 _platformState 
-                    = SynergyStateManager.GetSingleton<PlatformState>(throwExceptionIfNotFound: false);
+                    = SynergyStateManager.GetSingleton<PlatformState>(silent: true);
 
                 // The field is overwritten with the instance, so later code and OnDestroy work on
                 // the copy, never the prefab asset. The copy sits 0.005 nearer on z so it draws in

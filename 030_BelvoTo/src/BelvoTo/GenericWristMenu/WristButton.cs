@@ -151,16 +151,16 @@ namespace BelvoTo.GenericWristMenu
 				{
 					switch(directionalLayoutGroup.Direction)
 					{
-						case DirectionalLayoutGroup.LayoutDirection.UP:
+						case DirectionalLayoutGroup.LayoutDirection.Up:
 							arrowDirection = PopoutArrow.Direction.Up;
 							break;
-						case DirectionalLayoutGroup.LayoutDirection.DOWN:
+						case DirectionalLayoutGroup.LayoutDirection.Down:
 							arrowDirection = PopoutArrow.Direction.Down;
 							break;
-						case DirectionalLayoutGroup.LayoutDirection.LEFT:
+						case DirectionalLayoutGroup.LayoutDirection.Left:
 							arrowDirection = PopoutArrow.Direction.Left;
 							break;
-						case DirectionalLayoutGroup.LayoutDirection.RIGHT:
+						case DirectionalLayoutGroup.LayoutDirection.Right:
 							arrowDirection = PopoutArrow.Direction.Right;
 							break;
 						default:

@@ -32,8 +32,8 @@ namespace TorvoLia.Localization
             _languageLoadedHandler = new MessageObserverHandler(OnLanguageChanged);
             _languageChangedHandler = new MessageObserverHandler(OnLanguageChanged);
 
-            MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageLoaded, true, _languageLoadedHandler);
-            MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageChanged, true, _languageChangedHandler);
+            MessageManager.SetSubscribeToMessageState(MessageID.LanguageLoaded, true, _languageLoadedHandler);
+            MessageManager.SetSubscribeToMessageState(MessageID.LanguageChanged, true, _languageChangedHandler);
         }
 
         private void OnLanguageChanged(MessageID messageID, object contentObject)
@@ -47,8 +47,8 @@ namespace TorvoLia.Localization
         {
             // If Initialize never ran, these handlers are still null when they are passed to
             // unsubscribe.
-            MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageLoaded, false, _languageLoadedHandler);
-            MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageChanged, false, _languageChangedHandler);
+            MessageManager.SetSubscribeToMessageState(MessageID.LanguageLoaded, false, _languageLoadedHandler);
+            MessageManager.SetSubscribeToMessageState(MessageID.LanguageChanged, false, _languageChangedHandler);
         }
     }
 }

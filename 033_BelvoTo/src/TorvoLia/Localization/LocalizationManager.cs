@@ -118,7 +118,7 @@ namespace TorvoLia.Localization
                     localizationCache = loadedLanguage.TextGroups.SelectMany(g => g.Texts).ToDictionary(t => t.Key, t => t.Value);
                     currentActiveLanguage = (LanguageEnum)cookie;
                     loadingNewLanguage = false;
-                    MessageManager.SendMessage(MessageID.OnLanguageChanged, this.currentActiveLanguage);
+                    MessageManager.SendMessage(MessageID.LanguageChanged, this.currentActiveLanguage);
                     if (LanguageChanged != null)
                     {
                         LanguageChanged(currentActiveLanguage);

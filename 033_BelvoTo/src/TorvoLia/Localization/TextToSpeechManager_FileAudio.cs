@@ -21,13 +21,13 @@ namespace TorvoLia.Localization
             if (oOnLanguageChangedObserver == null)
             {
                 oOnLanguageChangedObserver = new MessageObserverHandler(OnLanguageChanged);
-                MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageChanged, true, oOnLanguageChangedObserver);
+                MessageManager.SetSubscribeToMessageState(MessageID.LanguageChanged, true, oOnLanguageChangedObserver);
             }
         }
 
         public virtual void TearDownMessageSubscription()
         {
-            MessageManager.SetSubscribeToMessageState(MessageID.OnLanguageChanged, false, oOnLanguageChangedObserver);
+            MessageManager.SetSubscribeToMessageState(MessageID.LanguageChanged, false, oOnLanguageChangedObserver);
             oOnLanguageChangedObserver = null;
         }
         public virtual void OnLanguageChanged(MessageID messageID, object contentObject)

@@ -1,12 +1,18 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using BelvoTo.Secrets;
 
 namespace TorvoLia.UnityUtil
 {
     public static class HashGenerator
     {
         private const int SaltSize = 16, KeySize = 32, Iterations = 10000;
+        /// <summary>
+        /// The HMAC key is not in the code: it is a secret the build supplies as a SecretHolder
+        /// under Resources.
+        /// </summary>
+        private static readonly Secret HmacKey = new Secret("Secrets/HmacKey");
         public static string HashPassword(string password)
         {
             using (var rng = new RNGCryptoServiceProvider())
@@ -61,6 +67,18 @@ namespace TorvoLia.UnityUtil
             }
 
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Signs the text with the HMAC key; upper-case hex like GetHashString, so it can stand in
+        /// a URL query as it is.
+        /// </summary>
+        public static string ComputeHmacSha256(string data)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(HmacKey.Value)))
+            {
+                return Convert.ToHexString(hmac.ComputeHash(Encoding.UTF8.GetBytes(data)));
+            }
         }
 
         private static byte[] GetHash(string inputString)

@@ -91,9 +91,9 @@ namespace Synergy.Common.Multiplayer.Avatars
 
 
             _nonLocalAvatarSpawnedHandler = new MessageObserverHandler(OnNonLocalAvatarSpawned);
-            // Non-local avatars are dressed when their AvatarInitCompleted message arrives, using
+            // Non-local avatars are dressed when their NonLocalAvatarSpawned message arrives, using
             // settings that may still be in flight.
-            MessageManager.SetSubscribeToMessageState(MessageID.AvatarInitCompleted, true, _nonLocalAvatarSpawnedHandler);
+            MessageManager.SetSubscribeToMessageState(MessageID.NonLocalAvatarSpawned, true, _nonLocalAvatarSpawnedHandler);
             _sync = GetComponent<AvatarSettingsSynchronizer>();
             _sync.OnAvatarSettingsReceived += NewAvatarSetting;
             _avatarCameraBox.CloseAvatarCamera();

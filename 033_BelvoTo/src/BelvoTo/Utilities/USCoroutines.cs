@@ -1,0 +1,55 @@
+using System;
+using System.Collections;
+using System.Threading;
+using UnityEngine;
+
+namespace BelvoTo.Utilities
+{
+    /// <summary>
+    /// Starts coroutines on the Unity thread or on a background thread. A background coroutine
+    /// runs its steps back to back on a pool thread until it yields ToUnityThread; from there on
+    /// it runs as a normal coroutine on the Unity thread.
+    /// </summary>
+    public static class USCoroutines
+    {
+        public static readonly object ToUnityThread = new object();
+
+        public static Coroutine StartCoroutine(IEnumerator routine, ThreadType threadType = ThreadType.UnityThread)
+        {
+            if (threadType == ThreadType.UnityThread)
+            {
+                return CoroutineRunner.StartCoroutine(routine);
+            }
+
+            // Captured here, on the Unity thread, to hand the rest of the routine back.
+            var unityContext = SynchronizationContext.Current;
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    while (routine.MoveNext())
+                    {
+                        if (routine.Current == ToUnityThread)
+                        {
+                            unityContext.Post(__ => CoroutineRunner.StartCoroutine(Rest(routine)), null);
+                            return;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            });
+            return null;
+        }
+
+        private static IEnumerator Rest(IEnumerator routine)
+        {
+            while (routine.MoveNext())
+            {
+                yield return routine.Current == ToUnityThread ? null : routine.Current;
+            }
+        }
+    }
+}
