@@ -36,7 +36,7 @@ namespace KtxUnity
         public Task<TextureResult> LoadFromBytes(NativeArray<byte> data, bool linear = false)
         {
             var result = new TextureResult();
-            if (Ktx.Ktx2Header.TryRead(data.Array, out int width, out int height))
+            if (Ktx.Ktx2Header.TryRead(data.ToArray(), out int width, out int height))
                 result.texture = new Texture2D(width, height, TextureFormat.RGBA32, false, linear);
             return Task.FromResult(result);
         }

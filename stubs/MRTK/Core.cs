@@ -111,6 +111,13 @@ namespace Microsoft.MixedReality.Toolkit
             => gameObject.TryGetComponent<T>(out var component) ? component : gameObject.AddComponent<T>();
     }
 
+    public static class EventSystemExtensions
+    {
+        /// <summary>A UI raycast through the event system's raycasters: nothing is hit here.</summary>
+        public static UnityEngine.EventSystems.RaycastResult Raycast(this UnityEngine.EventSystems.EventSystem eventSystem,
+            UnityEngine.EventSystems.PointerEventData eventData, LayerMask[] layerMasks, IComparer<UnityEngine.EventSystems.RaycastResult> comparer = null) => default;
+    }
+
     public static class CollectionsExtensions
     {
         public static ReadOnlyCollection<KeyValuePair<TKey, TValue>> ToReadOnlyCollection<TKey, TValue>(this IDictionary<TKey, TValue> dictionary)

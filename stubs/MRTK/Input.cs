@@ -449,9 +449,10 @@ namespace Microsoft.MixedReality.Toolkit.Input
     // ---- event data ----
 
     /// <summary>Base of the toolkit's input events. (In Unity it derives from EventSystems.BaseEventData.)</summary>
-    public abstract class BaseInputEventData
+    public abstract class BaseInputEventData : UnityEngine.EventSystems.BaseEventData
     {
         protected BaseInputEventData(IMixedRealityInputSource inputSource, MixedRealityInputAction inputAction = default)
+            : base(UnityEngine.EventSystems.EventSystem.current)
         {
             InputSource = inputSource;
             MixedRealityInputAction = inputAction;
