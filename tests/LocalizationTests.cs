@@ -3,6 +3,7 @@ using System.Linq;
 using TorvoLia;
 using TorvoLia.Localization;
 using UnityEngine;
+using UnityEngine.StandIn;
 using Xunit;
 
 namespace App.Tests
@@ -18,6 +19,19 @@ namespace App.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, json, new System.Text.UTF8Encoding(true));
             return File.ReadAllBytes(path);
+        }
+
+        [Fact]
+        public void A_language_in_StreamingAssets_is_loaded_and_its_texts_served()
+        {
+            Engine.RealTime = true;
+            LanguageFile("{\"DisplayName\":\"English\",\"TextGroups\":[{\"Texts\":[{\"Key\":\"hello\",\"Value\":\"Hello\"}]}]}");
+            var manager = new LocalizationManager();
+            Assert.True(manager.SetActiveLanguage(LanguageEnum.English,
+                Path.Combine(Application.streamingAssetsPath, "Languages", "Lobby-English.json")));
+            Assert.True(Engine.RunUntil(() => manager.GetActiveLanguage() == LanguageEnum.English, 120));
+            Assert.Equal("Hello", manager.GetLocalizedText("hello"));
+            Assert.Null(manager.GetLocalizedText("missing"));
         }
 
         [Fact]
