@@ -3,8 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using BelvoTo.ModelImportExport;
 using BelvoTo.Secrets;
+using GLTFast.Loading;
 using BelvoTo.UnityHook;
 using MessageSystem.Util;
 using UnityEngine;
@@ -52,9 +55,24 @@ namespace Host
                 Engine.RegisterResource("Secrets/HmacKey", secret);
             }
 
-            Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
+            var app = Assembly.Load("App");
+            // The parts were Unity assemblies named after their namespaces (BelvoTo.ContentSystem, ...); here they are
+            // one, so a type saved under a part's name (legacy binary drawings) is looked up in App.
+            AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+                app.GetTypes().Any(t => t.Namespace == new AssemblyName(e.Name).Name) ? app : null;
+            Engine.RunRuntimeInitializeMethods(app);
+            Engine.Layers[8] = "Drawing"; // the project's layer for strokes (DrawingCollection.DrawingLayerName)
             // The scene's system object: the coroutine host and the message bus's dispatcher.
             new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
+            // The scene's model importer and exporter (glTFast) with its shaders.
+            var models = new GameObject("ModelImportExport", typeof(TimeBudgetPerFrameDeferAgent));
+            var gltf = models.AddComponent<GLTFastImportExport>();
+            SetField(gltf, "_litShader", Shader.Find("Universal Render Pipeline/Lit"));
+            SetField(gltf, "_unlitShader", Shader.Find("Universal Render Pipeline/Unlit"));
+            SetField(gltf, "_litVariantCollection", new ShaderVariantCollection());
+            var modelSingleton = models.AddComponent<ModelImportExportSingleton>();
+            SetField(modelSingleton, "_importer", gltf);
+            SetField(modelSingleton, "_exporter", gltf);
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();
@@ -63,5 +81,9 @@ namespace Host
             if (!Engine.QuitRequested) Application.Quit();
             return 0;
         }
+
+        /// <summary>Sets a serialized field as the scene would.</summary>
+        static void SetField(object target, string name, object value) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
     }
 }

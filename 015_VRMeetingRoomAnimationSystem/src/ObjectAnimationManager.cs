@@ -32,7 +32,7 @@ namespace VRMeetingRoom.AnimationSystem
         private GameObject _currentAnimationObject = null;
         private BoundsControl _currentAnimationObjectBounds = null;
         private ObjectManipulator _currentAnimationObjectManipulator = null;
-        private MRTK_Bounds_Override _currentAnimationObjectBoundsOverride = null;
+        private BoundsControlOverride _currentAnimationObjectBoundsOverride = null;
         private AnimationViewer _currentAnimationViewer = null;
         private int _currentActiveKeyframeIndex = 0;
 
@@ -136,7 +136,7 @@ namespace VRMeetingRoom.AnimationSystem
             _currentAnimationObject = activeAnimationObject;
             _currentAnimationObjectBounds = _currentAnimationObject.GetComponent<BoundsControl>();
             _currentAnimationObjectManipulator = _currentAnimationObject.GetComponent<ObjectManipulator>();
-            _currentAnimationObjectBoundsOverride = _currentAnimationObject.GetComponent<MRTK_Bounds_Override>();
+            _currentAnimationObjectBoundsOverride = _currentAnimationObject.GetComponent<BoundsControlOverride>();
             _currentAnimationViewer = activeAnimationViewer;
 
             // Sets up a new animation data container, which handlers all data for this animation
@@ -159,7 +159,7 @@ namespace VRMeetingRoom.AnimationSystem
             _currentAnimationObject = activeAnimationObject;
             _currentAnimationObjectBounds = _currentAnimationObject.GetComponent<BoundsControl>();
             _currentAnimationObjectManipulator = _currentAnimationObject.GetComponent<ObjectManipulator>();
-            _currentAnimationObjectBoundsOverride = _currentAnimationObject.GetComponent<MRTK_Bounds_Override>();
+            _currentAnimationObjectBoundsOverride = _currentAnimationObject.GetComponent<BoundsControlOverride>();
             _currentAnimationViewer = activeAnimationViewer;
 
             // Reset object to end state of animation

@@ -49,7 +49,7 @@ namespace BelvoTo.ContentSystem
         /// Used only when a saved item has no Shape bytes, which marks the older format.
         /// </summary>
         private const float _pre_1_9_default_thickness = 0.007f;
-        private const DrawShapeType _pre_1_9_default_type = DrawShapeType.Ball;
+        private const DrawShapeType _pre_1_9_default_type = DrawShapeType.Pipe;
 
         public static Func<List<DrawingItem>, long, byte[]> ByteSaveHandler;
         

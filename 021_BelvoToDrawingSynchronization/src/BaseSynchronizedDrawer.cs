@@ -10,7 +10,7 @@ namespace BelvoTo.DrawingSynchronization {
     /// and forwards its surface contact events to subscribers of this component.
     /// </summary>
     public abstract class BaseSynchronizedDrawer : MonoBehaviour {
-        [SerializeField] private DrawShapeType _extrudeShape = DrawShapeType.Circle;
+        [SerializeField] private DrawShapeType _extrudeShape = DrawShapeType.Pipe;
         [SerializeField] protected float lineThickness = 0.007f;
         [SerializeField] private float _drawingDistanceThreshold = 0.01f;
         [SerializeField] private float _drawingColliderThreshold = 0.01f;

@@ -3,11 +3,9 @@ using UnityEngine;
 namespace BelvoTo.DrawingSynchronization
 {
 	using Photon.Pun;
-	using Synergy.Common.ContentDrawing;
 	using BelvoTo.ContentSystem.Drawing;
 	using BelvoTo.ContentSystem.Viewers;
 	using BelvoTo.DrawingSystem;
-	using BelvoTo.InternalCore;
 
 	/// <summary>
 	/// Picks the nearest stroke in front of the eraser each frame, pulses a highlight on it, and

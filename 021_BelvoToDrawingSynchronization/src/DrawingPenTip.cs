@@ -3,7 +3,7 @@ using System;
 namespace BelvoTo.DrawingSynchronization
 {
 	using Photon.Pun;
-	using Synergy.Common.Multiplayer;
+	using global::Synergy.Common.Multiplayer;
 	using UnityEngine;
 	using UnityEngine.UI;
 	using BelvoTo.ContentSystem;

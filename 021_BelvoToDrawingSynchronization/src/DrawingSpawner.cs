@@ -3,7 +3,7 @@ using UnityEngine;
 namespace BelvoTo.DrawingSynchronization
 {
 	using System;
-	using Synergy.Common.Multiplayer;
+	using global::Synergy.Common.Multiplayer;
 	using BelvoTo.ContentSystem;
 	using BelvoTo.ContentSystem.Viewers;
 	using BelvoTo.DrawingSystem;

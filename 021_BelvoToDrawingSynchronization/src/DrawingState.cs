@@ -8,7 +8,6 @@ using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Drawing;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.DrawingSystem;
-using BelvoTo.DrawingSystem.Tools;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Utilities;
 
@@ -129,7 +128,7 @@ namespace BelvoTo.DrawingSynchronization
         {
 
             // Unsubscribing is skipped while the app quits, when the root may already be gone.
-            if (Synergy.SynergyAppState.PlatformState.IsQuitting)
+            if (global::Synergy.SynergyAppState.PlatformState.IsQuitting)
             {
                 return;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using UnityEngine;
-using BelvoTo.BackendConnection;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Utilities;
 using BelvoTo.ContentSystem.Viewers;
@@ -110,7 +109,7 @@ namespace BelvoTo.DrawingSynchronization {
         }
         if (!File.Exists(path)) {
           Debug.LogError("Could not read drawing data from " + path);
-          contentLoadError?.Invoke(new SynergyHttpError(SynergyErrorStatus.DataReadError, "Could not read drawing data from " + path, true));
+          contentLoadError?.Invoke(new SynergyHttpError(SynergyErrorStatus.CouldNotReadFile, "Could not read drawing data from " + path, true));
           return;
         }
         data = File.ReadAllBytes(path);

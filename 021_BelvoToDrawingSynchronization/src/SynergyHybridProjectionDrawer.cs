@@ -66,7 +66,7 @@ namespace BelvoTo.DrawingSynchronization {
             _defaultShape = shape;
             // The 3D stroke is a circle as thick as the default shape, so 2D and 3D lines have the
             // same width.
-            _3dShape = ExtrudeShape.GetShape(DrawShapeType.Circle, _defaultShape.Thickness);
+            _3dShape = ExtrudeShape.GetShape(DrawShapeType.Pipe, _defaultShape.Thickness);
 
             _2DMaterial = material;
             _3DMaterial = drawingMaterial3D;
@@ -120,7 +120,7 @@ namespace BelvoTo.DrawingSynchronization {
             _ForcedDrawing = on;
 
             var commonSettings = new PopupSettings {
-                MessageType = PopupManager.MessageType.Info
+                MessageType = PopupManager.MessageType.message
             };
             
             if (on) {
@@ -149,7 +149,7 @@ namespace BelvoTo.DrawingSynchronization {
                             if (!_3DNotAllowedPopup) {
                                 _3DNotAllowedPopup = PopupManager.Instance.CallFadePopup(new PopupSettings {
                                     Message = "3D drawing not allowed",
-                                    MessageType = PopupManager.MessageType.Info,
+                                    MessageType = PopupManager.MessageType.message,
                                 });
                             }
                             

@@ -15,7 +15,7 @@ namespace BelvoTo.ModelImportExport
         /// </summary>
         private static AssetLoaderOptions _assetLoaderOptions;
 
-        public override async Task<(bool success, GameObject obj, Exception exception)> LoadModelAsync(
+        public override async Task<(bool, GameObject, Exception)> LoadModelAsync(
             string inputPath,
             ProgressDelegate onProgress,
             bool prioritizeFrameRate,

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using UnityEngine;
 using System.Threading;
 using System.Threading.Tasks;
-using UnityEngine.Assertions;
 using System.IO;
 using UnityGLTF;
 using UnityGLTF.Cache;

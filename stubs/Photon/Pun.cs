@@ -539,6 +539,7 @@ namespace Photon.Pun
                 return;
             }
             args ??= new object[0];
+            PunDriver.Sent(view, name, target, player, args);
             var info = new PhotonMessageInfo(S.Local, view);
             if (player?.IsLocal ?? target == RpcTarget.All || target == RpcTarget.AllBuffered || target == RpcTarget.MasterClient)
                 ExecuteRpc(view, name, args, info);

@@ -123,6 +123,7 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) => Uv(channel) = uvs.ToArray();
         public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(Uv(channel)); }
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _subMeshes[submesh] = (int[])t.Clone(); }
+        public void SetTriangles(List<int> t, int submesh) => SetTriangles(t.ToArray(), submesh);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         public int[] GetIndices(int submesh) => (int[])_subMeshes[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using BelvoTo.UnityHook.UnitySystem;
+using BelvoTo.UnityHook;
 using BelvoTo.UnityReferences;
 
 namespace BelvoTo.DrawingSystem

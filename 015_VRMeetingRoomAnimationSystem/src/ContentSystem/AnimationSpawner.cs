@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using VRMeetingRoom.AnimationSystem.Serialization;
-using Synergy.Common.Network;
+using Synergy.Common.Multiplayer;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.ContentSystem;
 
@@ -9,9 +9,9 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 {
     public class AnimationSpawner
     {
-        private ContentBoardSync _contentBoardSync;
+        private ContentNetworkSpawner _contentBoardSync;
 
-        public void Initialize(ContentBoardSync contentBoardSync)
+        public void Initialize(ContentNetworkSpawner contentBoardSync)
         {
             _contentBoardSync = contentBoardSync;
         }
@@ -27,15 +27,15 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 
             var animationViewerFileInfo = ContentSpaceManager.GenerateAnimationViewerFileInfo();
 
-            _contentBoardSync.SpawnContent(animationViewerFileInfo, parentObject.transform.position, parentObject.transform.rotation,
+            _contentBoardSync.RequestSpawnContent(ContentViewerSetup.WrapBackendFileInfo(animationViewerFileInfo),
+                parentObject.transform.position, parentObject.transform.rotation, parentId,
                 (id) => {
                     // The spawn callback gives only an id; the GameObject is looked up
                     // asynchronously from it.
                     ContentViewerUniqueIdManager.GetGameObject(id, (go) => {
                         GetViewerOnGameObject(go, animationData, OnViewerSpawned);
                     });
-                }, 
-                parentId);
+                });
         }
 
         /// <summary>

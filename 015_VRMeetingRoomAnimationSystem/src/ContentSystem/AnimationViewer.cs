@@ -289,7 +289,7 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
             // the same types.
             string animationDataSerialized = JsonHelper.ToJson(
                 _currentAnimationFile,
-                displayJson: false,
+                makePrettyInvalid: false,
                 typeNameHandling: TypeNameHandling.Auto,
                 nullValueHandling: NullValueHandling.Include);
 

@@ -1,0 +1,16 @@
+// Stand-in for Photon PUN 2: the driver side for tests (no product member). Every RPC sent in a room is reported, so a
+// test can play the other clients by handing it on to their copies of the view.
+using System;
+using Photon.Realtime;
+
+namespace Photon.Pun
+{
+    public static class PunDriver
+    {
+        /// <summary>View, method name, target (null when sent to a player), player (null when sent to a target), arguments.</summary>
+        public static event Action<PhotonView, string, RpcTarget?, Player, object[]> RpcSent;
+
+        internal static void Sent(PhotonView view, string name, RpcTarget? target, Player player, object[] args) =>
+            RpcSent?.Invoke(view, name, target, player, args);
+    }
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BelvoTo.DrawingSystem;
+using BelvoTo.DrawingSystem.Implementations;
+using BelvoTo.UnityHook;
+using BelvoTo.Utilities;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace App.Tests
+{
+    public class DrawingTests : TestBase
+    {
+        static List<OrientedPoint> Points(int n, int gapAt = -1) => Enumerable.Range(0, n)
+            .Select(i => new OrientedPoint(new Vector3(i * 0.1f, 0, 0), Quaternion.Euler(0, 90, 0), i != gapAt)).ToList();
+
+        static Mesh Draw(ExtrudeShape shape, List<OrientedPoint> points)
+        {
+            var extruder = new PointExtruder(shape, Color.red);
+            extruder.AddPoints(points);
+            extruder.Draw();
+            return extruder.GetCurrentMeshObject().GetComponent<MeshFilter>().sharedMesh;
+        }
+
+        [Fact]
+        public void Points_added_to_an_extruder_build_a_mesh_that_follows_the_shape_and_the_points()
+        {
+            var pipe = ExtrudeShape.GetShape(DrawShapeType.Pipe, 0.007f);
+            var line = ExtrudeShape.GetShape(DrawShapeType.LineOneSided, 0.2f);
+            Assert.Equal(6, pipe.Verts.Length); // a thin pipe gets the six-sided minimum
+            foreach (var (shape, edges) in new[] { (pipe, 6), (line, 1) })
+            {
+                var mesh = Draw(shape, Points(5));
+                // A ring of the shape's vertices per point; a quad (6 indices) per rim edge between neighbours.
+                Assert.Equal(5 * shape.Verts.Length, mesh.vertexCount);
+                Assert.Equal(4 * edges * 6, mesh.triangles.Length);
+                Assert.True(mesh.vertices[5 * shape.Verts.Length - 1] == Points(5)[4].LocalToWorld(shape.Verts.Last()));
+            }
+            Assert.Equal(3 * 6, Draw(line, Points(5, gapAt: 3)).triangles.Length); // a point not joined to its previous leaves a gap
+
+            var points = Points(3, gapAt: 1);
+            var bytes = OrientedPoint.ToBytes(points);
+            var back = OrientedPoint.FromBytes(bytes.Concat(new byte[7]).ToArray(), 0); // a short tail is ignored
+            Assert.Equal(3, back.Count);
+            Assert.All(back.Zip(points), p => Assert.True(p.First.Position == p.Second.Position && p.First.Rotation == p.Second.Rotation
+                && p.First.ConnectToPrevious == p.Second.ConnectToPrevious));
+            var shapeBytes = pipe.ToBytes();
+            var shapeBack = ExtrudeShape.FromBytes(shapeBytes);
+            Assert.Equal(pipe.Verts, shapeBack.Verts);
+            Assert.Equal(pipe.Normals, shapeBack.Normals);
+            Assert.Equal(pipe.UCoord, shapeBack.UCoord);
+            Assert.Equal(pipe.Lines, shapeBack.Lines);
+            Assert.Equal((0.007f, DrawShapeType.Pipe), (shapeBack.Thickness, shapeBack.Type));
+            Assert.Equal(0, BitConverter.ToInt32(shapeBytes, shapeBytes.Length - 4)); // the stored int of a pipe (the old Circle/Ball) is 0
+        }
+
+        [Fact]
+        public void Shape_bytes_with_a_length_past_the_data_are_refused()
+        {
+            Assert.Throws<ArgumentException>(() => ExtrudeShape.FromBytes(new byte[] { 0xFF, 0xFF, 0, 0, 1, 2, 3, 4 }));
+        }
+
+        [Fact]
+        public void A_tracer_moving_near_a_plane_draws_onto_the_plane_each_frame_and_stops_beyond_the_threshold()
+        {
+            new GameObject("System", typeof(UnitySystem));
+            var tracer = new GameObject("Pen").transform;
+            tracer.position = new Vector3(0, 0, 0.1f);
+            var drawer = new PlaneProjectionDrawer(tracer, ExtrudeShape.GetShape(DrawShapeType.LineTwoSided, 0.01f),
+                new ProjectionPlane(Vector3.zero, Vector3.forward), 0.25f, Color.blue);
+            drawer.StartTracing();
+            for (int i = 0; i < 6; i++)
+            {
+                Engine.Frame();
+                tracer.position += new Vector3(0.05f, i % 2 * 0.05f, 0);
+            }
+            var points = drawer.GetAllPoints().SelectMany(p => p).ToList();
+            Assert.True(points.Count >= 4);
+            Assert.All(points, p => Assert.Equal(0f, p.Position.z, 5));
+            Assert.True(drawer.GetCurrentExtruder().GetCurrentMeshObject().GetComponent<MeshFilter>().sharedMesh.vertexCount >= 16);
+
+            tracer.position += new Vector3(0.1f, 0, 1f);
+            Engine.RunFrames(3);
+            Assert.Equal(points.Count, drawer.GetAllPoints().Sum(p => p.Count));
+            drawer.StopTracing();
+        }
+    }
+}
