@@ -50,7 +50,8 @@ namespace BelvoTo.InternalBackend
         Viewer,
         Author,
         Admin,
-        Guest
+        Guest,
+        None
     }
 
     [Serializable]

@@ -7,11 +7,8 @@ using Newtonsoft.Json;
 using Photon.Pun;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
-using MeltaTro.ModelImportExport.GLTF;
 using UnityEngine;
 using BelvoTo.ContentSystem.Drawing;
-using BelvoTo.ContentSystem.GizmosSystem.ControllerMenus;
-using BelvoTo.ContentSystem.GizmosSystem.WorldSpaceMenus;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
@@ -88,6 +85,20 @@ namespace BelvoTo.ContentSystem
                 Debug.Log($"Registered orphan { orphan.id}");
             }
         }
+
+        /// <summary>
+        /// Created as an AR space, aligned to the room by QR code or by hand.
+        /// </summary>
+        public bool IsARSpace { get; set; }
+
+        public bool IsQrSpace { get; set; }
+
+        public ContentSpaceSetup.EQrCodeType QrCodeType { get; set; }
+
+        /// <summary>
+        /// An AR space of the earlier kinds: quick AR, large scale AR or placed by a world anchor.
+        /// </summary>
+        public bool IsOldARSpace => _isQuickAR || _isLargeScaleAR || MasterAnchorExists;
 
         public bool IsQuickAR
         {
@@ -249,7 +260,10 @@ namespace BelvoTo.ContentSystem
                 IsQuickAR = _isQuickAR,
                 IsLargeScaleAR = _isLargeScaleAR,
                 OrphanedFiles = orphanedFiles,
-                UseInches =  _usingInches
+                UseInches =  _usingInches,
+                ARSpace = IsARSpace,
+                QrSpace = IsQrSpace,
+                QrCodeType = QrCodeType
             };
             // The freshly built setup becomes the loaded setup, so later scenario lookups and
             // orphan registration use it.
@@ -564,6 +578,9 @@ namespace BelvoTo.ContentSystem
             _defaultSpawnLocation.eulerAngles = contentSpaceSetup.DefaultSpawnOrientation;
             _isQuickAR = contentSpaceSetup.IsQuickAR;
             _isLargeScaleAR = contentSpaceSetup.IsLargeScaleAR;
+            IsARSpace = contentSpaceSetup.ARSpace;
+            IsQrSpace = contentSpaceSetup.QrSpace;
+            QrCodeType = contentSpaceSetup.QrCodeType;
             UsingInches = contentSpaceSetup.UseInches;
             // The value read from the setup is applied first, which also pushes it to
             // ContentSpaceManager; on the master client it is then replaced by that user's own

@@ -236,8 +236,29 @@ namespace BelvoTo.ContentSystem
         public enum ContentSpaceLoadFailedReason
         {
             UserCancelled,
-            Error
+            Error,
+            /// <summary>
+            /// The space cannot be loaded at all, e.g. it is no longer on the backend.
+            /// </summary>
+            TotalFailure
         }
+
+        /// <summary>
+        /// Where a QR code that a space is aligned by was seen: its pose and its height above the
+        /// floor.
+        /// </summary>
+        public class AlignmentPose
+        {
+            public Vector3 Position;
+            public Quaternion Rotation;
+            public float HeightFromFloor;
+        }
+
+        /// <summary>
+        /// Set before a space is launched, the space that loads next is placed by this pose
+        /// instead of by its anchors.
+        /// </summary>
+        public AlignmentPose SpaceAlignmentPose { get; set; }
 
         /// <summary>
         /// Stores how the manager is initialized
@@ -375,7 +396,7 @@ namespace BelvoTo.ContentSystem
                 Debug.LogError(errorMsg);
                 if (onError != null)
                 {
-                    onError(new SynergyHttpError(SynergyErrorStatus.UNAVAILABLE, errorMsg, true));
+                    onError(new SynergyHttpError(SynergyErrorStatus.ServiceUnavailable, errorMsg, true));
                 }
                 else
                 {
@@ -387,15 +408,15 @@ namespace BelvoTo.ContentSystem
 
             var excludeHidden = TagDefinitions.ContentExcludeTags;
             StorageManager.SearchForFiles(tags: new List<string>(),
-                                          sessionIds: new List<string>(),
-                                          fileTypes: new List<string> { ContentSaver.ContentFileExtension },
+                                          languages: new List<string>(),
+                                          fileExtensions: new List<string> { ContentSaver.ContentFileExtension.TrimStart('.') },
                                           excludeTags: excludeHidden,
-                                          namedPropertyFilters: new List<string>(),
-                                          excludedNamedPropertyFilters: new List<string>(),
-                                          includeSharedWorkSpace: includeSharedWorkSpace,
+                                          excludeLanguages: new List<string>(),
+                                          excludeFileExtensions: new List<string>(),
+                                          includeSharedWorkspace: includeSharedWorkSpace,
                                           priority: OperationPriority.High,
                                           onListReady: onListReady,
-                                          onGetListFailed: errorMsg =>
+                                          onError: errorMsg =>
                                           {
                                               var e = "Could not get content spaces. Failed with error: " + errorMsg;
                                               Debug.LogError(e);
@@ -444,15 +465,15 @@ namespace BelvoTo.ContentSystem
             var fileTypes = contentType != ContentType.All ? FileUtilities.GetContentTypeFileExtensions(contentType) : null;
             var excludeTags = TagDefinitions.ContentExcludeTags;
             _storageManager.SearchForFiles(tags: tags,
-                                           sessionIds: null,
-                                           fileTypes: fileTypes,
+                                           languages: null,
+                                           fileExtensions: fileTypes,
                                            excludeTags: excludeTags,
-                                           namedPropertyFilters: new List<string>(),
-                                           excludedNamedPropertyFilters: new List<string>(),
-                                           includeSharedWorkSpace: includeSharedWorkspace,
+                                           excludeLanguages: new List<string>(),
+                                           excludeFileExtensions: new List<string>(),
+                                           includeSharedWorkspace: includeSharedWorkspace,
                                            priority: OperationPriority.High,
                                            onListReady: onListReady,
-                                           onGetListFailed: errorMsg =>
+                                           onError: errorMsg =>
                                                             {
                                                                 var e = "Could not get content files. Failed with error: " + errorMsg;
                                                                 Debug.LogError(e);
@@ -536,14 +557,14 @@ namespace BelvoTo.ContentSystem
             var loadTime = Time.time - _contentSpaceLoadStartTime;
 
             _storageManager.ReadFileAsAsciiString(fileInfo,
-                                                  priority: OperationPriority.Foreground,
+                                                  priority: OperationPriority.High,
                                                   fileContent =>
                                                   {
                                                       new CustomAnalyticsEvent("ContentSpaceRead", new Dictionary<string, object> { { "Time", loadTime }, { "Memory", MemoryUtil.AsDictionary() } });
                                                       OnContentSpaceFileReady(fileContent);
                                                   },
                                                   ContentSpaceFileDownloadError,
-                                                  isRepairContentSpace: loadedTemplateSpace);
+                                                  ignoreId: loadedTemplateSpace);
             new CustomAnalyticsEvent("ContentSpaceLoading", new Dictionary<string, object>
             {
                 { "Memory", MemoryUtil.AsDictionary() }
@@ -562,7 +583,7 @@ namespace BelvoTo.ContentSystem
             // Old world map will no longer be used by itself.
             // For example, in group1/group2, overwrite only for a replacement master anchor for that space
             // In QuickAR/LargeScaleAR, overwrite only in QuickAR to replace space
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.ExtendedReality)
+            if (_platformState.PlatformSubState.Value == PlatformState.SubState.AR)
             {
                 // A failed world-map save is reported through onError, but the space file is saved
                 // anyway.
@@ -613,7 +634,7 @@ namespace BelvoTo.ContentSystem
                     ActiveContentSpace.WorldAnchorId = id;
                     // WorldMapCreated is raised only while the user is in the anchor selection
                     // flow.
-                    if (_userState.UserFlowState.Value == SynergyUserState.FlowState.SelectAnchor)
+                    if (_userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
                     {
                         WorldMapCreated?.Invoke(id, ActiveContentSpace.MasterAnchorIdentifier, CurrentAnchorSystemVersion);
                     }
@@ -702,7 +723,7 @@ namespace BelvoTo.ContentSystem
             // Old world map will no longer be used by itself.
             // For example, in group1/group2, overwrite only for a replacement master anchor for that space
             // In QuickAR/LargeScaleAR, overwrite only in QuickAR to replace space
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.ExtendedReality)
+            if (_platformState.PlatformSubState.Value == PlatformState.SubState.AR)
             {
                 if (string.IsNullOrEmpty(CurrentContentSpace.WorldAnchorId) || (CurrentContentSpace.IsQuickAR && PhotonNetwork.IsMasterClient))
                 {
@@ -801,7 +822,7 @@ namespace BelvoTo.ContentSystem
                                                null,
                                                null, null, null, null,
                                                copyCustomMetaData,
-                                               OperationPriority.High);
+                                               OperationPriority.High, null, null);
         }
 
         /// <summary>
@@ -812,7 +833,7 @@ namespace BelvoTo.ContentSystem
         public void CopyContentSpaceFile(BackendFileInfo originalSpaceFile, string copyName, Action<BackendFileInfo> onDone, Action<SynergyHttpError> onError)
         {
             _storageManager.ReadFileAsAsciiString(originalSpaceFile,
-                                                  OperationPriority.Foreground,
+                                                  OperationPriority.High,
                                                   (string fileAsString) =>
                                                   {
                                                       var copyCustomMetaData = originalSpaceFile.MetaData.GetCopy();
@@ -831,7 +852,6 @@ namespace BelvoTo.ContentSystem
                                                           var modifiedFileBytes = Encoding.ASCII.GetBytes(modifiedFileBytesString);
 
                                                           _storageManager.GetThumbnail(originalSpaceFile,
-                                                                                       OperationPriority.High,
                                                                                        (DisplayThumbnail) =>
                                                                                        {
                                                                                            CopyAfterOptionalThumbnail(DisplayThumbnail, originalSpaceFile, modifiedFileBytes, copyCustomMetaData, onDone, onError);
@@ -969,7 +989,7 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         private void DuplicateSubFile(BackendFileInfo subFile, Action<BackendFileInfo> onComplete, Action<SynergyHttpError> onError)
         {
-            _storageManager.ReadFileAsBytes(subFile, OperationPriority.Foreground,
+            _storageManager.ReadFileAsBytes(subFile, OperationPriority.High,
                 (byte[] fileAsBytes) =>
                 {
                     var newName = Guid.NewGuid() + "." + subFile.fileExtension;
@@ -1010,7 +1030,7 @@ namespace BelvoTo.ContentSystem
         public void DeleteContentSpace(BackendFileInfo contentSpaceFile, Action onComplete, Action<SynergyHttpError> onError)
         {
             _storageManager.ReadFileAsAsciiString(contentSpaceFile,
-                                                  OperationPriority.Foreground,
+                                                  OperationPriority.High,
                                                   contentSpaceString =>
                                                   {
                                                       var spaceSetup = ContentSpaceSetup.DecodeFromJson(contentSpaceString);
@@ -1018,7 +1038,7 @@ namespace BelvoTo.ContentSystem
                                                       void OnDelete()
                                                       {
                                                           _storageManager.DeleteFile(contentSpaceFile,
-                                                                                     OperationPriority.Foreground,
+                                                                                     OperationPriority.High,
                                                                                      () =>
                                                                                      {
                                                                                          onComplete?.Invoke();
@@ -1057,7 +1077,7 @@ namespace BelvoTo.ContentSystem
                 Debug.Log("Trying to delete subFile " + file.id);
                 tracker.TrackObject(file.id);
                 _storageManager.DeleteFile(file,
-                                           OperationPriority.Foreground,
+                                           OperationPriority.High,
                                            () =>
                                            {
                                                tracker.SetProgress(file.id, true);
@@ -1090,7 +1110,7 @@ namespace BelvoTo.ContentSystem
         {
             BackendFileInfo fileInfo = new BackendFileInfo();
             fileInfo.id = "UnsavedViewer";
-            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.DrawingViewer);
+            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.Drawing);
             fileInfo.fileName = "NoContent";
             return fileInfo;
         }
@@ -1099,7 +1119,7 @@ namespace BelvoTo.ContentSystem
         {
             BackendFileInfo fileInfo = new BackendFileInfo();
             fileInfo.id = "UnsavedViewer";
-            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.AnimationViewer);
+            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.Animation);
             fileInfo.fileName = "NoContent";
             return fileInfo;
         }
@@ -1108,7 +1128,7 @@ namespace BelvoTo.ContentSystem
         {
             BackendFileInfo fileInfo = new BackendFileInfo();
             fileInfo.id = "TextViewer";
-            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.Text);
+            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.Web);
             fileInfo.fileName = "TextContent";
             return fileInfo;
         }
@@ -1127,7 +1147,7 @@ namespace BelvoTo.ContentSystem
             var file = new BackendFileInfo()
             {
                 id = id,
-                fileExtension = FileUtilities.GetExtension(FileType.Measurement),
+                fileExtension = FileUtilities.GetExtension(FileType.Measure),
                 fileName = "MeasurementContent",
                 customMetaData = jsonStr
             };
@@ -1138,7 +1158,7 @@ namespace BelvoTo.ContentSystem
         {
             BackendFileInfo fileInfo = new BackendFileInfo();
             fileInfo.id = "WebBrowser";
-            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.WebBrowser);
+            fileInfo.fileExtension = FileUtilities.GetExtension(FileType.WebLink);
             fileInfo.fileName = "Web Browser";
             return fileInfo;
         }
@@ -1204,7 +1224,7 @@ namespace BelvoTo.ContentSystem
         }
 
         /// <summary>
-        /// The session space type follows CurrentContentSpace. A null space means Lobby, a
+        /// The session space type follows CurrentContentSpace. A null space means None, a
         /// deprecated AR space is always reported as DeprecatedQuickAR, and any other non-physical
         /// space also maps to DeprecatedQuickAR.
         /// </summary>
@@ -1218,14 +1238,14 @@ namespace BelvoTo.ContentSystem
                 }
                 else 
                 {
-                    _sessionState?.CurrentSpaceType.Set(CurrentContentSpace.IsPhysicalSpace ? SynergySessionState.SpaceType.ScannedRoom : SynergySessionState.SpaceType.DeprecatedQuickAR, false);
+                    _sessionState?.CurrentSpaceType.Set(CurrentContentSpace.IsPhysicalSpace ? SynergySessionState.SpaceType.PhysicalSpace : SynergySessionState.SpaceType.DeprecatedQuickAR, false);
                 }
                 
                 Debug.Log("Session State Updated: " + _sessionState?.CurrentSpaceType.Value.ToString());
             }
             else
             {
-                _sessionState?.CurrentSpaceType.Set(SynergySessionState.SpaceType.Lobby, false);
+                _sessionState?.CurrentSpaceType.Set(SynergySessionState.SpaceType.None, false);
                 
             }
         }
@@ -1276,7 +1296,7 @@ namespace BelvoTo.ContentSystem
                 Loader.ClearAllLoadingQueues();
                 // Dropping the loader's minimum priority to Backlog lets requests at every
                 // priority run again after the queues are cleared.
-                Loader.SetMinimumPriority(OperationPriority.Backlog);
+                Loader.SetMinimumPriority(OperationPriority.Background);
             }
 
             ActiveContentSpace = null;
@@ -1466,7 +1486,7 @@ namespace BelvoTo.ContentSystem
             Debug.Log("AbandonLoad() " + error + " code " + error.StatusCode + " err " + error.ErrorStatus);
             string message = "";
             string reason = "";
-            if (error.ErrorStatus == SynergyErrorStatus.OUTOFMEMORY)
+            if (error.ErrorStatus == SynergyErrorStatus.NotEnoughMemory)
             {
                 message = "Out of memory";
                 reason = "Insufficient device memory. The space requires more memory than available to load.";
@@ -1566,11 +1586,11 @@ namespace BelvoTo.ContentSystem
             {
                 // Only the first file of the first environment viewer is checked. A setup with no
                 // environment viewers or no content setups throws here.
-                _storageManager.GetNewestFileInfo(contentSpaceSetup.EnvironmentViewers.First().ContentSetups.First().File.id, OperationPriority.Foreground,
+                _storageManager.GetNewestFileInfo(contentSpaceSetup.EnvironmentViewers.First().ContentSetups.First().File.id, OperationPriority.High,
                 (BackendFileInfo info) =>
                 {
                     HealthyEnvironment = true;
-                    _storageManager.ReadFileAsAsciiString(info, OperationPriority.Foreground,
+                    _storageManager.ReadFileAsAsciiString(info, OperationPriority.High,
                     (string fileWrapper) =>
                     {
                         FilePlatformWrapper platformFile = JsonHelper.FromJson<FilePlatformWrapper>(fileWrapper);
@@ -1613,7 +1633,7 @@ namespace BelvoTo.ContentSystem
                 var envID = _userState.VersionResponse.Value.quickARAdressable;
                 Debug.Log("This space has no healthy environment. Either because it is QuickAR or beause the Env file has been deleted. Replacing with -> ID: " + envID);
 
-                _storageManager.GetNewestFileInfo(envID, OperationPriority.Foreground,
+                _storageManager.GetNewestFileInfo(envID, OperationPriority.High,
                 (BackendFileInfo EnvFileInfo) =>
                 {
                     // The synthetic environment viewer uses ReplaceEnvName as its UniqueId, so it
@@ -1714,7 +1734,12 @@ namespace BelvoTo.ContentSystem
             ContentSpaceLoaded(contentSpace);
 
             // Starts the Anchor System
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.ExtendedReality)
+            if (SpaceAlignmentPose != null)
+            {
+                AlignToSpaceAlignmentPose();
+                OnMasterPositionStabilized();
+            }
+            else if (_platformState.PlatformSubState.Value == PlatformState.SubState.AR)
             {
                 RunAnchorPlacement();
             }
@@ -1750,7 +1775,7 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public async Task<AnchorWorldMapManager.WorldMapInitializationResult> RunAnchorPlacement()
         {
-            _anchorAlignmentState.AlignmentGuidance.Set(AnchorAlignmentState.EAlignmentGuidance.Idle);
+            _anchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.None);
             ToggleContent(false);
             Debug.Log("[Anchors] Aligning world anchor map");
             new CustomAnalyticsEvent("Loading anchors", new Dictionary<string, object> { { "Anchors", 1 } });
@@ -1772,7 +1797,7 @@ namespace BelvoTo.ContentSystem
         public async Task StopAnchorSystem()
         {
             _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.None);
-            _anchorAlignmentState.AlignmentGuidance.Set(AnchorAlignmentState.EAlignmentGuidance.None);
+            _anchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.None);
             await AnchorSystem.StopAndDisposeWorldMap();
         }
 
@@ -1789,7 +1814,7 @@ namespace BelvoTo.ContentSystem
                 ActiveContentSpace = CurrentContentSpace;
             }
 
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.Lobby)
+            if (_platformState.PlatformSubState.Value == PlatformState.SubState.Virtual)
             {
                 ToggleContent(true);
             }
@@ -1800,7 +1825,7 @@ namespace BelvoTo.ContentSystem
                 Debug.Log($"[Anchors] Build new master position");
             }
 
-            if (IsARSpaceWithoutScan() && _platformState.PlatformSubState.Value == PlatformState.SubState.Lobby)
+            if (IsARSpaceWithoutScan() && _platformState.PlatformSubState.Value == PlatformState.SubState.Virtual)
             {
                 _masterPosition.transform.position = Vector3.zero;
                 _masterPosition.transform.eulerAngles = Vector3.zero;
@@ -1845,7 +1870,7 @@ namespace BelvoTo.ContentSystem
 
         public void SpawnAnchor(Vector3 anchorPos)
         {
-            if (_platformState.IsIOS && _platformState.PlatformSubState.Value == PlatformState.SubState.ExtendedReality)
+            if (_platformState.IsIOS && _platformState.PlatformSubState.Value == PlatformState.SubState.AR)
             {
                 Debug.Log("[Anchors] Spawning anchor at location");
                 AnchorSystem.AddAnchorAtLocation(anchorPos);
@@ -1865,23 +1890,23 @@ namespace BelvoTo.ContentSystem
             State.LoadState.Set(ContentSpaceManagerState.SpaceLoadState.AnchorsSnapped);
             ContentSpaceLoadedAnchorsSnapped(ActiveContentSpace);
             
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.Lobby)
+            if (_platformState.PlatformSubState.Value == PlatformState.SubState.Virtual)
             {
                 StoreEnvironmentRendererState();
             }
             ToggleContent(true);
 
-            // Guidance goes to EnterDone and resets to None after two seconds. The check stops a
+            // Guidance goes to Aligned and resets to None after two seconds. The check stops a
             // second stabilization from starting another reset.
-            if (_anchorAlignmentState.AlignmentGuidance.Value != AnchorAlignmentState.EAlignmentGuidance.EnterDone)
+            if (_anchorAlignmentState.AnchorGuidance.Value != AnchorAlignmentState.EAnchorGuidance.Aligned)
             {
                 _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligned);
-                _anchorAlignmentState.AlignmentGuidance.Set(AnchorAlignmentState.EAlignmentGuidance.EnterDone);
+                _anchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.Aligned);
                 CoroutineRunner.StartCoroutine(CoroutineRunner.Chain(
                     CoroutineRunner.WaitForSeconds(2f),
                     CoroutineRunner.Run(() =>
                     {
-                        _anchorAlignmentState.AlignmentGuidance.Set(AnchorAlignmentState.EAlignmentGuidance.None);
+                        _anchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.None);
                     })
                 ));
             }
@@ -1895,6 +1920,27 @@ namespace BelvoTo.ContentSystem
             // stays upright.
             _masterPosition.transform.rotation = Quaternion.LookRotation(masterPosWorldMap.forward);
 
+        }
+
+        /// <summary>
+        /// The space's origin goes on the floor below the QR code, turned as the code is about the
+        /// vertical.
+        /// </summary>
+        private void AlignToSpaceAlignmentPose()
+        {
+            if (ActiveContentSpace == null)
+            {
+                ActiveContentSpace = CurrentContentSpace;
+            }
+
+            if (_masterPosition == null)
+            {
+                _masterPosition = new GameObject("Master Position");
+            }
+
+            _masterPosition.transform.position = SpaceAlignmentPose.Position - Vector3.up * SpaceAlignmentPose.HeightFromFloor;
+            _masterPosition.transform.rotation = Quaternion.Euler(0, SpaceAlignmentPose.Rotation.eulerAngles.y, 0);
+            ReparentContentToMasterAnchor();
         }
 
         private void ReparentContentToMasterAnchor()
@@ -2451,7 +2497,7 @@ namespace BelvoTo.ContentSystem
         public void CopyScenario(BackendFileInfo selectedScenarioFile, string newScenarioName, Action scenarioReady)
         {
             _storageManager.ReadFileAsAsciiString(selectedScenarioFile,
-                                                  OperationPriority.Foreground,
+                                                  OperationPriority.High,
                                                   scenarioJSON =>
                                                   {
                                                       var scenarioSetupCopy = ContentScenarioSetup.DecodeFromJson(scenarioJSON);
@@ -2624,27 +2670,36 @@ namespace BelvoTo.ContentSystem
 
         #region Procedure States
         /// <summary>
-        /// The counter tracks open procedure viewers. ProceduresActive becomes true when the
+        /// The counter tracks open procedure viewers. AnyProceduresInSpace becomes true when the
         /// counter goes from 0 to 1, and false when it returns to 0.
         /// </summary>
         void ProcedureActiveState.ICallbackHandler.ProcedureViewerAdded()
         {
-            _procedureActiveState.ActiveProcedureCounter.Set(_procedureActiveState.ActiveProcedureCounter + 1);
-            if (_procedureActiveState.ActiveProcedureCounter == 1)
+            _procedureActiveState.ProceduresInSpaceCount.Set(_procedureActiveState.ProceduresInSpaceCount + 1);
+            if (_procedureActiveState.ProceduresInSpaceCount == 1)
             {
-                _procedureActiveState.ProceduresActive.Set(true);
+                _procedureActiveState.AnyProceduresInSpace.Set(true);
             }
         }
 
         void ProcedureActiveState.ICallbackHandler.ProcedureViewerRemoved()
         {
-            _procedureActiveState.ActiveProcedureCounter.Set(_procedureActiveState.ActiveProcedureCounter - 1);
-            if (_procedureActiveState.ActiveProcedureCounter == 0)
+            _procedureActiveState.ProceduresInSpaceCount.Set(_procedureActiveState.ProceduresInSpaceCount - 1);
+            if (_procedureActiveState.ProceduresInSpaceCount == 0)
             {
-                _procedureActiveState.ProceduresActive.Set(false);
+                _procedureActiveState.AnyProceduresInSpace.Set(false);
             }
         }
         #endregion
+        /// <summary>
+        /// Places the player at the current space's start position, looking its start direction.
+        /// </summary>
+        public void MovePlayerToStartPosition()
+        {
+            MonoSingleton<BaseXRDeviceManager>.Instance.OverridePositionAndRotation(CurrentContentSpace.GetStartPosition(),
+                Quaternion.Euler(CurrentContentSpace.GetStartOrientation()));
+        }
+
         // Lil function that moves player to first (could be changed to a configurable) content of the content space.
         public void MovePlayerToFirstContent()
         {

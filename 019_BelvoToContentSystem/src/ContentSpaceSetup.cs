@@ -16,9 +16,20 @@ namespace BelvoTo.ContentSystem
     public class ContentSpaceSetup
     {
         /// <summary>
+        /// Where the QR code an AR space is aligned by sits.
+        /// </summary>
+        public enum EQrCodeType
+        {
+            None,
+            Floor,
+            Wall
+        }
+
+        /// <summary>
         /// Types used in polymorphic json serialization
         /// </summary>
-        public static readonly JsonHelper.TypeDict RestrictedJsonTypes = new JsonHelper.TypeDict(
+        public static readonly JsonHelper.TypeDict RestrictedJsonTypes = new JsonHelper.TypeDict(new[]
+        {
             typeof(ModelViewerSetup),
             typeof(MediaViewerSetup),
             typeof(EmptyViewerSetup),
@@ -33,7 +44,7 @@ namespace BelvoTo.ContentSystem
             typeof(ProcedureViewerSetup),
             typeof(IoTViewerSetup),
             typeof(MeasurementViewerSetup)
-        );
+        });
 
         /// <summary>
         ///     The list of EnvironmentViewerSetups.
@@ -66,6 +77,12 @@ namespace BelvoTo.ContentSystem
         public bool IsQuickAR;
         public bool IsLargeScaleAR;
         public bool UseInches;
+        /// <summary>
+        /// Created as an AR space, aligned to the room by QR code or by hand.
+        /// </summary>
+        public bool ARSpace;
+        public bool QrSpace;
+        public EQrCodeType QrCodeType;
         public int AnchorSystemVersion;
 
         public string WorldAnchorId;

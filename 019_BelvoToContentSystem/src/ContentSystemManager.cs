@@ -232,7 +232,7 @@ namespace BelvoTo.ContentSystem
 		{
 			// Settings are applied only for a logged-in user, and again on every change back to
 			// the User state.
-			if (_userState.UserLoginState.Value == SynergyUserState.LoginState.User)
+			if (_userState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings)
 			{
 				SetAppSettings(_userState.AppSettings.Value);
 			}

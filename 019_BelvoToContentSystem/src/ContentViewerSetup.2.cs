@@ -245,7 +245,7 @@ namespace BelvoTo.ContentSystem
                 List<DrawingItem> drawings = GetDrawingItems();
 
                 // Save all drawings as a byte array of bytes
-                var bytes = DrawingItem.GetSaveBytes(drawings);
+                var bytes = DrawingItem.GetSaveBytes(drawings, 1);
                 // The new content starts with UnsavedRevision 1 above SavedRevision 0, holding its
                 // bytes in UnsavedBytes until they are written.
                 var drawingInfo = ContentSpaceManager.GenerateDrawingViewerFileInfo();

@@ -115,7 +115,7 @@ namespace BelvoTo.ContentSystem
         private GameObject GetRelevantViewerPrefab(ContentType contentType)
         {
             // Drawing and Animation use the lighter root prefab. Every other type, including
-            // Unknown, falls back to the general viewer prefab.
+            // Undefined, falls back to the general viewer prefab.
             switch (contentType)
             {
                 case ContentType.Drawing:
@@ -328,8 +328,8 @@ namespace BelvoTo.ContentSystem
         /// <returns>ContentResult that contains spawn object and a flag if it was originally spawned up or if it was grabbed from a local list</returns>
         public ContentResult SpawnContentViewerWorldPosition(ContentViewerSetup viewerSetup, Transform parent, ContentSpace contentSpace, Vector3 pos, Quaternion worldRotation, string contentViewerId = null)
         {
-            ContentType type = ContentType.Unknown;
-            // A missing setup, content entry, file or extension leaves the type Unknown, which
+            ContentType type = ContentType.Undefined;
+            // A missing setup, content entry, file or extension leaves the type Undefined, which
             // selects the general viewer prefab.
             if (!string.IsNullOrEmpty(viewerSetup?.ContentSetups[0]?.File?.fileExtension))
             {
@@ -403,7 +403,7 @@ namespace BelvoTo.ContentSystem
 
             var contentSpaceManager = MonoSingleton<ContentSpaceManager>.Instance;
             var loadingSystem = contentSpaceManager.Loader;
-            loadingSystem.GetScenario(pointer, OperationPriority.STANDARD, (contentScenarioSetup, onStepsStartedDownload) =>
+            loadingSystem.GetScenario(pointer, OperationPriority.Medium, (contentScenarioSetup, onStepsStartedDownload) =>
             {
                 // The returned scenario is imported first. The viewer then loads its title and
                 // space setup through the callback.

@@ -162,7 +162,7 @@ namespace BelvoTo.ContentSystem
             
             MonoSingleton<ContentSpaceManager>.Instance.StorageManager.GetIotLatestValues(
                 GetCompositeKeys(),
-                OperationPriority.HighPriority,
+                OperationPriority.High,
                 (dataPoints) =>
                 {
                     UpdateValues(dataPoints);

@@ -14,6 +14,7 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float maxDistance { get; set; } = 500;
         public int timeSamples { get; set; }
+        public bool mute { get; set; }
         public bool isPlaying => false;
         public void Play() { }
     }

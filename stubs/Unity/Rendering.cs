@@ -244,6 +244,8 @@ namespace UnityEngine
             return true;
         }
 
+        public bool LoadImage(byte[] data, bool markNonReadable) => LoadImage(data);
+
         byte[] Encode(Action<ImageWriter, Stream> write)
         {
             using var s = new MemoryStream();

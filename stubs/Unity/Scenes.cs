@@ -89,6 +89,24 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
+        // Unloading a scene destroys its root objects; an unknown name unloads nothing.
+        public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            var op = new AsyncOperation();
+            Engine.Post(() =>
+            {
+                var d = _scenes.Find(x => x.Name == sceneName);
+                if (d != null)
+                {
+                    var scene = Of(d);
+                    foreach (var g in Engine.Objects.Where(g => g.transform._parent is null && g.scene == scene).ToList()) Engine.DestroyNow(g);
+                    _scenes.Remove(d);
+                }
+                op.Complete();
+            });
+            return op;
+        }
+
         // A single load destroys the objects of the loaded scenes (not those kept with DontDestroyOnLoad).
         static void Load(string name, int buildIndex, LoadSceneMode mode)
         {

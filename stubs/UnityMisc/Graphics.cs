@@ -1,5 +1,5 @@
 // Stand-in for Unity's drawing and render settings (UnityEngine: Graphics, GL, Gizmos, QualitySettings,
-// RenderSettings, LightmapSettings, light probes, MaterialPropertyBlock): nothing is drawn; settings keep
+// RenderSettings, DynamicGI, LightmapSettings, light probes, MaterialPropertyBlock): nothing is drawn; settings keep
 // their values, and Graphics.CopyTexture copies the pixels of one readable Texture2D into another.
 
 namespace UnityEngine
@@ -56,6 +56,11 @@ namespace UnityEngine
     public static partial class RenderSettings
     {
         public static Material skybox { get; set; }
+    }
+
+    public static partial class DynamicGI
+    {
+        public static void UpdateEnvironment() { }
     }
 
     public partial class MaterialPropertyBlock

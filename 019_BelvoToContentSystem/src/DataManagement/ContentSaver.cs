@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
-using BelvoTo.GenericMonobehaviours;
 using BelvoTo.InternalBackend;
 using BelvoTo.UnityUtil;
 using UnityEngine;
@@ -110,7 +109,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                 {
                     BackendFileInfo info = orphans[i]; // we will need an explicitly declared variable whose scope is the for loop iteration for the closure below
                     tracker.TrackObject(info.id);
-                    _storageManager.DeleteFile(info, OperationPriority.LOW, () =>
+                    _storageManager.DeleteFile(info, OperationPriority.Low, () =>
                     {
                         Debug.Log("Deleted orphan " + info.id);
                         tracker.SetProgress(info.id, true, 1.0f);
@@ -180,7 +179,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                     {
                         Debug.LogError(error);
                         tracker.SetFailure(trackName, error);
-                    }, OperationPriority.SEND_ON_EXIT, null
+                    }, OperationPriority.Immediate, null
                     );
                 }
                 else
@@ -197,7 +196,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                         _storageManager.ModifyFileFullCall(new List<string>(), new List<string>(), contentSetup.File, fileName, contentSetup.UnsavedBytes, null, null, null, new CustomMetaData
                         {
                             MemoryUsage = contentSetup.UnsavedBytes.Length
-                        }, OperationPriority.SEND_ON_EXIT, (BackendFileInfo file) =>
+                        }, OperationPriority.Immediate, (BackendFileInfo file) =>
                         {
                             // The revision captured before the upload is stored, so edits made
                             // during the upload still count as unsaved.
@@ -221,7 +220,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                         _storageManager.UploadNoCache(new List<string>(), new List<string>(), fileName, contentSetup.UnsavedBytes, null, null, null, new CustomMetaData
                         {
                             MemoryUsage = contentSetup.UnsavedBytes.Length
-                        }, OperationPriority.SEND_ON_EXIT, (BackendFileInfo file) =>
+                        }, OperationPriority.Immediate, (BackendFileInfo file) =>
                         {
                             contentSetup.SavedRevision = revision;
                             contentSetup.File = file;
@@ -275,7 +274,7 @@ namespace BelvoTo.ContentSystem.DataManagement
 		public void SaveRoomScan(byte[] bytes, string fileName, CustomMetaData customMentaData, Action<BackendFileInfo> onContentSaved, Action<SynergyHttpError> onError, Action<float> onProgress = null)
         {
             List<string> tags = new List<string>() { "|milarex|room_scan" };
-            _storageManager.UploadNoCache(tags, new List<string>(), fileName, bytes, null, null, null, customMentaData, OperationPriority.SEND_ON_EXIT, onContentSaved, onError, onProgress);
+            _storageManager.UploadNoCache(tags, new List<string>(), fileName, bytes, null, null, null, customMentaData, OperationPriority.Immediate, onContentSaved, onError, onProgress);
         }
 
 		public void SaveWorldMap(byte[] bytes, string fileName, CustomMetaData customMetaData, BackendFileInfo existingFile, Action<BackendFileInfo> onContentSaved, Action<SynergyHttpError> onError, Action<float> onProgress = null)
@@ -285,7 +284,7 @@ namespace BelvoTo.ContentSystem.DataManagement
 
 		public void SaveNewContent(byte[] bytes, byte[] thumbnailBytes, byte[] panoramaThumbnailData, string name, List<string> tags, List<string> languages, Action<BackendFileInfo> fileReady, Action<SynergyHttpError> fileUploadFailed, Action<float> onProgress = null, CustomMetaData metaData = null)
 		{
-			_storageManager.Upload(tags, languages, name, bytes, thumbnailBytes, panoramaThumbnailData, null, metaData, OperationPriority.SEND_ON_EXIT, fileReady, fileUploadFailed, onProgress);
+			_storageManager.Upload(tags, languages, name, bytes, thumbnailBytes, panoramaThumbnailData, null, metaData, OperationPriority.Immediate, fileReady, fileUploadFailed, onProgress);
 		}
 
         void UploadFile(string fileName, BackendFileInfo existingFile, string json, List<string> tags, byte[] thumbnailBytes, byte[] panoramaThumbnailBytes, CustomMetaData metaData, Action<BackendFileInfo> onContentSaved, Action<SynergyHttpError> onError, Action<float> onProgress = null)
@@ -302,13 +301,13 @@ namespace BelvoTo.ContentSystem.DataManagement
             {
                 Debug.Log("Modifying existing file " + existingFile.originalFileName + " with ID " + existingFile.id);
 
-                _storageManager.ModifyFileFullCall(tags, new List<string>(), existingFile, fileName, fileBytes, thumbnailBytes, panoramaThumbnailBytes, null, metaData, OperationPriority.SEND_ON_EXIT, onContentSaved, onError, onProgress);
+                _storageManager.ModifyFileFullCall(tags, new List<string>(), existingFile, fileName, fileBytes, thumbnailBytes, panoramaThumbnailBytes, null, metaData, OperationPriority.Immediate, onContentSaved, onError, onProgress);
             }
             else
             {
                 Debug.Log("Uploading new file " + fileName);
 
-                _storageManager.UploadNoCache(tags, new List<string>(), fileName, fileBytes, thumbnailBytes, panoramaThumbnailBytes, null, metaData, OperationPriority.SEND_ON_EXIT, onContentSaved, onError, onProgress);
+                _storageManager.UploadNoCache(tags, new List<string>(), fileName, fileBytes, thumbnailBytes, panoramaThumbnailBytes, null, metaData, OperationPriority.Immediate, onContentSaved, onError, onProgress);
             }
         }
     }

@@ -26,7 +26,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             {FileType.Web, new List<string> {"text"}},
             {FileType.EmptyViewer, new List<string> {"emptyviewer"}},
             {FileType.Bundle, new List<string> {"bundle"}},
-            {FileType.ReportIndex, new List<string> {"findex"}},
+            {FileType.FileIndex, new List<string> {"findex"}},
             {FileType.Drawing, new List<string> {"draw"}},
             {FileType.IotDashboard, new List<string> {"iot"}},
             {FileType.WebLink, new List<string> {"web"}},
@@ -44,22 +44,22 @@ namespace BelvoTo.ContentSystem.DataManagement
             {ContentType.Image, new List<string>{"png", "jpeg", "jpg", "ktx2"}},
             {ContentType.Model, new List<string>{"fbx", "zip", "glb"}},
 
-            {ContentType.Space, new List<string>{"space"}},
+            {ContentType.ContentSpaceSave, new List<string>{"space"}},
             {ContentType.Document, new List<string>{"pdf"}},
 
             {ContentType.Video, new List<string>{"dv","m4v","mov","mp4","mpg","mpeg","ogv","vp8","webm"}},
-            {ContentType.Web, new List<string>{"text"}},
+            {ContentType.Text, new List<string>{"text"}},
             {ContentType.Scenario, new List<string>{"scenario"}},
             {ContentType.EmptyViewer, new List<string>{"emptyviewer"}},
             {ContentType.Bundle, new List<string>{"bundle"}},
-            {ContentType.ReportIndex, new List<string>{"findex"}},
+            {ContentType.FileIndex, new List<string>{"findex"}},
             {ContentType.Drawing, new List<string>{"draw"}},
             {ContentType.IotDashboard, new List<string>{"iot"}},
-            {ContentType.WebLink, new List<string>{"web"}},
+            {ContentType.WebBrowser, new List<string>{"web"}},
             {ContentType.Animation, new List<string>{"anim"}},
             {ContentType.SXRP, new List<string>{"sxrp"}},
             {ContentType.LanguageBundle, new List<string>{"langzip"}},
-            {ContentType.Measure, new List<string>{"measure"}}
+            {ContentType.Measurement, new List<string>{"measure"}}
         };
         
         private static readonly string[] suffixes = { "Bytes", "KB", "MB", "GB", "TB", "PB" };
@@ -187,7 +187,7 @@ namespace BelvoTo.ContentSystem.DataManagement
         {
             var counter = 0;
             decimal number = (decimal)bytes;
-            while (Math.Round(number / 1024) >= 1)
+            while (System.Math.Round(number / 1024) >= 1)
             {
                 number /= 1024;
                 counter++;
@@ -210,9 +210,9 @@ namespace BelvoTo.ContentSystem.DataManagement
             {
                 "KB" => Mathf.RoundToInt(strValue * 1024),
                 "MB" => Mathf.RoundToInt(strValue * 1024 * 1024),
-                "GB" => (long)Math.Round(strValue * 1024L * 1024L * 1024L),
-                "TB" => (long)Math.Round(strValue * 1024L * 1024L * 1024L * 1024L),
-                "PB" => (long)Math.Round(strValue * 1024L * 1024L * 1024L * 1024L * 1024L),
+                "GB" => (long)System.Math.Round(strValue * 1024L * 1024L * 1024L),
+                "TB" => (long)System.Math.Round(strValue * 1024L * 1024L * 1024L * 1024L),
+                "PB" => (long)System.Math.Round(strValue * 1024L * 1024L * 1024L * 1024L * 1024L),
                 _ => Mathf.RoundToInt(strValue),
             };
         }

@@ -290,7 +290,7 @@ namespace BelvoTo.ContentSystem.DataManagement
 
             var pow = Mathf.Pow(10, precision);
             // Rounded in double to limit float error; for precision 3, 1.23456 gives 1.235.
-            f = (float)(Math.Round((double)f * pow) / pow);
+            f = (float)(System.Math.Round((double)f * pow) / pow);
 
             string strFloat = f.ToString("f" + precision,CultureInfo.InvariantCulture);
             // Trailing zeros and then a bare dot are removed, so 2.500 becomes "2.5" and 3.000

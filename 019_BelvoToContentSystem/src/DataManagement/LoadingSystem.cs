@@ -20,6 +20,7 @@ using BelvoTo.InternalBackend.Analytics;
 using static BelvoTo.InternalBackend.BackendConnection;
 using BelvoTo.ModelImportExport;
 using BelvoTo.UnityUtil;
+using BelvoTo.CSharpUtil;
 using BelvoTo.Utilities;
 using BelvoTo.Utilities.GraphicsUtil;
 using Debug = UnityEngine.Debug;
@@ -412,8 +413,8 @@ namespace BelvoTo.ContentSystem.DataManagement
                             // object. A file it already has loaded starts even when memory is
                             // tight.
                             if (_backend.WillCauseANewObjectToLoad(sqe.Setup.File,
-                                BackendFileInfo.FileBranch.Unsaved,
-                                sqe.Setup.LocalFilePath)
+                                BackendFileInfo.FileBranch.Default,
+                                sqe.Setup.LocalFilePath, false)
                                 && !MemoryManager.CanUseSafely(sqe.EstimatedMemoryUsage +
                                                                _estimatedSizeOfCurrentlyLoading))
                             {
@@ -614,7 +615,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             {
                 var (unityObject, error) = await _backend.GetUnityObject(setup.LocalFilePath, setup.File, priority,
                     sqe.LoadProgress,
-                    async (string s) => await UnpackModel(s, sqe, setup));
+                    async (string s) => await UnpackModel(s, sqe, setup), BackendFileInfo.FileBranch.Default);
                 modelGo = unityObject as GameObject;
                 modelErr = error;
 
@@ -736,7 +737,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             try
             {
                 (texObj, texErr) = await _backend.GetUnityObject(setup.LocalFilePath, setup.File, priority, sqe.Progress,
-                    (string s) => UnpackImage(s, setup));
+                    (string s) => UnpackImage(s, setup), BackendFileInfo.FileBranch.Default);
                 
                 if (texObj != null)
                 {
@@ -842,7 +843,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             ContentLoadFailed = true;
             // A 404 is mapped to the file-deleted error that GetContent also raises for files
             // removed from the backend.
-            if (error.StatusCode == HttpStatusCode.NotFound)
+            if (error.StatusCode == SynergyErrorStatus.NotFound)
             {
                 error = new SynergyHttpError((SynergyErrorStatus)SynergyCustomErrors.FileDeletedError);
             }
@@ -852,7 +853,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             RemoveFromLoading(sqe, true);
             // A timeout fails every loading and queued entry with the same error, on the
             // assumption that the backend is unreachable.
-            if (error.StatusCode == HttpStatusCode.RequestTimeout)
+            if (error.StatusCode == SynergyErrorStatus.Timeout)
             {
                 StopRemainingDownloadsOnTimeout(error);
             }
@@ -1008,7 +1009,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             var setup = new ContentSetup();
             setup.File = fileinfo;
 
-            _storageManager.GetNewestFileInfo(fileinfo.id, OperationPriority.LevelLoading, newInfo =>
+            _storageManager.GetNewestFileInfo(fileinfo.id, OperationPriority.High, newInfo =>
                 {
                     _storageManager.ReadFileAsAsciiString(newInfo, priority, json =>
                     {
@@ -1109,8 +1110,8 @@ namespace BelvoTo.ContentSystem.DataManagement
                 case FileType.Video:
                 case FileType.Json:
                 case FileType.Pdf:
-                case FileType.DrawingViewer:
-                case FileType.AnimationViewer:
+                case FileType.Drawing:
+                case FileType.Animation:
                     // These viewers do not need a post processing
                     onComplete();
                     break;
@@ -1401,7 +1402,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             AddViewerIdsToList(fileInfoIds, contentSpace.PermanentContentViewers);
             AddScenarioIdsToList(fileInfoIds, contentSpace.Scenarios);
 
-            _storageManager.GetNewestFileInfos(fileInfoIds, OperationPriority.LevelLoading, refreshedFiles =>
+            _storageManager.GetNewestFileInfos(fileInfoIds, OperationPriority.High, refreshedFiles =>
             {
                 var refreshDict = BuildRefreshDict(refreshedFiles);
 
@@ -1464,7 +1465,7 @@ namespace BelvoTo.ContentSystem.DataManagement
                 fileInfoIds.Add(scenarioViewer.ContentSetups.FirstOrDefault()?.File.id);
             }
 
-            _storageManager.GetNewestFileInfos(fileInfoIds, OperationPriority.LevelLoading, refreshedFiles =>
+            _storageManager.GetNewestFileInfos(fileInfoIds, OperationPriority.High, refreshedFiles =>
             {
                 var refreshDict = BuildRefreshDict(refreshedFiles);
 
@@ -1824,7 +1825,7 @@ namespace BelvoTo.ContentSystem.DataManagement
         public void InvalidateCache(string id, string localFilePath = null)
         {
             Debug.Log("Invalidate cache id " + id);
-            _backend.ClearCachedUnityObject(id, BackendFileInfo.FileBranch.Unsaved, "", localFilePath);
+            _backend.ClearCachedUnityObject(id, BackendFileInfo.FileBranch.Default, "", localFilePath);
         }
         
         private async Task<FilePlatformWrapper> GetBackupEnvironment()
@@ -1837,8 +1838,8 @@ namespace BelvoTo.ContentSystem.DataManagement
             // so the awaiting coroutine always finishes.
             _backend.GetNewestFileInfo(
                 id_backupEnv,
-                OperationPriority.LowAndCache,
-                (info) => _storageManager.ReadFileAsAsciiString(info, OperationPriority.LowAndCache,
+                OperationPriority.Low,
+                (info) => _storageManager.ReadFileAsAsciiString(info, OperationPriority.Low,
                     (json) => {
                         try
                         {

@@ -113,15 +113,15 @@ namespace BelvoTo.ContentSystem.ErrorHandling
             // so the no-internet switch decides display whatever status arrived.
             if (Application.internetReachability == NetworkReachability.NotReachable)
             {
-                error = new SynergyHttpError(SynergyErrorStatus.AuthenticationFailed, "Internet connection disabled.", true);
+                error = new SynergyHttpError(SynergyErrorStatus.NoInternet, "Internet connection disabled.", true);
                 Debug.Log("Unreachable network");
             }
             switch (error.ErrorStatus) 
             {
-                case SynergyErrorStatus.FileMissing:
+                case SynergyErrorStatus.FileContentInconsistent:
                     displayError = _displayFileContentInconsistent;
                     break;
-                case SynergyErrorStatus.AuthenticationFailed:
+                case SynergyErrorStatus.NoInternet:
                     displayError = _displayNoInternet;
                     break;
                 case SynergyErrorStatus.PreconditionFailed:
@@ -135,13 +135,13 @@ namespace BelvoTo.ContentSystem.ErrorHandling
                 case SynergyErrorStatus.InternalServerError:
                     displayError = _displayInternalServerError;
                     break;
-                case SynergyErrorStatus.Unavailable:
+                case SynergyErrorStatus.ServiceUnavailable:
                     displayError = _displayServerMaintenance;
                     break;
                 case SynergyErrorStatus.Unauthorized:
                     displayError = _displayUnauthorized;
                     break;
-                case SynergyErrorStatus.ClientVersionObsolete:
+                case SynergyErrorStatus.VersionObsolete:
                     displayError = _displayVersionObsolete;
                     break;
                 // Statuses without their own case fall back to the single catch-all switch, which

@@ -138,7 +138,7 @@ namespace BelvoTo.ContentSystem.GenericBrowser
             _realContentProviderFound = false;
             // Assumes the SpaceListState callback from Awake has already run. Otherwise
             // _spaceListState is null.
-            _spaceListState.SpaceAvailable.Set(Availability.Spawn);
+            _spaceListState.SpaceAvailable.Set(Availability.NotAvailable);
             _invisibleCloseBtn.gameObject.SetActive(false);
 
             OnUiClosed?.Invoke();

@@ -18,7 +18,7 @@ namespace BelvoTo.ContentSystem.GenericBrowser
     {
         private List<BaseDataEntry> _baseTypeEntryCache = new List<BaseDataEntry>();
 
-        protected ThumbnailSortMode _sortMode = ThumbnailSortMode.Name;
+        protected ThumbnailSortMode _sortMode = ThumbnailSortMode.Title;
         protected bool _sortSmallestFirst = true;
 
         public List<BaseDataEntry> GetEntries(ref string _errorFetch)

@@ -70,7 +70,7 @@ namespace BelvoTo.ContentSystem.MenuSystem
             decimal adjustedSize = (decimal)value / (1L << (magnitude * 10));
 
             // if rounding would result in "1000 TiB", round up to "1 PiB" instead.
-            if (Math.Round(adjustedSize, decimalPlaces) >= 1000) {
+            if (System.Math.Round(adjustedSize, decimalPlaces) >= 1000) {
                 magnitude += 1;
                 adjustedSize /= 1024;
             }

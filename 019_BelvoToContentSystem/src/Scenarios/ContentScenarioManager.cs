@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using BelvoTo.ContentSystem.Providers;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
 using BelvoTo.UnityUtil;

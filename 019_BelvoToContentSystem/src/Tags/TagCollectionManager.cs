@@ -256,7 +256,7 @@ namespace BelvoTo.ContentSystem.Tags
 
         void StartGetTags() 
         {
-            _manager.StorageManager.GetMetaDataTags(true, backendOperationPriority: OperationPriority.Normal, OnGotTags, OnGetTagsError);
+            _manager.StorageManager.GetMetaDataTags(true, priority: OperationPriority.Medium, OnGotTags, OnGetTagsError);
         }
 
         private void OnGetTagsError(SynergyHttpError error)

@@ -11,8 +11,8 @@ namespace BelvoTo.ContentSystem.UI
     using System.Reflection;
 
     using Synergy;
-    using Synergy.SynergyAppState;
-    using Synergy.StateManager;
+    using global::Synergy.SynergyAppState;
+    using global::Synergy.StateManager;
 
     using TMPro;
 
@@ -478,9 +478,9 @@ namespace BelvoTo.ContentSystem.UI
             }
             if (notify)
             {
-                // notify: false on Set is kept exactly as written; SetWithoutNotify is the other
+                // forceTrigger: false on Set is kept exactly as written; SetWithoutNotify is the other
                 // path used for frame-by-frame updates.
-                _modelAnimationState.Progress.Set(normalizedTime, notify: false);
+                _modelAnimationState.Progress.Set(normalizedTime, forceTrigger: false);
                 return;
             }
             _modelAnimationState.Progress.SetWithoutNotify(normalizedTime);
@@ -599,14 +599,14 @@ namespace BelvoTo.ContentSystem.UI
 
         private void Play()
         {
-            _modelAnimationState.PlayState.Set(true, notify: false);
+            _modelAnimationState.PlayState.Set(true, forceTrigger: false);
         }
 
         private void Pause(bool notify = true)
         {
             if (notify)
             {
-                _modelAnimationState.PlayState.Set(false, notify: false);
+                _modelAnimationState.PlayState.Set(false, forceTrigger: false);
                 return;
             }
 
@@ -636,11 +636,11 @@ namespace BelvoTo.ContentSystem.UI
 
         private void SetAnimationWrapMode(WrapMode wrapMode)
         {
-            _modelAnimationState.WrapMode.Set(wrapMode, notify: false);
+            _modelAnimationState.WrapMode.Set(wrapMode, forceTrigger: false);
         }
         private void SetActiveOnAnimationClip(string clipName)
         {
-            _modelAnimationState.Clip.Set(clipName, notify: false);
+            _modelAnimationState.Clip.Set(clipName, forceTrigger: false);
         }
 
         #endregion

@@ -10,7 +10,6 @@ using BelvoTo.ContentSystem.Drawing;
 using BelvoTo.ContentSystem.PermissionSystem;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.GenericWristMenu;
-using BelvoTo.MR;
 using BelvoTo.UiKeyboard;
 using BelvoTo.UnityUtil;
 using BelvoTo.Utilities;

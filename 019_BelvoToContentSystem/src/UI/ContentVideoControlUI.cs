@@ -241,7 +241,7 @@ namespace BelvoTo.ContentSystem.UI
 			);
 			
 			// The clip is treated as finished when it stopped within 0.1 seconds of its end.
-			if (!_videoController.LoopState && !_videoController.IsPlaying && Math.Abs(_videoController.LengthInSeconds - _videoController.CurrentTimeInSeconds) < 0.1f)
+			if (!_videoController.LoopState && !_videoController.IsPlaying && System.Math.Abs(_videoController.LengthInSeconds - _videoController.CurrentTimeInSeconds) < 0.1f)
 			{
 				// Rewinds a finished clip so Play restarts it instead of stopping again at the
 				// end.

@@ -8,7 +8,6 @@ using TMPro;
 using BelvoTo.InternalBackend;
 using BelvoTo.Utilities;
 using BelvoTo.Utilities.Physics;
-using BelvoTo.Utilities.UnityUtilities;
 
 namespace BelvoTo.ContentSystem.Viewers
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using BelvoTo.BackendConnection.WCS;
 using BelvoTo.InternalBackend;
 
 namespace BelvoTo.ContentSystem.Viewers

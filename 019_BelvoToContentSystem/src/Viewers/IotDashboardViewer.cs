@@ -53,7 +53,7 @@ namespace BelvoTo.ContentSystem.Viewers
         private IotDashboard _iotDashboard;
         public IotDashboard.Layout Layout
         {
-            get => _iotDashboard?.CurrentLayout ?? IotDashboard.Layout.HORIZONTAL;
+            get => _iotDashboard?.CurrentLayout ?? IotDashboard.Layout.Horizontal;
             set
             {
                 if (_iotDashboard != null)
@@ -76,7 +76,7 @@ namespace BelvoTo.ContentSystem.Viewers
         void OnDestroy()
         {
             // Unregistering is skipped while the app quits, since managers may already be gone.
-            if (Synergy.SynergyAppState.PlatformState.IsQuitting)
+            if (global::Synergy.SynergyAppState.PlatformState.IsQuitting)
                 return;
 
             RemoveDataPoints();
@@ -178,7 +178,7 @@ namespace BelvoTo.ContentSystem.Viewers
 
         private bool TryFitMove()
         {
-            Vector3 dir = Layout == IotDashboard.Layout.HORIZONTAL ? _viewerRoot.transform.right : _viewerRoot.transform.up;
+            Vector3 dir = Layout == IotDashboard.Layout.Horizontal ? _viewerRoot.transform.right : _viewerRoot.transform.up;
 
             // Offsets run from 0 to 0.8 in steps of 0.1, scaled by the root's x scale, trying +
             // then − at each step. Step 0 tests the current spot. Float accumulation may end the
@@ -258,7 +258,7 @@ namespace BelvoTo.ContentSystem.Viewers
                     // HORIZONTAL fills row-major with CellRowCount per row; otherwise
                     // column-major. With 7 points and CellRowCount 5, horizontal gives 5 columns
                     // by 2 rows, and index (x=1, y=1) is 6.
-                    int dataPointIndex = Layout == IotDashboard.Layout.HORIZONTAL ? y * CellRowCount + x : x * CellRowCount + y;
+                    int dataPointIndex = Layout == IotDashboard.Layout.Horizontal ? y * CellRowCount + x : x * CellRowCount + y;
 
                     // Grid slots past the last data point stay null and get no cell.
                     if(dataPointIndex >= 0 && dataPointIndex < _iotDashboard.EnabledDataPoints.Count)
@@ -396,7 +396,7 @@ namespace BelvoTo.ContentSystem.Viewers
             if (_iotDashboard == null)
                 return CellRowCount;
 
-            if (Layout == IotDashboard.Layout.HORIZONTAL)
+            if (Layout == IotDashboard.Layout.Horizontal)
                 return Mathf.Min(CellRowCount, _iotDashboard.EnabledDataPoints.Count);
 
             // In vertical layout the columns hold CellRowCount each: 7 points with 5 per column
@@ -409,7 +409,7 @@ namespace BelvoTo.ContentSystem.Viewers
             if (_iotDashboard == null)
                 return 1;
 
-            if (Layout == IotDashboard.Layout.HORIZONTAL)
+            if (Layout == IotDashboard.Layout.Horizontal)
                 return Mathf.CeilToInt((float)_iotDashboard.EnabledDataPoints.Count / (float)CellRowCount);
 
             return Mathf.Min(CellRowCount, _iotDashboard.EnabledDataPoints.Count);

@@ -8,7 +8,6 @@ using Paroxe.PDFRenderer;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using Synergy.StateManager;
-using BelvoTo.ContentSystem.Callback;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.ContentSystem.Utilities;
 using BelvoTo.ContentSystem.UI;
@@ -200,7 +199,7 @@ namespace BelvoTo.ContentSystem.Viewers
             else if (!IsEnvironmentViewer)
             {
                 // Environment viewers may exceed the room, so they get no error here.
-                setupError = new SynergyHttpError(SynergyErrorStatus.BoundsExceedEnvironment, tooBigMessage, true);
+                setupError = new SynergyHttpError(SynergyErrorStatus.ModelSizeOutOfBounds, tooBigMessage, true);
             }
         }
 
@@ -274,7 +273,7 @@ namespace BelvoTo.ContentSystem.Viewers
             _modelGameObject = contentSetup.Model;
             if (_modelGameObject == null)
             {
-                FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.FailedToLoadModel,
+                FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.CouldNotReadFile,
                     "Failed to load model.", true));
                 return;
             }
@@ -297,7 +296,7 @@ namespace BelvoTo.ContentSystem.Viewers
                         Destroy(ContentCollider);
                         ContentCollider = null;
                     }
-                    FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.BoundsExceedEnvironment,
+                    FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.ModelSizeOutOfBounds,
                         tooBigMessage, true));
                     return;
                 }
@@ -475,7 +474,7 @@ namespace BelvoTo.ContentSystem.Viewers
             }
             
             ContentCollider = null;
-            FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.BoundsExceedEnvironment, tooBigMessage, true));
+            FinishLoadingProcedure(new SynergyHttpError(SynergyErrorStatus.ModelSizeOutOfBounds, tooBigMessage, true));
         }
 
         private IEnumerator AddMeshCollidersLazily(ContentSetup contentSetup, bool makeTeleportable, bool isScan)

@@ -1,4 +1,3 @@
-using AVSR;
 using Newtonsoft.Json;
 using Paroxe.PdfRenderer;
 using System;
@@ -193,7 +192,7 @@ namespace BelvoTo.ContentSystem.Viewers
 
         private void OnDocumentLoadFailed(string errorMessage)
         {
-            SynergyHttpError error = new SynergyHttpError(SynergyErrorStatus.USSError, errorMessage, true);
+            SynergyHttpError error = new SynergyHttpError(SynergyErrorStatus.CouldNotReadFile, errorMessage, true);
             _contentLoadError(error);
         }
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.InternalBackend;
-using BelvoTo.SpatialAnchorsExtension;
 using BelvoTo.Utilities;
 
 namespace BelvoTo.ContentSystem.Viewers
@@ -67,7 +66,7 @@ namespace BelvoTo.ContentSystem.Viewers
             // The file contents are ignored. A successful read only confirms that the target file
             // exists and then starts the thumbnail request; a failed read marks the portal as
             // missing.
-            ContentSystemManager.Instance.StorageManager.ReadFileAsAsciiString(_roomFileInfo, OperationPriority.LoadSpatialAnchor,
+            ContentSystemManager.Instance.StorageManager.ReadFileAsAsciiString(_roomFileInfo, OperationPriority.Medium,
                                                                                 envData =>  // check if env setup file exists
                                                                                 OnGetFreshEnvFileInfo(contentSetup.File),
                                                                                 OnPortalSpaceFileError);
@@ -110,7 +109,7 @@ namespace BelvoTo.ContentSystem.Viewers
         {
             Debug.Log($"Looking for thumbnail on file {envFile.id}");
             
-            ContentSpaceManager.Instance.StorageManager.GetPanoramaThumbnail(envFile, OperationPriority.LoadSpatialAnchor,
+            ContentSpaceManager.Instance.StorageManager.GetPanoramaThumbnail(envFile, OperationPriority.Medium,
                                                                              OnThumbnailLoaded, OnThumbnailError);
         }
 

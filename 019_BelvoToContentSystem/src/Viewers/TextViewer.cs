@@ -507,7 +507,7 @@ namespace BelvoTo.ContentSystem.Viewers
 
         private void UpdateFormattedDisplayName()
         {
-            string textString = ViewerRoot.SanitizeDisplayName(_textContentInputField.text);
+            string textString = ViewerRoot.SanitizeDisplayName(_textContentInputField.text, 40);
 
             // The display name takes the form Note (sanitized text).
             _viewerRoot

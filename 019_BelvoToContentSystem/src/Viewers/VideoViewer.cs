@@ -68,6 +68,20 @@ namespace BelvoTo.ContentSystem.Viewers
         /// </summary>
         private static event Action<VideoViewer> _onPlayEvent;
 
+        /// <summary>
+        /// Whose state a call carries: Local is this client's own, Remote one received from
+        /// another client (applied without being sent on), ChildStates the child viewers' setups
+        /// along with it.
+        /// </summary>
+        [Flags]
+        public enum BroadcastFlags
+        {
+            None = 0,
+            Local = 1,
+            Remote = 2,
+            ChildStates = 4
+        }
+
         public event Action OnBroadcastUpdate;
 
         public event Action NotifyVolumeSliderUi;
@@ -84,7 +98,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 }
 
                 // Hiding pauses playback, except while the loading box is active.
-                if (!value && _userState != null && _userState.UserLoadingBoxState.Value != SynergyUserState.LoadingBoxState.Active)
+                if (!value && _userState != null && _userState.UserLoadingBoxState.Value != SynergyUserState.LoadingBoxState.InsideLoadingBox)
                 {
                     Pause();
                 }
@@ -125,7 +139,7 @@ namespace BelvoTo.ContentSystem.Viewers
         /// </summary>
         private void OnLoadingBoxStateChanged()
         {
-            if (_userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.Inactive &&
+            if (_userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.NotInsideLoadingBox &&
                 _csManagerState.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Loaded)
             {
                 ApplyVideoViewerStatesAsync(VideoViewerSetup);
@@ -172,8 +186,8 @@ namespace BelvoTo.ContentSystem.Viewers
                 return;
 
            if (Controller == null || !Controller.IsPrepared ||
-               _csManagerState.LoadState.Value < ContentSpaceManagerState.SpaceLoadState.ObjectsLoaded || 
-               _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.Active)
+               _csManagerState.LoadState.Value < ContentSpaceManagerState.SpaceLoadState.Loaded || 
+               _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.InsideLoadingBox)
             {
                 VideoViewerSetup = videoViewerSetup;
                 return;
@@ -197,6 +211,22 @@ namespace BelvoTo.ContentSystem.Viewers
                 Play();
             else
                 Pause();
+        }
+
+        /// <summary>
+        /// Applying never broadcasts, so a Remote state is not sent back out.
+        /// </summary>
+        public void ApplyVideoViewerStatesAsync(VideoViewerSetup videoViewerSetup, bool canAutostart, BroadcastFlags broadcastFlags)
+        {
+            ApplyVideoViewerStatesAsync(videoViewerSetup, canAutostart);
+        }
+
+        /// <summary>
+        /// The setup carries the child viewers' setups as well.
+        /// </summary>
+        public Task<VideoViewerSetup> GetVideoViewerStatesAsync(BroadcastFlags broadcastFlags)
+        {
+            return GetVideoViewerStatesAsync();
         }
 
         /// <summary>
@@ -431,7 +461,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 return;
             }
 
-            double seekTime = Math.Min(frame, Controller.LengthInSeconds);
+            double seekTime = System.Math.Min(frame, Controller.LengthInSeconds);
             Controller.SetTime(seekTime);
         }
 
@@ -459,7 +489,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 return;
             }
 
-            ContentSpaceManager.Instance.StorageManager.GetThumbnail(_contentSetup.File, OperationPriority.Normal,
+            ContentSpaceManager.Instance.StorageManager.GetThumbnail(_contentSetup.File,
                 (bytes) => {
                     // Unity's null check is also true once the image has been destroyed.
                     if (_thumbnailImage == null)
@@ -477,7 +507,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 {
                     // A missing thumbnail only logs a warning. Other errors are logged as
                     // exceptions.
-                    if (error.StatusCode == SynergyHttpStatusCode.NotFound)
+                    if (error.StatusCode == SynergyErrorStatus.NotFound)
                         Debug.LogWarning(error);
                     else
                         Debug.LogException(new Exception(error.ToString()));

@@ -132,7 +132,7 @@ namespace BelvoTo.ContentSystem.Viewers
         private Vector2 _uiRootStartingSize;
         private GameObject _loadingIndicatorGameObject;
 
-        public ContentType MediaType { get; private set; } = ContentType.Unknown;
+        public ContentType MediaType { get; private set; } = ContentType.Undefined;
 
         public Material DrawingMaterial => _drawingMaterial;
         public List<IContentUI> UIObjects => _uiObjects;
@@ -241,7 +241,7 @@ namespace BelvoTo.ContentSystem.Viewers
             
             // Environment viewers load at High priority. The info-file event is only sent when an
             // active content space exists.
-            LoadContent(contentViewerSetup, environmentViewer ? OperationPriority.High : OperationPriority.Normal,
+            LoadContent(contentViewerSetup, environmentViewer ? OperationPriority.High : OperationPriority.Medium,
                 MonoSingleton<ContentSpaceManager>.Instance.ActiveContentSpace != null);
         }
 
@@ -250,7 +250,7 @@ namespace BelvoTo.ContentSystem.Viewers
         /// </summary>
         public void RetryInitialize()
         {
-            MonoSingleton<ContentSpaceManager>.Instance.Loader.GetContent(_contentSetup, OperationPriority.Normal,
+            MonoSingleton<ContentSpaceManager>.Instance.Loader.GetContent(_contentSetup, OperationPriority.Medium,
                 ContentReady,
                 error => { HandleContentError(_contentSetup, error); }, ContentSpaceManager_OnProcessStarted);
         }
@@ -349,12 +349,12 @@ namespace BelvoTo.ContentSystem.Viewers
                     // Procedures carry nested content and load at AboveNormal, so they overtake
                     // ordinary content in the loader.
                     _contentSetup.HasNestedContent = true;
-                    contentPriority = OperationPriority.AboveNormal;
+                    contentPriority = OperationPriority.High;
                     break;
                 default:
                     {
                         HandleContentError(_contentSetup,
-                            new SynergyHttpError(SynergyErrorStatus.UnknownContentType, "Unknown Content Type '" +
+                            new SynergyHttpError(SynergyErrorStatus.Other, "Unknown Content Type '" +
                                 _contentSetup.ContentType.ToString() + "'", true));
                         // An unknown type reports an error and spawns no viewer or UI. Viewer
                         // stays null here, so OpenContentViewer and LateUpdate do nothing for it.
@@ -365,7 +365,7 @@ namespace BelvoTo.ContentSystem.Viewers
             if (Viewer == null)
             {
                 HandleContentError(_contentSetup,
-                    new SynergyHttpError(SynergyErrorStatus.UnknownContentType,
+                    new SynergyHttpError(SynergyErrorStatus.Other,
                         "Unable to create viewer for content '" + _contentSetup.ContentType.ToString() + "'", true));
                 return;
             }
@@ -491,12 +491,12 @@ namespace BelvoTo.ContentSystem.Viewers
         {
             if (setup.FileDeletedFromBackend)
             {
-                error = new SynergyHttpError(SynergyErrorStatus.FileDeletedFromBackend, "File has been deleted from backend", true);
+                error = new SynergyHttpError(SynergyErrorStatus.FileHasBeenDeleted, "File has been deleted from backend", true);
             }
 
             if (error == null)
             {
-                error = new SynergyHttpError(SynergyErrorStatus.UnknownInternalSynergyProblem,
+                error = new SynergyHttpError(SynergyErrorStatus.Other,
                     "no error was given from system", true);
             }
 
@@ -505,18 +505,18 @@ namespace BelvoTo.ContentSystem.Viewers
 
             FileLoadError loadError;
 
-            if (error.ErrorStatus == SynergyErrorStatus.FileDeletedFromBackend)
+            if (error.ErrorStatus == SynergyErrorStatus.FileHasBeenDeleted)
             {
                 Debug.LogWarning(error_message, UIRoot);
 
                 loadError = FileLoadError.FileMissing;
             }
-            else if (error.ErrorStatus == SynergyErrorStatus.LoadingNotEnoughMemory)
+            else if (error.ErrorStatus == SynergyErrorStatus.NotEnoughMemory)
             {
                 Debug.LogException(new Exception(error.ToString()), UIRoot);
                 loadError = FileLoadError.NotEnoughMemory;
             }
-            else if (error.ErrorStatus == SynergyErrorStatus.LoadingOutOfBounds)
+            else if (error.ErrorStatus == SynergyErrorStatus.ModelSizeOutOfBounds)
             {
                 Debug.LogException(new Exception(error.ToString()), UIRoot);
 
@@ -524,7 +524,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 _contentParent.localScale = new Vector3(1, 1, 1);
                 loadError = FileLoadError.OutOfBounds;
             }
-            else if (error.ErrorStatus == SynergyErrorStatus.LoadingTimeOut)
+            else if (error.ErrorStatus == SynergyErrorStatus.Timeout)
             {
                 Debug.LogException(new Exception(error.ToString()), UIRoot);
 

@@ -61,7 +61,8 @@ namespace Synergy.SynergyAppState
             /// </summary>
             None = 0,
             PhysicalSpace = 1,
-            VirtualSpace = 2
+            VirtualSpace = 2,
+            DeprecatedQuickAR = 3
         }
 
         [SetAndBroadcast()]

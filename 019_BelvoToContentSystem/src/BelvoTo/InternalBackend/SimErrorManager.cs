@@ -33,15 +33,15 @@ namespace BelvoTo.InternalBackend
         private void OnFailAfterCallsChanged()
         {
             // On initiation, just write in default number of calls to fail.
-            _state.CountDownToFail.Set(_state.FailAfterCalls.Value, writeToConfig: false);
+            _state.CountDownToFail.Set(_state.FailAfterCalls.Value);
         }
         
         private void OnErrorModeChanged()
         {
             // On SimError turned on while in Fail After Mode, Set Count Down To Fail to from the beginning
-            if (_state.SimErrorMode.Value != SimErrorMode.QueryStatusCodesOnly)
+            if (_state.SimErrorMode.Value != SimErrorMode.Off)
             {
-                _state.CountDownToFail.Set(_state.FailAfterCalls.Value, writeToConfig: false);
+                _state.CountDownToFail.Set(_state.FailAfterCalls.Value);
             }
         }
 

@@ -24,7 +24,7 @@ namespace Modules.ContentSystem {
         private float _floorYOffsetMeters = 0.01f;
 
         public CSpaceOutlineHelper() {
-            var col = Common.CVI.StylableComponent.GetCviColor(Common.CVI.StylableComponent.CviColor.Blue100);
+            var col = Common.CVI.StylableComponent.GetCviColor(Common.CVI.StylableComponent.CviColor.Blue);
             _lineMaterial = new Material(Shader.Find("Unlit/Color"));
             _lineMaterial.color = col;
             
@@ -151,7 +151,7 @@ namespace Modules.ContentSystem {
             DestroyBounds();
         }
 
-        private bool TryComputeUnionBounds(List<Viewers.IContentViewer> contentViewers, out Bounds union)
+        private bool TryComputeUnionBounds(List<BelvoTo.ContentSystem.Viewers.IContentViewer> contentViewers, out Bounds union)
         {
             union = default;
             // false keeps oversized renderers in, so the outline covers everything.

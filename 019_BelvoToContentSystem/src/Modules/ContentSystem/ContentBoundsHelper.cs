@@ -21,7 +21,7 @@ namespace Modules.ContentSystem{
         /// Returns one entry per viewer, in the same order. When skipLargeRenderers is true,
         /// renderers wider than 20 m diagonally on XZ are left out.
         /// </summary>
-        public static List<ContentBoundsInfo> GetContentBoundsInfoForPlacement(List<Viewers.IContentViewer> contentViewers, bool skipLargeRenderers)
+        public static List<ContentBoundsInfo> GetContentBoundsInfoForPlacement(List<BelvoTo.ContentSystem.Viewers.IContentViewer> contentViewers, bool skipLargeRenderers)
         {
             var contentBoundsInfos = new List<ContentBoundsInfo>();
             foreach (var contentViewer in contentViewers)

@@ -1,0 +1,18 @@
+using System;
+
+namespace BelvoTo.ContentSystem.PermissionSystem
+{
+    /// <summary>
+    /// Flags: a required permission lists the roles it admits; Any admits every role.
+    /// </summary>
+    [Flags]
+    public enum UserPermission
+    {
+        None = 0,
+        Guest = 1 << 0,
+        Viewer = 1 << 1,
+        Author = 1 << 2,
+        Admin = 1 << 3,
+        Any = Guest | Viewer | Author | Admin
+    }
+}
