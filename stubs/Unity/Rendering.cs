@@ -245,6 +245,8 @@ namespace UnityEngine
             return true;
         }
 
+        public bool LoadImage(byte[] data, bool markNonReadable) => LoadImage(data);
+
         byte[] Encode(Action<ImageWriter, Stream> write)
         {
             using var s = new MemoryStream();
