@@ -98,13 +98,13 @@ namespace BelvoTo.XRMultiplayerConnector
             // Other device types are ignored.
             switch (deviceType)
             {
-                case BaseXRDeviceManager.XRDeviceType.Head:
+                case BaseXRDeviceManager.XRDeviceType.HMD:
                     _headTransform = deviceTransform;
                     break;
-                case BaseXRDeviceManager.XRDeviceType.LeftController:
+                case BaseXRDeviceManager.XRDeviceType.ControllerLeft:
                     _leftControllerTransform = deviceTransform;
                     break;
-                case BaseXRDeviceManager.XRDeviceType.RightController:
+                case BaseXRDeviceManager.XRDeviceType.ControllerRight:
                     _rightControllerTransform = deviceTransform;
                     break;
             }
@@ -115,13 +115,13 @@ namespace BelvoTo.XRMultiplayerConnector
             Debug.Log("Avatar Disconnect for device " + deviceType);
             switch (deviceType)
             {
-                case BaseXRDeviceManager.XRDeviceType.Head:
+                case BaseXRDeviceManager.XRDeviceType.HMD:
                     _headTransform = null;
                     break;
-                case BaseXRDeviceManager.XRDeviceType.LeftController:
+                case BaseXRDeviceManager.XRDeviceType.ControllerLeft:
                     _leftControllerTransform = null;
                     break;
-                case BaseXRDeviceManager.XRDeviceType.RightController:
+                case BaseXRDeviceManager.XRDeviceType.ControllerRight:
                     _rightControllerTransform = null;
                     break;
             }
@@ -172,7 +172,7 @@ namespace BelvoTo.XRMultiplayerConnector
 
                 // Tablet mode needs both conditions; an iOS device in any other sub-state, or a
                 // tablet sub-state on another platform, gets the standard provider.
-                if (_platformState.IsIOS && _platformState.PlatformSubState.Value == PlatformState.SubState.Tablet)
+                if (_platformState.IsIOS && _platformState.PlatformSubState.Value == PlatformState.SubState.AR)
                 {
                     _tracker.PoseProvider = new TabletAvatarPoseProvider();
                 }

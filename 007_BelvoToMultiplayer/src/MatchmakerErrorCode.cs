@@ -9,6 +9,7 @@ namespace BelvoTo.Multiplayer
     [Flags]
     public enum MatchmakerErrorCode
     {
+        NoError = 0,
         FailedToConnect =1,
         FailedToJoinLobby=1<<1,
         FailedToCreateRoom = 1<<2,

@@ -9,5 +9,15 @@ namespace BelvoTo.UnityUtil
         {
             return JsonHelper.ToJson(source, makePrettyInvalid);
         }
+
+        public static T FromJson<T>(this string json)
+        {
+            return JsonHelper.FromJson<T>(json);
+        }
+
+        public static T FromJsonBytes<T>(this byte[] source)
+        {
+            return JsonHelper.FromJsonBytes<T>(source);
+        }
     }
 }

@@ -136,7 +136,7 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
     /// </summary>
     private bool IsLocalPlayerInArMode()
     {
-        return _platformState != null && _platformState.PlatformSubState.Value == PlatformState.SubState.ArMode;
+        return _platformState != null && _platformState.PlatformSubState.Value == PlatformState.SubState.AR;
     }
 
     /// <summary>
@@ -144,7 +144,7 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
     /// </summary>
     private bool IsRemotePlayerInArMode()
     {
-        return GetRemotePlayerPlatformMode() == PlatformState.SubState.ArMode;
+        return GetRemotePlayerPlatformMode() == PlatformState.SubState.AR;
     }
 
     private PlatformState.SubState GetRemotePlayerPlatformMode()
@@ -157,7 +157,7 @@ public class AvatarVoiceManager : MonoBehaviour, IInRoomCallbacks
             return (PlatformState.SubState)value;
         }
 
-        return PlatformState.SubState.VrMode;
+        return PlatformState.SubState.Virtual;
     }
 
     private Player GetControllingPlayer()

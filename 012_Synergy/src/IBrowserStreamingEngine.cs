@@ -1,5 +1,5 @@
 using System;
-using BelvoTo.Common.Multiplayer.WebBrowserViewer;
+using static BelvoTo.Common.Multiplayer.WebBrowserViewer;
 
 /// <summary>
 /// Streams raw browser pixel buffers over a channel; channel name and role changes are announced

@@ -35,7 +35,7 @@ public class PhotonDebuggingHelper : MonoBehaviourPunCallbacks
             PopupManager.Instance.CallFadePopup(new PopupSettings
             {
                 Message = "Photon not connected. Cannot start Photon debugging",
-                MessageType = PopupManager.MessageType.Warning
+                MessageType = PopupManager.MessageType.warning
             });
 
             return;
@@ -49,7 +49,7 @@ public class PhotonDebuggingHelper : MonoBehaviourPunCallbacks
             {
                 Header = "Photon debug running",
                 Message = "Do you want to cancel debug session?" + System.Environment.NewLine + "You can start it again after you cancelled on all devices",
-                MessageType = PopupManager.MessageType.Question,
+                MessageType = PopupManager.MessageType.request,
                 Buttons = new List<PopupButton>(1)
                 {
                     new("No", () => { return; }),
@@ -64,7 +64,7 @@ public class PhotonDebuggingHelper : MonoBehaviourPunCallbacks
         {
             Header = "Photon debug",
             Message = "Start photon debug?",
-            MessageType = PopupManager.MessageType.Question,
+            MessageType = PopupManager.MessageType.request,
             Buttons = new List<PopupButton>(1)
             {
                 new("No", () => { return; }),

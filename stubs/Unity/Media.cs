@@ -32,6 +32,9 @@ namespace UnityEngine
         public void SetTrigger(string name) => _parameters[StringToHash(name)] = true;
         public void ResetTrigger(string name) => _parameters.Remove(StringToHash(name));
         public void Play(string stateName) { }
+        public void SetTrigger(int id) => _parameters[id] = true;
+        public void ResetTrigger(int id) => _parameters.Remove(id);
+        public void Play(int stateNameHash) { }
         public bool IsInTransition(int layerIndex) => false;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => default;
     }

@@ -7,8 +7,6 @@ using Photon.Pun;
 using Photon.Realtime;
 using Synergy;
 using UnityEngine;
-using BelvoTo.Core;
-using BelvoTo.Multiplayer.Matchmaking;
 using BelvoTo.Multiplayer.PlayerHandling;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
@@ -796,7 +794,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
 
         public override void OnDisconnected(DisconnectCause cause)
         {
-            if (Synergy.SynergyAppState.PlatformState.IsQuitting)
+            if (global::Synergy.SynergyAppState.PlatformState.IsQuitting)
             {
                 return;
             }
@@ -1068,7 +1066,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
         }
         public override void OnLeftRoom()
         {
-            if (Synergy.SynergyAppState.PlatformState.IsQuitting)
+            if (global::Synergy.SynergyAppState.PlatformState.IsQuitting)
             {
                 return;
             }

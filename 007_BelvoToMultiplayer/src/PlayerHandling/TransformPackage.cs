@@ -64,6 +64,10 @@ namespace BelvoTo.Multiplayer.PlayerHandling
             Head = 0x1,
             LeftHand = 0x2,
             RightHand = 0x4,
+            /// <summary>
+            /// The package was not made by the player who owns the avatar.
+            /// </summary>
+            InvalidOwner = 0x8,
         }
     }
 }

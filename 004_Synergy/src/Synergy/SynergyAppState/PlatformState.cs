@@ -12,7 +12,8 @@ namespace Synergy.SynergyAppState
             PC,
             VR,
             iOS,
-            Mac
+            Mac,
+            WebGL
         }
 
         public enum SubState

@@ -3,6 +3,7 @@ using System.Collections;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace BelvoTo.Multiplayer.Scripts.PhotonImplementation
 {

@@ -9,9 +9,9 @@ using Synergy.SynergyAppState;
 using Synergy.StateManager;
 using UnityEngine;
 using BelvoTo.InternalBackend.Analytics;
+using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.Utilities;
 using BelvoTo.UnityUtil;
-using BelvoTo.UtilityPackages.CSharpUtil.Utilities;
 using BelvoTo.Utilities;
 
 namespace Modules.StreamingConnectionManager
@@ -145,9 +145,9 @@ namespace Modules.StreamingConnectionManager
 
         private void OnConnectionStateChanged()
         {
-            // Any state other than ConnectedToPhoton, including a null state, counts as
+            // Any state other than Joined, including a null state, counts as
             // disconnected and drops every channel.
-            if (_userState?.ConnectionState?.Value != SynergyUserState.NetworkState.ConnectedToPhoton)
+            if (_userState?.ConnectionState?.Value != SynergyUserState.NetworkState.Joined)
             {
                 LeaveAllChannels();
             }
@@ -467,7 +467,7 @@ namespace Modules.StreamingConnectionManager
         /// </summary>
         private bool EstablishNewConnection(ChannelMediaOptions connectionOptions, string channelName = "")
         {
-            if (_userState.ConnectionState.Value != SynergyUserState.NetworkState.ConnectedToPhoton)
+            if (_userState.ConnectionState.Value != SynergyUserState.NetworkState.Joined)
             {
                 Debug.LogError("Attempting to create connection with Agora service outside of active session. This is not allowed!");
                 return false;

@@ -103,7 +103,7 @@ namespace Synergy.Common
 				TransformPackage transformPackage = TransformPackage.CreateNew();
 				transformPackage.HeadPosition = this._head.transform.position;
 				transformPackage.HeadRotation = this._head.transform.rotation;
-				transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.INVALID_OWNER, true);
+				transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.InvalidOwner, true);
 				return transformPackage;
 			}
 			else
@@ -118,10 +118,10 @@ namespace Synergy.Common
 					// Hand tracking is updated before its valid flag is set, so the flag reflects
 					// this frame's grace-period state.
 					this.UpdateHandTrackingData(MonoSingleton<HandInputManager>.Instance.LeftHand, ref _leftHandTrackingData);
-					transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.INVALID_TRACKING_LEFT, _leftHandTrackingData.trackingActive);
+					transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.LeftHand, _leftHandTrackingData.trackingActive);
 
 					this.UpdateHandTrackingData(MonoSingleton<HandInputManager>.Instance.RightHand, ref _rightHandTrackingData, true);
-					transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.INVALID_TRACKING_RIGHT, _rightHandTrackingData.trackingActive);
+					transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.RightHand, _rightHandTrackingData.trackingActive);
 
 					transformPackage.HeadPosition = centerEye.position;
 					transformPackage.HeadRotation = centerEye.rotation;
@@ -136,7 +136,7 @@ namespace Synergy.Common
 				{
 					// With no main camera, an empty package is sent that is flagged as coming from
 					// an invalid owner.
-					return TransformPackage.CreateNew(invalidOwner: true);
+					return TransformPackage.CreateNew(startInvalid: true);
 				}
 				
 			}

@@ -102,7 +102,7 @@ namespace BelvoTo.Common.Multiplayer
         private WebBrowserRole _role = WebBrowserRole.Inactive;
         public event Action<WebBrowserRole, WebBrowserRole> WebBrowserRoleChanged;
         private KeyboardManager _keyboardManager;
-        private UiKeyboard _activeKeyboard;
+        private UiKeyboard.UiKeyboard _activeKeyboard;
         private InternetBrowserManager _internetBrowserManager;
         string _url = "https://portal.example/welcome/";
         string _pageTitle = "";
@@ -521,7 +521,7 @@ namespace BelvoTo.Common.Multiplayer
                     {
                         PopupSettings popupSettings = new PopupSettings()
                         {
-                            MessageType = PopupManager.MessageType.Warning,
+                            MessageType = PopupManager.MessageType.warning,
                             Message = _audioOnlyLocalMessage,
                             ActiveTime = 3
                         };

@@ -3,11 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using Common.CVI;
 using Photon.Pun;
-using Pelberia.Modules.AgoraModule;
-using Pelberia.Modules.PopupSystem;
-using Pelberia.PelberiaAppState.Avatars;
-using Pelberia.StateManager;
-using Pelberia.StateManager.Events;
+using Synergy.Modules.PopupSystem;
+using Synergy.SynergyAppState.Avatars;
+using Synergy.StateManager;
 using BelvoTo.Utilities;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -18,7 +16,7 @@ using BelvoTo.Multiplayer;
 using BelvoTo.Common.Multiplayer;
 using Vuplex.WebView;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
     public class InternetBrowserManager : MonoBehaviour
     {
@@ -71,7 +69,7 @@ namespace Pelberia.Common.Multiplayer
 
         #region Popups
 
-        private PelberiaPopup _requestActivePopup;
+        private SynergyPopup _requestActivePopup;
 
         #endregion
 
@@ -85,7 +83,7 @@ namespace Pelberia.Common.Multiplayer
         private void OnDestroy()
         {
             UnsubscribeFromEvents();
-            PelberiaStateManager.ClearAllSubscriptions(this);
+            SynergyStateManager.ClearAllSubscriptions(this);
             _streamingEngine.DestroyStreamingEngine();
         }
 
@@ -611,7 +609,7 @@ namespace Pelberia.Common.Multiplayer
             _popupManager.CallFadePopup(new PopupSettings()
             {
                 Message = $"{activePlayerName} has taken control of the active browser.",
-                MessageType = PopupManager.MessageType.Info,
+                MessageType = PopupManager.MessageType.message,
                 ActiveTime = 4f
             });
         }
@@ -678,7 +676,7 @@ namespace Pelberia.Common.Multiplayer
                 {
                     Header = "Take control from other user?",
                     Message = $"{activePlayerName} is using the Browser feature. Do you want to take control from them?",
-                    MessageType = PopupManager.MessageType.Question,
+                    MessageType = PopupManager.MessageType.request,
                     Buttons = new List<PopupButton>()
                     {
                         new PopupButton("No", () =>

@@ -7,7 +7,6 @@ using Common.CVI;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
-using Pelberia.Common.Multiplayer;
 using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Scenarios;
@@ -17,9 +16,9 @@ using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.UnityUtil;
 using BelvoTo.Utilities;
 using BelvoTo.VRVoiceConnector;
-using Pelberia.Modules.PopupSystem;
+using Synergy.Modules.PopupSystem;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
     [RequireComponent(typeof(PhotonView))]
     public class PhotonStateManager : MultiplayerStateManager
@@ -27,9 +26,9 @@ namespace Pelberia.Common.Multiplayer
         private readonly Queue<int> _stateRequestQueue = new Queue<int>();
 
         private PhotonView _photonView;
-        private PelberiaPopup _muteRequestPopup;
-        private PelberiaPopup _swapMeasurementPopup;
-        private PelberiaPopup _popup;
+        private SynergyPopup _muteRequestPopup;
+        private SynergyPopup _swapMeasurementPopup;
+        private SynergyPopup _popup;
 
         private void Start()
         {
@@ -47,12 +46,12 @@ namespace Pelberia.Common.Multiplayer
 
         public override void SendIotDashboardUpdateMessage(string uniqueId, string payload)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCIotDashboardUpdate, RpcTarget.Others, uniqueId, payload);
+            PhotonMessageManager.SendMessage<string, string>(_photonView, RPCIotDashboardUpdate, RpcTarget.Others, uniqueId, payload);
         }
 
         public override void SendSharedSessionStateChangedMessage(string stateJson)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSharedSessionStateChanged, RpcTarget.All, stateJson);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCSharedSessionStateChanged, RpcTarget.All, stateJson);
         }
 
 
@@ -63,19 +62,19 @@ namespace Pelberia.Common.Multiplayer
 
         public override void SendPrepareToJumpToRoom(string sessionSpaceId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCPrepareToJumpToRoom, RpcTarget.AllViaServer, sessionSpaceId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCPrepareToJumpToRoom, RpcTarget.AllViaServer, sessionSpaceId);
         }
 
         public override void BroadcastMasterAnchor(string anchorId, string masterAnchorIdentifier, int anchorVersion)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCBroadcastMasterAnchor, 
+            PhotonMessageManager.SendMessage<string, string, int>(_photonView, RPCBroadcastMasterAnchor, 
                 RpcTarget.Others, anchorId, masterAnchorIdentifier, anchorVersion);
         }
 
         public override void SendHostAlignRequest(string userRequest)
         {
             if (!PhotonNetwork.IsMasterClient)
-                PhotonMessageManager.SendMessage(
+                PhotonMessageManager.SendMessage<string>(
                     _photonView, 
                     RPCHostAlignRequest, 
                     RpcTarget.MasterClient, 
@@ -91,7 +90,7 @@ namespace Pelberia.Common.Multiplayer
         {
             var compressedBytes = CompressionUtil.Compress(json);
             
-            PhotonMessageManager.SendMessage(
+            PhotonMessageManager.SendMessage<byte[]>(
                 _photonView, 
                 RPCArPlanesUpdate, 
                 RpcTarget.Others,
@@ -100,22 +99,22 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void SendUpdateVideoViewerMessage(string uniqueId, byte[] videoViewerState)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateVideoPlayer, RpcTarget.Others, uniqueId, videoViewerState);
+            PhotonMessageManager.SendMessage<string, byte[]>(_photonView, RPCUpdateVideoPlayer, RpcTarget.Others, uniqueId, videoViewerState);
         }
 
         protected override void RequestUpdateVideoViewerMessage(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestVideoViewer, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestVideoViewer, RpcTarget.MasterClient, uniqueId);
         }
 
         protected override void SendUpdateAnimationControllerMessage(string uniqueId, string animationUiState)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateAnimationController, RpcTarget.Others, uniqueId, animationUiState);
+            PhotonMessageManager.SendMessage<string, string>(_photonView, RPCUpdateAnimationController, RpcTarget.Others, uniqueId, animationUiState);
         }
 
         protected override void SendUpdateVisibilityEntryState(string uniqueId, string EntryID, bool state)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateVisibilityEntryState, RpcTarget.Others, uniqueId, EntryID, state);
+            PhotonMessageManager.SendMessage<string, string, bool>(_photonView, RPCUpdateVisibilityEntryState, RpcTarget.Others, uniqueId, EntryID, state);
         }
 
         protected override void SendRequestedVisibilityModel(string uniqueId, byte[] visibilityModel, int actornumber)
@@ -126,43 +125,43 @@ namespace Pelberia.Common.Multiplayer
                 return;
             }
             
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateVisibilityModel, player, uniqueId, visibilityModel);
+            PhotonMessageManager.SendMessage<string, byte[]>(_photonView, RPCUpdateVisibilityModel, player, uniqueId, visibilityModel);
         }
 
         protected override void SendUpdateInfoPanelState(string uniqueId, bool state)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateInfoPanelState, RpcTarget.Others, uniqueId, state);
+            PhotonMessageManager.SendMessage<string, bool>(_photonView, RPCUpdateInfoPanelState, RpcTarget.Others, uniqueId, state);
         }
 
         protected override void RequestUpdateAnimationControllerMessage(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestAnimationController, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestAnimationController, RpcTarget.MasterClient, uniqueId);
         }
 
         protected override void RequestUpdateVisibilityModel(string uniqueID, int actornumber)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestVisibilityModel, RpcTarget.MasterClient, uniqueID, actornumber);
+            PhotonMessageManager.SendMessage<string, int>(_photonView, RPCRequestVisibilityModel, RpcTarget.MasterClient, uniqueID, actornumber);
         }
 
         protected override void SendAgoraConnectionUpdate(byte[] connectionInfo)  
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSendAgoraConnectionUpdate, RpcTarget.Others, connectionInfo);
+            PhotonMessageManager.SendMessage<byte[]>(_photonView, RPCSendAgoraConnectionUpdate, RpcTarget.Others, connectionInfo);
         }
 
         protected override void SendRemoteVideoConnectionUpdate(int actorNumber, byte[] connectionInfo)  
         {
             var person = GetPlayerFromActorNumber(actorNumber);
-            PhotonMessageManager.SendMessage(_photonView, RPCSendRemoteVideoConnectionUpdate, person, connectionInfo);
+            PhotonMessageManager.SendMessage<byte[]>(_photonView, RPCSendRemoteVideoConnectionUpdate, person, connectionInfo);
         }
 
         protected override void RequestUpdateInfoPanelState(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestInfoPanelSate, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestInfoPanelSate, RpcTarget.MasterClient, uniqueId);
         }
 
         protected override void SendRequestActiveBrowser(string uniqueId, int activeRole, int sendingPlayerId,string url)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestActiveBrowserRole, RpcTarget.MasterClient, uniqueId, activeRole, sendingPlayerId,url);
+            PhotonMessageManager.SendMessage<string, int, int, string>(_photonView, RPCRequestActiveBrowserRole, RpcTarget.MasterClient, uniqueId, activeRole, sendingPlayerId,url);
         }
 
         protected override void SendUpdateActiveBrowserState(string activeBrowserId, int activeRole, int activePlayerId, 
@@ -171,7 +170,7 @@ namespace Pelberia.Common.Multiplayer
             
             if (receivingPlayer == 0)
             { 
-                PhotonMessageManager.SendMessage(_photonView, RPCSendUpdateActiveBrowserState, RpcTarget.All, activeBrowserId,
+                PhotonMessageManager.SendMessage<string, int, int, string, string>(_photonView, RPCSendUpdateActiveBrowserState, RpcTarget.All, activeBrowserId,
                     activeRole, activePlayerId, url, pageTitle);
             }
             else
@@ -182,7 +181,7 @@ namespace Pelberia.Common.Multiplayer
                     return;
                 }
                 
-                PhotonMessageManager.SendMessage(_photonView, RPCSendUpdateActiveBrowserState, target, activeBrowserId,
+                PhotonMessageManager.SendMessage<string, int, int, string, string>(_photonView, RPCSendUpdateActiveBrowserState, target, activeBrowserId,
                     activeRole, activePlayerId, url, pageTitle);
             }
             
@@ -192,12 +191,12 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void RequestGetActiveBrowserState(int sendingPlayer)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestGetActiveBrowserState, RpcTarget.MasterClient, sendingPlayer);
+            PhotonMessageManager.SendMessage<int>(_photonView, RPCRequestGetActiveBrowserState, RpcTarget.MasterClient, sendingPlayer);
         }
 
         protected override void SendSynchronizeBrowserData(string uniqueId, string url, string title)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSendSynchronizeBrowserData, RpcTarget.Others, uniqueId, url, title);
+            PhotonMessageManager.SendMessage<string, string, string>(_photonView, RPCSendSynchronizeBrowserData, RpcTarget.Others, uniqueId, url, title);
         }
 
         protected override void SendSetActiveBrowserIdle()
@@ -207,14 +206,14 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void SendUpdateTextViewerMessage(string uniqueId, params object[] newValues)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateTextViewer, RpcTarget.Others, uniqueId, newValues);
+            PhotonMessageManager.SendMessage<string, object[]>(_photonView, RPCUpdateTextViewer, RpcTarget.Others, uniqueId, newValues);
         }
 
         protected override void SendUpdatePDFViewerMessage(string uniqueId, int action, params object[] newValues)
         {
             
             
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdatePDFViewer, RpcTarget.Others,
+            PhotonMessageManager.SendMessage<string, int, object[]>(_photonView, RPCUpdatePDFViewer, RpcTarget.Others,
                 uniqueId,
                 action,
                 newValues);
@@ -223,59 +222,59 @@ namespace Pelberia.Common.Multiplayer
         protected override void SendUpdateViewerState(string uniqueId, ViewerState viewerState)
         {
             
-            PhotonMessageManager.SendMessage(_photonView, RPCUpdateViewerState, RpcTarget.Others,
+            PhotonMessageManager.SendMessage<string, byte[]>(_photonView, RPCUpdateViewerState, RpcTarget.Others,
                 uniqueId,
                 viewerState.ToByteArray());
         }
         
         protected override void SendRequestViewerState(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestViewerState, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestViewerState, RpcTarget.MasterClient, uniqueId);
         }
 
         protected override void RequestUpdateTextViewerMessage(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestTextViewer, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestTextViewer, RpcTarget.MasterClient, uniqueId);
         }
         
         protected override void RequestUpdatePDFViewerMessage(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestPDFViewer, RpcTarget.MasterClient, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCRequestPDFViewer, RpcTarget.MasterClient, uniqueId);
         }
 
         protected override void SendCreateNewScenarioOnMaster(string scenarioTitle, int sendingPlayerId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCCreateNewScenarioOnMaster, RpcTarget.MasterClient, scenarioTitle, sendingPlayerId);
+            PhotonMessageManager.SendMessage<string, int>(_photonView, RPCCreateNewScenarioOnMaster, RpcTarget.MasterClient, scenarioTitle, sendingPlayerId);
         }
 
         protected override void SendChangeScenarioDescription(string description)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCChangeScenarioDescription, RpcTarget.Others, description);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCChangeScenarioDescription, RpcTarget.Others, description);
         }
 
         protected override void SendStartScenarioPlay(string scenarioId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCStartScenarioPlay, RpcTarget.Others, scenarioId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCStartScenarioPlay, RpcTarget.Others, scenarioId);
         }
 
         protected override void SendRequestFullScenarioStateFromHost(int sendingPlayerId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestFullScenarioStateFromHost, RpcTarget.MasterClient, sendingPlayerId);
+            PhotonMessageManager.SendMessage<int>(_photonView, RPCRequestFullScenarioStateFromHost, RpcTarget.MasterClient, sendingPlayerId);
         }
 
         protected override void SendStartScenarioPlayOnMaster(byte[] data, int sendingPlayerId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCStartScenarioPlay, RpcTarget.MasterClient, data, sendingPlayerId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCStartScenarioPlay, RpcTarget.MasterClient, data, sendingPlayerId);
         }
 
         protected override void SendSetViewerLockedOnMaster(byte[] data, int sendingPlayerId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSetViewerLockedOnMaster, RpcTarget.MasterClient, data, sendingPlayerId);
+            PhotonMessageManager.SendMessage<byte[], int>(_photonView, RPCSetViewerLockedOnMaster, RpcTarget.MasterClient, data, sendingPlayerId);
         }
 
         protected override void SendDeleteScenario(string scenarioId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCDeleteScenario, RpcTarget.Others, scenarioId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCDeleteScenario, RpcTarget.Others, scenarioId);
         }
 
         protected override void SendStopScenarioPlay()
@@ -285,27 +284,27 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void SendStepScenarioPlay(int scenarioStep)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCStepScenarioPlay, RpcTarget.Others, scenarioStep);
+            PhotonMessageManager.SendMessage<int>(_photonView, RPCStepScenarioPlay, RpcTarget.Others, scenarioStep);
         }
 
         protected override void SendSwapScenarioSteps(int indexA, int indexB, string stepACheckId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSwapScenarioSteps, RpcTarget.Others, indexA, indexB, stepACheckId);
+            PhotonMessageManager.SendMessage<int, int, string>(_photonView, RPCSwapScenarioSteps, RpcTarget.Others, indexA, indexB, stepACheckId);
         }
 
         protected override void SendDeleteScenarioStep(int index)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCDeleteScenarioStep, RpcTarget.Others, index);
+            PhotonMessageManager.SendMessage<int>(_photonView, RPCDeleteScenarioStep, RpcTarget.Others, index);
         }
         
         protected override void SendAddScenarioStep(string uniqueId)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCAddScenarioStep, RpcTarget.Others, uniqueId);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCAddScenarioStep, RpcTarget.Others, uniqueId);
         }
 
         protected override void SendScenarioSaved(byte[] data)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCScenarioSaved, RpcTarget.Others, data);
+            PhotonMessageManager.SendMessage<byte[]>(_photonView, RPCScenarioSaved, RpcTarget.Others, data);
         }
 
         private static Player GetPlayerFromActorNumber(int actorNumber)
@@ -322,7 +321,7 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void SendSetAnchorAligningState(bool isAligning)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSetAnchorAligningState, RpcTarget.Others, isAligning);
+            PhotonMessageManager.SendMessage<bool>(_photonView, RPCSetAnchorAligningState, RpcTarget.Others, isAligning);
         }
 
         const string SEND_CONTENT_SPACE_REQUEST_CHECK_SAME_MASTER_CLIENT_COROUTINE_NAME = "SendContentSpaceRequest_CheckSameMasterClientCoroutine";
@@ -330,7 +329,7 @@ namespace Pelberia.Common.Multiplayer
         {
             StartCoroutine(SEND_CONTENT_SPACE_REQUEST_CHECK_SAME_MASTER_CLIENT_COROUTINE_NAME);
 
-            PhotonMessageManager.SendMessage(_photonView, RPCRequestContentSpaceState, RpcTarget.MasterClient,
+            PhotonMessageManager.SendMessage<int>(_photonView, RPCRequestContentSpaceState, RpcTarget.MasterClient,
                 PhotonNetwork.LocalPlayer.ActorNumber);
         }
 
@@ -351,7 +350,7 @@ namespace Pelberia.Common.Multiplayer
 
         protected override void SendContentSpaceNameChanged(string newName)
         {
-            PhotonMessageManager.SendMessage(_photonView, RpcSendContentSpaceName, RpcTarget.All, newName);
+            PhotonMessageManager.SendMessage<string>(_photonView, RpcSendContentSpaceName, RpcTarget.All, newName);
         }
 
         public override void SendMuteMic(int actorNumber, bool mute)
@@ -359,7 +358,7 @@ namespace Pelberia.Common.Multiplayer
             var person = PhotonNetwork.PlayerList.FirstOrDefault(p => p.ActorNumber == actorNumber);
             if (person == null)
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCMuteMic, RpcTarget.Others, mute);
+                PhotonMessageManager.SendMessage<bool>(_photonView, RPCMuteMic, RpcTarget.Others, mute);
                 return;
             }
             
@@ -375,13 +374,13 @@ namespace Pelberia.Common.Multiplayer
             }
             else
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCMuteMic, person, mute);
+                PhotonMessageManager.SendMessage<bool>(_photonView, RPCMuteMic, person, mute);
             }
         }
 
         public override void SendSwapToInches(bool useInches)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSwapMeasureSystem, RpcTarget.All, useInches);
+            PhotonMessageManager.SendMessage<bool>(_photonView, RPCSwapMeasureSystem, RpcTarget.All, useInches);
         }
 
         [PunRPC]
@@ -404,7 +403,7 @@ namespace Pelberia.Common.Multiplayer
             _swapMeasurementPopup = PopupManager.Instance.CallFadePopup(new PopupSettings()
             {
                 Message = message,
-                MessageType = PopupManager.MessageType.UnitSystem
+                MessageType = PopupManager.MessageType.swapMeasurement
             });
         }
 
@@ -417,7 +416,7 @@ namespace Pelberia.Common.Multiplayer
                 {
                     Header = "You are muted",
                     Message = "You have been muted by a presenter",
-                    MessageType = PopupManager.MessageType.LargeInfo,
+                    MessageType = PopupManager.MessageType.message,
                     Buttons = new List<PopupButton>()
                     {
                         new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Secondary)
@@ -437,7 +436,7 @@ namespace Pelberia.Common.Multiplayer
             {
                 Header = "Unmute request",
                 Message = "A presenter has requested that you unmute yourself",
-                MessageType = PopupManager.MessageType.InteractableInfo,
+                MessageType = PopupManager.MessageType.request,
                 Buttons = new List<PopupButton>()
                 {
                     new PopupButton("Decline", () => { }, StylableButton.ColorTheme.Secondary),
@@ -644,13 +643,13 @@ namespace Pelberia.Common.Multiplayer
             var mgr = ContentSpaceManager.Instance.GetScenarioManager();
             if (mgr.scenarioIsLoading || mgr.GetCurrentScenario() != null)
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCScenarioCreatedResponse, 
+                PhotonMessageManager.SendMessage<bool>(_photonView, RPCScenarioCreatedResponse, 
                     PhotonNetwork.LocalPlayer.Get(sendingPlayerId), false);
             }
             else
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCCreateNewScenario, RpcTarget.All, scenarioTitle);
-                PhotonMessageManager.SendMessage(_photonView, RPCScenarioCreatedResponse, 
+                PhotonMessageManager.SendMessage<string>(_photonView, RPCCreateNewScenario, RpcTarget.All, scenarioTitle);
+                PhotonMessageManager.SendMessage<bool>(_photonView, RPCScenarioCreatedResponse, 
                     PhotonNetwork.LocalPlayer.Get(sendingPlayerId), true);
             }
         }
@@ -680,7 +679,7 @@ namespace Pelberia.Common.Multiplayer
             var player = PhotonNetwork.LocalPlayer.Get(sendingPlayerId);
 
             // This is OK since the scenario is relatively small and thus not requring compression
-            PhotonMessageManager.SendMessage(
+            PhotonMessageManager.SendMessage<byte[], byte[], byte[]>(
                 _photonView, RPCFullScenarioStateResponse,
                 player,
                 contentBytes, spaceBytes, uiStateBytes
@@ -709,14 +708,14 @@ namespace Pelberia.Common.Multiplayer
             var mgr = ContentSpaceManager.Instance.GetScenarioManager();
             if (mgr.scenarioIsLoading || mgr.GetCurrentScenario() != null)
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCScenarioPlayResponse, 
+                PhotonMessageManager.SendMessage<bool>(_photonView, RPCScenarioPlayResponse, 
                     PhotonNetwork.LocalPlayer.Get(sendingPlayerId), false);
             }
             else
             {
                 var file = data.FromJsonBytes<BackendFileInfo>();
                 ContentSpaceManager.Instance.PlayScenario(file,
-                    () => PhotonMessageManager.SendMessage(_photonView, RPCScenarioPlayResponse, 
+                    () => PhotonMessageManager.SendMessage<bool>(_photonView, RPCScenarioPlayResponse, 
                         PhotonNetwork.LocalPlayer.Get(sendingPlayerId), true));
             }
         }
@@ -819,7 +818,7 @@ namespace Pelberia.Common.Multiplayer
             var contentSpaceData = await ExportContentSpaceState();
             var cloudUri = await _storageManager.TemporarilyStoreData(contentSpaceData);
 
-            PhotonMessageManager.SendMessage(_photonView, RpcSendContentSpaceState, PhotonNetwork.LocalPlayer.Get(playerId), cloudUri);
+            PhotonMessageManager.SendMessage<string>(_photonView, RpcSendContentSpaceState, PhotonNetwork.LocalPlayer.Get(playerId), cloudUri);
         }
 
         private async void OnContentSpaceLoading_SendStates(ContentSpace contentSpace)
@@ -835,7 +834,7 @@ namespace Pelberia.Common.Multiplayer
                 var playerId = _stateRequestQueue.Dequeue();
                 var cloudUri = await _storageManager.TemporarilyStoreData(exportContentSpaceData);
                     
-                PhotonMessageManager.SendMessage(_photonView, RpcSendContentSpaceState, 
+                PhotonMessageManager.SendMessage<string>(_photonView, RpcSendContentSpaceState, 
                     PhotonNetwork.LocalPlayer.Get(playerId), cloudUri);
             }
         }
@@ -860,7 +859,7 @@ namespace Pelberia.Common.Multiplayer
 
         public override void ShowPopup(int destinationPlayerId, string header, string message)
         {
-            PhotonMessageManager.SendMessage(_photonView, RpcShowPopup, RpcTarget.All, destinationPlayerId, header, message);
+            PhotonMessageManager.SendMessage<int, string, string>(_photonView, RpcShowPopup, RpcTarget.All, destinationPlayerId, header, message);
         }
 
         [PunRPC]
@@ -879,7 +878,7 @@ namespace Pelberia.Common.Multiplayer
             {
                 Header = header,
                 Message = message,
-                MessageType = PopupManager.MessageType.Basic,
+                MessageType = PopupManager.MessageType.generic,
                 Buttons = new List<PopupButton>()
                 {
                     new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Secondary)

@@ -4,7 +4,7 @@ using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.Utilities;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
     /// <summary>
     /// Controller for PhotonViews that are transform synced.

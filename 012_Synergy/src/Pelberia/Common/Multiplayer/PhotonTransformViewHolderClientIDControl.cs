@@ -1,7 +1,7 @@
 using Photon.Pun;
 using UnityEngine;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
     public class PhotonTransformViewHolderClientIDControl
     {

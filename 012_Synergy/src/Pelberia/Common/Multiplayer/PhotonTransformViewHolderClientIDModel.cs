@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
     /// <summary>
     /// When false, the holder ID is neither sent nor read, so it keeps its last local value.

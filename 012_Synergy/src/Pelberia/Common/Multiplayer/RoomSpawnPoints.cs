@@ -3,7 +3,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
-namespace Pelberia.Common.Multiplayer
+namespace Synergy.Common.Multiplayer
 {
 
 	[ExecuteInEditMode]

@@ -2,6 +2,7 @@ using System;
 using Agora.Rtc;
 using Photon.Pun;
 using UnityEngine;
+using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.Utilities;
 using BelvoTo.Synergy.Shared;
 using BelvoTo.Utilities;
@@ -76,7 +77,7 @@ namespace Synergy.Common.Multiplayer
         }
         public void JoinChannelAsRole(BelvoTo.Common.Multiplayer.WebBrowserViewer.WebBrowserRole role)
         {
-            CLIENT_ROLE_TYPE agoraRole = role == BelvoTo.Common.Multiplayer.WebBrowserViewer.WebBrowserRole.Sender
+            CLIENT_ROLE_TYPE agoraRole = role == BelvoTo.Common.Multiplayer.WebBrowserViewer.WebBrowserRole.Active
                 ? CLIENT_ROLE_TYPE.CLIENT_ROLE_BROADCASTER
                 : CLIENT_ROLE_TYPE.CLIENT_ROLE_AUDIENCE;
             
@@ -100,7 +101,7 @@ namespace Synergy.Common.Multiplayer
             
             // Publish or subscribe
             ChannelMediaOptions mediaSettings = new ChannelMediaOptions();
-            if (role == BelvoTo.Common.Multiplayer.WebBrowserViewer.WebBrowserRole.Sender)
+            if (role == BelvoTo.Common.Multiplayer.WebBrowserViewer.WebBrowserRole.Active)
             {
                 // The custom track must exist before its id goes into the media options below.
                 _customVideoTrackId = _rtcEngine.CreateCustomVideoTrack();

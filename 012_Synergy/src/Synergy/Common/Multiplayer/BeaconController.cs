@@ -5,10 +5,8 @@ using Photon.Pun;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
 using UnityEngine;
-using UnityEngine.UIElements;
 using BelvoTo.ContentSystem;
 using BelvoTo.Multiplayer;
-using BelvoTo.UIKeyboard;
 using BelvoTo.Utilities;
 using Camera = UnityEngine.Camera;
 using Color = UnityEngine.Color;
@@ -66,7 +64,7 @@ namespace Synergy.Common.Multiplayer {
                 ContentSpaceManager.SafeInstance.ContentSpaceUnloaded += ContentSpaceManager_ContentSpaceUnloaded;
             }
 
-            _platformState = await this.GetSingletonAsync<SynergyAppState.PlatformState>();
+            _platformState = await SynergyStateManager.GetSingletonAsync<SynergyAppState.PlatformState>(this);
         }
 
         private void OnDestroy() {

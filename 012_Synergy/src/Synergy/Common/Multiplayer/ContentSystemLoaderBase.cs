@@ -1,5 +1,4 @@
 using System;
-using Synergy.Modules.ConferenceRoom;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -132,7 +131,7 @@ namespace Synergy.Common.Multiplayer
                 RequestPopupSettings popupSettings = new RequestPopupSettings { Header = "Download timed out" };
                 popupSettings.Message = "We experienced issues downloading some of your content.  " +
                                         Environment.NewLine + "If you see some incomplete content, you can always retry loading it directly on the object.";
-                popupSettings.MessageType = PopupManager.MessageType.Warning;
+                popupSettings.MessageType = PopupManager.MessageType.warning;
                 popupSettings.Buttons = new List<PopupButton>
                 {
                     new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action)
@@ -145,7 +144,7 @@ namespace Synergy.Common.Multiplayer
                 PopupManager popupManager = MonoSingleton<PopupManager>.Instance;
                 RequestPopupSettings popupSettings = new RequestPopupSettings { Header = "Deprecated AR space detected" };
                 popupSettings.Message = $"In MeltaTro version 3.0 we switched to a new AR system.{Environment.NewLine}All your content can still be viewed, but only AR spaces created on version 3.0 and up can be viewed in AR mode.";
-                popupSettings.MessageType = PopupManager.MessageType.Information;
+                popupSettings.MessageType = PopupManager.MessageType.message;
                 popupSettings.Buttons = new List<PopupButton>
                 {
                     new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
@@ -160,7 +159,7 @@ namespace Synergy.Common.Multiplayer
                 PopupManager popupManager = MonoSingleton<PopupManager>.Instance;
                 RequestPopupSettings popupSettings = new RequestPopupSettings { Header = "Environment has been deleted" };
                 popupSettings.Message = $"A system admin has deleted this environment.{Environment.NewLine}However, we managed to load your content in a replacement environment.";
-                popupSettings.MessageType = PopupManager.MessageType.Information;
+                popupSettings.MessageType = PopupManager.MessageType.message;
                 popupSettings.Buttons = new List<PopupButton>
                 {
                     new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
@@ -174,7 +173,7 @@ namespace Synergy.Common.Multiplayer
                 RequestPopupSettings popupSettings = new RequestPopupSettings();
                 popupSettings.Header = $"Environment not built for {_platformState.UserFormattedPlatformName()}";
                 popupSettings.Message = $"We placed you in an empty environment instead.{Environment.NewLine}Speak to a system admin about building this environment for {_platformState.UserFormattedPlatformName()}.";
-                popupSettings.MessageType = PopupManager.MessageType.Warning;
+                popupSettings.MessageType = PopupManager.MessageType.warning;
                 popupSettings.Buttons = new List<PopupButton>
                 {
                     new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
@@ -196,7 +195,7 @@ namespace Synergy.Common.Multiplayer
                     PopupManager popupManager = MonoSingleton<PopupManager>.Instance;
                     RequestPopupSettings popupSettings = new RequestPopupSettings { Header = title };
                     popupSettings.Message = message;
-                    popupSettings.MessageType = PopupManager.MessageType.Warning;
+                    popupSettings.MessageType = PopupManager.MessageType.warning;
                     popupSettings.Buttons = new List<PopupButton>
                     {
                         new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
@@ -270,8 +269,8 @@ namespace Synergy.Common.Multiplayer
             };
             new CustomAnalyticsEvent(analyticsTitle, analyticsProperties);
             
-            // isEvent: false sets the load state without raising a change event.
-            MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.Set(ContentSpaceManagerState.SpaceLoadState.Loaded, isEvent: false);
+            // SetWithoutNotify sets the load state without raising a change event.
+            MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.SetWithoutNotify(ContentSpaceManagerState.SpaceLoadState.Loaded);
             OnLoadingProcessComplete?.Invoke();
         }
 
@@ -317,7 +316,7 @@ namespace Synergy.Common.Multiplayer
             // loading-panel animation. OnLeftRoom resets it to 0.
             _loadStartTime = Time.time;
 
-            MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.Set(ContentSpaceManagerState.SpaceLoadState.Loading, isEvent: false);
+            MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.SetWithoutNotify(ContentSpaceManagerState.SpaceLoadState.Loading);
             OnLoadingProcessStarted?.Invoke();
             SetLoadingPanelActive(true);
             StartCoroutine(WaitAndLoad()); // NB: It seems Unity needs some time when user moves from HL to CR
@@ -359,7 +358,7 @@ namespace Synergy.Common.Multiplayer
             PopupManager popupManager = MonoSingleton<PopupManager>.Instance;
             RequestPopupSettings popupSettings = new RequestPopupSettings { Header = "Connection error" };
             popupSettings.Message = "Unable to join session.";
-            popupSettings.MessageType = PopupManager.MessageType.Warning;
+            popupSettings.MessageType = PopupManager.MessageType.warning;
             popupSettings.Buttons = new List<PopupButton>
             {
                 new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
@@ -438,9 +437,9 @@ namespace Synergy.Common.Multiplayer
             // In Quick AR flow the addressable id is ignored even when it is present. An empty id
             // outside Quick AR is logged as an exception, but the load still goes on without an
             // environment.
-            if (string.IsNullOrEmpty(fileId) || _userState.UserFlowState.Value == SynergyUserState.FlowState.QuickAR)
+            if (string.IsNullOrEmpty(fileId) || _userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
             {
-                if (_userState.UserFlowState.Value != SynergyUserState.FlowState.QuickAR) //Normal addressable load requests.
+                if (_userState.UserFlowState.Value != SynergyUserState.FlowState.CreateARSpace) //Normal addressable load requests.
                 {
                     Debug.LogException(new Exception("Environment Addressable id is invalid: '" + fileId + "'"));
                 }
@@ -448,7 +447,7 @@ namespace Synergy.Common.Multiplayer
                 //No file id? No problem really, we can just do what happens on content space load now. ¯\_(ツ)_/¯
                 OnContentSpaceLoadedAnchorsSnapped(_currentSpace);
                 
-                MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.Set(ContentSpaceManagerState.SpaceLoadState.Loaded, isEvent: false);
+                MonoSingleton<ContentSpaceManager>.Instance.State.LoadState.SetWithoutNotify(ContentSpaceManagerState.SpaceLoadState.Loaded);
                 return;
             }
 
@@ -522,7 +521,7 @@ namespace Synergy.Common.Multiplayer
             
             // The player may have left or been disconnected during the wait, so the player is only
             // placed and the load only reported when the room is still joined.
-            if (_matchMaker.State == MatchMakerConnectionState.Joined)
+            if (_matchMaker.State == ConnectionState.Joined)
             {
                 MovePlayerAndHideLoadingBox();
             }

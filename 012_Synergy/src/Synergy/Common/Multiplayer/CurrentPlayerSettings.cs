@@ -3,20 +3,16 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using UnityEngine;
-using UnityEngine.Assertions;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using UnityEngine.UI;
-using BelvoTo.Synergy.Shared.Messages;
 using Microsoft.MixedReality.Toolkit;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
-using BelvoTo.Synergy.Multiplayer;
 using BelvoTo.UnityUtil;
 using Newtonsoft.Json;
 using Photon.Pun;
-using MeltaTro.CVI.ApplicationSettings;
 using BelvoTo.Synergy.Shared;
 using BelvoTo.Utilities;
 using ExitGames.Client.Photon;
@@ -139,9 +135,9 @@ namespace Synergy.Common.Multiplayer
 					_state.AvatarSettings.Set(settings);
 					dataCreated = true;
 				}
-				if (_userState.UserFlowState.Value == SynergyUserState.FlowState.None)
+				if (_userState.UserFlowState.Value == SynergyUserState.FlowState.Normal)
 				{
-					// The intro only starts from the None flow state, for new or pre-version-3
+					// The intro only starts from the Normal flow state, for new or pre-version-3
 					// data, and never during LMS auto login or auto test mode.
 					if (dataCreated || data.CustomDataVersion<3)
 					{
@@ -150,7 +146,7 @@ namespace Synergy.Common.Multiplayer
 						{
 							Debug.Log("Setting UserFlowState to Intro " );
 							_userState.UserFlowState.Set(SynergyUserState.FlowState.Intro);
-							_userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.Setup);
+							_userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.ControlExplanation);
 						}
 					}
 				}
@@ -315,7 +311,7 @@ namespace Synergy.Common.Multiplayer
 			
 			// Yielding moves the storage call to a later continuation.
 			await Task.Yield();
-			ContentSystemManager.Instance.StorageManager.UpdatePlayerCustomData(newJson, OperationPriority.Foreground,
+			ContentSystemManager.Instance.StorageManager.UpdatePlayerCustomData(newJson, OperationPriority.High,
 				() =>
 				{
 					_currentlySaving = false;

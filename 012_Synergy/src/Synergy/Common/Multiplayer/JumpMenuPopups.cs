@@ -25,7 +25,7 @@ namespace Synergy.Common.Multiplayer
             if (_jumpState == SynergyMultiplayerManager.JumpStateEnum.CountingDown)
             {
                 // The remaining countdown is truncated to whole seconds for display.
-                MonoSingleton<PopupManager>.Instance.CallCountdownPopup("Traveling to new room in ", PopupManager.MessageType.Default, (int)SynergyMultiplayerManager.RemainingJumpCountDown);
+                MonoSingleton<PopupManager>.Instance.CallCountdownPopup("Traveling to new room in ", PopupManager.MessageType.generic, (int)SynergyMultiplayerManager.RemainingJumpCountDown);
             }
         }
     }

@@ -158,7 +158,7 @@ namespace Synergy.Common.Multiplayer
             {
                 return;
             }
-            SendUpdateVideoViewerMessage(parent.gameObject.GetUniqueId(), videoViewerState);
+            SendUpdateVideoViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), videoViewerState);
         }
 
         public void UpdateAnimationState(MonoBehaviour parent, string animationUiState)
@@ -167,7 +167,7 @@ namespace Synergy.Common.Multiplayer
             {
                 return;
             }
-            SendUpdateAnimationControllerMessage(parent.gameObject.GetUniqueId(), animationUiState);
+            SendUpdateAnimationControllerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), animationUiState);
         }
 
         public void UpdateVisibilityEntryState(MonoBehaviour parent, string ID, bool state)
@@ -177,7 +177,7 @@ namespace Synergy.Common.Multiplayer
                 return;
             }
 
-            SendUpdateVisibilityEntryState(parent.gameObject.GetUniqueId(), ID, state);
+            SendUpdateVisibilityEntryState(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), ID, state);
         }
 
         public void ReturnRequestVisibilityModel(MonoBehaviour parent, byte[] visibilityModel, int actorNumber)
@@ -186,7 +186,7 @@ namespace Synergy.Common.Multiplayer
             {
                 return;
             }
-            SendRequestedVisibilityModel(parent.gameObject.GetUniqueId(), visibilityModel, actorNumber);
+            SendRequestedVisibilityModel(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), visibilityModel, actorNumber);
         }
 
         public void UpdateInfoPanelState(MonoBehaviour parent, bool state)
@@ -195,7 +195,7 @@ namespace Synergy.Common.Multiplayer
             {
                 return;
             }
-            SendUpdateInfoPanelState(parent.gameObject.GetUniqueId(), state);
+            SendUpdateInfoPanelState(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), state);
         }
 
         public void UpdateViewerState(MonoBehaviour parent, ViewerState viewerState)
@@ -205,7 +205,7 @@ namespace Synergy.Common.Multiplayer
                 return;
             }
 
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             SendUpdateViewerState(uniqueId, viewerState);
         }
 
@@ -222,7 +222,7 @@ namespace Synergy.Common.Multiplayer
                     return;
                 }
 
-                var uniqueId = parent.gameObject.GetUniqueId();
+                var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
                 SendRequestViewerState(uniqueId);
             }
 
@@ -257,13 +257,13 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdateVideoViewerMessage(parent.gameObject.GetUniqueId());
+                        RequestUpdateVideoViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject));
                     }
                 });
                 return;
             }
             // Reached only when synced. parent must not be null here.
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdateVideoViewerMessage(uniqueId);
         }
 
@@ -275,12 +275,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdateAnimationControllerMessage(parent.gameObject.GetUniqueId());
+                        RequestUpdateAnimationControllerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject));
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdateAnimationControllerMessage(uniqueId);
         }
 
@@ -292,12 +292,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdateVisibilityModel(parent.gameObject.GetUniqueId(), actorNumber);
+                        RequestUpdateVisibilityModel(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), actorNumber);
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdateVisibilityModel(uniqueId, actorNumber);
         }
 
@@ -309,12 +309,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdateInfoPanelState(parent.gameObject.GetUniqueId());
+                        RequestUpdateInfoPanelState(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject));
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdateInfoPanelState(uniqueId);
         }
 
@@ -427,12 +427,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        SendUpdateTextViewerMessage(parent.gameObject.GetUniqueId(), newValues);
+                        SendUpdateTextViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), newValues);
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             SendUpdateTextViewerMessage(uniqueId, newValues);
         }
 
@@ -444,12 +444,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdateTextViewerMessage(parent.gameObject.GetUniqueId());
+                        RequestUpdateTextViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject));
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdateTextViewerMessage(uniqueId);
         }
 
@@ -465,12 +465,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        SendUpdatePDFViewerMessage(parent.gameObject.GetUniqueId(), (int)action, newValues);
+                        SendUpdatePDFViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject), (int)action, newValues);
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             SendUpdatePDFViewerMessage(uniqueId, (int)action, newValues);
         }
 
@@ -482,12 +482,12 @@ namespace Synergy.Common.Multiplayer
                 {
                     if (parent != null)
                     {
-                        RequestUpdatePDFViewerMessage(parent.gameObject.GetUniqueId());
+                        RequestUpdatePDFViewerMessage(ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject));
                     }
                 });
                 return;
             }
-            var uniqueId = parent.gameObject.GetUniqueId();
+            var uniqueId = ContentViewerUniqueIdManager.GetUniqueId(parent.gameObject);
             RequestUpdatePDFViewerMessage(uniqueId);
         }
 
@@ -902,7 +902,7 @@ namespace Synergy.Common.Multiplayer
             {
                 Header = "User request to " + userRequest,
                 Message = popupDescription,
-                MessageType = PopupManager.MessageType.QAR_Popup,
+                MessageType = PopupManager.MessageType.request,
                 Buttons = new List<PopupButton> { new PopupButton("Understood", null, global::Common.CVI.StylableButton.ColorTheme.Accent) }
             };
             _alignmentPopup = MonoSingleton<Synergy.Modules.PopupSystem.PopupManager>.Instance.CallRequestPopup(requestPopupSettings);

@@ -11,7 +11,6 @@ using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using BelvoTo.ContentSystem.PermissionSystem;
-using BelvoTo.VRLegacy.UIKeyboard;
 using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;
 
@@ -479,7 +478,7 @@ namespace Synergy.Common.Multiplayer
             Hashtable newMetadata = new Hashtable
             {
                 {GetUserMetaDataKey(UserDataKey.UserType), _userType},
-                {GetUserMetaDataKey(UserDataKey.Platform), _platformState?.PlatformType?.Value ?? PlatformState.Type.None},
+                {GetUserMetaDataKey(UserDataKey.Platform), _platformState?.PlatformType?.Value ?? PlatformState.Type.Unknown},
                 {GetUserMetaDataKey(UserDataKey.PlatformMode), _platformState?.PlatformSubState?.Value ?? default},
                 {GetUserMetaDataKey(UserDataKey.AnchorAlignmentState), _anchorAlignmentState?.AlignmentState?.Value ?? default},
             };

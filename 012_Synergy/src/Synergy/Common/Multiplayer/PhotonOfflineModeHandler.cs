@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using UnityEngine;
 using BelvoTo.Multiplayer;
-using BelvoTo.Synergy.Services;
 
 namespace Synergy.Common.Multiplayer
 {

@@ -14,11 +14,8 @@ using UnityEngine;
 using BelvoTo;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.PermissionSystem;
-using BelvoTo.Collections;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
-using BelvoTo.InternalBackend.UGCNative;
-using BelvoTo.Log;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Utilities;
@@ -311,7 +308,7 @@ namespace Synergy.Common.Multiplayer
                         PopupManager.Instance.CallFadePopup(new PopupSettings()
                         {
                             Message = "Something went wrong. Please try again",
-                            MessageType = PopupManager.MessageType.Error 
+                            MessageType = PopupManager.MessageType.error 
                         });
                         Debug.LogError("Could not find space with id " + sessionLoadable + " jump aborted");
                         OnJumpFailed?.Invoke(JumpTargetFile);
@@ -463,12 +460,14 @@ namespace Synergy.Common.Multiplayer
         }
 
         /// <summary>
-        /// A failed join puts jumps into Illegal and disconnects; the jump only becomes legal again
-        /// on a later successful join.
+        /// A failed join puts jumps into Illegal, calls the launch-failed callback of a live session
+        /// join once, and disconnects; the jump only becomes legal again on a later successful join.
         /// </summary>
         void OnJoinRoomFailed(short arg1, string arg2)
         {
             JumpState = JumpStateEnum.Illegal;
+            _launchFailedCallback?.Invoke();
+            _launchFailedCallback = null;
 
             _matchMaker.Disconnect();
         }
@@ -608,6 +607,8 @@ namespace Synergy.Common.Multiplayer
             JumpState = JumpStateEnum.Illegal;
             _userState.PhotonState.Set(SynergyUserState.PhotonConnectionState.Failed);
         }
+
+        private Action _launchFailedCallback;
 
         internal void CreateRoomHandler(string roomName, string password, int maxUsers, Dictionary<string, string> props)
         {
@@ -806,8 +807,9 @@ namespace Synergy.Common.Multiplayer
         {
             return key.ToString("D");
         }
-        void SynergySessionState.ICallbackHandler.JoinLiveContentSpaceSession(string sessionName, int maxPlayers, int currentPlayers, bool refreshed, string password, Dictionary<string, string> lobbyProperties)
+        void SynergySessionState.ICallbackHandler.JoinLiveContentSpaceSession(string sessionName, int maxPlayers, int currentPlayers, bool refreshed, string password, Dictionary<string, string> lobbyProperties, Action launchFailedCallback)
         {
+            _launchFailedCallback = launchFailedCallback;
             RoomEntry entry = new RoomEntry(sessionName, maxPlayers, currentPlayers, refreshed, password, lobbyProperties);
             JoinRoomHandler(entry);
         }
@@ -827,21 +829,21 @@ namespace Synergy.Common.Multiplayer
             CreateRoomHandler(roomName, password, maxPlayers, synergyProps);
         }
 
-        void SynergySessionState.ICallbackHandler.StartExistingContentSpaceSession(BackendFileInfo _spaceFile,string sessionName, string password, int maxUsers, bool isProcedureBuilder)
+        void SynergySessionState.ICallbackHandler.StartExistingContentSpaceSession(BackendFileInfo _spaceFile,string sessionName, string password, int maxUsers, bool isProcedureBuilder, Dictionary<string, string> lobbyProperties)
         {            
             SetNextSessionSpaceId(ConstructSessionSpaceId(_spaceFile.id));
             SetSynergyCreateProperties(null, _spaceFile);
 
-            Dictionary<string, string> synergyProps = isProcedureBuilder ? new Dictionary<string, string>() { { "SynergyMeeting", "" } } : null;
+            Dictionary<string, string> synergyProps = isProcedureBuilder ? new Dictionary<string, string>() { { "SynergyMeeting", "" } } : lobbyProperties;
             CreateRoomHandler(sessionName, password, maxUsers, synergyProps);
         }
 
-        void SynergySessionState.ICallbackHandler.StartNewContentSpaceSession(BackendFileInfo _indexFile, string sessionName, string password, int maxUsers, bool isQuickAR, bool isProcedureBuilder)
+        void SynergySessionState.ICallbackHandler.StartNewContentSpaceSession(BackendFileInfo _indexFile, string sessionName, string password, int maxUsers, bool isQuickAR, bool isProcedureBuilder, Dictionary<string, string> lobbyProperties)
         {
             SetNextSessionSpaceId(ConstructSessionSpaceId(null, _indexFile.id));
             SetSynergyCreateProperties(_indexFile.id, null, false, isQuickAR);
 
-            Dictionary<string, string> synergyProps = isProcedureBuilder ? new Dictionary<string, string>() { { "SynergyMeeting", "" } } : null;
+            Dictionary<string, string> synergyProps = isProcedureBuilder ? new Dictionary<string, string>() { { "SynergyMeeting", "" } } : lobbyProperties;
             CreateRoomHandler(sessionName, password, maxUsers, synergyProps);
         }
         private void OnUserStateSingletonsReady()
@@ -859,17 +861,17 @@ namespace Synergy.Common.Multiplayer
             // flow states; the result is compared with the last applied value so that only changes
             // act.
             var loginActionReady =
-                _userState.UserLoginState.Value >= SynergyUserState.LoginState.Success &&
-                (_userState.UserFlowState.Value == SynergyUserState.FlowState.None ||
-                 _userState.UserFlowState.Value == SynergyUserState.FlowState.ChooseNickname ||
-                 _userState.UserFlowState.Value == SynergyUserState.FlowState.ChooseCharacter ||
-                 _userState.UserFlowState.Value == SynergyUserState.FlowState.CharacterCustomization ||
-                 _userState.UserFlowState.Value == SynergyUserState.FlowState.ChooseSpace);
+                _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedIn &&
+                (_userState.UserFlowState.Value == SynergyUserState.FlowState.Normal ||
+                 _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
+                 _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
+                 _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
+                 _userState.UserFlowState.Value == SynergyUserState.FlowState.Session);
 
             var showMultiplayer = loginActionReady;
 
             // Disconnect on errors, reconnect when it looks good again
-            _showMultiplayer = _userState.ConnectionState.Value != SynergyUserState.NetworkState.Failed;
+            _showMultiplayer = _userState.ConnectionState.Value != SynergyUserState.NetworkState.Disconnected;
 
             Debug.Log("_showMultiplayer " + _showMultiplayer + " showMultiplayer " + showMultiplayer +
                       " _showMutiplayerInitialized " + _showMultiplayerInitialized + "\n" +
@@ -885,7 +887,7 @@ namespace Synergy.Common.Multiplayer
 
             if (showMultiplayer)
             {
-                if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Failed)
+                if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Disconnected)
                 {
                     Debug.Log("Want to try to connect");
 
@@ -906,7 +908,7 @@ namespace Synergy.Common.Multiplayer
                     _connectingRoutine = null;
                 }
 
-                if (_userState.ConnectionState.Value != SynergyUserState.NetworkState.Failed)
+                if (_userState.ConnectionState.Value != SynergyUserState.NetworkState.Disconnected)
                 {
                     Debug.Log("Trying to disconnect");
                     MatchMakerReference.Implementation.Disconnect();
@@ -924,9 +926,9 @@ namespace Synergy.Common.Multiplayer
         {
             Debug.Log("Coroutine: Trying to connect");
 
-            while (_userState.ConnectionState.Value < SynergyUserState.NetworkState.ConnectedToMaster)
+            while (_userState.ConnectionState.Value < SynergyUserState.NetworkState.Connected)
             {
-                if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Failed)
+                if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Disconnected)
                 {
                     Debug.Log("Trying to connect");
                     MatchMakerReference.Implementation.Connect();

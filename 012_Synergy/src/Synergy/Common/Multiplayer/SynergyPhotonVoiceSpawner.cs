@@ -42,7 +42,7 @@ namespace Synergy.Common.Multiplayer
 
         private void OnApplicationPause(bool pauseStatus)
         {
-            if (!pauseStatus && _platformState != null && _platformState.PlatformType == PlatformState.Type.Mobile)
+            if (!pauseStatus && _platformState != null && _platformState.PlatformType == PlatformState.Type.iOS)
             {
                 Debug.Log("Restarting audio recorder when application resumed");
                 OnAudioConfigurationChanged(true);
@@ -51,7 +51,7 @@ namespace Synergy.Common.Multiplayer
 
         private void OnApplicationFocus(bool focus)
         {
-            if (focus && _platformState != null && _platformState.PlatformType == PlatformState.Type.Mobile)
+            if (focus && _platformState != null && _platformState.PlatformType == PlatformState.Type.iOS)
             {
                 Debug.Log("Restarting audio recorder when application focused");
                 OnAudioConfigurationChanged(true);
@@ -116,16 +116,16 @@ namespace Synergy.Common.Multiplayer
                     case PlatformState.Type.VR:
                         newVoiceChatSetup = factory.SpawnObject(viewIds[_viewIdIndex], _vrVoiceChatSetupPrefab);
                         break;
-                    case PlatformState.Type.Desktop:
+                    case PlatformState.Type.PC:
                         newVoiceChatSetup = factory.SpawnObject(viewIds[_viewIdIndex], _pcVoiceChatSetupPrefab);
                         break;
                     case PlatformState.Type.WebGL:
                         newVoiceChatSetup = factory.SpawnObject(viewIds[_viewIdIndex], _vrVoiceChatSetupPrefab);
                         break;
-                    case PlatformState.Type.Mobile:
+                    case PlatformState.Type.iOS:
                         newVoiceChatSetup = factory.SpawnObject(viewIds[_viewIdIndex], _iosVoiceChatSetupPrefab);
                         break;
-                    case PlatformState.Type.OSX:
+                    case PlatformState.Type.Mac:
                         newVoiceChatSetup = factory.SpawnObject(viewIds[_viewIdIndex], _macVoiceChatSetupPrefab);
                         break;
                     default:

@@ -6,9 +6,7 @@ using Photon.Realtime;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using BelvoTo.ContentSystem;
-using BelvoTo.ContentSystem.Info;
 using BelvoTo.ContentSystem.Viewers;
-using BelvoTo.Logging;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using BelvoTo.Utilities;
 
@@ -67,14 +65,14 @@ namespace Synergy.Common.Multiplayer
 
         public void SetUniqueID(string id)
         {
-            PhotonMessageManager.SendMessage(_photonView, RPCSetUniqueID, RpcTarget.AllBuffered, id);
+            PhotonMessageManager.SendMessage<string>(_photonView, RPCSetUniqueID, RpcTarget.AllBuffered, id);
         }
 
         private void OnTitleChanged(string newTitle, bool send = false)
         {
             if (send)
             {
-                PhotonMessageManager.SendMessage(_photonView, RPCSetViewerTitle, RpcTarget.Others, newTitle);
+                PhotonMessageManager.SendMessage<string>(_photonView, RPCSetViewerTitle, RpcTarget.Others, newTitle);
             }
         }
         [PunRPC]

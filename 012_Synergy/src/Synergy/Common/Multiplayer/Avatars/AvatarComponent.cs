@@ -3,7 +3,6 @@ using ExitGames.Client.Photon;
 using Newtonsoft.Json;
 using UnityEngine;
 using BelvoTo;
-using BelvoTo.Fundamentals;
 using BelvoTo.InternalBackend;
 using BelvoTo.ModelImportExport;
 using BelvoTo.Utilities;

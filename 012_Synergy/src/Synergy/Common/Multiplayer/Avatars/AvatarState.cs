@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Multiplayer.Core.Backend;
 using Synergy.SynergyAppState.Avatars;
 using Synergy.StateManager;
 

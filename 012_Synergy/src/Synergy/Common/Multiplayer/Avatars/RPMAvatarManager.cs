@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Multiplayer.Core.Backend;
 using Synergy.SynergyAppState.Avatars;
 using UnityEngine;
 using BelvoTo.InternalBackend;
@@ -52,7 +51,7 @@ namespace Synergy.Common.Multiplayer.Avatars
                 downloadURL,
                 path,
                 unpackPath,
-                OperationPriority.user,
+                OperationPriority.High,
                 new ProgressHolder("avatarProgress"),
                 UnpackModel,
                 token

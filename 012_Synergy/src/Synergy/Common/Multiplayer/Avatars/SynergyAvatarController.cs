@@ -87,7 +87,7 @@ namespace Synergy.Common.Multiplayer.Avatars
 				_leftWandPointer.State = LeftHandTrackerObject.gameObject.activeSelf;
 				
 				// Remote player using AR tablet - manage their hands from their AR state instead of sensor tracking, because their sensor are tracking is very unstable.
-				if(GetRemotePlayerPlatform() == PlatformState.Type.AR_TABLET) 
+				if(GetRemotePlayerPlatform() == PlatformState.Type.iOS) 
 				{
 					Avatar.SetLeftHandEnabled(IsRemotePlayerInArMode());
 				}
@@ -98,20 +98,20 @@ namespace Synergy.Common.Multiplayer.Avatars
 				_rightWandPointer.State = RightHandTrackerObject.gameObject.activeSelf;
 
 				// Remote player using AR tablet - manage their hands from their AR state instead of sensor tracking, because their sensor are tracking is very unstable.
-				if(GetRemotePlayerPlatform() == PlatformState.Type.AR_TABLET) 
+				if(GetRemotePlayerPlatform() == PlatformState.Type.iOS) 
 				{
 					Avatar.SetRightHandEnabled(IsRemotePlayerInArMode());
 				}
 			}
 
 			// Remote player on mobile or desktop - always disable hands, they don't have sensor
-			if (GetRemotePlayerPlatform() == PlatformState.Type.MOBILE || GetRemotePlayerPlatform() == PlatformState.Type.DESKTOP) 
+			if (GetRemotePlayerPlatform() == PlatformState.Type.Mac || GetRemotePlayerPlatform() == PlatformState.Type.PC) 
 			{
 				Avatar.EnableHands(false);
 			}
 
 			// Remote player on VR - always have hands
-			if (GetRemotePlayerPlatform() == PlatformState.Type.WEBXR) 
+			if (GetRemotePlayerPlatform() == PlatformState.Type.VR) 
 			{
 				Avatar.EnableHands(true);
 			}
@@ -218,7 +218,7 @@ namespace Synergy.Common.Multiplayer.Avatars
 			}
 
 			// Update latest transform values
-			SetHeadTransform(transform, newTransformValues.HeadPosition, newTransformValues.HeadRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.HEAD));
+			SetHeadTransform(transform, newTransformValues.HeadPosition, newTransformValues.HeadRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.Head));
 
 			if (LeftHandTrackerObject != null)
 			{
@@ -227,13 +227,13 @@ namespace Synergy.Common.Multiplayer.Avatars
 				// position also gives a NaN distance, which fails the comparison and leaves the
 				// hand shown.
 				bool leftHandDisabled = Vector3.Distance(newTransformValues.HeadPosition, newTransformValues.LeftHandPosition) > 1.5f;
-				SetTransform(LeftHandTrackerObject.transform, newTransformValues.LeftHandPosition, newTransformValues.LeftHandRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.LEFT_CONTROLLER) || leftHandDisabled);
+				SetTransform(LeftHandTrackerObject.transform, newTransformValues.LeftHandPosition, newTransformValues.LeftHandRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.LeftHand) || leftHandDisabled);
 			}
 
 			if (RightHandTrackerObject != null)
 			{
 				bool rightHandDisabled = Vector3.Distance(newTransformValues.HeadPosition, newTransformValues.RightHandPosition) > 1.5f;
-				SetTransform(RightHandTrackerObject.transform, newTransformValues.RightHandPosition, newTransformValues.RightHandRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.RIGHT_CONTROLLER) || rightHandDisabled);
+				SetTransform(RightHandTrackerObject.transform, newTransformValues.RightHandPosition, newTransformValues.RightHandRotation, newTransformValues.InvalidFlags.HasFlag(TransformPackage.InvalidFlagsEnum.RightHand) || rightHandDisabled);
 			}
 
 			if (LeftHandTrackerObject != null && RightHandTrackerObject != null)
@@ -360,14 +360,14 @@ namespace Synergy.Common.Multiplayer.Avatars
 
 		private bool IsLocalPlayerInArMode()
 		{
-			return _platformState != null && _platformState.PlatformSubState.Value == PlatformState.SubState.ARTABLET;
+			return _platformState != null && _platformState.PlatformSubState.Value == PlatformState.SubState.AR;
 		}
 		
 		private bool IsRemotePlayerInArMode()
 		{
 			if (PhotonPlayer == null) 
 				return false;
-			return GetRemotePlayerPlatformMode() == PlatformState.SubState.ARTABLET;
+			return GetRemotePlayerPlatformMode() == PlatformState.SubState.AR;
 		}
 		
 		private bool IsRemotePlayerTabletEnabled() 
@@ -376,17 +376,17 @@ namespace Synergy.Common.Multiplayer.Avatars
 				return false;
 			// The tablet shows only when the remote device is an AR tablet and it is currently in
 			// AR mode.
-			return GetRemotePlayerPlatform() == PlatformState.Type.AR_TABLET && IsRemotePlayerInArMode();
+			return GetRemotePlayerPlatform() == PlatformState.Type.iOS && IsRemotePlayerInArMode();
 		}
 
 		private bool IsLocalPlayerInAlignmentMode()
 		{
-			return _anchorAlignmentState != null && _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.ALIGN;
+			return _anchorAlignmentState != null && _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.Aligning;
 		}
 		
 		private bool IsRemotePlayerInAlignmentMode()
 		{
-			return GetRemotePlayerAnchorAlignmentState() == AnchorAlignmentState.EAlignmentState.ALIGN;
+			return GetRemotePlayerAnchorAlignmentState() == AnchorAlignmentState.EAlignmentState.Aligning;
 		}
 
 		private PlatformState.Type GetRemotePlayerPlatform()
@@ -399,7 +399,7 @@ namespace Synergy.Common.Multiplayer.Avatars
 				return (PlatformState.Type) platform;
 			}
 
-			return PlatformState.Type.NONE;
+			return PlatformState.Type.Unknown;
 		}
 		
 		private PlatformState.SubState GetRemotePlayerPlatformMode()
@@ -409,7 +409,7 @@ namespace Synergy.Common.Multiplayer.Avatars
 				return (PlatformState.SubState) platformMode;
 			}
 
-			return PlatformState.SubState.NONE;
+			return PlatformState.SubState.Virtual;
 		}
 
 		private AnchorAlignmentState.EAlignmentState GetRemotePlayerAnchorAlignmentState()
@@ -419,7 +419,7 @@ namespace Synergy.Common.Multiplayer.Avatars
 				return (AnchorAlignmentState.EAlignmentState) alignment;
 			}
 
-			return AnchorAlignmentState.EAlignmentState.NONE;
+			return AnchorAlignmentState.EAlignmentState.None;
 		}
 
 		private List<string> GetRemotePlayerEquipmentIds()

@@ -11,10 +11,9 @@ using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PlayerHandling;
-using BelvoTo.Multiplayer.VR_Audio;
 using BelvoTo.Utilities;
+using BelvoTo.utilities;
 using VRMeetingRoom.Avatar;
-using ContentSettings = BelvoTo.ContentSystem.ContentSettings;
 using BelvoTo.UnityUtil;
 using BelvoTo.InternalBackend;
 

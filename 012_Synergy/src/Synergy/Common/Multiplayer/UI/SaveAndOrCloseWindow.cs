@@ -8,6 +8,7 @@ using Synergy.Modules.PopupSystem;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.PermissionSystem;
 using BelvoTo.ContentSystem.Scenarios;
@@ -99,7 +100,7 @@ namespace Synergy.Common.Multiplayer.UI
                 new PopupButton("Cancel", null),
                 new PopupButton("Save", () => { SaveSpace(onDone, onCancel, travelling, _popupParent); })
             };
-            ShowRequestPopup("Save space", "Save space?", buttons, PopupManager.MessageType.Warning);
+            ShowRequestPopup("Save space", "Save space?", buttons, PopupManager.MessageType.warning);
         }
 
         public void SaveSpace(Action onDone, Action onCancel, bool travelling, Transform popupParent = null)
@@ -143,7 +144,7 @@ namespace Synergy.Common.Multiplayer.UI
                 new PopupButton("Save", () => { SaveScenario(onDone); })
             };
             ShowRequestPopup("Save scenario", "Save scenario changes before closing?", buttons,
-                PopupManager.MessageType.Warning);
+                PopupManager.MessageType.warning);
         }
 
         private void SaveScenario(Action<bool> onDone)
@@ -166,7 +167,7 @@ namespace Synergy.Common.Multiplayer.UI
         {
             _popupParent = popupParent;
             // Only authors in normal LMS mode get "Save and exit". LMS trainees can only leave.
-            bool editorUser = PermissionManager.AuthorOrHigher() && _lmsState.LmsMode.Value == LmsMode.normal;
+            bool editorUser = PermissionManager.AuthorOrHigher() && _lmsState.LmsMode.Value == LmsMode.Disabled;
 
             var header = GetExitHeader();
             var message = GetExitBody();
@@ -203,7 +204,7 @@ namespace Synergy.Common.Multiplayer.UI
             _saveAndOrClosePopup = MonoSingleton<PopupManager>.Instance.CallInputPopup(
                 "Give your space a name", "",
                 text => { userInput = text; },
-                PopupManager.MessageType.Info,
+                PopupManager.MessageType.message,
                 buttons);
             // Applied to the input popup after creation. The characters the popup accepts are
             // decided by SynergyPopup.
@@ -220,7 +221,7 @@ namespace Synergy.Common.Multiplayer.UI
                 {
                     Header = "Name required",
                     Message = "Spaces must be named",
-                    MessageType = PopupManager.MessageType.Ok,
+                    MessageType = PopupManager.MessageType.warning,
                     Buttons = new List<PopupButton>(1) { new PopupButton("Ok", () => { NameRequired(onNamedAction, onCancel); }) }
                 });
             }
@@ -280,7 +281,7 @@ namespace Synergy.Common.Multiplayer.UI
             var message = isFeatured
                 ? "This space is featured to everyone in the workspace. Are you sure you wish to overwrite it?"
                 : "Overwrite current space " + existingSave.GetDisplayTitle().StringWithMaxCharacters(30) + "?";
-            ShowRequestPopup(headline, message, buttons, PopupManager.MessageType.Warning);
+            ShowRequestPopup(headline, message, buttons, PopupManager.MessageType.warning);
         }
 
         private void ExitSpace(Action onExit)
@@ -338,7 +339,7 @@ namespace Synergy.Common.Multiplayer.UI
             {
                 Message = "Sufficient data to save",
                 ActiveTime = 4f,
-                MessageType = PopupManager.MessageType.Warning
+                MessageType = PopupManager.MessageType.warning
             };
 
             MonoSingleton<PopupManager>.Instance.CallFadePopup(myPopup);
@@ -410,13 +411,13 @@ namespace Synergy.Common.Multiplayer.UI
                     ResetPopup(_saveAndOrClosePopup);
                     onSaveFileFound.Invoke(existingSave);
                 },
-                nonAuthorListing: false
+                includeSharedWorkSpace: false
             );
         }
 
         private string GetExitHeader()
         {
-            if (_lmsState.LmsMode.Value == LmsMode.lmsTrainee && _lmsState.LmsTrainingStatus.Value != LmsTrainingStatus.scoPassed)
+            if (_lmsState.LmsMode.Value == LmsMode.Enabled && _lmsState.TrainingStatus.Value != LmsTrainingStatus.Completed)
             {
                 return "Confirm Training Exit";
             }
@@ -428,9 +429,9 @@ namespace Synergy.Common.Multiplayer.UI
 
         private string GetExitBody()
         {
-            if (_lmsState.LmsMode.Value == LmsMode.lmsTrainee)
+            if (_lmsState.LmsMode.Value == LmsMode.Enabled)
             {
-                if (_lmsState.LmsTrainingStatus.Value == LmsTrainingStatus.scoPassed)
+                if (_lmsState.TrainingStatus.Value == LmsTrainingStatus.Completed)
                 {
                     return "Exit space?";
                 }
@@ -538,7 +539,7 @@ namespace Synergy.Common.Multiplayer.UI
             {
                 Header = "Missing location data",
                 Message = message,
-                MessageType = PopupManager.MessageType.Warning,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton>() { new PopupButton("Understood", null) }
             };
             _saveAndOrClosePopup = MonoSingleton<PopupManager>.Instance.CallRequestPopup(warningPopupSettings);
@@ -553,7 +554,7 @@ namespace Synergy.Common.Multiplayer.UI
             {
                 Header = "Host left before AR session was finished",
                 Message = "The host left before they finished setting up this space",
-                MessageType = PopupManager.MessageType.Ok,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton>() { new PopupButton("Ok", CloseAndExitImmediately) }
             };
             MonoSingleton<PopupManager>.Instance.CallRequestPopup(warningPopupSettings);
@@ -564,7 +565,7 @@ namespace Synergy.Common.Multiplayer.UI
             MonoSingleton<PopupManager>.Instance.CallFadePopup(new PopupSettings
             {
                 Message = "Saved successfully",
-                MessageType = PopupManager.MessageType.Success
+                MessageType = PopupManager.MessageType.save
             });
         }
 
@@ -576,7 +577,7 @@ namespace Synergy.Common.Multiplayer.UI
             MonoSingleton<PopupManager>.Instance.CallFadePopup(new PopupSettings
             {
                 Message = "Something went wrong. Please try again.",
-                MessageType = PopupManager.MessageType.Error
+                MessageType = PopupManager.MessageType.error
             });
         }
 
@@ -587,7 +588,7 @@ namespace Synergy.Common.Multiplayer.UI
             {
                 Header = "Error",
                 Message = synergyHttpError.ErrorText,
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 Buttons = new List<PopupButton>() { new PopupButton("Ok", onOk) }
             });
         }
@@ -649,8 +650,8 @@ namespace Synergy.Common.Multiplayer.UI
                         GetPanoramaThumbnail(),
                         closeOnDone,
                         _ => done.Invoke(),
-                        tags: additionalTags,
-                        error: error);
+                        additionalTags: additionalTags,
+                        onError: error);
                 }
                 // creates new space
                 else
@@ -659,8 +660,8 @@ namespace Synergy.Common.Multiplayer.UI
                         GetPanoramaThumbnail(),
                         closeOnDone,
                         _ => done.Invoke(),
-                        tags: additionalTags,
-                        error: error);
+                        additionalTags: additionalTags,
+                        onError: error);
                 }
             });
         }
