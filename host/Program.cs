@@ -12,16 +12,22 @@ using UnityEngine.StandIn;
 
 namespace Host
 {
-    public static class Program
+    public static partial class Program
     {
         /// <summary>The backend's base URL (--backend), for the scene's settings.</summary>
         public static string BackendUrl;
+        /// <summary>The user the host types into the login panel (--user, --password, --workspace).</summary>
+        public static string User, Password, Workspace;
 
         static volatile bool _interrupted;
 
+        /// <summary>Builds the scene the start finds (Scene.cs, in the build once the start's classes are).</summary>
+        static partial void BuildScene();
+
         // Arguments: --frames N (default: until Application.Quit or Ctrl+C), --backend URL, --data DIR
-        // (default host/run), --hmac-key KEY (the request-signing secret the build would carry);
-        // the rest is the program's command line.
+        // (default host/run), --hmac-key KEY (the request-signing secret the build would carry),
+        // --user NAME --password PW [--workspace ID] (typed into the login panel); the rest is the
+        // program's command line.
         public static int Main(string[] args)
         {
             int frames = -1;
@@ -36,6 +42,9 @@ namespace Host
                     case "--backend": BackendUrl = args[++i]; break;
                     case "--data": data = args[++i]; break;
                     case "--hmac-key": hmacKey = args[++i]; break;
+                    case "--user": User = args[++i]; break;
+                    case "--password": Password = args[++i]; break;
+                    case "--workspace": Workspace = args[++i]; break;
                     default: rest.Add(args[i]); break;
                 }
             }
@@ -55,6 +64,7 @@ namespace Host
             Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
             // The scene's system object: the coroutine host and the message bus's dispatcher.
             new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
+            BuildScene();
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();

@@ -102,7 +102,7 @@ namespace BelvoTo.XRCore
 
         private void SetCameraSetupOnPlatformSubType()
         {
-            SetCameraSetupActive(_platformState.PlatformSubState.Value == PlatformState.SubState.VR
+            SetCameraSetupActive(_platformState.PlatformSubState.Value == PlatformState.SubState.Virtual
                 ? VrCameraSetup
                 : ArCameraSetup);
         }
@@ -477,7 +477,7 @@ namespace BelvoTo.XRCore
         /// </summary>
         private bool CheckLockedCoordinateSystem()
         {
-            if (_platformState != null && _platformState.IsVR && _userState.UserLoadingBoxState.Value != SynergyUserState.LoadingBoxState.IsTransitioning && _anchorAlignmentState != null && _anchorAlignmentState.LockCoordinateSystem.Value == true)
+            if (_platformState != null && _platformState.IsVR && _userState.UserLoadingBoxState.Value != SynergyUserState.LoadingBoxState.InsideLoadingBox && _anchorAlignmentState != null && _anchorAlignmentState.LockCoordinateSystem.Value == true)
             {
                 _cameraRigBase.transform.position = Vector3.zero;
                 _cameraRigBase.transform.rotation = Quaternion.identity;

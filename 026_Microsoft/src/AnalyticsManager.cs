@@ -76,7 +76,7 @@ public class AnalyticsManager: MonoBehaviour
     {
         // State manager will be destroyed and all state changes will be fired. As user is logged it does not makes sense to
         // analyze state manager shutting down.
-        if (_userState.UserLoginState.Value == SynergyUserState.LoginState.StateManagerDestroyed)
+        if (_userState.UserLoginState.Value == SynergyUserState.LoginState.None)
         {
             return;
         }

@@ -1,8 +1,6 @@
 using TMPro;
-using Unity.Collections.LowLevel.Unsafe;
 using Unity.XR.PXR;
 using UnityEngine;
-using UnityEngine.Profiling;
 using UnityEngine.Rendering;
 
 /// <summary>

@@ -36,7 +36,7 @@ public class VelbebexMeshColliderSwitch : MonoBehaviour
         switch (anchorGuidance)
         {
             case AnchorAlignmentState.EAnchorGuidance.LookingForQr:
-            case AnchorAlignmentState.EAnchorGuidance.Aligning:
+            case AnchorAlignmentState.EAnchorGuidance.HoldStill:
                 _meshCollider.enabled = true;
                 break;
             // Every other guidance state, including any added later, disables the collider.

@@ -37,7 +37,7 @@ public class QRReadyTest : MonoBehaviour
     
     private void SetTestResult(bool camAccessAllowed)
     {
-        _anchorAlignmentState.QrCamAccess.Set(camAccessAllowed, loggedIn :false);
+        _anchorAlignmentState.QrCamAccess.Set(camAccessAllowed, forceTrigger: false);
     }
     
     private async Task RunTest()

@@ -6,21 +6,15 @@ using DG.Tweening;
 using Meta.XR;
 using Synergy;
 using Synergy.Common;
+using Synergy.Common.Multiplayer;
 using Synergy.Modules.PopupSystem;
-using Synergy.Shared.PopupSystem;
 using Synergy.SynergyAppState;
-using Synergy.Utilities;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using BelvoTo.ConfigurationManagement;
-using BelvoTo.CVICore.Messaging;
-using BelvoTo.Identity;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
-using BelvoTo.Synergy.Backend;
 using BelvoTo.Synergy.Shared.DeepLink;
-using BelvoTo.SynergyCore.Core.Networking.Util;
 using BelvoTo.Utilities;
 
 /// <summary>
@@ -173,8 +167,8 @@ public class QrCodePreview : SpacePreview
         
         // Autolaunch is switched off during the login so it cannot act on the new user, then the
         // earlier value is put back.
-        _userState.AutolaunchState.Set(SynergyUserState.EAutolaunchState.Disabled, loggedIn: false);
-        _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggingIn_WaitingForUsernameAccessToken, loggedIn: false);
+        _userState.AutolaunchState.Set(SynergyUserState.EAutolaunchState.Disabled, forceTrigger: false);
+        _userState.UserLoginState.Set(SynergyUserState.LoginState.ManualLoginUserInProgress, forceTrigger: false);
 
         Debug.Log("[QrCode] Logging In");
         _userState.CallbackHandler.IdentityServerLogin(new SynergyUserState.UsernamePasswordLoginInfo()
@@ -186,9 +180,9 @@ public class QrCodePreview : SpacePreview
         });
 
         // Waits until login reaches success or a later state; there is no timeout here.
-        await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoginSuccess);
+        await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedIn);
         
-        _userState.AutolaunchState.Set(oldAutolaunchState, loggedIn: false);
+        _userState.AutolaunchState.Set(oldAutolaunchState, forceTrigger: false);
             
         Debug.Log("[QrCode] Logged in");
         return true;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using VRMeetingRoom.UI.Cvi;
 
 public class QuickARProgressBar : MonoBehaviour
 {

@@ -125,6 +125,12 @@ namespace UnityEngine
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); _subMeshes[submesh] = (int[])t.Clone(); }
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
         public int[] GetIndices(int submesh) => (int[])_subMeshes[submesh].Clone();
+        public void GetIndices(List<int> indices, int submesh) { indices.Clear(); indices.AddRange(_subMeshes[submesh]); }
+        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
+        {
+            SetTriangles(indices.Select(i => i + baseVertex).ToArray(), submesh);
+            if (calculateBounds) RecalculateBounds();
+        }
         public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
 
         public void RecalculateBounds()

@@ -14,6 +14,7 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         SceneManager.Data Info { get { int h = handle; return SceneManager.Find(d => d.Handle == h); } }
         public int buildIndex => Info?.BuildIndex ?? -1;
+        public bool IsValid() => Info != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -86,6 +87,26 @@ namespace UnityEngine.SceneManagement
         {
             var op = new AsyncOperation();
             Engine.Post(() => { Load(sceneName, -1, mode); op.Complete(); });
+            return op;
+        }
+
+        public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode)
+        {
+            var op = new AsyncOperation();
+            Engine.Post(() => { Load("Scene" + buildIndex, buildIndex, mode); op.Complete(); });
+            return op;
+        }
+
+        // Destroys the scene's root objects and drops the scene on the next frame.
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
+        {
+            var op = new AsyncOperation();
+            Engine.Post(() =>
+            {
+                foreach (var g in Engine.Objects.Where(g => g.transform._parent is null && g.scene == scene).ToList()) Engine.DestroyNow(g);
+                _scenes.RemoveAll(x => x.Handle == scene.handle);
+                op.Complete();
+            });
             return op;
         }
 

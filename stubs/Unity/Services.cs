@@ -129,6 +129,9 @@ namespace UnityEngine
     {
         static string Read(string path) { try { return File.ReadAllText(path).Trim(); } catch { return ""; } }
 
+        /// <summary>The machine's memory in MB.</summary>
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+
         public static string deviceModel { get; } = Read("/sys/devices/virtual/dmi/id/product_name") is var m && m != "" ? m : Environment.MachineName;
 
         public static string deviceUniqueIdentifier { get; } = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(

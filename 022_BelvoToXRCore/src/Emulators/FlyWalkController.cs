@@ -72,10 +72,10 @@ namespace BelvoTo.XRCore.Emulators
             UpdateHeadHeight();
             // The session state may not exist yet; until it arrives, world-locked mode counts as
             // off.
-            Synergy.StateManager.SynergyStateManager.WaitForSingleton<Synergy.SynergyAppState.SynergySessionState>(this, () =>
+            global::Synergy.StateManager.SynergyStateManager.WaitForSingleton<global::Synergy.SynergyAppState.SynergySessionState>(this, () =>
             {
 
-                _synergySessionState = Synergy.StateManager.SynergyStateManager.GetSingleton<Synergy.SynergyAppState.SynergySessionState>(false);
+                _synergySessionState = global::Synergy.StateManager.SynergyStateManager.GetSingleton<global::Synergy.SynergyAppState.SynergySessionState>(false);
             });
         }
 
@@ -276,7 +276,7 @@ namespace BelvoTo.XRCore.Emulators
         private void SingleRaycastCheck()
         {
             // If we are in worldlocking mode, we don't want to snap to furniture, etc
-            bool isWorldlocked = _synergySessionState != null && _synergySessionState.CurrentSpaceType.Value == SynergySessionState.SpaceType.World;
+            bool isWorldlocked = _synergySessionState != null && _synergySessionState.CurrentSpaceType.Value == SynergySessionState.SpaceType.PhysicalSpace;
 
             RaycastHit hit;
             Vector3 raycastStart = _targetFloorRaycastPosition;

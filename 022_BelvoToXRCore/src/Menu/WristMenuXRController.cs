@@ -223,9 +223,8 @@ namespace BelvoTo.XRCore.Menu
         {
             var md = _alignmentState.AlignmentState.Value;
             var userState = _synergyUserState.ConnectionState.Value;
-            var scenarioReady = userState == SynergyUserState.NetworkState.LoadedIntoScenario ||
-                                userState == SynergyUserState.NetworkState.LoadedIntoTrainingPractice;
-            if (md == AnchorAlignmentState.EAlignmentState.Manual)
+            var scenarioReady = userState == SynergyUserState.NetworkState.Joined;
+            if (md == AnchorAlignmentState.EAlignmentState.RequestingManual)
             {
                 LockHidden();
                 return;
@@ -255,7 +254,7 @@ namespace BelvoTo.XRCore.Menu
             // Generic devices are skipped; only left and right controllers can carry a menu.
             foreach (var device in MonoSingleton<BaseXRDeviceManager>.Instance.ActiveDevices)
             {
-                if (device.Key == BaseXRDeviceManager.XRDeviceType.Generic)
+                if (device.Key == BaseXRDeviceManager.XRDeviceType.HMD)
                     continue;
 
                 SetController(device.Value, device.Key);

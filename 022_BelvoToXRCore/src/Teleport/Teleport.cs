@@ -109,7 +109,7 @@ namespace BelvoTo.XRCore.Teleport
                     TeleportRaycast(float.PositiveInfinity, TeleportManager.Instance.GetTeleportLayers(), TeleportManager.Instance.GetBlockingLayers(), false);
                     // On a miss, the stored position and normal keep their last hit values, but
                     // the reticle is switched off.
-                    UpdatePointerGraphics(LastRaycastIsValid ? PointerGraphic.Mode.On : PointerGraphic.Mode.Off, _lastRaycastPosition, _lastRayNormal);
+                    UpdatePointerGraphics(LastRaycastIsValid ? PointerGraphic.Mode.Normal : PointerGraphic.Mode.Off, _lastRaycastPosition, _lastRayNormal);
                 }
             }
             else

@@ -1,7 +1,7 @@
-using Common.InputUtils;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
+using BelvoTo.Utilities;
 using BelvoTo.XRCore;
 using Microsoft.MixedReality.Toolkit;
 using Microsoft.MixedReality.Toolkit.Input;
@@ -39,7 +39,7 @@ namespace VRMeetingRoom
         private int _leftNudgeDirection;
 
         [Header("Thumbstick Backwards Teleport Configuration")]
-        [SerializeField] private TeleportManager.TeleportDirection _thumbstickBackwardTeleportDirection = TeleportManager.TeleportDirection.Backwards;
+        [SerializeField] private TeleportManager.TeleportDirection _thumbstickBackwardTeleportDirection = TeleportManager.TeleportDirection.Backward;
         [SerializeField] private float _thumbstickBackwardTeleportDistance = 1.5f;
         private bool _teleportSidewaysRightController;
         private bool _teleportSidewaysLeftController;

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Common.Setup;
 using Modules.RemoteVideoSystem;
 using Modules.StreamingConnectionManager;
 using Synergy.Common.Multiplayer;
@@ -10,7 +9,6 @@ using Synergy.Common.VideoChat;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
 using UnityEngine;
-using BelvoTo.ContentSystem.DataManagement.Permissions;
 using BelvoTo.ContentSystem.ErrorHandling;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
@@ -128,7 +126,7 @@ namespace VRMeetingRoom
                 bool autoLaunchCommandLineFlagPresent = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForCommandLineParams();
                 bool wantsAutoTest = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForAutoTestParams();
                 // Offline mode wins over auto-launch: the flag is cleared and a popup tells the
-                // user, so AutolaunchState becomes None.
+                // user, so AutolaunchState becomes Disabled.
                 if (autoLaunchCommandLineFlagPresent && wantsOfflineMode)
                 {
                     Debug.LogError("[Training Launcher] Cannot perform auto launch while in offline mode! Skipping auto launch...");
@@ -144,7 +142,7 @@ namespace VRMeetingRoom
                 }
                 // State is written before the subscriptions below, so their first callbacks see
                 // the final autolaunch, test and offline values.
-                _userState.AutolaunchState.Set(autoLaunchCommandLineFlagPresent ? SynergyUserState.EAutolaunchState.Ready : SynergyUserState.EAutolaunchState.None);
+                _userState.AutolaunchState.Set(autoLaunchCommandLineFlagPresent ? SynergyUserState.EAutolaunchState.DeterminingLoginFlowType : SynergyUserState.EAutolaunchState.Disabled);
                 _userState.AutoTestMode.Set(wantsAutoTest);
                 _userState.OfflineMode.Set(wantsOfflineMode);
                 // When offline mode is requested this switches at once, without waiting for the
@@ -291,14 +289,14 @@ namespace VRMeetingRoom
             {
                 return;
             }
-            // Any state at or below ConnectingToConnectionAdvisor counts as disconnected; states
-            // between that and Ready change nothing.
-            if (_handsSpawned && _userState.ConnectionState.Value <= SynergyUserState.EConnectionState.ConnectingToConnectionAdvisor)
+            // Any state at or below TryingToConnect counts as disconnected; states between that and
+            // Connected change nothing.
+            if (_handsSpawned && _userState.ConnectionState.Value <= SynergyUserState.NetworkState.TryingToConnect)
             {
                 _handsSpawned = false;
                 HandSpawn.RemoveHands();
             }
-            else if (!_handsSpawned && _userState.ConnectionState.Value >= SynergyUserState.EConnectionState.Ready)
+            else if (!_handsSpawned && _userState.ConnectionState.Value >= SynergyUserState.NetworkState.Connected)
             {
                 _handsSpawned = true;
                 // The first time, the spawner is initialized; after that only the hands for
@@ -321,7 +319,7 @@ namespace VRMeetingRoom
                 return;
             }
 
-            bool isLoading = _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.Visible;
+            bool isLoading = _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.InsideLoadingBox;
             bool hasBasicLights = _userState.BasicLightsActive.Value;
 
             // Light probes stay off only while the loading box is visible and basic lights are
@@ -333,7 +331,7 @@ namespace VRMeetingRoom
         private void ChangeOfflineMode()
         {
             // Flow changes are ignored until login is complete.
-            if (_userState.UserLoginState.Value != SynergyUserState.LoginState.Complete)
+            if (_userState.UserLoginState.Value != SynergyUserState.LoginState.HasAppSettings)
             {
                 return;
             }
@@ -341,10 +339,10 @@ namespace VRMeetingRoom
             // Flow states other than the two below leave the mode unchanged.
             switch (_userState.UserFlowState.Value)
             {
-                case SynergyUserState.FlowState.AutominatorOffline:
+                case SynergyUserState.FlowState.ChangeToOfflineMode:
                     ChangeToOfflineMode();
                     break;
-                case SynergyUserState.FlowState.AutominatorOnline:
+                case SynergyUserState.FlowState.ChangeToOnlineMode:
                     ChangeToOnlineMode();
                     break;
             }

@@ -65,6 +65,9 @@ namespace Synergy.SynergyAppState
             /// </summary>
             Manual = 0,
             QrAlignment = 1,
+            None = 2,
+            Anchors = 3,
+            Remote = 4,
         }
 
         // What is the current state of the coordiante system
@@ -111,6 +114,7 @@ namespace Synergy.SynergyAppState
             CreateSpace,
             InitialAlignment,
             Realignment,
+            ScanAndDeleteOnly,
         }
 
     }

@@ -119,7 +119,13 @@ namespace Synergy.SynergyAppState
         {
             None,
             RunningARSetup,
-            FinishedARSetup
+            FinishedARSetup,
+            Scan,
+            Save,
+            AnchorsOnly,
+            ReviewAnchors,
+            Failure,
+            Done
         }
 
         /// <summary>

@@ -132,16 +132,15 @@ namespace XR.Passthrough
             }
 
 
-            if (userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.Passthrough)
+            if (userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.InsideLoadingBox)
             {
                 return true;
             }
-            if (userState.UserFlowState.Value == SynergyUserState.FlowState.Passthrough)
+            if (userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
             {
                 return true;
             }
-            if (userState.ConnectionState.Value == SynergyUserState.NetworkState.Disconnected ||
-                userState.ConnectionState.Value == SynergyUserState.NetworkState.LostConnection)
+            if (userState.ConnectionState.Value == SynergyUserState.NetworkState.Disconnected)
             {
                 // While disconnected, see-through is kept when no content space is loaded or the
                 // current space is an AR space; only a loaded non-AR space stays immersive.

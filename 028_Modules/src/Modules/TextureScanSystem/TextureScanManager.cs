@@ -141,7 +141,7 @@ namespace Modules.TextureScanSystem
         private void UpdateImageVisibilityAgainstMeshes(ScanInformationContainer scanInformationContainer)
         {
             float maxCameraDistance = _scanProcessor.MaxCameraDistance;
-            List<MeshFilter> meshes = _meshManager.GetGeneratedMeshes();
+            IEnumerable<MeshFilter> meshes = _meshManager.GetGeneratedMeshes();
             foreach (MeshFilter meshFilter in meshes)
             {
                 Bounds meshBounds = GetWorldMeshBounds(meshFilter);
@@ -298,10 +298,10 @@ namespace Modules.TextureScanSystem
         private System.Collections.IEnumerator TakePhoto()
         {
             yield return StartCoroutine(_imageManager.PrepareToTakePhotos());
-            // PrepareToTakePhotos can leave the state in transition. Idle means preparation
+            // PrepareToTakePhotos can leave the state in transition. None means preparation
             // failed, and then no photo is taken and the scan stops.
             while (_imageManager.State != BaseImageManager.PhotoTakerState.ReadyToTakePhoto &&
-                   _imageManager.State != BaseImageManager.PhotoTakerState.Idle)
+                   _imageManager.State != BaseImageManager.PhotoTakerState.None)
             {
                 yield return null;
             }

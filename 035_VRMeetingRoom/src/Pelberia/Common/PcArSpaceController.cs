@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Common.Procedures;
 using DG.Tweening;
-using Pelberia.Modules.PopupSystem;
-using Pelberia.StateManager;
-using Pelberia.PelberiaAppState;
+using Synergy.Modules.PopupSystem;
+using Synergy.StateManager;
+using Synergy.SynergyAppState;
 using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
@@ -22,19 +21,19 @@ namespace Pelberia.Common
 
         private PhysicalSpaceHolder _physicalSpaceHolder;
         
-        private PelberiaUserState _userState;
+        private SynergyUserState _userState;
         private PlatformState _platformState;
-        private PelberiaSessionState _sessionState;
-        private PelberiaBackendUserSettings _pelberiaBackendUserSettings;
+        private SynergySessionState _sessionState;
+        private SynergyBackendUserSettings _pelberiaBackendUserSettings;
 
         private async void Start()
         {
-            _userState = await PelberiaStateManager.GetSingletonAsync<PelberiaUserState>(this);
-            _sessionState = await PelberiaStateManager.GetSingletonAsync<PelberiaSessionState>(this);
-            _platformState = await PelberiaStateManager.GetSingletonAsync<PlatformState>(this);
-            _pelberiaBackendUserSettings = await PelberiaStateManager.GetSingletonAsync<PelberiaBackendUserSettings>(this);
-            PelberiaStateManager.Subscribe(this, OnUserStateChanged, _userState.UserFlowState, _userState.UserCreateArSpaceSubState);
-            PelberiaStateManager.Subscribe(this, OnSessionStateChanged, _sessionState.UserInSessionState);
+            _userState = await SynergyStateManager.GetSingletonAsync<SynergyUserState>(this);
+            _sessionState = await SynergyStateManager.GetSingletonAsync<SynergySessionState>(this);
+            _platformState = await SynergyStateManager.GetSingletonAsync<PlatformState>(this);
+            _pelberiaBackendUserSettings = await SynergyStateManager.GetSingletonAsync<SynergyBackendUserSettings>(this);
+            SynergyStateManager.Subscribe(this, OnUserStateChanged, _userState.UserFlowState, _userState.UserCreateArSpaceSubState);
+            SynergyStateManager.Subscribe(this, OnSessionStateChanged, _sessionState.UserInSessionState);
 
             MonoSingleton<ContentSpaceManager>.Instance.OnContentSpaceActivatedEvent += SetupPhysicalSpaceHolder;
             MonoSingleton<ContentSpaceManager>.Instance.OnContentSpaceDeactivatedEvent += DestroyPhysicalSpaceHolder;
@@ -51,11 +50,11 @@ namespace Pelberia.Common
 
         private async void OnUserStateChanged()
         {
-            if (_userState.UserFlowState.Value != PelberiaUserState.FlowState.ArSpace)
+            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.CreateARSpace)
                 return;
             // A new space is created only while the sub-state is Default. ReturnToLobby resets it
             // to Default, so the next entry into ArSpace can create a space again.
-            if (_userState.UserCreateArSpaceSubState.Value == PelberiaUserState.CreateArSpaceSubState.Default)
+            if (_userState.UserCreateArSpaceSubState.Value == SynergyUserState.CreateArSpaceSubState.None)
                 await CreateARSpace();
         }
 
@@ -63,7 +62,7 @@ namespace Pelberia.Common
         {
             // Losing the session only sends the user back while in the AR space flow, so leaving a
             // session from other flows does not trigger a lobby return.
-            if (!_sessionState.UserInSessionState.Value && _userState.UserFlowState.Value == PelberiaUserState.FlowState.ArSpace)
+            if (!_sessionState.UserInSessionState.Value && _userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
             {
                 ReturnToLobby();
             }
@@ -71,7 +70,7 @@ namespace Pelberia.Common
 
         private void OnDisable()
         {
-            PelberiaStateManager.ClearAllSubscriptions(this);
+            SynergyStateManager.ClearAllSubscriptions(this);
         }
         
         private void DestroyPhysicalSpaceHolder()
@@ -106,17 +105,17 @@ namespace Pelberia.Common
                 MonoSingleton<ContentSpaceManager>.Instance.EndSession();
 
             BackendFileInfo arReplacementEnv = await MonoSingleton<ContentSpaceManager>.Instance.GetARReplacementEnvironment();
-            _sessionState.CallbackHandler.StartNewContentSpaceSession(arReplacementEnv, $"{_pelberiaBackendUserSettings.UserDisplayName}'s session");
+            _sessionState.CallbackHandler.StartNewContentSpaceSession(arReplacementEnv, $"{_pelberiaBackendUserSettings.UserDisplayName}'s session", "");
 
             // The three waits run in order: master connection, then an active content space, then
             // the loading box closing. They have no timeout, so this task keeps waiting if a
             // condition never becomes true.
             await TaskUtil.WaitForCondition(
-                    () => _userState?.ConnectionState.Value == PelberiaUserState.ConnectionState.ConnectedToMaster);
+                    () => _userState?.ConnectionState.Value == SynergyUserState.NetworkState.Connected);
             await TaskUtil.WaitForCondition(
                     () => MonoSingleton<ContentSpaceManager>.SafeInstance?.ActiveContentSpace != null);
             await TaskUtil.WaitForCondition(
-                    () => _userState.UserLoadingBoxState.Value != PelberiaUserState.LoadingBoxState.Active);
+                    () => _userState.UserLoadingBoxState.Value != SynergyUserState.LoadingBoxState.InsideLoadingBox);
 
             // The waits above only end once the loading box is no longer active, so the space can
             // still be missing here if loading finished without a session; this check catches that
@@ -124,7 +123,7 @@ namespace Pelberia.Common
             if (MonoSingleton<ContentSpaceManager>.SafeInstance?.ActiveContentSpace == null)
             {
                 Debug.LogWarning("Error creating AR space");
-                if (_userState.UserFlowState.Value != PelberiaUserState.FlowState.Lobby)
+                if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Normal)
                     ReturnToLobby();
                 return;
             }
@@ -194,10 +193,10 @@ namespace Pelberia.Common
         {
             // All three state changes are applied as one batch, so subscribers see a single
             // combined change instead of partial states.
-            PelberiaStateManager.CallbackAsOne(() =>
+            SynergyStateManager.CallbackAsOne(() =>
             {
-                _userState.UserFlowState.Set(PelberiaUserState.FlowState.Lobby);
-                _userState.UserCreateArSpaceSubState.Set(PelberiaUserState.CreateArSpaceSubState.Default);
+                _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
+                _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.None);
                 _platformState.IsARQuickARCreationFlow.Set(false);
             });
             MatchMakerReference.Implementation.LeaveRoom();

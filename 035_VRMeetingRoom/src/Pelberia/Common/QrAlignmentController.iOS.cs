@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Pelberia.Platforms.AugmentedReality;
-using Pelberia.PelberiaAppState;
+using Synergy.Common;
+using Synergy.Platforms.AugmentedReality;
+using Synergy.SynergyAppState;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.XR.ARFoundation;
@@ -30,32 +31,32 @@ namespace Pelberia.Common
             // during a wait, the chain stops and null is returned.
             if (Application.isEditor)
             {
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.Scanning);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.LookingForQr);
                 await Task.Delay(2000);
 
-                if (AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.Scanning)
+                if (AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.LookingForQr)
                 {
-                    AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.QrCode);
+                    AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.HoldStill);
                     await Task.Delay(2000);
                 }
 
-                if (AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.QrCode)
+                if (AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.HoldStill)
                 {
-                    AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.Confirm);
+                    AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.Aligned);
                 }
 
 
-                return AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.Confirm
-                    ? new QrCodeInfo(new Vector3(0, 1.5f, 7), Quaternion.identity, 1.5f, null, true, QrConfidence.Medium)
+                return AnchorAlignmentState.AnchorGuidance.Value == AnchorAlignmentState.EAnchorGuidance.Aligned
+                    ? new QrCodeInfo(new Vector3(0, 1.5f, 7), Quaternion.identity, 1.5f, null, true, (int)QrConfidence.Medium)
                     : null;
             }
 
             _isFirstFrame = true;
 
             var arFoundationObjects = ArManager.Instance.GetArFoundationObjects();
-            _cameraManager = arFoundationObjects.arCameraManager;
-            _raycastManager = arFoundationObjects.arRaycastManager;
-            _pointCloudManager = arFoundationObjects.arSessionOrigin.GetComponent<ARPointCloudManager>();
+            _cameraManager = arFoundationObjects.ARCameraManager;
+            _raycastManager = arFoundationObjects.ARRaycastManager;
+            _pointCloudManager = arFoundationObjects.ARSessionOrigin.GetComponent<ARPointCloudManager>();
 
             // The point cloud manager is not checked here; it is only needed when the raycast
             // gives no plane hit and the normal must be estimated from feature points.
@@ -209,7 +210,7 @@ namespace Pelberia.Common
                     return;
                 }
 
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.QrCode);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.HoldStill);
 
                 // Valid only because the decoded image is the screen-aspect crop; the crop offset
                 // is dropped and the normalised centre maps straight to screen pixels.
@@ -343,7 +344,7 @@ namespace Pelberia.Common
                 // Position, rotation and height come from the consensus, while the QR result and
                 // wall flag come from the most recent sample. TrySetResult makes later frames that
                 // reach here after completion have no effect.
-                QrCodePoseTaskCompletionSource.TrySetResult(new QrCodeInfo(finalPos, finalRot, finalHeight, SampleBuffer.Last().QrCodeResult, SampleBuffer.Last().WallCode, QrConfidence.Medium));
+                QrCodePoseTaskCompletionSource.TrySetResult(new QrCodeInfo(finalPos, finalRot, finalHeight, SampleBuffer.Last().QrCodeResult, SampleBuffer.Last().WallCode, (int)QrConfidence.Medium));
             }
             catch (Exception ex)
             {

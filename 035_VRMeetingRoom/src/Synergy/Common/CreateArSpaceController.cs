@@ -62,7 +62,7 @@ namespace Synergy.Common
         
         private async void OnUserStateChanged()
         {
-            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.CreateArSpace)
+            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.CreateARSpace)
             {
                 return;
             }
@@ -81,7 +81,7 @@ namespace Synergy.Common
             // Leaving a session only resets things while the user is still in the CreateArSpace
             // flow. Leaving from any other flow is ignored here.
             if (!_sessionState.UserInSessionState.Value 
-                && _userState.UserFlowState.Value == SynergyUserState.FlowState.CreateArSpace)
+                && _userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
             {
                 // reset session
                 StopAnchorSystem();
@@ -107,13 +107,13 @@ namespace Synergy.Common
             
             // The placeholder title is compared against in ARCreatedReadyToPlace to detect when
             // the real metadata has arrived.
-            MonoSingleton<ContentSpaceManager>.Instance.CreateContentSpace(tempSpace);
+            MonoSingleton<ContentSpaceManager>.Instance.CreateContentSpace(tempSpace, null);
             
             // start AR in AR mode
             if (_arManager != null)
             {
                 var result = await _arManager.ChangeToArMode(false);
-                if (result != ArManager.ChangeToArModeResult.Success)
+                if (result != ArManager.ARChangeResult.Success)
                 {
                     // The user is sent back to the lobby first, then the error popup is awaited.
                     ReturnToLobby();
@@ -126,10 +126,10 @@ namespace Synergy.Common
             bool qrChoice = await AskIfQrSpace();
             // The substate moves past None only after the QR question is answered. Notifications
             // that arrive while the prompt is open still see None.
-            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.Creating);
+            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.RunningARSetup);
 
             // check if user is still in CreateArSpace flow state
-            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.CreateArSpace)
+            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
             {
                 _platformState.IsARQuickARCreationFlow.Set(true);
 
@@ -143,14 +143,14 @@ namespace Synergy.Common
                 if (qrChoice)
                 {
                     // start QR anchoring flow
-                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.QrGuidance);
-                    _anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.CreateQrSpace);
+                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.RequestingQr);
+                    _anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.CreateSpace);
 
                     //wait for QR code to be scanned
                     await TaskUtil.WaitForCondition(() =>
                     {
                         var alignmentState = _anchorAlignmentState.AlignmentState.Value;
-                        return alignmentState == AnchorAlignmentState.EAlignmentState.Adjusting ||
+                        return alignmentState == AnchorAlignmentState.EAlignmentState.Aligned ||
                                alignmentState == AnchorAlignmentState.EAlignmentState.None;
                     });
                     
@@ -186,7 +186,7 @@ namespace Synergy.Common
 
         private async Task ARCreatedReadyToPlace()
         {
-            _userState?.UserCreateArSpaceSubState?.Set(SynergyUserState.CreateArSpaceSubState.CreatedAndReadyToPlace);
+            _userState?.UserCreateArSpaceSubState?.Set(SynergyUserState.CreateArSpaceSubState.FinishedARSetup);
 
             SubscribeToSessionEvents(true);
 
@@ -208,7 +208,7 @@ namespace Synergy.Common
                  s, "", 10, true);
 
             //wait for backend to post metadata and start joining a room
-            await TaskUtil.WaitForCondition(() => _userState?.ConnectionState.Value == SynergyUserState.ConnectionStates.JoiningRoom);
+            await TaskUtil.WaitForCondition(() => _userState?.ConnectionState.Value == SynergyUserState.NetworkState.TryingToCreate);
 
             //and waiting for it to finish, joining the room and loading metadata
             await TaskUtil.WaitForCondition(() => MonoSingleton<ContentSpaceManager>.Instance.ActiveContentSpace.Title != tempSpace);
@@ -260,7 +260,7 @@ namespace Synergy.Common
             // back once for the pair rather than for each change.
             SynergyStateManager.CallbackAsOne(() =>
             {
-                _userState.UserFlowState.Set(SynergyUserState.FlowState.MainMenu);
+                _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
                 _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.None);
             });           
 

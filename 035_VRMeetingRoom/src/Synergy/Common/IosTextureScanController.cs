@@ -3,13 +3,11 @@ using System;
 using Synergy.Common.Setup;
 using UnityEngine;
 using BelvoTo.ContentSystem;
-using BelvoTo.Hololens.RoomReconstruction;
 using BelvoTo.Hololens.ScanExporter;
 using BelvoTo.InternalBackend;
 using BelvoTo.Utilities;
 using System.Threading.Tasks;
 using BelvoTo.InternalBackend.Memory;
-using TextureScanSystem;
 using BelvoTo.ModelImportExport;
 
 namespace Synergy.Common
@@ -197,7 +195,7 @@ namespace Synergy.Common
 
 		public void SaveCreatedSpace()
 		{
-			_contentSpaceManager.SaveContentSpace(null, null, onComplete: f =>
+			_contentSpaceManager.SaveContentSpace(null, null, onDone: f =>
 			{
 				Debug.Log("Saved ContentSpace");
 				ScanFinished();

@@ -2,7 +2,6 @@ using Photon.Pun;
 using Synergy.StateManager;
 using UnityEngine;
 using UnityEngine.XR;
-using BelvoTo.BackendInterface;
 using BelvoTo.ContentSystem;
 using BelvoTo.Utilities;
 using BelvoTo.XRCore;

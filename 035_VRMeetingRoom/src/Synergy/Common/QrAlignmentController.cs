@@ -78,7 +78,7 @@ namespace Synergy.Common
             SamplesCollected = 0;
             SampleBuffer.Clear();
 
-            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.ScanningInProgress);
+            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.LookingForQr);
             OnScanStarted();
 
             try
@@ -87,8 +87,8 @@ namespace Synergy.Common
                 // A null result sends guidance back to initial setup instead of marking alignment
                 // complete.
                 AnchorAlignmentState.AnchorGuidance.Set(result != null
-                    ? AnchorAlignmentState.EAnchorGuidance.Completed
-                    : AnchorAlignmentState.EAnchorGuidance.InitialSetup);
+                    ? AnchorAlignmentState.EAnchorGuidance.Aligned
+                    : AnchorAlignmentState.EAnchorGuidance.None);
 
                 return result;
             }
@@ -116,7 +116,7 @@ namespace Synergy.Common
         public void CancelScanning()
         {
             StopScanning();
-            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.InitialSetup);
+            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.None);
             if (QrCodePoseTaskCompletionSource != null)
             {
                 QrCodePoseTaskCompletionSource?.TrySetCanceled();
@@ -410,7 +410,7 @@ namespace Synergy.Common
             // scanning in progress.
             if (SampleBuffer.Count == 0 && SamplesCollected > InitialScanSamples)
             {
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.ScanningInProgress);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.LookingForQr);
             }
         }
 

@@ -43,13 +43,13 @@ namespace Synergy.Common
         {
             if (Application.isEditor)
             {
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.NotDetected);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.LookingForQr);
                 await Task.Delay(1000);
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.FocusWall);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.HoldStill);
                 await Task.Delay(1000);
-                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.NormalWall);
+                AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.HoldStill);
                 
-                return new QrCodeInfo(new Vector3(0f, 1.5f, 4), Quaternion.identity, 1.5f, null, true, QrConfidence.High);
+                return new QrCodeInfo(new Vector3(0f, 1.5f, 4), Quaternion.identity, 1.5f, null, true, (int)QrConfidence.High);
             }
             
             _platformState = await SynergyStateManager.GetSingletonAsync<PlatformState>(this);
@@ -141,7 +141,7 @@ namespace Synergy.Common
             }
 
             // QR code detected correctly, set guidance to capture
-            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.FocusWall);
+            AnchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.HoldStill);
 
             // Image y grows downward while viewport y grows upward, so y is flipped; a code at
             // image y=0.3 becomes viewport y=0.7.
@@ -202,16 +202,16 @@ namespace Synergy.Common
             }
 
             var consensusPose = CalculateConsensusPose();
-            if (!consensusPose.success)
+            if (!consensusPose.isValid)
             {
                 return;
             }
 
             // TrySetResult ignores later calls once the task is finished, so further frames that
             // reach consensus do not replace the first result.
-            QrCodePoseTaskCompletionSource.TrySetResult(new QrCodeInfo(consensusPose.position, consensusPose.rotation,
-                consensusPose.qrWorldSize, SampleBuffer.Last().QrCodeResult, SampleBuffer.Last().WallCode,
-                QrConfidence.High));
+            QrCodePoseTaskCompletionSource.TrySetResult(new QrCodeInfo(consensusPose.worldPos, consensusPose.rotation,
+                consensusPose.heightFromFloor, SampleBuffer.Last().QrCodeResult, SampleBuffer.Last().WallCode,
+                (int)QrConfidence.High));
         }
 
         /// <summary>

@@ -2,12 +2,12 @@ using System;
 using System.Threading.Tasks;
 using UnityEngine;
 using Synergy.Modules.PopupSystem;
-using Synergy.Modules.PopupSystem.Popups;
 using Synergy.Platforms.AugmentedReality;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
 using BelvoTo.ContentSystem;
 using BelvoTo.Utilities;
+using Pelberia.Common;
 
 namespace Synergy.Common
 {
@@ -96,7 +96,7 @@ namespace Synergy.Common
 
         private void OnUserFlowStateChanged()
         {
-            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.JoinWithQrCode)
+            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.ScanQrCodeFromMenu)
             {
                 StartQrCodeScanner();
             }
@@ -120,7 +120,7 @@ namespace Synergy.Common
                     {
                         _platformUIRoot.SetActive(true);
                         // Clears the found flag so the guidance UI starts in the searching state.
-                        _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrCodeFound, false);
+                        _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrAlignment, false);
                         RunScanner();
                     }
                     else
@@ -149,7 +149,7 @@ namespace Synergy.Common
             else
             {
                 _platformUIRoot.SetActive(true);
-                _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrCodeFound, false);
+                _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrAlignment, false);
                 RunScanner();
             }
         }
@@ -160,7 +160,7 @@ namespace Synergy.Common
         /// </summary>
         private async Task RunScanner()
         {
-            this._anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.QrCode, false);
+            this._anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.QrCodeLauncher, false);
             // The guidance cancel button aborts the whole QR flow, not just this scan.
             AnchorGuidanceController.Instance.CancelButtonAction = AbortQrScan;
             QrCodeInfo qrCodeInfo = await _qrCodeScanner.GetQrCodePoseAsync();
@@ -323,13 +323,13 @@ namespace Synergy.Common
         private void OnUserConnectionStateChanged()
         {
             // give up if we connect to a photon lobby or fail while connecting
-            if (_userState.ConnectionState.Value >= SynergyUserState.ConnectionFlowState.Lobby
-                || _userState.PhotonState.Value == SynergyUserState.PhotonConnectionState.PhotonConnectionFailed)
+            if (_userState.ConnectionState.Value >= SynergyUserState.NetworkState.Connected
+                || _userState.PhotonState.Value == SynergyUserState.PhotonConnectionState.Failed)
             {
                 SynergyStateManager.Unsubscribe(this, OnUserConnectionStateChanged);
                 AnchorGuidanceController.Instance.CancelAlignment();
                 _qrCodeScanner.CancelScanning();
-                _userState.UserFlowState.Set(SynergyUserState.FlowState.Idle);
+                _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
                 MonoSingleton<ArManager>.Instance.TurnOffArModeSoft();
             }
         }
@@ -350,7 +350,7 @@ namespace Synergy.Common
             // Update user state for proper lobby displaying
             SynergyStateManager.CallbackAsOne(() =>
             {
-                _userState.UserFlowState.Set(SynergyUserState.FlowState.Idle);
+                _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
                 _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.None);
             });
 

@@ -75,7 +75,7 @@ namespace VRMeetingRoom.Avatar {
             _settings.OnColorsChanged -= RefreshHandsColors;
             _settings.OnColorsChanged += RefreshHandsColors;
 
-            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.Headset)) {
+            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.HMD)) {
                 OnHeadsetAdded();
             }
             
@@ -166,14 +166,14 @@ namespace VRMeetingRoom.Avatar {
             
             // GetDevice is called again for the argument instead of reusing the checked result.
             // Both calls are assumed to return the same transform.
-            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.LeftHand) != null) {
-                this.OnControllerAdded(_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.LeftHand),
-                    BaseXRDeviceManager.XRDeviceType.LeftHand);
+            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.ControllerLeft) != null) {
+                this.OnControllerAdded(_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.ControllerLeft),
+                    BaseXRDeviceManager.XRDeviceType.ControllerLeft);
             }
 
-            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.RightHand) != null) {
-                this.OnControllerAdded(_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.RightHand),
-                    BaseXRDeviceManager.XRDeviceType.RightHand);
+            if (_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.ControllerRight) != null) {
+                this.OnControllerAdded(_xrDeviceManager.GetDevice(BaseXRDeviceManager.XRDeviceType.ControllerRight),
+                    BaseXRDeviceManager.XRDeviceType.ControllerRight);
             }
         }
 
@@ -188,8 +188,8 @@ namespace VRMeetingRoom.Avatar {
             if (!Initialized) {
                 return;
             }
-            _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.LeftHand);
-            _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.RightHand);
+            _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.ControllerLeft);
+            _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.ControllerRight);
             _avatar.SetLeftHandEnabled(false);
             _avatar.SetRightHandEnabled(false);
         }
@@ -224,11 +224,11 @@ namespace VRMeetingRoom.Avatar {
 
         private void OnControllerAdded(Transform device, BaseXRDeviceManager.XRDeviceType deviceType) {
             // Only the hand devices get avatar hands; the headset is handled through LateUpdate.
-            if (deviceType == BaseXRDeviceManager.XRDeviceType.Headset) {
+            if (deviceType == BaseXRDeviceManager.XRDeviceType.HMD) {
                 return;
             }
 
-            bool isLeftHand = deviceType == BaseXRDeviceManager.XRDeviceType.LeftHand;
+            bool isLeftHand = deviceType == BaseXRDeviceManager.XRDeviceType.ControllerLeft;
             this.GetHandPositionAndRotation(isLeftHand, out var handPosOffset, out var handRotOffset);
 
             _avatar.SetHandsSkinTone(_settings.SkinTone, _avatar.FaceTexture);
@@ -256,7 +256,7 @@ namespace VRMeetingRoom.Avatar {
         }
 
         private void OnControllerRemoved(BaseXRDeviceManager.XRDeviceType deviceType) {
-            if (deviceType == BaseXRDeviceManager.XRDeviceType.LeftHand) {
+            if (deviceType == BaseXRDeviceManager.XRDeviceType.ControllerLeft) {
                 try {
                     this.CleanUpLeftHand();
                 }
@@ -265,7 +265,7 @@ namespace VRMeetingRoom.Avatar {
                 }
             }
 
-            if (deviceType == BaseXRDeviceManager.XRDeviceType.RightHand) {
+            if (deviceType == BaseXRDeviceManager.XRDeviceType.ControllerRight) {
                 try {
                     this.CleanUpRightHand();
                 }
@@ -323,7 +323,7 @@ namespace VRMeetingRoom.Avatar {
                 // The hand is parented back under the avatar so that destroying the controller
                 // does not also destroy the hand.
                 _avatar.LeftHandTrackerObject.transform.SetParent(_avatar.transform, false);
-                _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.LeftHand);
+                _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.ControllerLeft);
                 _leftParentNew = null;
             }
         }
@@ -333,7 +333,7 @@ namespace VRMeetingRoom.Avatar {
                 _avatar.SetRightHandEnabled(false);
 
                 _avatar.RightHandTrackerObject.transform.SetParent(_avatar.transform, false);
-                _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.RightHand);
+                _xrDeviceManager.SetRendererVisibility(true, BaseXRDeviceManager.XRDeviceType.ControllerRight);
                 _rightParentNew = null;
             }
         }

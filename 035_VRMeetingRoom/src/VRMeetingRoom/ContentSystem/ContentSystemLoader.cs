@@ -9,7 +9,6 @@ using Synergy.Common.Multiplayer;
 using Synergy.Common.ToolsBase;
 using Synergy.SynergyAppState;
 using BelvoTo.ContentSystem;
-using BelvoTo.GenericMonoBehaviours;
 using BelvoTo.Synergy.Common.MRTKIntegration;
 using BelvoTo.Utilities;
 using Object = UnityEngine.Object;
@@ -49,7 +48,7 @@ namespace VRMeetingRoom.ContentSystem
 
             //Desktop app needs a teleport plane to be able to move around.
             if (_platformState != null && 
-                _platformState.PlatformType.Value != PlatformState.Type.XR && 
+                _platformState.PlatformType.Value != PlatformState.Type.VR && 
                 !hasEnvironment &&
                 _teleportPlane == null)
             {

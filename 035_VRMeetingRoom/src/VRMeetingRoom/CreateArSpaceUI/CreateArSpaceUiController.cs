@@ -159,7 +159,7 @@ namespace VRMeetingRoom.CreateArSpaceUI
                     SetReviewAnchorCallbackHandler();
                     break;
                 
-                case SynergyUserState.CreateArSpaceSubState.Idle:
+                case SynergyUserState.CreateArSpaceSubState.None:
                     break;
                 
                 case SynergyUserState.CreateArSpaceSubState.Failure:
@@ -239,12 +239,12 @@ namespace VRMeetingRoom.CreateArSpaceUI
             _currentUiState.CallbackHandler.SetFinishedButtonActive(false);
             // publish is false, so the switch relies on the state manager still notifying this
             // controller's subscription.
-            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.ReviewAnchors, publish: false);
+            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.ReviewAnchors, forceTrigger: false);
         }
 
         private void KeepAddingAnchorsBtnCliked()
         {
-            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.AnchorsOnly, publish: false);
+            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.AnchorsOnly, forceTrigger: false);
         }
 
         private void SaveAnchorOnlySpaceBtnCliked()

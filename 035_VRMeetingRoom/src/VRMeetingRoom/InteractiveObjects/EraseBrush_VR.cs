@@ -58,14 +58,14 @@ namespace VRMeetingRoom.InteractiveObjects
                 Transform dynamicDeviceTransform;
                 if (_isInLeftWristMenu)
                 {
-                    if (!_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.LeftHand, out dynamicDeviceTransform))
+                    if (!_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerLeft, out dynamicDeviceTransform))
                     {
                         dynamicDeviceTransform = _deviceManager.CameraRigBase != null ? _deviceManager.CameraRigBase : _deviceManager.transform;
                     }
                 }
                 else
                 {
-                    if (!_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.RightHand, out dynamicDeviceTransform))
+                    if (!_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerRight, out dynamicDeviceTransform))
                     {
                         dynamicDeviceTransform = _deviceManager.CameraRigBase != null ? _deviceManager.CameraRigBase : _deviceManager.transform;
                     }

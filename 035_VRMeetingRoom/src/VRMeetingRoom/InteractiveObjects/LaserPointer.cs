@@ -50,8 +50,8 @@ namespace VRMeetingRoom.InteractiveObjects
                 // If the chosen controller is not an active device, the pointer falls back to the
                 // camera rig, or to the device manager's own transform when no rig exists.
                 if (_isInLeftWristMenu
-                        ? !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.LeftController, out var leftController)
-                        : !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.RightController, out leftController))
+                        ? !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerLeft, out var leftController)
+                        : !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerRight, out leftController))
                     leftController = _deviceManager.CameraRigBase != null ? _deviceManager.CameraRigBase : _deviceManager.transform;
 
                 // The x offset is added in world space, so the target does not turn with the

@@ -82,8 +82,8 @@ namespace VRMeetingRoom.InteractiveObjects
             {
                 if (_deviceManager == null) return;
                 if (_isInLeftWristMenu
-                        ? !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.LeftController, out var leftController)
-                        : !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.RightController, out leftController))
+                        ? !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerLeft, out var leftController)
+                        : !_deviceManager.ActiveDevices.TryGetValue(BaseXRDeviceManager.XRDeviceType.ControllerRight, out leftController))
                     leftController = _deviceManager.CameraRigBase != null ? _deviceManager.CameraRigBase : _deviceManager.transform;
                 
                 // Same return path as the laser pointer: toward the chosen controller, or to the

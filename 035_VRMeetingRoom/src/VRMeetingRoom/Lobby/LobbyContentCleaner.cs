@@ -55,7 +55,7 @@ namespace VRMeetingRoom.Lobby
 
             // Each connect restarts the timer from zero, so repeated reconnects postpone the
             // cleanup.
-            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.ConnectedToMaster)
+            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Connected)
             {
                 if (_cleanupCoroutine != null)
                 {

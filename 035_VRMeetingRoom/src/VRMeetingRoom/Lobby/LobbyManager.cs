@@ -8,7 +8,6 @@ using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using BelvoTo.Utilities;
 using System;
-using MeltaTro_StateManager_Extensions.Synergy.SynergyAppState;
 using System.Threading.Tasks;
 using BelvoTo.ContentSystem.Utilities;
 using BelvoTo.ContentSystem;
@@ -130,13 +129,13 @@ namespace VRMeetingRoom.Lobby
         }
 
         /// <summary>
-        /// A refresh is allowed only when the flow is Undefined, the user is logged in and the
+        /// A refresh is allowed only when the flow is Normal, the user is logged in and the
         /// connection state is at most 16.
         /// </summary>
         private bool IsGameVersionRefreshable()
         {
-            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Undefined ||
-                _userState.UserLoginState.Value != SynergyUserState.LoginState.Loggedin ||
+            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Normal ||
+                _userState.UserLoginState.Value != SynergyUserState.LoginState.HasAppSettings ||
                 (int)_userState.ConnectionState.Value > 16)
             {
                 return false;
@@ -182,11 +181,11 @@ namespace VRMeetingRoom.Lobby
                         {
                             Debug.Log("Applying new app settings " + settings.photonGameVersion);
                             // Both values are set as one callback, so subscribers reacting to
-                            // ApplyGameVersion already see the new settings.
+                            // UnpackingAppSettings already see the new settings.
                             SynergyStateManager.CallbackAsOne(() =>
                             {
                                 _userState.AppSettings.Set(settings);
-                                _userState.UserLoginState.Set(SynergyUserState.LoginState.ApplyGameVersion);
+                                _userState.UserLoginState.Set(SynergyUserState.LoginState.UnpackingAppSettings);
                             });
                         }
                         else
@@ -201,18 +200,18 @@ namespace VRMeetingRoom.Lobby
         }
 
         /// <summary>
-        /// Integrating unloads the reception scene and WaitIntegration loads it. Other sub-states
+        /// RunningARSetup unloads the reception scene and FinishedARSetup loads it. Other sub-states
         /// leave it as it is.
         /// </summary>
         private void HandleReceptionLoadOnARStateChange()
         {
-            if (_userState?.UserFlowState?.Value == SynergyUserState.FlowState.ARSpace)
+            if (_userState?.UserFlowState?.Value == SynergyUserState.FlowState.CreateARSpace)
             {
-                if (_userState?.UserCreateArSpaceSubState?.Value == SynergyUserState.CreateArSpaceSubState.Integrating)
+                if (_userState?.UserCreateArSpaceSubState?.Value == SynergyUserState.CreateArSpaceSubState.RunningARSetup)
                 {
                     HandleReceptionSceneLoading(false);
                 }
-                else if (_userState?.UserCreateArSpaceSubState?.Value == SynergyUserState.CreateArSpaceSubState.WaitIntegration)
+                else if (_userState?.UserCreateArSpaceSubState?.Value == SynergyUserState.CreateArSpaceSubState.FinishedARSetup)
                 {
                     HandleReceptionSceneLoading(true);
                 }
@@ -249,11 +248,11 @@ namespace VRMeetingRoom.Lobby
         private void OnUserLoginStateChanged()
         {
             // Places the avatar at its start point once login has finished.
-            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.Loginfinished) SetInitialPlacement();
+            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings) SetInitialPlacement();
             
             Debug.Log("LobbyManager OnUserLoginStateChanged: " + _userState.UserLoginState.Value);
 
-            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.ApplyGameVersion)
+            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.UnpackingAppSettings)
             {
                 ApplicationSettings appSettings = _userState.AppSettings.Value;
                 
@@ -263,7 +262,7 @@ namespace VRMeetingRoom.Lobby
             }
 
             // Only non-2D platforms are moved in front of the login panel.
-            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.ShowPanel && !_platformState.Is2dPlatform)
+            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedOutWithoutRefreshToken && !_platformState.Is2dPlatform)
             {
                 CenterAvatarInFrontOfLoginPanel();
             }
@@ -300,7 +299,7 @@ namespace VRMeetingRoom.Lobby
 
         private void UpdateControllerHintVisibility()
         {
-            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.Unknown)
+            if (_userState.UserFlowState.Value == SynergyUserState.FlowState.Intro)
             {
                 TriggerControllerHints();
                 return;
@@ -310,7 +309,7 @@ namespace VRMeetingRoom.Lobby
         }
 
         /// <summary>
-        /// Priority: the 2D point first, then the known-user point for any flow other than Unknown,
+        /// Priority: the 2D point first, then the known-user point for any flow other than Intro,
         /// otherwise the unknown-user point.
         /// </summary>
         private Transform GetStartPosition()
@@ -320,7 +319,7 @@ namespace VRMeetingRoom.Lobby
                 return _userStartPoint2d;
             }
 
-            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Unknown)
+            if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Intro)
             {
                 return _knownUserStartPosition;
             }
@@ -366,7 +365,7 @@ namespace VRMeetingRoom.Lobby
                 _spawnBox = spawnBoxes[0];
                 RenderBoxModel();
                 MoveAvatar(_spawnBox.transform.position, _spawnBox.transform.eulerAngles);
-                _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.Active);
+                _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.InsideLoadingBox);
             }
         }
         
@@ -397,7 +396,7 @@ namespace VRMeetingRoom.Lobby
         private void EnterLoadingBox()
         {
             _spawnBox = null;
-            _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.Active);
+            _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.InsideLoadingBox);
             // Spreads players over the boxes. Actor 1 gets box 0, and actor 5 with 3 boxes gets 4
             // % 3 = 1. An actor number of 0 or below clamps to 0.
             int spawnBoxIndex = Mathf.Max(PhotonNetwork.LocalPlayer.ActorNumber - 1, 0);
@@ -556,7 +555,7 @@ namespace VRMeetingRoom.Lobby
             }
             _spawnBox.HideModel();
             _spawnBox = null;
-            _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.Inactive);
+            _userState.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.NotInsideLoadingBox);
         }
 
         private void OnApplicationPause(bool pauseStatus)

@@ -85,7 +85,7 @@ namespace VRMeetingRoom.MRTKIntegration
             
             // Anything not reported as left, including unspecified handedness, is treated as the
             // right controller.
-            var deviceType = eventData.Controller.ControllerHandedness == Handedness.Left ? XRDeviceType.LeftController : XRDeviceType.RightController;
+            var deviceType = eventData.Controller.ControllerHandedness == Handedness.Left ? XRDeviceType.ControllerLeft : XRDeviceType.ControllerRight;
             
             Transform deviceTransform;
 
@@ -99,12 +99,12 @@ namespace VRMeetingRoom.MRTKIntegration
                 var controller = eventData?.Controller?.Visualizer?.GameObjectProxy?.transform;
                 switch (deviceType)
                 {
-                    case XRDeviceType.LeftController:
+                    case XRDeviceType.ControllerLeft:
                         // An assigned transform wins over the MRTK visualizer proxy, which may be
                         // null.
                         deviceTransform = _leftControllerTransform != null ? _leftControllerTransform : controller;
                         break;
-                    case XRDeviceType.RightController:
+                    case XRDeviceType.ControllerRight:
                         deviceTransform = _rightControllerTransform != null ? _rightControllerTransform : controller;
                         break;
                     default:
@@ -134,7 +134,7 @@ namespace VRMeetingRoom.MRTKIntegration
                 return;
             }
             
-            var deviceType = eventData.Controller.ControllerHandedness == Handedness.Left ? XRDeviceType.LeftController : XRDeviceType.RightController;
+            var deviceType = eventData.Controller.ControllerHandedness == Handedness.Left ? XRDeviceType.ControllerLeft : XRDeviceType.ControllerRight;
             
             // Listeners are told before the device is removed, so they can still query it.
             RaiseDeviceDisappeared(deviceType);

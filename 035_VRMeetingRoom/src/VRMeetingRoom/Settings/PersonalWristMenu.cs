@@ -5,11 +5,9 @@ using BelvoTo.GenericWristMenu;
 using BelvoTo.Synergy.Shared.Tools;
 using BelvoTo.Synergy.Shared.UI;
 using BelvoTo.Synergy.Shared.WristMenu;
-using BelvoTo.Synergy.Shared.XRPointer;
 using BelvoTo.Utilities;
 using BelvoTo.XRCore;
 using BelvoTo.XRCore.Menu;
-using WristMenuManager = BelvoTo.Synergy.Shared.WristMenu.WristMenuManager;
 
 namespace VRMeetingRoom.Settings
 {

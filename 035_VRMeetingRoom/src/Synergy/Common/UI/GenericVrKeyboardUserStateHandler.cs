@@ -134,7 +134,7 @@ namespace Synergy.Common.UI
             var keyboardTypeSpecifier = inputField.GetComponentInParent<VR_Meeting_Room.UI.Keyboard.KeyboardTypeSpecifier>();
             behaviour.KeyboardType = keyboardTypeSpecifier != null
                 ? keyboardTypeSpecifier.KeyboardType
-                : KeyboardType.EMailAddress;
+                : KeyboardType.Default;
 
             if (behaviour.KeyboardType == KeyboardType.Tag)
             {

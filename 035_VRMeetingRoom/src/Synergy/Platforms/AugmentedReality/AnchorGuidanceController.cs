@@ -80,8 +80,8 @@ namespace Synergy.Platforms.AugmentedReality
             CancelAlignment();
 
             // Explicitly exit AR if we're in relocalization or running a scan-only guidance flow
-            if (cachedGuidanceFlow == AnchorAlignmentState.EGuidanceFlow.Relocalization ||
-                cachedGuidanceFlow == AnchorAlignmentState.EGuidanceFlow.ScanAndSaveToCloud)
+            if (cachedGuidanceFlow == AnchorAlignmentState.EGuidanceFlow.Realignment ||
+                cachedGuidanceFlow == AnchorAlignmentState.EGuidanceFlow.CreateSpace)
             {
                 _arManager.ExitArModeReturnToLobby(null);
             }
@@ -99,7 +99,7 @@ namespace Synergy.Platforms.AugmentedReality
             // reacting to a half-reset state, such as Cancelled with guidance still showing.
             SynergyStateManager.CallbackAsOne(() =>
             {
-                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Cancelled);
+                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.None);
                 _anchorAlignmentState.AnchorGuidance.Set(AnchorAlignmentState.EAnchorGuidance.None);
                 _anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.None);
             });
@@ -129,16 +129,16 @@ namespace Synergy.Platforms.AugmentedReality
                 return;
             }
 
-            var isRelocalizing = _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.Relocalizing;
+            var isRelocalizing = _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.Aligning;
 
             switch (_anchorAlignmentState.AnchorGuidance.Value)
             {
-                case AnchorAlignmentState.EAnchorGuidance.ScanMarker:
+                case AnchorAlignmentState.EAnchorGuidance.LookingForQr:
                     _scanStageReached = true;
                     _cancelButton.gameObject.SetActive(true);
                     await ShowGuide(_qrCodeGuide);
                     break;
-                case AnchorAlignmentState.EAnchorGuidance.HoldSteady:
+                case AnchorAlignmentState.EAnchorGuidance.HoldStill:
                     _scanStageReached = true;
                     _cancelButton.gameObject.SetActive(true);
                     await ShowGuide(_holdStillGuide);

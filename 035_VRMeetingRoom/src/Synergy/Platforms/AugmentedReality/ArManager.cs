@@ -65,7 +65,7 @@ namespace Synergy.Platforms.AugmentedReality
         [SerializeField] private GameObject _lightSetup;
 
         private SynergyUserState _userState;
-        private SynergyUserState.NetworkState _currentNetworkState = SynergyUserState.NetworkState.Offline;
+        private SynergyUserState.NetworkState _currentNetworkState = SynergyUserState.NetworkState.Disconnected;
         private PlatformState _platformState;
         private AnchorAlignmentState _anchorAlignmentState;
         private AnchorGuidanceController _guidanceController;
@@ -165,7 +165,7 @@ namespace Synergy.Platforms.AugmentedReality
         public void ExitArModeReturnToLobby(string error = null)
         {
             // Stop listen to planes
-            _platformState.PlatformSubState.Set(PlatformState.SubState.Off);
+            _platformState.PlatformSubState.Set(PlatformState.SubState.Virtual);
             
             // Stop QR flow
             _platformState.IsARQuickARCreationFlow.Set(false);
@@ -195,7 +195,7 @@ namespace Synergy.Platforms.AugmentedReality
         public void TurnOffArModeSoft()
         {
             // Stop listen to planes
-            _platformState.PlatformSubState.Set(PlatformState.SubState.Off);
+            _platformState.PlatformSubState.Set(PlatformState.SubState.Virtual);
 
             // Stop QR flow
             _platformState.IsARQuickARCreationFlow.Set(false);
@@ -219,7 +219,7 @@ namespace Synergy.Platforms.AugmentedReality
             finally
             {
                 // Reset alignment state to Ready so the app can resume normal anchor handling
-                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Ready);
+                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligned);
                 _anchorAlignmentState.GuidanceFlow.Set(AnchorAlignmentState.EGuidanceFlow.None);
             }
         }
@@ -276,14 +276,14 @@ namespace Synergy.Platforms.AugmentedReality
             }
             // Or we're moving from Mars/lobby/scenery space to new scenery/graphs/CreateARSpace 
             // (connecting to room which will lead to a new contentSpace)
-            else if (_platformState.PlatformSubState.Value != PlatformState.SubState.Planes)
+            else if (_platformState.PlatformSubState.Value != PlatformState.SubState.AR)
             {
                 return;
             }
             
             // Disconnecting shows the black overlay, which then hides itself after the room is
             // left or a timeout.
-            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Disconnecting)
+            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Leaving)
             {
                 ShowBlackScreenWhileLeavingSpace();
             }
@@ -307,8 +307,8 @@ namespace Synergy.Platforms.AugmentedReality
         {
             // Both manual rotation and QR realignment mark the current space as realigned before
             // the state is rewritten below.
-            if (_anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.MovedRotation ||
-                _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.ScanningQRCodeRealignment)
+            if (_anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.RequestingManualRealignment ||
+                _anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.RequestingQrRealignment)
             {
                 MonoSingleton<ContentSpaceManager>.Instance.CurrentContentSpace.ReAligned = true;
             }
@@ -317,12 +317,12 @@ namespace Synergy.Platforms.AugmentedReality
             // the chosen alignment system in the Idle cases.
             switch (_anchorAlignmentState.AlignmentState.Value)
             {
-                case AnchorAlignmentState.EAlignmentState.ManualPlacement:
-                case AnchorAlignmentState.EAlignmentState.MovedRotation:
+                case AnchorAlignmentState.EAlignmentState.RequestingManual:
+                case AnchorAlignmentState.EAlignmentState.RequestingManualRealignment:
                     _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.Manual);
-                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Idle);
+                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligning);
                     break;
-                case AnchorAlignmentState.EAlignmentState.ScanningQRCode:
+                case AnchorAlignmentState.EAlignmentState.RequestingQr:
                 {
                     // Without camera access for QR, the user chooses between manual placement and
                     // leaving; the early return skips setting the QR system.
@@ -332,7 +332,7 @@ namespace Synergy.Platforms.AugmentedReality
 
                         if (wantQrManualSwap)
                         {
-                            _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.ManualPlacement);
+                            _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.RequestingManual);
                         }
                         else
                         {
@@ -343,31 +343,31 @@ namespace Synergy.Platforms.AugmentedReality
                         return;
                     }
 
-                    _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QRBased);
-                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Idle);
+                    _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrAlignment);
+                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligning);
                     break;
                 }
-                case AnchorAlignmentState.EAlignmentState.ScanningQRCodeRealignment:
+                case AnchorAlignmentState.EAlignmentState.RequestingQrRealignment:
                 {
                     // Without camera access, realignment falls back to manual rotation and does
                     // not ask the user.
                     if (!_anchorAlignmentState.QrCamAccess.Value)
                     {   
-                        _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.MovedRotation);
+                        _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.RequestingManualRealignment);
                         break;
                     }
 
                     // Cancel button
                     _guidanceController.CancelButtonAction = CancelQrRealignment;
-                    _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QRBased);
-                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Idle);
+                    _anchorAlignmentState.AlignmentSystem.Set(AnchorAlignmentState.EAlignmentSystem.QrAlignment);
+                    _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligning);
                     break;
                 }
                 // Not awaited; alignment starts while this callback returns.
-                case AnchorAlignmentState.EAlignmentState.Idle when _anchorAlignmentState.AlignmentSystem.Value == AnchorAlignmentState.EAlignmentSystem.Manual:
+                case AnchorAlignmentState.EAlignmentState.Aligning when _anchorAlignmentState.AlignmentSystem.Value == AnchorAlignmentState.EAlignmentSystem.Manual:
                     StartManualAlignment();
                     break;
-                case AnchorAlignmentState.EAlignmentState.Idle when _anchorAlignmentState.AlignmentSystem.Value == AnchorAlignmentState.EAlignmentSystem.QRBased:
+                case AnchorAlignmentState.EAlignmentState.Aligning when _anchorAlignmentState.AlignmentSystem.Value == AnchorAlignmentState.EAlignmentSystem.QrAlignment:
                     SwapToQrMode();
                     break;
             }
@@ -451,7 +451,7 @@ namespace Synergy.Platforms.AugmentedReality
                     MonoSingleton<ContentSpaceManager>.Instance.OnMasterPositionStabilized();
                 }
 
-                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Ready);
+                _anchorAlignmentState.AlignmentState.Set(AnchorAlignmentState.EAlignmentState.Aligned);
             }
         }
 
@@ -518,10 +518,9 @@ namespace Synergy.Platforms.AugmentedReality
                 currentSpaceIsOldAr = currentContentSpace.IsOldARSpace;
             }
 
-            var areWeInBuildOrCollabDesign = userFlowState == SynergyUserState.FlowState.BuildAR ||
-                      userFlowState == SynergyUserState.FlowState.CollabDesignAR;
+            var areWeInBuildOrCollabDesign = userFlowState == SynergyUserState.FlowState.CreateARSpace;
 
-            // Planes are detected in build or collaborative design flows, or in any AR or old AR
+            // Planes are detected in the AR space creation flow, or in any AR or old AR
             // space.
             var shouldStartListeningPlanes = areWeInBuildOrCollabDesign ||
                                              currentSpaceIsAr || currentSpaceIsOldAr;
@@ -662,10 +661,10 @@ namespace Synergy.Platforms.AugmentedReality
         private async Task StartARSubSystemsIos()
         {
             // The editor skips XR loader setup, feathered meshes and plane detection, and only
-            // sets the sub-state to Planes.
+            // sets the sub-state to AR.
             if (Application.isEditor)
             {
-                _platformState.PlatformSubState.Set(PlatformState.SubState.Planes);
+                _platformState.PlatformSubState.Set(PlatformState.SubState.AR);
                 return;
             }
 
@@ -689,7 +688,7 @@ namespace Synergy.Platforms.AugmentedReality
 
             // The sub-state is set before the plane manager is added, and AddPlaneManager reads
             // the user flow and current space to decide whether planes are detected at all.
-            _platformState.PlatformSubState.Set(PlatformState.SubState.Planes);
+            _platformState.PlatformSubState.Set(PlatformState.SubState.AR);
 
             AddFeatheredMeshToEnvironment();
             MonoSingleton<ContentSpaceManager>.Instance.TurnOffEnvironment(false);
@@ -821,8 +820,8 @@ namespace Synergy.Platforms.AugmentedReality
             cts.Add(TaskUtil.WaitForCondition(() =>
             {
                 var networkState = _userState.ConnectionState.Value;
-                return networkState != SynergyUserState.NetworkState.Disconnecting && 
-                       networkState != SynergyUserState.NetworkState.Offline &&
+                return networkState != SynergyUserState.NetworkState.Leaving && 
+                       networkState != SynergyUserState.NetworkState.Disconnected &&
                        _userState.PhotonState.Value != SynergyUserState.PhotonConnectionState.Connected;
             }));
                 

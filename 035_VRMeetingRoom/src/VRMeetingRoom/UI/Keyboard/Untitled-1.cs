@@ -1,5 +1,4 @@
 using TMPro;
-using UI;
 using UnityEngine;
 using Synergy.Common.Setup;
 using UnityEngine.Events;

@@ -61,9 +61,11 @@ namespace VRMeetingRoom.UI.Keyboard
                 _keyboard = _keyboardManager.OpenKeyboard(
                     DetermineKeyboardPrefab(keyboardFocus.Behaviour.Value.KeyboardType),
                     _VRKeyboardOffset,
+                    null,
                     keyboardFocus.CallbackHandler.SetInput,
                     keyboardFocus.CallbackHandler.CharInvoked,
                     _ => keyboardFocus.CallbackHandler.Submit(),
+                    null,
                     keyboardFocus.Behaviour.Value.CloseKeyboardOnSubmit,
                     keyboardFocus.Behaviour.Value.InputField,
                     keyboardFocus.CallbackHandler.BackSpace,
@@ -92,17 +94,17 @@ namespace VRMeetingRoom.UI.Keyboard
 
         private GameObject DetermineKeyboardPrefab(KeyboardType keyboardType)
         {
-            // VrEnabled and any unlisted type use the default prefab.
+            // Default and any unlisted type use the default prefab.
             GameObject keyboardToOpen = _keyboardPrefab;
 
             switch (keyboardType)
             {
-                case KeyboardType.VrEnabled:
+                case KeyboardType.Default:
                     break;
-                case KeyboardType.TagInput:
+                case KeyboardType.Tag:
                     keyboardToOpen = _tagCollectionKeyboard;
                     break;
-                case KeyboardType.NoVrInput:
+                case KeyboardType.NoInputField:
                     keyboardToOpen = _noInputFieldKeyboard;
                     break;
             }
@@ -135,9 +137,11 @@ namespace VRMeetingRoom.UI.Keyboard
             _keyboard = _keyboardManager.OpenKeyboard(
                 _keyboardPrefab,
                 _VRKeyboardOffset,
+                null,
                 onInputUpdated,
                 null,
                 onSubmit,
+                null,
                 true,
                 field,
                 null,

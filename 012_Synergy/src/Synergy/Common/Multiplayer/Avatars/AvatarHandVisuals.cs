@@ -37,6 +37,14 @@ namespace Synergy.Common.Multiplayer.Avatars
             }
         }
 
+        /// <summary>
+        /// Off lets the hand ignore the scene's light probes (e.g. inside the dark loading box).
+        /// </summary>
+        public void SetLightProbeMode(bool useLightProbes)
+        {
+            _handRenderer.lightProbeUsage = useLightProbes ? UnityEngine.Rendering.LightProbeUsage.BlendProbes : UnityEngine.Rendering.LightProbeUsage.Off;
+        }
+
         public void SetClothesColor(Color color)
         {
             // The cuff renderer is optional; without it clothes colour is ignored.

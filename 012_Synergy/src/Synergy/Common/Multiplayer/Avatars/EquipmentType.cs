@@ -21,5 +21,8 @@ namespace Synergy.Common.Multiplayer.Avatars
         UnderGlove = 13,
         Shoes = 14,
         Stubble = 15,
+        HEADSET_BASE = 16,
+        FACE_TEXTURE = 17,
+        LEFT_ARM = 18,
     }
 }

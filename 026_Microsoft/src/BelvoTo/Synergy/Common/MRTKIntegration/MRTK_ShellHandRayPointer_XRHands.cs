@@ -5,8 +5,6 @@ using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using BelvoTo.XRCore;
-using BelvoTo.XRCore.Controller;
-using BelvoTo.XRCore.Cursor;
 using BelvoTo.XRCore.Menu;
 
 namespace BelvoTo.Synergy.Common.MRTKIntegration
@@ -48,7 +46,7 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
             }
 
             if (ForceOff || xrHandController.IsGrabbing ||
-                WristMenuXRController.IsVisible(xrHandController.ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.LeftHand : BaseXRDeviceManager.XRDeviceType.RightHand))
+                WristMenuXRController.IsVisible(xrHandController.ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.ControllerLeft : BaseXRDeviceManager.XRDeviceType.ControllerRight))
             {
                 LineBase.enabled = false;
                 BaseCursor.SetVisibility(false);

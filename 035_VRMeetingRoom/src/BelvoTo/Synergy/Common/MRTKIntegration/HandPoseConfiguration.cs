@@ -41,14 +41,14 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
         }
 
         /// <summary>
-        /// Returns the first matching action's pose, or None when the action is not configured.
+        /// Returns the first matching action's pose, or Idle when the action is not configured.
         /// Throws if the list was never assigned.
         /// </summary>
         public HandPose GetPointerDownHandPose(MixedRealityInputAction mixedRealityInputAction)
         {
             var index = _pointerDownHandPoses.FindIndex(x => x.mixedRealityInputAction == mixedRealityInputAction);
             if (index < 0)
-                return HandPose.None;
+                return HandPose.Idle;
             return _pointerDownHandPoses[index].pointerDownHandPose;
         }
 

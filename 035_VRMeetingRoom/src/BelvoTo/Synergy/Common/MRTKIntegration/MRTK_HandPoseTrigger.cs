@@ -71,7 +71,7 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
                 if (handPoseConfiguration != null)
                     SetLeftPose(handPoseConfiguration.focusStayPose);
                 else
-                    SetLeftPose(HandPose.None);
+                    SetLeftPose(HandPose.Idle);
             }
 
             if (_rightFocusChangedUpdate == FocusChangedUpdate.UpdateNeeded)
@@ -81,7 +81,7 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
                 if (handPoseConfiguration != null)
                     SetRightPose(handPoseConfiguration.focusStayPose);
                 else
-                    SetRightPose(HandPose.None);
+                    SetRightPose(HandPose.Idle);
             }
         }
 
@@ -286,8 +286,8 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
         {
             _leftFocusChangedUpdate = FocusChangedUpdate.Done;
             _rightFocusChangedUpdate = FocusChangedUpdate.Done;
-            SetLeftPose(HandPose.None);
-            SetRightPose(HandPose.None);
+            SetLeftPose(HandPose.Idle);
+            SetRightPose(HandPose.Idle);
         }
 
         #region Fields

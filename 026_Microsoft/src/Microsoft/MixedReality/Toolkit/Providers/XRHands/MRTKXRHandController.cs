@@ -7,11 +7,17 @@ using UnityEngine.EventSystems;
 using UnityEngine.XR.Hands;
 using BelvoTo.XRCore;
 using BelvoTo.XRCore.Menu;
+using Handedness = Microsoft.MixedReality.Toolkit.Utilities.Handedness;
 
 namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
 {
     public class MRTKXRHandController : BaseHand
     {
+        public MRTKXRHandController(TrackingState trackingState, Handedness controllerHandedness, IMixedRealityInputSource inputSource = null, MixedRealityInteractionMapping[] interactions = null)
+            : base(trackingState, controllerHandedness, inputSource, interactions)
+        {
+        }
+
         public enum XRHandPointerMode
         {
             NotDetermined,
@@ -628,11 +634,11 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
         {
             if (block)
             {
-                WristMenuXRController.BlockHandedness(ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.LeftHand : BaseXRDeviceManager.XRDeviceType.RightHand);
+                WristMenuXRController.BlockHandedness(ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.ControllerLeft : BaseXRDeviceManager.XRDeviceType.ControllerRight);
             }
             else
             {
-                WristMenuXRController.UnblockHandedness(ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.LeftHand : BaseXRDeviceManager.XRDeviceType.RightHand);
+                WristMenuXRController.UnblockHandedness(ControllerHandedness == Handedness.Left ? BaseXRDeviceManager.XRDeviceType.ControllerLeft : BaseXRDeviceManager.XRDeviceType.ControllerRight);
             }
         }
     }

@@ -4,7 +4,6 @@ using Microsoft.MixedReality.Toolkit.Utilities;
 using Synergy.StateManager;
 using UnityEngine;
 using BelvoTo.Synergy.Common.MRTKIntegration;
-using BelvoTo.Synergy.UtilityModule.MRTKIntegration.Scripts.Common;
 using BelvoTo.Utilities;
 using BelvoTo.XRCore;
 using BelvoTo.XRCore.Teleport;
@@ -425,8 +424,8 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
             private void StopTeleport()
             {
                 MonoSingleton.Instance.HideTeleportArc(_controller.ControllerHandedness == Handedness.Left
-                    ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.LEFT
-                    : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.RIGHT);
+                    ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Left
+                    : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Right);
 
                 SetPointerVisibility(_teleportPointer, true);
 
@@ -468,7 +467,7 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
                 if (_teleport == null)
                 {
                     _teleport = MonoSingleton.Instance.ShowTeleportArc(
-                        _controller.ControllerHandedness == Handedness.Left ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.LEFT : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.RIGHT,
+                        _controller.ControllerHandedness == Handedness.Left ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Left : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Right,
                         _controller.CurrentPointerMode == MRTKXRHandController.XRHandPointerMode.EyeGaze
                     );
                 }
@@ -493,7 +492,7 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
 
                 IPointerResult pointerResult = eventData.Pointer.Result;
                 MonoSingleton.Instance.StartTeleport(pointerResult.Details.LastRaycastHit.point,
-                    eventData.Pointer.Controller.ControllerHandedness == Handedness.Left ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.LEFT : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.RIGHT,
+                    eventData.Pointer.Controller.ControllerHandedness == Handedness.Left ? BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Left : BelvoTo.XRCore.Teleport.Teleport.TeleportHand.Right,
                     -1f,
                     false);
             }

@@ -1,0 +1,150 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Synergy.Common.Drawing;
+using BelvoTo.GenericWristMenu;
+using BelvoTo.Multiplayer;
+using BelvoTo.Synergy.Shared.Tools;
+using BelvoTo.Synergy.Shared.UI;
+using BelvoTo.Synergy.Shared.WristMenu;
+
+namespace Synergy.Common.Setup
+{
+    /// <summary>
+    /// The wrist menu every platform shares: ties a created menu's pen and eraser buttons to the
+    /// tool manager, tells subclasses when the room is ready or left, and spawns browsers for
+    /// other flows. Subclasses place the tools and build the menu for their platform.
+    /// </summary>
+    public class CommonWristMenuSetup : MonoBehaviour
+    {
+        public enum SpawnBrowserType
+        {
+            Frame
+        }
+
+        [SerializeField] protected WristMenu _wristMenu;
+        [SerializeField] protected string _penPrefabResourceString = "DrawingPen";
+        [SerializeField] protected string _laserPrefabResourceString = "LaserPointer";
+        [SerializeField] private GameObject _browserFramePrefab;
+        [SerializeField] private LayerMask _browserPlacementMask = ~0;
+
+        protected CommonSetupScript _commonSetup;
+
+        /// <summary>
+        /// The room counts as ready once the session state is synchronised.
+        /// </summary>
+        public virtual void Initialize(CommonSetupScript commonSetup)
+        {
+            _commonSetup = commonSetup;
+            if (commonSetup.MultiplayerStateManager != null)
+            {
+                commonSetup.MultiplayerStateManager.OnSynchronized += OnRoomReady;
+            }
+            if (commonSetup.MatchMaker != null)
+            {
+                commonSetup.MatchMaker.EventLeftRoom += OnLeftRoom;
+            }
+        }
+
+        protected virtual void OnDestroy()
+        {
+            if (_commonSetup == null)
+            {
+                return;
+            }
+            if (_commonSetup.MultiplayerStateManager != null)
+            {
+                _commonSetup.MultiplayerStateManager.OnSynchronized -= OnRoomReady;
+            }
+            if (_commonSetup.MatchMaker != null)
+            {
+                _commonSetup.MatchMaker.EventLeftRoom -= OnLeftRoom;
+            }
+        }
+
+        protected virtual void CreateWristMenu(WristMenu wristMenu)
+        {
+            _wristMenu = wristMenu;
+            WristMenuFunctions functions = wristMenu.GetComponent<WristMenuFunctions>();
+            functions.OnPenColorGrabEvent += OnPenColorGrabbed;
+            functions.OnEraserGrabEvent += OnEraserGrabbed;
+            functions.OnDrawingMenuGroupClosed += OnDrawingMenuGroupClosed;
+        }
+
+        protected virtual void DestroyWristMenu(WristMenu wristMenu)
+        {
+            if (wristMenu == null)
+            {
+                return;
+            }
+            WristMenuFunctions functions = wristMenu.GetComponent<WristMenuFunctions>();
+            if (functions != null)
+            {
+                functions.OnPenColorGrabEvent -= OnPenColorGrabbed;
+                functions.OnEraserGrabEvent -= OnEraserGrabbed;
+                functions.OnDrawingMenuGroupClosed -= OnDrawingMenuGroupClosed;
+            }
+        }
+
+        protected virtual void OnRoomReady()
+        {
+        }
+
+        protected virtual void OnLeftRoom()
+        {
+        }
+
+        protected virtual void OnDrawingMenuGroupClosed(WristMenuGroup menu)
+        {
+        }
+
+        protected virtual Transform GetVRCameraTransform()
+        {
+            return Camera.main.transform;
+        }
+
+        /// <summary>
+        /// By default a pen put away shrinks back to the button it came from.
+        /// </summary>
+        protected virtual void OnSpawnedPen(GameObject penObject, WristButton button, BaseEventData data)
+        {
+            PaintBrushBase brush = penObject.GetComponent<PaintBrushBase>();
+            if (brush != null)
+            {
+                brush.LerpBackToPosition = button.transform;
+            }
+        }
+
+        protected virtual void OnSpawnedEraser(GameObject eraserObject, WristButton button, BaseEventData data)
+        {
+        }
+
+        /// <summary>
+        /// Places a new browser in front of the user.
+        /// </summary>
+        public void SpawnBrowser(SpawnBrowserType type)
+        {
+            GameObject browser = Instantiate(_browserFramePrefab);
+            WorldspacePlacer.SetValidUIWorldspacePosition(browser, _browserPlacementMask);
+        }
+
+        /// <summary>
+        /// The button's position among its siblings picks the colour from the tool manager.
+        /// </summary>
+        private void OnPenColorGrabbed(WristButton button, BaseEventData data, int colorIndex)
+        {
+            GameObject pen = ToolManager.StaticReference.SpawnDrawingPen();
+            PaintBrushBase brush = pen.GetComponent<PaintBrushBase>();
+            var colors = ToolManager.StaticReference.PenColors;
+            if (brush != null && colorIndex >= 0 && colorIndex < colors.Count)
+            {
+                brush.DrawingColor = colors[colorIndex];
+            }
+            OnSpawnedPen(pen, button, data);
+        }
+
+        private void OnEraserGrabbed(WristButton button, BaseEventData data)
+        {
+            OnSpawnedEraser(ToolManager.StaticReference.SpawnEraser(), button, data);
+        }
+    }
+}
