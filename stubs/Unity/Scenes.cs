@@ -14,6 +14,7 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         SceneManager.Data Info { get { int h = handle; return SceneManager.Find(d => d.Handle == h); } }
         public int buildIndex => Info?.BuildIndex ?? -1;
+        public bool IsValid() => Info != null;
 
         public GameObject[] GetRootGameObjects()
         {
@@ -89,19 +90,31 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
+        public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode)
+        {
+            var op = new AsyncOperation();
+            Engine.Post(() => { Load("Scene" + buildIndex, buildIndex, mode); op.Complete(); });
+            return op;
+        }
+
         // Unloading a scene destroys its root objects; an unknown name unloads nothing.
         public static AsyncOperation UnloadSceneAsync(string sceneName)
+        {
+            var d = _scenes.Find(x => x.Name == sceneName);
+            if (d != null) return UnloadSceneAsync(Of(d));
+            var op = new AsyncOperation();
+            op.Complete();
+            return op;
+        }
+
+        // Destroys the scene's root objects and drops the scene on the next frame.
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             var op = new AsyncOperation();
             Engine.Post(() =>
             {
-                var d = _scenes.Find(x => x.Name == sceneName);
-                if (d != null)
-                {
-                    var scene = Of(d);
-                    foreach (var g in Engine.Objects.Where(g => g.transform._parent is null && g.scene == scene).ToList()) Engine.DestroyNow(g);
-                    _scenes.Remove(d);
-                }
+                foreach (var g in Engine.Objects.Where(g => g.transform._parent is null && g.scene == scene).ToList()) Engine.DestroyNow(g);
+                _scenes.RemoveAll(x => x.Handle == scene.handle);
                 op.Complete();
             });
             return op;

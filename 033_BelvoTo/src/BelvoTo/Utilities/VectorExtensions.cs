@@ -2,22 +2,24 @@ using UnityEngine;
 
 namespace BelvoTo.Utilities
 {
+    /// <summary>
+    /// Vector helpers for floor-plane maths: replace the height, drop it (x, z) or add it back.
+    /// </summary>
     public static class VectorExtensions
     {
-        /// <summary>
-        /// The vector on the floor plane: (x, z).
-        /// </summary>
-        public static Vector2 XZ(this Vector3 v)
+        public static Vector3 WithY(this Vector3 vector, float y)
         {
-            return new Vector2(v.x, v.z);
+            return new Vector3(vector.x, y, vector.z);
         }
 
-        /// <summary>
-        /// A floor plane vector (x, z) back in 3D at height y.
-        /// </summary>
-        public static Vector3 XYZ(this Vector2 v, float y)
+        public static Vector2 XZ(this Vector3 vector)
         {
-            return new Vector3(v.x, y, v.y);
+            return new Vector2(vector.x, vector.z);
+        }
+
+        public static Vector3 XYZ(this Vector2 vector, float y)
+        {
+            return new Vector3(vector.x, y, vector.y);
         }
     }
 }
