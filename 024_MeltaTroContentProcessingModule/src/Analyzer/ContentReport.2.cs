@@ -23,12 +23,12 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
             Issues.Any(issue => issue.Severity == IssueSeverity.Warning) ? IssueSeverity.Warning : IssueSeverity.Info;
         public List<Issue> Issues { get; set; } = new List<Issue>();
 
-        public Issue AddIssue(IssueSeverity severity, string description, string? mitigation = null)
+        public Issue AddIssue(IssueSeverity severity, string description, string? fixInstructions = null)
         {
             var issue = new Issue {
                 Severity = severity,
                 Description = description,
-                Mitigation = mitigation,
+                Mitigation = fixInstructions,
             };
             Issues.Add(issue);
             return issue;
@@ -38,7 +38,7 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
         /// Records at most one issue per call, checking the error threshold before the warning one.
         /// It returns null when neither threshold is crossed.
         /// </summary>
-        public Issue? AddIssue<T>(T? value, WarningErrorValues<T>? threshold, ContentReport.CompareFunc compareFunc, string description, string? mitigation = null, ContentReport.ReportStringFormat outputStringFormat = ContentReport.ReportStringFormat.Default)
+        public Issue? AddIssue<T>(T? value, WarningErrorValues<T>? threshold, ContentReport.CompareFunc compareFunc, string description, string? fixAction = null, ContentReport.ReportStringFormat format = ContentReport.ReportStringFormat.Default)
         {
             // A missing value or threshold records a warning and skips both comparisons.
             if (threshold == null || value == null)
@@ -68,8 +68,8 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
                 (compareFunc == ContentReport.CompareFunc.Greater && Comparer<T>.Default.Compare(value, threshold.Error) >= multiplicationFactor)) {
                     var issue = new Issue {
                         Severity = IssueSeverity.Error,
-                        Description = FormatEntryText(description, value, threshold.Warning, outputStringFormat),
-                        Mitigation = FormatEntryText(mitigation, value, threshold.Warning, outputStringFormat),
+                        Description = FormatEntryText(description, value, threshold.Warning, format),
+                        Mitigation = FormatEntryText(fixAction, value, threshold.Warning, format),
                     };
                     Issues.Add(issue);
                     return issue;
@@ -81,8 +81,8 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
                 (compareFunc == ContentReport.CompareFunc.Greater && Comparer<T>.Default.Compare(value, threshold.Warning) >= multiplicationFactor)) {
                     var issue = new Issue {
                         Severity = IssueSeverity.Warning,
-                        Description = FormatEntryText(description, value, threshold.Warning, outputStringFormat),
-                        Mitigation = FormatEntryText(mitigation, value, threshold.Warning, outputStringFormat),
+                        Description = FormatEntryText(description, value, threshold.Warning, format),
+                        Mitigation = FormatEntryText(fixAction, value, threshold.Warning, format),
                     };
                     Issues.Add(issue);
                     return issue;

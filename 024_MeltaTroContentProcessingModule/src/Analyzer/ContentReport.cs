@@ -26,8 +26,8 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
 		/// Counts over AllEntries, so subclasses that add child reports also surface their
 		/// children's errors.
 		/// </summary>
-		public bool HasErrors() => AllEntries().Count(entry => entry.AggregatedSeverity == ReportEntry.IssueSeverity.Error) > 0;
-		public bool HasWarnings() => AllEntries().Count(entry => entry.AggregatedSeverity == ReportEntry.IssueSeverity.Warning) > 0;
+		public bool HasErrors() => AllEntries().Count(entry => entry.AggregatedSeverity == IssueSeverity.Error) > 0;
+		public bool HasWarnings() => AllEntries().Count(entry => entry.AggregatedSeverity == IssueSeverity.Warning) > 0;
 
 		/// <summary>
 		/// Returns a copy, so callers can modify the list without changing Entries.
@@ -42,7 +42,7 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
 			return new List<ContentReport>();
 		}
 
-		public ReportEntry AddEntry(string description, string formattedValue)
+		public ReportEntry AddEntry(string description, string formattedValue = null)
 		{
 			var entry = new ReportEntry
 			{
@@ -60,7 +60,7 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
 		/// </summary>
 		public enum CompareFunc
 		{
-			Smaller,
+			Less,
 			SmallerOrEqual,
 			Greater,
 			GreaterOrEqual
@@ -215,7 +215,7 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
 		/// </summary>
 		[JsonIgnore]
 		[AnalyticsIgnore]
-		public readonly List<ReportEntry.Issue> MissingInfoIssues = new List<ReportEntry.Issue>();
+		public readonly List<Issue> MissingInfoIssues = new List<Issue>();
 
 		/// <summary>
 		/// Properties never set are added as null elements, so callers must expect nulls.

@@ -21,9 +21,8 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
                 report.ModelReports.Add(ModelAnalyzer.CreateReport(modelMetadata, validationConstants));
             }
             foreach (var imageMetadata in metadata.Images) {
-                // allowNoImageMetadata is false for procedure images, while model textures use the
-                // ImageAnalyzer default.
-                report.ImageReports.Add(ImageAnalyzer.CreateReport(imageMetadata, validationConstants, allowNoImageMetadata: false));
+                // Procedure images are no model textures, so they are held to the image limits.
+                report.ImageReports.Add(ImageAnalyzer.CreateReport(imageMetadata, validationConstants, isModelTexture: false));
             }
             foreach (var videoMetadata in metadata.Videos) {
                 var videoReport = VideoAnalyzer.CreateReport(videoMetadata, validationConstants);

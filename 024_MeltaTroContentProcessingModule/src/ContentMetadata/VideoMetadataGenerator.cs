@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using MeltaTro.ContentProcessingModule.Error;
 using MeltaTro.ContentProcessingModule.Util;
 using Exception = System.Exception;
 

@@ -7,8 +7,9 @@ namespace BelvoTo.Utilities
 {
     /// <summary>
     /// Starts coroutines on the Unity thread or on a background thread. A background coroutine
-    /// runs its steps back to back on a pool thread until it yields ToUnityThread; from there on
-    /// it runs as a normal coroutine on the Unity thread.
+    /// runs its steps back to back on a pool thread until it yields ToUnityThread or a
+    /// YieldInstruction (a web request's operation, a wait), which only the player loop can wait
+    /// on; from there on it runs as a normal coroutine on the Unity thread.
     /// </summary>
     public static class USCoroutines
     {
@@ -29,9 +30,10 @@ namespace BelvoTo.Utilities
                 {
                     while (routine.MoveNext())
                     {
-                        if (routine.Current == ToUnityThread)
+                        if (routine.Current == ToUnityThread || routine.Current is YieldInstruction)
                         {
-                            unityContext.Post(__ => CoroutineRunner.StartCoroutine(Rest(routine)), null);
+                            var first = routine.Current;
+                            unityContext.Post(__ => CoroutineRunner.StartCoroutine(Rest(routine, first)), null);
                             return;
                         }
                     }
@@ -44,8 +46,12 @@ namespace BelvoTo.Utilities
             return null;
         }
 
-        private static IEnumerator Rest(IEnumerator routine)
+        private static IEnumerator Rest(IEnumerator routine, object first)
         {
+            if (first != ToUnityThread)
+            {
+                yield return first;
+            }
             while (routine.MoveNext())
             {
                 yield return routine.Current == ToUnityThread ? null : routine.Current;
