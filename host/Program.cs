@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using BelvoTo.InternalBackend;
+using BelvoTo.InternalBackend.Analytics;
 using BelvoTo.Secrets;
 using BelvoTo.UnityHook;
 using MessageSystem.Util;
@@ -55,6 +57,15 @@ namespace Host
             Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
             // The scene's system object: the coroutine host and the message bus's dispatcher.
             new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
+            // The backend client's scene objects; with --backend, analytics and tips go to that server.
+            var backend = new GameObject("Backend", typeof(SXRHTTP), typeof(BackendEnvironmentSetup));
+            if (BackendUrl != null)
+            {
+                typeof(BackendEnvironmentSetup).GetField("_storageUrlOverride", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(backend.GetComponent<BackendEnvironmentSetup>(), BackendUrl);
+                BackendConnection.TipsAndTricksBaseEndpoint = BackendUrl.TrimEnd('/') + "/tips";
+                backend.AddComponent<AnalyticsManager>();
+            }
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();

@@ -19,7 +19,7 @@ public class TestStateFunc : MonoBehaviour
                     return false;
 
                 // The >= comparison treats Connected and every later enum value as on the network.
-                if (synergyUserState.ConnectionState.Value >= SynergyUserState.NetworkConnectionState.Connected)
+                if (synergyUserState.ConnectionState.Value >= SynergyUserState.NetworkState.Connected)
                     return true;
 
                 return false;
@@ -66,7 +66,7 @@ public class TestStateFunc : MonoBehaviour
                 if (synergyUserState == null)
                     return false;
 
-                if (synergyUserState.UserLoginState.Value >= SynergyUserState.NetworkLoginState.UserInfoAvailable)
+                if (synergyUserState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedIn)
                     return true;
 
                 return false;
@@ -74,7 +74,7 @@ public class TestStateFunc : MonoBehaviour
             "TestStateFunc UserReady ");
 
         _myStateHolder = new MyStateHolder();
-        _myStateHolder.Publish(explicitHolderEnabled: true);
+        _myStateHolder.Publish(singleton: true);
     }
 
     void Update()

@@ -41,7 +41,10 @@ namespace BelvoTo.InternalBackend
         private const string IotListDevicesEndpoint = "/iot-client/list-devices";
         private const string IotDataPointsValuesEndpoint = "/iot-client/latest-values";
 
-        private const string TipsAndTricksBaseEndpoint = "https://guidance-content.example";
+        /// <summary>
+        /// Where tips are read from; a setting the scene may point elsewhere.
+        /// </summary>
+        public static string TipsAndTricksBaseEndpoint = "https://guidance-content.example";
         private const string TipsAndTricksJsonEndpoint = "/index.json";
         private const string TipsAndTricksJsonEndpointOffline = "/index_offline.json";
 
@@ -1677,6 +1680,19 @@ namespace BelvoTo.InternalBackend
         }
 
         #endregion
+        public async void PingServer(Action onComplete, Action<SynergyHttpError> onError)
+        {
+            var error = await RunPingRequest();
+            if (error == null)
+            {
+                onComplete?.Invoke();
+            }
+            else
+            {
+                onError?.Invoke(error);
+            }
+        }
+
         private async Task<SynergyHttpError> RunPingRequest()
         {
             RequestWrapper req = new RequestWrapper("");

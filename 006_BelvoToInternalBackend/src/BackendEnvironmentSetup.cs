@@ -15,6 +15,12 @@ namespace BelvoTo.InternalBackend
 		private BackendEnvironment _backendEnvironment;
 
 		/// <summary>
+		/// When set, the storage address used instead of the environment's table entry.
+		/// </summary>
+		[SerializeField]
+		private string _storageUrlOverride;
+
+		/// <summary>
 		/// Each table keeps one entry per environment; a missing entry makes lookups fall back to
 		/// the Live value.
 		/// </summary>
@@ -69,6 +75,10 @@ namespace BelvoTo.InternalBackend
 
 		public static string GetStorageUrl()
 		{
+			if (!string.IsNullOrEmpty(Instance._storageUrlOverride))
+			{
+				return Instance._storageUrlOverride;
+			}
 			return GetUrlForCurrentEnvironment(Instance._storageUrls);
 		}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
+using BelvoTo.CSharpUtil;
 using BelvoTo.UnityUtil;
 
 namespace BelvoTo.InternalBackend

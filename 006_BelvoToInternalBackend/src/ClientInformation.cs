@@ -4,7 +4,7 @@ using System;
 
 namespace BelvoTo.InternalBackend
 {
-    [SerializeField]
+    [Serializable]
     public class ClientInformation
     {
         [JsonIgnore]

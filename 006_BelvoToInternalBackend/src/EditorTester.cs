@@ -26,7 +26,7 @@ namespace BelvoTo.InternalBackend
             // The backend is created once in Start, so Update must not run a search before Start
             // has run.
             _backend = new BackendConnection("https://storage.example",
-                new ClientInformation(0, 1, 0, "Test"));
+                3);
         }
 
         void Update()
@@ -48,12 +48,12 @@ namespace BelvoTo.InternalBackend
                     exclude,
                     IncludeSharedWorkspace,
                     OperationPriority.Medium,
-                    onSuccess: (List<BackendFileInfo> list) =>
+                    onFileListReceived: (List<BackendFileInfo> list) =>
                     {
                         Results = list;
 
                     },
-                    onFail: (error) =>
+                    onError: (error) =>
                     {
                         Debug.Log("loadError " + error);
                     },

@@ -47,7 +47,7 @@ namespace BelvoTo.InternalBackend
             // Starts at zero so the runner blocks until a message arrives; the cap of two allows
             // one wake-up from PostMessage plus one from OnDestroy.
             this._semaphore = new SemaphoreSlim(0, 2); // No fancy control of async, just once per thing waiting.
-            this._httpClient = SXRHTTP.NewHTTPClient();
+            this._httpClient = SXRHTTP.NewHttpClient();
 
             // The runner loops on a pool thread for the life of the object and only leaves once
             // OnDestroy sets the quit flag.

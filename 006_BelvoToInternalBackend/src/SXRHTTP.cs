@@ -5,7 +5,7 @@ namespace BelvoTo.InternalBackend {
     using System.Net.Http;
     using System.Threading;
 
-    using Synergy.StateManager;
+    using global::Synergy.StateManager;
 
     using UnityEngine;
 

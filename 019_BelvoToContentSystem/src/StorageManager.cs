@@ -18,7 +18,7 @@ namespace BelvoTo.ContentSystem
         public VersionResponse ResolvedVersion { get; private set; }
 
         public StorageManager(string temporaryEndpoint, string backendContainer, ClientInformation clientInfo, Func<System.Threading.CancellationToken, Task<string>> authenticationTokenGetter)
-            : base(temporaryEndpoint, clientInfo, 3, ConcurrentDownloads, ConcurrentCacheLoads, authenticationTokenGetter)
+            : base(temporaryEndpoint, 3, ConcurrentDownloads, ConcurrentCacheLoads, authenticationTokenGetter)
         {
             SetBackendContainer(backendContainer);
         }
@@ -65,22 +65,22 @@ namespace BelvoTo.ContentSystem
             // The exclusion settings carry no containers, so only tags, languages and extensions
             // are excluded.
             var excludedArea = new SearchSettings(new List<string>(), excludeTags, excludeLanguages, excludeFileExtensions);
-            SearchBackendForFiles(targetArea, excludedArea, includeSharedWorkspace, priority, onListReady, onError);
+            SearchBackendForFiles(targetArea, excludedArea, includeSharedWorkspace, priority, onListReady, onError, null);
         }
 
         public void GetPanoramaThumbnail(BackendFileInfo fileInfo, OperationPriority priority, Action<byte[]> onComplete,
             Action<SynergyHttpError> onError, Action<float> onProgress = null)
         {
-            // The priority argument is ignored; panorama thumbnails are always fetched at CACHE
-            // priority.
-            base.GetPanoramaThumbnail(fileInfo, OperationPriority.CACHE, onComplete, error => { ProcessError(error, onError);}, onProgress);
+            // The priority argument is ignored; panorama thumbnails are always fetched at the
+            // base's Higher priority.
+            base.GetPanoramaThumbnail(fileInfo, onComplete, error => { ProcessError(error, onError);});
         }
         
         public void GetContentMetadata(BackendFileInfo fileInfo, OperationPriority priority, Action<byte[]> onComplete,
             Action<SynergyHttpError> onError, Action<float> onProgress = null)
         {
-            // As with panorama thumbnails, the priority argument is ignored and CACHE is used.
-            base.GetContentMetadata(fileInfo, OperationPriority.CACHE, onComplete, error => { ProcessError(error, onError);}, onProgress);
+            // As with panorama thumbnails, the priority argument is ignored and Higher is used.
+            base.GetContentMetadata(fileInfo, onComplete, error => { ProcessError(error, onError);});
         }
         
         public void ReadFileAsBytes(BackendFileInfo fileInfo, OperationPriority priority, Action<byte[]> onComplete,
@@ -125,7 +125,6 @@ namespace BelvoTo.ContentSystem
             string contentMetadataName = GenerateContentMetadataFileName(fileName, contentMetadataData);
 
             base.SaveFile(settings, null, null, data, fileName, thumbnailData, thumbnailName, panoramaThumbnailData, panoramaThumbnailName, contentMetadataData, contentMetadataName, metaData, priority,
-                true,
                 onCompleted, error => { ProcessError(error, onError); }, onProgress);
         }
         
@@ -144,7 +143,6 @@ namespace BelvoTo.ContentSystem
             Debug.Log($"thumbnailName = {thumbnailName}");
             Debug.Log($"panoramathumbnailName = {panoramaThumbnailName}");
             base.SaveFile(settings, null, null, data, fileName, thumbnailData, thumbnailName, panoramaThumbnailData, panoramaThumbnailName, contentMetadataData, contentMetadataName, metaData, priority,
-                false,
                 onCompleted, error => { ProcessError(error, onError); }, onProgress);
         }
 
@@ -188,14 +186,14 @@ namespace BelvoTo.ContentSystem
         public void DeleteFile(BackendFileInfo fileInfo, OperationPriority priority, Action onComplete,
             Action<SynergyHttpError> onError)
         {
-            base.DeleteFile(fileInfo, priority, onComplete, error => { ProcessError(error, onError); });
+            base.DeleteFile(fileInfo, priority, onComplete, error => { ProcessError(error, onError); }, null);
         }
 
         public void GetNewestFileInfo(string fileInfoId, OperationPriority priority,
             Action<BackendFileInfo> onComplete, Action<SynergyHttpError> onError)
         {
             // Unlike most wrappers here, errors are passed straight through without ProcessError.
-            base.GetNewestFileInfo(fileInfoId, priority, onComplete, onError);
+            base.GetNewestFileInfo(fileInfoId, priority, onComplete, onError, null);
         }
 
         public void GetNewestFileInfos(List<string> fileInfoIds, OperationPriority priority,
@@ -203,7 +201,7 @@ namespace BelvoTo.ContentSystem
         {
             // The list overload of the base GetNewestFileInfo is used; errors again skip
             // ProcessError.
-            base.GetNewestFileInfo(fileInfoIds, priority, onComplete, onError);
+            base.GetNewestFileInfo(fileInfoIds, priority, onComplete, onError, null);
         }
 
         public void UpdatePlayerUsername(string updatedName, OperationPriority priority, Action onComplete, Action<SynergyHttpError> onError)
@@ -219,6 +217,24 @@ namespace BelvoTo.ContentSystem
         public void PingServer(Action onComplete, Action<SynergyHttpError> onError)
         {
             base.PingServer(onComplete, error => { ProcessError(error, onError); });
+        }
+
+        /// <summary>
+        /// Leaves offline mode: requests, downloads and cache lookups go to the server again.
+        /// </summary>
+        public void SetOnlineMode()
+        {
+            IsOffline = false;
+            Downloader.ChangeToOnlineMode();
+            Cache.ChangeToOnlineMode();
+        }
+
+        /// <summary>
+        /// Deletes the offline file infos and tips, so nothing is listed offline any more.
+        /// </summary>
+        public void DeleteOfflineCache()
+        {
+            Cache.DeleteOfflineCache();
         }
 
         private string GenerateThumbnailFileName(string fileName, byte[] thumbnailData)

@@ -307,7 +307,7 @@ namespace BelvoTo.InternalBackend.Analytics
             try
             {
                 using var httpClient = SXRHTTP.NewHttpClient(
-                    isAbsolutePath: true
+                    addInfoHeaders: true
                 );
 
                 // Set timeout

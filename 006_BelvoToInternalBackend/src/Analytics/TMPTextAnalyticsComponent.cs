@@ -6,6 +6,8 @@ namespace BelvoTo.InternalBackend.Analytics
     public class TMPTextAnalyticsEntry : BaseExposedAnalyticsEntry<TMP_Text>
     {
         public TMPTextAnalyticsEntry(string key) : base(key) { }
+
+        public override object Value => Component.text;
     }
     
     [System.Serializable]

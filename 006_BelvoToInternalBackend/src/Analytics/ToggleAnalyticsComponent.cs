@@ -6,6 +6,8 @@ namespace BelvoTo.InternalBackend.Analytics
     public class ToggleAnalyticsEntry : BaseExposedAnalyticsEntry<Toggle>
     {
         public ToggleAnalyticsEntry(string key) : base(key) { }
+
+        public override object Value => Component.isOn;
     }
     
     [System.Serializable]

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using BelvoTo.CSharpUtil;
 using BelvoTo.UnityUtil;
 using BelvoTo.Utilities;
 using Debug = UnityEngine.Debug;

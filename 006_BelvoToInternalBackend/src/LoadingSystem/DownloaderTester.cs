@@ -65,7 +65,7 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                         });
 
                         Ek("Got cts");
-                        using (HttpClient client = SXRHTTP.NewHTTPClient())
+                        using (HttpClient client = SXRHTTP.NewHttpClient())
                         {
                             Ek("Got HttpClient");
                             // The client timeout covers the request as a whole, so a slow body

@@ -267,9 +267,9 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                 catch (Exception e)
                 {
                     Debug.LogException(e);
-                    // NotUsed (306) is the marker for unexpected exceptions. The full exception
+                    // Unused (306) is the marker for unexpected exceptions. The full exception
                     // text goes into ReasonPhrase.
-                    result = new HttpResponseMessage(HttpStatusCode.NotUsed){ReasonPhrase = "Unexpected exception: " + e.ToString()};
+                    result = new HttpResponseMessage(HttpStatusCode.Unused){ReasonPhrase = "Unexpected exception: " + e.ToString()};
                 }
             }
 
@@ -400,7 +400,7 @@ namespace BelvoTo.InternalBackend.LoadingSystem
             catch (Exception e)
             {
                 Debug.LogException(e);
-                result = new HttpResponseMessage(HttpStatusCode.NotUsed);
+                result = new HttpResponseMessage(HttpStatusCode.Unused);
                 result.ReasonPhrase = "Unexpected exception: " + e.ToString();
             }
 
@@ -651,9 +651,10 @@ namespace BelvoTo.InternalBackend.LoadingSystem
         }
 
         /// <summary>
-        /// Timeouts become 408. For other exceptions, the first three characters of the message are
-        /// parsed as the status code, so "404 (Not Found)" becomes 404. Messages that do not start
-        /// with a number, or are shorter than three characters, become 306 NotUsed.
+        /// Timeouts become 408. An HttpRequestException that carries a status code (a failed
+        /// GetStreamAsync) gives that code. For other exceptions, the first three characters of the
+        /// message are parsed as the status code, so "404 (Not Found)" becomes 404. Messages that do
+        /// not start with a number, or are shorter than three characters, become 306 Unused.
         /// </summary>
         private static HttpResponseMessage ExceptionToResponseMessage(Exception e)
         {
@@ -671,11 +672,11 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                 int value;
                 try
                 {
-                    value = int.Parse(e.Message.Substring(0, 3));
+                    value = e is HttpRequestException { StatusCode: HttpStatusCode code } ? (int) code : int.Parse(e.Message.Substring(0, 3));
                 }
                 catch (Exception ee)
                 {
-                    value = (int) HttpStatusCode.NotUsed;
+                    value = (int) HttpStatusCode.Unused;
                     Debug.LogException(ee);
                     Debug.LogError("Error parsing http error ");
                 }

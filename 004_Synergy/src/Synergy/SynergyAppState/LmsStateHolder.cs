@@ -1,5 +1,4 @@
 using Synergy.StateManager;
-using BelvoTo.Json;
 
 namespace Synergy.SynergyAppState
 {

@@ -1,4 +1,3 @@
-using Synergy.Licensing;
 using Synergy.StateManager;
 using UnityEngine;
 
@@ -20,20 +19,20 @@ namespace Synergy.SynergyAppState
         /// Set by the procedure viewer list handling a count of how many proceduresViewers exist in the current space
         /// </summary>
         [SetAndBroadcast]
-        public StateField<bool> AnyProceduresInSpace = new StateField<bool>(false, name: null);
+        public StateField<bool> AnyProceduresInSpace = new StateField<bool>(false, logPrefix: null);
 
         /// <summary>
         /// Should stay consistent with AnyProceduresInSpace, meaning the bool is true exactly when
         /// the count is above 0.
         /// </summary>
         [SetAndBroadcast]
-        public StateField<int> ProceduresInSpaceCount = new StateField<int>(0, name: null);
+        public StateField<int> ProceduresInSpaceCount = new StateField<int>(0, logPrefix: null);
 
         /// <summary>
         /// Set by the procedure viewer list, this is a handler for the procedure active states on the highlight and gizmo on the ui list.
         /// </summary>
         [SetAndBroadcast]
-        public StateField<bool> ActiveProcedureInSpace = new StateField<bool>(false, name: null);
+        public StateField<bool> ActiveProcedureInSpace = new StateField<bool>(false, logPrefix: null);
 
     }
 }

@@ -10,14 +10,14 @@ namespace Synergy.SynergyAppState
         /// </summary>
         [SetAndBroadcast]
         [Description("has a procedure been started in the player")]
-        public StateField<bool> HasBeenStarted = new StateField<bool>(false, name: null);
+        public StateField<bool> HasBeenStarted = new StateField<bool>(false, logPrefix: null);
 
         /// <summary>
         /// What mode is the procedure player currently in
         /// </summary>
         [SetAndBroadcast()]
         [Description("player mode")]
-        public StateField<ProcedurePlayerMode> Mode = new StateField<ProcedurePlayerMode>(ProcedurePlayerMode.None, name: "ProcedurePlayerMode ");
+        public StateField<ProcedurePlayerMode> Mode = new StateField<ProcedurePlayerMode>(ProcedurePlayerMode.None, logPrefix: "ProcedurePlayerMode ");
 
         /// <summary>
         /// Guide by is the presence of a user "leading" the player, if enabled means that the player is NOT guided by someone else

@@ -47,27 +47,27 @@ namespace Synergy.SynergyAppState
 
         [SetAndBroadcast]
         public StateField<Availability> SpaceAvailable =
-            new StateField<Availability>(Availability.NotAvailable, name: null);
+            new StateField<Availability>(Availability.NotAvailable, logPrefix: null);
 
         /// <summary>
         /// Both lists start empty, not null, and read as NotAvailable until they are loaded.
         /// </summary>
         [SetAndBroadcast]
         public StateField<List<BackendFileInfo>> SpaceList =
-            new StateField<List<BackendFileInfo>>(new List<BackendFileInfo>(), name: null);
+            new StateField<List<BackendFileInfo>>(new List<BackendFileInfo>(), logPrefix: null);
 
         [SetAndBroadcast]
         public StateField<Availability> RoomAvailable =
-            new StateField<Availability>(Availability.NotAvailable, name: null);
+            new StateField<Availability>(Availability.NotAvailable, logPrefix: null);
 
         [SetAndBroadcast]
         public StateField<List<BackendFileInfo>> RoomList =
-            new StateField<List<BackendFileInfo>>(new List<BackendFileInfo>(), name: null);
+            new StateField<List<BackendFileInfo>>(new List<BackendFileInfo>(), logPrefix: null);
 
 
         [SetAndBroadcast()]
         public StateField<SpaceListError> LatestSpaceListError =
-            new StateField<SpaceListError>(SpaceListError.None, name: null);
+            new StateField<SpaceListError>(SpaceListError.None, logPrefix: null);
 
 
     }

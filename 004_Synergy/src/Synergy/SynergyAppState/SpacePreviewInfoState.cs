@@ -34,7 +34,7 @@ namespace Synergy.SynergyAppState
             /// Returns the file info and the error together as a tuple, so callers should check the
             /// error before using the info.
             /// </summary>
-            Task<(BackendFileInfo, SynergyHttpError)> GetFileInfoFromSpaceId(string spaceId);
+            Task<(BackendFileInfo fileInfo, SynergyHttpError error)> GetFileInfoFromSpaceId(string spaceId);
             Task<SpacePreviewInfo> GetPreviewInfoForSpace(string spaceId, string workspaceId);
         }
     }

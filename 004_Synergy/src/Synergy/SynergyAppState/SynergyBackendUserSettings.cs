@@ -64,20 +64,20 @@ namespace Synergy.SynergyAppState
         /// Stores the last content browser settings.
         /// </summary>
         [SetAndBroadcast]
-        public StateField<ContentBrowserSetting> ContentBrowserSettings = new StateField<ContentBrowserSetting>(null, name: null);
+        public StateField<ContentBrowserSetting> ContentBrowserSettings = new StateField<ContentBrowserSetting>(null, logPrefix: null);
 
         /// <summary>
         /// Stores the last equipment browser settings.
         /// </summary>
         [SetAndBroadcast]
-        public StateField<ContentBrowserSetting> EquipmentBrowserSettings = new StateField<ContentBrowserSetting>(null, name: null);
+        public StateField<ContentBrowserSetting> EquipmentBrowserSettings = new StateField<ContentBrowserSetting>(null, logPrefix: null);
 
         [SetAndBroadcast]
         [Description("opt out of anonymous metric and performance analytics")]
-        public StateField<bool> OptedOutOfUnityAnalytics = new StateField<bool>(false, name: null);
+        public StateField<bool> OptedOutOfUnityAnalytics = new StateField<bool>(false, logPrefix: null);
 
         [SetAndBroadcast]
         [Description("display measurements in inches")]
-        public StateField<bool> UseInchesForMeasurements = new StateField<bool>(false, name: null);
+        public StateField<bool> UseInchesForMeasurements = new StateField<bool>(false, logPrefix: null);
     }
 }

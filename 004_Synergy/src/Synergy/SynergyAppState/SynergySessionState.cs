@@ -13,13 +13,13 @@ namespace Synergy.SynergyAppState
         public interface ICallbackHandler
         {
             /// <summary>
-            /// At most 25 users by default; the QuickAR and procedure builder modes are off by
-            /// default.
+            /// No password and at most 25 users by default; the QuickAR and procedure builder modes
+            /// are off by default.
             /// </summary>
             void StartNewContentSpaceSession(
               BackendFileInfo indexFile,
               string sessionName,
-              string password,
+              string password = "",
               int maxUsers = 25,
               bool isQuickAR = false,
               bool isProcedureBuilder = false,
@@ -28,7 +28,7 @@ namespace Synergy.SynergyAppState
             void StartExistingContentSpaceSession(
               BackendFileInfo spaceFile,
               string sessionName,
-              string password,
+              string password = "",
               int maxUsers = 25,
               bool isProcedureBuilder = false,
               Dictionary<string, string> lobbyProperties = null);
@@ -67,12 +67,12 @@ namespace Synergy.SynergyAppState
         [SetAndBroadcast()]
         [Description("name of current space, is set on join")]
         public StateField<string> JoinedSessionName =
-            new StateField<string>(null, name: null);
+            new StateField<string>(null, logPrefix: null);
 
         [SetAndBroadcast()]
         [Description("is the joined user the one that created the space")]
         public StateField<bool> AuthorInSession =
-         new StateField<bool>(false, name: null);
+         new StateField<bool>(false, logPrefix: null);
 
         /// <summary>
         /// The description calls this the AR or 3D launch choice, although the field is a bool.
@@ -80,12 +80,12 @@ namespace Synergy.SynergyAppState
         [SetAndBroadcast()]
         [Description("for launching as AR or or 3D")]
         public StateField<bool> UserInSessionState =
-            new StateField<bool>(false, name: null);
+            new StateField<bool>(false, logPrefix: null);
 
         [SetAndBroadcast()]
         [Description("is it a physical, iteration, Procedure until anchored etc")]
         public StateField<SpaceType> CurrentSpaceType =
-            new StateField<SpaceType>(SpaceType.None, name: null);
+            new StateField<SpaceType>(SpaceType.None, logPrefix: null);
 
         /// <summary>
         /// A tuple of the session name and whether its tag exists, set as one value.
