@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BelvoTo.ModelImportExport;
+using BelvoTo.InternalBackend;
+using BelvoTo.InternalBackend.Analytics;
 using BelvoTo.Secrets;
 using GLTFast.Loading;
 using BelvoTo.UnityHook;
@@ -83,6 +85,15 @@ namespace Host
             SetField(modelSingleton, "_importer", gltf);
             SetField(modelSingleton, "_exporter", gltf);
             BuildScene();
+            // The backend client's scene objects; with --backend, analytics and tips go to that server.
+            var backend = new GameObject("Backend", typeof(SXRHTTP), typeof(BackendEnvironmentSetup));
+            if (BackendUrl != null)
+            {
+                typeof(BackendEnvironmentSetup).GetField("_storageUrlOverride", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(backend.GetComponent<BackendEnvironmentSetup>(), BackendUrl);
+                BackendConnection.TipsAndTricksBaseEndpoint = BackendUrl.TrimEnd('/') + "/tips";
+                backend.AddComponent<AnalyticsManager>();
+            }
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();
