@@ -92,7 +92,7 @@ namespace Host
                 typeof(BackendEnvironmentSetup).GetField("_storageUrlOverride", BindingFlags.NonPublic | BindingFlags.Instance)
                     .SetValue(backend.GetComponent<BackendEnvironmentSetup>(), BackendUrl);
                 BackendConnection.TipsAndTricksBaseEndpoint = BackendUrl.TrimEnd('/') + "/tips";
-                backend.AddComponent<AnalyticsManager>();
+                backend.AddComponent<BelvoTo.InternalBackend.Analytics.AnalyticsManager>();
             }
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {

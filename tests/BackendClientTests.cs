@@ -265,7 +265,7 @@ namespace App.Tests
             var scene = new GameObject("Backend");
             var environment = scene.AddComponent<BackendEnvironmentSetup>();
             typeof(BackendEnvironmentSetup).GetField("_storageUrlOverride", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(environment, url);
-            scene.AddComponent<AnalyticsManager>();
+            scene.AddComponent<BelvoTo.InternalBackend.Analytics.AnalyticsManager>();
             Engine.RunFrames(2);
             for (int i = 0; i < 3; i++)
             {
