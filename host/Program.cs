@@ -55,6 +55,7 @@ namespace Host
             Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
             // The scene's system object: the coroutine host and the message bus's dispatcher.
             new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
+            UiScene.Create();
             for (int n = 0; n != frames && !Engine.QuitRequested; n++)
             {
                 if (_interrupted) Application.Quit();

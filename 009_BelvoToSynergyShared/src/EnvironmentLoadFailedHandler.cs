@@ -61,10 +61,10 @@ namespace BelvoTo.Synergy.Shared
             {
                 Header = "Environment error",
                 Message = "Something went wrong while loading the environment. Please try again later.",
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 Buttons = new List<PopupButton>
                 {
-                    {new PopupButton("Ok", null, StylableButton.ColorTheme.Light)}
+                    {new PopupButton("Ok", null, StylableButton.ColorTheme.Bright)}
                 },
             };
       

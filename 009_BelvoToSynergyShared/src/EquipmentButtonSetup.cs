@@ -56,7 +56,7 @@ namespace BelvoTo.Synergy.Shared
                 // up one step, displaying the Category Parent instead.
                 SynergyStateManager.Subscribe<EquipmentButtonSetup>(
                     this, OnProcedureActiveStateChanged,
-                    _procedureActiveState.ProceduresActive);
+                    _procedureActiveState.ActiveProcedureInSpace);
             }
         }
 
@@ -129,7 +129,7 @@ namespace BelvoTo.Synergy.Shared
 
         private void OnProcedureActiveStateChanged()
         {
-            if (_procedureActiveState.ProceduresActive.Value) return; // we don't care if procedures are becoming active
+            if (_procedureActiveState.ActiveProcedureInSpace.Value) return; // we don't care if procedures are becoming active
 
             // Once procedures stop, both buttons are shown again and the next procedure is treated
             // as new.

@@ -189,7 +189,7 @@ namespace Synergy.PC
         /// </summary>
         private void OnAlignmentStateChange()
         {
-            if (_anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.ReadyForAlignment ||
+            if (_anchorAlignmentState.AlignmentState.Value == AnchorAlignmentState.EAlignmentState.RequestingManual ||
                 _anchorAlignmentState.AnchorGuidance.Value != AnchorAlignmentState.EAnchorGuidance.None)
             {
                 VisibilityState.AllowedLock.LockForKey("AlignmentState");
@@ -204,13 +204,13 @@ namespace Synergy.PC
         }
 
         /// <summary>
-        /// Only the Connecting and Disconnecting states unlock this key; every other connection
+        /// Only the TryingToConnect and Leaving states unlock this key; every other connection
         /// state locks the menu and hides the HUD.
         /// </summary>
         private void OnConnectionStateChange()
         {
-            if (_synergyUserState.ConnectionState.Value != SynergyUserState.NetworkState.Connecting &&
-                (int)_synergyUserState.ConnectionState.Value != (int)SynergyUserState.NetworkState.Disconnecting)
+            if (_synergyUserState.ConnectionState.Value != SynergyUserState.NetworkState.TryingToConnect &&
+                (int)_synergyUserState.ConnectionState.Value != (int)SynergyUserState.NetworkState.Leaving)
             {
                 VisibilityState.AllowedLock.LockForKey("ConnectionState");
                 _hideHud = true;
@@ -225,6 +225,29 @@ namespace Synergy.PC
         private void UpdateWristMenuVisibility()
         {
             UpdateWristMenuVisibility(false);
+        }
+
+        /// <summary>
+        /// Shows the menu while no AllowedLock key is held and the HUD is not hidden; the menu is
+        /// only shown or hidden on a change, or when forced.
+        /// </summary>
+        private void UpdateWristMenuVisibility(bool force)
+        {
+            bool visible = !_hideHud && !VisibilityState.AllowedLock.Value;
+            if (visible == _visible && !force)
+            {
+                return;
+            }
+
+            _visible = visible;
+            if (visible)
+            {
+                _wristMenu.Show();
+            }
+            else
+            {
+                _wristMenu.Hide();
+            }
         }
 
         protected override void OnRoomReady()

@@ -23,7 +23,8 @@ namespace Common.CVI
 			LighterGray,
 			CorrectGreen,
 			WrongRed,
-			SubtleSelect
+			SubtleSelect,
+			None
 		}
 
 		protected enum Layout

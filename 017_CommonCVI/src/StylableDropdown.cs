@@ -53,7 +53,7 @@ namespace Common.CVI
                 return;
             }
 
-            if (_color != CviColor.Default)
+            if (_color != CviColor.None)
             {
                 // The caption's current colour is passed as the fallback to GetCviColor.
                 var color = GetCviColor(_color, Dropdown.captionText.color, stylesheet);

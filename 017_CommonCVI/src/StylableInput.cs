@@ -104,7 +104,7 @@ namespace Common.CVI
                 return;
             }
  
-            if (_color != CviColor.Default)
+            if (_color != CviColor.None)
             {
                 // Uses the current text colour as the fallback for the fill.
                 var color = GetCviColor(_color, InputField.textComponent.color, stylesheet);

@@ -116,8 +116,8 @@ namespace Common.CVI
             TranslucentImage.BorderWidth = GetBorderWidth(stylesheet, _borderWidth);
             TranslucentImage.FalloffDistance = GetFalloffDistance(stylesheet, _falloffDistance);
 
-            // Panels with Layout.None keep whatever corner radius they already have.
-            if (_layout != Layout.None)
+            // Panels with Layout.Custom keep whatever corner radius they already have.
+            if (_layout != Layout.Custom)
                 ApplyCornerRadius(stylesheet.PanelCornerRadius);
         }
     }

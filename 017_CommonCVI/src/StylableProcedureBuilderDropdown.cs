@@ -1,5 +1,5 @@
 using LeTai.TrueShadow;
-using MeltaTro.CVI;
+using Common.CVI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

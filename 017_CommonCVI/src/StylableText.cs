@@ -1,5 +1,5 @@
 using TMPro;
-using MeltaTro.CVI;
+using Common.CVI;
 using UnityEngine;
 using UnityEngine.UI;
 

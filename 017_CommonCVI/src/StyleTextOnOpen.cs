@@ -1,4 +1,4 @@
-using MeltaTro.CVI;
+using Common.CVI;
 using TMPro;
 using UnityEngine;
 

@@ -271,7 +271,7 @@ namespace Synergy.Modules.PopupSystem
         {
             // A set override takes priority over type sorting. If no child region matches the
             // override, the popup keeps its current parent and does not fall back to type sorting.
-            if (settings != null && settings.OverridePosition != CanvasPosition.Disabled)
+            if (settings != null && settings.OverridePosition != CanvasPosition.Default)
             {
                 if (_canvasPositions.TryGetValue(settings.OverridePosition, out Transform canvasPosition))
                 {

@@ -508,14 +508,14 @@ namespace Synergy.Modules.PopupSystem
             var textComps = GetComponentsInChildren<StylableText>();
             foreach (var textComp in textComps)
             {
-                textComp.TextColor = StylableText.CviColor.WhiteMedium;
+                textComp.TextColor = StylableText.CviColor.White;
             }
 
             // Set proper images color
             var images = GetComponentsInChildren<StylableImage>();
             foreach (var img in images)
             {
-                img.Color = StylableImage.CviColor.WhiteMedium;
+                img.Color = StylableImage.CviColor.White;
             }
         }
 

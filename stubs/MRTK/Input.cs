@@ -327,6 +327,7 @@ namespace Microsoft.MixedReality.Toolkit.Input
     {
         public static PointerBehavior GazePointerBehavior { get; private set; }
         public static void SetGazePointerBehavior(PointerBehavior pointerBehavior) => GazePointerBehavior = pointerBehavior;
+        public static void SetPointerBehavior<T>(PointerBehavior pointerBehavior, Handedness handedness = Handedness.Any) where T : class, IMixedRealityPointer { }
     }
 
     // ---- input system ----

@@ -139,7 +139,7 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Destroys every object (OnDisable, OnDestroy) and clears coroutines, Invoke calls, posted
-        /// continuations, PlayerPrefs, registered resources, scenes, platform, Time and the clock settings.</summary>
+        /// continuations, PlayerPrefs, registered resources, scenes, platform, launch URL, Time and the clock settings.</summary>
         public static void Reset()
         {
             Install();
@@ -155,6 +155,7 @@ namespace UnityEngine.StandIn
             SceneManager.Reset();
             Time.Reset();
             Platform = RuntimePlatform.LinuxPlayer;
+            Application.absoluteURL = "";
             (RealTime, FrameTime, QuitRequested) = (false, 1f / 60, false);
             FixedSteps = 0;
             _lastFrame = -1;

@@ -98,7 +98,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static string productName => "Synergy";
         public static string version => "1.0.0";
-        public static string absoluteURL { get; private set; } = "";
+        public static string absoluteURL { get; internal set; } = "";
         public static int targetFrameRate { get; set; } = -1;
 
         public static NetworkReachability internetReachability =>

@@ -1,8 +1,9 @@
 // Stand-in for Unity's UI event system (UnityEngine.EventSystems): event data, handler interfaces, ExecuteEvents
 // (calls the handlers on a GameObject), EventSystem (keeps the selection, telling the old and new selected
-// objects; raycasts hit nothing) and UIBehaviour.
+// objects; graphic raycasters hit the graphics under the point) and UIBehaviour.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.EventSystems
 {
@@ -63,7 +64,16 @@ namespace UnityEngine.EventSystems
             _selecting = false;
         }
 
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
+        // Graphic raycasters (screen-space canvases) hit the raycast-target graphics under the point, the
+        // last drawn (topmost) first.
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            foreach (var raycaster in FindObjectsOfType<UnityEngine.UI.GraphicRaycaster>())
+                foreach (var g in raycaster.GetComponentsInChildren<UnityEngine.UI.Graphic>().Reverse())
+                    if (g.raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, eventData.position))
+                        raycastResults.Add(new RaycastResult { gameObject = g.gameObject, module = raycaster, worldPosition = eventData.position });
+        }
         public bool IsPointerOverGameObject() => false;
         public bool IsPointerOverGameObject(int pointerId) => false;
     }
@@ -77,6 +87,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerMoveHandler : IEventSystemHandler { void OnPointerMove(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 
     public static partial class ExecuteEvents
     {

@@ -1,7 +1,6 @@
 using System;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
-using Synergy.StateManager.Exceptions;
 using UnityEngine;
 using UnityEngine.Networking;
 using BelvoTo.Utilities;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Synergy.Modules.PopupSystem;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
-using Synergy.StateManager.Exceptions;
 using UnityEngine;
 using UnityEngine.Networking;
 using BelvoTo.ContentSystem;
@@ -119,8 +118,8 @@ namespace BelvoTo.Synergy.Shared.DeepLink
                 PopupSettings popupSettings = new PopupSettings();
                 // Popups fade after five seconds.
                 popupSettings.ActiveTime = 5f;
-                popupSettings.OverridePosition = CanvasPosition.TOP_LEFT;
-                DebugFileLogger.Log("[DEEPLINK] Starting DeepLinkFlow...", forceLog: true);
+                popupSettings.OverridePosition = CanvasPosition.UpperLeft;
+                DebugFileLogger.Log("[DEEPLINK] Starting DeepLinkFlow...", printToConsole: true);
                 
                 await WaitForStateHolders();
                 
@@ -169,38 +168,38 @@ namespace BelvoTo.Synergy.Shared.DeepLink
 
         private async Task WaitForStateHolders()
         {
-            DebugFileLogger.Log("[DEEPLINK] Waiting for StateHolders to be ready...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Waiting for StateHolders to be ready...", printToConsole: true);
             await WaitUntilConditionMet(() =>
                 _sessionState != null &&
                 _sessionState.CallbackHandler != null &&
                 _userState != null
             );
-            DebugFileLogger.Log("[DEEPLINK] Relevant StateHolders ready.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Relevant StateHolders ready.", printToConsole: true);
         }
 
         private bool GetQueryParametersFromQRLink(string link, out Dictionary<string, string> queryParameters)
         {
-            DebugFileLogger.Log("[DEEPLINK] Extracting query parameters...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Extracting query parameters...", printToConsole: true);
             queryParameters = ExtractQueryParameters(link);
             if (!ContainsRelevantQueryParameters(queryParameters))
             {
-                DebugFileLogger.Log("[DEEPLINK] Activated deep link does not contain mandatory query parameters. Aborting...", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] Activated deep link does not contain mandatory query parameters. Aborting...", printToConsole: true);
                 return false;
             }
-            DebugFileLogger.Log("[DEEPLINK] Found relevant query parameters.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Found relevant query parameters.", printToConsole: true);
             return true;
         }
         
         private bool GetQueryParametersFromCMDArgs(string link, out Dictionary<string, string> queryParameters)
         {
-            DebugFileLogger.Log("[DEEPLINK] Extracting query parameters...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Extracting query parameters...", printToConsole: true);
             queryParameters = ExtractQueryParameters(link);
             if (!ContainsRelevantQueryParameters(queryParameters))
             {
-                DebugFileLogger.Log("[DEEPLINK] Activated deep link does not contain mandatory query parameters. Aborting...", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] Activated deep link does not contain mandatory query parameters. Aborting...", printToConsole: true);
                 return false;
             }
-            DebugFileLogger.Log("[DEEPLINK] Found relevant query parameters.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Found relevant query parameters.", printToConsole: true);
             return true;
         }
 
@@ -217,7 +216,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             }
             catch (Exception e)
             {
-                DebugFileLogger.Log($"[DEEPLINK] Could not create URI with provided link: {e}", forceLog: true);
+                DebugFileLogger.Log($"[DEEPLINK] Could not create URI with provided link: {e}", printToConsole: true);
                 return new Dictionary<string, string>();
             }
 
@@ -245,44 +244,44 @@ namespace BelvoTo.Synergy.Shared.DeepLink
 
         private async Task WaitForCorrectAppState()
         {
-            // Only needs the state past NotConnectedNotLoggedIn; a full login is checked later.
+            // Only needs the state past None; a full login is checked later.
             await WaitUntilConditionMet(() =>
-                _userState.UserLoginState.Value > SynergyUserState.LoginState.NotConnectedNotLoggedIn
+                _userState.UserLoginState.Value > SynergyUserState.LoginState.None
             );
-            DebugFileLogger.Log("[DEEPLINK] App is in correct state.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] App is in correct state.", printToConsole: true);
         }
 
         private async Task WaitForCorrectUserState()
         {
             ////Start over if the user is already in a space.
-            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.InSpace)
+            if (_userState.ConnectionState.Value == SynergyUserState.NetworkState.Joined)
             {
-                DebugFileLogger.Log("[DEEPLINK] Waiting for user to leave space...", forceLog: true);
-                // Leaving first makes the later workspace switch and join start from Idle.
+                DebugFileLogger.Log("[DEEPLINK] Waiting for user to leave space...", printToConsole: true);
+                // Leaving first makes the later workspace switch and join start from Connected.
                 _sessionState.CallbackHandler.LeaveCurrentSpace();
                 await WaitUntilConditionMet(() =>
-                    _userState.ConnectionState.Value == SynergyUserState.NetworkState.Idle
+                    _userState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
                 );
-                DebugFileLogger.Log("[DEEPLINK] Successfully left space", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] Successfully left space", printToConsole: true);
             }
 
-            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.ConnectedNotLoggedIn)
+            if (_userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedOutWithoutRefreshToken)
             {
-                DebugFileLogger.Log("[DEEPLINK] Waiting for user to log in...", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] Waiting for user to log in...", printToConsole: true);
                 // Only this wait gets 90 seconds, since it waits on the user to finish logging in.
                 await WaitUntilConditionMet(
-                    () => _userState.ConnectionState.Value == SynergyUserState.NetworkState.Idle &&
-                          _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedInAndConnected,
+                    () => _userState.ConnectionState.Value == SynergyUserState.NetworkState.Connected &&
+                          _userState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings,
                     timeoutOverride: 90 // Login flow can take a while
                 );
-                DebugFileLogger.Log("[DEEPLINK] User has successfully logged in", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] User has successfully logged in", printToConsole: true);
             }
 
-            DebugFileLogger.Log("[DEEPLINK] Ensuring user is at least logged in", forceLog: true);
-            DebugFileLogger.Log($"[DEEPLINK] Current condition is {_userState.UserLoginState.Value}", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Ensuring user is at least logged in", printToConsole: true);
+            DebugFileLogger.Log($"[DEEPLINK] Current condition is {_userState.UserLoginState.Value}", printToConsole: true);
             // Runs in every case, also when neither branch above applied.
-            await WaitUntilConditionMet(() => _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedInNotConnected);
-            DebugFileLogger.Log("[DEEPLINK] Confirmed that user is logged in", forceLog: true);
+            await WaitUntilConditionMet(() => _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedIn);
+            DebugFileLogger.Log("[DEEPLINK] Confirmed that user is logged in", printToConsole: true);
         }
 
         private async Task WaitUntilConnected()
@@ -294,36 +293,36 @@ namespace BelvoTo.Synergy.Shared.DeepLink
         {
             if (await CheckIfAlreadyInCorrectWorkspace(workspaceId))
             {
-                DebugFileLogger.Log("[DEEPLINK] User already in correct Workspace.", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] User already in correct Workspace.", printToConsole: true);
                 return true;
             }
 
-            DebugFileLogger.Log("[DEEPLINK] User not in correct Workspace.", forceLog: true);
-            DebugFileLogger.Log("[DEEPLINK] Attempting to find correct workspace...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] User not in correct Workspace.", printToConsole: true);
+            DebugFileLogger.Log("[DEEPLINK] Attempting to find correct workspace...", printToConsole: true);
 
             // Both the flag and a non-null access are needed to go on.
             var (correctWorkspaceFound, workspaceAccess) = FindCorrectWorkspace(workspaceId);
             if (!correctWorkspaceFound || workspaceAccess == null)
             {
-                DebugFileLogger.Log("[DEEPLINK] Unable to find correct workspace.", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] Unable to find correct workspace.", printToConsole: true);
                 return false;
             }
 
-            DebugFileLogger.Log("[DEEPLINK] Successfully found desired workspace. Attempting to select it...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Successfully found desired workspace. Attempting to select it...", printToConsole: true);
             _userState.CallbackHandler.UserSelectWorkSpace(workspaceAccess);
             // Selection counts as done only once the id matches and the app is idle and fully
             // logged in again.
             await WaitUntilConditionMet(() =>
                 _userState.SelectedWorkSpace.Value.WorkspaceId == workspaceId
-                && _userState.ConnectionState.Value == SynergyUserState.NetworkState.Idle
-                && _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedInAndConnected);
-            DebugFileLogger.Log("[DEEPLINK] Successfully selected desired Workspace.", forceLog: true);
+                && _userState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
+                && _userState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings);
+            DebugFileLogger.Log("[DEEPLINK] Successfully selected desired Workspace.", printToConsole: true);
             return true;
         }
 
         private async Task<bool> CheckIfAlreadyInCorrectWorkspace(string workspaceId)
         {
-            DebugFileLogger.Log("[DEEPLINK] Checking if already in correct Workspace.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Checking if already in correct Workspace.", printToConsole: true);
             // Waits for a selected workspace to exist; throws after the default timeout if none
             // appears.
             await WaitUntilConditionMet(() =>
@@ -378,14 +377,14 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             }
             catch (TaskCanceledException)
             {
-                DebugFileLogger.Log("[DEEPLINK] - Condition was not met within specified timespan", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] - Condition was not met within specified timespan", printToConsole: true);
                 throw new ConditionNotMetException($"Condition was not met within specified timespan - {timeout} seconds");
             }
         }
 
         private async Task<(BackendFileInfo fileInfo, SynergyHttpError error)> GetFileInfoFromSpaceId(string spaceId)
         {
-            return await _storageManager.GetNewestFileInfoAsync(spaceId, OperationPriority.UserInteraction);
+            return await _storageManager.GetNewestFileInfoAsync(spaceId, OperationPriority.High);
         }
 
         /// <summary>
@@ -395,7 +394,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
         {
             if (_deepLinkState.DeepLinkSpaceIdResult?.Value == null)
             {
-                DebugFileLogger.Log("[DEEPLINK] No deep link result acquired. Get a result instance before attempting to start a session.", forceLog: true);
+                DebugFileLogger.Log("[DEEPLINK] No deep link result acquired. Get a result instance before attempting to start a session.", printToConsole: true);
                 return false;
             }
 
@@ -411,22 +410,22 @@ namespace BelvoTo.Synergy.Shared.DeepLink
 
         private async Task JoinDeepLinkSpace(BackendFileInfo fileInfo)
         {
-            DebugFileLogger.Log("[DEEPLINK] Found Backend File Info.", forceLog: true);
-            DebugFileLogger.Log("[DEEPLINK] Ensuring app is ready to join space.", forceLog: true);
-            DebugFileLogger.Log($"[DEEPLINK] Current app network state == {_userState.ConnectionState.Value}", forceLog: true);
-            await WaitUntilConditionMet(() => _userState.ConnectionState.Value >= SynergyUserState.NetworkState.Idle &&
-                                              _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedInAndConnected);
+            DebugFileLogger.Log("[DEEPLINK] Found Backend File Info.", printToConsole: true);
+            DebugFileLogger.Log("[DEEPLINK] Ensuring app is ready to join space.", printToConsole: true);
+            DebugFileLogger.Log($"[DEEPLINK] Current app network state == {_userState.ConnectionState.Value}", printToConsole: true);
+            await WaitUntilConditionMet(() => _userState.ConnectionState.Value >= SynergyUserState.NetworkState.Connected &&
+                                              _userState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings);
 
-            DebugFileLogger.Log("[DEEPLINK] Joining space...", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Joining space...", printToConsole: true);
 
             _sessionState.CallbackHandler.StartExistingContentSpaceSession(fileInfo,
                 "DEEPLINK Session - " + fileInfo.MetaData.Title);
                 
             // Returns once loading has started, not once the space is fully joined.
-            await WaitUntilConditionMet(() => _userState.ConnectionState.Value >= SynergyUserState.NetworkState.InProgress &&
-                                              _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.Active);
+            await WaitUntilConditionMet(() => _userState.ConnectionState.Value >= SynergyUserState.NetworkState.TryingToCreate &&
+                                              _userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.InsideLoadingBox);
 
-            DebugFileLogger.Log("[DEEPLINK] Started space join flow. Deep Link flow completed successfully.", forceLog: true);
+            DebugFileLogger.Log("[DEEPLINK] Started space join flow. Deep Link flow completed successfully.", printToConsole: true);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Synergy.SynergyAppState;
 using Synergy.StateManager;
-using Synergy.StateManager.Exceptions;
 using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Tags;
@@ -57,9 +56,9 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             return Sprite.Create(tex, new Rect(0.0f, 0.0f, tex.width, tex.height), Vector2.one * 0.5f, 100f);
         }
 
-        public async Task<(BackendFileInfo fileInfo, SynergyHttpError error)> GetFileInfoFromSpaceId(string spaceId)
+        public async Task<(BackendFileInfo, SynergyHttpError)> GetFileInfoFromSpaceId(string spaceId)
         {
-            return await _storageManager.GetNewestFileInfoAsync(spaceId, OperationPriority.UserInteraction);
+            return await _storageManager.GetNewestFileInfoAsync(spaceId, OperationPriority.High);
         }
 
         /// <summary>
@@ -105,12 +104,14 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             var thumb = CreatePreviewSprite(raw);
             string title = fileInfo.MetaData.Title;
             bool isTrainingSpace = TagDefinitions.IsTrainingSpace(fileInfo);
+            // Physical spaces are the ones anchored to the scanned code.
+            bool isQrCodeSpace = TagDefinitions.ContainsPhysicalTags.Exists(fileInfo.tags.Contains);
             
             // Restored on success as well; an exception in between leaves the switched workspace
             // in place.
             if (!String.IsNullOrEmpty(originalWorkspace)) _storageManager.SetWorkspace(originalWorkspace);
             
-            return new SpacePreviewInfo(thumb, title, isTrainingSpace);
+            return new SpacePreviewInfo(thumb, title, isTrainingSpace, isQrCodeSpace);
         }
 
         private (bool WorkspaceFound, WorkspaceAccess WorkspaceAccess) FindCorrectWorkspace(string workspaceId)

@@ -137,7 +137,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
                 WorkspaceId = offlineModeInfo.WorkspaceId,
                 WorkspaceDisplayName = offlineModeInfo.WorkspaceDisplayName,
 
-                Role = SynergyRole.Student,
+                Role = SynergyRole.Viewer,
                 AutoJoinSpace = "",
                 IsBuilder = false,
                 StartInTraining = false
@@ -156,11 +156,11 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             // Offline mode is flagged first, then login success, workspace and a finished flow, so
             // the app proceeds without a server login.
             userState.OfflineMode.Set(true);
-            userState.UserLoginState.Set(SynergyUserState.LoginState.LoginSuccess);
+            userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedIn);
             userState.UserLoginName.Set(GetOfflineModeUserLoginName(), false);
             userState.SelectedWorkSpace.Set(access);
-            userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.SelectWorkspace);
-            userState.UserFlowState.Set(SynergyUserState.FlowState.Done);
+            userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.WorkSpace);
+            userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
             
             // Persistent analytics entries tag later events with the offline user and workspace.
             BaseAnalyticsEvent.AddPersistentEntry("SynergyLoginId", userState.UserLoginName.Value);
@@ -178,8 +178,8 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             ContentSpaceManager.Instance.StorageManager.SetOnlineMode();
             
             userState.SelectedWorkSpace.Set(null);
-            userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.LoginPage);
-            userState.UserFlowState.Set(SynergyUserState.FlowState.Login);
+            userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.Login);
+            userState.UserFlowState.Set(SynergyUserState.FlowState.Intro);
         }
         
         public void EnterOfflineMode()
@@ -203,7 +203,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             
             // Logout runs before SetupOfflineMode, so the offline user state set afterwards is
             // what remains once the logout callback has run.
-            _userState.UserFlowState.Set(SynergyUserState.FlowState.Logout, false);
+            _userState.UserFlowState.Set(SynergyUserState.FlowState.PrepareOfflineMode, false);
             _userState.CallbackHandler.UserLogout();
             SetupOfflineMode(_userState);
         }
@@ -213,18 +213,18 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             _attemptEscapeOfflineMode = true;
             
             // The login name is cleared without notifying listeners, and the flow is set to
-            // SwitchAccounts before logout is triggered.
+            // ChangeToOnlineMode before logout is triggered.
             _userState.UserLoginName.Set("", false);
-            _userState.UserFlowState.Set(SynergyUserState.FlowState.SwitchAccounts, false);
+            _userState.UserFlowState.Set(SynergyUserState.FlowState.ChangeToOnlineMode, false);
             _userState.CallbackHandler.UserLogout();
         }
         
         private void OnUserLoginStateChanged()
         {
             // PrepExitOfflineMode only raises the flag; the cache and preference are cleared here
-            // once logout has driven the login state to NotLoggedIn, so a login change with the
-            // flag unset leaves offline mode intact.
-            if (_attemptEscapeOfflineMode && _userState.UserLoginState.Value == SynergyUserState.LoginState.NotLoggedIn)
+            // once logout has driven the login state to LoggedOutWithoutRefreshToken, so a login
+            // change with the flag unset leaves offline mode intact.
+            if (_attemptEscapeOfflineMode && _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedOutWithoutRefreshToken)
             {
                 DoExitOfflineMode();
                 // The flag is reset after the exit work so each PrepExitOfflineMode call yields at
@@ -250,14 +250,14 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             // the launch waits for login, a finished flow, network and Photon connection in turn.
             await TaskUtil.WaitForCondition(() => _userState != null);
             await TaskUtil.WaitForCondition(() => _userState.DidFinishInitialLoadOfReception.Value);
-            await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value == SynergyUserState.LoginState.LoginSuccess);
+            await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedIn);
             
-            await TaskUtil.WaitForCondition(() => _userState.UserFlowState.Value == SynergyUserState.FlowState.Done);
-            await TaskUtil.WaitForCondition(() => _userState.ConnectionState.Value == SynergyUserState.NetworkState.Online);
+            await TaskUtil.WaitForCondition(() => _userState.UserFlowState.Value == SynergyUserState.FlowState.Normal);
+            await TaskUtil.WaitForCondition(() => _userState.ConnectionState.Value == SynergyUserState.NetworkState.Connected);
             await TaskUtil.WaitForCondition(() => _userState.PhotonState.Value == SynergyUserState.PhotonConnectionState.Connected);
             
             // Guard case - this is needed because flow state gets toggled afterPhotonState
-            await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value == SynergyUserState.LoginState.LoginSuccess);
+            await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value == SynergyUserState.LoginState.LoggedIn);
             
             ContentSpaceManager.Instance.ListAllContentSpaces(offlineSpaces =>
             {

@@ -61,7 +61,7 @@ namespace BelvoTo.Synergy.Shared.Network
 
                 ContentSystem.ContentSystemManager.Instance.StorageManager.UpdatePlayerUsername(
                     username,
-                    InternalBackend.OperationPriority.UserSettings,
+                    InternalBackend.OperationPriority.Medium,
                     () => SynergyNetLog.Log("UserName saved to backend", username),
                     error => SynergyNetLog.Log("Saving username to backend failed with error:", error.ErrorText)
                 );

@@ -8,8 +8,8 @@ using SynergyHttpError = BelvoTo.InternalBackend.SynergyHttpError;
 namespace BelvoTo.Synergy.Shared.PinManager
 {
     /// <summary>
-    /// Drives the PIN join flow. Status goes Idle, then Requesting, then ResponseSuccessful or
-    /// ResponseError, all published through PinStateHolder.
+    /// Drives the PIN join flow. Status goes Idle, then WaitingForResponse, then ReceivedValidResponse
+    /// or ReceivedInvalidResponse, all published through PinStateHolder.
     /// </summary>
     public class PinManager : MonoBehaviour, PinStateHolder.ICallbackHandler
     {
@@ -49,11 +49,11 @@ namespace BelvoTo.Synergy.Shared.PinManager
         {
             switch (_userState.ConnectionState.Value)
             {
-                case SynergyUserState.NetworkState.NoConnection:
+                case SynergyUserState.NetworkState.Disconnected:
                 case SynergyUserState.NetworkState.ConnectionProblem:
                     // Only a successful response is cleared when the connection drops. An error or
-                    // a Requesting status stays as it is.
-                    if (_pinState.PinResponseStatus.Value == PinResponseStatus.ResponseSuccessful)
+                    // a WaitingForResponse status stays as it is.
+                    if (_pinState.PinResponseStatus.Value == PinResponseStatus.ReceivedValidResponse)
                     {
                         ResetPinResponseAndStatus();
                     }
@@ -78,7 +78,7 @@ namespace BelvoTo.Synergy.Shared.PinManager
                 // The three values are set inside one CallbackAsOne call so they change together.
                 SynergyStateManager.CallbackAsOne(() =>
                 {
-                    SetPinResponseStatus(PinResponseStatus.ResponseError);
+                    SetPinResponseStatus(PinResponseStatus.ReceivedInvalidResponse);
                     SetPinResponse(null);
                     SetPinResponseError(error);
                 });
@@ -87,7 +87,7 @@ namespace BelvoTo.Synergy.Shared.PinManager
             {
                 SynergyStateManager.CallbackAsOne(() =>
                 {
-                    SetPinResponseStatus(PinResponseStatus.ResponseSuccessful);
+                    SetPinResponseStatus(PinResponseStatus.ReceivedValidResponse);
                     SetPinResponse(pinResponse);
                     SetPinResponseError(null);
                 });
@@ -101,7 +101,7 @@ namespace BelvoTo.Synergy.Shared.PinManager
             if (synergyHttpError == null && backendFileInfo!= null)
             {
                 // Falls back to an empty title when the metadata has none.
-                _sessionState.CallbackHandler.StartExistingContentSpaceSession(backendFileInfo, backendFileInfo.MetaData.Title ?? "", "", InstantiationType.Auto, false);
+                _sessionState.CallbackHandler.StartExistingContentSpaceSession(backendFileInfo, backendFileInfo.MetaData.Title ?? "", "", isProcedureBuilder: false);
             }
             else
             {
@@ -130,7 +130,7 @@ namespace BelvoTo.Synergy.Shared.PinManager
         {
             // If SendPin is called again before this returns, each reply is evaluated and the last
             // one to arrive wins.
-            _pinState.PinResponseStatus.Set(PinResponseStatus.Requesting, false);
+            _pinState.PinResponseStatus.Set(PinResponseStatus.WaitingForResponse, false);
             (PinResponse pinResponse, SynergyHttpError error) = await ((BackendConnection)_storageManager).GetPinResponse(pin);
             EvaluatePinResponse(pinResponse, error);
         }
@@ -138,7 +138,7 @@ namespace BelvoTo.Synergy.Shared.PinManager
         public void JoinSpaceFromPinResponse()
         {
             // Without a successful stored response the call does nothing.
-            if (_pinState.PinResponseStatus.Value != PinResponseStatus.ResponseSuccessful)
+            if (_pinState.PinResponseStatus.Value != PinResponseStatus.ReceivedValidResponse)
             {
                 return;
             }

@@ -7,7 +7,6 @@ using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
-using BelvoTo.GenericMonoBehaviours;
 using BelvoTo.Utilities;
 
 namespace BelvoTo.Synergy.Shared.Scenarios
@@ -133,8 +132,8 @@ namespace BelvoTo.Synergy.Shared.Scenarios
             
             // Don't show if not aligned or while loading
             enabled = _scenarioManager != null && _scenarioManager.ScenarioInProgress &&
-                _anchorAlignmentState?.AlignmentState?.Value != AnchorAlignmentState.EAlignmentState.NotAligned
-                && _userState?.UserLoadingBoxState?.Value != SynergyUserState.LoadingBoxState.LOADING;
+                _anchorAlignmentState?.AlignmentState?.Value != AnchorAlignmentState.EAlignmentState.None
+                && _userState?.UserLoadingBoxState?.Value != SynergyUserState.LoadingBoxState.InsideLoadingBox;
             
             // The popup is shown only on a disabled-to-enabled transition, not each time the state
             // is re-evaluated.
@@ -147,7 +146,7 @@ namespace BelvoTo.Synergy.Shared.Scenarios
         {
             // Opening during a loading box is ignored; the loading-state subscription enables the
             // guides once loading ends.
-            if (_userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.LOADING)
+            if (_userState.UserLoadingBoxState.Value == SynergyUserState.LoadingBoxState.InsideLoadingBox)
                 return;
             
             // Must be set before "enabled = true", which runs OnEnable and reads this index.
@@ -170,7 +169,7 @@ namespace BelvoTo.Synergy.Shared.Scenarios
                 PopupManager.Instance.CallFadePopup(new PopupSettings
                 {
                     Message = _scenarioClosedPopupMsg,
-                    MessageType = PopupManager.MessageType.INFO,
+                    MessageType = PopupManager.MessageType.message,
                 });       
             }
 
@@ -351,7 +350,7 @@ namespace BelvoTo.Synergy.Shared.Scenarios
             _scenarioCreatedPopup = PopupManager.Instance.CallFadePopup(new PopupSettings
             {
                 Message = _scenarioCreatedPopupMsg,
-                MessageType = PopupManager.MessageType.INFO,
+                MessageType = PopupManager.MessageType.message,
             });
         }
     }

@@ -85,7 +85,7 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
         private void FetchTips(Action<Tips> tipsReady)
         {
             Debug.Log("Fetching tips...");
-            _storageManager.GetAllTips(
+            _storageManager.GetAllTips(false,
                 (tips) =>
                 {
                     Debug.Log("Got " + (tips.tips?.Count ?? 0) + " tips");
@@ -211,7 +211,7 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
 
         /// <summary>
         /// A tip with no platform list shows everywhere. Otherwise it needs its platform name, or
-        /// "visionOS" on a visionOS device, or "STANDALONE" on Mac or Win.
+        /// "visionOS" on a visionOS device, or "STANDALONE" on Mac or PC.
         /// </summary>
         public bool IsTipIncludedOnPlatform(Tip tip, PlatformState.Type platformType)
         {
@@ -235,7 +235,7 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
 
             if (tip.platforms.Contains("STANDALONE"))
             {
-                if (platformType == PlatformState.Type.Mac || platformType == PlatformState.Type.Win)
+                if (platformType == PlatformState.Type.Mac || platformType == PlatformState.Type.PC)
                 {
                     return true;
                 }

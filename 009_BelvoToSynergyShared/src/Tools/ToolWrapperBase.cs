@@ -260,17 +260,17 @@ namespace BelvoTo.Synergy.Shared.Tools
         /// </summary>
         private bool GetXRDevicetype(Handedness handedness, out BaseXRDeviceManager.XRDeviceType deviceType)
         {
-            deviceType = BaseXRDeviceManager.XRDeviceType.MobileVR;
+            deviceType = BaseXRDeviceManager.XRDeviceType.HMD;
 
             if (handedness == Handedness.Left)
             {
-                deviceType = BaseXRDeviceManager.XRDeviceType.LeftXRTouchController;
+                deviceType = BaseXRDeviceManager.XRDeviceType.ControllerLeft;
                 return true;
             }
 
             if (handedness == Handedness.Right)
             {
-                deviceType = BaseXRDeviceManager.XRDeviceType.RightXRTouchController;
+                deviceType = BaseXRDeviceManager.XRDeviceType.ControllerRight;
                 return true;
             }
 

@@ -2,7 +2,6 @@ using Synergy;
 using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Viewers;
-using BelvoTo.GenericMonoBehaviours;
 using BelvoTo.Utilities;
 
 namespace BelvoTo.Synergy.Shared.Tools

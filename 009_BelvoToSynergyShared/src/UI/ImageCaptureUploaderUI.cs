@@ -177,7 +177,7 @@ namespace BelvoTo.Synergy.Shared.UI
             {
                 Header = "Discard image?",
                 Message = "Do you want to discard this image?",
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 ParentTransform = transform,
                 OffsetZ = _imgPopupOffset,
                 Buttons = new List<PopupButton>
@@ -213,7 +213,7 @@ namespace BelvoTo.Synergy.Shared.UI
                 {
                     Header = "Invalid title",
                     Message = "The title must not be empty",
-                    MessageType = PopupManager.MessageType.Error,
+                    MessageType = PopupManager.MessageType.error,
                     ParentTransform = transform,
                     OffsetZ = _imgPopupOffset,
                     Buttons = new List<PopupButton>
@@ -242,7 +242,7 @@ namespace BelvoTo.Synergy.Shared.UI
                 {
                     Header = "Not enough tags",
                     Message = "You must specify at least one tag",
-                    MessageType = PopupManager.MessageType.Error,
+                    MessageType = PopupManager.MessageType.error,
                     ParentTransform = transform,
                     OffsetZ = _imgPopupOffset,
                     Buttons = new List<PopupButton>
@@ -278,7 +278,7 @@ namespace BelvoTo.Synergy.Shared.UI
             {
                 Header = "Error",
                 Message = "Upload was not completed",
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 ParentTransform = transform,
                 OffsetZ = _imgPopupOffset,
                 Buttons = new List<PopupButton>
@@ -311,7 +311,7 @@ namespace BelvoTo.Synergy.Shared.UI
             {
                 Header = "Upload image",
                 Message = "Your upload was successful",
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 Buttons = new List<PopupButton>
                 {
                     new PopupButton("Ok", null),
@@ -333,7 +333,7 @@ namespace BelvoTo.Synergy.Shared.UI
             {
                 Header = "Error",
                 Message = "There was a problem displaying the image",
-                MessageType = PopupManager.MessageType.Error,
+                MessageType = PopupManager.MessageType.error,
                 ParentTransform = transform,
                 OffsetZ = _imgPopupOffset,
                 Buttons = new List<PopupButton>

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using BelvoTo.InternalBackend;
+using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.ContentSystem.PermissionSystem;
 using Synergy.StateManager;
@@ -24,7 +25,7 @@ namespace BelvoTo.Synergy.Shared.UI
             }
 
             var type = FileUtilities.GetContentTypeFromFileExtension(backendFileInfo.fileExtension);
-            if (type != ContentType.SynergySpace)
+            if (type != ContentType.ContentSpaceSave)
             {
                 // Cannot travel to non-space types.
                 return;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using MeltaTro.CVI;
+using Common.CVI;
 using UnityEngine;
 using BelvoTo.Utilities;
 using BelvoTo.ContentSystem.Viewers;
@@ -198,7 +198,7 @@ namespace BelvoTo.Synergy.Shared.UI
 
             Bounds resultBounds;
 
-            if (currentContent.ContentType == ContentType.GLB || currentContent.ContentType == ContentType.GLTF)
+            if (currentContent.ContentType == ContentType.Model)
             {
                 var metaData = currentContent.File.MetaData;
                 if (metaData != null && metaData.ModelMetaData != null && metaData.ModelMetaData.Bounds.HasValue)
@@ -220,10 +220,10 @@ namespace BelvoTo.Synergy.Shared.UI
                 resultBounds = new Bounds(Vector3.zero, Vector2.one);
             }
 
-            if (currentContent.ContentType == ContentType.GLB || currentContent.ContentType == ContentType.GLTF || currentContent.ContentType == ContentType.OBJ)
+            if (currentContent.ContentType == ContentType.Model)
             {
                 var temp = resultBounds.min;
-                // For GLB, GLTF and OBJ, adds a flat strip about 0.078 tall just below the
+                // For models, adds a flat strip about 0.078 tall just below the
                 // content, which widens the bounds downward.
                 var loadingBarBounds = new Bounds(new Vector3(0, temp.y - 0.039049987f, 0), new Vector3(0, 0.07809997f, 0));
                 resultBounds.Encapsulate(loadingBarBounds);

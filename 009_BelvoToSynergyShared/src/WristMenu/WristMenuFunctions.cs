@@ -157,8 +157,8 @@ namespace BelvoTo.Synergy.Shared.WristMenu
                 if (_isVrOrHlPlatform)
                 {
                     // Subscription is made only on VR platforms; elsewhere UpdateProcedureState is
-                    // never driven by ProceduresActive changes.
-                    SynergyStateManager.Subscribe<WristMenuFunctions>(this, UpdateProcedureState, _procedureActiveState.ProceduresActive);
+                    // never driven by ActiveProcedureInSpace changes.
+                    SynergyStateManager.Subscribe<WristMenuFunctions>(this, UpdateProcedureState, _procedureActiveState.ActiveProcedureInSpace);
                 }
             });
             SynergyStateManager.WaitForSingleton<LiveProcedureState>(this, () =>
@@ -299,7 +299,7 @@ namespace BelvoTo.Synergy.Shared.WristMenu
                 if (edState != null)
                 {
                     var rt = edState.GetRuntimeState();
-                    if (rt.Mode.Value == ProcedurePlayerMode.EDITING)
+                    if (rt.Mode.Value == ProcedurePlayerMode.Editing)
                     {
                         isProcedure = true;
                         showRepeatSpeak = rt.GuidanceEnabled;
@@ -397,7 +397,7 @@ namespace BelvoTo.Synergy.Shared.WristMenu
             PopupSettings settings = new PopupSettings()
             {
                 Message = "Something went wrong. Please try again.",
-                MessageType = PopupManager.MessageType.Error
+                MessageType = PopupManager.MessageType.error
             };
             PopupManager.Instance.CallFadePopup(settings);
         }
@@ -721,13 +721,13 @@ namespace BelvoTo.Synergy.Shared.WristMenu
         [UsedImplicitly]
         public void OnAddIoTClicked()
         {
-            OnContentEvent?.Invoke(ContentType.Iot, false);
+            OnContentEvent?.Invoke(ContentType.IotDashboard, false);
         }
 
         [UsedImplicitly]
         public void OnAddIoTScenarioClicked()
         {
-            OnContentEvent?.Invoke(ContentType.Iot, true);
+            OnContentEvent?.Invoke(ContentType.IotDashboard, true);
         }
 
         [UsedImplicitly]
@@ -901,7 +901,7 @@ namespace BelvoTo.Synergy.Shared.WristMenu
         private void UpdateProcedureState()
         {
             if (!_isVrOrHlPlatform) return;
-            if (!_procedureActiveState.ProceduresActive.Value && _procedureShowMenuGroup != null)
+            if (!_procedureActiveState.ActiveProcedureInSpace.Value && _procedureShowMenuGroup != null)
             {
                 if (_wristMenu.activeGroup == _procedureShowMenuGroup)
                 {
@@ -921,7 +921,7 @@ namespace BelvoTo.Synergy.Shared.WristMenu
             
             // On VR, opening the menu with procedures active goes straight to the procedure group
             // unless another non-default group is open.
-            if (_procedureActiveState.ProceduresActive.Value)
+            if (_procedureActiveState.ActiveProcedureInSpace.Value)
             {
                 // With no active group, the default group may still be visible, so it is hidden
                 // before the procedure group is shown.

@@ -10,6 +10,7 @@ namespace Synergy.SynergyAppState
         /// </summary>
         Disabled,
         Enabled,
+        Client,
     }
 
     public enum LmsContentType

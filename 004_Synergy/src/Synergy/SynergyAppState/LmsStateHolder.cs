@@ -31,5 +31,8 @@ namespace Synergy.SynergyAppState
 
         [SetAndBroadcast]
         public StateField<TrainingInfo> TrainingInfo = new StateField<TrainingInfo>();
+
+        [SetAndBroadcast]
+        public StateField<LmsMode> LmsMode = new StateField<LmsMode>();
     }
 }

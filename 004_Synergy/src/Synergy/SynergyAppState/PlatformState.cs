@@ -18,7 +18,8 @@ namespace Synergy.SynergyAppState
         public enum SubState
         {
             Virtual,
-            AR
+            AR,
+            Modals
         }
 
         /// <summary>

@@ -189,6 +189,7 @@ namespace Synergy.SynergyAppState
             TryingToJoin = 128,
             Joined = 256,
             Leaving = 512,
+            ConnectionProblem = 1024,
 
             /// <summary>
             /// This has every positive bit set. It serves as a mask matching any state, and it

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using Common.Networking;
 using Synergy.Modules.PopupSystem;
 using TMPro;
 using UnityEngine;
@@ -54,10 +53,10 @@ namespace Synergy.TestRunner
             {
                 Header = "Delete test?",
                 Message = "This will delete the test locally\nCommit this change if you want it deleted on server",
-                MessageType = PopupManager.MessageType.Warning,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton>
                 {
-                    new("Cancel", null, Common.CVI.StylableButton.ColorTheme.Gray),
+                    new("Cancel", null, global::Common.CVI.StylableButton.ColorTheme.Gray),
                     new("Delete", () =>
                     {
                         // Removes the whole folder recursively, including the recorded JSON and
@@ -69,7 +68,7 @@ namespace Synergy.TestRunner
                         // this entry.
                         _afterDeleteAction.Invoke();
                         return;
-                    }, Common.CVI.StylableButton.ColorTheme.Red)
+                    }, global::Common.CVI.StylableButton.ColorTheme.Red)
                 }
             };
             

@@ -242,10 +242,10 @@ namespace Synergy.TestRunner
             // Leaves any room and forces flow, login, connection and Photon flags to a logged-in,
             // connected baseline, so each recording and playback starts from the same screen.
             _matchMaker.LeaveRoom();
-            _userState.UserFlowState.Set(SynergyUserState.FlowState.None, false);
-            _userState.UserLoginState.Set(SynergyUserState.LoginState.NewlyLoggedIn | SynergyUserState.LoginState.CvrArenaInitialized, true);
+            _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal, false);
+            _userState.UserLoginState.Set(SynergyUserState.LoginState.HasAppSettings, true);
             _userState.ConnectionState.Set(SynergyUserState.NetworkState.Connected, true);
-            _userState.PhotonState.Set(SynergyUserState.PhotonConnectionState.ConnectedToMaster, true);
+            _userState.PhotonState.Set(SynergyUserState.PhotonConnectionState.Connected, true);
         }
 
         /// <summary>

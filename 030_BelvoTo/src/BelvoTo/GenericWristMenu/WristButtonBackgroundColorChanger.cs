@@ -29,7 +29,7 @@ namespace BelvoTo.GenericWristMenu
 			_targetToggle.onValueChanged.AddListener(OnToggleValueChanged);
 			OnToggleValueChanged(_targetToggle.isOn);
 
-			_stylableButton.ButtonColorTheme = StylableButton.ColorTheme.PRIMARY;
+			_stylableButton.ButtonColorTheme = StylableButton.ColorTheme.Dark;
 		}
 
 		private void OnDestroy()

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.MixedReality.Toolkit.Utilities.Solvers;
 using Synergy.SynergyAppState;
-using Synergy.SynergyAppState.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -345,6 +344,21 @@ namespace BelvoTo.UiKeyboard
 		public void ReleaseFocus ()
 		{
 			_keyboardState.CurrentFocus.Set(null, false);
+		}
+
+		/// <summary>
+		/// Loads the field's current text into the open keyboards that type into it, after the app
+		/// changed the text.
+		/// </summary>
+		public void RefreshInputField (TMP_InputField inputField)
+		{
+			foreach (var keyboard in _activeKeyboards)
+			{
+				if (keyboard.TargetInputField == inputField)
+				{
+					keyboard.SetInputFromApp(inputField.text);
+				}
+			}
 		}
 
 		public void ReleaseFocus (TMP_InputField inputField, bool clearSelection = false)

@@ -90,7 +90,7 @@ namespace BelvoTo.UiKeyboard
 			// Prevent duplicated pointer down/up events
 			_keyEventSent = true;
 
-			ParentKeyboard.KeyPressed(Symbol);
+			ParentKeyboard.KeyPressed(Symbol, null);
 		}
 
 		void IPointerDownHandler.OnPointerDown(PointerEventData eventData)

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace BelvoTo.Synergy.Shared.AutoUI
+{
+    /// <summary>
+    /// Base of the layout wrappers.
+    /// </summary>
+    public abstract class LayoutComponent : MonoBehaviour
+    {
+    }
+}
