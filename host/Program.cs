@@ -85,6 +85,7 @@ namespace Host
             SetField(modelSingleton, "_importer", gltf);
             SetField(modelSingleton, "_exporter", gltf);
             BuildScene();
+            UiScene.Create();
             // The backend client's scene objects; with --backend, analytics and tips go to that server.
             var backend = new GameObject("Backend", typeof(SXRHTTP), typeof(BackendEnvironmentSetup));
             if (BackendUrl != null)

@@ -30,5 +30,8 @@ namespace Synergy.SynergyAppState
 
         [SetAndBroadcast]
         public StateField<TrainingInfo> TrainingInfo = new StateField<TrainingInfo>();
+
+        [SetAndBroadcast]
+        public StateField<LmsMode> LmsMode = new StateField<LmsMode>();
     }
 }

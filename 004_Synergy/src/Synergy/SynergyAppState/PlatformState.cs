@@ -19,7 +19,8 @@ namespace Synergy.SynergyAppState
         public enum SubState
         {
             Virtual,
-            AR
+            AR,
+            Modals
         }
 
         /// <summary>
