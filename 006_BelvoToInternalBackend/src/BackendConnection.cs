@@ -508,6 +508,30 @@ namespace BelvoTo.InternalBackend
 
         }
 
+        /// <summary>
+        /// An object from an absolute URL (no backend file info), downloaded once into path, then unpacked and
+        /// registered under prefabKey like a backend file.
+        /// </summary>
+        public async Task<(UnityEngine.Object, SynergyHttpError)> GetUnityObject(string url, string path, string prefabKey, OperationPriority priority, ProgressHolder progressHolder, InnerUnpackFunc unpackFunc, CancellationToken token)
+        {
+            var (_, error) = await _runningRequests.RequestExecution(prefabKey, async (t, p) =>
+            {
+                if (!File.Exists(path))
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    var result = await Downloader.RunWrappedDownload(new RequestWrapper(url) { Priority = priority }, path, t, false, p);
+                    if (result.StatusCode != System.Net.HttpStatusCode.OK)
+                    {
+                        File.Delete(path);
+                        return (null, await SynergyHttpError.BuildSynergyHttpErrorAsync(result));
+                    }
+                }
+                var innerError = await UnpackFileToRegisteredUnityObject(path, prefabKey, unpackFunc);
+                return (innerError == null ? path : null, innerError);
+            }, progressHolder, token);
+            return error == null ? (AddNewInstance(prefabKey, out error), error) : (null, error);
+        }
+
         public GameObject InsertUnityObjectIntoCache(string localFilePath, GameObject gameObject)
         {
             string prefabKey = localFilePath;

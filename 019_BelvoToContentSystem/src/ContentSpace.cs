@@ -96,6 +96,11 @@ namespace BelvoTo.ContentSystem
         public ContentSpaceSetup.EQrCodeType QrCodeType { get; set; }
 
         /// <summary>
+        /// Aligned again by the user after it was loaded.
+        /// </summary>
+        public bool ReAligned { get; set; }
+
+        /// <summary>
         /// An AR space of the earlier kinds: quick AR, large scale AR or placed by a world anchor.
         /// </summary>
         public bool IsOldARSpace => _isQuickAR || _isLargeScaleAR || MasterAnchorExists;

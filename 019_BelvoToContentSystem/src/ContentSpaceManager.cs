@@ -1882,7 +1882,7 @@ namespace BelvoTo.ContentSystem
         /// renderers are recorded first, so toggling the environment back on later restores only
         /// those.
         /// </summary>
-        private void OnMasterPositionStabilized()
+        public void OnMasterPositionStabilized()
         {
             Debug.Log($"[Anchors] Master position stabilized");
             new CustomAnalyticsEvent("Master position stabilized", new Dictionary<string, object>());
@@ -1910,6 +1910,27 @@ namespace BelvoTo.ContentSystem
                     })
                 ));
             }
+        }
+
+        /// <summary>
+        /// The master position found at a pose given by the caller (a QR code or a manual choice) rather than by
+        /// an anchor map: the space is aligned to that pose as to SpaceAlignmentPose.
+        /// </summary>
+        public void OnMasterPositionFound(Vector3 position, Quaternion rotation, float heightFromFloor)
+        {
+            SpaceAlignmentPose = new AlignmentPose { Position = position, Rotation = rotation, HeightFromFloor = heightFromFloor };
+            AlignToSpaceAlignmentPose();
+        }
+
+        /// <summary>
+        /// The environment AR spaces load in place of their own: the QuickAR environment of the version response.
+        /// </summary>
+        public Task<BackendFileInfo> GetARReplacementEnvironment()
+        {
+            var result = new TaskCompletionSource<BackendFileInfo>();
+            _storageManager.GetNewestFileInfo(_userState.VersionResponse.Value.quickARAdressable, OperationPriority.High,
+                fileInfo => result.SetResult(fileInfo), error => result.SetResult(null));
+            return result.Task;
         }
 
         private void MoveAndBindMasterPosition(Transform masterPosWorldMap)

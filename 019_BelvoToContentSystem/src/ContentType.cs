@@ -30,6 +30,10 @@ namespace BelvoTo.ContentSystem
         Bundle = 1 << 17,
         SXRP = 1 << 18,
         LanguageBundle = 1 << 19,
-        All = (1 << 20) - 1
+        LoadingBar = 1 << 20,
+        SelectCashed = 1 << 21,
+        Script = 1 << 22,
+        DrawingPreview = 1 << 23,
+        All = (1 << 24) - 1
     }
 }

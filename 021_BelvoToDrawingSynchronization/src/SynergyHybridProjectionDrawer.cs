@@ -174,17 +174,17 @@ namespace BelvoTo.DrawingSynchronization {
                             try {
                                 var test = viewer as ViewerRoot;
                                 Debug.Log("type: " + test.MediaType.ToString());
-                                if (test.MediaType == ContentType.Iot && !_IotNotAllowedPopup) {
+                                if (test.MediaType == ContentType.IotDashboard && !_IotNotAllowedPopup) {
                                     commonSettings.Message = "You can't draw on IoT dashboards";
                                     _IotNotAllowedPopup = PopupManager.Instance.CallFadePopup(commonSettings);
                                 }
                                 
-                                if (test.MediaType == ContentType.Model3d && !_3DNotAllowedPopup ) {
+                                if (test.MediaType == ContentType.Model && !_3DNotAllowedPopup ) {
                                     commonSettings.Message = "You can't draw on 3D models";
                                     _3DNotAllowedPopup = PopupManager.Instance.CallFadePopup(commonSettings);
                                 }
 
-                                if (test.MediaType == ContentType.XrPortal && !_PortalNotAllowedPopup ) {
+                                if (test.MediaType == ContentType.Portal && !_PortalNotAllowedPopup ) {
                                     commonSettings.Message = "You can't draw on portals";
                                     _PortalNotAllowedPopup = PopupManager.Instance.CallFadePopup(commonSettings);
                                 }

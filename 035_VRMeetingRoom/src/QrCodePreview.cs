@@ -144,7 +144,7 @@ public class QrCodePreview : SpacePreview
             {
                 Header = "Switch user",
                 Message = "Using this QR code will switch to another user.",
-                MessageType = PopupManager.MessageType.Notice,
+                MessageType = PopupManager.MessageType.message,
 
                 BlockingBackgroundSettings = new BlockingBackgroundSettings()
                 {
@@ -154,8 +154,8 @@ public class QrCodePreview : SpacePreview
                 OverridePosition = CanvasPosition.HomeSpace,
                 Buttons = new System.Collections.Generic.List<PopupButton>
                 {
-                    new PopupButton("Cancel", null, StylableButton.ColorTheme.SecondaryOneTwo),
-                    new PopupButton("Switch user", null, StylableButton.ColorTheme.SecondaryTwoOne),
+                    new PopupButton("Cancel", null, StylableButton.ColorTheme.Bright),
+                    new PopupButton("Switch user", null, StylableButton.ColorTheme.Dark),
                 }
             },
             LoginPromptPopupId

@@ -40,7 +40,7 @@ public class ReviewAnchorUIState : MonoBehaviour, ICallbackHandler
                 Header = "Inspect your AR Space",
                 Message =
                     $"Look around to inspect the placement of AR anchors.\nHave you walked around the entire area of your AR Space?\nContent far away from an AR anchor is less stable.",
-                MessageType = PopupManager.MessageType.Neutral,
+                MessageType = PopupManager.MessageType.generic,
                 Buttons = buttonSettingsList
             };
             _popup = MonoSingleton<PopupManager>.Instance.CallRequestPopup(settings);

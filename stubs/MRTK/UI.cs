@@ -64,6 +64,7 @@ namespace Microsoft.MixedReality.Toolkit.UI.BoundsControl
         [SerializeField] BoxCollider targetBounds = null;
 
         public BoxCollider TargetBounds => targetBounds != null ? targetBounds : targetBounds = GetComponent<BoxCollider>();
+        public BoxCollider BoundsOverride { get; set; }
         public UnityEvent RotateStarted { get; set; } = new UnityEvent();
         public UnityEvent RotateStopped { get; set; } = new UnityEvent();
         public UnityEvent ScaleStarted { get; set; } = new UnityEvent();

@@ -13,6 +13,11 @@ namespace BelvoTo.ContentSystem.PermissionSystem
         Viewer = 1 << 1,
         Author = 1 << 2,
         Admin = 1 << 3,
+        MoveContents = 1 << 4,
+        MovePrivateSpaces = 1 << 5,
+        MoveSpaces = 1 << 6,
+        RotateContents = 1 << 7,
+        ScaleContents = 1 << 8,
         Any = Guest | Viewer | Author | Admin
     }
 }

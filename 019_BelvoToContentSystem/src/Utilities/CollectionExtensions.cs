@@ -35,14 +35,6 @@ namespace BelvoTo.ContentSystem
         }
 
         /// <summary>
-        /// The items' text separated by commas, for logs.
-        /// </summary>
-        public static string ToStringList<T>(this IEnumerable<T> items)
-        {
-            return string.Join(", ", items.Select(item => item?.ToString() ?? "NULL"));
-        }
-
-        /// <summary>
         /// Appends a segment, after the separator when there is text before it; an empty segment
         /// adds nothing.
         /// </summary>
@@ -54,6 +46,20 @@ namespace BelvoTo.ContentSystem
             }
 
             return string.IsNullOrEmpty(text) ? segment : text + separator + segment;
+        }
+    }
+}
+
+namespace BelvoTo.ContentSystem.Utilities
+{
+    public static class LogExtensions
+    {
+        /// <summary>
+        /// The items' text separated by commas, for logs.
+        /// </summary>
+        public static string ToStringList<T>(this IEnumerable<T> items)
+        {
+            return string.Join(", ", items.Select(item => item?.ToString() ?? "NULL"));
         }
     }
 }

@@ -122,8 +122,8 @@ namespace VRMeetingRoom
             _userState = SynergyStateManager.GetSingleton<SynergyUserState>(true);
             if (_userState != null)
             {
-                bool wantsOfflineMode = MonoSingleton<SpecialStateEntryPoint>.Instance.IsOfflineMode();
-                bool autoLaunchCommandLineFlagPresent = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForCommandLineParams();
+                bool wantsOfflineMode = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForOfflineMode();
+                bool autoLaunchCommandLineFlagPresent = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForLmsAutoStartParams();
                 bool wantsAutoTest = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForAutoTestParams();
                 // Offline mode wins over auto-launch: the flag is cleared and a popup tells the
                 // user, so AutolaunchState becomes Disabled.
@@ -134,7 +134,7 @@ namespace VRMeetingRoom
                     {
                         Header = "Offline mode",
                         Message = "Auto launch is not supported in offline mode",
-                        MessageType = PopupManager.MessageType.Error,
+                        MessageType = PopupManager.MessageType.error,
                         Buttons = new() { new("Ok", null) }
                     };
                     MonoSingleton<PopupManager>.Instance.CallRequestPopup(setts);

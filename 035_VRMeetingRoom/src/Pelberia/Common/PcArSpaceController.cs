@@ -132,7 +132,7 @@ namespace Pelberia.Common
             {
                 Header = "Physical space",
                 Message = "How do you want to align your space?",
-                MessageType = PopupManager.MessageType.Question,
+                MessageType = PopupManager.MessageType.request,
                 BlockingBackgroundSettings = new BlockingBackgroundSettings()
                 {
                     DisplayBlockingBackground = true,

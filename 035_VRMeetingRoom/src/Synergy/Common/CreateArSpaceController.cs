@@ -287,7 +287,7 @@ namespace Synergy.Common
             {
                 Header = "Pair QR code",
                 Message = "Do you want to pair a QR code?",
-                MessageType = PopupManager.MessageType.Gap,
+                MessageType = PopupManager.MessageType.request,
                 Buttons = new System.Collections.Generic.List<PopupButton>
                 {
                     new PopupButton("Continue without QR", null),
@@ -307,7 +307,7 @@ namespace Synergy.Common
             {
                 Header = "Error",
                 Message = "An error occurred while enabling AR mode",
-                MessageType = PopupManager.MessageType.Gap,
+                MessageType = PopupManager.MessageType.request,
                 Buttons = new System.Collections.Generic.List<PopupButton>
                 {
                     new PopupButton("Ok", null),

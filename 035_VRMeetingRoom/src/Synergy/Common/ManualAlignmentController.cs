@@ -410,7 +410,7 @@ namespace Synergy.Common
             {
                 Header = GetPopupBodyText(),
                 Graphic = _graphics,
-                MessageType = PopupManager.MessageType.Static,
+                MessageType = PopupManager.MessageType.generic,
                 Buttons = GetPopupButtons(),
                 OverridePosition = _platformState.Is2dPlatform ? CanvasPosition.HandAnchored : CanvasPosition.Default
             });
@@ -428,7 +428,7 @@ namespace Synergy.Common
             new PopupButton("Done", () =>
             {
                 FinishManualPlacement(true);
-            }, StylableButton.ColorTheme.Primary)
+            }, StylableButton.ColorTheme.Dark)
         };
 
             return buttons;

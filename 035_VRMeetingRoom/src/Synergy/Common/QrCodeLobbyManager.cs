@@ -8,6 +8,7 @@ using Synergy.StateManager;
 using BelvoTo.ContentSystem;
 using BelvoTo.Utilities;
 using Pelberia.Common;
+using BelvoTo.Synergy.Shared.DeepLink;
 
 namespace Synergy.Common
 {
@@ -130,10 +131,10 @@ namespace Synergy.Common
                         {
                             Header = "Error",
                             Message = "Could not access camera. Make sure your camera is not covered",
-                            MessageType = PopupManager.MessageType.warn,
+                            MessageType = PopupManager.MessageType.warning,
                             Buttons = new System.Collections.Generic.List<PopupButton>()
                             {
-                                new PopupButton("Ok", () => { }, global::Common.CVI.StylableButton.ColorTheme.Warn)
+                                new PopupButton("Ok", () => { }, global::Common.CVI.StylableButton.ColorTheme.Red)
                             }
                         };
                         RequestPopupSettings requestSettings = settings;

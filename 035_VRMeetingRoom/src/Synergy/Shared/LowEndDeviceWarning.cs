@@ -51,7 +51,7 @@ namespace Synergy.Shared {
             string message) {
             // Cancelled loads are not failures caused by the device, and the hint is shown only on
             // low-end devices.
-            if (reason == ContentSpaceManager.ContentSpaceLoadFailedReason.CANCELLED ||
+            if (reason == ContentSpaceManager.ContentSpaceLoadFailedReason.UserCancelled ||
                 !BelvoTo.UnityUtil.Platform.IsLowEndDevice()) {
                 return;
             }
@@ -72,10 +72,10 @@ namespace Synergy.Shared {
                     new RequestPopupSettings {
                         Header = this._failedLoadingSpaceHintHeader,
                         Message = this._failedLoadingSpaceHintMessage.Replace("\\n", "\n"),
-                        MessageType = PopupManager.MessageType.INFO,
+                        MessageType = PopupManager.MessageType.message,
                         Buttons = new System.Collections.Generic.List<PopupButton>() {
                             new PopupButton("Ok", () => { this._hintPopup = null; },
-                                global::Common.CVI.StylableButton.ColorTheme.POSITIVE)
+                                global::Common.CVI.StylableButton.ColorTheme.Dark)
                         }
                     });
             // The reference is also cleared when the popup is closed without pressing Ok.
@@ -98,10 +98,10 @@ namespace Synergy.Shared {
                 new RequestPopupSettings {
                     Header = this._startupWarningHeader,
                     Message = this._startupWarningMessage.Replace("\\n", "\n"),
-                    MessageType = PopupManager.MessageType.INFO,
+                    MessageType = PopupManager.MessageType.message,
                     Buttons = new System.Collections.Generic.List<PopupButton>() {
                         new PopupButton("Ok", () => { },
-                            global::Common.CVI.StylableButton.ColorTheme.POSITIVE)
+                            global::Common.CVI.StylableButton.ColorTheme.Dark)
                     }
                 });
         }

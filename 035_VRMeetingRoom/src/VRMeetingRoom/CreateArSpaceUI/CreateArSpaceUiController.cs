@@ -214,7 +214,7 @@ namespace VRMeetingRoom.CreateArSpaceUI
             {
                 Header = "Stop scan",
                 Message = "Do you want to stop your scan?",
-                MessageType = PopupManager.MessageType.Warning,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton> {
                     new PopupButton("Stop scanning", AbortScanEvent, StylableButton.ColorTheme.Red),
                     new PopupButton("Keep scanning", null, StylableButton.ColorTheme.Red),
@@ -270,14 +270,14 @@ namespace VRMeetingRoom.CreateArSpaceUI
             // AR_03_7_14_05_09.
             _saveScanPopup = _popupManager.CallInputPopup(
                 header: "Name space",
-                defaultInput: "AR_" + $"{DateTime.Now:MM_d_HH_mm_ss}",
-                onInputChanged: (text) =>
+                defaultInputString: "AR_" + $"{DateTime.Now:MM_d_HH_mm_ss}",
+                userInput: (text) =>
                 {
                     // Captured by the Save lambda, so Save sends the latest typed text; with no
                     // typing it stays empty, not the default.
                     userInput = text;
                 },
-                messageType: PopupManager.MessageType.HighlightWarning,
+                type: PopupManager.MessageType.warning,
                 buttons: new List<PopupButton>
                 {
                     new PopupButton("Cancel scan", OnCancelScanButtonPressed, StylableButton.ColorTheme.Red),
@@ -318,7 +318,7 @@ namespace VRMeetingRoom.CreateArSpaceUI
             {
                 Header = "Cancel setup?",
                 Message = "This will cancel current setup. Are you sure?",
-                MessageType = PopupManager.MessageType.HighlightWarning,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton> {
                     new PopupButton("Cancel", () =>
                     {

@@ -21,6 +21,10 @@ namespace VRMeetingRoom.Settings
         private WristMenuXRController _wristController;
         private GameObject _fallbackSpawnTransformGameObject;
 
+        public event System.Action OnAnimationToolClickEvent;
+
+        public void OnAnimationToolClick() => OnAnimationToolClickEvent?.Invoke();
+
         public override void Initialize(CommonSetupScript referenceManager)
         {
             base.Initialize(referenceManager);

@@ -682,8 +682,8 @@ namespace Synergy.Common.Multiplayer
                         new PopupButton("No", () =>
                         {
                             _requestActivePopup = null;
-                        }, StylableButton.ColorTheme.Primary),
-                        new PopupButton("Yes", () => OnPopupConfirmButtonClick(viewerId, activeRole, url), StylableButton.ColorTheme.Primary)
+                        }, StylableButton.ColorTheme.Dark),
+                        new PopupButton("Yes", () => OnPopupConfirmButtonClick(viewerId, activeRole, url), StylableButton.ColorTheme.Dark)
                     },
                 };
 

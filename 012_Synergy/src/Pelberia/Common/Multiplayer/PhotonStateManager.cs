@@ -419,7 +419,7 @@ namespace Synergy.Common.Multiplayer
                     MessageType = PopupManager.MessageType.message,
                     Buttons = new List<PopupButton>()
                     {
-                        new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Secondary)
+                        new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Bright)
                     }
                 };
                 PopupManager.Instance.CallRequestPopup(popup);
@@ -439,8 +439,8 @@ namespace Synergy.Common.Multiplayer
                 MessageType = PopupManager.MessageType.request,
                 Buttons = new List<PopupButton>()
                 {
-                    new PopupButton("Decline", () => { }, StylableButton.ColorTheme.Secondary),
-                    new PopupButton("Accept", () => PlayerAudio.SetIsVoiceEnabled(true), StylableButton.ColorTheme.Secondary),
+                    new PopupButton("Decline", () => { }, StylableButton.ColorTheme.Bright),
+                    new PopupButton("Accept", () => PlayerAudio.SetIsVoiceEnabled(true), StylableButton.ColorTheme.Bright),
                 }
             };
             if (_muteRequestPopup == null)
@@ -727,11 +727,11 @@ namespace Synergy.Common.Multiplayer
             var spawner = ContentSpaceManager.Instance;
             var contentSpace = spawner.ActiveContentSpace;
             
-            var parent = contentSpace.GetViewerParent(ViewerCategory.Model);
+            var parent = contentSpace.GetViewerParent(ViewerCategory.Permanent);
             
             var contentViewer =  spawner.GetContentViewerSpawner().SpawnContentViewerFromSetup(viewerSetup, parent, 
                 contentSpace).GetComponent<IContentViewer>();
-            contentSpace.AddContentViewer(contentViewer, ViewerCategory.Model);
+            contentSpace.AddContentViewer(contentViewer, ViewerCategory.Permanent);
         }
 
         [PunRPC]
@@ -881,7 +881,7 @@ namespace Synergy.Common.Multiplayer
                 MessageType = PopupManager.MessageType.generic,
                 Buttons = new List<PopupButton>()
                 {
-                    new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Secondary)
+                    new PopupButton("Ok", () => { }, StylableButton.ColorTheme.Bright)
                 }
             });
         }

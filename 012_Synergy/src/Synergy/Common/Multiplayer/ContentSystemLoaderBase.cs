@@ -134,7 +134,7 @@ namespace Synergy.Common.Multiplayer
                 popupSettings.MessageType = PopupManager.MessageType.warning;
                 popupSettings.Buttons = new List<PopupButton>
                 {
-                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action)
+                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark)
                 };
                 popupManager.CallRequestPopup(popupSettings);
             }
@@ -147,7 +147,7 @@ namespace Synergy.Common.Multiplayer
                 popupSettings.MessageType = PopupManager.MessageType.message;
                 popupSettings.Buttons = new List<PopupButton>
                 {
-                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
+                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark),
                 };
                 popupManager.CallRequestPopup(popupSettings);
             }
@@ -162,7 +162,7 @@ namespace Synergy.Common.Multiplayer
                 popupSettings.MessageType = PopupManager.MessageType.message;
                 popupSettings.Buttons = new List<PopupButton>
                 {
-                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
+                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark),
                 };
                 popupManager.CallRequestPopup(popupSettings);
             }
@@ -176,7 +176,7 @@ namespace Synergy.Common.Multiplayer
                 popupSettings.MessageType = PopupManager.MessageType.warning;
                 popupSettings.Buttons = new List<PopupButton>
                 {
-                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
+                    new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark),
                 };
                 popupManager.CallRequestPopup(popupSettings);
             }
@@ -198,7 +198,7 @@ namespace Synergy.Common.Multiplayer
                     popupSettings.MessageType = PopupManager.MessageType.warning;
                     popupSettings.Buttons = new List<PopupButton>
                     {
-                        new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
+                        new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark),
                     };
                     popupManager.CallRequestPopup(popupSettings);
                 }
@@ -361,7 +361,7 @@ namespace Synergy.Common.Multiplayer
             popupSettings.MessageType = PopupManager.MessageType.warning;
             popupSettings.Buttons = new List<PopupButton>
             {
-                new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Action),
+                new PopupButton("Ok", null, global::Common.CVI.StylableButton.ColorTheme.Dark),
             };
             popupManager.CallRequestPopup(popupSettings);
         }
@@ -546,7 +546,7 @@ namespace Synergy.Common.Multiplayer
         private void MovePlayerAndHideLoadingBox()
         {
             // If we're not in setup mode, move player.
-            if (_platformState.PlatformSubState.Value == PlatformState.SubState.NotInStates && _currentSpace)
+            if (_platformState.PlatformSubState.Value == PlatformState.SubState.Virtual && _currentSpace)
             {
                 if (_currentSpace.IsQuickAR || _currentSpace.IsLargeScaleAR)
                 {

@@ -142,7 +142,7 @@ namespace Synergy.Common.Multiplayer
 					if (dataCreated || data.CustomDataVersion<3)
 					{
 						Debug.Log("Starting intro flow");
-						if (!_userState.LMSAutoLogin.Value && !_userState.AutoTestMode)
+						if (!_userState.UserWillAutoLogin.Value && !_userState.AutoTestMode)
 						{
 							Debug.Log("Setting UserFlowState to Intro " );
 							_userState.UserFlowState.Set(SynergyUserState.FlowState.Intro);

@@ -903,7 +903,7 @@ namespace Synergy.Common.Multiplayer
                 Header = "User request to " + userRequest,
                 Message = popupDescription,
                 MessageType = PopupManager.MessageType.request,
-                Buttons = new List<PopupButton> { new PopupButton("Understood", null, global::Common.CVI.StylableButton.ColorTheme.Accent) }
+                Buttons = new List<PopupButton> { new PopupButton("Understood", null, global::Common.CVI.StylableButton.ColorTheme.Dark) }
             };
             _alignmentPopup = MonoSingleton<Synergy.Modules.PopupSystem.PopupManager>.Instance.CallRequestPopup(requestPopupSettings);
         }

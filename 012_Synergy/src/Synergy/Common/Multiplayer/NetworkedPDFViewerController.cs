@@ -44,7 +44,7 @@ namespace Synergy.Common.Multiplayer
         private void OnMediaContentLoaded(ContentType obj)
         {
             // Only tracking PDF Content
-            if (obj != ContentType.Pdf)
+            if (obj != ContentType.Document)
             {
                 return;
             }

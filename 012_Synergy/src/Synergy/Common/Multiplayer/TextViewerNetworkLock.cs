@@ -28,7 +28,7 @@ namespace Synergy.Common.Multiplayer
 
         private void OnMediaContentLoaded(ContentType type)
         {
-            bool viewerTypeAssertion = type == ContentType.TEXT;
+            bool viewerTypeAssertion = type == ContentType.Text;
             if (viewerTypeAssertion == false) return;
 
             _textViewer = ((CommonViewerRoot)_root).Viewer as TextViewer;

@@ -99,7 +99,7 @@ namespace Synergy.Common.Multiplayer
             string parentUniqueId = parentContentViewer != null ? parentContentViewer.UniqueID : "";
 
             string serializedInfo = ContentViewerSetup.EncodeToJson(contentViewerSetup);
-            PhotonMessageManager.SendMessage(_photonView, RPCIntroduceNewViewer, RpcTarget.Others, serializedInfo, _contentViewer.UniqueID, parentUniqueId);
+            PhotonMessageManager.SendMessage<string, string, string>(_photonView, RPCIntroduceNewViewer, RpcTarget.Others, serializedInfo, _contentViewer.UniqueID, parentUniqueId);
         }
 
         [PunRPC]

@@ -1,7 +1,6 @@
 using Synergy.Common.Multiplayer;
 using Synergy.Common.Multiplayer.Avatars;
 using Synergy.Common.Multiplayer.UI;
-using Synergy.Common.Network;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
@@ -38,7 +37,7 @@ namespace Synergy.Common.Setup
         public SynergyMultiplayerManager SynergyMultiplayer { get; private set; }
         public NavigationInputBase NavigationInputBase { get; private set; }
         public CommonWristMenuSetup WristMenu { get; private set; }
-        public ContentBoardSync ContentBoardSync { get; private set; }
+        public ContentNetworkSpawner ContentBoardSync { get; private set; }
 
         protected virtual void Awake()
         {
@@ -72,7 +71,7 @@ namespace Synergy.Common.Setup
             SynergyMultiplayer = MonoSingleton<SynergyMultiplayerManager>.Instance;
             NavigationInputBase = FindObjectOfType<NavigationInputBase>();
             WristMenu = FindObjectOfType<CommonWristMenuSetup>();
-            ContentBoardSync = FindObjectOfType<ContentBoardSync>();
+            ContentBoardSync = FindObjectOfType<ContentNetworkSpawner>();
         }
 
         /// <summary>

@@ -182,7 +182,7 @@ namespace Synergy.Platforms.AugmentedReality
                 {
                     Header = "Error",
                     Message = error,
-                    MessageType = PopupManager.MessageType.Error,
+                    MessageType = PopupManager.MessageType.error,
                     Buttons = new List<PopupButton>
                     {
                         new PopupButton("Ok")
@@ -379,11 +379,11 @@ namespace Synergy.Platforms.AugmentedReality
             {
                 Header = _anchorAlignmentState.QrNotAvailableHeaderGeneral,
                 Message = _anchorAlignmentState.QrNotAvailableMessageGeneral,
-                MessageType = PopupManager.MessageType.Warning,
+                MessageType = PopupManager.MessageType.warning,
                 Buttons = new List<PopupButton>
                 {
                     new PopupButton("Cancel"),
-                    new PopupButton("Manual alignment", buttonColorTheme: StylableButton.ColorTheme.AlternativePlus)
+                    new PopupButton("Manual alignment", buttonColor: StylableButton.ColorTheme.Dark)
                 }
             };
 
@@ -438,7 +438,7 @@ namespace Synergy.Platforms.AugmentedReality
                         MonoSingleton<ContentSpaceManager>.Instance.ActiveContentSpace.QrCodeType =
                             qrCode.WallCode
                                 ? ContentSpaceSetup.EQrCodeType.Wall
-                                : ContentSpaceSetup.EQrCodeType.TabletopOnFloor;
+                                : ContentSpaceSetup.EQrCodeType.Floor;
                     }
                 }
             }

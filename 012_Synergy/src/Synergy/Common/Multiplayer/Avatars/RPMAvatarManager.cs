@@ -80,7 +80,7 @@ namespace Synergy.Common.Multiplayer.Avatars
             if (success == false)
             {
                 Debug.Log("Error unpacking avatar: " + error);
-                SynergyHttpError temperror = new SynergyHttpError(SynergyErrorStatus.CouldNotUnpack, error?.ToString());
+                SynergyHttpError temperror = new SynergyHttpError(SynergyErrorStatus.FileContentInconsistent, error?.ToString());
                 if (referenceObject != null)
                     ModelViewerUtility.DestroyModelObject(ref referenceObject);
                 return (null, temperror);

@@ -5,7 +5,7 @@ namespace BelvoTo.Utilities
     /// <summary>
     /// Vector helpers for floor-plane maths: replace the height, drop it (x, z) or add it back.
     /// </summary>
-    public static class VectorExtensions
+    public static class Vector3Extensions
     {
         public static Vector3 WithY(this Vector3 vector, float y)
         {
