@@ -1,11 +1,12 @@
-// Jobs of the app layer (issue 8) whose classes need parts not yet in this build (004, 006, 007, 019,
-// 022, the start): kept out of the test build (App.Tests.csproj) until the merge.
+// Jobs of the app layer (issue 8): deep links, command line, PIN, tips, test runner, PC navigation, keyboard.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.DataManagement;
+using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.GenericWristMenu;
 using BelvoTo.ContentSystem.PermissionSystem;
 using BelvoTo.InternalBackend;
@@ -15,6 +16,8 @@ using BelvoTo.Synergy.Shared.PinManager;
 using BelvoTo.Synergy.Shared.TipsAndTricks;
 using BelvoTo.UiKeyboard;
 using BelvoTo.UnityHook;
+using BelvoTo.XRCore;
+using BelvoTo.XRCore.Emulators;
 using BelvoTo.XRCore.Teleport;
 using Host;
 using Microsoft.AspNetCore.Builder;
@@ -31,11 +34,12 @@ using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
 using UnityUtil.Debugging;
+using VRMeetingRoom.MRTKIntegration;
 using Xunit;
 
 namespace App.Tests
 {
-    public class AppLayerPendingTests : TestBase
+    public class AppLayerTests : TestBase
     {
         // The app's state holders, with stand-ins for the handlers other parts give them (login and
         // room managers): each call is recorded by name.
@@ -61,7 +65,7 @@ namespace App.Tests
 
         static WorkspaceAccess Workspace(string id) => new WorkspaceAccess { OrganizationId = "org-1", WorkspaceId = id, WorkspaceDisplayName = id };
 
-        public AppLayerPendingTests()
+        public AppLayerTests()
         {
             new GameObject("System", typeof(UnitySystem));
             // The deep link's file log keeps the folder of the process's first test (Unity's
@@ -153,14 +157,15 @@ namespace App.Tests
         }
 
         [Fact]
-        public void A_deep_link_without_both_keys_or_to_a_foreign_workspace_is_refused()
+        public void A_deep_link_without_both_keys_with_a_repeated_key_or_to_a_foreign_workspace_is_refused()
         {
             DeepLinkScene();
             var links = SynergyStateManager.GetSingleton<DeepLinkStateHolder>();
             Engine.OpenDeepLink("milarex://open?spaceid=space-demo");
             Engine.RunFrames(30);
+            Engine.OpenDeepLink("milarex://open?workspaceid=ws-main&spaceid=a&spaceid=space-demo");
+            Engine.RunFrames(30);
             Assert.Null(links.DeepLinkSpaceIdResult.Value);
-            Assert.Throws<ArgumentException>(() => links.CallbackHandler.ExtractQueryParameters("milarex://open?spaceid=a&spaceid=b"));
 
             Engine.OpenDeepLink("milarex://open?workspaceid=ws-other&spaceid=space-demo");
             WaitFor(() => UnityEngine.Object.FindObjectsOfType<SynergyPopup>().Any());
@@ -185,6 +190,7 @@ namespace App.Tests
             WaitFor(() => _joined.Count == 1 && _user.AutolaunchState.Value == SynergyUserState.EAutolaunchState.Disabled);
             Assert.Contains(SynergyUserState.EAutolaunchState.Launching, autolaunch);
 
+            // The offline flag, read and applied as the start (ReferenceManager) does.
             PlayerPrefs.SetInt("milarex_offline_mode_switch", 1);
             var entry = new GameObject("Special", typeof(CMDLineParamManager), typeof(SpecialStateEntryPoint)).GetComponent<SpecialStateEntryPoint>();
             Assert.True(entry.CheckForOfflineMode());
@@ -225,11 +231,14 @@ namespace App.Tests
             Engine.Frame();
             var storage = Backend();
             BackendConnection.TipsAndTricksBaseEndpoint = _backend.Urls.First() + "/tips";
+            ContentSpaces();
             var tips = new GameObject("Tips").AddComponent<TipsManager>();
             tips.Init(storage);
             var state = SynergyStateManager.GetSingleton<TipState>();
-            WaitFor(() => state.Tip.Value != null && state.Image.Value != null);
-            Assert.Equal("tip-1", state.Tip.Value.id);
+            // One tip shown and three more preloaded, all of them for this platform (the VR headset).
+            var preloaded = Fields.Get<Stack<PreloadedTip>>(tips, "_preloadedTipsStack");
+            WaitFor(() => state.Tip.Value != null && state.Image.Value != null && preloaded.Count == 3);
+            Assert.All(preloaded.Select(t => t.tipData).Append(state.Tip.Value), t => Assert.Equal("tip-1", t.id));
             Assert.False(tips.IsTipIncludedOnPlatform(state.Tips.Value.tips.Single(t => t.id == "tip-2"), PlatformState.Type.VR));
             Assert.True(tips.IsTipIncludedOnPlatform(state.Tips.Value.tips.Single(t => t.id == "tip-2"), PlatformState.Type.PC));
         }
@@ -263,33 +272,68 @@ namespace App.Tests
             Assert.Equal("hi", field.text);
         }
 
+        // The scene's content space manager (its spawner and content system beside it, as in the start's scene).
+        static ContentSpaceManager ContentSpaces()
+        {
+            var go = new GameObject("ContentSystem", typeof(ContentViewerSpawner), typeof(ContentSystemManager), typeof(ContentScenarioManager));
+            go.SetActive(false);
+            var spaces = go.AddComponent<ContentSpaceManager>();
+            Fields.Set(spaces, "_contentScenarioManager", go.GetComponent<ContentScenarioManager>());
+            go.SetActive(true);
+            return spaces;
+        }
+
         [Fact]
         public void Pc_movement_follows_the_locks_space_teleports_and_ctrl_h_toggles_the_hud()
         {
             Engine.Frame();
+            // The scene's camera rig, its XR device manager with the teleport manager, and a teleport hand.
+            var rig = new GameObject("Rig", typeof(Camera), typeof(XRDeviceManagerCameraSetup)) { tag = "MainCamera" };
+            foreach (var f in new[] { "_cameraRigRoot", "_cameraRigHead", "_cameraRigBase" })
+                Fields.Set(rig.GetComponent<XRDeviceManagerCameraSetup>(), f, rig.transform);
+            Fields.Set(rig.GetComponent<XRDeviceManagerCameraSetup>(), "_cameraRigCamera", rig.GetComponent<Camera>());
+            var xr = new GameObject("XR");
+            xr.SetActive(false);
+            xr.AddComponent<MRTKDeviceManager>().VrCameraSetup = rig.GetComponent<XRDeviceManagerCameraSetup>();
+            xr.AddComponent<TeleportManager>();
+            xr.SetActive(true);
             new GameObject("Hand", typeof(Teleport));
             var started = new List<Vector3>();
             TeleportManager.Instance.OnTeleportStarted += started.Add;
-            new GameObject("Navigation", typeof(NavigationInputManager), typeof(PCLocomotionManager));
-            var locks = SynergyStateManager.GetSingleton<NavigationInputState>();
-            locks.MovementLock.LockForKey("keyboardSelected");
-            Assert.False(TeleportManager.Instance.GetIsTeleportingEnabled());
-            locks.MovementLock.UnlockForKey("keyboardSelected");
-            Assert.True(TeleportManager.Instance.GetIsTeleportingEnabled());
-            StandInInput.Press(KeyCode.Space);
-            Engine.RunFrames(2);
-            Assert.Single(started);
 
-            // The on-screen menu, started by a setup script without scene references.
+            // A setup script without its own start (its scene references set), and a form with a text field.
+            var setupObject = new GameObject("Setup");
+            setupObject.SetActive(false);
+            var setup = setupObject.AddComponent<CommonSetupScript>();
+            Fields.Set(setup, "<ContentSpaceManager>k__BackingField", ContentSpaces());
+            var navigation = new GameObject("Navigation", typeof(CoreMovementController), typeof(NavigationInputManager), typeof(PCLocomotionManager));
+            navigation.GetComponent<NavigationInputManager>().Init(setup);
+            var form = new GameObject("Form", typeof(InputFieldHandler));
+            var field = new GameObject("Field", typeof(RectTransform), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+            field.transform.SetParent(form.transform, false);
+            Engine.Frame();
+
+            // Typing in a field locks movement: Space starts no teleport until the field is left.
+            field.ActivateInputField();
+            Engine.Frame();
+            Assert.False(navigation.GetComponent<CoreMovementController>().IsEnabled);
+            foreach (var focused in new[] { true, false })
+            {
+                if (!focused) field.OnDeselect(null);
+                StandInInput.Press(KeyCode.Space);
+                Engine.RunFrames(3);
+                Assert.Equal(focused ? 0 : 1, started.Count);
+            }
+            Assert.True(navigation.GetComponent<CoreMovementController>().IsEnabled);
+
+            // The on-screen menu, started by the setup script.
             var menu = new GameObject("Menu");
             menu.SetActive(false);
             UiScene.Set(menu.AddComponent<WristMenu>(), "_groupsContainer", menu.transform);
             menu.SetActive(true);
-            var setup = new GameObject("Setup");
-            setup.SetActive(false);
             var hud = new GameObject("Hud").AddComponent<PCWristMenuController>();
             UiScene.Set(hud, "_wristMenu", menu.GetComponent<WristMenu>());
-            hud.Initialize(setup.AddComponent<CommonSetupScript>());
+            hud.Initialize(setup);
             Assert.True(menu.activeSelf);
             foreach (var visible in new[] { false, true })
             {
