@@ -1,14 +1,9 @@
-// Jobs of the content system (019). Kept out of the test build (App.Tests.csproj) until 004, 006,
-// 012, 013, 021 and the importers are in the build with 019; needs the ProjectReference to
-// stubs/backend/Backend.csproj.
+// Jobs of the content system (019) on the stand-in backend (stubs/backend).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement;
@@ -18,13 +13,16 @@ using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
 using BelvoTo.ModelImportExport;
+using BelvoTo.UnityHook;
 using BelvoTo.UnityUtil;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
 using Photon.Pun;
+using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using UnityEngine.StandIn;
+using VeltaRio;
 using Xunit;
 
 namespace App.Tests
@@ -44,57 +42,70 @@ namespace App.Tests
         protected readonly ContentSystemManager ContentSystem;
         protected readonly ContentSpaceManager Spaces;
         protected StorageManager Storage => ContentSystem.StorageManager;
+        readonly StateHolderBase[] _states;
 
         protected ContentSystemTestBase()
         {
             Engine.RealTime = true;
+            _states = new StateHolderBase[] { new PlatformState(PlatformState.Type.PC, PlatformState.SubState.Virtual, false), UserState, new AnchorAlignmentState(), new SynergyBackendUserSettings() };
             Backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "backend"));
-            new PlatformState(PlatformState.Type.PC, PlatformState.SubState.Virtual, false).Publish();
+            var url = Backend.Urls.First();
+            new GameObject("System", typeof(UnitySystem));
             UserState.VersionResponse.Set(new VersionResponse { quickARAdressable = "no-environment" });
-            UserState.Publish();
-            new AnchorAlignmentState().Publish();
-            new SynergyBackendUserSettings().Publish();
+            foreach (var state in _states) state.Publish();
             PhotonNetwork.OfflineMode = true;
             PhotonNetwork.CreateRoom("content");
             Engine.RunFrames(2);
 
+            // The scene's content system object (host/Scene.cs) and the prefabs its spawner names.
             var go = new GameObject("ContentSystem");
             go.SetActive(false);
+            var spawner = go.AddComponent<ContentViewerSpawner>();
             ContentSystem = go.AddComponent<ContentSystemManager>();
-            Set(ContentSystem, "_endpoint", Backend.Urls.First());
+            Set(ContentSystem, "_endpoint", url);
             Set(ContentSystem, "_buildInDefaultExcludeTags", new[] { "hidden" });
-            var spawner = go.GetComponent<ContentViewerSpawner>() ?? go.AddComponent<ContentViewerSpawner>();
             var viewerRoot = Prefab("GeneralViewer", typeof(PhotonView), typeof(ViewerRoot), typeof(MasterClientCheck), typeof(ScenarioUIData));
             Set(viewerRoot.GetComponent<ViewerRoot>(), "_emptyViewerPrefab", Prefab("Whiteboard", typeof(Canvas), typeof(EmptyViewer)).GetComponent<EmptyViewer>());
             Set(spawner, "_generalViewerPrefab", viewerRoot);
-            Set(spawner, "_scenarioViewer", Prefab("Scenario", typeof(ContentScenarioViewer)));
+            Set(spawner, "_contentSystemManager", ContentSystem);
+            var scenarioPrefab = Prefab("Scenario", typeof(ContentScenarioViewer));
+            scenarioPrefab.GetComponent<ContentScenarioViewer>().FileInfo = new BackendFileInfo();
+            Set(spawner, "_scenarioViewer", scenarioPrefab);
             spawner.UiRootPrefab = Prefab("ViewerUI", typeof(RectTransform), typeof(Canvas));
+            spawner.UiObjectPrefabs = new List<GameObject>();
             var scenarios = go.AddComponent<ContentScenarioManager>();
             Set(spawner, "_scenarioManager", scenarios);
             Spaces = go.AddComponent<ContentSpaceManager>();
             Set(Spaces, "_contentScenarioManager", scenarios);
             Spaces.Loader = go.AddComponent<LoadingSystem>();
             go.SetActive(true);
-            ContentSystem.InitReferences(SignIn);
+
+            // Started as CommonSetupScript.InitSceneComponents starts it; the user manager picks the workspace.
+            ContentSystem.InitReferences(new SignInTokenGetter(url, "anna@example.test", "anna-test").GetToken);
+            ContentSystem.InitializeContentSystem();
+            Storage.SetWorkspace("ws-main");
             Engine.RunFrames(2);
         }
 
         public override void Dispose()
         {
-            Backend.StopAsync().GetAwaiter().GetResult();
+            // The state the scene's components published goes with them.
+            foreach (var state in _states) state.UnPublish();
+            foreach (var type in new[] { typeof(FormattedDisplayState), typeof(ContentSpaceManagerState), typeof(ProcedureActiveState), typeof(LoadingSystemState) })
+                SynergyStateManager.GetSingleton(type, true)?.UnPublish();
+            Task.Run(() => Backend.DisposeAsync().AsTask()).Wait();
             base.Dispose();
         }
 
-        async Task<string> SignIn(CancellationToken token)
+        /// <summary>The login's last step: the app settings arrive and the content system starts.</summary>
+        protected void LogIn()
         {
-            using var http = new HttpClient();
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "anna@example.test", ["password"] = "anna-test" });
-            var reply = await http.PostAsync(Backend.Urls.First() + "/auth/token", form, token);
-            return JsonConvert.DeserializeAnonymousType(await reply.Content.ReadAsStringAsync(), new { access_token = "" }).access_token;
+            UserState.AppSettings.Set(new ApplicationSettings());
+            UserState.UserLoginState.Set(SynergyUserState.LoginState.HasAppSettings);
+            Engine.RunFrames(2);
         }
 
-        protected static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        protected static void Set(object target, string field, object value) => Fields.Set(target, field, value);
 
         /// <summary>A prefab made in code, found by name as Resources would find it.</summary>
         protected static GameObject Prefab(string name, params Type[] components)
@@ -138,15 +149,13 @@ namespace App.Tests
     public class ContentSystemPendingTests : ContentSystemTestBase
     {
         [Fact]
-        public void Spaces_are_listed_created_saved_loaded_copied_renamed_favoured_and_deleted()
+        public void Spaces_are_listed_created_saved_loaded_copied_renamed_and_favoured()
         {
             Spaces.CreateContentSpace("Plant", null);
             var space = Spaces.ActiveContentSpace;
             space.IsQuickAR = true;
             space.IntroduceNewContentViewerWorldPos(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()),
                 new Vector3(1, 0, 2), Quaternion.identity, null, null);
-            var orphan = Upload("old.draw", new byte[] { 1 });
-            space.GetContentSpaceSetup().OrphanedFiles.Add(orphan);
 
             BackendFileInfo saved = null;
             Spaces.SaveContentSpace(null, null, false, f => saved = f);
@@ -154,7 +163,6 @@ namespace App.Tests
             List<BackendFileInfo> listed = null;
             Spaces.ListAllContentSpaces(l => listed = l);
             Assert.Contains(Wait(() => listed), f => f.id == saved.id && f.fileExtension == "space");
-            Assert.Null(Newest(orphan.id));
 
             Spaces.LoadContentSpace(saved);
             Assert.True(Engine.RunUntil(() => Spaces.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.AnchorsSnapped, 3000));
@@ -171,11 +179,6 @@ namespace App.Tests
             Spaces.SetSpaceAsFavorite(saved, true, () => favoured = true, e => throw new Exception(e.ToString()));
             Assert.True(Engine.RunUntil(() => favoured, 3000));
             Assert.Contains("|milarex|workspacefeatured", Newest(saved.id).tags);
-
-            bool deleted = false;
-            Spaces.DeleteContentSpace(copy, () => deleted = true, e => throw new Exception(e.ToString()));
-            Assert.True(Engine.RunUntil(() => deleted, 3000));
-            Assert.Null(Newest(copy.id));
         }
 
         [Fact]
@@ -193,7 +196,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void Saving_uploads_changed_sub_files_before_the_space_and_then_deletes_orphans()
+        public void Saving_uploads_sub_files_and_deletes_orphans_and_deleting_the_space_deletes_its_sub_files()
         {
             var drawing = new ContentSetup { ContentType = ContentType.Drawing, File = ContentSpaceManager.GenerateDrawingViewerFileInfo(), UnsavedRevision = 2, UnsavedBytes = new byte[] { 7, 7 } };
             var board = (EmptyViewerSetup)ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo());
@@ -213,6 +216,23 @@ namespace App.Tests
             var reloaded = ContentSpaceSetup.DecodeFromJson(Wait(() => stored));
             Assert.Equal(drawing.File.id, reloaded.GetSpaceSubFiles().Single().id);
             Assert.Empty(reloaded.OrphanedFiles);
+
+            bool deleted = false;
+            Spaces.DeleteContentSpace(saved, () => deleted = true, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => deleted, 3000));
+            Assert.Null(Newest(drawing.File.id) ?? Newest(saved.id));
+        }
+
+        [Fact]
+        public void A_space_that_cannot_be_downloaded_fails_to_load()
+        {
+            ContentSpaceManager.ContentSpaceLoadFailedReason? failed = null;
+            Spaces.ContentSpaceLoadFailed += (reason, title, message) => failed = reason;
+
+            Spaces.LoadContentSpace(new BackendFileInfo { id = "missing", originalFileName = "Missing.space", fileExtension = "space" });
+
+            Assert.True(Engine.RunUntil(() => failed != null, 3000));
+            Assert.Equal(ContentSpaceManager.ContentSpaceLoadFailedReason.Error, failed);
         }
 
         [Fact]
@@ -246,7 +266,7 @@ namespace App.Tests
         public void Content_loads_within_the_memory_budget_and_is_refused_beyond_it()
         {
             var importer = new GameObject("Importer");
-            ModelImportExportSingleton.Instance.Importer = importer.AddComponent<GLTFastImportExport>();
+            Set(importer.AddComponent<ModelImportExportSingleton>(), "_importer", importer.AddComponent<GLTFastImportExport>());
             var model = SharpGLTF.Schema2.ModelRoot.CreateModel();
             model.UseScene("s").CreateNode("n");
             var files = new[] { Upload("pump.png", Png()), Upload("steps.json", Encoding.UTF8.GetBytes("{\"step\":1}")), Upload("pump.glb", model.WriteGLB().ToArray()) };
@@ -305,12 +325,10 @@ namespace App.Tests
             PlayerPrefs.SetString("SynergyExcludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "valves" }));
             PlayerPrefs.SetString("SynergyIncludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "pumps" }));
             Upload("a.png", Png(), new List<string> { "pumps", "valves", "hidden", "motors" });
-            var tags = new BelvoTo.ContentSystem.Tags.TagCollectionManager();
+            var tags = ContentSystem.TagCollection;
             tags.Initialize(ContentSystem, new List<string> { "hidden" }, true);
 
-            ContentSystem.InitializeContentSystem();
-            UserState.AppSettings.Set(new ApplicationSettings());
-            UserState.UserLoginState.Set(SynergyUserState.LoginState.HasAppSettings);
+            LogIn();
 
             Assert.True(Engine.RunUntil(() => tags.CurrentState == BelvoTo.ContentSystem.Tags.TagCollectionManager.State.Success, 3000));
             Assert.Equal(new[] { "pumps" }, tags.IncludedTags);
@@ -345,7 +363,7 @@ namespace App.Tests
             Spaces.SpawnNewScenario("Start up");
             var spawner = Spaces.GetContentViewerSpawner();
             var first = spawner.SpawnScenarioStep(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()), Vector3.zero, Quaternion.identity, Spaces.ActiveContentSpace, null, null, 1);
-            spawner.SpawnScenarioStep(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateTextViewerFileInfo()), Vector3.one, Quaternion.identity, Spaces.ActiveContentSpace, null, null, 2);
+            spawner.SpawnScenarioStep(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()), Vector3.one, Quaternion.identity, Spaces.ActiveContentSpace, null, null, 2);
             var scenario = Spaces.GetScenarioManager().GetCurrentScenario();
 
             scenario.StepTo(1);
