@@ -146,7 +146,7 @@ namespace App.Tests
         }
     }
 
-    public class ContentSystemPendingTests : ContentSystemTestBase
+    public class ContentSpaceTests : ContentSystemTestBase
     {
         [Fact]
         public void Spaces_are_listed_created_saved_loaded_copied_renamed_and_favoured()
