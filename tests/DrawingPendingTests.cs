@@ -1,5 +1,3 @@
-// Out of the test build until 019's content system (DrawingItem, ContentSpaceManager, the viewer roots) and 012's
-// ContentNetworkSpawner are in: see <Compile Remove="DrawingPendingTests.cs" /> in App.Tests.csproj.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.Drawing;
+using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.DrawingSynchronization;
 using BelvoTo.DrawingSystem;
@@ -102,7 +101,20 @@ namespace App.Tests
             }
         }
 
-        // The board a stroke lands on: a viewer root with its drawing surface and state.
+        // The scene's content-space manager with the content system and scenario manager beside it; built from a frame, on the engine's
+        // context, as its async OnEnable awaits states the test never publishes.
+        static ContentSpaceManager Spaces()
+        {
+            Engine.Frame();
+            var go = new GameObject("ContentSystem", typeof(ContentViewerSpawner), typeof(ContentSystemManager), typeof(ContentScenarioManager));
+            go.SetActive(false);
+            var spaces = go.AddComponent<ContentSpaceManager>();
+            Set(spaces, "_contentScenarioManager", go.GetComponent<ContentScenarioManager>());
+            go.SetActive(true);
+            return spaces;
+        }
+
+        // The board a stroke lands on: a viewer root with its drawing surface (owned by the root, as DrawingViewer sets it) and state.
         static GameObject Board()
         {
             var board = new GameObject("Board");
@@ -113,17 +125,18 @@ namespace App.Tests
             board.AddComponent<DrawingSurfaceReference>().surface = surface;
             board.AddComponent<DrawingState>();
             board.SetActive(true);
+            surface.DrawingOwner = board.transform;
             return board;
         }
 
-        // A pen as PhotonNetwork would spawn it for the actor: the view, the drawer with its scene fields, the synchronizer.
-        static DrawingSynchronizer Pen(int actor, Material material)
+        // A pen as PhotonNetwork would spawn it for the local actor: the view, the drawer with its scene fields, the synchronizer.
+        static DrawingSynchronizer Pen(int n, Material material)
         {
-            var pen = new GameObject("Pen " + actor);
+            var pen = new GameObject("Pen " + n);
             pen.SetActive(false);
             var view = pen.AddComponent<PhotonView>();
-            view.ViewID = actor * 1000 + 1;
-            view.InstantiationData = new object[] { null, actor };
+            view.ViewID = 1000 + n;
+            view.InstantiationData = new object[] { null, 1 };
             var tip = new GameObject("Tip");
             tip.transform.SetParent(pen.transform);
             var drawer = pen.AddComponent<SynergyDrawingImplementor>();
@@ -148,10 +161,11 @@ namespace App.Tests
             Set(drawing, "_2dMaterial", material);
             Set(drawing, "_3dMaterial", material);
             drawing.Init();
-            var spaces = new GameObject("ContentSystem", typeof(ContentViewerSpawner)).AddComponent<ContentSpaceManager>();
+            var spaces = Spaces();
             spaces.ActiveContentSpace = spaces.CurrentContentSpace = new GameObject("Space").AddComponent<ContentSpace>();
 
-            // Two clients in one: the owner's pen and board, and the other client's copies (its board found by id).
+            // The stand-in is one client: both pens are the local actor's; what the owner sends to the others is handed to the
+            // copy, which stands for the other client's pen (its board found by id).
             var owner = Pen(1, material);
             var copy = Pen(2, material);
             var ownerBoard = Board();
@@ -171,10 +185,15 @@ namespace App.Tests
                 var stroke = Stroke(5, 0.2f);
                 pen.CurrentExtruder.AddPoints(stroke);
 
-                var received = Get<DrawingItem>(copy, "_drawingItem").AccumulatedPoints;
-                Assert.Equal(stroke.Select(p => p.Position), received.Select(p => p.Position));
+                var received = Get<DrawingItem>(copy, "_drawingItem");
+                Assert.Equal(stroke.Select(p => p.Position), received.AccumulatedPoints.Select(p => p.Position));
+                var copyState = copyBoard.GetComponent<DrawingState>(); // the stroke landed on the other client's board, in step
+                Assert.Same(received, copyState.GetCurrent());
+                Assert.Equal(ownerBoard.GetComponent<DrawingState>().Revision, copyState.Revision);
                 Assert.Equal(5 * owner.GetComponent<BaseSynchronizedDrawer>().GetShape().Verts.Length,
                     Get<PointExtruder>(copy, "_remoteExtruder").GetCurrentMeshObject().GetComponent<MeshFilter>().sharedMesh.vertexCount);
+                copy.photonView.RPC("RpcUpdateDrawData", RpcTarget.All, OrientedPoint.ToBytes(stroke), null, "board", null, copyState.Revision, true);
+                Assert.Equal(5, received.AccumulatedPoints.Count); // a replay at a revision already held is skipped
 
                 pen.Reset();
                 Assert.True(Get<PointExtruder>(copy, "_remoteExtruder").IsEmpty());
@@ -225,6 +244,7 @@ namespace App.Tests
         [Fact]
         public void The_player_moves_its_object_along_the_path_over_frames()
         {
+            Spaces();
             Viewer(out var player, out var animated);
             animated.transform.localPosition = new Vector3(5, 0, 0);
             player.SetAnimationData(Animation("Open", 1));
