@@ -23,7 +23,7 @@ using static App.Tests.Fields;
 
 namespace App.Tests
 {
-    public class DrawingPendingTests : TestBase
+    public class DrawingSyncTests : TestBase
     {
         static List<OrientedPoint> Stroke(int n, float x) => Enumerable.Range(0, n)
             .Select(i => new OrientedPoint(new Vector3(x, i * 0.1f, 0), Quaternion.identity, i > 0)).ToList();
