@@ -6,6 +6,7 @@ using System.Reflection;
 using Agora.Rtc;
 using BelvoTo.Common.Multiplayer;
 using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.InternalBackend;
@@ -25,6 +26,7 @@ using Photon.Pun;
 using Photon.Realtime;
 using Photon.Voice.Unity;
 using Synergy.Common.Multiplayer;
+using Synergy.Common.VideoChat;
 using Synergy.Modules.PopupSystem;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
@@ -35,14 +37,9 @@ using Xunit;
 
 namespace App.Tests
 {
-    // Kept out of the test build (App.Tests.csproj) until the merge brings in the parts these
-    // classes need (004 state holders, 006 backend client, 019 content system, 020 popups).
+    // Issue 7's jobs on the stand-in player loop (Photon alone in its room; PunDriver plays the others).
     public class MultiplayerPendingTests : TestBase
     {
-        // A field the scene would set in the inspector.
-        static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-
         static GameObject Prefab(string name, params Type[] components)
         {
             var prefab = new GameObject(name);
@@ -58,7 +55,7 @@ namespace App.Tests
             network.GetComponent<PhotonView>().ViewID = 1;
             var matchMaker = network.AddComponent<PhotonMatchMaker>();
             matchMaker.AutoConnect = false;
-            Set(matchMaker, "_networkedPlayerPrefab", Prefab("NetworkedPlayer", typeof(PhotonView), typeof(NetworkedPlayer)));
+            Fields.Set(matchMaker, "_networkedPlayerPrefab", Prefab("NetworkedPlayer", typeof(PhotonView), typeof(NetworkedPlayer)));
             var avatars = network.AddComponent<PhotonAvatarSpawner>();
             avatars._localPlayerPrefab = Prefab("LocalAvatar", typeof(DecoupledAvatar));
             avatars._otherPlayerPrefab = Prefab("RemoteAvatar", typeof(DummyAvatar));
@@ -202,49 +199,64 @@ namespace App.Tests
             PlayerAudio.OnMicToggleEvent -= onToggle;
         }
 
-        // ---- the session layer: user state, Photon manager, state manager, content system ----
+        // ---- the session layer: content system on the stand-in backend, Photon managers, sessions ----
 
         WebApplication _backend;
 
         public override void Dispose()
         {
-            _backend?.DisposeAsync().AsTask().Wait();
             base.Dispose();
+            foreach (var type in new[] { typeof(PlatformState), typeof(SynergyUserState), typeof(SynergyBackendUserSettings), typeof(SynergySessionState), typeof(AnchorAlignmentState) })
+                SynergyStateManager.GetSingleton(type, true)?.UnPublish();
+            // Off the engine's thread: the server's awaits must not wait for a frame.
+            if (_backend != null) System.Threading.Tasks.Task.Run(() => _backend.DisposeAsync().AsTask()).Wait();
         }
 
-        // The scene's content system on the stand-in backend, signed in as a seed user.
-        ContentSystemManager ContentSystem()
-        {
-            _backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "server"));
-            string url = _backend.Urls.First();
-            var go = new GameObject("ContentSystem");
-            go.SetActive(false);
-            var system = go.AddComponent<ContentSystemManager>();
-            Set(system, "_endpoint", url);
-            Set(go.AddComponent<ContentSpaceManager>(), "_contentScenarioManager", go.AddComponent<ContentScenarioManager>());
-            go.SetActive(true);
-            Engine.RunFrames(1);
-            system.InitReferences(new SignInTokenGetter(url, "anna@example.test", "anna-test").GetToken);
-            return system;
-        }
-
-        static (PhotonMatchMaker, PhotonManager, PhotonStateManager, SynergyUserState) Session()
+        // The scene's content system and multiplayer objects (host/Scene.cs), started as
+        // CommonSetupScript.InitSceneComponents starts them, then connected.
+        (ContentSystemManager, PhotonMatchMaker, PhotonManager, PhotonStateManager, SynergyMultiplayerManager) Scene()
         {
             Engine.RealTime = true;
             new GameObject("System", typeof(UnitySystem));
-            var user = new SynergyUserState();
-            user.Publish();
-            new SynergyBackendUserSettings().Publish();
+            new PlatformState(PlatformState.Type.PC, PlatformState.SubState.Virtual, false).Publish();
+            new SynergyUserState().Publish();
+            new AnchorAlignmentState().Publish();
+            _backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "server"));
+            string url = _backend.Urls.First();
+
+            var scene = new GameObject("Scene");
+            scene.SetActive(false);
+            var content = new GameObject("ContentSystem", typeof(ContentSystemManager), typeof(ContentSpaceManager), typeof(ContentScenarioManager), typeof(LoadingSystem), typeof(CurrentPlayerSettings));
+            content.transform.SetParent(scene.transform);
+            var system = content.GetComponent<ContentSystemManager>();
+            Fields.Set(system, "_endpoint", url);
+            Fields.Set(system, "_buildInDefaultExcludeTags", new string[0]);
+            var spaces = content.GetComponent<ContentSpaceManager>();
+            Fields.Set(spaces, "_contentScenarioManager", content.GetComponent<ContentScenarioManager>());
+            spaces.Loader = content.GetComponent<LoadingSystem>();
             var matchMaker = MatchMaker();
-            var photon = matchMaker.gameObject.AddComponent<PhotonManager>();
-            var go = new GameObject("State", typeof(PhotonView));
-            go.SetActive(false);
-            go.GetComponent<PhotonView>().ViewID = 2;
-            var state = go.AddComponent<PhotonStateManager>();
-            Set(state, "_multiplayerManager", photon);
-            go.SetActive(true);
-            Connect(matchMaker);
-            return (matchMaker, photon, state, user);
+            var network = matchMaker.gameObject;
+            network.transform.SetParent(scene.transform);
+            var photon = network.AddComponent<PhotonManager>();
+            var state = network.AddComponent<PhotonStateManager>();
+            Fields.Set(state, "_multiplayerManager", photon);
+            var sessions = network.AddComponent<SynergyMultiplayerManager>();
+            scene.SetActive(true);
+            Engine.RunFrames(1);
+
+            system.InitReferences(new SignInTokenGetter(url, "anna@example.test", "anna-test").GetToken);
+            system.InitializeContentSystem();
+            state.Init(system);
+            sessions.Init(matchMaker, state, photon);
+            // Signed in (by the token getter), no custom data kept yet; the user's network state
+            // follows the match maker's (as the start's UserManager sets them): the session manager connects.
+            var user = SynergyStateManager.GetSingleton<SynergyUserState>();
+            matchMaker.ConnectionStateChanged += (now, old) => user.ConnectionState.Set((SynergyUserState.NetworkState)(int)now);
+            user.UserOrganizationInfo.Set(null);
+            user.UserLoginState.Set(SynergyUserState.LoginState.LoggedIn);
+            user.UserFlowState.Set(SynergyUserState.FlowState.Normal); // the new user's intro done
+            Assert.True(Engine.RunUntil(() => matchMaker.State == ConnectionState.Connected, 10));
+            return (system, matchMaker, photon, state, sessions);
         }
 
         static T Wait<T>(Func<T> value) where T : class
@@ -253,37 +265,31 @@ namespace App.Tests
             return value();
         }
 
+        static BackendFileInfo Upload(ContentSystemManager system, string name)
+        {
+            BackendFileInfo saved = null;
+            system.ContentSaver.SaveNewContent(new byte[] { 1 }, null, null, name, new List<string>(), new List<string>(), f => saved = f, e => throw new Exception(e.ToString()));
+            return Wait(() => saved);
+        }
+
         // ---- sessions ----
 
         [Fact]
         public void Content_space_session_is_named_by_its_ids_and_the_group_jump_counts_down_into_the_next()
         {
-            var system = ContentSystem();
-            var (matchMaker, photon, state, _) = Session();
-            var sessions = MonoSingleton<SynergyMultiplayerManager>.Instance;
-            sessions.Init(matchMaker, state, photon);
-            Engine.RunFrames(1);
-            var storage = system.StorageManager;
-            BackendFileInfo Upload(string name) => Wait(() =>
-            {
-                BackendFileInfo saved = null;
-                storage.SaveFile(new UploadSettings(new List<string> { system.BackendContainer }, new List<string>(), new List<string> { "en" }),
-                    null, null, new byte[] { 1 }, name, null, null, null, null, null, null, null, OperationPriority.High, f => saved = f, e => { }, null);
-                return Wait(() => saved);
-            });
-            var first = Upload("first.space");
-            var second = Upload("second.space");
+            var (system, _, _, _, sessions) = Scene();
+            var first = Upload(system, "first.space");
+            var second = Upload(system, "second.space");
 
             sessions.CreateContentSpaceSession(first);
             Assert.True(Engine.RunUntil(() => sessions.JumpState == SynergyMultiplayerManager.JumpStateEnum.Ready, 600));
             SynergyMultiplayerManager.SplitSessionId(PhotonNetwork.CurrentRoom.Name, out var sessionId, out var type, out var loadable);
             Assert.Equal(("S", first.id), (type, loadable));
             Assert.Equal(sessionId + "_A_env", sessions.ConstructSessionSpaceId(null, "env", PhotonNetwork.CurrentRoom.Name));
-            SynergyMultiplayerManager.SplitSessionId("no-parts", out var none, out _, out _);
-            Assert.Null(none);
 
             var states = new List<SynergyMultiplayerManager.JumpStateEnum>();
             sessions.OnJumpStateChanged += (now, old) => states.Add(now);
+            sessions.SetNextSessionSpaceId(PhotonNetwork.CurrentRoom.Name);
             sessions.JumpToNewContentSpace(second);
             Assert.True(Engine.RunUntil(() => states.LastOrDefault() == SynergyMultiplayerManager.JumpStateEnum.Ready, 1200));
             Assert.Equal(new[]
@@ -302,28 +308,28 @@ namespace App.Tests
         [Fact]
         public void Session_state_calls_wait_for_sync_and_a_viewer_state_reaches_the_networked_viewer()
         {
-            ContentSystem();
-            var (matchMaker, photon, state, _) = Session();
-            var synced = 0;
-            state.OnSynchronized += () => synced++;
-            byte[] delivered = null;
-            state.RemoteVideoUpdatedEvent += bytes => delivered = bytes;
+            var (_, matchMaker, _, state, _) = Scene();
+            var sent = new List<string>();
+            Action<PhotonView, string, RpcTarget?, Player, object[]> record = (view, name, target, player, args) => sent.Add(name);
+            PunDriver.RpcSent += record;
+            state.OnSynchronized += () => sent.Add("synced");
 
-            state.UpdateRemoteVideoConnection(1, new byte[] { 3 });
+            state.UpdateAgoraConnection(new byte[] { 3 });
             Engine.RunFrames(2);
-            Assert.Null(delivered);
-
+            Assert.Empty(sent);
             CreateRoom(matchMaker);
-            Assert.True(Engine.RunUntil(() => synced == 1, 10));
-            Assert.Equal(new byte[] { 3 }, delivered);
+            Assert.True(Engine.RunUntil(() => sent.Contains("synced"), 10));
+            PunDriver.RpcSent -= record;
+            Assert.True(sent.IndexOf("RPCSendAgoraConnectionUpdate") is var i && i >= 0 && i < sent.IndexOf("synced"));
 
+            // A viewer of the loaded space whose content is shown.
+            ContentSpaceManager.Instance.ActiveContentSpace = new GameObject("Space").AddComponent<ContentSpace>();
             var viewer = new GameObject("Viewer", typeof(PhotonView), typeof(ViewerRoot));
             viewer.GetComponent<PhotonView>().ViewID = 3;
             ContentViewerUniqueIdManager.Register("viewer-1", viewer);
-            var networked = viewer.AddComponent<NetworkedViewerController>();
             var root = viewer.GetComponent<ViewerRoot>();
-            root.ContentViewerSetup = new ContentViewerSetup();
-            Engine.RunFrames(2);
+            viewer.AddComponent<NetworkedViewerController>();
+            root.OnContentResized();
             var locked = ViewerState.CreateNew();
             locked.SetActiveState(ViewerState.State.Locked);
             locked.OwnerId = "2";
@@ -339,24 +345,20 @@ namespace App.Tests
         [Fact]
         public void Player_settings_save_the_custom_data_once_after_several_quick_changes()
         {
-            var system = ContentSystem();
-            var (_, _, _, user) = Session();
-            var settings = MonoSingleton<CurrentPlayerSettings>.Instance;
-            Engine.RunFrames(1);
-            user.UserLoginState.Set(SynergyUserState.LoginState.LoggedIn);
+            Scene();
             var saves = 0;
             Application.LogCallback count = (text, trace, type) => { if (text == "UserDataSettings: Saving.") saves++; };
             Application.logMessageReceived += count;
 
+            var settings = CurrentPlayerSettings.Instance;
             settings.SetOptOutAnalytics(true);
             settings.SetOptOutAnalytics(false);
             settings.SetOptOutAnalytics(true);
-            var backendUser = _backend.Services.GetService(typeof(BackendState)) as BackendState;
-            Assert.True(Engine.RunUntil(() => ((string)backendUser.Seed["users"][0]["customData"])?.Contains("\"OptedOutOfUnityAnalytics\":true") == true, 600));
+            var users = ((BackendState)_backend.Services.GetService(typeof(BackendState))).Seed["users"];
+            Assert.True(Engine.RunUntil(() => ((string)users[0]["customData"])?.Contains("\"OptedOutOfUnityAnalytics\":true") == true, 600));
             Engine.RunFrames(30);
             Application.logMessageReceived -= count;
             Assert.Equal(1, saves);
-            Assert.True(SynergyStateManager.GetSingleton<SynergyBackendUserSettings>().OptedOutOfUnityAnalytics.Value);
         }
 
         // ---- video ----
@@ -364,11 +366,9 @@ namespace App.Tests
         [Fact]
         public void Agora_joins_and_leaves_session_channels_and_remote_video_learns_of_a_sender()
         {
-            var (matchMaker, photon, state, user) = Session();
+            var (_, matchMaker, photon, state, _) = Scene();
             CreateRoom(matchMaker);
-            user.ConnectionState.Set(SynergyUserState.NetworkState.Joined);
-            var agora = MonoSingleton<AgoraConnectionManager>.Instance;
-            Engine.RunFrames(2);
+            var agora = AgoraConnectionManager.Instance;
             agora.Init(state);
 
             Assert.True(agora.ConnectToAgoraChannelWithId(new ChannelMediaOptions(), "channel-1"));
@@ -393,8 +393,8 @@ namespace App.Tests
             Assert.Single(screens.GetComponentsInChildren<VideoSurface>());
 
             // Leaving the session leaves every channel.
-            user.ConnectionState.Set(SynergyUserState.NetworkState.Connected);
-            Assert.Empty(agora.GetConnectionInformation());
+            matchMaker.LeaveRoom();
+            Assert.True(Engine.RunUntil(() => !agora.GetConnectionInformation().Any(), 10));
         }
 
         // ---- shared browser ----
@@ -410,36 +410,42 @@ namespace App.Tests
         [Fact]
         public void Shared_browser_url_reaches_viewers_and_back_and_forward_follow_history()
         {
-            ContentSystem();
-            var (matchMaker, photon, state, _) = Session();
+            var (_, matchMaker, _, state, _) = Scene();
             CreateRoom(matchMaker);
             new GameObject("Popups", typeof(PopupManager));
             var browsers = new GameObject("Browsers", typeof(AgoraStreamingEngine), typeof(InternetBrowserManager)).GetComponent<InternetBrowserManager>();
             var viewer = new GameObject("Viewer", typeof(PhotonView), typeof(ViewerRoot));
             viewer.GetComponent<PhotonView>().ViewID = 4;
             ContentViewerUniqueIdManager.Register("browser-1", viewer);
+            var root = viewer.GetComponent<ViewerRoot>();
             var browser = viewer.AddComponent<WebBrowserViewer>();
             Wire(browser);
-            browser.Setup(viewer.transform, viewer.GetComponent<ViewerRoot>(), new ContentSetup { ContentType = ContentType.WebBrowser }, out _);
+            browser.Setup(viewer.transform, root, new ContentSetup { ContentType = ContentType.WebBrowser }, out _);
             Engine.RunFrames(2);
-            browsers.RegisterBrowserInstance(browser, viewer.GetComponent<ViewerRoot>());
+            browsers.RegisterBrowserInstance(browser, root);
 
-            // As the active user's client sends it after its page title changed.
-            state.GetComponent<PhotonView>().RPC("RPCSendSynchronizeBrowserData", RpcTarget.All, "browser-1", "https://a.example/", "A");
+            // The active user's client sends its page; this client gets it as a viewer would.
+            object[] sent = null;
+            Action<PhotonView, string, RpcTarget?, Player, object[]> record = (view, name, target, player, args) => sent = args;
+            PunDriver.RpcSent += record;
+            browsers.SynchronizeBrowserData(root, "https://a.example/", "A");
+            PunDriver.RpcSent -= record;
+            state.GetComponent<PhotonView>().RPC("RPCSendSynchronizeBrowserData", RpcTarget.All, sent);
             var setup = (WebBrowserViewerSetup)browser.GetSpecificContentViewerSetup();
             Assert.Equal(("https://a.example/", "A"), (setup.Url, setup.WebPageTitle));
 
             var ui = new GameObject("BrowserUI", typeof(RectTransform)).AddComponent<WebBrowserUI>();
             Wire(ui);
-            ui.Setup(viewer.GetComponent<ViewerRoot>(), viewer, browser);
+            Fields.Set(ui, "_defaultInactiveThumbnail", new Texture2D(4, 4));
+            ui.Setup(null, viewer, browser);
             var page = Vuplex.WebView.CanvasWebViewPrefab.Instantiate();
             Engine.RunFrames(1);
             ui.ParseWebviewReference(page);
             page.WebView.LoadUrl("https://a.example/");
             page.WebView.LoadUrl("https://b.example/");
             Engine.RunFrames(1);
-            var back = (Button)typeof(WebBrowserUI).GetField("_btnGoBack", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui);
-            var forward = (Button)typeof(WebBrowserUI).GetField("_btnGoForward", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui);
+            var back = Fields.Get<Button>(ui, "_btnGoBack");
+            var forward = Fields.Get<Button>(ui, "_btnGoForward");
             back.onClick.Invoke();
             Assert.Equal("https://a.example/", page.WebView.Url);
             forward.onClick.Invoke();

@@ -51,7 +51,7 @@ namespace Synergy.Common.Setup
             {
                 // The user's network state follows the match maker's; both enums share their
                 // values, the sign-in states (negative) have no network meaning.
-                _matchMaker.ConnectionStateChanged += (previous, current) =>
+                _matchMaker.ConnectionStateChanged += (current, previous) =>
                 {
                     if ((int)current > 0)
                     {
