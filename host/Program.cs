@@ -17,17 +17,16 @@ using UnityEngine.StandIn;
 
 namespace Host
 {
-    public static partial class Program
+    public static class Program
     {
         /// <summary>The backend's base URL (--backend), for the scene's settings.</summary>
         public static string BackendUrl;
         /// <summary>The user the host types into the login panel (--user, --password, --workspace).</summary>
         public static string User, Password, Workspace;
+        /// <summary>The request-signing secret the build would carry (--hmac-key).</summary>
+        public static string HmacKey;
 
         static volatile bool _interrupted;
-
-        /// <summary>Builds the scene the start finds (Scene.cs, in the build once the start's classes are).</summary>
-        static partial void BuildScene();
 
         // Arguments: --frames N (default: until Application.Quit or Ctrl+C), --backend URL, --data DIR
         // (default host/run), --hmac-key KEY (the request-signing secret the build would carry),
@@ -37,7 +36,6 @@ namespace Host
         {
             int frames = -1;
             string data = "host/run";
-            string hmacKey = null;
             var rest = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -46,7 +44,7 @@ namespace Host
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--backend": BackendUrl = args[++i]; break;
                     case "--data": data = args[++i]; break;
-                    case "--hmac-key": hmacKey = args[++i]; break;
+                    case "--hmac-key": HmacKey = args[++i]; break;
                     case "--user": User = args[++i]; break;
                     case "--password": Password = args[++i]; break;
                     case "--workspace": Workspace = args[++i]; break;
@@ -59,19 +57,33 @@ namespace Host
             Engine.RealTime = true;
             Console.CancelKeyPress += (_, e) => { e.Cancel = true; _interrupted = true; };
 
-            if (hmacKey != null)
-            {
-                var secret = ScriptableObject.CreateInstance<SecretHolder>();
-                secret.Value = hmacKey;
-                Engine.RegisterResource("Secrets/HmacKey", secret);
-            }
-
             var app = Assembly.Load("App");
             // The parts were Unity assemblies named after their namespaces (BelvoTo.ContentSystem, ...); here they are
             // one, so a type saved under a part's name (legacy binary drawings) is looked up in App.
             AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
                 app.GetTypes().Any(t => t.Namespace == new AssemblyName(e.Name).Name) ? app : null;
-            Engine.RunRuntimeInitializeMethods(app);
+            LoadScene();
+            for (int n = 0; n != frames && !Engine.QuitRequested; n++)
+            {
+                if (_interrupted) Application.Quit();
+                Engine.Frame();
+            }
+            if (!Engine.QuitRequested) Application.Quit();
+            return 0;
+        }
+
+        /// <summary>
+        /// Unity's load of the first scene: the runtime-initialize methods, then the scene's objects.
+        /// </summary>
+        public static void LoadScene()
+        {
+            if (HmacKey != null)
+            {
+                var secret = ScriptableObject.CreateInstance<SecretHolder>();
+                secret.Value = HmacKey;
+                Engine.RegisterResource("Secrets/HmacKey", secret);
+            }
+            Engine.RunRuntimeInitializeMethods(Assembly.Load("App"));
             Engine.Layers[8] = "Drawing"; // the project's layer for strokes (DrawingCollection.DrawingLayerName)
             // The scene's system object: the coroutine host and the message bus's dispatcher.
             new GameObject("System", typeof(UnitySystem), typeof(MessageManagerProcessor));
@@ -84,7 +96,7 @@ namespace Host
             var modelSingleton = models.AddComponent<ModelImportExportSingleton>();
             SetField(modelSingleton, "_importer", gltf);
             SetField(modelSingleton, "_exporter", gltf);
-            BuildScene();
+            Scene.Build(BackendUrl ?? "http://127.0.0.1:5080", Scene.Platform, User, Password, Workspace);
             UiScene.Create();
             // The backend client's scene objects; with --backend, analytics and tips go to that server.
             var backend = new GameObject("Backend", typeof(SXRHTTP), typeof(BackendEnvironmentSetup));
@@ -95,13 +107,6 @@ namespace Host
                 BackendConnection.TipsAndTricksBaseEndpoint = BackendUrl.TrimEnd('/') + "/tips";
                 backend.AddComponent<BelvoTo.InternalBackend.Analytics.AnalyticsManager>();
             }
-            for (int n = 0; n != frames && !Engine.QuitRequested; n++)
-            {
-                if (_interrupted) Application.Quit();
-                Engine.Frame();
-            }
-            if (!Engine.QuitRequested) Application.Quit();
-            return 0;
         }
 
         /// <summary>Sets a serialized field as the scene would.</summary>

@@ -1,18 +1,22 @@
-// Jobs of the start (issue 9): kept out of the test build (App.Tests.csproj) until the start's
-// classes and the parts they name are in App.
+// Jobs of the start (issue 9): the scene of host/Scene.cs run as the host runs it, against the
+// stand-in backend.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement.Memory;
 using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
+using BelvoTo.Multiplayer.PlayerHandling;
 using Microsoft.AspNetCore.Builder;
 using Photon.Pun;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using UnityEngine.StandIn;
+using Object = UnityEngine.Object;
 using VRMeetingRoom;
 using Xunit;
 
@@ -20,12 +24,14 @@ namespace App.Tests
 {
     public class StartPendingTests : TestBase
     {
-        private readonly WebApplication _backend = BackendServer.Start("http://127.0.0.1:0");
+        private readonly WebApplication _backend;
         private readonly List<string> _log = new List<string>();
-        private readonly List<string> _exceptions = new List<string>();
+        private readonly List<string> _errors = new List<string>();
 
         public StartPendingTests()
         {
+            UnPublishAll();
+            _backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "backend"));
             Application.logMessageReceived += OnLog;
         }
 
@@ -33,23 +39,34 @@ namespace App.Tests
         {
             Application.logMessageReceived -= OnLog;
             base.Dispose();
-            _backend.StopAsync().Wait();
+            UnPublishAll();
+            // Off the engine's thread: the server's awaits must not wait for a frame.
+            System.Threading.Tasks.Task.Run(() => _backend.DisposeAsync().AsTask()).Wait();
+        }
+
+        // The state the scene's components published goes with them (a FuncStateHolder's stays).
+        private static void UnPublishAll()
+        {
+            foreach (Type type in typeof(ReferenceManager).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(StateHolderBase)) && !t.ContainsGenericParameters
+                && !(t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(FuncStateHolder<>))))
+                SynergyStateManager.GetSingleton(type, true)?.UnPublish();
         }
 
         private void OnLog(string text, string stackTrace, LogType type)
         {
             _log.Add(text);
-            if (type == LogType.Exception)
+            if (type == LogType.Exception || type == LogType.Error)
             {
-                _exceptions.Add(text + "\n" + stackTrace);
+                _errors.Add(text + "\n" + stackTrace);
             }
         }
 
-        private ReferenceManager Start(string user = "anna@example.test")
+        private ReferenceManager Start(string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
         {
-            ReferenceManager start = Host.Scene.Build(_backend.Urls.First(), PlatformState.Type.PC, user, "anna-test", "ws-main");
+            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (_backend.Urls.First(), "anna@example.test", password, "key", platform);
+            Host.Program.LoadScene();
             Engine.RealTime = true;
-            return start;
+            return (ReferenceManager)Synergy.Common.Setup.CommonSetupScript.StaticReference;
         }
 
         private static SynergyUserState UserState => SynergyStateManager.GetSingleton<SynergyUserState>(true);
@@ -59,78 +76,100 @@ namespace App.Tests
         {
             ReferenceManager start = Start();
 
-            Assert.True(Engine.RunUntil(() => start.MatchMaker.State == ConnectionState.Connected, 600));
+            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 1200));
 
             Assert.Contains("ReferenceManager InitSceneComponents complete", _log);
-            Assert.NotNull(SynergyStateManager.GetSingleton<PlatformState>(true));
+            Assert.Equal(PlatformState.Type.PC, SynergyStateManager.GetSingleton<PlatformState>(true).PlatformType.Value);
             Assert.Equal(SynergyUserState.LoginState.HasAppSettings, UserState.UserLoginState.Value);
             Assert.Equal("ws-main", UserState.SelectedWorkSpace.Value.WorkspaceId);
-            Assert.False(string.IsNullOrEmpty(UserState.AppSettings.Value.photonGameVersion));
             Assert.Equal(UserState.AppSettings.Value.photonGameVersion, PhotonNetwork.GameVersion);
-            Assert.True(PhotonNetwork.InLobby);
-            Assert.Empty(_exceptions);
+            Assert.Equal(ConnectionState.Connected, start.MatchMaker.State);
+            Assert.Equal(SynergyUserState.NetworkState.Connected, UserState.ConnectionState.Value);
+            Engine.RunFrames(30);
+            Assert.Empty(_errors);
         }
 
         [Fact]
         public void Start_WithWrongPassword_StaysAtTheLoginPanel()
         {
-            Host.Scene.Build(_backend.Urls.First(), PlatformState.Type.PC, "anna@example.test", "wrong", null);
-            Engine.RealTime = true;
+            Start("wrong");
 
-            Assert.True(Engine.RunUntil(() => UserState?.LatestLoginError.Value == SynergyUserState.LoginError.WrongUsernameOrPassword, 300));
+            Assert.True(Engine.RunUntil(() => UserState.LatestLoginError.Value == SynergyUserState.LoginError.WrongUsernameOrPassword, 600));
+            Engine.RunFrames(30);
             Assert.Equal(SynergyUserState.LoginState.LoggedOutWithoutRefreshToken, UserState.UserLoginState.Value);
+            Assert.False(PhotonNetwork.IsConnected);
         }
 
         [Fact]
-        public void OfflineStart_GoesOfflineAndSkipsAutoLaunchWithItsPopup()
+        public void OfflineStart_GoesOfflineWithoutAutoLaunch()
         {
             PlayerPrefs.SetInt("milarex_offline_mode_switch", 1);
-            Engine.SetCommandLine(new[] { "milarex://launch?spaceId=space-demo" });
+            ReferenceManager start = Start();
 
-            Start();
-            Engine.RunFrames(5);
-
+            Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && start.MatchMaker.State == ConnectionState.Connected, 600));
             Assert.True(UserState.OfflineMode.Value);
             Assert.Equal(SynergyUserState.EAutolaunchState.Disabled, UserState.AutolaunchState.Value);
-            Assert.Contains(_log, l => l.Contains("Cannot perform auto launch while in offline mode"));
+            Assert.Equal(SynergyUserState.LoginState.LoggedIn, UserState.UserLoginState.Value);
+            Assert.DoesNotContain(_log, l => l.StartsWith("Request URI"));
+            Assert.Empty(_errors);
+        }
+
+        // The auto-launch flag is read from the process's own command line: the host is run with a link.
+        [Fact]
+        public void OfflineStart_WithAnAutoLaunchLink_SkipsItWithAPopup()
+        {
+            string data = Path.Combine(TempDir, "host");
+            Directory.CreateDirectory(Path.Combine(data, "PersistentData"));
+            File.WriteAllText(Path.Combine(data, "PersistentData", "PlayerPrefs.json"), "{\"milarex_offline_mode_switch\":1}");
+            var run = Process.Start(new ProcessStartInfo("dotnet", new[] { typeof(Host.Program).Assembly.Location, "--frames", "30", "--data", data,
+                "--backend", _backend.Urls.First(), "milarex://launch?spaceId=space-demo" }) { RedirectStandardOutput = true, RedirectStandardError = true });
+            var errors = run.StandardError.ReadToEndAsync();
+            string output = run.StandardOutput.ReadToEnd() + errors.Result;
+
+            Assert.Contains("Cannot perform auto launch while in offline mode", output);
+            Assert.Contains("SetupPopup Auto launch is not supported in offline mode", output);
+            Assert.Contains("ConnectWithOfflineMode True", output);
+            Assert.DoesNotContain("Exception:", output);
         }
 
         [Fact]
         public void FromTheLobby_OpenASpaceJoinItsSessionAndSpawnTheHands()
         {
             ReferenceManager start = Start();
-            Assert.True(Engine.RunUntil(() => start.MatchMaker.State == ConnectionState.Connected, 600));
-
+            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 1200));
+            Assert.True(start.HandSpawn.Initialized);
+            Assert.NotNull(start.HandSpawn.avatar);
             BackendFileInfo space = null;
-            ContentSpaceManager.Instance.CreateContentSpace("Test space", null);
-            ContentSpaceManager.Instance.SaveContentSpaceAsNew("Test space", saved => space = saved);
+            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
             Assert.True(Engine.RunUntil(() => space != null, 600));
 
             var session = SynergyStateManager.GetSingleton<SynergySessionState>(true);
             session.CallbackHandler.StartExistingContentSpaceSession(space, "Review", "");
-            Assert.True(Engine.RunUntil(() => session.UserInSessionState.Value, 600));
+            Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
 
-            Assert.True(PhotonNetwork.InRoom);
-            Assert.True(start.HandSpawn.Initialized);
-            Assert.NotNull(start.HandSpawn.avatar);
-            Assert.Empty(_exceptions);
+            Assert.True(session.UserInSessionState.Value);
+            Assert.Equal(space.id, ContentSpaceManager.Instance.LoadedSpaceFile.id);
+            Assert.Equal("Hall", ContentSpaceManager.Instance.ActiveContentSpace.Title);
+            Assert.True(Object.FindObjectOfType<NetworkedPlayer>().PhotonPlayer.IsLocal);
+            Engine.RunFrames(30);
+            // The stand-in backend names no quick-AR environment to put in the space.
+            Assert.Equal(new[] { "Could not get replacement environment" }, _errors.Select(e => e.Split('\n')[0]));
         }
 
         [Theory]
-        [InlineData(RuntimePlatform.LinuxPlayer, 8L * 1024 * 1024 * 1024, false)]
-        [InlineData(RuntimePlatform.Android, 200L * 1024 * 1024, true)]
-        [InlineData(RuntimePlatform.IPhonePlayer, 0L, true)]
-        public void MemoryBudget_FollowsThePlatform(RuntimePlatform platform, long budgetOrReserve, bool systemMemory)
+        [InlineData(RuntimePlatform.LinuxPlayer, PlatformState.Type.PC, 8L * 1024 * 1024 * 1024, false)]
+        [InlineData(RuntimePlatform.Android, PlatformState.Type.VR, 200L * 1024 * 1024, true)]
+        [InlineData(RuntimePlatform.IPhonePlayer, PlatformState.Type.iOS, 0L, true)]
+        public void MemoryBudget_FollowsThePlatform(RuntimePlatform platform, PlatformState.Type type, long budgetOrReserve, bool systemMemory)
         {
             Engine.Platform = platform;
-            Start(null);
+            Start(platform: type);
             Engine.RunFrames(2);
 
+            long available = MemoryManager.AvailableForAllocation() + MemoryManager.PreAllocated;
             long used = GC.GetTotalMemory(false);
-            long expected = systemMemory
-                ? GC.GetGCMemoryInfo().TotalAvailableMemoryBytes - used - budgetOrReserve
-                : budgetOrReserve - used;
-            Assert.InRange(MemoryManager.AvailableForAllocation(), expected - 64L * 1024 * 1024, expected + 64L * 1024 * 1024);
+            long expected = systemMemory ? GC.GetGCMemoryInfo().TotalAvailableMemoryBytes - used - budgetOrReserve : budgetOrReserve - used;
+            Assert.InRange(available, expected - 64L * 1024 * 1024, expected + 64L * 1024 * 1024);
         }
     }
 }

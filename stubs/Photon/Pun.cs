@@ -140,8 +140,8 @@ namespace Photon.Pun
             }
         }
 
-        // Runs the action on the next frame (a handler made while Engine.Reset clears the objects is made again).
-        static void Later(Action act)
+        // Runs the action the given number of frames on (a handler made while Engine.Reset clears the objects is made again).
+        static void Later(Action act, int frames = 1)
         {
             var s = S;
             if (_handler is null || !Engine.Objects.Contains(_handler.gameObject))
@@ -150,7 +150,8 @@ namespace Photon.Pun
                 Object.DontDestroyOnLoad(g);
                 _handler = g.AddComponent<PhotonHandler>();
             }
-            s.Queue.Add((Time.frameCount, act));
+            int due = Time.frameCount + frames - 1;
+            s.Queue.Insert(s.Queue.FindLastIndex(x => x.frame <= due) + 1, (due, act));
         }
 
         internal static void Raise<T>(Action<T> call)
@@ -235,7 +236,7 @@ namespace Photon.Pun
                 S.State = ClientState.ConnectedToMasterServer;
                 Raise<IConnectionCallbacks>(c => c.OnConnected());
                 Raise<IConnectionCallbacks>(c => c.OnConnectedToMaster());
-            });
+            }, 3); // a few round trips: name server, then master server
             return true;
         }
 

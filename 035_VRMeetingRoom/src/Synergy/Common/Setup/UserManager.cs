@@ -36,13 +36,24 @@ namespace Synergy.Common.Setup
         private DateTime _tokenExpires;
 
         /// <summary>
-        /// Starts the login once the user state is published; in offline mode the start has
-        /// already set the user up, so nothing is asked of the server.
+        /// Answers the user state's callbacks from the start on: offline mode logs the user in
+        /// while the scene starts, before AutoStart.
+        /// </summary>
+        private void Awake()
+        {
+            SynergyStateManager.WaitForSingleton<SynergyUserState>(this, () =>
+            {
+                _userState = SynergyStateManager.GetSingleton<SynergyUserState>();
+                _userState.CallbackHandler = this;
+            });
+        }
+
+        /// <summary>
+        /// Starts the login; in offline mode the start has already set the user up, so nothing is
+        /// asked of the server.
         /// </summary>
         public void AutoStart()
         {
-            _userState = SynergyStateManager.GetSingleton<SynergyUserState>();
-            _userState.CallbackHandler = this;
             _storageManager = CommonSetupScript.StaticReference.ContentSystemManager.StorageManager;
             _storageManager.OnEndPointsChanged += versionResponse => _userState.VersionResponse.Set(versionResponse);
 
@@ -51,7 +62,7 @@ namespace Synergy.Common.Setup
             {
                 // The user's network state follows the match maker's; both enums share their
                 // values, the sign-in states (negative) have no network meaning.
-                _matchMaker.ConnectionStateChanged += (previous, current) =>
+                _matchMaker.ConnectionStateChanged += (current, previous) =>
                 {
                     if ((int)current > 0)
                     {
@@ -177,12 +188,18 @@ namespace Synergy.Common.Setup
             }
             _userState.UserName.Set(info.DisplayName ?? "");
             _userState.UserOrganizationInfo.Set(info);
-            InternalUserStateUnpacked();
+            // The player settings read the user's data in this state and answer with
+            // InternalUserStateUnpacked.
+            _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedIn);
         }
 
         public void InternalUserStateUnpacked()
         {
-            _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedIn);
+            // Offline, the start has chosen the offline workspace.
+            if (_userState.OfflineMode.Value)
+            {
+                return;
+            }
             WorkspaceAccess[] workspaces = AvailableWorkspaces();
             if (workspaces.Length == 0)
             {
