@@ -11,6 +11,9 @@ using BelvoTo.ContentSystem.DataManagement.Memory;
 using BelvoTo.ContentSystem.PermissionSystem;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
+using BelvoTo.DrawingSynchronization;
+using BelvoTo.DrawingSystem;
+using BelvoTo.Utilities;
 using BelvoTo.InternalBackend;
 using BelvoTo.ModelImportExport;
 using BelvoTo.UnityHook;
@@ -72,6 +75,11 @@ namespace App.Tests
             scenarioPrefab.GetComponent<ContentScenarioViewer>().FileInfo = new BackendFileInfo();
             Set(spawner, "_scenarioViewer", scenarioPrefab);
             spawner.UiRootPrefab = Prefab("ViewerUI", typeof(RectTransform), typeof(Canvas));
+            Set(spawner, "_simpleViewerRootPrefab", Prefab("SimpleViewerRoot", typeof(PhotonView), typeof(SimpleViewerRoot)));
+            Set(spawner, "_drawingViewerPrefab", Prefab("DrawingViewer", typeof(DrawingViewer), typeof(DrawingSurface)));
+            var drawings = go.AddComponent<DrawingSystem>();
+            Set(drawings, "_3dMaterial", new Material(Shader.Find("Unlit")));
+            drawings.Init();
             spawner.UiObjectPrefabs = new List<GameObject>();
             var scenarios = go.AddComponent<ContentScenarioManager>();
             Set(spawner, "_scenarioManager", scenarios);
@@ -198,11 +206,14 @@ namespace App.Tests
         [Fact]
         public void Saving_uploads_sub_files_and_deletes_orphans_and_deleting_the_space_deletes_its_sub_files()
         {
-            var drawing = new ContentSetup { ContentType = ContentType.Drawing, File = ContentSpaceManager.GenerateDrawingViewerFileInfo(), UnsavedRevision = 2, UnsavedBytes = new byte[] { 7, 7 } };
+            var stroke = Enumerable.Range(0, 3).Select(i => new OrientedPoint(new Vector3(0, i, 0), Quaternion.identity, i > 0)).ToList();
+            var item = new DrawingItem(Color.red, new PointExtruder(ExtrudeShape.GetShape(DrawShapeType.LineTwoSided, 0.01f), Color.red), null, null) { SimpleRootViewerId = "pen" };
+            item.AddPoints(stroke);
+            var drawing = new ContentSetup { ContentType = ContentType.Drawing, File = ContentSpaceManager.GenerateDrawingViewerFileInfo(), UnsavedRevision = 2, UnsavedBytes = SavedDrawingState.Serialize(new List<DrawingItem> { item }, 2) };
             var board = (EmptyViewerSetup)ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo());
-            board.ChildViewerSetups.Add(new DrawingViewerSetup { ContentSetups = { drawing } });
+            board.ChildViewerSetups.Add(new DrawingViewerSetup { UniqueId = "pen", ContentSetups = { drawing } });
             var orphan = Upload("gone.draw", new byte[] { 1 });
-            var setup = new ContentSpaceSetup { Title = "Hall", PermanentContentViewers = { board }, OrphanedFiles = { orphan } };
+            var setup = new ContentSpaceSetup { Title = "Hall", IsQuickAR = true, PermanentContentViewers = { board }, OrphanedFiles = { orphan } };
 
             BackendFileInfo saved = null;
             ContentSystem.ContentSaver.SaveContentSpace(setup, null, f => saved = f, null, null, e => throw new Exception(e.ToString()));
@@ -216,6 +227,10 @@ namespace App.Tests
             var reloaded = ContentSpaceSetup.DecodeFromJson(Wait(() => stored));
             Assert.Equal(drawing.File.id, reloaded.GetSpaceSubFiles().Single().id);
             Assert.Empty(reloaded.OrphanedFiles);
+            Spaces.LoadContentSpace(saved);
+            Assert.True(Engine.RunUntil(() => Spaces.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.AnchorsSnapped, 3000));
+            var loaded = Spaces.ActiveContentSpace.GetActivePermanentViewers().Single().GetTransform().GetComponentInChildren<DrawingState>();
+            Assert.Equal(stroke.Select(p => p.Position), loaded.GetCurrent().AccumulatedPoints.Select(p => p.Position));
 
             bool deleted = false;
             Spaces.DeleteContentSpace(saved, () => deleted = true, e => throw new Exception(e.ToString()));

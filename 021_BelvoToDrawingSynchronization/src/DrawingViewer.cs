@@ -84,7 +84,7 @@ namespace BelvoTo.DrawingSynchronization {
     }
 
     void UnpackData(byte[] data) {
-      _viewerRoot.GetComponentInChildren<DrawingState>().SetState(SavedDrawingState.Deserialize(data));
+      _viewerRoot.GetComponentInChildren<DrawingState>(true).SetState(SavedDrawingState.Deserialize(data));
     }
 
     public bool Is3DViewer() => false;
