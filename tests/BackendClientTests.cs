@@ -200,11 +200,11 @@ namespace App.Tests
         [Fact]
         public void A_401_on_a_file_url_refreshes_the_info_and_retries_once()
         {
-            var backend = Client(Serve(blobTtl: 1));
+            var backend = Client(Serve(blobTtl: 3));
             Upload(backend, "pump.glb", new byte[] { 1, 2, 3 }, "main", "machines");
             var found = Call<List<BackendFileInfo>>((ok, fail) =>
                 backend.SearchBackendForFiles(new SearchSettings(), new SearchSettings(), false, OperationPriority.Medium, ok, fail, null)).Single();
-            Thread.Sleep(2100);
+            Thread.Sleep(3100);
             Assert.Equal(new byte[] { 1, 2, 3 }, Read(backend, found));
         }
 
