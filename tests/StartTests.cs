@@ -152,8 +152,9 @@ namespace App.Tests
             Assert.Equal("Hall", ContentSpaceManager.Instance.ActiveContentSpace.Title);
             Assert.True(Object.FindObjectOfType<NetworkedPlayer>().PhotonPlayer.IsLocal);
             Engine.RunFrames(30);
-            // The stand-in backend names no quick-AR environment to put in the space.
-            Assert.Equal(new[] { "Could not get replacement environment" }, _errors.Select(e => e.Split('\n')[0]));
+            // The backend's quick-AR environment stands in the space.
+            Assert.Single(ContentSpaceManager.Instance.ActiveContentSpace.GetEnvironmentViewers());
+            Assert.Empty(_errors);
         }
 
         [Theory]

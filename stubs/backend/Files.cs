@@ -93,6 +93,34 @@ public static partial class BackendServer
         app.MapGet("/api/v3/MetaData/languages", (HttpContext ctx) => Counts(ctx, s, f => f.Languages));
     }
 
+    /// <summary>Id of the quick-AR replacement environment named in the version answer: an index
+    /// (FilePlatformWrapper) in the shared workspace whose platform ids all name a blank glTF
+    /// binary, one empty node.</summary>
+    public const string QuickAREnvironment = "quick-ar-environment";
+
+    private static void SeedEnvironment(BackendState s)
+    {
+        void Seed(string id, string name, byte[] bytes)
+        {
+            Directory.CreateDirectory(Path.Combine(s.DataDir, id));
+            File.WriteAllBytes(Path.Combine(s.DataDir, id, "File"), bytes);
+            string md5 = Convert.ToBase64String(MD5.HashData(bytes));
+            var f = new StoredFile { Id = id, Workspace = s.SharedWorkspace, OriginalFileName = name, Extension = Path.GetExtension(name).TrimStart('.'),
+                ContentType = ContentTypeOf(name), ETag = md5, LastModified = DateTime.UtcNow };
+            f.Parts["File"] = (name, bytes.Length, md5);
+            s.Files[id] = f;
+        }
+        string model = QuickAREnvironment + "-model";
+        string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"name\":\"Environment\"}]}";
+        json = json.PadRight((json.Length + 3) / 4 * 4);
+        using var glb = new MemoryStream();
+        using var w = new BinaryWriter(glb);
+        w.Write(0x46546C67); w.Write(2); w.Write(20 + json.Length); w.Write(json.Length); w.Write(0x4E4F534A); w.Write(Encoding.ASCII.GetBytes(json));
+        Seed(model, "Environment.glb", glb.ToArray());
+        Seed(QuickAREnvironment, "Environment.findex", Encoding.UTF8.GetBytes(
+            $"{{\"PCBundleId\":\"{model}\",\"AndroidBundleId\":\"{model}\",\"iOSBundleId\":\"{model}\",\"MacBundleId\":\"{model}\",\"VisionOSBundleId\":\"{model}\"}}"));
+    }
+
     private static bool Same(string a, string b) =>
         string.Equals(a.Trim().TrimStart('.'), b?.Trim().TrimStart('.'), StringComparison.OrdinalIgnoreCase);
 

@@ -36,6 +36,7 @@ public static partial class BackendServer
         dataDir = Path.GetFullPath(dataDir);
         Directory.CreateDirectory(dataDir);
         var state = new BackendState(AppContext.BaseDirectory, dataDir, minVersion, TimeSpan.FromSeconds(blobTtlSeconds));
+        SeedEnvironment(state);
 
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
         builder.WebHost.UseUrls(url);
@@ -102,7 +103,7 @@ public static partial class BackendServer
             return Results.Json(new JsonObject
             {
                 ["identityServerBaseUrl"] = self, ["storageBaseUrl"] = self, ["webPortalBaseUrl"] = self,
-                ["watermark"] = "Stand-in backend", ["HostCheckList"] = new JsonArray(),
+                ["watermark"] = "Stand-in backend", ["quickARAdressable"] = QuickAREnvironment, ["HostCheckList"] = new JsonArray(),
                 ["minimumLiveVersion"] = s.MinVersion, ["maximumLiveVersion"] = null, ["platformLiveVersion"] = null
             });
         });

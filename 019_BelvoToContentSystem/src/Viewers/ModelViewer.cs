@@ -372,7 +372,11 @@ namespace BelvoTo.ContentSystem.Viewers
 
             if (IsEnvironmentViewer || IsEnvironmentLocked)
             {
-                StartCoroutine(AddMeshCollidersLazily(contentSetup, IsEnvironmentLocked, IsEnvironmentViewer));
+                // A coroutine cannot start on an inactive object (a space loads hidden).
+                if (gameObject.activeInHierarchy)
+                {
+                    StartCoroutine(AddMeshCollidersLazily(contentSetup, IsEnvironmentLocked, IsEnvironmentViewer));
+                }
 
                 //Disable for scales , should be enabled for initial raycasts 
                  if (_modelColliderObject != null)
