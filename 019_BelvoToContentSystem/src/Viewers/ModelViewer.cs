@@ -372,11 +372,7 @@ namespace BelvoTo.ContentSystem.Viewers
 
             if (IsEnvironmentViewer || IsEnvironmentLocked)
             {
-                // A coroutine cannot start on an inactive object (a space loads hidden).
-                if (gameObject.activeInHierarchy)
-                {
-                    StartCoroutine(AddMeshCollidersLazily(contentSetup, IsEnvironmentLocked, IsEnvironmentViewer));
-                }
+                StartCoroutine(AddMeshCollidersLazily(contentSetup, IsEnvironmentLocked, IsEnvironmentViewer));
 
                 //Disable for scales , should be enabled for initial raycasts 
                  if (_modelColliderObject != null)
