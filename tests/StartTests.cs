@@ -22,63 +22,14 @@ using Xunit;
 
 namespace App.Tests
 {
-    public class StartTests : TestBase
+    public class StartTests : SceneTestBase
     {
-        private readonly WebApplication _backend;
-        private readonly List<string> _log = new List<string>();
-        private readonly List<string> _errors = new List<string>();
-
-        public StartTests()
-        {
-            UnPublishAll();
-            _backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "backend"));
-            Application.logMessageReceived += OnLog;
-        }
-
-        public override void Dispose()
-        {
-            Application.logMessageReceived -= OnLog;
-            base.Dispose();
-            UnPublishAll();
-            // Off the engine's thread: the server's awaits must not wait for a frame.
-            System.Threading.Tasks.Task.Run(() => _backend.DisposeAsync().AsTask()).Wait();
-        }
-
-        // The state the scene's components published goes with them (a FuncStateHolder's stays).
-        private static void UnPublishAll()
-        {
-            foreach (Type type in typeof(ReferenceManager).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(StateHolderBase)) && !t.ContainsGenericParameters
-                && !(t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(FuncStateHolder<>))))
-                SynergyStateManager.GetSingleton(type, true)?.UnPublish();
-        }
-
-        private void OnLog(string text, string stackTrace, LogType type)
-        {
-            _log.Add(text);
-            if (type == LogType.Exception || type == LogType.Error)
-            {
-                _errors.Add(text + "\n" + stackTrace);
-            }
-        }
-
-        private ReferenceManager Start(string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
-        {
-            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (_backend.Urls.First(), "anna@example.test", password, "key", platform);
-            Host.Program.LoadScene();
-            Engine.RealTime = true;
-            return (ReferenceManager)Synergy.Common.Setup.CommonSetupScript.StaticReference;
-        }
-
-        private static SynergyUserState UserState => SynergyStateManager.GetSingleton<SynergyUserState>(true);
-
         [Fact]
         public void Start_LogsInReadsSettingsAndReachesTheLobby()
         {
-            ReferenceManager start = Start();
+            ReferenceManager start = StartInLobby();
 
-            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 1200));
-
-            Assert.Contains("ReferenceManager InitSceneComponents complete", _log);
+            Assert.Contains("ReferenceManager InitSceneComponents complete", Log);
             Assert.Equal(PlatformState.Type.PC, SynergyStateManager.GetSingleton<PlatformState>(true).PlatformType.Value);
             Assert.Equal(SynergyUserState.LoginState.HasAppSettings, UserState.UserLoginState.Value);
             Assert.Equal("ws-main", UserState.SelectedWorkSpace.Value.WorkspaceId);
@@ -86,13 +37,13 @@ namespace App.Tests
             Assert.Equal(ConnectionState.Connected, start.MatchMaker.State);
             Assert.Equal(SynergyUserState.NetworkState.Connected, UserState.ConnectionState.Value);
             Engine.RunFrames(30);
-            Assert.Empty(_errors);
+            Assert.Empty(Errors);
         }
 
         [Fact]
         public void Start_WithWrongPassword_StaysAtTheLoginPanel()
         {
-            Start("wrong");
+            Start(password: "wrong");
 
             Assert.True(Engine.RunUntil(() => UserState.LatestLoginError.Value == SynergyUserState.LoginError.WrongUsernameOrPassword, 600));
             Engine.RunFrames(30);
@@ -110,8 +61,8 @@ namespace App.Tests
             Assert.True(UserState.OfflineMode.Value);
             Assert.Equal(SynergyUserState.EAutolaunchState.Disabled, UserState.AutolaunchState.Value);
             Assert.Equal(SynergyUserState.LoginState.LoggedIn, UserState.UserLoginState.Value);
-            Assert.DoesNotContain(_log, l => l.StartsWith("Request URI"));
-            Assert.Empty(_errors);
+            Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
+            Assert.Empty(Errors);
         }
 
         // The auto-launch flag is read from the process's own command line: the host is run with a link.
@@ -122,7 +73,7 @@ namespace App.Tests
             Directory.CreateDirectory(Path.Combine(data, "PersistentData"));
             File.WriteAllText(Path.Combine(data, "PersistentData", "PlayerPrefs.json"), "{\"milarex_offline_mode_switch\":1}");
             var run = Process.Start(new ProcessStartInfo("dotnet", new[] { typeof(Host.Program).Assembly.Location, "--frames", "30", "--data", data,
-                "--backend", _backend.Urls.First(), "milarex://launch?spaceId=space-demo" }) { RedirectStandardOutput = true, RedirectStandardError = true });
+                "--backend", BackendUrl, "milarex://launch?spaceId=space-demo" }) { RedirectStandardOutput = true, RedirectStandardError = true });
             var errors = run.StandardError.ReadToEndAsync();
             string output = run.StandardOutput.ReadToEnd() + errors.Result;
 
@@ -135,8 +86,7 @@ namespace App.Tests
         [Fact]
         public void FromTheLobby_OpenASpaceJoinItsSessionAndSpawnTheHands()
         {
-            ReferenceManager start = Start();
-            Assert.True(Engine.RunUntil(() => PhotonNetwork.InLobby, 1200));
+            ReferenceManager start = StartInLobby();
             Assert.True(start.HandSpawn.Initialized);
             Assert.NotNull(start.HandSpawn.avatar);
             BackendFileInfo space = null;
@@ -155,7 +105,7 @@ namespace App.Tests
             // The backend's quick-AR environment stands in the space.
             Assert.Single(ContentSpaceManager.Instance.ActiveContentSpace.GetEnvironmentViewers());
             // Loaded hidden, the environment's collider coroutine cannot start; Unity logs it and ModelViewer counts the load finished.
-            Assert.StartsWith("Coroutine couldn't be started", Assert.Single(_errors));
+            Assert.StartsWith("Coroutine couldn't be started", Assert.Single(Errors));
         }
 
         [Theory]

@@ -27,3 +27,78 @@ namespace App.Tests
         }
     }
 }
+
+namespace App.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Microsoft.AspNetCore.Builder;
+    using Synergy.StateManager;
+    using Synergy.SynergyAppState;
+    using UnityEngine;
+    using VRMeetingRoom;
+
+    /// <summary>Base of the job tests: the start's scene (Host.Program.LoadScene) against a stand-in backend of
+    /// its own, with the log and its errors kept.</summary>
+    public abstract class SceneTestBase : TestBase
+    {
+        protected readonly WebApplication Backend;
+        protected readonly List<string> Log = new List<string>();
+        protected readonly List<string> Errors = new List<string>();
+
+        protected SceneTestBase()
+        {
+            UnPublishAll();
+            Backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "backend"));
+            Application.logMessageReceived += OnLog;
+        }
+
+        public override void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            base.Dispose();
+            UnPublishAll();
+            // Off the engine's thread: the server's awaits must not wait for a frame.
+            System.Threading.Tasks.Task.Run(() => Backend.DisposeAsync().AsTask()).Wait();
+        }
+
+        protected string BackendUrl => Backend.Urls.First();
+
+        // The state the scene's components published goes with them (a FuncStateHolder's stays).
+        private static void UnPublishAll()
+        {
+            foreach (Type type in typeof(ReferenceManager).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(StateHolderBase)) && !t.ContainsGenericParameters
+                && !(t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(FuncStateHolder<>))))
+                SynergyStateManager.GetSingleton(type, true)?.UnPublish();
+        }
+
+        private void OnLog(string text, string stackTrace, LogType type)
+        {
+            Log.Add(text);
+            if (type == LogType.Exception || type == LogType.Error)
+            {
+                Errors.Add(text + "\n" + stackTrace);
+            }
+        }
+
+        /// <summary>Loads the start's scene as the host does, with the given user typed into the login panel
+        /// (none: the panel stays empty).</summary>
+        protected ReferenceManager Start(string user = "anna@example.test", string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
+        {
+            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (BackendUrl, user, password, "key", platform);
+            Host.Program.LoadScene();
+            Engine.RealTime = true;
+            return (ReferenceManager)Synergy.Common.Setup.CommonSetupScript.StaticReference;
+        }
+
+        /// <summary>Starts and waits for the lobby (logged in, Photon lobby joined).</summary>
+        protected ReferenceManager StartInLobby(string user = "anna@example.test", string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
+        {
+            ReferenceManager start = Start(user, password, platform);
+            Assert.True(Engine.RunUntil(() => Photon.Pun.PhotonNetwork.InLobby, 1200), "the lobby was not reached");
+            return start;
+        }
+
+        protected static SynergyUserState UserState => SynergyStateManager.GetSingleton<SynergyUserState>(true);
+    }
+}
