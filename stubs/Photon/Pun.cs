@@ -2,7 +2,8 @@
 // creating, joining and leaving rooms succeed (or fail as Photon would for a room that is not there), with the
 // callbacks raised to the registered targets on the next frame by a "PhotonMono" object it creates. The rooms a
 // lobby lists are those this client created and left open. RPCs whose target includes the local player run the
-// [PunRPC] method chosen by name and argument types; others go nowhere. No stream exchange takes place.
+// [PunRPC] method chosen by name and argument types; others go nowhere. No stream exchange takes place. Other
+// clients' players are in the room only when a test's driver puts them there (PunDriver.Join).
 // Engine.Reset (which destroys "PhotonMono") gives a fresh, disconnected client.
 using System;
 using System.Collections.Generic;
@@ -214,10 +215,11 @@ namespace Photon.Pun
         public static bool InLobby => S.InLobby;
         public static Room CurrentRoom => S.Room;
         public static Player LocalPlayer => S.Local;
-        public static Player MasterClient => InRoom ? S.Local : null;
-        public static bool IsMasterClient => S.Offline || InRoom;
-        public static Player[] PlayerList => InRoom ? new[] { S.Local } : new Player[0];
-        public static Player[] PlayerListOthers => new Player[0];
+        /// <summary>The room's player of the lowest actor number (the one who opened it, while in it).</summary>
+        public static Player MasterClient => InRoom ? PlayerList[0] : null;
+        public static bool IsMasterClient => S.Offline || InRoom && MasterClient.IsLocal;
+        public static Player[] PlayerList => InRoom ? S.Room.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new Player[0];
+        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
 
         // ---- connection and matchmaking ----
 
@@ -336,6 +338,25 @@ namespace Photon.Pun
             (S.Room, S.InLobby, S.State) = (room, false, ClientState.Joined);
             if (created) Raise<IMatchmakingCallbacks>(c => c.OnCreatedRoom());
             Raise<IMatchmakingCallbacks>(c => c.OnJoinedRoom());
+        }
+
+        // Another client's player enters or leaves the room this client is in (PunDriver).
+        internal static Player Arrive(int actorNumber, string nickName)
+        {
+            var player = new Player(actorNumber, false) { NickName = nickName };
+            S.Room.Players[actorNumber] = player;
+            S.Room.PlayerCount = S.Room.Players.Count;
+            RaiseInRoom<IInRoomCallbacks>(c => c.OnPlayerEnteredRoom(player));
+            return player;
+        }
+
+        internal static void Depart(Player player)
+        {
+            var wasMaster = MasterClient;
+            S.Room.Players.Remove(player.ActorNumber);
+            S.Room.PlayerCount = S.Room.Players.Count;
+            RaiseInRoom<IInRoomCallbacks>(c => c.OnPlayerLeftRoom(player));
+            if (wasMaster == player) RaiseInRoom<IInRoomCallbacks>(c => c.OnMasterClientSwitched(MasterClient));
         }
 
         public static bool LeaveRoom(bool becomeInactive = true)
@@ -542,7 +563,7 @@ namespace Photon.Pun
             args ??= new object[0];
             PunDriver.Sent(view, name, target, player, args);
             var info = new PhotonMessageInfo(S.Local, view);
-            if (player?.IsLocal ?? target == RpcTarget.All || target == RpcTarget.AllBuffered || target == RpcTarget.MasterClient)
+            if (player?.IsLocal ?? target == RpcTarget.All || target == RpcTarget.AllBuffered || target == RpcTarget.MasterClient && IsMasterClient)
                 ExecuteRpc(view, name, args, info);
             else if (target == RpcTarget.AllViaServer || target == RpcTarget.AllBufferedViaServer)
                 Later(() => { if (view) ExecuteRpc(view, name, args, info); });

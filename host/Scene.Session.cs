@@ -1,0 +1,43 @@
+// The scene's session parts (Unity's part: scenes and prefabs are not in the sources): the remote
+// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip.
+using BelvoTo.Multiplayer.PhotonImplementation;
+using BelvoTo.Synergy.Shared;
+using BelvoTo.Synergy.Shared.WristMenu;
+using Photon.Pun;
+using Photon.Voice.Unity;
+using Synergy.Common.Multiplayer;
+using Synergy.Common.Multiplayer.Avatars;
+using UnityEngine;
+using UnityEngine.UI;
+using VRMeetingRoom.Avatar;
+
+namespace Host
+{
+    public static partial class Scene
+    {
+        static partial void SessionParts(ScenePart scene)
+        {
+            // The other players' avatars show a speaking icon (blank sprites stand for the art).
+            var indicator = Prefab("UserVoiceIndicator", typeof(RectTransform), typeof(UserVoiceIndicator2D)).GetComponent<UserVoiceIndicator2D>();
+            Set(indicator, "_voiceLevel", Add(indicator.transform, "VoiceLevel"));
+            Set(indicator, "_voiceSprite", Add(indicator.transform, "VoiceSprite", typeof(Image)).GetComponent<Image>());
+            foreach (var sprite in new[] { "_lowAudio", "_mediumAudio", "_highAudio", "_muteAudio" })
+                Set(indicator, sprite, Sprite.Create(new Texture2D(1, 1) { name = sprite.TrimStart('_') }, new Rect(0, 0, 1, 1), Vector2.zero));
+            var remote = scene.Multiplayer.GetComponentInChildren<PhotonAvatarSpawner>(true)._otherPlayerPrefab.GetComponent<SynergyAvatarController>();
+            Set(remote, "_voiceIndicatorPrefab", indicator);
+
+            // Each player's voice: one setup for every platform.
+            var voices = scene.Multiplayer.AddComponent<SynergyPhotonVoiceSpawner>();
+            var voice = Prefab("VoiceChatSetup", typeof(PhotonView), typeof(AudioSource), typeof(Recorder), typeof(Speaker));
+            voices._vrVoiceChatSetupPrefab = voices._pcVoiceChatSetupPrefab = voices._iosVoiceChatSetupPrefab = voices._macVoiceChatSetupPrefab = voices._visionOSVoiceChatSetupPrefab = voice;
+
+            // The menu's mic button says what a click does.
+            var menu = scene.Root.GetComponentInChildren<WristMenuFunctions>(true);
+            if (menu != null)
+            {
+                var mic = Field(menu, "_microphoneToggle").GetValue(menu) as Toggle;
+                Set(menu, "_mutetooltip", (mic ? mic.gameObject : Add(menu.transform, "Microphone")).AddComponent<SynergyTooltipTrigger>());
+            }
+        }
+    }
+}
