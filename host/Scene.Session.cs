@@ -1,12 +1,16 @@
 // The scene's session parts (Unity's part: scenes and prefabs are not in the sources): the remote
-// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip.
+// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip, video chat.
+using Agora.Rtc;
 using BelvoTo.Multiplayer.PhotonImplementation;
+using Modules.RemoteVideoSystem;
+using Modules.StreamingConnectionManager;
 using BelvoTo.Synergy.Shared;
 using BelvoTo.Synergy.Shared.WristMenu;
 using Photon.Pun;
 using Photon.Voice.Unity;
 using Synergy.Common.Multiplayer;
 using Synergy.Common.Multiplayer.Avatars;
+using Synergy.Common.VideoChat;
 using UnityEngine;
 using UnityEngine.UI;
 using VRMeetingRoom.Avatar;
@@ -35,9 +39,13 @@ namespace Host
             var menu = scene.Root.GetComponentInChildren<WristMenuFunctions>(true);
             if (menu != null)
             {
-                var mic = Field(menu, "_microphoneToggle").GetValue(menu) as Toggle;
-                Set(menu, "_mutetooltip", (mic ? mic.gameObject : Add(menu.transform, "Microphone")).AddComponent<SynergyTooltipTrigger>());
+                Set(menu, "_mutetooltip", ((Toggle)Field(menu, "_microphoneToggle").GetValue(menu)).gameObject.AddComponent<SynergyTooltipTrigger>());
             }
+
+            // Video chat: the Agora connection, the remote users' video and a screen for each.
+            var video = Add(scene.Root, "VideoChat", typeof(AgoraConnectionManager), typeof(RemoteVideoManager), typeof(VideoChatScreenController));
+            Set(video.GetComponent<VideoChatScreenController>(), "_screenParent", Add(video.transform, "Screens").transform);
+            Set(video.GetComponent<VideoChatScreenController>(), "_screenPrefab", Prefab("VideoScreen", typeof(RectTransform), typeof(VideoSurface)).GetComponent<VideoSurface>());
         }
     }
 }

@@ -14,6 +14,15 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using VRMeetingRoom;
 using Xunit;
+using Agora.Rtc;
+using BelvoTo.Synergy.Shared;
+using BelvoTo.Synergy.Shared.WristMenu;
+using BelvoTo.VRVoiceConnector;
+using BelvoTo.UnityUtil;
+using BelvoTo.Utilities;
+using Modules.StreamingConnectionManager;
+using Photon.Voice.Unity;
+using Synergy.Modules.PopupSystem;
 using Synergy.Common.Multiplayer.Avatars;
 using TMPro;
 using UnityEngine.UI;
@@ -25,7 +34,13 @@ namespace App.Tests
     public class MultiplayerSessionTests : SceneTestBase
     {
         readonly ITestOutputHelper _out;
-        public MultiplayerSessionTests(ITestOutputHelper o) => _out = o;
+
+        public MultiplayerSessionTests(ITestOutputHelper o)
+        {
+            _out = o;
+            // The message bus as a new process has it: the earlier tests' scenes stay subscribed to it.
+            MessageSystem.MessageManager.Deinitialize();
+        }
 
         // From the lobby: a space saved and its session started, as the lobby's space list does.
         ReferenceManager InSession()
@@ -70,7 +85,53 @@ namespace App.Tests
             var icon = Fields.Get<Image>(indicator, "_voiceSprite");
             Assert.True(Engine.RunUntil(() => icon.sprite != null, 600));
             Assert.Equal("muteAudio", icon.sprite.name); // Bo's mic is not on
-            Assert.Empty(Errors.Skip(1));
+            Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
+        }
+
+        [Fact]
+        public void MicButton_TurnsTheMicOffAndOn_AndASecondPlayersMuteRequestMutes()
+        {
+            ReferenceManager start = InSession();
+            var menu = UnityEngine.Object.FindObjectOfType<WristMenuFunctions>(true);
+            var recorder = start.MatchMaker.LocalPlayer.GetComponentInChildren<Recorder>();
+            var tooltip = Fields.Get<SynergyTooltipTrigger>(menu, "_mutetooltip");
+            Assert.True(recorder.TransmitEnabled); // a session starts with the mic on
+
+            menu.OnMicrophoneToggled();
+            Assert.Equal((false, false, "Unmute microphone"), (recorder.TransmitEnabled, (bool)PhotonNetwork.LocalPlayer.CustomProperties[PlayerAudio.PLAYERAUDIOKEY_MICON], Fields.Get<string>(tooltip, "_toolTip")));
+            menu.OnMicrophoneToggled();
+            Assert.Equal((true, true, "Mute microphone"), (recorder.TransmitEnabled, (bool)PhotonNetwork.LocalPlayer.CustomProperties[PlayerAudio.PLAYERAUDIOKEY_MICON], Fields.Get<string>(tooltip, "_toolTip")));
+
+            // Bo, a presenter, mutes this player.
+            SecondPlayer((PhotonMatchMaker)start.MatchMaker);
+            start.MultiplayerStateManager.GetComponent<PhotonView>().RPC("RPCMuteMic", PhotonNetwork.LocalPlayer, true);
+            Assert.False(recorder.TransmitEnabled);
+            Assert.False((bool)PhotonNetwork.LocalPlayer.CustomProperties[PlayerAudio.PLAYERAUDIOKEY_MICON]);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<SynergyPopup>(), p => p.isActiveAndEnabled);
+            Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
+        }
+
+        [Fact]
+        public void VideoChat_SecondPlayersVideoJoinsItsChannelWithAScreen_LeavingRemovesIt()
+        {
+            ReferenceManager start = InSession();
+            var bo = SecondPlayer((PhotonMatchMaker)start.MatchMaker);
+            var package = new AgoraConnectionPackage(AgoraSyncOptions.Specific, "1", "RemoteVideo", AgoraConnectionAction.Connect)
+            {
+                ChannelName = "video-2", SendingPlayerId = "2", SendingPlayerNickname = "Bo", AutoSubscribeToVideo = true
+            };
+            // Bo's client sends its video's channel to this player.
+            start.MultiplayerStateManager.GetComponent<PhotonView>().RPC("RPCSendRemoteVideoConnectionUpdate", PhotonNetwork.LocalPlayer, CompressionUtil.Compress(package.ToJson(false)));
+            Assert.Equal(("2", "Bo", "video-2"), start.RemoteVideoManager.RemoteUsers.Select(u => (u.PlayerId, u.Nickname, u.ChannelName)).Single());
+            Assert.Contains("video-2", start.AgoraConnectionManager.GetConnectionInformation());
+            Assert.Equal("VideoScreen Bo", start.VideoChatScreenController.GetComponentsInChildren<VideoSurface>().Single().name);
+
+            PunDriver.Leave(bo);
+            Engine.RunFrames(5);
+            Assert.Empty(start.RemoteVideoManager.RemoteUsers);
+            Assert.DoesNotContain("video-2", start.AgoraConnectionManager.GetConnectionInformation());
+            Assert.Empty(start.VideoChatScreenController.GetComponentsInChildren<VideoSurface>());
+            Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
         }
     }
 }

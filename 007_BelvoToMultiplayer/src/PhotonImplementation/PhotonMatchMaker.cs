@@ -1229,6 +1229,12 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
             _connectedNetworkedPlayersObjects.Add(player.ActorNumber, playerInstance);
 
             NetworkedPlayer playerScript = playerInstance.GetComponent<NetworkedPlayer>();
+            // Set before the components run: the voice spawner applies the mic state to the local player's recorder.
+            if (player.IsLocal)
+            {
+                LocalPlayer = playerScript;
+            }
+
             foreach (var component in _registeredMatchMakerComponents)
             {
                 try
@@ -1239,11 +1245,6 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
                 {
                     Debug.LogError("Failed to init a player component " + e);
                 }
-            }
-
-            if (playerScript.PhotonPlayer.IsLocal)
-            {
-                LocalPlayer = playerScript;
             }
 
 			FireNewNetworkedPlayerJoined(playerScript);
