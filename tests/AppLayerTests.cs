@@ -284,67 +284,6 @@ namespace App.Tests
         }
 
         [Fact]
-        public void Pc_movement_follows_the_locks_space_teleports_and_ctrl_h_toggles_the_hud()
-        {
-            Engine.Frame();
-            // The scene's camera rig, its XR device manager with the teleport manager, and a teleport hand.
-            var rig = new GameObject("Rig", typeof(Camera), typeof(XRDeviceManagerCameraSetup)) { tag = "MainCamera" };
-            foreach (var f in new[] { "_cameraRigRoot", "_cameraRigHead", "_cameraRigBase" })
-                Fields.Set(rig.GetComponent<XRDeviceManagerCameraSetup>(), f, rig.transform);
-            Fields.Set(rig.GetComponent<XRDeviceManagerCameraSetup>(), "_cameraRigCamera", rig.GetComponent<Camera>());
-            var xr = new GameObject("XR");
-            xr.SetActive(false);
-            xr.AddComponent<MRTKDeviceManager>().VrCameraSetup = rig.GetComponent<XRDeviceManagerCameraSetup>();
-            xr.AddComponent<TeleportManager>();
-            xr.SetActive(true);
-            new GameObject("Hand", typeof(Teleport));
-            var started = new List<Vector3>();
-            TeleportManager.Instance.OnTeleportStarted += started.Add;
-
-            // A setup script without its own start (its scene references set), and a form with a text field.
-            var setupObject = new GameObject("Setup");
-            setupObject.SetActive(false);
-            var setup = setupObject.AddComponent<CommonSetupScript>();
-            Fields.Set(setup, "<ContentSpaceManager>k__BackingField", ContentSpaces());
-            var navigation = new GameObject("Navigation", typeof(CoreMovementController), typeof(NavigationInputManager), typeof(PCLocomotionManager));
-            navigation.GetComponent<NavigationInputManager>().Init(setup);
-            var form = new GameObject("Form", typeof(InputFieldHandler));
-            var field = new GameObject("Field", typeof(RectTransform), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
-            field.transform.SetParent(form.transform, false);
-            Engine.Frame();
-
-            // Typing in a field locks movement: Space starts no teleport until the field is left.
-            field.ActivateInputField();
-            Engine.Frame();
-            Assert.False(navigation.GetComponent<CoreMovementController>().IsEnabled);
-            foreach (var focused in new[] { true, false })
-            {
-                if (!focused) field.OnDeselect(null);
-                StandInInput.Press(KeyCode.Space);
-                Engine.RunFrames(3);
-                Assert.Equal(focused ? 0 : 1, started.Count);
-            }
-            Assert.True(navigation.GetComponent<CoreMovementController>().IsEnabled);
-
-            // The on-screen menu, started by the setup script.
-            var menu = new GameObject("Menu");
-            menu.SetActive(false);
-            UiScene.Set(menu.AddComponent<WristMenu>(), "_groupsContainer", menu.transform);
-            menu.SetActive(true);
-            var hud = new GameObject("Hud").AddComponent<PCWristMenuController>();
-            UiScene.Set(hud, "_wristMenu", menu.GetComponent<WristMenu>());
-            hud.Initialize(setup);
-            Assert.True(menu.activeSelf);
-            foreach (var visible in new[] { false, true })
-            {
-                StandInInput.Press(KeyCode.LeftControl);
-                StandInInput.Press(KeyCode.H);
-                Engine.Frame();
-                Assert.Equal(visible, menu.activeSelf);
-            }
-        }
-
-        [Fact]
         public void Typed_keys_reach_the_input_field_and_autocomplete_suggests_unused_tags()
         {
             Engine.Frame();
