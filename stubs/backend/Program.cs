@@ -1,5 +1,6 @@
 // Stand-in of the program's backend server (not shipped with the sources): the REST endpoints the
-// 006 backend client calls, on 127.0.0.1, with in-memory state and uploaded bytes in a folder.
+// 006 backend client calls and the identity server UserManager signs in at, on 127.0.0.1, with
+// in-memory state and uploaded bytes in a folder.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -85,12 +86,63 @@ public static partial class BackendServer
         // Ping: the client GETs its base address.
         app.MapGet("/", () => "stand-in backend");
 
+        // The identity server: a token for a password, a refresh token or a one-time Entra ID code
+        // (with its PKCE verifier); each answer carries a refresh token.
         app.MapPost("/auth/token", async (HttpRequest req) =>
         {
             var form = await req.ReadFormAsync();
-            var token = s.SignIn(form["username"], form["password"]);
-            return token == null ? Results.Unauthorized()
-                : Results.Json(new JsonObject { ["access_token"] = token, ["expires_in"] = (int)s.TokenTtl.TotalSeconds });
+            string email = form["grant_type"].ToString() switch
+            {
+                "refresh_token" => s.Redeem(s.RefreshTokens, form["refresh_token"], false),
+                "authorization_code" => s.RedeemCode(form["code"], form["code_verifier"], form["username"]),
+                _ => s.CheckPassword(form["username"], form["password"]),
+            };
+            if (email == null)
+            {
+                return form.ContainsKey("grant_type") ? Results.BadRequest(new JsonObject { ["error"] = "invalid_grant" }) : Results.Unauthorized();
+            }
+            return Results.Json(new JsonObject
+            {
+                ["access_token"] = s.Issue(s.Tokens, email, s.TokenTtl), ["expires_in"] = (int)s.TokenTtl.TotalSeconds,
+                ["refresh_token"] = s.Issue(s.RefreshTokens, email, s.RefreshTtl)
+            });
+        });
+
+        // The Entra ID sign-in page's part: a user who signs in there gets a one-time code for the
+        // given PKCE challenge (base64url SHA-256 of the verifier).
+        app.MapPost("/auth/authorize", async (HttpRequest req) =>
+        {
+            var form = await req.ReadFormAsync();
+            string email = s.CheckPassword(form["username"], form["password"]);
+            return email == null || string.IsNullOrEmpty(form["code_challenge"]) ? Results.Unauthorized()
+                : Results.Json(new JsonObject { ["code"] = s.Issue(s.Codes, email + "\n" + form["code_challenge"], TimeSpan.FromMinutes(5)) });
+        });
+
+        app.MapPost("/auth/recovery-mail", async (HttpRequest req) =>
+        {
+            var form = await req.ReadFormAsync();
+            string email = form["email"];
+            if (string.IsNullOrWhiteSpace(email))
+            {
+                return Results.BadRequest();
+            }
+            if (s.FindUser(email) == null)
+            {
+                return Results.NotFound();
+            }
+            s.RecoveryMails.Enqueue(email);
+            return Results.Ok();
+        });
+
+        app.MapDelete("/auth/account", (HttpRequest req) =>
+        {
+            var user = s.UserForToken(req.Headers.Authorization.ToString());
+            if (user == null)
+            {
+                return Results.Unauthorized();
+            }
+            s.DeleteUser(user);
+            return Results.NoContent();
         });
 
         app.MapGet("/api/v3/users/version-check", (HttpRequest req) =>
@@ -184,11 +236,13 @@ public static partial class BackendServer
         app.MapPost("/api/v3/log/logs", async (HttpRequest req) => Store(s.AnalyticsLogs, await ReadText(req)));
         app.MapPost("/api/v3/debug/log", async (HttpRequest req) => Store(s.DebugLogs, await ReadText(req)));
 
-        app.MapGet("/api/v3/speech/list-voices", () => Results.Json(new JsonArray("en-US-StandInVoice")));
+        app.MapGet("/api/v3/speech/list-voices", () => Results.Json(s.Seed["voices"]));
+        // Speech is silence as long as the text would take to say (its SSML tags left out).
         app.MapPost("/api/v3/speech/text-to-speech", async (HttpRequest req) =>
         {
             var form = await req.ReadFormAsync();
-            return string.IsNullOrEmpty(form["ssmlText"]) ? Results.BadRequest() : Results.Bytes(SilentWav(0.25), "audio/wav");
+            string spoken = System.Text.RegularExpressions.Regex.Replace(form["ssmlText"].ToString(), "<[^>]*>", "").Trim();
+            return spoken.Length == 0 ? Results.BadRequest() : Results.Bytes(SilentWav(spoken.Length * SecondsPerCharacter), "audio/wav");
         });
 
         app.MapPost("/api/v3/cache/set", async (HttpRequest req) =>
@@ -225,6 +279,8 @@ public static partial class BackendServer
         return Results.Text("{}", "application/json");
     }
 
+    private const double SecondsPerCharacter = 0.06;
+
     private static byte[] SilentWav(double seconds)
     {
         const int rate = 16000;
@@ -247,9 +303,10 @@ public class BackendState
     public readonly string DataDir;
     public readonly string MinVersion;
     public readonly TimeSpan BlobTtl;
-    public readonly TimeSpan TokenTtl = TimeSpan.FromHours(1);
+    public readonly TimeSpan TokenTtl = TimeSpan.FromHours(1), RefreshTtl = TimeSpan.FromDays(30);
     public readonly JsonObject Seed, Settings, Iot, Tips;
-    public readonly ConcurrentDictionary<string, (string Email, DateTime Expires)> Tokens = new();
+    public readonly ConcurrentDictionary<string, (string Email, DateTime Expires)> Tokens = new(), RefreshTokens = new(), Codes = new();
+    public readonly ConcurrentQueue<string> RecoveryMails = new();
     public readonly ConcurrentDictionary<string, StoredFile> Files = new();
     public readonly ConcurrentDictionary<string, byte[]> Temp = new();
     public readonly ConcurrentDictionary<string, string> LmsSessions = new();
@@ -274,16 +331,57 @@ public class BackendState
 
     public string SharedWorkspace => (string)Seed["sharedWorkspace"];
 
-    public string SignIn(string email, string password)
+    /// <summary>The user's address when the password is theirs, else null.</summary>
+    public string CheckPassword(string email, string password)
     {
         var u = FindUser(email);
-        if (u == null || (string)u["password"] != password)
+        return u == null || (string)u["password"] != password ? null : (string)u["email"];
+    }
+
+    /// <summary>A new random token in the given table, standing for value until ttl has passed.</summary>
+    public string Issue(ConcurrentDictionary<string, (string Email, DateTime Expires)> table, string value, TimeSpan ttl)
+    {
+        string token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        table[token] = (value, DateTime.UtcNow + ttl);
+        return token;
+    }
+
+    /// <summary>A token's value while unexpired and its user still exists, else null; spent, it is gone.</summary>
+    public string Redeem(ConcurrentDictionary<string, (string Email, DateTime Expires)> table, string token, bool spend = true)
+    {
+        (string Email, DateTime Expires) t = default;
+        bool found = token != null && (spend ? table.TryRemove(token, out t) : table.TryGetValue(token, out t));
+        return found && t.Expires > DateTime.UtcNow && FindUser(t.Email.Split('\n')[0]) != null ? t.Email : null;
+    }
+
+    /// <summary>Spends an Entra ID code: its user when the verifier hashes to the code's challenge and
+    /// the name given is that user's, else null.</summary>
+    public string RedeemCode(string code, string verifier, string username)
+    {
+        var parts = Redeem(Codes, code)?.Split('\n');
+        if (parts == null || verifier == null || !string.Equals(parts[0], username, StringComparison.OrdinalIgnoreCase))
         {
             return null;
         }
-        string token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        Tokens[token] = (email, DateTime.UtcNow + TokenTtl);
-        return token;
+        string challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return challenge == parts[1] ? parts[0] : null;
+    }
+
+    /// <summary>Removes the user and every token issued to them.</summary>
+    public void DeleteUser(JsonObject user)
+    {
+        string email = (string)user["email"];
+        lock (Seed)
+        {
+            Seed["users"].AsArray().Remove(user);
+        }
+        foreach (var table in new[] { Tokens, RefreshTokens })
+        {
+            foreach (var t in table.Where(t => string.Equals(t.Value.Email, email, StringComparison.OrdinalIgnoreCase)).ToList())
+            {
+                table.TryRemove(t.Key, out _);
+            }
+        }
     }
 
     public JsonObject UserForToken(string authorization)
@@ -297,7 +395,7 @@ public class BackendState
         return FindUser(t.Email);
     }
 
-    private JsonObject FindUser(string email) =>
+    public JsonObject FindUser(string email) =>
         Seed["users"].AsArray().FirstOrDefault(u => string.Equals((string)u["email"], email, StringComparison.OrdinalIgnoreCase))?.AsObject();
 
     public static List<string> WorkspacesOf(JsonObject user) =>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -24,7 +25,10 @@ namespace Synergy.Common.Setup
     {
         private const string StayLoggedInPref = "milarex_stay_logged_in";
         private const string LastWorkspacePref = "milarex_last_workspace";
+        private const string RefreshTokenPref = "milarex_refresh_token";
         private const string TokenPath = "/auth/token";
+        private const string RecoveryMailPath = "/auth/recovery-mail";
+        private const string AccountPath = "/auth/account";
 
         private static readonly HttpClient Http = new HttpClient();
 
@@ -33,6 +37,7 @@ namespace Synergy.Common.Setup
         private IMatchMaker _matchMaker;
         private SynergyUserState.UsernamePasswordLoginInfo _credentials;
         private string _accessToken;
+        private string _refreshToken;
         private DateTime _tokenExpires;
 
         /// <summary>
@@ -80,7 +85,7 @@ namespace Synergy.Common.Setup
 
         /// <summary>
         /// The token getter handed to the backend client: the current token, or a new one signed
-        /// in with the remembered credentials once it has expired.
+        /// in with the remembered credentials or refresh token once it has expired.
         /// </summary>
         public async Task<string> GetAccessToken(CancellationToken cancellationToken)
         {
@@ -88,12 +93,41 @@ namespace Synergy.Common.Setup
             {
                 return _accessToken;
             }
-            if (_credentials == null)
+            Dictionary<string, string> renewal = RenewalForm();
+            if (renewal == null)
             {
                 return null;
             }
-            (bool ok, _) = await SignIn(_credentials, cancellationToken);
+            (bool ok, _) = await SignIn(renewal, cancellationToken);
             return ok ? _accessToken : null;
+        }
+
+        /// <summary>
+        /// The sign-in that renews the user's token: the remembered name and password, else the
+        /// refresh token; null when there is neither.
+        /// </summary>
+        private Dictionary<string, string> RenewalForm()
+        {
+            if (_credentials != null)
+            {
+                return new Dictionary<string, string> { { "username", _credentials.Username ?? "" }, { "password", _credentials.Password ?? "" } };
+            }
+            return string.IsNullOrEmpty(_refreshToken) ? null : new Dictionary<string, string> { { "grant_type", "refresh_token" }, { "refresh_token", _refreshToken } };
+        }
+
+        private string IdentityServer()
+        {
+            return (_userState.VersionResponse.Value?.identityServerBaseUrl ?? _storageManager.GetEndpointURL()).TrimEnd('/');
+        }
+
+        /// <summary>
+        /// Keeps the refresh token for the next start only while the user chose to stay logged in.
+        /// </summary>
+        private void StoreRefreshToken(string refreshToken)
+        {
+            _refreshToken = refreshToken;
+            PlayerPrefs.SetString(RefreshTokenPref, PlayerPrefs.GetInt(StayLoggedInPref, 0) == 1 ? refreshToken ?? "" : "");
+            PlayerPrefs.Save();
         }
 
         private async void CheckVersion()
@@ -114,32 +148,33 @@ namespace Synergy.Common.Setup
                 return;
             }
             _userState.UserLoginState.Set(SynergyUserState.LoginState.GoodVersion);
-            // Without remembered credentials the login panel takes over.
-            _userState.UserLoginState.Set(_credentials != null ? SynergyUserState.LoginState.HasRefreshToken : SynergyUserState.LoginState.LoggedOutWithoutRefreshToken);
-            if (_credentials != null)
+            // A user who chose to stay logged in kept a refresh token from the last start.
+            if (_credentials == null && _refreshToken == null && PlayerPrefs.GetInt(StayLoggedInPref, 0) == 1)
             {
-                Login(_credentials, SynergyUserState.LoginState.AutoLoginUserInProgress);
+                _refreshToken = PlayerPrefs.GetString(RefreshTokenPref, "");
+            }
+            // Without remembered credentials or refresh token the login panel takes over.
+            Dictionary<string, string> renewal = RenewalForm();
+            _userState.UserLoginState.Set(renewal != null ? SynergyUserState.LoginState.HasRefreshToken : SynergyUserState.LoginState.LoggedOutWithoutRefreshToken);
+            if (renewal != null)
+            {
+                Login(renewal, SynergyUserState.LoginState.AutoLoginUserInProgress, _credentials);
             }
         }
 
         /// <summary>
         /// Signs in at the identity server the version check named (POST /auth/token with the
-        /// user's name and password). Returns whether a token came, and the error of a refusal.
+        /// user's name and password, a refresh token or an Entra ID code). Returns whether a token
+        /// came, and the error of a refusal: a wrong password, or a spent or expired grant.
         /// </summary>
-        private async Task<(bool, SynergyUserState.LoginError)> SignIn(SynergyUserState.UsernamePasswordLoginInfo login, CancellationToken cancellationToken)
+        private async Task<(bool, SynergyUserState.LoginError)> SignIn(Dictionary<string, string> grant, CancellationToken cancellationToken)
         {
-            string identityServer = _userState.VersionResponse.Value?.identityServerBaseUrl ?? _storageManager.GetEndpointURL();
-            var form = new FormUrlEncodedContent(new Dictionary<string, string>
-            {
-                { "username", login.Username ?? "" },
-                { "password", login.Password ?? "" },
-            });
             try
             {
-                HttpResponseMessage response = await Http.PostAsync(identityServer.TrimEnd('/') + TokenPath, form, cancellationToken);
+                HttpResponseMessage response = await Http.PostAsync(IdentityServer() + TokenPath, new FormUrlEncodedContent(grant), cancellationToken);
                 if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.BadRequest)
                 {
-                    return (false, SynergyUserState.LoginError.WrongUsernameOrPassword);
+                    return (false, grant.ContainsKey("password") ? SynergyUserState.LoginError.WrongUsernameOrPassword : SynergyUserState.LoginError.TokenExpired);
                 }
                 if (!response.IsSuccessStatusCode)
                 {
@@ -148,6 +183,7 @@ namespace Synergy.Common.Setup
                 JObject token = JObject.Parse(await response.Content.ReadAsStringAsync());
                 _accessToken = (string)token["access_token"];
                 _tokenExpires = DateTime.UtcNow.AddSeconds(((int?)token["expires_in"] ?? 0) - 30);
+                StoreRefreshToken((string)token["refresh_token"]);
                 return (true, SynergyUserState.LoginError.None);
             }
             catch (HttpRequestException e)
@@ -157,21 +193,29 @@ namespace Synergy.Common.Setup
             }
         }
 
-        private async void Login(SynergyUserState.UsernamePasswordLoginInfo login, SynergyUserState.LoginState progressState)
+        /// <summary>
+        /// Signs in with the grant and goes on to the user's data; credentials are remembered for
+        /// renewals when the grant was their password.
+        /// </summary>
+        private async void Login(Dictionary<string, string> grant, SynergyUserState.LoginState progressState, SynergyUserState.UsernamePasswordLoginInfo credentials = null)
         {
             _userState.UserLoginState.Set(progressState);
-            (bool ok, SynergyUserState.LoginError error) = await SignIn(login, CancellationToken.None);
+            (bool ok, SynergyUserState.LoginError error) = await SignIn(grant, CancellationToken.None);
             if (!ok)
             {
                 _credentials = null;
                 _accessToken = null;
+                StoreRefreshToken(null);
                 _userState.LatestLoginError.Set(error);
                 _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedOutWithoutRefreshToken);
                 return;
             }
-            _credentials = login;
+            _credentials = credentials;
             _userState.LatestLoginError.Set(SynergyUserState.LoginError.None);
-            _userState.UserLoginName.Set(login.Username);
+            if (grant.TryGetValue("username", out string username))
+            {
+                _userState.UserLoginName.Set(username);
+            }
             _userState.UserLoginState.Set(SynergyUserState.LoginState.UnpackingUserState);
             UnpackUserState();
         }
@@ -187,6 +231,11 @@ namespace Synergy.Common.Setup
                 return;
             }
             _userState.UserName.Set(info.DisplayName ?? "");
+            // A refresh token names no user; the server's answer does.
+            if (string.IsNullOrEmpty(_userState.UserLoginName.Value))
+            {
+                _userState.UserLoginName.Set(info.Username ?? "");
+            }
             _userState.UserOrganizationInfo.Set(info);
             // The player settings read the user's data in this state and answer with
             // InternalUserStateUnpacked.
@@ -257,23 +306,34 @@ namespace Synergy.Common.Setup
         public void IdentityServerLogin(SynergyUserState.UsernamePasswordLoginInfo loginInfo)
         {
             RequestStayLogin(loginInfo.StayLoggedIn);
-            Login(loginInfo, SynergyUserState.LoginState.ManualLoginUserInProgress);
+            var grant = new Dictionary<string, string> { { "username", loginInfo.Username ?? "" }, { "password", loginInfo.Password ?? "" } };
+            Login(grant, SynergyUserState.LoginState.ManualLoginUserInProgress, loginInfo);
         }
 
+        /// <summary>
+        /// The Entra ID sign-in page gave the user a code for the verifier's challenge; the
+        /// identity server trades the code and verifier for a token.
+        /// </summary>
         public void EntraIdLogin(SynergyUserState.EntraIdLoginInfo loginInfo)
         {
-            // The backend signs users in with name and password only.
-            Debug.LogError("Entra ID sign-in is not offered by this backend");
-            _userState.LatestLoginError.Set(SynergyUserState.LoginError.InvalidClient);
-            _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedOutWithoutRefreshToken);
+            RequestStayLogin(loginInfo.StayLoggedIn);
+            var grant = new Dictionary<string, string>
+            {
+                { "grant_type", "authorization_code" },
+                { "username", loginInfo.Username ?? "" },
+                { "code", loginInfo.Code ?? "" },
+                { "code_verifier", loginInfo.Verifier ?? "" },
+            };
+            Login(grant, SynergyUserState.LoginState.ManualLoginUserInProgress);
         }
 
         public void UserReLogin()
         {
-            if (_credentials != null)
+            Dictionary<string, string> renewal = RenewalForm();
+            if (renewal != null)
             {
                 _accessToken = null;
-                Login(_credentials, SynergyUserState.LoginState.ReLoginInProgress);
+                Login(renewal, SynergyUserState.LoginState.ReLoginInProgress, _credentials);
             }
         }
 
@@ -281,15 +341,34 @@ namespace Synergy.Common.Setup
         {
             _credentials = null;
             _accessToken = null;
+            StoreRefreshToken(null);
             _userState.SelectedWorkSpace.Set(null);
             _userState.UserName.Set("");
             _userState.UserLoginState.Set(SynergyUserState.LoginState.LoggedOutWithoutRefreshToken);
         }
 
-        public Task UserDelete()
+        /// <summary>
+        /// Deletes the signed-in user's account at the identity server, then logs out.
+        /// </summary>
+        public async Task UserDelete()
         {
-            Debug.LogError("Deleting users is not offered by this backend");
-            return Task.CompletedTask;
+            var request = new HttpRequestMessage(HttpMethod.Delete, IdentityServer() + AccountPath);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await GetAccessToken(CancellationToken.None));
+            try
+            {
+                HttpResponseMessage response = await Http.SendAsync(request);
+                if (!response.IsSuccessStatusCode)
+                {
+                    Debug.LogError("Deleting the account was refused: " + (int)response.StatusCode);
+                    return;
+                }
+            }
+            catch (HttpRequestException e)
+            {
+                Debug.LogError("Deleting the account failed: " + e.Message);
+                return;
+            }
+            UserLogout();
         }
 
         public void UserRequestVersionCheckRetry(bool forced = false)
@@ -315,6 +394,7 @@ namespace Synergy.Common.Setup
         public void RequestStayLogin(bool enabled)
         {
             PlayerPrefs.SetInt(StayLoggedInPref, enabled ? 1 : 0);
+            StoreRefreshToken(_refreshToken);
         }
 
         public void UserSetFlowState(SynergyUserState.FlowState flowState) => _userState.UserFlowState.Set(flowState);
@@ -337,10 +417,28 @@ namespace Synergy.Common.Setup
             _userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
         }
 
-        public void UserForgotPassword(string email)
+        /// <summary>
+        /// Asks the identity server to mail the address a link to set a new password.
+        /// </summary>
+        public async void UserForgotPassword(string email)
         {
-            // The backend sends no recovery mails.
             _userState.UserLoginState.Set(SynergyUserState.LoginState.UserRequestRecoveryMail);
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { { "email", email ?? "" } });
+            try
+            {
+                HttpResponseMessage response = await Http.PostAsync(IdentityServer() + RecoveryMailPath, form);
+                if (response.IsSuccessStatusCode)
+                {
+                    _userState.UserLoginState.Set(SynergyUserState.LoginState.RecoveryMailSent);
+                    return;
+                }
+                _userState.LatestLoginError.Set(SynergyUserState.LoginError.BadEmailForRecovery);
+            }
+            catch (HttpRequestException e)
+            {
+                Debug.LogWarning("Recovery mail failed: " + e.Message);
+                _userState.LatestLoginError.Set(SynergyUserState.LoginError.ServerNotResponding);
+            }
             _userState.UserLoginState.Set(SynergyUserState.LoginState.BadRecoveryMail);
         }
     }
