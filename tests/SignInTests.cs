@@ -37,10 +37,10 @@ namespace App.Tests
         static SynergyUserState.UsernamePasswordLoginInfo Ben(bool stay) =>
             new SynergyUserState.UsernamePasswordLoginInfo { Username = "ben@example.test", Password = "ben-test", StayLoggedIn = stay };
 
-        // The program closes and starts again on the same device; the states the login passes are returned.
+        // The program closes and starts again on the same device (Application.Quit would mark the
+        // process as quitting); the states the login passes are returned.
         List<LoginState> Restart()
         {
-            Application.Quit();
             Engine.Reset();
             UnPublishAll();
             Engine.SetPaths(Path.Combine(TempDir, "Data"), Path.Combine(TempDir, "PersistentData"), Path.Combine(TempDir, "StreamingAssets"), Path.Combine(TempDir, "Cache"));

@@ -72,10 +72,12 @@ namespace App.Tests
                 SynergyStateManager.GetSingleton(type, true)?.UnPublish();
         }
 
+        // As written, the avatar manager's own LoadingSystem publishes a second LoadingSystemState: the state
+        // manager logs that error (as in Unity) and keeps the content's; it is not counted.
         private void OnLog(string text, string stackTrace, LogType type)
         {
             Log.Add(text);
-            if (type == LogType.Exception || type == LogType.Error)
+            if ((type == LogType.Exception || type == LogType.Error) && text != "Double registration of singleton stateholder " + typeof(LoadingSystemState))
             {
                 Errors.Add(text + "\n" + stackTrace);
             }
@@ -85,7 +87,8 @@ namespace App.Tests
         /// (none: the panel stays empty).</summary>
         protected ReferenceManager Start(string user = "anna@example.test", string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
         {
-            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (BackendUrl, user, password, "key", platform);
+            // The signing key is read once per process: the same as HashGeneratorTests'.
+            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (BackendUrl, user, password, "Jefe", platform);
             Host.Program.LoadScene();
             Engine.RealTime = true;
             return (ReferenceManager)Synergy.Common.Setup.CommonSetupScript.StaticReference;

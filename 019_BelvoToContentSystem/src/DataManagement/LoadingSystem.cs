@@ -198,7 +198,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             _storageManager = storageManager;
             _backend = storageManager.GetBackend();
             _state = new LoadingSystemState();
-            _state.Publish(false);
+            _state.Publish();
             _userState = await SynergyStateManager.GetSingletonAsync<SynergyUserState>(this);
             _contentSpaceManagerState = await SynergyStateManager.GetSingletonAsync<ContentSpaceManagerState>(this);
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BelvoTo.ContentSystem
 {
@@ -46,20 +45,6 @@ namespace BelvoTo.ContentSystem
             }
 
             return string.IsNullOrEmpty(text) ? segment : text + separator + segment;
-        }
-    }
-}
-
-namespace BelvoTo.ContentSystem.Utilities
-{
-    public static class LogExtensions
-    {
-        /// <summary>
-        /// The items' text separated by commas, for logs.
-        /// </summary>
-        public static string ToStringList<T>(this IEnumerable<T> items)
-        {
-            return string.Join(", ", items.Select(item => item?.ToString() ?? "NULL"));
         }
     }
 }

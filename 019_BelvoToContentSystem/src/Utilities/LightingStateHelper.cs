@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Rendering;
+using BelvoTo.CSharpUtil;
 
 namespace BelvoTo.ContentSystem.Utilities
 {

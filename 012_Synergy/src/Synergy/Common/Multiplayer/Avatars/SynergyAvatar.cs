@@ -15,6 +15,7 @@ using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.InternalBackend;
 using BelvoTo.Utilities;
 using BelvoTo.utilities;
+using BelvoTo.CSharpUtil;
 
 namespace Synergy.Common.Multiplayer.Avatars
 {

@@ -13,6 +13,7 @@ using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PlayerHandling;
 using BelvoTo.Utilities;
 using BelvoTo.utilities;
+using BelvoTo.CSharpUtil;
 using VRMeetingRoom.Avatar;
 using BelvoTo.UnityUtil;
 using BelvoTo.InternalBackend;
