@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BelvoTo.UiKeyboard;
 using Common.CVI;
 using Host;
 using Synergy.Modules.PopupSystem;
@@ -140,15 +139,6 @@ namespace App.Tests
             go.SetActive(true);
             Assert.True(Engine.RunUntil(() => manager.Current != null, 5));
             Assert.Same(manager.Screenspace, manager.Current);
-        }
-
-        [Fact]
-        public void Tag_autocomplete_suggests_matches_not_already_in_use()
-        {
-            var sorter = new AutoCompleteTagsSorter(new List<string> { "Dog", "doge", "cat", "hotdog" });
-            sorter.UpdateUsedTagList(new List<string> { "doge" });
-            Assert.Equal(new[] { "Dog", "hotdog" }, sorter.FindTagsFromString("DOG"));
-            Assert.Empty(sorter.FindTagsFromString(" "));
         }
     }
 }

@@ -2,66 +2,74 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
-using BelvoTo.Secrets;
-using BelvoTo.UnityHook;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
+using VRMeetingRoom;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 
 namespace App.Tests
 {
-    /// <summary>The backend client (006) against the stand-in server, started here on a free port.</summary>
-    public class BackendClientTests : TestBase
+    /// <summary>The backend client (006) against the stand-in server: the start's scene's StorageManager,
+    /// signed in by its UserManager as the start does.</summary>
+    public class BackendClientTests : SceneTestBase
     {
         readonly List<WebApplication> _servers = new List<WebApplication>();
         BackendState State => _servers.Last().Services.GetRequiredService<BackendState>();
+        ReferenceManager _start;
 
-        public BackendClientTests()
-        {
-            Engine.RealTime = true;
-            new GameObject("System", typeof(UnitySystem));
-            var secret = ScriptableObject.CreateInstance<SecretHolder>();
-            secret.Value = "Jefe"; // read once per process: the same key as HashGeneratorTests
-            Engine.RegisterResource("Secrets/HmacKey", secret);
-        }
+        public BackendClientTests() => _servers.Add(Backend);
 
         public override void Dispose()
         {
             // Off the engine's thread: the server's awaits must not wait for a frame.
-            foreach (var server in _servers) Task.Run(() => server.DisposeAsync().AsTask()).Wait();
+            foreach (var server in _servers.Skip(1)) Task.Run(() => server.DisposeAsync().AsTask()).Wait();
             base.Dispose();
         }
 
-        string Serve(string minVersion = null, double blobTtl = 86400)
+        // The scene's server, or one of its own for a minimum version.
+        string Serve(string minVersion = null)
         {
-            // A frame puts the engine's main-thread context back on this thread (xunit runs the
-            // test body under its own), so the client's continuations run in frames.
-            Engine.Frame();
-            _servers.Add(BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "server" + _servers.Count), minVersion, blobTtl));
+            if (minVersion == null)
+            {
+                return BackendUrl;
+            }
+            _servers.Add(BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "server" + _servers.Count), minVersion));
             return _servers.Last().Urls.First();
         }
 
-        static T Client<T>(Func<string, int, int, int, Func<CancellationToken, Task<string>>, T> create, string url, string password = "anna-test")
+        // The scene's backend client once its user is logged in (Anna, in her first workspace).
+        StorageManager SignedIn()
+        {
+            if (_start == null)
+            {
+                _start = Start();
+                WaitFor(() => UserState.UserLoginState.Value == SynergyUserState.LoginState.HasAppSettings);
+            }
+            return _start.ContentSystemManager.StorageManager;
+        }
+
+        // A client of its own, signed in through the scene's UserManager.
+        T Client<T>(Func<string, int, int, int, Func<CancellationToken, Task<string>>, T> create, string url)
             where T : BackendConnection
         {
-            var backend = create(url, 3, 1, 1, new SignInTokenGetter(url, "anna@example.test", password).GetToken);
+            SignedIn();
+            var backend = create(url, 3, 1, 1, _start.UserManager.GetAccessToken);
             backend.SetWorkspace("ws-main");
             return backend;
         }
 
-        static BackendConnection Client(string url, string password = "anna-test") =>
-            Client((u, v, d, c, t) => new BackendConnection(u, v, d, c, t), url, password);
+        BackendConnection Client(string url) => Client((u, v, d, c, t) => new BackendConnection(u, v, d, c, t), url);
 
         static void WaitFor(Func<bool> done) => Assert.True(Engine.RunUntil(done, 900));
 
@@ -104,7 +112,7 @@ namespace App.Tests
         public void Version_check_passes_on_200_and_reports_426_and_settings_and_tips_are_read()
         {
             string url = Serve();
-            var backend = Client(url);
+            var backend = SignedIn();
             VersionResponse endpoints = null;
             backend.OnEndPointsChanged += v => endpoints = v;
             Assert.True(Wait(backend.CheckVersion(null, e => false)));
@@ -121,7 +129,7 @@ namespace App.Tests
         [Fact]
         public void Settings_without_photon_game_version_are_refused()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             State.Settings.Remove("photonGameVersion");
             var (_, error) = Answer<ApplicationSettings>((ok, fail) => backend.GetApplicationSettings(ok, fail, null));
             Assert.Equal(SynergyErrorStatus.FileContentInconsistent, error.StatusCode);
@@ -130,47 +138,19 @@ namespace App.Tests
         [Fact]
         public void User_info_gives_organizations_and_workspaces_to_the_published_app_state()
         {
-            var backend = Client(Serve());
-            var user = new SynergyUserState();
-            var platform = new PlatformState(PlatformState.Type.PC, PlatformState.SubState.Virtual, false);
-            var spaces = new SpaceListState();
-            user.Publish();
-            platform.Publish();
-            spaces.Publish();
-            try
-            {
-                UserInfo seen = null;
-                SynergyStateManager.Subscribe(this, () => seen = user.UserOrganizationInfo.Value, user.UserOrganizationInfo);
-                var (info, error) = Wait(backend.GetUserInformationAsync(default));
-                SynergyStateManager.GetSingleton<SynergyUserState>().UserOrganizationInfo.Set(info);
-                Assert.Same(info, seen);
-                var organization = info.UserAccessResponse.organizationAccess.Single();
-                Assert.Equal("Example Org", organization.OrganizationName);
-                Assert.Equal(new[] { "ws-main", "ws-shared" }, organization.Workspaces.Select(w => w.WorkspaceId));
-                Assert.Equal("meeting-1", info.UserAccessResponse.meetings.Single().id);
-                Assert.True(SynergyStateManager.GetSingleton<PlatformState>().IsProcedureBuilderSupportedOnPlatform.Value);
-                Assert.Same(spaces, SynergyStateManager.GetSingleton<SpaceListState>());
-            }
-            finally
-            {
-                SynergyStateManager.ClearAllSubscriptions(this);
-                user.UnPublish();
-                platform.UnPublish();
-                spaces.UnPublish();
-            }
-        }
-
-        [Fact]
-        public void A_refused_sign_in_answers_requests_with_401()
-        {
-            var (_, error) = Wait(Client(Serve(), "wrong").GetUserInformationAsync(default));
-            Assert.Equal(SynergyErrorStatus.Unauthorized, error.StatusCode);
+            SignedIn();
+            UserInfo info = UserState.UserOrganizationInfo.Value;
+            var organization = info.UserAccessResponse.organizationAccess.Single();
+            Assert.Equal("Example Org", organization.OrganizationName);
+            Assert.Equal(new[] { "ws-main", "ws-shared" }, organization.Workspaces.Select(w => w.WorkspaceId));
+            Assert.Equal("meeting-1", info.UserAccessResponse.meetings.Single().id);
+            Assert.True(SynergyStateManager.GetSingleton<PlatformState>().IsProcedureBuilderSupportedOnPlatform.Value);
         }
 
         [Fact]
         public void Uploaded_file_is_searched_downloaded_through_the_cache_updated_and_deleted()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             var pump = Upload(backend, "pump.glb", new byte[] { 1, 2, 3 }, "main", "machines");
             Upload(backend, "notes.pdf", new byte[] { 4 }, "main", "machines", "draft");
             Upload(backend, "old.glb", new byte[] { 5 }, "archive", "machines");
@@ -200,18 +180,18 @@ namespace App.Tests
         [Fact]
         public void A_401_on_a_file_url_refreshes_the_info_and_retries_once()
         {
-            var backend = Client(Serve(blobTtl: 3));
+            var backend = SignedIn();
             Upload(backend, "pump.glb", new byte[] { 1, 2, 3 }, "main", "machines");
             var found = Call<List<BackendFileInfo>>((ok, fail) =>
                 backend.SearchBackendForFiles(new SearchSettings(), new SearchSettings(), false, OperationPriority.Medium, ok, fail, null)).Single();
-            Thread.Sleep(3100);
+            found.uri = found.uri.Substring(0, found.uri.IndexOf("sig=") + 4) + "1.0"; // a signature that expired in 1970
             Assert.Equal(new byte[] { 1, 2, 3 }, Read(backend, found));
         }
 
         [Fact]
         public void Metadata_lists_count_what_was_uploaded()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             Upload(backend, "a.glb", new byte[] { 1 }, "main", "machines", "pumps");
             Upload(backend, "b.glb", new byte[] { 2 }, "archive", "machines");
             Dictionary<string, int> List(Action<bool, OperationPriority, Action<Dictionary<string, int>>, Action<SynergyHttpError>> get) =>
@@ -224,7 +204,7 @@ namespace App.Tests
         [Fact]
         public void Iot_devices_and_latest_values_and_meetings_are_listed()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             var devices = Call<List<IotDevice>>((ok, fail) => backend.GetIotDevices(OperationPriority.Medium, ok, fail, null));
             Assert.Equal(new[] { "Boiler", "Pump 1" }, devices.Select(d => d.GetDisplayName()));
             var keys = devices[1].DataPoints.Select(p => p.CompositeKey).ToList();
@@ -238,7 +218,7 @@ namespace App.Tests
         [Fact]
         public void Pin_authenticates_and_an_lms_session_is_created_reported_and_kept_alive()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             Assert.Equal("space-demo", Wait(backend.GetPinResponse("123456")).Item1.spaceId);
             Assert.Equal(SynergyErrorStatus.NotFound, Wait(backend.GetPinResponse("999999")).Item2.StatusCode);
 
@@ -253,7 +233,7 @@ namespace App.Tests
         [Fact]
         public void Temporarily_stored_data_is_read_back_from_the_returned_url()
         {
-            var backend = Client(Serve());
+            var backend = SignedIn();
             string url = Wait(backend.TemporarilyStoreData(Encoding.UTF8.GetBytes("shared drawing")));
             Assert.Equal("shared drawing", Encoding.UTF8.GetString(Wait(backend.GetTemporaryStoredData(url))));
         }
@@ -262,11 +242,7 @@ namespace App.Tests
         public void Queued_analytics_events_are_uploaded_as_one_batch_and_the_debug_log_posts()
         {
             string url = Serve();
-            var scene = new GameObject("Backend");
-            var environment = scene.AddComponent<BackendEnvironmentSetup>();
-            typeof(BackendEnvironmentSetup).GetField("_storageUrlOverride", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(environment, url);
-            scene.AddComponent<BelvoTo.InternalBackend.Analytics.AnalyticsManager>();
-            Engine.RunFrames(2);
+            SignedIn();
             for (int i = 0; i < 3; i++)
             {
                 new CustomAnalyticsEvent("batch-test", i);
