@@ -96,8 +96,9 @@ namespace Host
             var modelSingleton = models.AddComponent<ModelImportExportSingleton>();
             SetField(modelSingleton, "_importer", gltf);
             SetField(modelSingleton, "_exporter", gltf);
-            Scene.Build(BackendUrl ?? "http://127.0.0.1:5080", Scene.Platform, User, Password, Workspace);
+            // The UI systems first: the scene's components ask for stylesheets and popups as they wake.
             UiScene.Create();
+            Scene.Build(BackendUrl ?? "http://127.0.0.1:5080", Scene.Platform, User, Password, Workspace);
             // The backend client's scene objects; with --backend, analytics and tips go to that server.
             var backend = new GameObject("Backend", typeof(SXRHTTP), typeof(BackendEnvironmentSetup));
             if (BackendUrl != null)

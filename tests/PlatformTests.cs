@@ -1,9 +1,18 @@
+using System;
 using System.Collections.Generic;
-using BelvoTo.XRCore;
+using System.Linq;
+using BelvoTo.ContentSystem;
+using BelvoTo.InternalBackend;
 using BelvoTo.XRCore.Teleport;
+using Meta.XR;
+using Synergy.SynergyAppState;
+using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
+using UnityEngine.UI;
+using VRMeetingRoom;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace App.Tests
 {
@@ -40,6 +49,49 @@ namespace App.Tests
             Engine.RunFrames(3);
             Assert.Single(started);
             Assert.Empty(Errors);
+        }
+
+        [Fact]
+        public void Headset_reads_the_qr_code_the_camera_sees_and_its_link_opens_the_space()
+        {
+            (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
+            ReferenceManager start = StartInLobby(platform: PlatformState.Type.VR);
+            BackendFileInfo space = null;
+            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => space != null, 600));
+
+            // The headset looks at a wall 2 m ahead with the code on it; the user picks "scan QR code" in the lobby.
+            Transform head = Camera.main.transform;
+            Object.FindObjectOfType<EnvironmentRaycastManager>().StandInSetSurface(head.position + head.forward * 2, -head.forward);
+            Object.FindObjectOfType<PassthroughCameraAccess>().StandInSetFrame(QrFrame($"milarex://launch?workspaceid=ws-main&spaceid={space.id}"));
+            UserState.CallbackHandler.UserSetFlowState(SynergyUserState.FlowState.ScanQrCodeFromMenu);
+
+            QrCodePreview preview = null;
+            Assert.True(Engine.RunUntil(() => (preview = Object.FindObjectOfType<QrCodePreview>()) != null && preview.transform.Find("Preview").gameObject.activeSelf, 1200));
+            Assert.Equal("Hall", preview.GetComponentInChildren<TMP_Text>().text);
+            preview.transform.Find("Preview/Join").GetComponent<Button>().onClick.Invoke();
+            Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
+            Assert.Equal(space.id, ContentSpaceManager.Instance.LoadedSpaceFile.id);
+            Assert.Contains("[QR] Estimating from QR code points. Wall rotation: (0.00, 180.00, 0.00)", Log);
+            // Loaded hidden, the environment's collider coroutine cannot start; Unity logs it (as in StartTests).
+            Assert.StartsWith("Coroutine couldn't be started", Assert.Single(Errors));
+        }
+
+        // A camera image of the code, 240 pixels wide, in the middle of a white 640 x 480 frame.
+        static Texture2D QrFrame(string text)
+        {
+            var writer = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.QR_CODE, Options = new ZXing.Common.EncodingOptions { Width = 240, Height = 240, Margin = 1 } };
+            ZXing.Rendering.PixelData code = writer.Write(text);
+            var rgba = Enumerable.Repeat((byte)255, 640 * 480 * 4).ToArray();
+            for (int y = 0; y < code.Height; y++)
+                for (int x = 0; x < code.Width; x++)
+                {
+                    int from = (y * code.Width + x) * 4, to = ((480 - 1 - (120 + y)) * 640 + 200 + x) * 4;
+                    (rgba[to], rgba[to + 1], rgba[to + 2]) = (code.Pixels[from + 2], code.Pixels[from + 1], code.Pixels[from]);
+                }
+            var frame = new Texture2D(640, 480, TextureFormat.RGBA32, false);
+            frame.LoadRawTextureData(rgba);
+            return frame;
         }
     }
 }

@@ -19,6 +19,8 @@ namespace UnityEngine.StandIn
         public static bool RealTime;
         public static bool QuitRequested { get; internal set; }
         public static RuntimePlatform Platform = RuntimePlatform.LinuxPlayer;
+        /// <summary>The device the program runs on (SystemInfo.deviceModel); null: this machine.</summary>
+        public static string DeviceModel;
         /// <summary>Layer names by number: Unity's built-in layers; a host may name the project's own.</summary>
         public static readonly string[] Layers = new[] { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" }.Concat(new string[26]).ToArray();
 
@@ -154,7 +156,7 @@ namespace UnityEngine.StandIn
             PlayerPrefs.Clear();
             SceneManager.Reset();
             Time.Reset();
-            Platform = RuntimePlatform.LinuxPlayer;
+            (Platform, DeviceModel) = (RuntimePlatform.LinuxPlayer, null);
             Application.absoluteURL = "";
             (RealTime, FrameTime, QuitRequested) = (false, 1f / 60, false);
             FixedSteps = 0;

@@ -189,8 +189,8 @@ namespace UnityEngine
         void Reinitialize(int w, int h, TextureFormat f) { width = w; height = h; format = f; _pixels = new Color32[w * h]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public void ReadPixels(Rect source, int destX, int destY) { }
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
+        public void ReadPixels(Rect source, int destX, int destY) => ReadActive(source, destX, destY);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadActive(source, destX, destY);
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
 
         // Raw data in the texture's format for the formats with 8-bit channels; other formats are kept as RGBA32.

@@ -132,7 +132,8 @@ namespace UnityEngine
         /// <summary>The machine's memory in MB.</summary>
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
 
-        public static string deviceModel { get; } = Read("/sys/devices/virtual/dmi/id/product_name") is var m && m != "" ? m : Environment.MachineName;
+        static readonly string _machineModel = Read("/sys/devices/virtual/dmi/id/product_name") is var m && m != "" ? m : Environment.MachineName;
+        public static string deviceModel => Engine.DeviceModel ?? _machineModel;
 
         public static string deviceUniqueIdentifier { get; } = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
             Read("/etc/machine-id") is var id && id != "" ? id : Environment.MachineName))).ToLowerInvariant();

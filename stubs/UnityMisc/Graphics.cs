@@ -1,6 +1,7 @@
 // Stand-in for Unity's drawing and render settings (UnityEngine: Graphics, GL, Gizmos, QualitySettings,
 // RenderSettings, DynamicGI, LightmapSettings, light probes, MaterialPropertyBlock): nothing is drawn; settings keep
-// their values, and Graphics.CopyTexture copies the pixels of one readable Texture2D into another.
+// their values, Graphics.CopyTexture copies the pixels of one readable Texture2D into another, and Graphics.Blit of a
+// Texture2D into a render texture of its size keeps its pixels there for Texture2D.ReadPixels.
 
 namespace UnityEngine
 {
@@ -11,7 +12,10 @@ namespace UnityEngine
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
         public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
         public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
-        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source is Texture2D s && dest != null && s.width == dest.width && s.height == dest.height) dest.Pixels = s.GetPixels32();
+        }
         public static void CopyTexture(Texture src, Texture dst) => CopyTexture(src, 0, 0, dst, 0, 0);
 
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
@@ -23,6 +27,19 @@ namespace UnityEngine
     public partial class Texture2D
     {
         internal void CopyPixels(Texture2D from) => _pixels = from.GetPixels32();
+
+        // ReadPixels: the source rectangle of the active render texture, to destX, destY (rows bottom first).
+        internal void ReadActive(Rect source, int destX, int destY)
+        {
+            var from = RenderTexture.active;
+            if (from?.Pixels == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
+                    if (sx < from.width && sy < from.height && dx < width && dy < height) _pixels[dy * width + dx] = from.Pixels[sy * from.width + sx];
+                }
+        }
     }
 
     public static partial class GL
@@ -105,6 +122,7 @@ namespace UnityEngine
 
     public partial class RenderTexture
     {
+        internal Color32[] Pixels;
         public void ConvertToEquirect(RenderTexture equirect) { }
     }
 }

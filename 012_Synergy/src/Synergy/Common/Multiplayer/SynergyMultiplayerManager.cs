@@ -865,7 +865,7 @@ namespace Synergy.Common.Multiplayer
                 (_userState.UserFlowState.Value == SynergyUserState.FlowState.Normal ||
                  _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
                  _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
-                 _userState.UserFlowState.Value == SynergyUserState.FlowState.EditAvatar ||
+                 _userState.UserFlowState.Value == SynergyUserState.FlowState.ScanQrCodeFromMenu ||
                  _userState.UserFlowState.Value == SynergyUserState.FlowState.Session);
 
             var showMultiplayer = loginActionReady;

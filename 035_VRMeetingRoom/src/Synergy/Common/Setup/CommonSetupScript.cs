@@ -46,6 +46,7 @@ namespace Synergy.Common.Setup
             PlatformSpecifics = MonoSingleton<PlatformSpecificSetup>.Instance;
             new PlatformState(PlatformSpecifics.PlatformType, PlatformSpecifics.PlatformSubState, PlatformSpecifics.SimulateIphone).Publish();
             new SynergyUserState().Publish();
+            new SpaceListState().Publish();
             FindSceneReferences();
         }
 
