@@ -4,7 +4,9 @@ using System.Linq;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.XRCore.Teleport;
+using BelvoTo.GenericWristMenu;
 using Meta.XR;
+using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using TMPro;
 using UnityEngine;
@@ -52,29 +54,86 @@ namespace App.Tests
         }
 
         [Fact]
+        public void Pc_ctrl_h_hides_and_shows_the_on_screen_menu_in_a_space()
+        {
+            OpenSpace(StartInLobby());
+            GameObject menu = Object.FindObjectOfType<WristMenu>(true).gameObject;
+            Assert.True(Engine.RunUntil(() => menu.activeSelf, 300));
+            foreach (bool visible in new[] { false, true })
+            {
+                StandInInput.Press(KeyCode.LeftControl);
+                StandInInput.Press(KeyCode.H);
+                Engine.RunFrames(2);
+                Assert.Equal(visible, menu.activeSelf);
+            }
+        }
+
+        [Fact]
         public void Headset_reads_the_qr_code_the_camera_sees_and_its_link_opens_the_space()
         {
-            (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
-            ReferenceManager start = StartInLobby(platform: PlatformState.Type.VR);
-            BackendFileInfo space = null;
-            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
-            Assert.True(Engine.RunUntil(() => space != null, 600));
-
-            // The headset looks at a wall 2 m ahead with the code on it; the user picks "scan QR code" in the lobby.
-            Transform head = Camera.main.transform;
-            Object.FindObjectOfType<EnvironmentRaycastManager>().StandInSetSurface(head.position + head.forward * 2, -head.forward);
-            Object.FindObjectOfType<PassthroughCameraAccess>().StandInSetFrame(QrFrame($"milarex://launch?workspaceid=ws-main&spaceid={space.id}"));
-            UserState.CallbackHandler.UserSetFlowState(SynergyUserState.FlowState.ScanQrCodeFromMenu);
-
-            QrCodePreview preview = null;
-            Assert.True(Engine.RunUntil(() => (preview = Object.FindObjectOfType<QrCodePreview>()) != null && preview.transform.Find("Preview").gameObject.activeSelf, 1200));
+            ReferenceManager start = StartHeadset();
+            BackendFileInfo space = SaveSpace(start);
+            QrCodePreview preview = Scan($"milarex://launch?workspaceid=ws-main&spaceid={space.id}");
+            Assert.True(Engine.RunUntil(() => preview.transform.Find("Preview").gameObject.activeSelf, 600));
             Assert.Equal("Hall", preview.GetComponentInChildren<TMP_Text>().text);
+
             preview.transform.Find("Preview/Join").GetComponent<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
             Assert.Equal(space.id, ContentSpaceManager.Instance.LoadedSpaceFile.id);
             Assert.Contains("[QR] Estimating from QR code points. Wall rotation: (0.00, 180.00, 0.00)", Log);
             // Loaded hidden, the environment's collider coroutine cannot start; Unity logs it (as in StartTests).
             Assert.StartsWith("Coroutine couldn't be started", Assert.Single(Errors));
+        }
+
+        [Fact]
+        public void Headset_code_that_is_no_space_link_shows_the_error_then_scans_again()
+        {
+            StartHeadset();
+            QrCodePreview preview = Scan("https://example.test/menu");
+            GameObject error = preview.transform.Find("Exception").gameObject;
+            Assert.True(Engine.RunUntil(() => error.activeSelf, 600));
+            Assert.Equal("Code is not a MeltaTro space", error.GetComponentInChildren<TMP_Text>().text);
+            Assert.False(preview.transform.Find("Preview").gameObject.activeSelf);
+
+            // The error closes itself after three seconds and the scanner looks again.
+            int scans = Log.Count(l => l == "[QR] Collected sample 1/6...");
+            Assert.True(Engine.RunUntil(() => preview == null && Log.Count(l => l == "[QR] Collected sample 1/6...") > scans, 600));
+            Assert.Null(ContentSpaceManager.Instance.ActiveContentSpace);
+            Assert.Empty(Errors);
+        }
+
+        // The start on a Quest headset, in the lobby.
+        ReferenceManager StartHeadset()
+        {
+            (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
+            return StartInLobby(platform: PlatformState.Type.VR);
+        }
+
+        static BackendFileInfo SaveSpace(ReferenceManager start)
+        {
+            BackendFileInfo space = null;
+            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => space != null, 600));
+            return space;
+        }
+
+        static void OpenSpace(ReferenceManager start)
+        {
+            SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(SaveSpace(start), "Review", "");
+            Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
+        }
+
+        // The headset looks at a wall 2 m ahead with the code on it; the user picks "scan QR code" in the lobby.
+        // Returns the preview the code brings up.
+        static QrCodePreview Scan(string text)
+        {
+            Transform head = Camera.main.transform;
+            Object.FindObjectOfType<EnvironmentRaycastManager>().StandInSetSurface(head.position + head.forward * 2, -head.forward);
+            Object.FindObjectOfType<PassthroughCameraAccess>().StandInSetFrame(QrFrame(text));
+            UserState.CallbackHandler.UserSetFlowState(SynergyUserState.FlowState.ScanQrCodeFromMenu);
+            QrCodePreview preview = null;
+            Assert.True(Engine.RunUntil(() => (preview = Object.FindObjectOfType<QrCodePreview>()) != null, 1200));
+            return preview;
         }
 
         // A camera image of the code, 240 pixels wide, in the middle of a white 640 x 480 frame.
