@@ -2,10 +2,11 @@
 // interaction manager the PC camera and the AR manager ask, and the headset (VR) and AR (iOS) parts:
 // the AR manager's planes, lights and fade, the alignment guidance, the QR lobby and its preview, AR
 // space creation; on the headset the passthrough camera and room depth, QR and controller alignment,
-// locomotion, teleport hands, hand movement and passthrough; on the phone the AR Foundation session,
-// QR and on-screen alignment and the room scan.
+// locomotion, teleport hands, hand movement and poses, and passthrough; on the phone the AR Foundation
+// session, QR and on-screen alignment and the room scan.
 using BelvoTo.CloudAnchors;
 using BelvoTo.ContentSystem;
+using BelvoTo.Synergy.Common.MRTKIntegration;
 using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.XRCore.Teleport;
 using Microsoft.MixedReality.Toolkit.Providers.XRHands;
@@ -100,7 +101,7 @@ namespace Host
         }
 
         /// <summary>The headset: passthrough camera and room depth, QR and controller alignment, locomotion,
-        /// teleport hands, hand movement and passthrough.</summary>
+        /// teleport hands, hand movement and poses, and passthrough.</summary>
         static void VrParts(ScenePart scene, ArManager ar)
         {
             var meta = Add(scene.Root, "MetaXR", typeof(Meta.XR.PassthroughCameraAccess), typeof(Meta.XR.EnvironmentRaycastManager));
@@ -118,7 +119,7 @@ namespace Host
             {
                 Set(Add(scene.Rig.transform.GetChild(0), hand + "Hand", typeof(Teleport)).GetComponent<Teleport>(), "_hand", hand);
             }
-            var handMovement = Add(scene.Root, "HandMovement", typeof(MRTKXRHandMovementHandler)).GetComponent<MRTKXRHandMovementHandler>();
+            var handMovement = Add(scene.Root, "HandMovement", typeof(MRTKXRHandMovementHandler), typeof(MRTK_HandPoseTrigger)).GetComponent<MRTKXRHandMovementHandler>();
             var visualizer = Prefab("HandMovementVisualizer", typeof(MRTKXRHandMovementVisualizer), typeof(AudioSource)).GetComponent<MRTKXRHandMovementVisualizer>();
             Set(visualizer, "_dotPrefab", Prefab("HandMovementDot", typeof(SpriteRenderer)));
             Set(visualizer, "_dotsContainer", Add(visualizer.transform, "Dots"));
