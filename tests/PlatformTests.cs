@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.XRCore.Teleport;
@@ -12,6 +13,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
+using UnityUtil.Debugging;
 using VRMeetingRoom;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -105,6 +107,10 @@ namespace App.Tests
         // The start on a Quest headset, in the lobby.
         ReferenceManager StartHeadset()
         {
+            // The deep link's file log keeps the folder of the process's first test (Unity's persistentDataPath
+            // never changes); it is pointed at this test's.
+            typeof(DebugFileLogger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, System.IO.Path.Combine(Application.persistentDataPath, "log.txt"));
             (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
             return StartInLobby(platform: PlatformState.Type.VR);
         }
