@@ -98,15 +98,23 @@ public static partial class BackendServer
     /// binary, one empty node.</summary>
     public const string QuickAREnvironment = "quick-ar-environment";
 
+    /// <summary>Id of the seeded space in the shared workspace that the seed's meeting and PIN name.</summary>
+    public const string DemoSpace = "space-demo";
+
     private static void SeedEnvironment(BackendState s)
     {
-        void Seed(string id, string name, byte[] bytes)
+        void Seed(string id, string name, byte[] bytes, string metaData = null, string tag = null)
         {
             Directory.CreateDirectory(Path.Combine(s.DataDir, id));
             File.WriteAllBytes(Path.Combine(s.DataDir, id, "File"), bytes);
             string md5 = Convert.ToBase64String(MD5.HashData(bytes));
             var f = new StoredFile { Id = id, Workspace = s.SharedWorkspace, OriginalFileName = name, Extension = Path.GetExtension(name).TrimStart('.'),
-                ContentType = ContentTypeOf(name), ETag = md5, LastModified = DateTime.UtcNow };
+                ContentType = ContentTypeOf(name), ETag = md5, LastModified = DateTime.UtcNow, CustomMetaData = metaData };
+            if (tag != null)
+            {
+                f.Containers.Add("main");
+                f.Tags.Add(tag);
+            }
             f.Parts["File"] = (name, bytes.Length, md5);
             s.Files[id] = f;
         }
@@ -119,6 +127,9 @@ public static partial class BackendServer
         Seed(model, "Environment.glb", glb.ToArray());
         Seed(QuickAREnvironment, "Environment.findex", Encoding.UTF8.GetBytes(
             $"{{\"PCBundleId\":\"{model}\",\"AndroidBundleId\":\"{model}\",\"iOSBundleId\":\"{model}\",\"MacBundleId\":\"{model}\",\"VisionOSBundleId\":\"{model}\"}}"));
+        // The quick-AR space that the seed's meeting, PIN and links name (users.json), as the client saves one.
+        Seed(DemoSpace, "Demo.space", Encoding.UTF8.GetBytes("{\"EnvironmentViewers\":[],\"PermanentContentViewers\":[],\"Scenarios\":[],\"Title\":\"Demo\",\"IsQuickAR\":true}"),
+            "{\"Title\":\"Demo\"}", "|milarex|ar_without_scan");
     }
 
     private static bool Same(string a, string b) =>

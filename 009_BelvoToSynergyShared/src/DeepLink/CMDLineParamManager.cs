@@ -178,8 +178,8 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             // Manual login has no time limit other than the user's.
             await TaskUtil.WaitForCondition(() => _userState.UserLoginState.Value >= SynergyUserState.LoginState.LoggedIn, 600f);
 
-            WorkspaceAccess workspaceAccess = FindWorkspace(launchArguments.WorkspaceId);
-            if (workspaceAccess == null)
+            // The deep link manager finds, selects and waits for the workspace.
+            if (!await GetComponent<DeepLinkManager>().SelectCorrectWorkspace(launchArguments.WorkspaceId))
             {
                 MonoSingleton<PopupManager>.Instance.CallFadePopup(new PopupSettings
                 {
@@ -190,14 +190,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
                 return false;
             }
 
-            if (_userState.SelectedWorkSpace.Value?.WorkspaceId != workspaceAccess.WorkspaceId)
-            {
-                _userState.CallbackHandler.UserSelectWorkSpace(workspaceAccess);
-            }
-
-            await TaskUtil.WaitForCondition(() =>
-                _userState.SelectedWorkSpace.Value?.WorkspaceId == workspaceAccess.WorkspaceId &&
-                _userState.PhotonState.Value != SynergyUserState.PhotonConnectionState.NotConnected);
+            await TaskUtil.WaitForCondition(() => _userState.PhotonState.Value != SynergyUserState.PhotonConnectionState.NotConnected);
 
             return _userState.PhotonState.Value == SynergyUserState.PhotonConnectionState.Connected;
         }
@@ -222,25 +215,6 @@ namespace BelvoTo.Synergy.Shared.DeepLink
         private async Task WaitForStateHolders()
         {
             await TaskUtil.WaitForCondition(() => _deepLinkState?.CallbackHandler != null && _userState != null);
-        }
-
-        /// <summary>
-        /// The first workspace with the id across the user's organizations, or null.
-        /// </summary>
-        private WorkspaceAccess FindWorkspace(string workspaceId)
-        {
-            foreach (OrganizationAccess organizationAccess in _userState.UserOrganizationInfo.Value.UserAccessResponse.organizationAccess)
-            {
-                foreach (WorkspaceAccess workspaceAccess in organizationAccess.Workspaces)
-                {
-                    if (workspaceAccess.WorkspaceId == workspaceId)
-                    {
-                        return workspaceAccess;
-                    }
-                }
-            }
-
-            return null;
         }
     }
 }

@@ -289,7 +289,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             await WaitUntilConditionMet(() => _userState.PhotonState.Value == SynergyUserState.PhotonConnectionState.Connected);
         }
 
-        private async Task<bool> SelectCorrectWorkspace(string workspaceId)
+        public async Task<bool> SelectCorrectWorkspace(string workspaceId)
         {
             if (await CheckIfAlreadyInCorrectWorkspace(workspaceId))
             {

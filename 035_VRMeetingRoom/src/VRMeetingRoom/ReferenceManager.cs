@@ -151,6 +151,15 @@ namespace VRMeetingRoom
                 {
                     ChangeToOfflineMode();
                 }
+                // Each flow whose flag is present runs (auto-launch not in offline mode, cleared above).
+                if (autoLaunchCommandLineFlagPresent)
+                {
+                    MonoSingleton<SpecialStateEntryPoint>.Instance.RunLmsAutoStart();
+                }
+                if (wantsAutoTest)
+                {
+                    MonoSingleton<SpecialStateEntryPoint>.Instance.RunAutoTestMode();
+                }
                 // Hands follow the connection state; the loading-box and basic-lights states both
                 // drive the hand light-probe mode.
                 SynergyStateManager.Subscribe<ReferenceManager>(this, SpawnHands, _userState.ConnectionState);

@@ -1,0 +1,98 @@
+// Jobs of the entry point (issue 15): deep links, the command-line launch, PINs, offline mode and
+// analytics, from the start's scene against the stand-in backend.
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BelvoTo.ContentSystem;
+using BelvoTo.Synergy.Shared.PinManager;
+using BelvoTo.Synergy.Shared.TipsAndTricks;
+using Synergy.StateManager;
+using Synergy.SynergyAppState;
+using UnityEngine;
+using UnityUtil.Debugging;
+using UnityEngine.StandIn;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace App.Tests
+{
+    public class EntryTests : SceneTestBase
+    {
+        // Unity's persistentDataPath never changes within a run; the deep link's file log, set once per
+        // process, is pointed at this test's folder.
+        public EntryTests() => typeof(DebugFileLogger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static)
+            .SetValue(null, Path.Combine(Application.persistentDataPath, "Milarex-player-log.txt"));
+
+        public override void Dispose()
+        {
+            Host.Program.Workspace = null;
+            base.Dispose();
+        }
+
+        static bool SpaceLoaded(string id) => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded
+            && ContentSpaceManager.Instance.LoadedSpaceFile?.id == id;
+
+        [Fact]
+        public void A_deep_link_opens_its_space_and_one_without_workspaceid_is_refused()
+        {
+            StartInLobby();
+            Engine.OpenDeepLink("milarex://open?spaceid=space-demo");
+            Engine.RunFrames(60);
+            Assert.Equal(ContentSpaceManagerState.SpaceLoadState.Unloaded, ContentSpaceManager.Instance.State.LoadState.Value);
+
+            Engine.OpenDeepLink("milarex://open?workspaceid=ws-shared&spaceid=space-demo");
+            Assert.True(Engine.RunUntil(() => SpaceLoaded("space-demo"), 1200));
+            Assert.Equal("Demo", ContentSpaceManager.Instance.ActiveContentSpace.Title);
+        }
+
+        [Fact]
+        public void A_pin_from_the_backend_opens_its_space_and_a_wrong_pin_is_refused()
+        {
+            Host.Program.Workspace = "ws-shared"; // the PIN's workspace, picked at the login
+            StartInLobby();
+            var pins = SynergyStateManager.GetSingleton<PinStateHolder>();
+            pins.CallbackHandler.SendPin("999999");
+            Assert.True(Engine.RunUntil(() => pins.PinResponseStatus.Value == PinResponseStatus.ReceivedInvalidResponse, 600));
+
+            pins.CallbackHandler.SendPin("123456");
+            Assert.True(Engine.RunUntil(() => pins.PinResponseStatus.Value == PinResponseStatus.ReceivedValidResponse, 600));
+            pins.CallbackHandler.JoinSpaceFromPinResponse();
+            Assert.True(Engine.RunUntil(() => SpaceLoaded("space-demo"), 1200));
+        }
+
+        [Fact]
+        public void Tips_for_other_platforms_are_dropped_and_a_valid_one_is_shown()
+        {
+            Start(platform: PlatformState.Type.VR);
+            Engine.Frame();
+            var tips = Object.FindObjectOfType<TipsManager>();
+            var state = SynergyStateManager.GetSingleton<TipState>();
+            // One tip shown and three more preloaded, all of them for this platform (the VR headset).
+            var preloaded = Fields.Get<Stack<PreloadedTip>>(tips, "_preloadedTipsStack");
+            Assert.True(Engine.RunUntil(() => state.Tip.Value != null && state.Image.Value != null && preloaded.Count == 3, 1200));
+            Assert.All(preloaded.Select(t => t.tipData).Append(state.Tip.Value), t => Assert.Equal("tip-1", t.id));
+            Assert.False(tips.IsTipIncludedOnPlatform(state.Tips.Value.tips.Single(t => t.id == "tip-2"), PlatformState.Type.VR));
+            Assert.True(tips.IsTipIncludedOnPlatform(state.Tips.Value.tips.Single(t => t.id == "tip-2"), PlatformState.Type.PC));
+        }
+
+        // The auto-launch link is read from the process's own command line: the README's start is run with it.
+        [Fact]
+        public void The_start_with_an_auto_launch_link_logs_in_and_opens_its_space()
+        {
+            string output = RunHost("--user", "anna@example.test", "--password", "anna-test", "milarex://launch?workspaceid=ws-shared&spaceid=space-demo");
+            Assert.Contains("[DEEPLINK] Started space join flow", output);
+            Assert.Contains("Content space loaded: Demo", output);
+            Assert.DoesNotContain("Exception:", output);
+        }
+
+        string RunHost(params string[] args)
+        {
+            var run = Process.Start(new ProcessStartInfo("dotnet", new[] { typeof(Host.Program).Assembly.Location, "--frames", "900", "--data", Path.Combine(TempDir, "host"),
+                "--backend", BackendUrl, "--hmac-key", "key" }.Concat(args)) { RedirectStandardOutput = true, RedirectStandardError = true });
+            var errors = run.StandardError.ReadToEndAsync();
+            return run.StandardOutput.ReadToEnd() + errors.Result;
+        }
+    }
+}
