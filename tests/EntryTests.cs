@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BelvoTo.ContentSystem;
+using BelvoTo.InternalBackend;
+using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.Synergy.Shared.PinManager;
 using BelvoTo.Synergy.Shared.TipsAndTricks;
 using Synergy.StateManager;
@@ -60,6 +62,50 @@ namespace App.Tests
             Assert.True(Engine.RunUntil(() => pins.PinResponseStatus.Value == PinResponseStatus.ReceivedValidResponse, 600));
             pins.CallbackHandler.JoinSpaceFromPinResponse();
             Assert.True(Engine.RunUntil(() => SpaceLoaded("space-demo"), 1200));
+        }
+
+        // Online the user opens two spaces and goes offline; the next start lists them and opens one from
+        // what was kept, with the backend gone.
+        [Fact]
+        public void Spaces_opened_online_are_listed_and_opened_offline_after_a_restart()
+        {
+            var start = StartInLobby();
+            var session = SynergyStateManager.GetSingleton<SynergySessionState>(true);
+            // Each space stands in the backend's environment (an index naming a model).
+            var environment = start.ContentSystemManager.StorageManager.GetNewestFileInfoAsync("quick-ar-environment", OperationPriority.High);
+            Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
+            foreach (var title in new[] { "Hall", "Yard" })
+            {
+                var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
+                viewer.EnvironmentViewer = true;
+                BackendFileInfo space = null;
+                start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = title, EnvironmentViewers = new List<ContentViewerSetup> { viewer } },
+                    null, f => space = f, null, null, e => throw new System.Exception(e.ToString()));
+                Assert.True(Engine.RunUntil(() => space != null, 600));
+                session.CallbackHandler.StartExistingContentSpaceSession(space, title, "");
+                Assert.True(Engine.RunUntil(() => SpaceLoaded(space.id), 1200));
+                session.CallbackHandler.LeaveCurrentSpace();
+                Assert.True(Engine.RunUntil(() => UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
+                    && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
+            }
+            SpecialStateEntryPoint.Instance.EnterOfflineMode();
+            Engine.RunFrames(10);
+
+            // The restart: a new process's engine on the same folders, the backend stopped.
+            System.Threading.Tasks.Task.Run(() => Backend.StopAsync()).Wait(); // off the engine thread, as in Dispose
+            Engine.Reset();
+            Engine.SetPaths(Path.Combine(TempDir, "Data"), Path.Combine(TempDir, "PersistentData"), Path.Combine(TempDir, "StreamingAssets"), Path.Combine(TempDir, "Cache"));
+            UnPublishAll();
+            Log.Clear();
+            start = Start();
+            Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected, 600));
+            List<BackendFileInfo> listed = null;
+            ContentSpaceManager.Instance.ListAllContentSpaces(l => listed = l);
+            Assert.True(Engine.RunUntil(() => listed != null, 600));
+            Assert.Equal(new[] { "Hall", "Yard" }, listed.Select(f => f.MetaData.Title).OrderBy(t => t));
+            SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(listed[0], "", "");
+            Assert.True(Engine.RunUntil(() => SpaceLoaded(listed[0].id), 1200));
+            Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
         }
 
         [Fact]

@@ -65,7 +65,7 @@ namespace App.Tests
         protected string BackendUrl => Backend.Urls.First();
 
         // The state the scene's components published goes with them (a FuncStateHolder's stays).
-        private static void UnPublishAll()
+        protected static void UnPublishAll()
         {
             foreach (Type type in typeof(ReferenceManager).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(StateHolderBase)) && !t.ContainsGenericParameters
                 && !(t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(FuncStateHolder<>))))

@@ -415,6 +415,11 @@ namespace BelvoTo.InternalBackend
             if (!string.IsNullOrWhiteSpace(cachedPathFound) )
             {
                 progressLoad.SetFinished();
+                // What was read online is kept for offline mode (CacheLoader.ChangeToOfflineMode).
+                if (!ignoreId && !IsOffline)
+                {
+                    Cache.SaveFileOfflineMode(JsonHelper.ToJson(fileInfo), fileInfo.id);
+                }
                 if (unpackFunc != null)
                 {
                     error = await unpackFunc(cachedPathFound);

@@ -220,6 +220,17 @@ namespace BelvoTo.ContentSystem
         }
 
         /// <summary>
+        /// Enters offline mode: requests fail at once, lists and infos come from the offline store of
+        /// what was read online, and cached files are trusted without a request.
+        /// </summary>
+        public void SetOfflineMode()
+        {
+            IsOffline = true;
+            Downloader.ChangeToOfflineMode();
+            Cache.ChangeToOfflineMode();
+        }
+
+        /// <summary>
         /// Leaves offline mode: requests, downloads and cache lookups go to the server again.
         /// </summary>
         public void SetOnlineMode()

@@ -161,6 +161,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             userState.SelectedWorkSpace.Set(access);
             userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.WorkSpace);
             userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
+            ContentSpaceManager.Instance.StorageManager.SetOfflineMode();
             
             // Persistent analytics entries tag later events with the offline user and workspace.
             BaseAnalyticsEvent.AddPersistentEntry("SynergyLoginId", userState.UserLoginName.Value);
