@@ -7,6 +7,8 @@ using System.Linq;
 using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
+using BelvoTo.InternalBackend.Analytics;
+using Microsoft.Extensions.DependencyInjection;
 using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.Synergy.Shared.PinManager;
 using BelvoTo.Synergy.Shared.TipsAndTricks;
@@ -106,6 +108,22 @@ namespace App.Tests
             SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(listed[0], "", "");
             Assert.True(Engine.RunUntil(() => SpaceLoaded(listed[0].id), 1200));
             Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
+        }
+
+        // Once the version check is accepted, a batch that was sent is deleted: the next batch holds only newer presses.
+        [Fact]
+        public void Sent_analytics_are_not_sent_again()
+        {
+            StartInLobby();
+            var batches = Backend.Services.GetRequiredService<BackendState>().AnalyticsLogs;
+            new ButtonPressAnalyticsEvent("press-test", "first");
+            new ButtonPressAnalyticsEvent("press-test", "second");
+            Assert.True(Engine.RunUntil(() => batches.Any(b => b.Contains("second")), 900));
+            new ButtonPressAnalyticsEvent("press-test", "third");
+            Assert.True(Engine.RunUntil(() => batches.Any(b => b.Contains("third")), 900));
+            string last = batches.Single(b => b.Contains("third"));
+            Assert.DoesNotContain("first", last);
+            Assert.DoesNotContain("second", last);
         }
 
         [Fact]

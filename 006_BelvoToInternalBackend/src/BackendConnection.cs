@@ -134,6 +134,8 @@ namespace BelvoTo.InternalBackend
                 SynergyHttpError error = await RunVersionTest();
                 if (error == null)
                 {
+                    // Sent analytics are deleted only once the version was accepted.
+                    Analytics.AnalyticsManager.DidCheckVersion = true;
                     onVersionAccepted?.Invoke();
                     return true;
                 }
