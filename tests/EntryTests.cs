@@ -8,15 +8,15 @@ using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
-using Microsoft.Extensions.DependencyInjection;
 using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.Synergy.Shared.PinManager;
 using BelvoTo.Synergy.Shared.TipsAndTricks;
+using Microsoft.Extensions.DependencyInjection;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
-using UnityUtil.Debugging;
 using UnityEngine.StandIn;
+using UnityUtil.Debugging;
 using Xunit;
 using Object = UnityEngine.Object;
 

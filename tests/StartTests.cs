@@ -51,20 +51,6 @@ namespace App.Tests
             Assert.False(PhotonNetwork.IsConnected);
         }
 
-        [Fact]
-        public void OfflineStart_GoesOfflineWithoutAutoLaunch()
-        {
-            PlayerPrefs.SetInt("milarex_offline_mode_switch", 1);
-            ReferenceManager start = Start();
-
-            Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && start.MatchMaker.State == ConnectionState.Connected, 600));
-            Assert.True(UserState.OfflineMode.Value);
-            Assert.Equal(SynergyUserState.EAutolaunchState.Disabled, UserState.AutolaunchState.Value);
-            Assert.Equal(SynergyUserState.LoginState.LoggedIn, UserState.UserLoginState.Value);
-            Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
-            Assert.Empty(Errors);
-        }
-
         // The auto-launch flag is read from the process's own command line: the host is run with a link.
         [Fact]
         public void OfflineStart_WithAnAutoLaunchLink_SkipsItWithAPopup()

@@ -85,7 +85,7 @@ namespace App.Tests
         /// (none: the panel stays empty).</summary>
         protected ReferenceManager Start(string user = "anna@example.test", string password = "anna-test", PlatformState.Type platform = PlatformState.Type.PC)
         {
-            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (BackendUrl, user, password, "key", platform);
+            (Host.Program.BackendUrl, Host.Program.User, Host.Program.Password, Host.Program.HmacKey, Host.Scene.Platform) = (BackendUrl, user, password, "Jefe", platform); // the key is read once per process: the same as HashGeneratorTests
             Host.Program.LoadScene();
             Engine.RealTime = true;
             return (ReferenceManager)Synergy.Common.Setup.CommonSetupScript.StaticReference;
