@@ -9,19 +9,13 @@ using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.GenericWristMenu;
 using BelvoTo.ContentSystem.PermissionSystem;
-using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer.PhotonImplementation;
-using BelvoTo.Synergy.Shared.DeepLink;
-using BelvoTo.Synergy.Shared.PinManager;
-using BelvoTo.Synergy.Shared.TipsAndTricks;
 using BelvoTo.UiKeyboard;
 using BelvoTo.UnityHook;
 using BelvoTo.XRCore;
 using BelvoTo.XRCore.Emulators;
 using BelvoTo.XRCore.Teleport;
 using Host;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using Synergy.Modules.PopupSystem;
 using Synergy.Common.Setup;
 using Synergy.PC;
@@ -33,7 +27,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
-using UnityUtil.Debugging;
 using VRMeetingRoom.MRTKIntegration;
 using Xunit;
 
@@ -60,41 +53,15 @@ namespace App.Tests
         readonly SynergyUserState _user = new SynergyUserState();
         readonly SynergySessionState _session = new SynergySessionState();
 
-        static WorkspaceAccess Workspace(string id) => new WorkspaceAccess { OrganizationId = "org-1", WorkspaceId = id, WorkspaceDisplayName = id };
-
         public AppLayerTests()
         {
             new GameObject("System", typeof(UnitySystem));
-            // The deep link's file log keeps the folder of the process's first test (Unity's
-            // persistentDataPath never changes); it is pointed at this test's.
-            typeof(DebugFileLogger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, Path.Combine(Application.persistentDataPath, "log.txt"));
             _platform.Publish();
-            _user.UserOrganizationInfo.Set(new UserInfo { UserAccessResponse = new UserAccessResponse
-            {
-                organizationAccess = new[] { new OrganizationAccess { Workspaces = new[] { Workspace("ws-main"), Workspace("ws-shared") } } }
-            } });
-            _user.SelectedWorkSpace.Set(Workspace("ws-shared"));
             _user.UserLoginState.Set(SynergyUserState.LoginState.HasAppSettings);
             _user.ConnectionState.Set(SynergyUserState.NetworkState.Connected);
             _user.PhotonState.Set(SynergyUserState.PhotonConnectionState.Connected);
-            _user.CallbackHandler = Handler<SynergyUserState.ICallbackHandler>((name, args) =>
-            {
-                if (name == "UserSelectWorkSpace")
-                {
-                    _user.SelectedWorkSpace.Set((WorkspaceAccess)args[0]);
-                }
-                return null;
-            });
-            _session.CallbackHandler = Handler<SynergySessionState.ICallbackHandler>((name, args) =>
-            {
-                if (name == "StartExistingContentSpaceSession")
-                {
-                    _user.ConnectionState.Set(SynergyUserState.NetworkState.TryingToCreate);
-                    _user.UserLoadingBoxState.Set(SynergyUserState.LoadingBoxState.InsideLoadingBox);
-                }
-                return null;
-            });
+            _user.CallbackHandler = Handler<SynergyUserState.ICallbackHandler>((name, args) => null);
+            _session.CallbackHandler = Handler<SynergySessionState.ICallbackHandler>((name, args) => null);
             _user.Publish();
             _session.Publish();
             PermissionManager.SetPermission(UserPermission.Author);
@@ -103,8 +70,7 @@ namespace App.Tests
         public override void Dispose()
         {
             // The state the scene's components published goes with them.
-            foreach (var type in new[] { typeof(PlatformState), typeof(SynergyUserState), typeof(SynergySessionState), typeof(DeepLinkStateHolder),
-                typeof(PinStateHolder), typeof(SpacePreviewInfoState), typeof(TipState), typeof(VrKeyboardState), typeof(NavigationInputState) })
+            foreach (var type in new[] { typeof(PlatformState), typeof(SynergyUserState), typeof(SynergySessionState), typeof(VrKeyboardState), typeof(NavigationInputState) })
                 SynergyStateManager.GetSingleton(type, true)?.UnPublish();
             base.Dispose();
         }
