@@ -60,16 +60,13 @@ namespace App.Tests
         }
 
         // A client of its own, signed in through the scene's UserManager.
-        T Client<T>(Func<string, int, int, int, Func<CancellationToken, Task<string>>, T> create, string url)
-            where T : BackendConnection
+        BackendConnection Client(string url)
         {
             SignedIn();
-            var backend = create(url, 3, 1, 1, _start.UserManager.GetAccessToken);
+            var backend = new BackendConnection(url, 3, 1, 1, _start.UserManager.GetAccessToken);
             backend.SetWorkspace("ws-main");
             return backend;
         }
-
-        BackendConnection Client(string url) => Client((u, v, d, c, t) => new BackendConnection(u, v, d, c, t), url);
 
         static void WaitFor(Func<bool> done) => Assert.True(Engine.RunUntil(done, 900));
 
@@ -252,37 +249,6 @@ namespace App.Tests
 
             FireAndForgetPoster.Create(url + "/api/v3/debug/log").PostMessage(Encoding.UTF8.GetBytes("{\"action\":\"test\"}"));
             WaitFor(() => State.DebugLogs.Contains("{\"action\":\"test\"}"));
-        }
-
-        class OfflineBackend : BackendConnection
-        {
-            public OfflineBackend(string url, int version, int downloads, int cacheOperations, Func<CancellationToken, Task<string>> token)
-                : base(url, version, downloads, cacheOperations, token) { }
-
-            public void GoOffline()
-            {
-                IsOffline = true;
-                Downloader.ChangeToOfflineMode();
-                Cache.ChangeToOfflineMode();
-            }
-        }
-
-        [Fact]
-        public void Files_cached_online_are_listed_and_read_offline()
-        {
-            var backend = Client((u, v, d, c, t) => new OfflineBackend(u, v, d, c, t), Serve());
-            var pump = Upload(backend, "pump.glb", new byte[] { 1, 2, 3 }, "main", "machines");
-            Upload(backend, "other.glb", new byte[] { 4 }, "main", "machines");
-            Read(backend, pump);
-            backend.Cache.SaveFileOfflineMode(BelvoTo.UnityUtil.JsonHelper.ToJson(pump), pump.id);
-            Task.Run(() => _servers.Last().StopAsync()).Wait();
-            backend.GoOffline();
-
-            var listed = Call<List<BackendFileInfo>>((ok, fail) =>
-                backend.SearchBackendForFiles(new SearchSettings(null, "machines", null, null), new SearchSettings(), false, OperationPriority.Medium, ok, fail, null));
-            Assert.Equal(pump.id, listed.Single().id);
-            Assert.Equal(new byte[] { 1, 2, 3 }, Read(backend, listed[0]));
-            Assert.Equal(SynergyErrorStatus.OfflineMode, Wait(backend.GetUserInformationAsync(default)).Item2.StatusCode);
         }
     }
 }

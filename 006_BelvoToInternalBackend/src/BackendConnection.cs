@@ -134,6 +134,8 @@ namespace BelvoTo.InternalBackend
                 SynergyHttpError error = await RunVersionTest();
                 if (error == null)
                 {
+                    // Sent analytics are deleted only once the version was accepted.
+                    Analytics.AnalyticsManager.DidCheckVersion = true;
                     onVersionAccepted?.Invoke();
                     return true;
                 }
@@ -415,6 +417,11 @@ namespace BelvoTo.InternalBackend
             if (!string.IsNullOrWhiteSpace(cachedPathFound) )
             {
                 progressLoad.SetFinished();
+                // What was read online is kept for offline mode (CacheLoader.ChangeToOfflineMode).
+                if (!ignoreId && !IsOffline)
+                {
+                    Cache.SaveFileOfflineMode(JsonHelper.ToJson(fileInfo), fileInfo.id);
+                }
                 if (unpackFunc != null)
                 {
                     error = await unpackFunc(cachedPathFound);
