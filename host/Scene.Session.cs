@@ -1,6 +1,9 @@
 // The scene's session parts (Unity's part: scenes and prefabs are not in the sources): the remote
-// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip, video chat.
+// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip, video chat and
+// the shared browser.
 using Agora.Rtc;
+using BelvoTo.Common.Multiplayer;
+using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using Modules.RemoteVideoSystem;
 using Modules.StreamingConnectionManager;
@@ -10,7 +13,9 @@ using Photon.Pun;
 using Photon.Voice.Unity;
 using Synergy.Common.Multiplayer;
 using Synergy.Common.Multiplayer.Avatars;
+using Synergy.Common.Multiplayer.UI;
 using Synergy.Common.VideoChat;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using VRMeetingRoom.Avatar;
@@ -46,6 +51,65 @@ namespace Host
             var video = Add(scene.Root, "VideoChat", typeof(AgoraConnectionManager), typeof(RemoteVideoManager), typeof(VideoChatScreenController));
             Set(video.GetComponent<VideoChatScreenController>(), "_screenParent", Add(video.transform, "Screens").transform);
             Set(video.GetComponent<VideoChatScreenController>(), "_screenPrefab", Prefab("VideoScreen", typeof(RectTransform), typeof(VideoSurface)).GetComponent<VideoSurface>());
+
+            // The shared browser: its manager streaming over Agora, and the viewer root's web browser viewer.
+            Add(scene.Root, "Browsers", typeof(AgoraStreamingEngine), typeof(InternetBrowserManager));
+            var browser = Prefab("WebBrowserViewer", typeof(RectTransform), typeof(Canvas), typeof(WebBrowserViewer)).GetComponent<WebBrowserViewer>();
+            Set(browser, "_canvas", browser.GetComponent<Canvas>());
+            foreach (var state in new[] { "_activeState", "_viewerState", "_inActiveState", "_unassignedState", "_activeBrowsingState", "_terminatedState" })
+                Set(browser, state, Add(browser.transform, state.TrimStart('_'), typeof(RectTransform)));
+            Set(browser, "_webBrowserUIPrefab", BrowserUi());
+            Set(scene.ViewerRoot.GetComponent<ViewerRoot>(), "_webBrowserViewerPrefab", browser);
+            // A viewer's UI root and panels are the content part's; where it gives none, blank ones.
+            if (scene.Spawner.UiRootPrefab == null)
+            {
+                scene.Spawner.UiRootPrefab = Prefab("ViewerUIRoot", typeof(RectTransform), typeof(Canvas));
+                scene.Spawner.GeneralViewerUI = scene.Spawner.ErrorUiPrefab = scene.Spawner.Ui2DBackgroundPrefab = scene.Spawner.UiLoadingIndicatorPrefab =
+                    scene.Spawner.InfoPanelUiPrefab = Prefab("ViewerUIPanel", typeof(RectTransform));
+            }
+        }
+
+        /// <summary>
+        /// The browser's UI: its state panels, navigation and address controls, bookmarks, title
+        /// texts, the stream's surface and the thumbnail shown while inactive.
+        /// </summary>
+        static GameObject BrowserUi()
+        {
+            var ui = Prefab("WebBrowserUI", typeof(RectTransform), typeof(WebBrowserUI)).GetComponent<WebBrowserUI>();
+            T Control<T>(string field) where T : Component
+            {
+                var control = Add(ui.transform, field.TrimStart('_'), typeof(RectTransform), typeof(T)).GetComponent<T>();
+                Set(ui, field, control);
+                return control;
+            }
+            foreach (var button in new[] { "_btnGoBack", "_btnGoForward", "_btnRefresh", "_btnClearUrl", "_btnGoTo", "_btnBookmark", "_btnIsBookmarked",
+                "_btnOpenBookmarks", "_closeBookmarksBtn", "_btnRequestActiveBrowser", "_btnRequestActiveBrowserFromViewer", "_btnReleaseActiveBrowser", "_btnTakeControl",
+                "_btnRequestActiveBrowserUrlActiveState", "_btnRequestActiveBrowserUrlInactiveState", "_btnRequestActiveBrowserUrlViewerState", "_btnRequestActiveBrowserTitleViewerState" })
+                Control<Button>(button);
+            foreach (var text in new[] { "_activeNotBrowsingAdressField", "_viewerAddressField", "_titleText", "_titleTextActiveBrowsing" })
+                Control<TextMeshProUGUI>(text);
+            foreach (var input in new[] { "_activeBrowsingAdressField", "_titleTextViewer" })
+                Control<TMP_InputField>(input);
+            foreach (var state in new[] { "_activeState", "_activeBrowsing", "_viewerState", "_inactiveState", "_terminatedState" })
+                Control<WebBrowserStateUI>(state);
+            Control<VideoSurface>("_recievingVideoSurface").gameObject.AddComponent<MeshRenderer>();
+            Control<Animator>("_loadingSpinnerAnimatorActive");
+            Control<Image>("_secureConnectionIcon");
+            Control<Image>("_inactiveThumbnailGameObject");
+            Set(ui, "_defaultInactiveThumbnail", new Texture2D(4, 4));
+            Set(ui, "_titleBarGo", Add(ui.transform, "TitleBar"));
+            Set(ui, "_titleBarActiveGo", Add(ui.transform, "TitleBarActive"));
+            var bookmarks = Add(ui.transform, "Bookmarks", typeof(RectTransform));
+            bookmarks.SetActive(false);
+            Set(ui, "_bookmarkListParent", bookmarks);
+            Set(ui, "_bookmarkList", Add(bookmarks.transform, "List", typeof(RectTransform)).GetComponent<RectTransform>());
+            var bookmark = Prefab("BookmarkButton", typeof(RectTransform), typeof(Button), typeof(SynergyTooltipTrigger), typeof(BookmarkButton)).GetComponent<BookmarkButton>();
+            Set(bookmark, "_btnText", Add(bookmark.transform, "Text", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
+            Set(bookmark, "_selectBtn", bookmark.GetComponent<Button>());
+            Set(bookmark, "_deleteBtn", Add(bookmark.transform, "Delete", typeof(Button)).GetComponent<Button>());
+            Set(bookmark, "_tooltip", bookmark.GetComponent<SynergyTooltipTrigger>());
+            Set(ui, "_bookmarkBtnPrefab", bookmark);
+            return ui.gameObject;
         }
     }
 }

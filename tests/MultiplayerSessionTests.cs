@@ -14,6 +14,9 @@ using UnityEngine;
 using UnityEngine.StandIn;
 using VRMeetingRoom;
 using Xunit;
+using Synergy.Common.Multiplayer;
+using BelvoTo.ContentSystem.Viewers;
+using BelvoTo.Common.Multiplayer;
 using Agora.Rtc;
 using BelvoTo.Synergy.Shared;
 using BelvoTo.Synergy.Shared.WristMenu;
@@ -27,17 +30,13 @@ using Synergy.Common.Multiplayer.Avatars;
 using TMPro;
 using UnityEngine.UI;
 using VRMeetingRoom.Avatar;
-using Xunit.Abstractions;
 
 namespace App.Tests
 {
     public class MultiplayerSessionTests : SceneTestBase
     {
-        readonly ITestOutputHelper _out;
-
-        public MultiplayerSessionTests(ITestOutputHelper o)
+        public MultiplayerSessionTests()
         {
-            _out = o;
             // The message bus as a new process has it: the earlier tests' scenes stay subscribed to it.
             MessageSystem.MessageManager.Deinitialize();
         }
@@ -132,6 +131,50 @@ namespace App.Tests
             Assert.DoesNotContain("video-2", start.AgoraConnectionManager.GetConnectionInformation());
             Assert.Empty(start.VideoChatScreenController.GetComponentsInChildren<VideoSurface>());
             Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
+        }
+
+        [Fact]
+        public void SharedBrowser_OpenLoadTwoPagesAndGoBack_TheOtherPlayerGetsUrlTitleAndHistory()
+        {
+            ReferenceManager start = InSession();
+            SecondPlayer((PhotonMatchMaker)start.MatchMaker);
+            var pages = new System.Collections.Generic.List<(string, string)>();
+            Action<PhotonView, string, RpcTarget?, Player, object[]> record = (view, name, target, player, args) =>
+            {
+                if (name == "RPCSendSynchronizeBrowserData" && target == RpcTarget.Others) pages.Add(((string)args[1], (string)args[2]));
+            };
+            PunDriver.RpcSent += record;
+            try
+            {
+                // Opened as the content library opens its web browser entry: a new viewer in the space.
+                var setup = ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateWebBrowserFileInfo());
+                var root = ContentSpaceManager.Instance.ActiveContentSpace.IntroduceNewContentViewerWorldPos(setup, Vector3.forward, Quaternion.identity, null, null).SpawnedObject.GetComponent<ViewerRoot>();
+                var ui = root.UIRoot.GetComponentInChildren<WebBrowserUI>(true);
+                Fields.Get<Button>(ui, "_btnRequestActiveBrowser").onClick.Invoke();
+                Assert.True(Engine.RunUntil(() => pages.Count == 1, 600)); // the start page
+                Assert.Equal(WebBrowserViewer.WebBrowserRole.ActiveBrowsing, root.GetComponentInChildren<WebBrowserViewer>().GetBrowserRole());
+                // With two players this client streams the page on the browser's channel.
+                Assert.Contains(UnityEngine.Object.FindObjectOfType<InternetBrowserManager>().GetActiveChannelName(), start.AgoraConnectionManager.GetConnectionInformation());
+
+                foreach (var url in new[] { "https://a.example/", "https://b.example/" })
+                {
+                    ui.GetAddressField().text = url;
+                    Fields.Get<Button>(ui, "_btnGoTo").onClick.Invoke();
+                    Assert.True(Engine.RunUntil(() => pages.Last().Item1 == url, 600));
+                }
+                Assert.True(Engine.RunUntil(() => Fields.Get<Button>(ui, "_btnGoBack").interactable, 600));
+                Fields.Get<Button>(ui, "_btnGoBack").onClick.Invoke();
+                Assert.True(Engine.RunUntil(() => pages.Count == 4, 600));
+            }
+            finally
+            {
+                PunDriver.RpcSent -= record;
+            }
+            // The stand-in page's title is its URL.
+            Assert.Equal(new[] { "https://portal.example/welcome/", "https://a.example/", "https://b.example/", "https://a.example/" }, pages.Select(p => p.Item1));
+            Assert.All(pages, p => Assert.Equal(p.Item1, p.Item2));
+            // Every viewer root after the first logs that FormattedDisplayState is published twice (ViewerRoot.Awake).
+            Assert.All(Errors.Skip(1), e => Assert.StartsWith("Double registration of singleton stateholder VeltaRio.FormattedDisplayState", e));
         }
     }
 }
