@@ -1,13 +1,17 @@
 // The scene's session parts (Unity's part: scenes and prefabs are not in the sources): the remote
 // avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip, video chat and
 // the shared browser.
+using System;
 using Agora.Rtc;
 using BelvoTo.Common.Multiplayer;
 using BelvoTo.ContentSystem.Viewers;
+using BelvoTo.GenericWristMenu;
 using BelvoTo.Multiplayer.PhotonImplementation;
+using BelvoTo.Multiplayer.Utilities;
 using Modules.RemoteVideoSystem;
 using Modules.StreamingConnectionManager;
 using BelvoTo.Synergy.Shared;
+using BelvoTo.Synergy.Shared.Tools;
 using BelvoTo.Synergy.Shared.WristMenu;
 using Photon.Pun;
 using Photon.Voice.Unity;
@@ -40,17 +44,34 @@ namespace Host
             var voice = Prefab("VoiceChatSetup", typeof(PhotonView), typeof(AudioSource), typeof(Recorder), typeof(Speaker));
             voices._vrVoiceChatSetupPrefab = voices._pcVoiceChatSetupPrefab = voices._iosVoiceChatSetupPrefab = voices._macVoiceChatSetupPrefab = voices._visionOSVoiceChatSetupPrefab = voice;
 
-            // The menu's mic button says what a click does.
+            // The menu's mic button says what a click does; its laser pointer and attention ping buttons.
             var menu = scene.Root.GetComponentInChildren<WristMenuFunctions>(true);
             if (menu != null)
             {
                 Set(menu, "_mutetooltip", ((Toggle)Field(menu, "_microphoneToggle").GetValue(menu)).gameObject.AddComponent<SynergyTooltipTrigger>());
+                MenuButton(menu, "LaserPointer", menu.OnLaserPointerClicked);
+                MenuButton(menu, "AttentionPing", menu.OnAttentionPingClicked);
             }
 
             // Video chat: the Agora connection, the remote users' video and a screen for each.
             var video = Add(scene.Root, "VideoChat", typeof(AgoraConnectionManager), typeof(RemoteVideoManager), typeof(VideoChatScreenController));
             Set(video.GetComponent<VideoChatScreenController>(), "_screenParent", Add(video.transform, "Screens").transform);
             Set(video.GetComponent<VideoChatScreenController>(), "_screenPrefab", Prefab("VideoScreen", typeof(RectTransform), typeof(VideoSurface)).GetComponent<VideoSurface>());
+
+            // The pointing tools: the master client spawns what a player points with as a room object.
+            scene.Multiplayer.AddComponent<ObjectSpawner>();
+            var laser = ((GameObject)Field(scene.Tools, "_laserPointerWrapper").GetValue(scene.Tools)).AddComponent<NetworkedToolWrapper>();
+            Set(laser, "_networkPrefab", "LaserPointerBeam");
+            var beam = Prefab("LaserPointerBeam", typeof(PhotonView), typeof(WorldTransformLerper), typeof(LaserPointerVisuals)).GetComponent<LaserPointerVisuals>();
+            beam.GetComponent<PhotonView>().ObservedComponents.Add(beam.GetComponent<WorldTransformLerper>());
+            Set(beam, "_pointerOrigin", Add(beam.transform, "Origin").transform);
+            Set(beam, "_graphicChild", Visual(beam.transform, "Beam").transform);
+            Set(beam, "_reticle", Visual(beam.transform, "Reticle").transform);
+            Set(beam, "_laserPointerModel", Add(beam.transform, "Model"));
+
+            var ping = Prefab("AttentionPing", typeof(PhotonView), typeof(Animator), typeof(WorldTransformLerper), typeof(AttentionPingController)).GetComponent<AttentionPingController>();
+            ping.GetComponent<PhotonView>().ObservedComponents.Add(ping.GetComponent<WorldTransformLerper>());
+            ping.attentionBeaconChild = Add(ping.transform, "Beacon");
 
             // The shared browser: its manager streaming over Agora, and the viewer root's web browser viewer.
             Add(scene.Root, "Browsers", typeof(AgoraStreamingEngine), typeof(InternetBrowserManager));
@@ -67,6 +88,16 @@ namespace Host
                 scene.Spawner.GeneralViewerUI = scene.Spawner.ErrorUiPrefab = scene.Spawner.Ui2DBackgroundPrefab = scene.Spawner.UiLoadingIndicatorPrefab =
                     scene.Spawner.InfoPanelUiPrefab = Prefab("ViewerUIPanel", typeof(RectTransform));
             }
+        }
+
+        /// <summary>A menu button whose click calls the menu function it is wired to.</summary>
+        static void MenuButton(WristMenuFunctions menu, string name, Action<WristButton> onClick)
+        {
+            var button = Add(menu.transform, name, typeof(RectTransform), typeof(WristButton), typeof(Button)).GetComponent<WristButton>();
+            Set(button, "_button", button.GetComponent<Button>());
+            Set(button, "_buttonContainer", Add(button.transform, "Container"));
+            Set(button, "_childBackground", Add(button.transform, "ChildBackground"));
+            button.GetComponent<Button>().onClick.AddListener(() => onClick(button));
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement;
 using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer.PhotonImplementation;
+using BelvoTo.Multiplayer.Utilities;
 using Photon.Pun;
 using Photon.Realtime;
 using Synergy.StateManager;
@@ -175,6 +176,47 @@ namespace App.Tests
             Assert.All(pages, p => Assert.Equal(p.Item1, p.Item2));
             // Every viewer root after the first logs that FormattedDisplayState is published twice (ViewerRoot.Awake).
             Assert.All(Errors.Skip(1), e => Assert.StartsWith("Double registration of singleton stateholder VeltaRio.FormattedDisplayState", e));
+        }
+
+        [Fact]
+        public void LaserPointerAndAttentionPing_ReachTheOtherPlayer()
+        {
+            ReferenceManager start = InSession();
+            SecondPlayer((PhotonMatchMaker)start.MatchMaker);
+            var spawned = new System.Collections.Generic.List<PhotonView>();
+            Action<PhotonView, string, RpcTarget?, Player, object[]> record = (view, name, target, player, args) =>
+            {
+                if (name == "RpcRequestSpawnObject" && target == RpcTarget.All) spawned.Add(PhotonView.Find((int)args[1]));
+            };
+            PunDriver.RpcSent += record;
+            var menu = UnityEngine.Object.FindObjectOfType<WristMenuFunctions>(true);
+            try
+            {
+                menu.transform.Find("LaserPointer").GetComponent<Button>().onClick.Invoke();
+                Assert.True(Engine.RunUntil(() => spawned.Count == 1, 600));
+                menu.transform.Find("AttentionPing").GetComponent<Button>().onClick.Invoke();
+                Assert.True(Engine.RunUntil(() => spawned.Count == 2, 600));
+            }
+            finally
+            {
+                PunDriver.RpcSent -= record;
+            }
+            // Both are room objects of this player; the pose each sends is where it is here.
+            static object SentPosition(PhotonView view)
+            {
+                var stream = new PhotonStream(true, null);
+                view.GetComponent<WorldTransformLerper>().OnPhotonSerializeView(stream, default);
+                return stream.ToArray()[0];
+            }
+            var (beam, ping) = (spawned[0], spawned[1]);
+            Assert.True(beam.IsMine && ping.IsMine);
+            UnityEngine.Object.FindObjectOfType<Synergy.Common.ToolsBase.LaserPointerBase>().transform.position = new Vector3(1, 1.2f, 0.5f);
+            Camera.main.transform.position = new Vector3(2, 1.7f, 3);
+            Engine.RunFrames(2);
+            Assert.NotNull(beam.GetComponent<BelvoTo.Synergy.Shared.Tools.LaserPointerVisuals>());
+            Assert.Equal(new Vector3(1, 1.2f, 0.5f), SentPosition(beam)); // the beam follows the pointer
+            Assert.Equal(new Vector3(2, -1.5f, 3), SentPosition(ping)); // the ping follows the user along the floor
+            Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
         }
     }
 }

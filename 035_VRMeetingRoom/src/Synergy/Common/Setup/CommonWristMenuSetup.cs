@@ -3,6 +3,8 @@ using UnityEngine.EventSystems;
 using Synergy.Common.Drawing;
 using BelvoTo.GenericWristMenu;
 using BelvoTo.Multiplayer;
+using BelvoTo.Multiplayer.PhotonImplementation;
+using Photon.Pun;
 using BelvoTo.Synergy.Shared.Tools;
 using BelvoTo.Synergy.Shared.UI;
 using BelvoTo.Synergy.Shared.WristMenu;
@@ -24,6 +26,7 @@ namespace Synergy.Common.Setup
         [SerializeField] protected WristMenu _wristMenu;
         [SerializeField] protected string _penPrefabResourceString = "DrawingPen";
         [SerializeField] protected string _laserPrefabResourceString = "LaserPointer";
+        [SerializeField] protected string _attentionPingPrefabResourceString = "AttentionPing";
         [SerializeField] private GameObject _browserFramePrefab;
         [SerializeField] private LayerMask _browserPlacementMask = ~0;
 
@@ -68,6 +71,7 @@ namespace Synergy.Common.Setup
             functions.OnPenColorGrabEvent += OnPenColorGrabbed;
             functions.OnEraserGrabEvent += OnEraserGrabbed;
             functions.OnDrawingMenuGroupClosed += OnDrawingMenuGroupClosed;
+            functions.OnAttentionPing += OnAttentionPing;
         }
 
         protected virtual void DestroyWristMenu(WristMenu wristMenu)
@@ -82,6 +86,7 @@ namespace Synergy.Common.Setup
                 functions.OnPenColorGrabEvent -= OnPenColorGrabbed;
                 functions.OnEraserGrabEvent -= OnEraserGrabbed;
                 functions.OnDrawingMenuGroupClosed -= OnDrawingMenuGroupClosed;
+                functions.OnAttentionPing -= OnAttentionPing;
             }
         }
 
@@ -125,6 +130,16 @@ namespace Synergy.Common.Setup
         {
             GameObject browser = Instantiate(_browserFramePrefab);
             WorldspacePlacer.SetValidUIWorldspacePosition(browser, _browserPlacementMask);
+        }
+
+        /// <summary>
+        /// Spawns a floor beacon for everyone in the room; this client's copy follows the user until
+        /// its animation has played, then goes for everyone.
+        /// </summary>
+        private void OnAttentionPing()
+        {
+            ObjectSpawner.Instance.SpawnObjectWithLocalReference(_attentionPingPrefabResourceString,
+                ping => ping.GetComponent<AttentionPingController>().RunLocalBehaviour(PhotonNetwork.Destroy));
         }
 
         /// <summary>
