@@ -1,6 +1,6 @@
 // The scene's session parts (Unity's part: scenes and prefabs are not in the sources): the remote
-// avatars' voice indicator, the voice spawner and its prefab, the mic button's tooltip, video chat and
-// the shared browser.
+// avatars' voice indicator and beacon, the voice spawner and its prefab, the mic button's tooltip, video
+// chat, the pointing tools and the shared browser.
 using System;
 using Agora.Rtc;
 using BelvoTo.Common.Multiplayer;
@@ -38,6 +38,15 @@ namespace Host
                 Set(indicator, sprite, Sprite.Create(new Texture2D(1, 1) { name = sprite.TrimStart('_') }, new Rect(0, 0, 1, 1), Vector2.zero));
             var remote = scene.Multiplayer.GetComponentInChildren<PhotonAvatarSpawner>(true)._otherPlayerPrefab.GetComponent<SynergyAvatarController>();
             Set(remote, "_voiceIndicatorPrefab", indicator);
+
+            // A player's signal (the P key) lights the beacon over that player's avatar for the others.
+            var beacon = Visual(remote.transform, "Beacon").gameObject;
+            beacon.SetActive(false);
+            Set(remote.gameObject.AddComponent<PlayerBeacon>(), "_beaconObject", beacon);
+            var matchMaker = scene.Multiplayer.GetComponent<PhotonMatchMaker>();
+            var signal = ((GameObject)Field(matchMaker, "_networkedPlayerPrefab").GetValue(matchMaker)).AddComponent<PlayerSignal>();
+            Set(signal, "_defaultBeaconMaterial", new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = "BeaconDefault" });
+            Set(signal, "_signalingBeaconMaterial", new Material(Shader.Find("Universal Render Pipeline/Unlit")) { name = "BeaconSignaling" });
 
             // Each player's voice: one setup for every platform.
             var voices = scene.Multiplayer.AddComponent<SynergyPhotonVoiceSpawner>();

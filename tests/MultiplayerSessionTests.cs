@@ -72,7 +72,7 @@ namespace App.Tests
         }
 
         [Fact]
-        public void SecondPlayer_AvatarShowsNameTitleAndVoiceIndicator()
+        public void SecondPlayer_AvatarShowsNameTitleAndVoiceIndicator_AndItsSignalLightsItsBeacon()
         {
             var matchMaker = (PhotonMatchMaker)InSession().MatchMaker;
             SecondPlayer(matchMaker);
@@ -85,6 +85,13 @@ namespace App.Tests
             var icon = Fields.Get<Image>(indicator, "_voiceSprite");
             Assert.True(Engine.RunUntil(() => icon.sprite != null, 600));
             Assert.Equal("muteAudio", icon.sprite.name); // Bo's mic is not on
+
+            // Bo signals (holds P): Bo's beacon lights here.
+            var bo = matchMaker.GetNetworkedPlayer("2");
+            bo.photonView.RPC("PlayerSignaling", RpcTarget.All, true, bo.PhotonPlayer);
+            var beacon = controller.GetComponentInChildren<BelvoTo.Multiplayer.Utilities.PlayerBeacon>(true).transform.Find("Beacon");
+            Assert.True(beacon.gameObject.activeSelf);
+            Assert.Equal("BeaconSignaling", beacon.GetComponent<MeshRenderer>().material.name);
             Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
         }
 
