@@ -42,13 +42,21 @@ namespace App.Tests
             MessageSystem.MessageManager.Deinitialize();
         }
 
+        // A space saved to the backend, as the lobby's space creation saves it.
+        static BackendFileInfo SaveSpace(ReferenceManager start, string title)
+        {
+            BackendFileInfo space = null;
+            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = title, IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => space != null, 600));
+            return space;
+        }
+
         // From the lobby: a space saved and its session started, as the lobby's space list does.
-        ReferenceManager InSession()
+        ReferenceManager InSession(Action<ReferenceManager> inLobby = null)
         {
             ReferenceManager start = StartInLobby();
-            BackendFileInfo space = null;
-            start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", IsQuickAR = true }, null, f => space = f, null, null, e => throw new Exception(e.ToString()));
-            Assert.True(Engine.RunUntil(() => space != null, 600));
+            var space = SaveSpace(start, "Hall");
+            inLobby?.Invoke(start);
             SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(space, "Review", "");
             Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
             Engine.RunFrames(10);
@@ -127,10 +135,11 @@ namespace App.Tests
             {
                 ChannelName = "video-2", SendingPlayerId = "2", SendingPlayerNickname = "Bo", AutoSubscribeToVideo = true
             };
-            // Bo's client sends its video's channel to this player.
-            start.MultiplayerStateManager.GetComponent<PhotonView>().RPC("RPCSendRemoteVideoConnectionUpdate", PhotonNetwork.LocalPlayer, CompressionUtil.Compress(package.ToJson(false)));
+            // Bo's client sends its video's channel to this player (twice: a known sender is joined once).
+            for (int i = 0; i < 2; i++)
+                start.MultiplayerStateManager.GetComponent<PhotonView>().RPC("RPCSendRemoteVideoConnectionUpdate", PhotonNetwork.LocalPlayer, CompressionUtil.Compress(package.ToJson(false)));
             Assert.Equal(("2", "Bo", "video-2"), start.RemoteVideoManager.RemoteUsers.Select(u => (u.PlayerId, u.Nickname, u.ChannelName)).Single());
-            Assert.Contains("video-2", start.AgoraConnectionManager.GetConnectionInformation());
+            Assert.Single(start.AgoraConnectionManager.GetConnectionInformation(), "video-2");
             Assert.Equal("VideoScreen Bo", start.VideoChatScreenController.GetComponentsInChildren<VideoSurface>().Single().name);
 
             PunDriver.Leave(bo);
@@ -224,6 +233,68 @@ namespace App.Tests
             Assert.Equal(new Vector3(1, 1.2f, 0.5f), SentPosition(beam)); // the beam follows the pointer
             Assert.Equal(new Vector3(2, -1.5f, 3), SentPosition(ping)); // the ping follows the user along the floor
             Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
+        }
+
+        // ---- rules the jobs rest on ----
+
+        [Fact]
+        public void SessionJump_CountsDownAndTheGroupEntersTheNextSpacesSession()
+        {
+            ReferenceManager start = InSession();
+            var sessions = start.SynergyMultiplayer;
+            SynergyMultiplayerManager.SplitSessionId(PhotonNetwork.CurrentRoom.Name, out var sessionId, out var type, out _);
+            Assert.Equal("S", type);
+            var next = SaveSpace(start, "Lab");
+            var states = new System.Collections.Generic.List<SynergyMultiplayerManager.JumpStateEnum>();
+            sessions.OnJumpStateChanged += (now, old) => states.Add(now);
+
+            sessions.SetNextSessionSpaceId(PhotonNetwork.CurrentRoom.Name);
+            sessions.JumpToNewContentSpace(next);
+            Assert.True(Engine.RunUntil(() => states.LastOrDefault() == SynergyMultiplayerManager.JumpStateEnum.Ready, 1200));
+            Assert.Equal(new[]
+            {
+                SynergyMultiplayerManager.JumpStateEnum.Preparing, SynergyMultiplayerManager.JumpStateEnum.CountingDown,
+                SynergyMultiplayerManager.JumpStateEnum.ExitingOldRoom, SynergyMultiplayerManager.JumpStateEnum.InBetween,
+                SynergyMultiplayerManager.JumpStateEnum.Awaiting, SynergyMultiplayerManager.JumpStateEnum.Entering,
+                SynergyMultiplayerManager.JumpStateEnum.Ready,
+            }, states);
+            Assert.Equal(sessionId + "_S_" + next.id, PhotonNetwork.CurrentRoom.Name);
+            Assert.Equal(0, SynergyMultiplayerManager.RemainingJumpCountDown);
+            // The player's index was freed on leaving and is the lowest free slot again.
+            Assert.Equal(0, BelvoTo.Multiplayer.PlayerHandling.PlayerIndexAssigner.GetIdForPlayer(PhotonNetwork.LocalPlayer));
+        }
+
+        [Fact]
+        public void SessionState_CallsOutsideARoomWaitForTheSync_AndAnotherPlayersViewerStateReachesTheViewer()
+        {
+            var sent = new System.Collections.Generic.List<string>();
+            Action<PhotonView, string, RpcTarget?, Player, object[]> record = (view, name, target, player, args) => sent.Add(name);
+            PunDriver.RpcSent += record;
+            ReferenceManager start;
+            try
+            {
+                start = InSession(lobby =>
+                {
+                    lobby.MultiplayerStateManager.OnSynchronized += () => sent.Add("synced");
+                    lobby.MultiplayerStateManager.UpdateAgoraConnection(new byte[] { 3 });
+                    Engine.RunFrames(2);
+                    Assert.Empty(sent);
+                });
+            }
+            finally
+            {
+                PunDriver.RpcSent -= record;
+            }
+            Assert.True(sent.IndexOf("RPCSendAgoraConnectionUpdate") is var i && i >= 0 && i < sent.IndexOf("synced"));
+
+            // Player 2 locks the space's environment viewer: its client sends the viewer's new state.
+            var root = (ViewerRoot)ContentSpaceManager.Instance.ActiveContentSpace.GetEnvironmentViewers().Single();
+            var locked = ViewerState.CreateNew();
+            locked.SetActiveState(ViewerState.State.Locked);
+            locked.OwnerId = "2";
+            start.MultiplayerStateManager.GetComponent<PhotonView>().RPC("RPCUpdateViewerState", RpcTarget.All, root.UniqueID, locked.ToByteArray());
+            Engine.RunFrames(1);
+            Assert.Equal((ViewerState.State.Locked, "2"), (root.State.ActiveState, root.State.OwnerId));
         }
     }
 }
