@@ -84,7 +84,7 @@ namespace Host
 
             // The shared browser: its manager streaming over Agora, and the viewer root's web browser viewer.
             Add(scene.Root, "Browsers", typeof(AgoraStreamingEngine), typeof(InternetBrowserManager));
-            var browser = Prefab("WebBrowserViewer", typeof(RectTransform), typeof(Canvas), typeof(WebBrowserViewer)).GetComponent<WebBrowserViewer>();
+            var browser = Prefab("WebBrowserViewer", typeof(RectTransform), typeof(Canvas), typeof(WebBrowserMouseWheelScrollHandler), typeof(WebBrowserViewer)).GetComponent<WebBrowserViewer>();
             Set(browser, "_canvas", browser.GetComponent<Canvas>());
             foreach (var state in new[] { "_activeState", "_viewerState", "_inActiveState", "_unassignedState", "_activeBrowsingState", "_terminatedState" })
                 Set(browser, state, Add(browser.transform, state.TrimStart('_'), typeof(RectTransform)));
