@@ -16,7 +16,7 @@ namespace Host
             scene.Entry.AddComponent<PinManager>();
             // A space without a thumbnail shows the fallback: a blank placeholder for the missing art.
             var fetcher = scene.Entry.AddComponent<SpacePreviewInfoFetcher>();
-            Set(fetcher, "_fallbackThumbnail", Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero));
+            Set(fetcher, "_fallbackThumbnail", Blank());
             // The workspace's permissions, which a link's space needs (viewer or higher).
             Add(scene.Root, "Permissions", typeof(PermissionConfig));
         }

@@ -6,8 +6,8 @@
 // session, QR and on-screen alignment and the room scan.
 using BelvoTo.CloudAnchors;
 using BelvoTo.ContentSystem;
-using BelvoTo.Synergy.Common.MRTKIntegration;
 using BelvoTo.Synergy.Shared.DeepLink;
+using BelvoTo.Synergy.Common.MRTKIntegration;
 using BelvoTo.XRCore.Teleport;
 using Microsoft.MixedReality.Toolkit.Providers.XRHands;
 using Modules.TextureScanSystem;
@@ -41,13 +41,6 @@ namespace Host
         /// lobby and AR space creation, then each platform's cameras, alignment and navigation.</summary>
         static void HeadsetParts(ScenePart scene)
         {
-            // The deep link managers the QR link goes through, until the entry point holds them.
-            if (scene.Entry.GetComponent<DeepLinkManager>() == null)
-            {
-                scene.Entry.AddComponent<DeepLinkManager>();
-                Set(scene.Entry.AddComponent<SpacePreviewInfoFetcher>(), "_fallbackThumbnail", Blank());
-            }
-
             // The content spaces' world map anchors, and the AR manager's planes, lights and fade.
             scene.Content.GetComponent<ContentSpaceManager>().AnchorSystem = Add(scene.Ar.transform, "AnchorSystem", typeof(AnchorWorldMapManager)).GetComponent<AnchorWorldMapManager>();
             var ar = scene.Ar.GetComponent<ArManager>();

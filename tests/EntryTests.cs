@@ -24,11 +24,6 @@ namespace App.Tests
 {
     public class EntryTests : SceneTestBase
     {
-        // Unity's persistentDataPath never changes within a run; the deep link's file log, set once per
-        // process, is pointed at this test's folder.
-        public EntryTests() => typeof(DebugFileLogger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static)
-            .SetValue(null, Path.Combine(Application.persistentDataPath, "Milarex-player-log.txt"));
-
         public override void Dispose()
         {
             Host.Program.Workspace = null;

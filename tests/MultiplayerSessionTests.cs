@@ -36,12 +36,6 @@ namespace App.Tests
 {
     public class MultiplayerSessionTests : SceneTestBase
     {
-        public MultiplayerSessionTests()
-        {
-            // The message bus as a new process has it: the earlier tests' scenes stay subscribed to it.
-            MessageSystem.MessageManager.Deinitialize();
-        }
-
         // A space saved to the backend, as the lobby's space creation saves it.
         static BackendFileInfo SaveSpace(ReferenceManager start, string title)
         {

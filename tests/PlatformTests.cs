@@ -107,10 +107,6 @@ namespace App.Tests
         // The start on a Quest headset, in the lobby.
         ReferenceManager StartHeadset()
         {
-            // The deep link's file log keeps the folder of the process's first test (Unity's persistentDataPath
-            // never changes); it is pointed at this test's.
-            typeof(DebugFileLogger).GetField("_logFilePath", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, System.IO.Path.Combine(Application.persistentDataPath, "log.txt"));
             (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
             return StartInLobby(platform: PlatformState.Type.VR);
         }

@@ -49,6 +49,11 @@ namespace App.Tests
         protected SceneTestBase()
         {
             UnPublishAll();
+            // The message bus and the deep link's file log as a new process has them: earlier tests' scenes stay
+            // subscribed to the bus, and the log keeps the folder of the first test (persistentDataPath never changes).
+            MessageSystem.MessageManager.Deinitialize();
+            typeof(UnityUtil.Debugging.DebugFileLogger).GetField("_logFilePath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, Path.Combine(Application.persistentDataPath, "Milarex-player-log.txt"));
             Backend = BackendServer.Start("http://127.0.0.1:0", Path.Combine(TempDir, "backend"));
             Application.logMessageReceived += OnLog;
         }
