@@ -199,9 +199,9 @@ namespace BelvoTo.ContentSystem.Viewers
         internal void GoToPage(int newPage)
         {
             // Out-of-range requests, including any request while PageCount is 0, are dropped
-            // silently.
+            // silently. A viewer loaded in a hidden space has not woken yet: its pages apply locally.
             if (newPage >= 0 && newPage < PageCount)
-                RequestNewState(newPage);
+                (RequestNewState ?? ApplyNewState)(newPage);
         }
         
         public void ApplyNewState(int newPage)

@@ -5,6 +5,7 @@ using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using BelvoTo.ContentSystem;
+using BelvoTo.DrawingSynchronization;
 using BelvoTo.Multiplayer;
 using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.Synergy.Shared.PinManager;
@@ -84,6 +85,11 @@ namespace Synergy.Common.Setup
             ContentSystemManager.InitReferences(UserManager.GetAccessToken);
             ContentSystemManager.InitializeContentSystem();
             StorageManager storageManager = ContentSystemManager.StorageManager;
+            // The managers each content space adds for its viewers, and the drawing system with its spawner.
+            ContentSpace.ManagersToAdd.Add(typeof(IotContentManager));
+            ContentSpace.ManagersToAdd.Add(typeof(SharedSessionStateManager));
+            FindObjectOfType<DrawingSystem>(true)?.Init();
+            FindObjectOfType<DrawingSpawner>(true)?.Init(ContentBoardSync);
 
             MultiplayerStateManager.Init(ContentSystemManager);
             SynergyMultiplayer.Init(MatchMaker, MultiplayerStateManager, MultiplayerManager);

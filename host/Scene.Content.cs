@@ -1,0 +1,148 @@
+// The scene's content viewers and tools: the viewer prefabs on the general viewer root, the
+// spawner's UI, drawing, animation and scenario prefabs, the network spawner, the drawing system,
+// the permission settings and the content UI the start and the menus look up.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.PermissionSystem;
+using BelvoTo.ContentSystem.Scenarios;
+using BelvoTo.ContentSystem.UI;
+using BelvoTo.ContentSystem.Viewers;
+using BelvoTo.DrawingSynchronization;
+using BelvoTo.Utilities;
+using Photon.Pun;
+using RenderHeads.Media.AVProVideo;
+using Synergy.Common.Multiplayer;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using VRMeetingRoom.AnimationSystem.ContentSystem;
+
+namespace Host
+{
+    public static partial class Scene
+    {
+        static partial void ContentParts(ScenePart scene)
+        {
+            var spawner = scene.Spawner;
+            var content = scene.Content;
+
+            // The viewer UI: a root canvas and the modules each viewer adds to it.
+            var uiRoot = Ui<MenuAnchorSwitch>("ViewerUI", "_topCollisionTrigger", "_bottomCollisionTrigger", "_leftCollisionTrigger", "_rightCollisionTrigger");
+            uiRoot.AddComponent<Canvas>();
+            spawner.UiRootPrefab = uiRoot;
+            // The edit menu over each viewer: title bar, anchors and the edit permission (authors and admins).
+            var menu = Fill<ContentEditMenu>(Prefab("ContentEditMenu", typeof(RectTransform), typeof(ContentEditMenu)), "_editButtonParent", "_titlePanel",
+                "_titleAndButtonBar", "_titleEditButton", "_titleInputField", "_boundingBoxNotificationContainer", "_boundingBoxNotificationLabel",
+                "_titleAndButtonsParent", "_topAnchor", "_bottomAnchor", "_leftAnchor", "_rightAnchor");
+            Set(menu, "_editPermissions", new SynergyPermission { UserPermission = UserPermission.Author | UserPermission.Admin });
+            Empty(menu, "_disableWhenLocked");
+            Empty(menu, "_viewerTypeStates");
+            spawner.GeneralViewerUI = menu.gameObject;
+            spawner.ErrorUiPrefab = Ui<ContentErrorUI>("ErrorUI", "_errorPanelRoot", "_imgIcon", "_header", "_body", "_refreshButton",
+                "_deleteContentButton", "_manageContentButton", "_loadingWindow");
+            spawner.NotSupportedUiPrefab = Prefab("NotSupportedUI", typeof(RectTransform));
+            Add(spawner.NotSupportedUiPrefab.transform, "Text", typeof(TextMeshProUGUI));
+            spawner.Ui2DBackgroundPrefab = Prefab("BackgroundUI", typeof(RectTransform), typeof(Image));
+            spawner.UiLoadingIndicatorPrefab = Ui<ContentLoadingIndicator>("LoadingIndicator", "_loadingIndicator", "_iconType", "_txtName");
+            spawner.InfoPanelUiPrefab = Ui<ContentInfoPanelUI>("InfoPanel", "_infoPanel", "_backgroundPanel", "_titleText", "_descriptionText",
+                "_urlText", "_urlButton", "_okButton");
+            spawner.ModelLayerUiPrefab = Prefab("ModelLayerUI", typeof(RectTransform));
+
+            // The content viewers the general viewer root instantiates by content type.
+            // Each viewer's state goes to the other clients through the controllers beside its root.
+            foreach (var controller in new[] { typeof(NetworkedPDFViewerController), typeof(NetworkedTextViewerController),
+                typeof(NetworkedVideoPlayerController), typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController) })
+                scene.ViewerRoot.AddComponent(controller);
+            var root = scene.ViewerRoot.GetComponent<ViewerRoot>();
+            Set(root, "_contentParent", Add(root.transform, "Content").transform);
+            Set(root, "_imageViewerPrefab", Viewer<ImageViewer>("ImageViewer", "_imagePlane", "_backpanel"));
+            // The video viewer plays through the controller beside its media player.
+            var video = Prefab("VideoViewer", typeof(RectTransform), typeof(MediaPlayer), typeof(MediaPlayerVideoController), typeof(VideoViewer));
+            video.AddComponent<AudioSource>();
+            Set(root, "_videoViewerPrefab", Canvas(Fill<VideoViewer>(video, "_thumbnailImage", "_backPanel")));
+            Set(video.GetComponent<VideoViewer>(), "_videoControllerUIPrefab", Controls<ContentVideoControlUI>("VideoControls"));
+            var pdf = Viewer<PdfViewer>("PdfViewer", "_sizeTransform", "_pdfImage", "_backPanel");
+            Set(pdf, "_pdfControlUIPrefab", Controls<ContentPDFControlUI>("PdfControls"));
+            Set(root, "_pdfViewerPrefab", pdf);
+            Set(root, "_emptyViewerPrefab", Viewer<EmptyViewer>("EmptyViewer"));
+            // The text viewer's editable rect: an input field with its scrollbar inside the scaled content rect.
+            var textRect = Prefab("TextViewerContentRect", typeof(RectTransform));
+            var scaled = Add(textRect.transform, "Content", typeof(RectTransform), typeof(TextViewerScrollbarScaler));
+            Add(scaled.transform, "Input", typeof(RectTransform), typeof(TMP_InputField));
+            Set(scaled.GetComponent<TextViewerScrollbarScaler>(), "_scrollbar", Add(scaled.transform, "Scrollbar", typeof(RectTransform), typeof(Scrollbar)).transform);
+            var text = Viewer<TextViewer>("TextViewer");
+            Set(text, "_textViewerContentRectPrefab", textRect);
+            Set(text, "_textViewerControlUIPrefab", Controls<ContentTextViewerControlUI>("TextControls"));
+            Set(root, "_textViewerPrefab", text);
+            var dashboard = Viewer<IotDashboardViewer>("IotDashboardViewer", "ContentPanel", "HorizontalLayoutGroup");
+            dashboard.DataPointPrefab = Controls<IotDashboardCell>("IotDashboardCell");
+            dashboard.ColumnPrefab = Prefab("IotDashboardColumn", typeof(RectTransform), typeof(GridLayoutGroup));
+            Set(root, "_iotDashboardViewerPrefab", dashboard);
+            Set(root, "_portalViewerPrefab", Ui<PortalViewer>("PortalViewer", "_imageHolder", "_headlineText", "_text").GetComponent<PortalViewer>());
+            Set(root, "_measurementPrefab", Ui<MeasurementHandleViewer>("MeasurementViewer", "_handle", "_measurementLink", "_measurementUIOnHandle",
+                "_measurementAngles").GetComponent<MeasurementHandleViewer>());
+            Set(root, "_drawingMaterial", new Material(Shader.Find("Unlit")));
+
+            // The light roots' viewers, the scenario viewer and its manager.
+            var drawingViewer = Prefab("DrawingViewer", typeof(DrawingViewer), typeof(BelvoTo.Utilities.DrawingSurface));
+            Set(spawner, "_drawingViewerPrefab", drawingViewer);
+            Set(spawner, "_animationViewerPrefab", Prefab("AnimationViewer", typeof(AnimationViewer)));
+            Set(spawner, "_scenarioViewer", Prefab("ScenarioViewer", typeof(ContentScenarioViewer)));
+            Set(spawner, "_scenarioManager", content.GetComponent<ContentScenarioManager>());
+
+            // Spawning over the network, drawing with its materials, and the workspace's permissions.
+            var network = Add(content.transform, "NetworkSpawner", typeof(PhotonView), typeof(ContentNetworkSpawner));
+            Set(network.GetComponent<PhotonView>(), "_viewId", 2);
+            var drawing = Add(content.transform, "Drawing", typeof(DrawingSystem), typeof(DrawingSpawner));
+            Set(drawing.GetComponent<DrawingSystem>(), "_2dMaterial", new Material(Shader.Find("Unlit")));
+            Set(drawing.GetComponent<DrawingSystem>(), "_3dMaterial", new Material(Shader.Find("Unlit")));
+            Add(content.transform, "Permissions", typeof(PermissionConfig));
+        }
+
+        /// <summary>A viewer prefab: a canvas with the viewer component and the children of the named fields.</summary>
+        static T Viewer<T>(string name, params string[] fields) where T : Base2DViewer => Canvas(Ui<T>(name, fields).GetComponent<T>());
+
+        static T Canvas<T>(T viewer) where T : Base2DViewer
+        {
+            Set(viewer, "_canvas", viewer.gameObject.AddComponent<Canvas>());
+            return viewer;
+        }
+
+        /// <summary>
+        /// A UI prefab with the component that reads the named fields, each a child of its field's type
+        /// (a GameObject, or one carrying the field's component).
+        /// </summary>
+        /// <summary>A control panel prefab: every control its component is given in the scene, one child each.</summary>
+        static GameObject Controls<T>(string name) where T : Component
+        {
+            var prefab = Prefab(name, typeof(RectTransform), typeof(T));
+            var controls = typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)));
+            Fill<T>(prefab, controls.Select(f => f.Name).ToArray());
+            foreach (var list in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.IsDefined(typeof(SerializeField), false)
+                && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(prefab.GetComponent<T>()) == null))
+                Empty(prefab.GetComponent<T>(), list.Name);
+            if (Array.Exists(typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic), f => f.Name == "_editPermissions"))
+                Set(prefab.GetComponent<T>(), "_editPermissions", new SynergyPermission { UserPermission = UserPermission.Author | UserPermission.Admin });
+            return prefab;
+        }
+
+        static GameObject Ui<T>(string name, params string[] fields) where T : Component => Fill<T>(Prefab(name, typeof(RectTransform), typeof(T)), fields).gameObject;
+
+        static T Fill<T>(GameObject prefab, params string[] fields) where T : Component
+        {
+            foreach (var field in fields)
+            {
+                var type = Field(prefab.GetComponent<T>(), field).FieldType;
+                var component = type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type; // a text field holds the UI text
+                var child = Add(prefab.transform, field.TrimStart('_'), typeof(RectTransform));
+                if (type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) child.AddComponent(component);
+                Set(prefab.GetComponent<T>(), field, type == typeof(GameObject) ? child : child.GetComponent(type));
+            }
+            return prefab.GetComponent<T>();
+        }
+    }
+}
