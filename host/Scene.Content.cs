@@ -56,6 +56,7 @@ namespace Host
             foreach (var controller in new[] { typeof(NetworkedPDFViewerController), typeof(NetworkedTextViewerController),
                 typeof(NetworkedVideoPlayerController), typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController) })
                 scene.ViewerRoot.AddComponent(controller);
+            scene.ViewerRoot.AddComponent<ScenarioUIData>(); // a viewer's place among a scenario's steps
             var root = scene.ViewerRoot.GetComponent<ViewerRoot>();
             Set(root, "_contentParent", Add(root.transform, "Content").transform);
             Set(root, "_imageViewerPrefab", Viewer<ImageViewer>("ImageViewer", "_imagePlane", "_backpanel"));
@@ -90,7 +91,9 @@ namespace Host
             var drawingViewer = Prefab("DrawingViewer", typeof(DrawingViewer), typeof(BelvoTo.Utilities.DrawingSurface));
             Set(spawner, "_drawingViewerPrefab", drawingViewer);
             Set(spawner, "_animationViewerPrefab", Prefab("AnimationViewer", typeof(AnimationViewer)));
-            Set(spawner, "_scenarioViewer", Prefab("ScenarioViewer", typeof(ContentScenarioViewer)));
+            var scenario = Prefab("ScenarioViewer", typeof(ContentScenarioViewer));
+            scenario.GetComponent<ContentScenarioViewer>().FileInfo = new BelvoTo.InternalBackend.BackendFileInfo(); // a serialized class is never null
+            Set(spawner, "_scenarioViewer", scenario);
             Set(spawner, "_scenarioManager", content.GetComponent<ContentScenarioManager>());
 
             // Spawning over the network, drawing with its materials, and the workspace's permissions.

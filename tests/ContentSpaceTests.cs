@@ -12,6 +12,7 @@ using BelvoTo.DrawingSynchronization;
 using BelvoTo.DrawingSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.Utilities;
+using BelvoTo.UnityUtil;
 using Synergy.Common.Multiplayer;
 using Synergy.StateManager;
 using Synergy.SynergyAppState;
@@ -26,16 +27,14 @@ namespace App.Tests
     /// <summary>The start's scene, logged in and in the lobby, with the calls the content UI makes.</summary>
     public abstract class ContentSystemTestBase : SceneTestBase
     {
-        protected readonly ReferenceManager Scene;
+        protected ReferenceManager Scene;
         protected ContentSystemManager ContentSystem => Scene.ContentSystemManager;
         protected static ContentSpaceManager Spaces => ContentSpaceManager.Instance;
         protected StorageManager Storage => ContentSystem.StorageManager;
         protected static SynergySessionState Session => SynergyStateManager.GetSingleton<SynergySessionState>(true);
 
-        protected ContentSystemTestBase(string user = "anna@example.test", string password = "anna-test")
-        {
-            Scene = StartInLobby(user, password);
-        }
+        /// <summary>Starts the scene and logs in as the user (an admin of the workspace by default).</summary>
+        protected void InLobby(string user = "anna@example.test", string password = "anna-test") => Scene = StartInLobby(user, password);
 
         protected T Wait<T>(Func<T> result) where T : class
         {
@@ -49,6 +48,7 @@ namespace App.Tests
         /// <summary>The lobby's "new space": a session on the backend's quick-AR environment.</summary>
         protected ContentSpace OpenNewSpace()
         {
+            Wait(() => UserState.VersionResponse.Value); // the backend's version answer names the environment
             var environment = Spaces.GetARReplacementEnvironment();
             Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
             Session.CallbackHandler.StartNewContentSpaceSession(environment.Result, "Review", "", 10, true);
@@ -122,6 +122,17 @@ namespace App.Tests
             return model.WriteGLB().ToArray();
         }
 
+        /// <summary>A dashboard of the pump with both its data points chosen.</summary>
+        protected BackendFileInfo PumpDashboard()
+        {
+            var pump = Pump();
+            var file = ContentSpaceManager.GenerateIotDashboardFileInfo(pump);
+            var dashboard = IotDashboard.FromJson(file.Payload);
+            dashboard.EnabledDataPoints = pump.DataPoints;
+            file.Payload = dashboard.ToJson();
+            return file;
+        }
+
         protected IotDevice Pump()
         {
             List<IotDevice> devices = null;
@@ -135,6 +146,7 @@ namespace App.Tests
         [Fact]
         public void Each_viewer_placed_in_a_new_space_is_back_with_its_type_and_position_after_save_and_reopen()
         {
+            InLobby();
             OpenNewSpace();
             var files = new (ContentViewerSetup, ContentType)[]
             {
@@ -143,7 +155,7 @@ namespace App.Tests
                 (ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateTextViewerFileInfo()), ContentType.Text),
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("intro.mp4", new byte[64])), ContentType.Video),
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("pump.glb", Glb())), ContentType.Model),
-                (ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateIotDashboardFileInfo(Pump())), ContentType.IotDashboard),
+                (ContentViewerSetup.WrapBackendFileInfo(PumpDashboard()), ContentType.IotDashboard),
             };
             for (int i = 0; i < files.Length; i++)
             {
@@ -160,6 +172,191 @@ namespace App.Tests
             Assert.All(viewers.Select((v, i) => (v, i)), p => Assert.True(p.v.GetTransform().localPosition == new Vector3(p.i, 1, 2)));
             Assert.All(viewers, v => Assert.True(((ViewerRoot)v).MediaReady, v.GetContentType() + " did not load"));
             NoErrors();
+        }
+
+        [Fact]
+        public void An_iot_dashboard_in_a_space_shows_the_latest_values_of_its_data_points()
+        {
+            InLobby();
+            OpenNewSpace();
+
+            var (go, _) = Place(ContentViewerSetup.WrapBackendFileInfo(PumpDashboard()), Vector3.one);
+
+            Assert.NotNull(ContentSpaceManager.GetManager<IotContentManager>());
+            var cells = go.GetComponentsInChildren<IotDashboardCell>();
+            Assert.Equal(2, cells.Length);
+            Assert.True(Engine.RunUntil(() => cells.All(c => c.Data.text != "-" && !string.IsNullOrEmpty(c.Data.text)), 600), "no values arrived");
+            var temperature = cells.Single(c => c.DataPoint.DataPointRefId == "temperature").DataPoint.LatestValueData;
+            Assert.InRange(float.Parse(temperature, System.Globalization.CultureInfo.InvariantCulture), 35, 45);
+        }
+
+        [Fact]
+        public void A_scenario_is_spawned_given_steps_reordered_saved_and_played_after_reopening()
+        {
+            InLobby();
+            OpenNewSpace();
+            Spaces.SpawnNewScenario("Start up");
+            var spawner = Spaces.GetContentViewerSpawner();
+            var first = spawner.SpawnScenarioStep(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()), Vector3.zero, Quaternion.identity, Spaces.ActiveContentSpace, null, null, 1);
+            spawner.SpawnScenarioStep(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateTextViewerFileInfo()), Vector3.one, Quaternion.identity, Spaces.ActiveContentSpace, null, null, 2);
+            var scenario = Spaces.GetScenarioManager().GetCurrentScenario();
+
+            scenario.StepTo(1);
+            Assert.Equal(ScenarioStepState.LastStep, scenario.ScenariostepsUI[1].GetState());
+            scenario.CallPreviousStep(2);
+            Assert.Equal(ScenarioStepState.Ready, scenario.ScenariostepsUI[0].GetState());
+            scenario.SwapSteps(0, 1);
+            Assert.Same(first.SpawnedObject, scenario.ScenariostepsUI[1].ViewerObject);
+            Spaces.GetScenarioManager().GetScenarioState(out var content, out var spaceJson, out var uiState);
+            Assert.Equal(scenario.ScenariostepsUI.Select(s => s.GetState()), JsonHelper.FromJson<List<ScenarioStepState>>(uiState));
+
+            bool saved = false;
+            Spaces.SaveScenarioSetup(null, null, () => saved = true, () => throw new Exception("save"));
+            Assert.True(Engine.RunUntil(() => saved, 600));
+            var space = Reopen(Save());
+
+            bool ready = false;
+            Spaces.PlayScenario(space.GetScenarioFiles().Single(), () => ready = true);
+            Assert.True(Engine.RunUntil(() => ready, 600));
+            var played = Spaces.GetScenarioManager().GetCurrentScenario();
+            Assert.Equal(new[] { ContentType.Text, ContentType.EmptyViewer }, played.ScenariostepsUI.Select(s => s.ViewerObject.GetComponent<IContentViewer>().GetContentType()));
+            NoErrors();
+        }
+
+        [Fact]
+        public void Spaces_are_listed_copied_renamed_and_favoured()
+        {
+            InLobby();
+            OpenNewSpace();
+            var saved = Save();
+
+            List<BackendFileInfo> listed = null;
+            Spaces.ListAllContentSpaces(l => listed = l);
+            Assert.Contains(Wait(() => listed), f => f.id == saved.id && f.fileExtension == "space");
+            BackendFileInfo copy = null;
+            Spaces.CopyContentSpaceFile(saved, "Plant copy", f => copy = f, e => throw new Exception(e.ToString()));
+            Assert.Equal("Plant copy", Wait(() => copy).MetaData.Title);
+            Spaces.RenameContentSpaceFile(saved, "Plant 2");
+            Assert.True(Engine.RunUntil(() => Newest(saved.id).MetaData.Title == "Plant 2", 300));
+            bool favoured = false;
+            Spaces.SetSpaceAsFavorite(saved, true, () => favoured = true, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => favoured, 600));
+            Assert.Contains("|milarex|workspacefeatured", Newest(saved.id).tags);
+        }
+
+        [Fact]
+        public void A_template_space_opens_as_a_new_space_without_id()
+        {
+            InLobby();
+            var json = JsonHelper.ToJson(new ContentSpaceSetup { Title = "Template", IsQuickAR = true });
+            var template = Upload("Template.space", Encoding.ASCII.GetBytes(json), new List<string> { "|milarex|templatespace" });
+
+            Session.CallbackHandler.StartExistingContentSpaceSession(template, "Review");
+
+            Loaded();
+            Assert.Null(Spaces.LoadedSpaceFile.id);
+            Assert.DoesNotContain("|milarex|templatespace", Spaces.LoadedSpaceFile.tags);
+            Assert.Equal("Template", Spaces.ActiveContentSpace.Title);
+        }
+
+        [Fact]
+        public void Saving_uploads_sub_files_and_deletes_orphans_and_deleting_the_space_deletes_its_sub_files()
+        {
+            InLobby();
+            var stroke = Enumerable.Range(0, 3).Select(i => new OrientedPoint(new Vector3(0, i, 0), Quaternion.identity, i > 0)).ToList();
+            var item = new DrawingItem(Color.red, new PointExtruder(ExtrudeShape.GetShape(DrawShapeType.LineTwoSided, 0.01f), Color.red), null, null) { SimpleRootViewerId = "pen" };
+            item.AddPoints(stroke);
+            var drawing = new ContentSetup { ContentType = ContentType.Drawing, File = ContentSpaceManager.GenerateDrawingViewerFileInfo(), UnsavedRevision = 2, UnsavedBytes = SavedDrawingState.Serialize(new List<DrawingItem> { item }, 2) };
+            var board = (EmptyViewerSetup)ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo());
+            board.ChildViewerSetups.Add(new DrawingViewerSetup { UniqueId = "pen", ContentSetups = { drawing } });
+            var orphan = Upload("gone.draw", new byte[] { 1 });
+            var setup = new ContentSpaceSetup { Title = "Hall", IsQuickAR = true, PermanentContentViewers = { board }, OrphanedFiles = { orphan } };
+
+            BackendFileInfo saved = null;
+            ContentSystem.ContentSaver.SaveContentSpace(setup, null, f => saved = f, null, null, e => throw new Exception(e.ToString()));
+            Wait(() => saved);
+
+            Assert.Equal(2, drawing.SavedRevision);
+            Assert.Equal("draw", drawing.File.fileExtension);
+            Assert.Null(Newest(orphan.id));
+            string stored = null;
+            Storage.ReadFileAsAsciiString(saved, OperationPriority.High, s => stored = s, e => throw new Exception(e.ToString()));
+            var reloaded = ContentSpaceSetup.DecodeFromJson(Wait(() => stored));
+            Assert.Equal(drawing.File.id, reloaded.GetSpaceSubFiles().Single().id);
+            Assert.Empty(reloaded.OrphanedFiles);
+
+            bool deleted = false;
+            Spaces.DeleteContentSpace(saved, () => deleted = true, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => deleted, 600));
+            Assert.Null(Newest(drawing.File.id) ?? Newest(saved.id));
+        }
+
+        [Fact]
+        public void A_space_that_cannot_be_downloaded_fails_to_load()
+        {
+            InLobby();
+            ContentSpaceManager.ContentSpaceLoadFailedReason? failed = null;
+            Spaces.ContentSpaceLoadFailed += (reason, title, message) => failed = reason;
+
+            Spaces.LoadContentSpace(new BackendFileInfo { id = "missing", originalFileName = "Missing.space", fileExtension = "space" });
+
+            Assert.True(Engine.RunUntil(() => failed != null, 600));
+            Assert.Equal(ContentSpaceManager.ContentSpaceLoadFailedReason.Error, failed);
+        }
+
+        [Fact]
+        public void Content_loads_within_the_memory_budget_and_is_refused_beyond_it()
+        {
+            InLobby();
+            var files = new[] { Upload("pump.png", Png()), Upload("steps.json", Encoding.UTF8.GetBytes("{\"step\":1}")), Upload("pump.glb", Glb()) };
+            var loaded = new List<ContentSetup>();
+            foreach (var file in files)
+            {
+                Spaces.Loader.GetContent(new ContentSetup(file), OperationPriority.High, loaded.Add, e => throw new Exception(e.ToString()));
+            }
+
+            Assert.True(Engine.RunUntil(() => loaded.Count == 3, 600));
+            Assert.Equal(4, loaded.Single(s => s.ContentType == ContentType.Image).Image.width);
+            Assert.Contains("step", File.ReadAllText(loaded.Single(s => s.File.fileExtension == "json").CachePath));
+            Assert.NotNull(loaded.Single(s => s.ContentType == ContentType.Model).Model);
+
+            MemoryManager.SetMemoryReader(new DefaultMemoryReader(GC.GetTotalMemory(false) + 1024 * 1024));
+            var big = Upload("huge.png", Png(), memoryUsage: 512L * 1024 * 1024);
+            MemoryError memoryError = null;
+            SynergyHttpError refused = null;
+            Spaces.OnMemoryError += e => memoryError = e;
+            Spaces.Loader.GetContent(new ContentSetup(big), OperationPriority.High, s => throw new Exception("loaded"), e => refused = e);
+            Assert.Equal(SynergyErrorStatus.NotEnoughMemory, Wait(() => refused).StatusCode);
+            Assert.Equal(big.id, memoryError.FileInfo.id);
+            MemoryManager.SetMemoryReader(null);
+        }
+
+        [Fact]
+        public void New_content_is_uploaded_with_title_and_tags()
+        {
+            InLobby();
+            var file = Upload("manual.png", Png(), new List<string> { "pumps" });
+
+            List<BackendFileInfo> found = null;
+            Storage.SearchForFiles(new List<string> { "pumps" }, null, new List<string> { "png" }, null, null, null, true, OperationPriority.High, l => found = l, e => throw new Exception(e.ToString()));
+
+            var listed = Wait(() => found).Single();
+            Assert.Equal((file.id, "manual.png"), (listed.id, listed.MetaData.Title));
+        }
+
+        [Fact]
+        public void Tags_kept_from_the_last_run_are_split_into_included_and_excluded_at_login()
+        {
+            PlayerPrefs.SetString("SynergyExcludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "valves" }));
+            PlayerPrefs.SetString("SynergyIncludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "pumps" }));
+            InLobby();
+            var tags = ContentSystem.TagCollection;
+
+            Assert.True(Engine.RunUntil(() => tags.CurrentState == BelvoTo.ContentSystem.Tags.TagCollectionManager.State.Success, 600));
+            Assert.Contains("valves", tags.ExcludedTags);
+            tags.AddTag("motors", BelvoTo.ContentSystem.Tags.TagCollection.Excluded);
+            Engine.SetPaused(true);
+            Assert.Contains("motors", PlayerPrefs.GetString("SynergyExcludeTagLookupKey"));
         }
     }
 }

@@ -1,4 +1,12 @@
+using System;
+using System.IO;
+using System.Linq;
 using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.DataManagement;
+using BelvoTo.InternalBackend;
+using BelvoTo.UnityUtil;
+using BelvoTo.Utilities;
+using Newtonsoft.Json;
 using BelvoTo.ContentSystem.PermissionSystem;
 using TMPro;
 using UnityEngine;
@@ -58,6 +66,43 @@ namespace App.Tests
 
             Assert.Equal(new[] { true, false, true, false }, seen);
             Assert.False(PermissionManager.HasPermission(new SynergyPermission { UserPermission = UserPermission.Any }));
+        }
+
+        [Fact]
+        public void Space_json_keeps_every_viewer_setup_type_and_refuses_other_types()
+        {
+            var setups = ContentSpaceSetup.RestrictedJsonTypes.Values.Select(t => (ContentViewerSetup)Activator.CreateInstance(t)).ToList();
+            var json = JsonHelper.ToJson(new ContentSpaceSetup { Title = "All", PermanentContentViewers = setups });
+
+            var decoded = ContentSpaceSetup.DecodeFromJson(json);
+
+            Assert.Equal(setups.Select(s => s.GetType()), decoded.PermanentContentViewers.Select(s => s.GetType()));
+            var foreign = json.Replace("BelvoTo.ContentSystem.ModelViewerSetup", "BelvoTo.ContentSystem.ContentSpaceSetup");
+            Assert.Throws<JsonSerializationException>(() => ContentSpaceSetup.DecodeFromJson(foreign));
+        }
+
+        [Fact]
+        public void Older_json_setups_are_migrated_to_the_current_version()
+        {
+            var old = new ProcedureViewerSetup { Version = "2.3.0" };
+            var newer = new ProcedureViewerSetup { Version = "2.10.0" };
+
+            old.Migrate();
+            newer.Migrate();
+
+            Assert.True(old.LockedState);
+            Assert.False(newer.LockedState);
+            Assert.Equal(ApplicationInformationUtility.Instance.VersionString, old.Version);
+        }
+
+        [InlineData("notes.txt", ContentType.Undefined, FileType.Other)]
+        public void File_extensions_map_to_content_and_file_types(string name, ContentType contentType, FileType fileType)
+        {
+            var extension = Path.GetExtension(name).TrimStart('.');
+            Assert.Equal(contentType, FileUtilities.GetContentTypeFromFileExtension(extension.ToUpper()));
+            Assert.Equal(fileType, FileUtilities.GetFileType(extension));
+            Assert.Equal("text", FileUtilities.GetExtension(FileType.Web));
+            Assert.Contains("web", FileUtilities.GetContentTypeFileExtensions(ContentType.WebBrowser | ContentType.Text));
         }
     }
 }

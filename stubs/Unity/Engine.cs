@@ -143,7 +143,9 @@ namespace UnityEngine.StandIn
         public static void Reset()
         {
             Install();
-            foreach (var g in Objects.Where(g => g.transform._parent is null).ToList()) DestroyNow(g);
+            // Objects made while the others go (a singleton asked for in an OnDestroy) go too.
+            for (int pass = 0; pass < 3; pass++)
+                foreach (var g in Objects.Where(g => g.transform._parent is null && !g._destroyed).ToList()) DestroyNow(g);
             Objects.Clear();
             _behaviours.Clear();
             _coroutines.Clear();
