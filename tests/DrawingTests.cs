@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.Viewers;
+using BelvoTo.DrawingSynchronization;
 using BelvoTo.DrawingSystem;
+using BelvoTo.UnityUtil;
 using BelvoTo.DrawingSystem.Implementations;
-using BelvoTo.UnityHook;
 using BelvoTo.Utilities;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -11,8 +15,56 @@ using Xunit;
 
 namespace App.Tests
 {
-    public class DrawingTests : TestBase
+    public class DrawingTests : ContentSystemTestBase
     {
+        static DrawingItem Stroke(Color color, int n, float x, string boardId)
+        {
+            var extruder = new PointExtruder(ExtrudeShape.GetShape(DrawShapeType.LineTwoSided, 0.01f), color);
+            var item = new DrawingItem(color, extruder, extruder.GetDrawingContainer(), extruder.GetCurrentMeshObject()) { SimpleRootViewerId = boardId };
+            item.AddPoints(Points(n).Select(p => new OrientedPoint(p.Position + new Vector3(0, x, 0), p.Rotation, p.ConnectToPrevious)).ToList());
+            return item;
+        }
+
+        static List<DrawingItem> Strokes(IContentViewer viewer) =>
+            SavedDrawingState.Deserialize(viewer.GetTransform().GetComponentInChildren<DrawingState>(true).GetStateAsBytes()).GetState();
+
+        [Fact]
+        public void A_space_saved_with_two_strokes_reopens_with_both_strokes_in_its_drawing_viewer()
+        {
+            InLobby();
+            OpenNewSpace();
+            IContentViewer drawing = null;
+            DrawingSystem.Instance.SpawnDrawing(new Vector3(0, 1, 1), Quaternion.identity, null, v => drawing = v); // the pen, drawing in the air
+            var state = Wait(() => drawing).GetTransform().GetComponentInChildren<DrawingState>();
+            var strokes = new List<DrawingItem> { Stroke(Color.red, 3, 0, drawing.UniqueID), Stroke(Color.blue, 5, 1, drawing.UniqueID) };
+            strokes.ForEach(state.AddDrawingItem);
+
+            var space = Reopen(Save());
+
+            var back = Strokes(space.GetActivePermanentViewers().Single(v => v.GetContentType() == ContentType.Drawing));
+            Assert.Equal(strokes, back);
+            Assert.Equal(strokes.Select(s => s.DrawingColor), back.Select(s => s.DrawingColor));
+            NoErrors();
+        }
+
+        [Fact]
+        public void An_old_space_with_a_drawings_list_opens_with_those_strokes_in_a_drawing_viewer()
+        {
+            InLobby();
+            var strokes = new List<DrawingItem> { Stroke(Color.red, 3, 0, "board"), Stroke(Color.green, 4, 1, "board") };
+            var board = ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo());
+            board.Drawings = strokes.Select(s => s.Serialize()).ToList();
+            var json = JsonHelper.ToJson(new ContentSpaceSetup { Title = "Old", IsQuickAR = true, PermanentContentViewers = { board } });
+
+            Session.CallbackHandler.StartExistingContentSpaceSession(Upload("Old.space", Encoding.ASCII.GetBytes(json)), "Review");
+
+            Loaded();
+            var whiteboard = Spaces.ActiveContentSpace.GetActivePermanentViewers().Single();
+            Assert.Equal(ContentType.EmptyViewer, whiteboard.GetContentType());
+            Assert.Equal(strokes, Strokes(whiteboard));
+            NoErrors();
+        }
+
         static List<OrientedPoint> Points(int n, int gapAt = -1) => Enumerable.Range(0, n)
             .Select(i => new OrientedPoint(new Vector3(i * 0.1f, 0, 0), Quaternion.Euler(0, 90, 0), i != gapAt)).ToList();
 
@@ -65,7 +117,7 @@ namespace App.Tests
         [Fact]
         public void A_tracer_moving_near_a_plane_draws_onto_the_plane_each_frame_and_stops_beyond_the_threshold()
         {
-            new GameObject("System", typeof(UnitySystem));
+            Start(user: null); // the start's frame hook
             var tracer = new GameObject("Pen").transform;
             tracer.position = new Vector3(0, 0, 0.1f);
             var drawer = new PlaneProjectionDrawer(tracer, ExtrudeShape.GetShape(DrawShapeType.LineTwoSided, 0.01f),
