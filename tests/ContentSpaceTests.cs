@@ -6,6 +6,8 @@ using System.Linq;
 using System.Text;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.DataManagement.Memory;
+using BelvoTo.ContentSystem.PermissionSystem;
+using BelvoTo.ContentSystem.UI;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.DrawingSynchronization;
@@ -188,6 +190,38 @@ namespace App.Tests
             Assert.True(Engine.RunUntil(() => cells.All(c => c.Data.text != "-" && !string.IsNullOrEmpty(c.Data.text)), 600), "no values arrived");
             var temperature = cells.Single(c => c.DataPoint.DataPointRefId == "temperature").DataPoint.LatestValueData;
             Assert.InRange(float.Parse(temperature, System.Globalization.CultureInfo.InvariantCulture), 35, 45);
+        }
+
+        [Theory]
+        [InlineData("anna@example.test", "anna-test", UserPermission.Admin, true)]
+        [InlineData("ben@example.test", "ben-test", UserPermission.Viewer, false)]
+        public void An_admin_may_edit_a_viewer_and_a_viewer_may_not(string user, string password, UserPermission permission, bool editable)
+        {
+            InLobby(user, password);
+            OpenNewSpace();
+            var (go, viewer) = Place(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()), Vector3.one);
+
+            ((ViewerRoot)viewer).BoundsVisibilityUpdated(true); // the user points at the whiteboard
+            Engine.RunFrames(2);
+
+            Assert.Equal(permission, PermissionManager.UserPermission);
+            var menu = ((ViewerRoot)viewer).UIRoot.GetComponentInChildren<ContentEditMenu>();
+            Assert.Equal(editable, Fields.Get<GameObject>(menu, "_titleAndButtonBar").activeSelf);
+        }
+
+        [Theory]
+        [InlineData(SynergyRole.Guest, UserPermission.Guest)]
+        [InlineData(SynergyRole.Author, UserPermission.Author)]
+        [InlineData(SynergyRole.None, UserPermission.Viewer)]
+        public void The_workspace_role_sets_the_user_permission(SynergyRole role, UserPermission permission)
+        {
+            Start(user: null);
+            Engine.RunFrames(1);
+
+            UserState.SelectedWorkSpace.Set(new WorkspaceAccess { Role = role });
+            Engine.RunFrames(1);
+
+            Assert.Equal(permission, PermissionManager.UserPermission);
         }
 
         [Fact]
