@@ -6,7 +6,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BelvoTo.ContentSystem;
+using BelvoTo.ContentSystem.MenuSystem;
 using BelvoTo.ContentSystem.PermissionSystem;
+using BelvoTo.Synergy.Shared.UI;
+using Microsoft.MixedReality.Toolkit.UI;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.UI;
 using BelvoTo.ContentSystem.Viewers;
@@ -54,7 +57,7 @@ namespace Host
             // The content viewers the general viewer root instantiates by content type.
             // Each viewer's state goes to the other clients through the controllers beside its root.
             foreach (var controller in new[] { typeof(NetworkedPDFViewerController), typeof(NetworkedTextViewerController),
-                typeof(NetworkedVideoPlayerController), typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController) })
+                typeof(NetworkedVideoPlayerController), typeof(ObjectManipulator), typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController) })
                 scene.ViewerRoot.AddComponent(controller);
             scene.ViewerRoot.AddComponent<ScenarioUIData>(); // a viewer's place among a scenario's steps
             var root = scene.ViewerRoot.GetComponent<ViewerRoot>();
@@ -83,8 +86,15 @@ namespace Host
             dashboard.ColumnPrefab = Prefab("IotDashboardColumn", typeof(RectTransform), typeof(GridLayoutGroup));
             Set(root, "_iotDashboardViewerPrefab", dashboard);
             Set(root, "_portalViewerPrefab", Ui<PortalViewer>("PortalViewer", "_imageHolder", "_headlineText", "_text").GetComponent<PortalViewer>());
-            Set(root, "_measurementPrefab", Ui<MeasurementHandleViewer>("MeasurementViewer", "_handle", "_measurementLink", "_measurementUIOnHandle",
-                "_measurementAngles").GetComponent<MeasurementHandleViewer>());
+            // A measurement handle: its handle UI and angle display; two handles join by a link showing the distance.
+            var measurement = Ui<MeasurementHandleViewer>("MeasurementViewer", "_handle", "_measurementAngles").GetComponent<MeasurementHandleViewer>();
+            Fill<MeasurementAngles>(measurement.transform.Find("measurementAngles").gameObject, "_angleText", "_angleDisplay");
+            Set(measurement, "_measurementUIOnHandle", Controls<ContentMeasurementHandleUI>("MeasurementHandleUI"));
+            var link = Prefab("MeasurementLink", typeof(LineRenderer), typeof(MeasurementLink));
+            Set(link.GetComponent<MeasurementLink>(), "_line", link.GetComponent<LineRenderer>());
+            Set(link.GetComponent<MeasurementLink>(), "_distanceText", Add(link.transform, "Distance", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>());
+            Set(measurement, "_measurementLink", link);
+            Set(root, "_measurementPrefab", measurement);
             Set(root, "_drawingMaterial", new Material(Shader.Find("Unlit")));
 
             // The light roots' viewers, the scenario viewer and its manager.
@@ -103,6 +113,20 @@ namespace Host
             Set(drawing.GetComponent<DrawingSystem>(), "_2dMaterial", new Material(Shader.Find("Unlit")));
             Set(drawing.GetComponent<DrawingSystem>(), "_3dMaterial", new Material(Shader.Find("Unlit")));
             Add(content.transform, "Permissions", typeof(PermissionConfig));
+
+            // The file browser a file is chosen in, the image capture upload panel, and the space's thumbnail and panorama cameras.
+            var browser = Controls<AdvancedFileBrowser>("FileBrowser").GetComponent<AdvancedFileBrowser>();
+            browser.transform.SetParent(content.transform, false);
+            browser.gameObject.SetActive(false);
+            Set(browser, "_fileEntryPrefab", Controls(typeof(AdvancedFileBrowser).Assembly.GetType("BelvoTo.ContentSystem.MenuSystem.FileEntry"), "FileEntry"));
+            Set(browser, "_tagTogglePrefab", Controls<FilterToggle>("FilterToggle"));
+            Set(content.GetComponent<ContentSpaceManager>(), "_advancedFileBrowser", browser);
+            var capture = Controls<ImageCaptureUploaderUI>("ImageCaptureUploader");
+            capture.transform.SetParent(content.transform, false);
+            capture.SetActive(false);
+            var panorama = Add(content.transform, "Panorama", typeof(SpawnVRPanorama)).GetComponent<SpawnVRPanorama>();
+            panorama._VRPanoramaCamera = Prefab("PanoramaCamera", typeof(Camera), typeof(MILAREXPanoramaCapture));
+            panorama._thumbnailCamera = Prefab("ThumbnailCamera", typeof(Camera));
         }
 
         /// <summary>A viewer prefab: a canvas with the viewer component and the children of the named fields.</summary>
@@ -119,33 +143,37 @@ namespace Host
         /// (a GameObject, or one carrying the field's component).
         /// </summary>
         /// <summary>A control panel prefab: every control its component is given in the scene, one child each.</summary>
-        static GameObject Controls<T>(string name) where T : Component
+        static GameObject Controls<T>(string name) where T : Component => Controls(typeof(T), name);
+
+        static GameObject Controls(Type type, string name)
         {
-            var prefab = Prefab(name, typeof(RectTransform), typeof(T));
-            var controls = typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && (f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)));
-            Fill<T>(prefab, controls.Select(f => f.Name).ToArray());
-            foreach (var list in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.IsDefined(typeof(SerializeField), false)
-                && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(prefab.GetComponent<T>()) == null))
-                Empty(prefab.GetComponent<T>(), list.Name);
-            if (Array.Exists(typeof(T).GetFields(BindingFlags.Instance | BindingFlags.NonPublic), f => f.Name == "_editPermissions"))
-                Set(prefab.GetComponent<T>(), "_editPermissions", new SynergyPermission { UserPermission = UserPermission.Author | UserPermission.Admin });
+            var prefab = Prefab(name, typeof(RectTransform), type);
+            var component = prefab.GetComponent(type);
+            var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(f => f.IsPublic || f.IsDefined(typeof(SerializeField), false)).ToList();
+            Fill(component, fields.Where(f => f.FieldType == typeof(GameObject) || typeof(Component).IsAssignableFrom(f.FieldType)).Select(f => f.Name).ToArray());
+            foreach (var list in fields.Where(f => f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && f.GetValue(component) == null))
+                Empty(component, list.Name);
+            if (fields.Exists(f => f.Name == "_editPermissions"))
+                Set(component, "_editPermissions", new SynergyPermission { UserPermission = UserPermission.Author | UserPermission.Admin });
             return prefab;
         }
 
         static GameObject Ui<T>(string name, params string[] fields) where T : Component => Fill<T>(Prefab(name, typeof(RectTransform), typeof(T)), fields).gameObject;
 
-        static T Fill<T>(GameObject prefab, params string[] fields) where T : Component
+        static T Fill<T>(GameObject prefab, params string[] fields) where T : Component => (T)Fill(prefab.GetComponent<T>(), fields);
+
+        static Component Fill(Component target, params string[] fields)
         {
+            var prefab = target.gameObject;
             foreach (var field in fields)
             {
-                var type = Field(prefab.GetComponent<T>(), field).FieldType;
+                var type = Field(target, field).FieldType;
                 var component = type == typeof(TMP_Text) ? typeof(TextMeshProUGUI) : type; // a text field holds the UI text
                 var child = Add(prefab.transform, field.TrimStart('_'), typeof(RectTransform));
                 if (type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) child.AddComponent(component);
-                Set(prefab.GetComponent<T>(), field, type == typeof(GameObject) ? child : child.GetComponent(type));
+                Set(target, field, type == typeof(GameObject) ? child : child.GetComponent(type));
             }
-            return prefab.GetComponent<T>();
+            return target;
         }
     }
 }

@@ -225,6 +225,39 @@ namespace App.Tests
         }
 
         [Fact]
+        public void A_measurement_between_two_points_shows_its_length()
+        {
+            InLobby();
+            OpenNewSpace();
+
+            Place(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateMeasurementViewerFileInfo("m1", new List<string>(), MeasurementAxisLock.Freeform)), new Vector3(0, 1, 0));
+            Place(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateMeasurementViewerFileInfo("m2", new List<string> { "m1" }, MeasurementAxisLock.Freeform)), new Vector3(0.3f, 1, 0.4f));
+            Engine.RunFrames(2);
+
+            var link = UnityEngine.Object.FindObjectOfType<MeasurementLink>();
+            Assert.Equal("50.0 cm", Fields.Get<TMPro.TMP_Text>(link, "_distanceText").text);
+            NoErrors();
+        }
+
+        [Fact]
+        public void A_file_chosen_in_the_file_browser_is_placed()
+        {
+            InLobby();
+            OpenNewSpace();
+            Upload("pump.png", Png());
+            string placed = null;
+            Spaces.OpenAdvancedFileBrowser((selected, file) => ContentNetworkSpawner.Instance.RequestSpawnContent(ContentViewerSetup.WrapBackendFileInfo(file),
+                Vector3.one, Quaternion.identity, null, id => placed = id), ContentType.Image);
+
+            TMPro.TextMeshProUGUI title = null;
+            Assert.True(Engine.RunUntil(() => (title = UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.text == "pump.png")) != null, 600));
+            title.transform.parent.GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+
+            Assert.Equal(ContentType.Image, Spaces.GetViewer(Wait(() => placed)).Item2.GetContentType());
+            NoErrors();
+        }
+
+        [Fact]
         public void A_scenario_is_spawned_given_steps_reordered_saved_and_played_after_reopening()
         {
             InLobby();

@@ -66,6 +66,7 @@ namespace App.Tests
 
             Assert.Equal(new[] { true, false, true, false }, seen);
             Assert.False(PermissionManager.HasPermission(new SynergyPermission { UserPermission = UserPermission.Any }));
+            PermissionManager.GlobalBlock = false; // static: the next test starts unblocked
         }
 
         [Fact]
