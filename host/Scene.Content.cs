@@ -100,7 +100,9 @@ namespace Host
             // The light roots' viewers, the scenario viewer and its manager.
             var drawingViewer = Prefab("DrawingViewer", typeof(DrawingViewer), typeof(BelvoTo.Utilities.DrawingSurface));
             Set(spawner, "_drawingViewerPrefab", drawingViewer);
-            Set(spawner, "_animationViewerPrefab", Prefab("AnimationViewer", typeof(AnimationViewer)));
+            var animation = Prefab("AnimationViewer", typeof(AnimationViewer));
+            Add(animation.transform, "Player", typeof(AnimationPlayer)); // moves the viewer the animation sits on
+            Set(spawner, "_animationViewerPrefab", animation);
             var scenario = Prefab("ScenarioViewer", typeof(ContentScenarioViewer));
             scenario.GetComponent<ContentScenarioViewer>().FileInfo = new BelvoTo.InternalBackend.BackendFileInfo(); // a serialized class is never null
             Set(spawner, "_scenarioViewer", scenario);
@@ -110,9 +112,23 @@ namespace Host
             var network = Add(content.transform, "NetworkSpawner", typeof(PhotonView), typeof(ContentNetworkSpawner));
             Set(network.GetComponent<PhotonView>(), "_viewId", 2);
             var drawing = Add(content.transform, "Drawing", typeof(DrawingSystem), typeof(DrawingSpawner));
-            Set(drawing.GetComponent<DrawingSystem>(), "_2dMaterial", new Material(Shader.Find("Unlit")));
-            Set(drawing.GetComponent<DrawingSystem>(), "_3dMaterial", new Material(Shader.Find("Unlit")));
+            var (drawing2D, drawing3D) = (new Material(Shader.Find("Unlit")), new Material(Shader.Find("Unlit")));
+            Set(drawing.GetComponent<DrawingSystem>(), "_2dMaterial", drawing2D);
+            Set(drawing.GetComponent<DrawingSystem>(), "_3dMaterial", drawing3D);
             Add(content.transform, "Permissions", typeof(PermissionConfig));
+
+            // The drawing pen's networked tip (spawned by name for the pen tool): its drawer draws from the tip point in the
+            // scene's drawing materials and its synchronizer sends the strokes on.
+            var tip = Prefab("DrawingPenTip", typeof(PhotonView), typeof(SynergyDrawingImplementor), typeof(DrawingSynchronizer), typeof(DrawingPenTip));
+            var drawer = tip.GetComponent<SynergyDrawingImplementor>();
+            var model = Add(tip.transform, "Model");
+            Set(drawer, "_drawOriginPoint", Add(model.transform, "Point"));
+            Set(drawer, "_drawingMaterial2D", drawing2D);
+            Set(drawer, "_drawingMaterial3D", drawing3D);
+            Empty(drawer, "_modelColorHolders");
+            Set(tip.GetComponent<DrawingPenTip>(), "_model", model);
+            Set(tip.GetComponent<DrawingPenTip>(), "_drawer", drawer);
+            Empty(tip.GetComponent<DrawingPenTip>(), "_modelCapObjects");
 
             // The file browser a file is chosen in, the image capture upload panel, and the space's thumbnail and panorama cameras.
             var browser = Controls<AdvancedFileBrowser>("FileBrowser").GetComponent<AdvancedFileBrowser>();

@@ -76,10 +76,10 @@ namespace App.Tests
         }
 
         /// <summary>Places a viewer as the UI does: asks the network spawner, gets the viewer's id back.</summary>
-        protected (GameObject, IContentViewer) Place(ContentViewerSetup setup, Vector3 position)
+        protected (GameObject, IContentViewer) Place(ContentViewerSetup setup, Vector3 position, string parentId = null)
         {
             string id = null;
-            ContentNetworkSpawner.Instance.RequestSpawnContent(setup, position, Quaternion.identity, null, v => id = v);
+            ContentNetworkSpawner.Instance.RequestSpawnContent(setup, position, Quaternion.identity, parentId, v => id = v);
             return Spaces.GetViewer(Wait(() => id));
         }
 

@@ -23,7 +23,7 @@ using static App.Tests.Fields;
 
 namespace App.Tests
 {
-    public class DrawingSyncTests : TestBase
+    public class DrawingSyncTests : ContentSystemTestBase
     {
         static List<OrientedPoint> Stroke(int n, float x) => Enumerable.Range(0, n)
             .Select(i => new OrientedPoint(new Vector3(x, i * 0.1f, 0), Quaternion.identity, i > 0)).ToList();
@@ -101,98 +101,51 @@ namespace App.Tests
             }
         }
 
-        // The scene's content-space manager with the content system and scenario manager beside it; built from a frame, on the engine's
-        // context, as its async OnEnable awaits states the test never publishes.
-        static ContentSpaceManager Spaces()
+        // A pen tip as the pen tool's spawner makes it on the master client: the scene's room object, owned by the local actor.
+        static DrawingSynchronizer Pen(string key)
         {
-            Engine.Frame();
-            var go = new GameObject("ContentSystem", typeof(ContentViewerSpawner), typeof(ContentSystemManager), typeof(ContentScenarioManager));
-            go.SetActive(false);
-            var spaces = go.AddComponent<ContentSpaceManager>();
-            Set(spaces, "_contentScenarioManager", go.GetComponent<ContentScenarioManager>());
-            go.SetActive(true);
-            return spaces;
-        }
-
-        // The board a stroke lands on: a viewer root with its drawing surface (owned by the root, as DrawingViewer sets it) and state.
-        static GameObject Board()
-        {
-            var board = new GameObject("Board");
-            board.SetActive(false);
-            board.AddComponent<SimpleViewerRoot>().UniqueID = "board";
-            var surface = new GameObject("Surface", typeof(BoxCollider)).AddComponent<Projection2DSurface>();
-            surface.transform.SetParent(board.transform);
-            board.AddComponent<DrawingSurfaceReference>().surface = surface;
-            board.AddComponent<DrawingState>();
-            board.SetActive(true);
-            surface.DrawingOwner = board.transform;
-            return board;
-        }
-
-        // A pen as PhotonNetwork would spawn it for the local actor: the view, the drawer with its scene fields, the synchronizer.
-        static DrawingSynchronizer Pen(int n, Material material)
-        {
-            var pen = new GameObject("Pen " + n);
-            pen.SetActive(false);
-            var view = pen.AddComponent<PhotonView>();
-            view.ViewID = 1000 + n;
-            view.InstantiationData = new object[] { null, 1 };
-            var tip = new GameObject("Tip");
-            tip.transform.SetParent(pen.transform);
-            var drawer = pen.AddComponent<SynergyDrawingImplementor>();
-            Set(drawer, "_drawOriginPoint", tip);
-            Set(drawer, "_drawingMaterial2D", material);
-            Set(drawer, "_drawingMaterial3D", material);
-            Set(drawer, "_modelColorHolders", new GameObject[0]);
-            var synchronizer = pen.AddComponent<DrawingSynchronizer>();
-            pen.SetActive(true);
-            return synchronizer;
+            var tip = PhotonNetwork.InstantiateRoomObject("DrawingPenTip", Vector3.zero, Quaternion.identity, 0, new object[] { key, PhotonNetwork.LocalPlayer.ActorNumber });
+            tip.GetComponent<PhotonView>().TransferOwnership(PhotonNetwork.LocalPlayer.ActorNumber);
+            return tip.GetComponent<DrawingSynchronizer>();
         }
 
         [Fact]
-        public void A_stroke_drawn_by_one_synchronizer_reaches_the_other_copy_with_the_same_points_and_a_reset_clears_it()
+        public void A_stroke_drawn_by_one_pen_reaches_the_other_copy_with_the_same_points_and_a_reset_clears_it()
         {
-            PhotonNetwork.OfflineMode = true;
-            PhotonNetwork.CreateRoom("room");
-            Assert.True(Engine.RunUntil(() => PhotonNetwork.InRoom, 10));
-            Engine.Layers[8] = "Drawing";
-            var material = new Material(Shader.Find("Unlit"));
-            var drawing = new GameObject("DrawingSystem").AddComponent<DrawingSystem>();
-            Set(drawing, "_2dMaterial", material);
-            Set(drawing, "_3dMaterial", material);
-            drawing.Init();
-            var spaces = Spaces();
-            spaces.ActiveContentSpace = spaces.CurrentContentSpace = new GameObject("Space").AddComponent<ContentSpace>();
+            InLobby();
+            OpenNewSpace();
+            IContentViewer ownerBoard = null, copyBoard = null;
+            DrawingSystem.Instance.SpawnDrawing(new Vector3(0, 1, 1), Quaternion.identity, null, v => ownerBoard = v);
+            DrawingSystem.Instance.SpawnDrawing(new Vector3(1, 1, 1), Quaternion.identity, null, v => copyBoard = v);
+            var board = Wait(() => ownerBoard).GetTransform();
+            Wait(() => copyBoard);
 
             // The stand-in is one client: both pens are the local actor's; what the owner sends to the others is handed to the
-            // copy, which stands for the other client's pen (its board found by id).
-            var owner = Pen(1, material);
-            var copy = Pen(2, material);
-            var ownerBoard = Board();
-            var copyBoard = Board();
-            typeof(ContentViewerSpawner).GetMethod("RegisterViewer", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(spaces.GetComponent<ContentViewerSpawner>(), new object[] { copyBoard.GetComponent<SimpleViewerRoot>(), copyBoard });
+            // copy, which stands for the other client's pen, and the second board for that client's copy of the first.
+            var owner = Pen("1<0");
+            var copy = Pen("1<1");
             Action<PhotonView, string, RpcTarget?, Player, object[]> network = (view, name, target, player, args) =>
             {
-                if (view == owner.photonView && (target == RpcTarget.Others || target == RpcTarget.All)) copy.photonView.RPC(name, RpcTarget.All, args);
+                if (view == owner.photonView && (target == RpcTarget.Others || target == RpcTarget.All))
+                    copy.photonView.RPC(name, RpcTarget.All, args.Select(a => a as string == ownerBoard.UniqueID ? copyBoard.UniqueID : a).ToArray());
             };
             PunDriver.RpcSent += network;
             try
             {
                 Engine.RunFrames(2); // ownership settles and the owner's listeners attach
                 var pen = owner.GetComponent<BaseSynchronizedDrawer>().GetDrawBehaviour();
-                pen.ReparentDrawingTo(ownerBoard.transform); // the pen touched the board
+                pen.ReparentDrawingTo(board); // the pen touched the board
                 var stroke = Stroke(5, 0.2f);
                 pen.CurrentExtruder.AddPoints(stroke);
 
                 var received = Get<DrawingItem>(copy, "_drawingItem");
                 Assert.Equal(stroke.Select(p => p.Position), received.AccumulatedPoints.Select(p => p.Position));
-                var copyState = copyBoard.GetComponent<DrawingState>(); // the stroke landed on the other client's board, in step
-                Assert.Same(received, copyState.GetCurrent());
-                Assert.Equal(ownerBoard.GetComponent<DrawingState>().Revision, copyState.Revision);
+                var state = copyBoard.GetTransform().GetComponent<DrawingState>(); // the stroke landed on the other client's board, in step
+                Assert.Same(received, state.GetCurrent());
+                Assert.Equal(board.GetComponent<DrawingState>().Revision, state.Revision);
                 Assert.Equal(5 * owner.GetComponent<BaseSynchronizedDrawer>().GetShape().Verts.Length,
                     Get<PointExtruder>(copy, "_remoteExtruder").GetCurrentMeshObject().GetComponent<MeshFilter>().sharedMesh.vertexCount);
-                copy.photonView.RPC("RpcUpdateDrawData", RpcTarget.All, OrientedPoint.ToBytes(stroke), null, "board", null, copyState.Revision, true);
+                copy.photonView.RPC("RpcUpdateDrawData", RpcTarget.All, OrientedPoint.ToBytes(stroke), null, copyBoard.UniqueID, null, state.Revision, true);
                 Assert.Equal(5, received.AccumulatedPoints.Count); // a replay at a revision already held is skipped
 
                 pen.Reset();
@@ -209,32 +162,26 @@ namespace App.Tests
             new[] { Vector3.zero, new Vector3(1, y, 0), new Vector3(2, y, 0) },
             new[] { Quaternion.identity, Quaternion.Euler(0, 90, 0), Quaternion.identity }, 1f);
 
-        // A viewer as Setup leaves it: its player, the player's animated object and the viewer root with the content setup.
-        static AnimationViewer Viewer(out AnimationPlayer player, out GameObject animated)
+        // An animation placed on a whiteboard, as the animation tool places it.
+        AnimationViewer Animated(out IContentViewer board)
         {
-            var viewer = new GameObject("AnimationViewer").AddComponent<AnimationViewer>();
-            player = new GameObject("Player").AddComponent<AnimationPlayer>();
-            player.transform.SetParent(viewer.transform);
-            player.SetAnimatedObject(animated = new GameObject("Animated"));
-            var root = viewer.gameObject.AddComponent<SimpleViewerRoot>();
-            Set(root, "_contentViewerSetup", new AnimationViewerSetup { ContentSetups = new List<ContentSetup> { new ContentSetup() } });
-            Set(viewer, "_viewerRoot", root);
-            Set(viewer, "_playerReference", player);
-            return viewer;
+            InLobby();
+            OpenNewSpace();
+            board = Place(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateEmptyViewerFileInfo()), new Vector3(5, 0, 0)).Item2;
+            return Place(ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateAnimationViewerFileInfo()), Vector3.zero, board.UniqueID).Item1.GetComponentInChildren<AnimationViewer>();
         }
 
         [Fact]
-        public void An_animation_file_packed_by_the_viewer_unpacks_to_the_same_animations()
+        public void An_animation_saved_in_a_space_reopens_with_the_same_animations()
         {
-            var viewer = Viewer(out _, out _);
+            var viewer = Animated(out _);
             viewer.SetAnimationData(Animation("Open", 0));
             viewer.SetAnimationData(Animation("Close", 1));
-            var setup = viewer.GetSpecificContentViewerSetup().ContentSetups[0];
 
-            var other = Viewer(out _, out _);
-            var loaded = false;
-            other.LoadContent(new ContentSetup { UnsavedBytes = setup.UnsavedBytes }, () => loaded = true, null);
-            Assert.True(loaded);
+            var space = Reopen(Save());
+
+            var other = space.GetComponentInChildren<AnimationViewer>();
+            Assert.True(Engine.RunUntil(() => Fields.Get<object>(other, "_currentAnimationFile") != null, 300), string.Join("\n", Errors));
             Assert.Equal(viewer.GetAnimationData(), other.GetAnimationData());
             Assert.Equal(viewer.GetAnimationData().Select(a => (a.AnimationId, a.DurationSeconds)),
                 other.GetAnimationData().Select(a => (a.AnimationId, a.DurationSeconds)));
@@ -242,20 +189,20 @@ namespace App.Tests
         }
 
         [Fact]
-        public void The_player_moves_its_object_along_the_path_over_frames()
+        public void The_player_moves_the_viewer_it_sits_on_along_the_path_over_frames()
         {
-            Spaces();
-            Viewer(out var player, out var animated);
-            animated.transform.localPosition = new Vector3(5, 0, 0);
+            var player = Animated(out var board).GetPlayer();
+            var animated = board.GetTransform();
+            animated.localPosition = new Vector3(5, 0, 0);
             player.SetAnimationData(Animation("Open", 1));
             var finished = false;
             player.AnimationFinishedEvent += () => finished = true;
             player.Play();
             Engine.RunFrames(30); // half a second of the one-second path
-            Assert.InRange(animated.transform.localPosition.x, 5.5f, 6.5f);
+            Assert.InRange(animated.localPosition.x, 5.5f, 6.5f);
             Engine.RunFrames(40);
             Assert.True(finished);
-            Assert.True(new Vector3(7, 1, 0) == animated.transform.localPosition);
+            Assert.True(new Vector3(7, 1, 0) == animated.localPosition);
         }
     }
 }

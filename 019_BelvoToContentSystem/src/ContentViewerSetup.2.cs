@@ -408,6 +408,7 @@ namespace BelvoTo.ContentSystem
                 ContentType.ContentSpaceSave => new PortalViewerSetup(),
                 ContentType.Procedure => new ProcedureViewerSetup(),
                 ContentType.Drawing => new DrawingViewerSetup(),
+                ContentType.Animation => new AnimationViewerSetup(),
                 ContentType.IotDashboard => new IoTViewerSetup(),
                 ContentType.Measurement => new MeasurementViewerSetup(),
                 _ => null

@@ -244,10 +244,10 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 
             _viewerRoot = viewerRoot as SimpleViewerRoot;
 
-            _playerReference = GetComponentInChildren<AnimationPlayer>();
+            _playerReference = GetComponentInChildren<AnimationPlayer>(true); // a space loads hidden
             // The animated object is the ViewerRoot above the content parent, so the whole viewer
             // moves with the path.
-            _playerReference.SetAnimatedObject(contentParent.GetComponentInParent<ViewerRoot>().gameObject);
+            _playerReference.SetAnimatedObject(contentParent.GetComponentInParent<ViewerRoot>(true).gameObject);
 
             setupError = null;
 
