@@ -1,6 +1,7 @@
 // The scene's content viewers and tools: the viewer prefabs on the general viewer root, the
-// spawner's UI, drawing, animation and scenario prefabs, the network spawner, the drawing system,
-// the permission settings and the content UI the start and the menus look up.
+// spawner's UI, drawing, animation and scenario prefabs, the network spawner, the drawing system
+// with its pen tip, the permission settings, the file browser, the image capture panel and the
+// thumbnail and panorama cameras.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,13 +9,14 @@ using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.ContentSystem.MenuSystem;
 using BelvoTo.ContentSystem.PermissionSystem;
-using BelvoTo.Synergy.Shared.UI;
-using Microsoft.MixedReality.Toolkit.UI;
 using BelvoTo.ContentSystem.Scenarios;
 using BelvoTo.ContentSystem.UI;
 using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.DrawingSynchronization;
+using BelvoTo.Synergy.Common.MRTKIntegration;
+using BelvoTo.Synergy.Shared.UI;
 using BelvoTo.Utilities;
+using Microsoft.MixedReality.Toolkit.UI;
 using Photon.Pun;
 using RenderHeads.Media.AVProVideo;
 using Synergy.Common.Multiplayer;
@@ -54,12 +56,16 @@ namespace Host
                 "_urlText", "_urlButton", "_okButton");
             spawner.ModelLayerUiPrefab = Prefab("ModelLayerUI", typeof(RectTransform));
 
-            // The content viewers the general viewer root instantiates by content type.
-            // Each viewer's state goes to the other clients through the controllers beside its root.
-            foreach (var controller in new[] { typeof(NetworkedPDFViewerController), typeof(NetworkedTextViewerController),
-                typeof(NetworkedVideoPlayerController), typeof(ObjectManipulator), typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController) })
+            // Each viewer's state goes to the other clients through the controllers beside its root; the root is moved by
+            // its manipulator and gizmo and holds its place among a scenario's steps.
+            foreach (var controller in new[] { typeof(NetworkedPDFViewerController), typeof(NetworkedTextViewerController), typeof(NetworkedVideoPlayerController),
+                typeof(NetworkedIotDashboardViewerController), typeof(NetworkedInfoPanelUiController), typeof(NetworkedModelAnimationController),
+                typeof(ObjectManipulator), typeof(ScenarioUIData) })
                 scene.ViewerRoot.AddComponent(controller);
-            scene.ViewerRoot.AddComponent<ScenarioUIData>(); // a viewer's place among a scenario's steps
+            var gizmo = Add(scene.ViewerRoot.transform, "Gizmo", typeof(ObjectManipulatorGizmoController));
+            Set(scene.ViewerRoot.AddComponent<ObjectManipulatorGizmo>(), "_objectManipulatorGizmoController", gizmo.GetComponent<ObjectManipulatorGizmoController>());
+
+            // The content viewers the general viewer root instantiates by content type.
             var root = scene.ViewerRoot.GetComponent<ViewerRoot>();
             Set(root, "_contentParent", Add(root.transform, "Content").transform);
             Set(root, "_imageViewerPrefab", Viewer<ImageViewer>("ImageViewer", "_imagePlane", "_backpanel"));
@@ -98,8 +104,7 @@ namespace Host
             Set(root, "_drawingMaterial", new Material(Shader.Find("Unlit")));
 
             // The light roots' viewers, the scenario viewer and its manager.
-            var drawingViewer = Prefab("DrawingViewer", typeof(DrawingViewer), typeof(BelvoTo.Utilities.DrawingSurface));
-            Set(spawner, "_drawingViewerPrefab", drawingViewer);
+            Set(spawner, "_drawingViewerPrefab", Prefab("DrawingViewer", typeof(DrawingViewer), typeof(DrawingSurface)));
             var animation = Prefab("AnimationViewer", typeof(AnimationViewer));
             Add(animation.transform, "Player", typeof(AnimationPlayer)); // moves the viewer the animation sits on
             Set(spawner, "_animationViewerPrefab", animation);
@@ -154,10 +159,6 @@ namespace Host
             return viewer;
         }
 
-        /// <summary>
-        /// A UI prefab with the component that reads the named fields, each a child of its field's type
-        /// (a GameObject, or one carrying the field's component).
-        /// </summary>
         /// <summary>A control panel prefab: every control its component is given in the scene, one child each.</summary>
         static GameObject Controls<T>(string name) where T : Component => Controls(typeof(T), name);
 
@@ -174,6 +175,10 @@ namespace Host
             return prefab;
         }
 
+        /// <summary>
+        /// A UI prefab with the component that reads the named fields, each a child of its field's type
+        /// (a GameObject, or one carrying the field's component).
+        /// </summary>
         static GameObject Ui<T>(string name, params string[] fields) where T : Component => Fill<T>(Prefab(name, typeof(RectTransform), typeof(T)), fields).gameObject;
 
         static T Fill<T>(GameObject prefab, params string[] fields) where T : Component => (T)Fill(prefab.GetComponent<T>(), fields);

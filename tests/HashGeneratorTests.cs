@@ -24,6 +24,8 @@ namespace App.Tests
             var secret = ScriptableObject.CreateInstance<SecretHolder>();
             secret.Value = "Jefe";
             Engine.RegisterResource("Secrets/HmacKey", secret);
+            // The key is read once per process: a scene test before this one may have read the host's.
+            Fields.Set(typeof(HashGenerator).GetField("HmacKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null), "_initialized", false);
             // RFC 4231, test case 2.
             Assert.Equal("5BDCC146BF60754E6A042426089575C75A003F089D2739839DEC58B964EC3843",
                 HashGenerator.ComputeHmacSha256("what do ya want for nothing?"));
