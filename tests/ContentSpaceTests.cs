@@ -412,10 +412,9 @@ namespace App.Tests
         }
 
         [Fact]
-        public void Tags_kept_from_the_last_run_are_split_into_included_and_excluded_at_login()
+        public void Excluded_tags_kept_from_the_last_run_come_back_at_login_and_new_ones_are_kept()
         {
             PlayerPrefs.SetString("SynergyExcludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "valves" }));
-            PlayerPrefs.SetString("SynergyIncludeTagLookupKey", JsonListExtenstions.ToJson(new List<string> { "pumps" }));
             InLobby();
             var tags = ContentSystem.TagCollection;
 
