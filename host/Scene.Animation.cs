@@ -26,8 +26,8 @@ namespace Host
             Set(manager, "_samplePointPrefab", point);
             Set(manager, "_animationPathPrefab", Prefab("AnimationPath", typeof(AnimationPathRenderer)));
             Set(manager, "_dataContainerPrefab", Prefab("AnimationDataContainer"));
-            // A viewer's object is grabbed and has bounds handles.
-            foreach (var component in new[] { typeof(BoxCollider), typeof(ObjectManipulator), typeof(BoundsControlOverride) })
+            // A viewer's object (grabbed by the manipulator the content part gives it) has a collider and bounds handles.
+            foreach (var component in new[] { typeof(BoxCollider), typeof(BoundsControlOverride) })
                 scene.ViewerRoot.AddComponent(component);
         }
     }

@@ -1,7 +1,6 @@
 // The scene's entry point managers (Unity's part: scenes are not in the sources): deep links, the
 // space preview a link or PIN names, and PINs, beside the command-line manager and special-state
 // entry point; CommonSetupScript hands them the backend client.
-using BelvoTo.ContentSystem.PermissionSystem;
 using BelvoTo.Synergy.Shared.DeepLink;
 using BelvoTo.Synergy.Shared.PinManager;
 using UnityEngine;
@@ -17,8 +16,6 @@ namespace Host
             // A space without a thumbnail shows the fallback: a blank placeholder for the missing art.
             var fetcher = scene.Entry.AddComponent<SpacePreviewInfoFetcher>();
             Set(fetcher, "_fallbackThumbnail", Blank());
-            // The workspace's permissions, which a link's space needs (viewer or higher).
-            Add(scene.Root, "Permissions", typeof(PermissionConfig));
         }
     }
 }

@@ -90,13 +90,6 @@ namespace Host
                 Set(browser, state, Add(browser.transform, state.TrimStart('_'), typeof(RectTransform)));
             Set(browser, "_webBrowserUIPrefab", BrowserUi());
             Set(scene.ViewerRoot.GetComponent<ViewerRoot>(), "_webBrowserViewerPrefab", browser);
-            // A viewer's UI root and panels are the content part's; where it gives none, blank ones.
-            if (scene.Spawner.UiRootPrefab == null)
-            {
-                scene.Spawner.UiRootPrefab = Prefab("ViewerUIRoot", typeof(RectTransform), typeof(Canvas));
-                scene.Spawner.GeneralViewerUI = scene.Spawner.ErrorUiPrefab = scene.Spawner.Ui2DBackgroundPrefab = scene.Spawner.UiLoadingIndicatorPrefab =
-                    scene.Spawner.InfoPanelUiPrefab = Prefab("ViewerUIPanel", typeof(RectTransform));
-            }
         }
 
         /// <summary>A menu button whose click calls the menu function it is wired to.</summary>
