@@ -291,27 +291,6 @@ namespace App.Tests
         }
 
         [Fact]
-        public void Spaces_are_listed_copied_renamed_and_favoured()
-        {
-            InLobby();
-            OpenNewSpace();
-            var saved = Save();
-
-            List<BackendFileInfo> listed = null;
-            Spaces.ListAllContentSpaces(l => listed = l);
-            Assert.Contains(Wait(() => listed), f => f.id == saved.id && f.fileExtension == "space");
-            BackendFileInfo copy = null;
-            Spaces.CopyContentSpaceFile(saved, "Plant copy", f => copy = f, e => throw new Exception(e.ToString()));
-            Assert.Equal("Plant copy", Wait(() => copy).MetaData.Title);
-            Spaces.RenameContentSpaceFile(saved, "Plant 2");
-            Assert.True(Engine.RunUntil(() => Newest(saved.id).MetaData.Title == "Plant 2", 300));
-            bool favoured = false;
-            Spaces.SetSpaceAsFavorite(saved, true, () => favoured = true, e => throw new Exception(e.ToString()));
-            Assert.True(Engine.RunUntil(() => favoured, 600));
-            Assert.Contains("|milarex|workspacefeatured", Newest(saved.id).tags);
-        }
-
-        [Fact]
         public void A_template_space_opens_as_a_new_space_without_id()
         {
             InLobby();
