@@ -71,15 +71,15 @@ namespace App.Tests
             // Each space stands in the backend's environment (an index naming a model).
             var environment = start.ContentSystemManager.StorageManager.GetNewestFileInfoAsync("quick-ar-environment", OperationPriority.High);
             Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
-            foreach (var title in new[] { "Hall", "Yard" })
+            var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
+            viewer.EnvironmentViewer = true;
+            // Yard is a quick-AR space: it loads the environment the version answer names.
+            foreach (var setup in new[] { new ContentSpaceSetup { Title = "Hall", EnvironmentViewers = { viewer } }, new ContentSpaceSetup { Title = "Yard", IsQuickAR = true } })
             {
-                var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
-                viewer.EnvironmentViewer = true;
                 BackendFileInfo space = null;
-                start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = title, EnvironmentViewers = new List<ContentViewerSetup> { viewer } },
-                    null, f => space = f, null, null, e => throw new System.Exception(e.ToString()));
+                start.ContentSystemManager.ContentSaver.SaveContentSpace(setup, null, f => space = f, null, null, e => throw new System.Exception(e.ToString()));
                 Assert.True(Engine.RunUntil(() => space != null, 600));
-                session.CallbackHandler.StartExistingContentSpaceSession(space, title, "");
+                session.CallbackHandler.StartExistingContentSpaceSession(space, setup.Title, "");
                 Assert.True(Engine.RunUntil(() => SpaceLoaded(space.id), 1200));
                 session.CallbackHandler.LeaveCurrentSpace();
                 Assert.True(Engine.RunUntil(() => UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
@@ -100,8 +100,15 @@ namespace App.Tests
             ContentSpaceManager.Instance.ListAllContentSpaces(l => listed = l);
             Assert.True(Engine.RunUntil(() => listed != null, 600));
             Assert.Equal(new[] { "Hall", "Yard" }, listed.Select(f => f.MetaData.Title).OrderBy(t => t));
-            SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(listed[0], "", "");
-            Assert.True(Engine.RunUntil(() => SpaceLoaded(listed[0].id), 1200));
+            foreach (var space in listed)
+            {
+                SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(space, "", "");
+                Assert.True(Engine.RunUntil(() => SpaceLoaded(space.id), 1200));
+                Assert.Single(ContentSpaceManager.Instance.ActiveContentSpace.GetComponentsInChildren<BelvoTo.ContentSystem.Viewers.ModelViewer>()); // the environment
+                SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.LeaveCurrentSpace();
+                Assert.True(Engine.RunUntil(() => Photon.Pun.PhotonNetwork.InLobby
+                    && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
+            }
             Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
         }
 

@@ -13,6 +13,7 @@ using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
+using BelvoTo.UnityUtil;
 
 namespace Synergy.Common.Setup
 {
@@ -26,6 +27,7 @@ namespace Synergy.Common.Setup
         private const string StayLoggedInPref = "milarex_stay_logged_in";
         private const string LastWorkspacePref = "milarex_last_workspace";
         private const string RefreshTokenPref = "milarex_refresh_token";
+        private const string VersionResponsePref = "milarex_version_response";
         private const string TokenPath = "/auth/token";
         private const string RecoveryMailPath = "/auth/recovery-mail";
         private const string AccountPath = "/auth/account";
@@ -55,12 +57,18 @@ namespace Synergy.Common.Setup
 
         /// <summary>
         /// Starts the login; in offline mode the start has already set the user up, so nothing is
-        /// asked of the server.
+        /// asked of the server and the version answer kept online stands in for it.
         /// </summary>
         public void AutoStart()
         {
             _storageManager = CommonSetupScript.StaticReference.ContentSystemManager.StorageManager;
-            _storageManager.OnEndPointsChanged += versionResponse => _userState.VersionResponse.Set(versionResponse);
+            // The version answer is kept for offline mode, which asks no server for it (the QuickAR
+            // environment it names).
+            _storageManager.OnEndPointsChanged += versionResponse =>
+            {
+                PlayerPrefs.SetString(VersionResponsePref, JsonHelper.ToJson(versionResponse));
+                _userState.VersionResponse.Set(versionResponse);
+            };
 
             _matchMaker = CommonSetupScript.StaticReference.MatchMaker;
             if (_matchMaker != null)
@@ -78,6 +86,7 @@ namespace Synergy.Common.Setup
 
             if (_userState.OfflineMode.Value)
             {
+                _userState.VersionResponse.Set(JsonHelper.FromJson<VersionResponse>(PlayerPrefs.GetString(VersionResponsePref, "{}")));
                 return;
             }
             CheckVersion();
