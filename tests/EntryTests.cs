@@ -27,6 +27,7 @@ namespace App.Tests
         public override void Dispose()
         {
             Host.Program.Workspace = null;
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.Offline = false; // as a new process has it
             base.Dispose();
         }
 
@@ -93,6 +94,7 @@ namespace App.Tests
             Engine.Reset();
             Engine.SetPaths(Path.Combine(TempDir, "Data"), Path.Combine(TempDir, "PersistentData"), Path.Combine(TempDir, "StreamingAssets"), Path.Combine(TempDir, "Cache"));
             UnPublishAll();
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.DidCheckVersion = false; // a new process has checked no version
             Log.Clear();
             start = Start();
             Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected, 600));
@@ -110,6 +112,12 @@ namespace App.Tests
                     && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
             }
             Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
+
+            // Offline no version check allows deleting analytics: a press that could not be sent (after 3 s idle) is
+            // dropped all the same.
+            new ButtonPressAnalyticsEvent("press-test", "offline-press");
+            Engine.RunFrames(360);
+            Assert.DoesNotContain(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "AnalyticsEvents")), f => File.ReadAllText(f).Contains("offline-press"));
         }
 
         // Once the version check is accepted, a batch that was sent is deleted: the next batch holds only newer presses.

@@ -162,6 +162,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.WorkSpace);
             userState.UserFlowState.Set(SynergyUserState.FlowState.Normal);
             ContentSpaceManager.Instance.StorageManager.SetOfflineMode();
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.Offline = true;
             
             // Persistent analytics entries tag later events with the offline user and workspace.
             BaseAnalyticsEvent.AddPersistentEntry("SynergyLoginId", userState.UserLoginName.Value);
@@ -177,6 +178,7 @@ namespace BelvoTo.Synergy.Shared.DeepLink
             // Storage is switched back to online before the workspace is cleared and the flow
             // returns to the login page.
             ContentSpaceManager.Instance.StorageManager.SetOnlineMode();
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.Offline = false;
             
             userState.SelectedWorkSpace.Set(null);
             userState.UserIntroSubState.Set(SynergyUserState.IntroSubState.Login);
