@@ -86,6 +86,7 @@ namespace App.Tests
                 Assert.True(Engine.RunUntil(() => UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
                     && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
             }
+            var onlineTips = SynergyStateManager.GetSingleton<TipState>().Tips.Value.tips.Select(t => t.id).ToList();
             SpecialStateEntryPoint.Instance.EnterOfflineMode();
             Engine.RunFrames(10);
 
@@ -98,6 +99,9 @@ namespace App.Tests
             Log.Clear();
             start = Start();
             Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected, 600));
+            var tips = SynergyStateManager.GetSingleton<TipState>();
+            Assert.True(Engine.RunUntil(() => tips.Tip.Value != null && tips.Image.Value != null, 600)); // a tip kept online
+            Assert.Contains(tips.Tip.Value.id, onlineTips);
             List<BackendFileInfo> listed = null;
             ContentSpaceManager.Instance.ListAllContentSpaces(l => listed = l);
             Assert.True(Engine.RunUntil(() => listed != null, 600));

@@ -5,6 +5,8 @@ using UnityEngine;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
+using BelvoTo.Synergy.Shared.DeepLink;
+using BelvoTo.UnityUtil;
 using BelvoTo.Utilities;
 using Random = UnityEngine.Random;
 using PlatformState = Synergy.SynergyAppState.PlatformState;
@@ -85,7 +87,9 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
         private void FetchTips(Action<Tips> tipsReady)
         {
             Debug.Log("Fetching tips...");
-            _storageManager.GetAllTips(false,
+            // Offline the tips kept by an online start are shown.
+            bool offline = MonoSingleton<SpecialStateEntryPoint>.Instance.CheckForOfflineMode();
+            _storageManager.GetAllTips(offline,
                 (tips) =>
                 {
                     Debug.Log("Got " + (tips.tips?.Count ?? 0) + " tips");
@@ -93,8 +97,29 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
                     // image path and text.
                     ValidateTips(tips);
                     tipsReady?.Invoke(tips);
+                    if (!offline)
+                    {
+                        PreDownloadOfflineTips();
+                    }
                 },
                 (error) => ErrorGettingTips(error, tipsReady));
+        }
+
+        /// <summary>
+        /// Keeps the offline tips and their images in the offline cache, which offline mode reads.
+        /// </summary>
+        private void PreDownloadOfflineTips()
+        {
+            _storageManager.PreDownloadOfflineTips((tips) =>
+                {
+                    ValidateTips(tips);
+                    _storageManager.Cache.SaveTipOfflineMode(JsonHelper.ToJson(tips));
+                    foreach (var tip in tips.tips)
+                    {
+                        GetTipsImage(tip.image, (imageData) => _storageManager.Cache.SaveTipImageOffline(tip.image, imageData));
+                    }
+                },
+                (error) => Debug.LogError("Error getting offline tips: " + error.StatusCode));
         }
 
         /// <summary>
