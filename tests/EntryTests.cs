@@ -62,14 +62,14 @@ namespace App.Tests
             Assert.True(Engine.RunUntil(() => SpaceLoaded("space-demo"), 1200));
         }
 
-        // Online the user opens two spaces and goes offline; the next start lists them and opens one from
-        // what was kept, with the backend gone.
+        // Online the user opens two spaces and goes offline; the next start, with the backend gone, shows a tip
+        // and lists and opens both spaces from what was kept.
         [Fact]
         public void Spaces_opened_online_are_listed_and_opened_offline_after_a_restart()
         {
             var start = StartInLobby();
             var session = SynergyStateManager.GetSingleton<SynergySessionState>(true);
-            // Each space stands in the backend's environment (an index naming a model).
+            // Hall stands in the backend's environment (an index naming a model).
             var environment = start.ContentSystemManager.StorageManager.GetNewestFileInfoAsync("quick-ar-environment", OperationPriority.High);
             Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
             var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
