@@ -27,6 +27,7 @@ namespace App.Tests
         public override void Dispose()
         {
             Host.Program.Workspace = null;
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.Offline = false; // as a new process has it
             base.Dispose();
         }
 
@@ -61,30 +62,31 @@ namespace App.Tests
             Assert.True(Engine.RunUntil(() => SpaceLoaded("space-demo"), 1200));
         }
 
-        // Online the user opens two spaces and goes offline; the next start lists them and opens one from
-        // what was kept, with the backend gone.
+        // Online the user opens two spaces and goes offline; the next start, with the backend gone, shows a tip
+        // and lists and opens both spaces from what was kept.
         [Fact]
         public void Spaces_opened_online_are_listed_and_opened_offline_after_a_restart()
         {
             var start = StartInLobby();
             var session = SynergyStateManager.GetSingleton<SynergySessionState>(true);
-            // Each space stands in the backend's environment (an index naming a model).
+            // Hall stands in the backend's environment (an index naming a model).
             var environment = start.ContentSystemManager.StorageManager.GetNewestFileInfoAsync("quick-ar-environment", OperationPriority.High);
             Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
-            foreach (var title in new[] { "Hall", "Yard" })
+            var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
+            viewer.EnvironmentViewer = true;
+            // Yard is a quick-AR space: it loads the environment the version answer names.
+            foreach (var setup in new[] { new ContentSpaceSetup { Title = "Hall", EnvironmentViewers = { viewer } }, new ContentSpaceSetup { Title = "Yard", IsQuickAR = true } })
             {
-                var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
-                viewer.EnvironmentViewer = true;
                 BackendFileInfo space = null;
-                start.ContentSystemManager.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = title, EnvironmentViewers = new List<ContentViewerSetup> { viewer } },
-                    null, f => space = f, null, null, e => throw new System.Exception(e.ToString()));
+                start.ContentSystemManager.ContentSaver.SaveContentSpace(setup, null, f => space = f, null, null, e => throw new System.Exception(e.ToString()));
                 Assert.True(Engine.RunUntil(() => space != null, 600));
-                session.CallbackHandler.StartExistingContentSpaceSession(space, title, "");
+                session.CallbackHandler.StartExistingContentSpaceSession(space, setup.Title, "");
                 Assert.True(Engine.RunUntil(() => SpaceLoaded(space.id), 1200));
                 session.CallbackHandler.LeaveCurrentSpace();
                 Assert.True(Engine.RunUntil(() => UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected
                     && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
             }
+            var onlineTips = SynergyStateManager.GetSingleton<TipState>().Tips.Value.tips.Select(t => t.id).ToList();
             SpecialStateEntryPoint.Instance.EnterOfflineMode();
             Engine.RunFrames(10);
 
@@ -93,16 +95,33 @@ namespace App.Tests
             Engine.Reset();
             Engine.SetPaths(Path.Combine(TempDir, "Data"), Path.Combine(TempDir, "PersistentData"), Path.Combine(TempDir, "StreamingAssets"), Path.Combine(TempDir, "Cache"));
             UnPublishAll();
+            BelvoTo.InternalBackend.Analytics.AnalyticsManager.DidCheckVersion = false; // a new process has checked no version
             Log.Clear();
             start = Start();
             Assert.True(Engine.RunUntil(() => start.MatchMaker.OfflineMode && UserState.ConnectionState.Value == SynergyUserState.NetworkState.Connected, 600));
+            var tips = SynergyStateManager.GetSingleton<TipState>();
+            Assert.True(Engine.RunUntil(() => tips.Tip.Value != null && tips.Image.Value != null, 600)); // a tip kept online
+            Assert.Contains(tips.Tip.Value.id, onlineTips);
             List<BackendFileInfo> listed = null;
             ContentSpaceManager.Instance.ListAllContentSpaces(l => listed = l);
             Assert.True(Engine.RunUntil(() => listed != null, 600));
             Assert.Equal(new[] { "Hall", "Yard" }, listed.Select(f => f.MetaData.Title).OrderBy(t => t));
-            SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(listed[0], "", "");
-            Assert.True(Engine.RunUntil(() => SpaceLoaded(listed[0].id), 1200));
+            foreach (var space in listed)
+            {
+                SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.StartExistingContentSpaceSession(space, "", "");
+                Assert.True(Engine.RunUntil(() => SpaceLoaded(space.id), 1200));
+                Assert.Single(ContentSpaceManager.Instance.ActiveContentSpace.GetComponentsInChildren<BelvoTo.ContentSystem.Viewers.ModelViewer>()); // the environment
+                SynergyStateManager.GetSingleton<SynergySessionState>(true).CallbackHandler.LeaveCurrentSpace();
+                Assert.True(Engine.RunUntil(() => Photon.Pun.PhotonNetwork.InLobby
+                    && ContentSpaceManager.Instance.State.LoadState.Value == ContentSpaceManagerState.SpaceLoadState.Unloaded, 1200));
+            }
             Assert.DoesNotContain(Log, l => l.StartsWith("Request URI"));
+
+            // Offline no version check allows deleting analytics: a press that could not be sent (after 3 s idle) is
+            // dropped all the same.
+            new ButtonPressAnalyticsEvent("press-test", "offline-press");
+            Engine.RunFrames(360);
+            Assert.DoesNotContain(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "AnalyticsEvents")), f => File.ReadAllText(f).Contains("offline-press"));
         }
 
         // Once the version check is accepted, a batch that was sent is deleted: the next batch holds only newer presses.
