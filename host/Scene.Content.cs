@@ -43,6 +43,8 @@ namespace Host
                 "_titleAndButtonBar", "_titleEditButton", "_titleInputField", "_boundingBoxNotificationContainer", "_boundingBoxNotificationLabel",
                 "_titleAndButtonsParent", "_topAnchor", "_bottomAnchor", "_leftAnchor", "_rightAnchor");
             Set(menu, "_editPermissions", new SynergyPermission { UserPermission = UserPermission.Author | UserPermission.Admin });
+            var titleInput = menu.transform.Find("titleInputField").GetComponent<TMP_InputField>(); // its text is redrawn on a new title
+            titleInput.textComponent = Add(titleInput.transform, "Text", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
             Empty(menu, "_disableWhenLocked");
             Empty(menu, "_viewerTypeStates");
             spawner.GeneralViewerUI = menu.gameObject;

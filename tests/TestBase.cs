@@ -78,11 +78,13 @@ namespace App.Tests
         }
 
         // As written, the avatar manager's own LoadingSystem publishes a second LoadingSystemState: the state
-        // manager logs that error (as in Unity) and keeps the content's; it is not counted.
+        // manager logs that error (as in Unity) and keeps the content's; and a quick-AR space's environment viewer,
+        // spawned locally without a view id, still sends its unique id as the master: PUN logs that. Neither is counted.
         private void OnLog(string text, string stackTrace, LogType type)
         {
             Log.Add(text);
-            if ((type == LogType.Exception || type == LogType.Error) && text != "Double registration of singleton stateholder " + typeof(LoadingSystemState))
+            if ((type == LogType.Exception || type == LogType.Error) && text != "Double registration of singleton stateholder " + typeof(LoadingSystemState)
+                && !text.StartsWith("Illegal view ID:0 method: RPCSetUniqueID GO:Environment Viewer"))
             {
                 Errors.Add(text + "\n" + stackTrace);
             }

@@ -215,8 +215,9 @@ namespace Photon.Pun
         public static bool InLobby => S.InLobby;
         public static Room CurrentRoom => S.Room;
         public static Player LocalPlayer => S.Local;
-        /// <summary>The room's player of the lowest actor number (the one who opened it, while in it).</summary>
-        public static Player MasterClient => InRoom ? PlayerList[0] : null;
+        /// <summary>The room's player the master role was handed to (SetMasterClient), else the one of the lowest actor
+        /// number (the one who opened it, while in it).</summary>
+        public static Player MasterClient => InRoom ? S.Room.GetPlayer(S.Room.MasterClientId) ?? PlayerList[0] : null;
         public static bool IsMasterClient => S.Offline || InRoom && MasterClient.IsLocal;
         public static Player[] PlayerList => InRoom ? S.Room.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new Player[0];
         public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
@@ -393,7 +394,14 @@ namespace Photon.Pun
             S.Instantiated.Clear();
         }
 
-        public static bool SetMasterClient(Player masterClientPlayer) => InRoom && masterClientPlayer != null && S.Room.GetPlayer(masterClientPlayer.ActorNumber) == masterClientPlayer;
+        /// <summary>Hands the master role to that player of the room; OnMasterClientSwitched follows on the next frame.</summary>
+        public static bool SetMasterClient(Player masterClientPlayer)
+        {
+            if (!InRoom || masterClientPlayer == null || S.Room.GetPlayer(masterClientPlayer.ActorNumber) != masterClientPlayer) return false;
+            S.Room.MasterClientId = masterClientPlayer.ActorNumber;
+            RaiseInRoom<IInRoomCallbacks>(c => c.OnMasterClientSwitched(masterClientPlayer));
+            return true;
+        }
 
         public static bool SetPlayerCustomProperties(Hashtable customProperties) => S.Local.SetCustomProperties(customProperties ?? new Hashtable());
 

@@ -58,6 +58,7 @@ namespace Photon.Realtime
         }
 
         internal readonly bool CleanupCacheOnLeave;
+        internal int MasterClientId;
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public string[] PropertiesListedInLobby { get; }
         public new byte MaxPlayers { get => base.MaxPlayers; set => base.MaxPlayers = value; }
