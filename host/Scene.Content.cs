@@ -94,6 +94,7 @@ namespace Host
             dashboard.ColumnPrefab = Prefab("IotDashboardColumn", typeof(RectTransform), typeof(GridLayoutGroup));
             Set(root, "_iotDashboardViewerPrefab", dashboard);
             Set(root, "_portalViewerPrefab", Ui<PortalViewer>("PortalViewer", "_imageHolder", "_headlineText", "_text").GetComponent<PortalViewer>());
+            Set(root, "_procedurePrefab", Ui<ProcedureViewer>("ProcedureViewer", "_text").GetComponent<ProcedureViewer>());
             // A measurement handle: its handle UI and angle display; two handles join by a link showing the distance.
             var measurement = Ui<MeasurementHandleViewer>("MeasurementViewer", "_handle", "_measurementAngles").GetComponent<MeasurementHandleViewer>();
             Fill<MeasurementAngles>(measurement.transform.Find("measurementAngles").gameObject, "_angleText", "_angleDisplay");

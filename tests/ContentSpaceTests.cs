@@ -177,6 +177,26 @@ namespace App.Tests
         }
 
         [Fact]
+        public void A_procedure_placed_in_a_space_shows_its_title_and_is_back_as_a_procedure_after_save_and_reopen()
+        {
+            InLobby();
+            OpenNewSpace();
+            var file = Upload("Pump service.json", Encoding.UTF8.GetBytes("{\"steps\":[]}"));
+
+            var (go, viewer) = Place(ContentViewerSetup.WrapBackendFileInfo(file), new Vector3(1, 1, 2));
+            Assert.True(Engine.RunUntil(() => ((ViewerRoot)viewer).MediaReady, 600), "the procedure did not load");
+            Assert.Equal("Pump service.json", go.GetComponentInChildren<ProcedureViewer>().GetComponentInChildren<TMPro.TMP_Text>().text);
+
+            var space = Reopen(Save());
+
+            var procedure = (ViewerRoot)Wait(() => space.GetActivePermanentViewers().SingleOrDefault());
+            Assert.True(Engine.RunUntil(() => procedure.MediaReady, 600), "the reopened procedure did not load");
+            Assert.Equal((ContentType.Procedure, new Vector3(1, 1, 2)), (procedure.GetContentType(), procedure.transform.localPosition));
+            Assert.IsType<ProcedureViewerSetup>(procedure.GenerateSetupBasedOnInputFields());
+            NoErrors();
+        }
+
+        [Fact]
         public void An_iot_dashboard_in_a_space_shows_the_latest_values_of_its_data_points()
         {
             InLobby();

@@ -46,6 +46,7 @@ namespace BelvoTo.ContentSystem.DataManagement
 
             {ContentType.ContentSpaceSave, new List<string>{"space"}},
             {ContentType.Document, new List<string>{"pdf"}},
+            {ContentType.Procedure, new List<string>{"json"}},
 
             {ContentType.Video, new List<string>{"dv","m4v","mov","mp4","mpg","mpeg","ogv","vp8","webm"}},
             {ContentType.Text, new List<string>{"text"}},
