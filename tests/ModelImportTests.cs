@@ -3,16 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BelvoTo.ModelImportExport;
-using GLTFast.Loading;
 using SharpGLTF.Schema2;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using static App.Tests.Fields;
 
 namespace App.Tests
 {
-    public class ModelImportTests : TestBase
+    public class ModelImportTests : SceneTestBase
     {
         // A glb with a node "Box" holding a node "Part" with one triangle.
         string Glb()
@@ -34,15 +32,7 @@ namespace App.Tests
         [Fact]
         public async Task A_glb_loads_through_the_scene_importer_and_a_missing_file_reports_its_error()
         {
-            // The scene's importer and exporter: glTFast with its shaders set.
-            var go = new GameObject("ModelImportExport", typeof(TimeBudgetPerFrameDeferAgent));
-            var gltf = go.AddComponent<GLTFastImportExport>();
-            Set(gltf, "_litShader", Shader.Find("Lit"));
-            Set(gltf, "_unlitShader", Shader.Find("Unlit"));
-            Set(gltf, "_litVariantCollection", new ShaderVariantCollection());
-            var scene = go.AddComponent<ModelImportExportSingleton>();
-            Set(scene, "_importer", gltf);
-            Set(scene, "_exporter", gltf);
+            Start();
             Engine.Frame();
 
             var (ok, model, error) = await ModelImportExportSingleton.Instance.Importer.LoadModelAsync(Glb());
