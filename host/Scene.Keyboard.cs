@@ -1,8 +1,9 @@
 // The on-screen keyboard of the headset scene (Unity's part: scenes and prefabs are not in the sources): the
 // keyboard manager with the parent of detached keyboards, and, as the VR platform's setup object, the VR
-// keyboard with its keyboard prefab: the display field, the letter keys, space, backspace and OK, the accent
-// popout and the autocomplete labels.
+// keyboard with its keyboard prefab (also the shared browser's): the display field, the letter keys, space,
+// backspace and OK, the accent popout and the autocomplete labels.
 using System.Collections.Generic;
+using BelvoTo.ContentSystem.Viewers;
 using BelvoTo.UiKeyboard;
 using Synergy.Common.Setup;
 using Synergy.SynergyAppState;
@@ -33,6 +34,9 @@ namespace Host
                 Set(vrKeyboard, field, prefab);
             }
             Set(vrKeyboard, "_keyboardManager", manager);
+            // The shared browser's viewer opens the same keyboard when a page's field takes focus.
+            var viewerRoot = scene.ViewerRoot.GetComponent<ViewerRoot>();
+            Set(Field(viewerRoot, "_webBrowserViewerPrefab").GetValue(viewerRoot), "_keyboardPrefab", prefab);
         }
 
         static GameObject KeyboardPrefab()

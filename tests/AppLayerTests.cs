@@ -44,6 +44,34 @@ namespace App.Tests
             Assert.Empty(Errors);
         }
 
+        // The cancel button stops a playback: its keys are not typed and it never reports done.
+        [Fact]
+        public void The_cancel_button_stops_a_playback()
+        {
+            StartInLobby();
+            var runner = Object.FindObjectOfType<TestSequencePlayback>();
+            string path = Path.Combine(TempDir, "key.json");
+            File.WriteAllText(path, JsonUtility.ToJson(new InputRecording { inputs = { new InputFrame { key = KeyCode.H } } }));
+            bool done = false;
+            runner.PlaybackSequence(path, () => done = true, 0f);
+            Engine.Frame();
+            Fields.Get<Button>(runner, "_cancelPlaybackBtn").onClick.Invoke();
+            float end = Time.time + 3f; // the playback's own waits end within 2.2 s
+            Engine.RunUntil(() => Time.time > end, 3000);
+            Assert.False(done);
+            Assert.DoesNotContain("[Test Runner] Pressing H", Log);
+        }
+
+        // With "runtest" on its command line the start runs in auto-test mode: a new user's intro is not started.
+        [Fact]
+        public void The_start_with_runtest_skips_a_new_users_intro()
+        {
+            string output = RunHost("--user", "anna@example.test", "--password", "anna-test", "runtest");
+            Assert.Contains("Starting intro flow", output);
+            Assert.DoesNotContain("Setting UserFlowState to Intro", output);
+            Assert.DoesNotContain("Exception:", output);
+        }
+
         // The headset's keyboard, opened as a field's select opens it; then the scene's keyboard manager with tag autocomplete.
         [Fact]
         public void Typed_keys_reach_the_input_field_and_autocomplete_suggests_unused_tags()

@@ -1,7 +1,6 @@
 // Jobs of the entry point (issue 15): deep links, the command-line launch, PINs, offline mode and
 // analytics, from the start's scene against the stand-in backend.
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -163,14 +162,6 @@ namespace App.Tests
             Assert.Contains("[DEEPLINK] Started space join flow", output);
             Assert.Contains("Content space loaded: Demo", output);
             Assert.DoesNotContain("Exception:", output);
-        }
-
-        string RunHost(params string[] args)
-        {
-            var run = Process.Start(new ProcessStartInfo("dotnet", new[] { typeof(Host.Program).Assembly.Location, "--frames", "900", "--data", Path.Combine(TempDir, "host"),
-                "--backend", BackendUrl, "--hmac-key", "key" }.Concat(args)) { RedirectStandardOutput = true, RedirectStandardError = true });
-            var errors = run.StandardError.ReadToEndAsync();
-            return run.StandardOutput.ReadToEnd() + errors.Result;
         }
     }
 }

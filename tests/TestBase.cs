@@ -109,6 +109,16 @@ namespace App.Tests
             return start;
         }
 
+        /// <summary>The README's start as its own process (the program reads its own command line) against this
+        /// test's backend; its output.</summary>
+        protected string RunHost(params string[] args)
+        {
+            var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet", new[] { typeof(Host.Program).Assembly.Location, "--frames", "900",
+                "--data", Path.Combine(TempDir, "host"), "--backend", BackendUrl, "--hmac-key", "key" }.Concat(args)) { RedirectStandardOutput = true, RedirectStandardError = true });
+            var errors = run.StandardError.ReadToEndAsync();
+            return run.StandardOutput.ReadToEnd() + errors.Result;
+        }
+
         protected static SynergyUserState UserState => SynergyStateManager.GetSingleton<SynergyUserState>(true);
     }
 }
