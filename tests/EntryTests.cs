@@ -3,7 +3,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.InternalBackend.Analytics;
@@ -15,7 +14,6 @@ using Synergy.StateManager;
 using Synergy.SynergyAppState;
 using UnityEngine;
 using UnityEngine.StandIn;
-using UnityUtil.Debugging;
 using Xunit;
 using Object = UnityEngine.Object;
 

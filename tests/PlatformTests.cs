@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BelvoTo.ContentSystem;
 using BelvoTo.InternalBackend;
 using BelvoTo.XRCore.Teleport;
@@ -13,7 +12,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UI;
-using UnityUtil.Debugging;
 using VRMeetingRoom;
 using Xunit;
 using Object = UnityEngine.Object;
