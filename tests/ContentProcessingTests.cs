@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -46,14 +45,6 @@ namespace App.Tests
             return File("doc.pdf", builder.Build());
         }
 
-        string Video()
-        {
-            string path = Path.Combine(TempDir, "clip.mp4");
-            using var ffmpeg = Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=320x240:rate=10 -t 2 -pix_fmt yuv420p \"{path}\"");
-            ffmpeg.WaitForExit();
-            return path;
-        }
-
         // Async work continues on the player loop, as in Unity.
         static T Await<T>(Task<T> task)
         {
@@ -69,7 +60,7 @@ namespace App.Tests
             {
                 (new ImageValidation(limits.ImageValidation).ImportValidateFile, File("a.png", new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10 }), "png"),
                 (new DocumentValidation(limits.DocumentValidation).ImportValidateFile, Pdf(1), "pdf"),
-                (new VideoValidation(limits.VideoValidation).ImportValidateFile, Video(), "mp4"),
+                (new VideoValidation(limits.VideoValidation).ImportValidateFile, Mp4(320, 240, 2), "mp4"),
             };
             foreach (var (check, good, ext) in checks)
             {
@@ -87,7 +78,7 @@ namespace App.Tests
             var limits = ValidationConstantsParser.ParseValidationConstants(Limits);
             var document = (DocumentMetadata)Await(MetadataGenerator.Generate(Pdf(3), ContentType.Document));
             Assert.Equal((3, 1190, 1684), (document.PageCount, document.Width, document.Height));
-            var video = (VideoMetadata)Await(MetadataGenerator.Generate(Video(), ContentType.Video));
+            var video = (VideoMetadata)Await(MetadataGenerator.Generate(Mp4(320, 240, 2), ContentType.Video));
             Assert.Equal((2f, 320, 240), (video.Duration, video.Width, video.Height));
 
             var documentReport = DocumentAnalyzer.CreateReport(document, limits);

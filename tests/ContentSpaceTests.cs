@@ -155,7 +155,7 @@ namespace App.Tests
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("pump.png", Png())), ContentType.Image),
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("plan.pdf", Pdf())), ContentType.Document),
                 (ContentViewerSetup.WrapBackendFileInfo(ContentSpaceManager.GenerateTextViewerFileInfo()), ContentType.Text),
-                (ContentViewerSetup.WrapBackendFileInfo(Upload("intro.mp4", new byte[64])), ContentType.Video),
+                (ContentViewerSetup.WrapBackendFileInfo(Upload("intro.mp4", File.ReadAllBytes(Mp4(32, 18, 1)))), ContentType.Video),
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("pump.glb", Glb())), ContentType.Model),
                 (ContentViewerSetup.WrapBackendFileInfo(PumpDashboard()), ContentType.IotDashboard),
             };
@@ -173,6 +173,36 @@ namespace App.Tests
             Assert.Equal(files.Select(f => f.Item2), viewers.Select(v => v.GetContentType()));
             Assert.All(viewers.Select((v, i) => (v, i)), p => Assert.True(p.v.GetTransform().localPosition == new Vector3(p.i, 1, 2)));
             Assert.All(viewers, v => Assert.True(((ViewerRoot)v).MediaReady, v.GetContentType() + " did not load"));
+            NoErrors();
+        }
+
+        [Fact]
+        public void A_placed_video_takes_its_shape_and_length_from_the_file_and_loops_or_stops_at_its_end()
+        {
+            InLobby();
+            OpenNewSpace();
+
+            var (go, viewer) = Place(ContentViewerSetup.WrapBackendFileInfo(Upload("clip.mp4", File.ReadAllBytes(Mp4(160, 90, 2)))), Vector3.one);
+
+            Assert.True(Engine.RunUntil(() => ((ViewerRoot)viewer).MediaReady, 600), "the video did not load");
+            var videoViewer = go.GetComponentInChildren<VideoViewer>();
+            var (video, controls) = (videoViewer.Controller, ((ViewerRoot)viewer).UIRoot.GetComponentInChildren<ContentVideoControlUI>());
+            Assert.True(Fields.Get<Transform>(videoViewer, "_contentParent").localScale == new Vector3(1, 0.5625f, 1)); // 16:9
+            Assert.Equal("0:02", Fields.Get<TMPro.TextMeshProUGUI>(controls, "_totalTimeText").text);
+            Engine.RunFrames(180); // placed videos play looping
+            Assert.True(video.IsPlaying && video.CurrentTimeInSeconds < 1.5, "the video did not start again: " + video.CurrentTimeInSeconds);
+
+            Fields.Get<UnityEngine.UI.Button>(controls, "_pauseButton").onClick.Invoke();
+            Fields.Get<UnityEngine.UI.Button>(controls, "_skipForwardButton").onClick.Invoke();
+            Assert.Equal(2, video.CurrentTimeInSeconds, 2);
+
+            Fields.Get<UnityEngine.UI.Button>(controls, "_loopButton").onClick.Invoke(); // play once
+            Fields.Get<UnityEngine.UI.Button>(controls, "_playButton").onClick.Invoke(); // from the start again
+            Engine.RunFrames(90);
+            Assert.True(video.IsPlaying);
+            Engine.RunFrames(60);
+            Assert.False(video.IsPlaying);
+            Assert.Equal(2, video.CurrentTimeInSeconds, 2);
             NoErrors();
         }
 

@@ -20,6 +20,15 @@ namespace App.Tests
             Engine.SetPaths(Dir("Data"), Dir("PersistentData"), Dir("StreamingAssets"), Dir("Cache"));
         }
 
+        /// <summary>The path of an mp4 of ffmpeg's test pattern.</summary>
+        protected string Mp4(int width, int height, int seconds)
+        {
+            string path = Path.Combine(TempDir, $"{width}x{height}.mp4");
+            using var ffmpeg = System.Diagnostics.Process.Start("ffmpeg", $"-v error -y -f lavfi -i testsrc=size={width}x{height}:rate=10 -t {seconds} -pix_fmt yuv420p \"{path}\"");
+            ffmpeg.WaitForExit();
+            return path;
+        }
+
         public virtual void Dispose()
         {
             Engine.Reset();

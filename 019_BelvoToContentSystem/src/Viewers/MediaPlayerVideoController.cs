@@ -1,3 +1,4 @@
+using RenderHeads.Media.AVProVideo;
 using UnityEngine;
 
 namespace BelvoTo.ContentSystem.Viewers
@@ -5,13 +6,15 @@ namespace BelvoTo.ContentSystem.Viewers
     /// <summary>
     /// The video controller beside the VideoViewer's media player: keeps the playback state the
     /// viewer and its controls read (position, play, mute, volume, speed, looping) and advances the
-    /// position by the frame time while playing. The media player draws the frames.
+    /// position by the frame time while playing, up to the end: there it stops, or starts again from 0
+    /// when looping. The media player opens the file and tells its length and size.
     /// </summary>
     public class MediaPlayerVideoController : AbstractVideoController
     {
         private bool _isPlaying;
         private bool _isMuted;
         private bool _preparing;
+        private MediaPlayer _mediaPlayer;
         private double _time;
 
         public override string URL { get; set; }
@@ -21,12 +24,13 @@ namespace BelvoTo.ContentSystem.Viewers
         public override float Volume { get; set; } = 1f;
         public override float PlaybackSpeed { get; set; } = 1f;
         public override double CurrentTimeInSeconds => _time;
-        public override double LengthInSeconds => 0;
+        public override double LengthInSeconds => _mediaPlayer != null ? _mediaPlayer.DurationSeconds : 0;
 
         public override void Prepare()
         {
-            // Completes on the next frame: the viewer hands its callback over after asking.
-            _preparing = true;
+            // Completes on the next frame, once the file is open: the viewer hands its callback over after asking.
+            _mediaPlayer = GetComponent<MediaPlayer>();
+            _preparing = _mediaPlayer.OpenMedia(URL);
         }
 
         public override void Play()
@@ -58,12 +62,12 @@ namespace BelvoTo.ContentSystem.Viewers
 
         public override (int, int) GetSize()
         {
-            return (0, 0);
+            return _mediaPlayer != null ? (_mediaPlayer.VideoWidth, _mediaPlayer.VideoHeight) : (0, 0);
         }
 
         protected override void ApplyLooping(bool looping)
         {
-            // The base keeps LoopState; a position past the end does not wrap, as the length is unknown.
+            // The base keeps LoopState, which Update reads at the end of the video.
         }
 
         private void Update()
@@ -77,6 +81,11 @@ namespace BelvoTo.ContentSystem.Viewers
             if (_isPlaying)
             {
                 _time += Time.deltaTime * PlaybackSpeed;
+                if (_time >= LengthInSeconds)
+                {
+                    _time = LoopState ? 0 : LengthInSeconds;
+                    _isPlaying = LoopState;
+                }
             }
         }
     }
