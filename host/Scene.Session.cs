@@ -53,13 +53,14 @@ namespace Host
             var voice = Prefab("VoiceChatSetup", typeof(PhotonView), typeof(AudioSource), typeof(Recorder), typeof(Speaker));
             voices._vrVoiceChatSetupPrefab = voices._pcVoiceChatSetupPrefab = voices._iosVoiceChatSetupPrefab = voices._macVoiceChatSetupPrefab = voices._visionOSVoiceChatSetupPrefab = voice;
 
-            // The menu's mic button says what a click does; its laser pointer and attention ping buttons.
+            // The menu's mic button says what a click does; its laser pointer, attention ping and capture image buttons.
             var menu = scene.Root.GetComponentInChildren<WristMenuFunctions>(true);
             if (menu != null)
             {
                 Set(menu, "_mutetooltip", ((Toggle)Field(menu, "_microphoneToggle").GetValue(menu)).gameObject.AddComponent<SynergyTooltipTrigger>());
                 MenuButton(menu, "LaserPointer", menu.OnLaserPointerClicked);
                 MenuButton(menu, "AttentionPing", menu.OnAttentionPingClicked);
+                MenuButton(menu, "CaptureImage", menu.OnCaptureImageClicked);
             }
 
             // Video chat: the Agora connection, the remote users' video and a screen for each.

@@ -440,6 +440,84 @@ namespace App.Tests
             Assert.Equal((file.id, "manual.png"), (listed.id, listed.MetaData.Title));
         }
 
+        /// <summary>Signs in with a "pumps" tag on the backend and opens a new space.</summary>
+        void InNewSpaceWithAPumpsTag()
+        {
+            var backend = (BackendState)Backend.Services.GetService(typeof(BackendState));
+            backend.Files["pump-notes"] = new StoredFile { Id = "pump-notes", Workspace = backend.SharedWorkspace, Tags = { "pumps" } };
+            InLobby();
+            OpenNewSpace();
+            Assert.True(Engine.RunUntil(() => ContentSystem.TagCollection.CurrentState == BelvoTo.ContentSystem.Tags.TagCollectionManager.State.Success, 600));
+        }
+
+        /// <summary>Presses the wrist menu's capture button; the capture panel.</summary>
+        static BelvoTo.Synergy.Shared.UI.ImageCaptureUploaderUI Capture()
+        {
+            var menu = UnityEngine.Object.FindObjectOfType<BelvoTo.Synergy.Shared.WristMenu.WristMenuFunctions>(true);
+            menu.transform.Find("CaptureImage").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return UnityEngine.Object.FindObjectOfType<BelvoTo.Synergy.Shared.UI.ImageCaptureUploaderUI>(true);
+        }
+
+        /// <summary>Types the title, picks the "pumps" tag and presses Upload, as the user does in the capture panel.</summary>
+        void UploadCapture(BelvoTo.Synergy.Shared.UI.ImageCaptureUploaderUI panel, string title)
+        {
+            panel.titleInputField.text = title;
+            Assert.True(ContentSystem.TagCollection.ContainsTag("pumps", out var pumps));
+            pumps.SetTagState(BelvoTo.ContentSystem.Tags.TagCollection.Included);
+            Fields.Get<UnityEngine.UI.Button>(panel, "_uploadButton").onClick.Invoke();
+        }
+
+        static Synergy.Modules.PopupSystem.SynergyPopup Popup() =>
+            UnityEngine.Object.FindObjectsOfType<Synergy.Modules.PopupSystem.SynergyPopup>().LastOrDefault(p => p.isActiveAndEnabled);
+
+        static string PopupMessage() => Popup()?.transform.Find("Message").GetComponent<TMPro.TMP_Text>().text;
+
+        [Fact]
+        public void A_picture_captured_from_the_wrist_menu_is_uploaded_with_the_title_and_tag_given_in_the_capture_panel()
+        {
+            InNewSpaceWithAPumpsTag();
+            var panel = Capture();
+            var picture = (Texture2D)Wait(() => panel.thumbnail);
+            Assert.Equal((Camera.main.pixelWidth, Camera.main.pixelHeight), (picture.width, picture.height));
+
+            UploadCapture(panel, "  ");
+            Assert.Equal("The title must not be empty", Wait(PopupMessage));
+            UploadCapture(panel, "Pump room");
+            Assert.True(Engine.RunUntil(() => PopupMessage() == "Your upload was successful", 600), string.Join("\n", Errors));
+            Assert.False(panel.gameObject.activeSelf);
+
+            List<BackendFileInfo> found = null;
+            Storage.SearchForFiles(new List<string> { "pumps" }, null, new List<string> { "png" }, null, null, null, true, OperationPriority.High, l => found = l, e => throw new Exception(e.ToString()));
+            var saved = Wait(() => found).Single();
+            Assert.Equal(("Pump room.png", "Pump room"), (saved.originalFileName, saved.MetaData.Title));
+            byte[] png = null;
+            Storage.GetFileBytes(saved, OperationPriority.High, b => png = b, e => throw new Exception(e.ToString()));
+            Assert.Equal(picture.EncodeToPNG(), Wait(() => png));
+            NoErrors();
+        }
+
+        [Fact]
+        public void With_no_camera_the_capture_panel_says_there_is_no_picture_and_a_refused_upload_says_it_was_not_completed()
+        {
+            InNewSpaceWithAPumpsTag();
+            var camera = Camera.main;
+            camera.tag = "Untagged";
+            var panel = Capture();
+            Assert.Equal("There was a problem displaying the image", Wait(PopupMessage));
+            Popup().GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.False(panel.gameObject.activeSelf);
+
+            // The user has lost the workspace: the backend refuses the upload and the panel stays with its picture.
+            camera.tag = "MainCamera";
+            Capture();
+            Wait(() => panel.thumbnail);
+            var backend = (BackendState)Backend.Services.GetService(typeof(BackendState));
+            backend.FindUser("anna@example.test")["organizationAccess"][0]["workspaceAccess"].AsArray().Clear();
+            UploadCapture(panel, "Pump room");
+            Assert.True(Engine.RunUntil(() => PopupMessage() == "Upload was not completed", 600), string.Join("\n", Errors));
+            Assert.True(panel.gameObject.activeSelf);
+        }
+
         [Fact]
         public void Excluded_tags_kept_from_the_last_run_come_back_at_login_and_new_ones_are_kept()
         {

@@ -1,7 +1,10 @@
+using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Synergy.Common.Drawing;
 using BelvoTo.GenericWristMenu;
+using BelvoTo.InternalBackend;
 using BelvoTo.Multiplayer;
 using BelvoTo.Multiplayer.PhotonImplementation;
 using Photon.Pun;
@@ -31,6 +34,7 @@ namespace Synergy.Common.Setup
         [SerializeField] private LayerMask _browserPlacementMask = ~0;
 
         protected CommonSetupScript _commonSetup;
+        private ImageCaptureUploaderUI _imageCaptureUploader;
 
         /// <summary>
         /// The room counts as ready once the session state is synchronised.
@@ -38,6 +42,12 @@ namespace Synergy.Common.Setup
         public virtual void Initialize(CommonSetupScript commonSetup)
         {
             _commonSetup = commonSetup;
+            _imageCaptureUploader = FindObjectOfType<ImageCaptureUploaderUI>(true);
+            if (_imageCaptureUploader != null)
+            {
+                _imageCaptureUploader.OnUpload += OnUploadCapturedImage;
+                _imageCaptureUploader.OnCancel += _imageCaptureUploader.Hide;
+            }
             if (commonSetup.MultiplayerStateManager != null)
             {
                 commonSetup.MultiplayerStateManager.OnSynchronized += OnRoomReady;
@@ -72,6 +82,7 @@ namespace Synergy.Common.Setup
             functions.OnEraserGrabEvent += OnEraserGrabbed;
             functions.OnDrawingMenuGroupClosed += OnDrawingMenuGroupClosed;
             functions.OnAttentionPing += OnAttentionPing;
+            functions.OnCaptureImageEvent += OnCaptureImage;
         }
 
         protected virtual void DestroyWristMenu(WristMenu wristMenu)
@@ -87,6 +98,7 @@ namespace Synergy.Common.Setup
                 functions.OnEraserGrabEvent -= OnEraserGrabbed;
                 functions.OnDrawingMenuGroupClosed -= OnDrawingMenuGroupClosed;
                 functions.OnAttentionPing -= OnAttentionPing;
+                functions.OnCaptureImageEvent -= OnCaptureImage;
             }
         }
 
@@ -140,6 +152,51 @@ namespace Synergy.Common.Setup
         {
             ObjectSpawner.Instance.SpawnObjectWithLocalReference(_attentionPingPrefabResourceString,
                 ping => ping.GetComponent<AttentionPingController>().RunLocalBehaviour(PhotonNetwork.Destroy));
+        }
+
+        private void OnCaptureImage(WristButton button)
+        {
+            _imageCaptureUploader.ShowLoading();
+            StartCoroutine(CaptureImage());
+        }
+
+        /// <summary>
+        /// Once the frame is rendered, the main camera renders the user's view again into a texture
+        /// of its own size; with no camera there is no picture and the no-image popup shows.
+        /// </summary>
+        private IEnumerator CaptureImage()
+        {
+            yield return new WaitForEndOfFrame();
+            Camera camera = Camera.main;
+            if (camera == null)
+            {
+                _imageCaptureUploader.ShowNoImagePopup(_imageCaptureUploader.Hide);
+                yield break;
+            }
+            RenderTexture renderTexture = new RenderTexture(camera.pixelWidth, camera.pixelHeight, 24);
+            RenderTexture cameraTarget = camera.targetTexture;
+            camera.targetTexture = renderTexture;
+            camera.Render();
+            camera.targetTexture = cameraTarget;
+            RenderTexture.active = renderTexture;
+            Texture2D picture = new Texture2D(renderTexture.width, renderTexture.height);
+            picture.ReadPixels(new Rect(0, 0, picture.width, picture.height), 0, 0);
+            picture.Apply();
+            RenderTexture.active = null;
+            Destroy(renderTexture);
+            _imageCaptureUploader.Show(string.Empty, picture);
+        }
+
+        /// <summary>
+        /// Saves the picture as new PNG content named after its title, with the tags the panel chose.
+        /// </summary>
+        private void OnUploadCapturedImage(Texture2D picture, string title, List<string> tags)
+        {
+            _imageCaptureUploader.ShowLoading();
+            _commonSetup.ContentSystemManager.ContentSaver.SaveNewContent(picture.EncodeToPNG(), null, null, title + ".png",
+                new List<string>(tags), new List<string>(),
+                file => _imageCaptureUploader.ShowFileUploadedPopup(_imageCaptureUploader.Hide),
+                error => _imageCaptureUploader.ShowErrorPopup(), null, new CustomMetaData { Title = title });
         }
 
         /// <summary>
