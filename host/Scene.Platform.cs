@@ -139,7 +139,9 @@ namespace Host
             Set(ar, "_arRaycastManager", origin.GetComponent<ARRaycastManager>());
             Set(ar, "_arCameraManager", scene.Head.AddComponent<ARCameraManager>());
             Set(ar, "_arOcclusionManager", scene.Head.AddComponent<AROcclusionManager>());
-            Set(ar, "_qrAlignmentController", scene.Ar.AddComponent<QrAlignmentControllerIos>());
+            var qr = scene.Ar.AddComponent<QrAlignmentControllerIos>();
+            qr.ARCamera = scene.Head.GetComponent<Camera>();
+            Set(ar, "_qrAlignmentController", qr);
             var manual = scene.Ar.AddComponent<ManualAlignmentControllerIos>();
             Set(manual, "_graphics", Blank());
             var alignmentUi = Add(scene.Ar.transform, "AlignmentUI", typeof(RectTransform));

@@ -68,10 +68,12 @@ namespace App.Tests
             }
         }
 
-        [Fact]
-        public void Headset_reads_the_qr_code_the_camera_sees_and_its_link_opens_the_space()
+        [Theory]
+        [InlineData(PlatformState.Type.VR, "[QR] Estimating from QR code points. Wall rotation: (0.00, 180.00, 0.00)")]
+        [InlineData(PlatformState.Type.iOS, "[QR] Estimating from plane. Wall rotation: (0.00, 180.00, 0.00)")]
+        public void Headset_and_phone_read_the_qr_code_the_camera_sees_and_its_link_opens_the_space(PlatformState.Type platform, string estimate)
         {
-            ReferenceManager start = StartHeadset();
+            ReferenceManager start = StartWithCamera(platform);
             BackendFileInfo space = SaveSpace(start);
             QrCodePreview preview = Scan($"milarex://launch?workspaceid=ws-main&spaceid={space.id}");
             Assert.True(Engine.RunUntil(() => preview.transform.Find("Preview").gameObject.activeSelf, 600));
@@ -80,15 +82,17 @@ namespace App.Tests
             preview.transform.Find("Preview/Join").GetComponent<Button>().onClick.Invoke();
             Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
             Assert.Equal(space.id, ContentSpaceManager.Instance.LoadedSpaceFile.id);
-            Assert.Contains("[QR] Estimating from QR code points. Wall rotation: (0.00, 180.00, 0.00)", Log);
+            Assert.Contains(estimate, Log);
             // Loaded hidden, the environment's collider coroutine cannot start; Unity logs it (as in StartTests).
-            Assert.StartsWith("Coroutine couldn't be started", Assert.Single(Errors));
+            Assert.StartsWith("Coroutine couldn't be started", Assert.Single(Unexpected()));
         }
 
-        [Fact]
-        public void Headset_code_that_is_no_space_link_shows_the_error_then_scans_again()
+        [Theory]
+        [InlineData(PlatformState.Type.VR)]
+        [InlineData(PlatformState.Type.iOS)]
+        public void Headset_and_phone_code_that_is_no_space_link_shows_the_error_then_scans_again(PlatformState.Type platform)
         {
-            StartHeadset();
+            StartWithCamera(platform);
             QrCodePreview preview = Scan("https://example.test/menu");
             GameObject error = preview.transform.Find("Exception").gameObject;
             Assert.True(Engine.RunUntil(() => error.activeSelf, 600));
@@ -98,15 +102,19 @@ namespace App.Tests
             // The error closes itself after three seconds and the scanner looks again.
             int scans = Log.Count(l => l == "[QR] Collected sample 1/6...");
             Assert.True(Engine.RunUntil(() => preview == null && Log.Count(l => l == "[QR] Collected sample 1/6...") > scans, 600));
-            Assert.Null(ContentSpaceManager.Instance.ActiveContentSpace);
-            Assert.Empty(Errors);
+            Assert.Null(ContentSpaceManager.Instance.LoadedSpaceFile);
+            Assert.Empty(Unexpected());
         }
 
-        // The start on a Quest headset, in the lobby.
-        ReferenceManager StartHeadset()
+        // The errors but those the phone's start logs: the room scan's device mesh and image managers are not in the
+        // sources, and the AR manager logs the start of its subsystems as an error.
+        IEnumerable<string> Unexpected() => Errors.Where(e => !e.StartsWith("MeshManager instance is null") && !e.StartsWith("ImageManager instance is null") && !e.StartsWith("[ArManager] Initializing AR subsystems"));
+
+        // The start on a Quest headset or an iPhone, in the lobby.
+        ReferenceManager StartWithCamera(PlatformState.Type platform)
         {
-            (Engine.Platform, Engine.DeviceModel) = (RuntimePlatform.Android, "Oculus Quest 3");
-            return StartInLobby(platform: PlatformState.Type.VR);
+            (Engine.Platform, Engine.DeviceModel) = platform == PlatformState.Type.VR ? (RuntimePlatform.Android, "Oculus Quest 3") : (RuntimePlatform.IPhonePlayer, "iPhone15,2");
+            return StartInLobby(platform: platform);
         }
 
         static BackendFileInfo SaveSpace(ReferenceManager start)
@@ -123,13 +131,15 @@ namespace App.Tests
             Assert.True(Engine.RunUntil(() => ContentSpaceManager.Instance.State.LoadState.Value >= ContentSpaceManagerState.SpaceLoadState.Loaded, 1200));
         }
 
-        // The headset looks at a wall 2 m ahead with the code on it; the user picks "scan QR code" in the lobby.
+        // The headset or phone looks at a wall 2 m ahead with the code on it; the user picks "scan QR code" in the lobby.
         // Returns the preview the code brings up.
         static QrCodePreview Scan(string text)
         {
             Transform head = Camera.main.transform;
-            Object.FindObjectOfType<EnvironmentRaycastManager>().StandInSetSurface(head.position + head.forward * 2, -head.forward);
-            Object.FindObjectOfType<PassthroughCameraAccess>().StandInSetFrame(QrFrame(text));
+            Object.FindObjectOfType<EnvironmentRaycastManager>()?.StandInSetSurface(head.position + head.forward * 2, -head.forward);
+            Object.FindObjectOfType<PassthroughCameraAccess>()?.StandInSetFrame(QrFrame(text));
+            Object.FindObjectOfType<UnityEngine.XR.ARFoundation.ARRaycastManager>()?.StandInSetSurface(head.position + head.forward * 2, -head.forward);
+            Object.FindObjectOfType<UnityEngine.XR.ARFoundation.ARCameraManager>()?.StandInSetFrame(QrFrame(text));
             UserState.CallbackHandler.UserSetFlowState(SynergyUserState.FlowState.ScanQrCodeFromMenu);
             QrCodePreview preview = null;
             Assert.True(Engine.RunUntil(() => (preview = Object.FindObjectOfType<QrCodePreview>()) != null, 1200));
