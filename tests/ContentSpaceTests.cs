@@ -440,11 +440,12 @@ namespace App.Tests
             Assert.Equal((file.id, "manual.png"), (listed.id, listed.MetaData.Title));
         }
 
+        BackendState BackendData => (BackendState)Backend.Services.GetService(typeof(BackendState));
+
         /// <summary>Signs in with a "pumps" tag on the backend and opens a new space.</summary>
         void InNewSpaceWithAPumpsTag()
         {
-            var backend = (BackendState)Backend.Services.GetService(typeof(BackendState));
-            backend.Files["pump-notes"] = new StoredFile { Id = "pump-notes", Workspace = backend.SharedWorkspace, Tags = { "pumps" } };
+            BackendData.Files["pump-notes"] = new StoredFile { Id = "pump-notes", Workspace = BackendData.SharedWorkspace, Tags = { "pumps" } };
             InLobby();
             OpenNewSpace();
             Assert.True(Engine.RunUntil(() => ContentSystem.TagCollection.CurrentState == BelvoTo.ContentSystem.Tags.TagCollectionManager.State.Success, 600));
@@ -511,8 +512,7 @@ namespace App.Tests
             camera.tag = "MainCamera";
             Capture();
             Wait(() => panel.thumbnail);
-            var backend = (BackendState)Backend.Services.GetService(typeof(BackendState));
-            backend.FindUser("anna@example.test")["organizationAccess"][0]["workspaceAccess"].AsArray().Clear();
+            BackendData.FindUser("anna@example.test")["organizationAccess"][0]["workspaceAccess"].AsArray().Clear();
             UploadCapture(panel, "Pump room");
             Assert.True(Engine.RunUntil(() => PopupMessage() == "Upload was not completed", 600), string.Join("\n", Errors));
             Assert.True(panel.gameObject.activeSelf);

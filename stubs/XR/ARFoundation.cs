@@ -54,14 +54,12 @@ namespace UnityEngine.XR.ARSubsystems
         public int width { get; }
         public int height { get; }
 
-        /// <summary>The input rectangle scaled to the output size (nearest pixel), as RGBA32; other formats and
-        /// rectangles outside the image fail.</summary>
+        /// <summary>The input rectangle scaled to the output size (nearest pixel), as RGBA32; other formats fail.</summary>
         public void ConvertAsync(ConversionParams conversionParams, Action<AsyncConversionStatus, ConversionParams, NativeArray<byte>> onComplete)
         {
             RectInt rect = conversionParams.inputRect;
             Vector2Int size = conversionParams.outputDimensions;
-            if (_pixels == null || conversionParams.outputFormat != TextureFormat.RGBA32 || rect.x < 0 || rect.y < 0 || rect.width <= 0 || rect.height <= 0
-                || rect.x + rect.width > width || rect.y + rect.height > height || size.x <= 0 || size.y <= 0)
+            if (_pixels == null || conversionParams.outputFormat != TextureFormat.RGBA32)
             {
                 onComplete?.Invoke(AsyncConversionStatus.Failed, conversionParams, default);
                 return;
@@ -184,15 +182,15 @@ namespace UnityEngine.XR.ARFoundation
         {
             hitResults.Clear();
             float facing = Vector3.Dot(ray.direction, _surfaceNormal);
-            if (!_hasSurface || facing >= 0)
+            float distance = Vector3.Dot(_surfacePoint - ray.origin, _surfaceNormal) / facing;
+            if (!_hasSurface || facing >= 0 || distance < 0)
             {
                 return false;
             }
-            float distance = Vector3.Dot(_surfacePoint - ray.origin, _surfaceNormal) / facing;
             var pose = new Pose(ray.origin + ray.direction * distance, Quaternion.FromToRotation(Vector3.up, _surfaceNormal));
             foreach (TrackableType type in new[] { TrackableType.PlaneWithinPolygon, TrackableType.FeaturePoint })
             {
-                if (distance >= 0 && (trackableTypes & type) != 0)
+                if ((trackableTypes & type) != 0)
                 {
                     hitResults.Add(new ARRaycastHit { hitType = type, pose = pose, distance = distance });
                 }
