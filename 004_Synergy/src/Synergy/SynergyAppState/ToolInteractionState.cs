@@ -4,7 +4,7 @@ using Synergy.StateManager;
 namespace Synergy.SynergyAppState
 {
 	// Note: this state doesn't have any callbacks
-	public class ToolInteractionState : StateHolder<TipState>
+	public class ToolInteractionState : StateHolder<ToolInteractionState>
 	{
 		//true if any tool (pen, eraser, laser pointer) is in hand
 		public StateField<bool> AnyToolGrabbed = new StateField<bool>(false, null);
