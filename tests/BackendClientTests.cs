@@ -232,6 +232,8 @@ namespace App.Tests
         {
             var backend = SignedIn();
             string url = Wait(backend.TemporarilyStoreData(Encoding.UTF8.GetBytes("shared drawing")));
+            // Failed reads give their download slot back.
+            for (int i = 0; i < 8; i++) Assert.Null(Wait(backend.GetTemporaryStoredData(url + "-missing")));
             Assert.Equal("shared drawing", Encoding.UTF8.GetString(Wait(backend.GetTemporaryStoredData(url))));
         }
 

@@ -1843,13 +1843,19 @@ namespace BelvoTo.InternalBackend
                     return null;
                 }
                 
-                using (HttpClient client = SXRHTTP.NewHttpClient(null, true))
+                try
                 {
+                    using (HttpClient client = SXRHTTP.NewHttpClient(null, true))
+                    {
 
-                    byte[] data = await client.GetByteArrayAsync(new Uri(url));
+                        byte[] data = await client.GetByteArrayAsync(new Uri(url));
 
+                        return data;
+                    }
+                }
+                finally
+                {
                     package.Completed = true;
-                    return data;
                 }
             }
             catch (Exception)
