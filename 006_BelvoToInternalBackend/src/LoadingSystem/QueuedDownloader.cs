@@ -536,7 +536,17 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                                         break;
                                     }
 
-                                    await output.WriteAsync(buffer.Buffer, 0, buffer.Count);
+                                    try
+                                    {
+                                        await output.WriteAsync(buffer.Buffer, 0, buffer.Count);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // Wake the reader for its loop wait and its trailing wait.
+                                        running = false;
+                                        readyToRead.Release(2);
+                                        throw;
+                                    }
 
                                     readyToRead.Release();
                                 }
@@ -578,7 +588,18 @@ namespace BelvoTo.InternalBackend.LoadingSystem
 
                                     long bufferLen = buffer.Buffer.Length;
 
-                                    int bytesRead = await input.ReadAsync(buffer.Buffer, 0, (int) bufferLen);
+                                    int bytesRead;
+                                    try
+                                    {
+                                        bytesRead = await input.ReadAsync(buffer.Buffer, 0, (int) bufferLen);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // Wake the writer so it can leave its loop.
+                                        running = false;
+                                        readyToWrite.Release();
+                                        throw;
+                                    }
 
                                     // A process-wide total across all downloaders, updated
                                     // atomically because several downloads can run at once.
