@@ -36,9 +36,9 @@ namespace BelvoTo.InternalBackend {
             // cannot both create a queue for one key.
             await _requestLock.WaitAsync();
             try {
-                if (!_requests.TryGetValue(key, out runningQueue)) {
+                if (!_requests.TryGetValue(key, out runningQueue) || (runningQueue.TokenSource != null && runningQueue.TokenSource.IsCancellationRequested)) {
                     runningQueue = new RunningTaskQueue(this, key);
-                    _requests.Add(key, runningQueue);
+                    _requests[key] = runningQueue;
                 }
 
                 isNewRequester = runningQueue.RegisterHolder(requesterToken, requesterProgress, out holder);
@@ -55,10 +55,11 @@ namespace BelvoTo.InternalBackend {
             return await holder.CompletionSource.Task;
         }
 
-        private async Task DetachQueue(string key) {
+        private async Task DetachQueue(string key, RunningTaskQueue queue) {
             await _requestLock.WaitAsync();
             try {
-                _requests.Remove(key);
+                if (_requests.TryGetValue(key, out var current) && current == queue)
+                    _requests.Remove(key);
             }
             finally {
                 _requestLock.Release();
@@ -97,20 +98,22 @@ namespace BelvoTo.InternalBackend {
                 // tree.
                 requesterProgress.AddChild(1, _innerProgress);
                 
-                // On cancellation, call OneRequestCancelled with holder
-                var registration = requesterToken.Register(OneRequestCancelled, holder);
-                holder.Registration = registration;
-                _holders.Add(holder);
+                lock (_holders) {
+                    _holders.Add(holder);
+                }
 
                 // If we haven't started executing yet, start now
-                if (TokenSource == null) {
+                bool isNewRequest = TokenSource == null;
+                if (isNewRequest) {
                     // A null TokenSource means nothing is running yet, so the caller that sees it
                     // first starts execution.
                     TokenSource = new CancellationTokenSource();
-                    return true;
-                } else {
-                    return false;
                 }
+
+                // On cancellation, call OneRequestCancelled with holder
+                var registration = requesterToken.Register(OneRequestCancelled, holder);
+                holder.Registration = registration;
+                return isNewRequest;
             }
 
             public void RequestExecution(Func<CancellationToken, ProgressHolder, Task<TResult>> taskStartFunc) {
@@ -132,7 +135,7 @@ namespace BelvoTo.InternalBackend {
 
                 // Detaching before results are sent means a new request arriving now starts its
                 // own download rather than joining one that has finished.
-                await _bundler.DetachQueue(_key);
+                await _bundler.DetachQueue(_key, this);
 
                 // The task has ended, clean up the TokenSource
                 if (TokenSource != null) {
@@ -140,8 +143,13 @@ namespace BelvoTo.InternalBackend {
                     TokenSource = null;
                 }
 
+                WaitingTaskHolder[] holders;
+                lock (_holders) {
+                    holders = _holders.ToArray();
+                }
+
                 // Cleanup
-                foreach (var concurrentTaskHolder in _holders) {
+                foreach (var concurrentTaskHolder in holders) {
                     // Registrations are disposed before results are sent, so a late cancellation
                     // cannot remove holders while the lists below are walked.
                     await concurrentTaskHolder.Registration.DisposeAsync();
@@ -150,13 +158,13 @@ namespace BelvoTo.InternalBackend {
                 _innerProgress.SetFinished();
                 // Send results
                 if (error == null) {
-                    foreach (var holder in _holders) {
+                    foreach (var holder in holders) {
                         // TrySet is used because a holder may already be cancelled.
                         holder.CompletionSource.TrySetResult(result);
                     }
                 }
                 else {
-                    foreach (var holder in _holders) {
+                    foreach (var holder in holders) {
                         holder.CompletionSource.TrySetException(error);
                     }
                 }
@@ -177,12 +185,15 @@ namespace BelvoTo.InternalBackend {
                 }
 
                 // Detach handlers
-                _holders.Remove(holder);
+                bool noneLeft;
+                lock (_holders) {
+                    _holders.Remove(holder);
+                    noneLeft = _holders.Count == 0;
+                }
 
                 // If there are no more cancellation tokens to listen for, then cancel the original task
-                if (_holders.Count == 0) {
-                    TokenSource.Cancel();
-                    TokenSource = null;
+                if (noneLeft) {
+                    TokenSource?.Cancel();
                 }
             }
         }
