@@ -35,7 +35,7 @@ namespace BelvoTo.Multiplayer
             // Additive loading would otherwise change which scene is active, so the previous
             // active scene is remembered.
             var currentScene = SceneManager.GetActiveScene();
-            SceneManager.LoadScene(NetworkScene.buildIndex, LoadSceneMode.Additive);
+            SceneManager.LoadScene(Instance._networkSceneReference.ScenePath, LoadSceneMode.Additive);
             // Restores the scene that was active before the load.
             SceneManager.SetActiveScene(currentScene);
         }

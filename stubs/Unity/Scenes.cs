@@ -82,6 +82,8 @@ namespace UnityEngine.SceneManagement
         }
 
         public static void LoadScene(int buildIndex, LoadSceneMode mode) => Load("Scene" + buildIndex, buildIndex, mode);
+        // A scene is named by its name or its path; either way it takes the file name as its name.
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(System.IO.Path.GetFileNameWithoutExtension(sceneName), -1, mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
