@@ -1097,7 +1097,7 @@ namespace BelvoTo.Multiplayer.PhotonImplementation
             {
                 props[pair.Key] = pair.Value;
             }
-            PhotonNetwork.LocalPlayer.CustomProperties = props;
+            PhotonNetwork.LocalPlayer.SetCustomProperties(props);
         }
 
         Player GetPlayerById(string playerId)
