@@ -92,16 +92,15 @@ namespace BelvoTo.Multiplayer.PlayerHandling.Implementations
             package.LeftHandRotation = Quaternion.identity;
             package.RightHandRotation = Quaternion.identity;
 
-            // Hand position is filled only when local position changed since the last call;
-            // otherwise it stays zero, which receivers treat as untracked and hide.
+            // Hand position is filled when local position changed since the last call or is
+            // non-zero; otherwise it stays zero, which receivers treat as untracked and hide.
             if (_leftHandTransform != null)
             {
                 // check if has changed
-                if (_previousLeftHandPosition != _leftHandTransform.localPosition)
+                if (_previousLeftHandPosition != _leftHandTransform.localPosition || _leftHandTransform.localPosition != Vector3.zero)
                 {
                     package.LeftHandPosition = GetScaledPosition(_leftHandTransform.position, false);
-                    // Cached local position means two calls in one frame give the second a zero
-                    // hand position.
+                    // Cached local position is kept for the next change comparison.
                     _previousLeftHandPosition = _leftHandTransform.localPosition;
                 }
                 package.LeftHandRotation = _leftHandTransform.rotation;
@@ -110,7 +109,7 @@ namespace BelvoTo.Multiplayer.PlayerHandling.Implementations
             if (_rightHandTransform != null)
             {
                 // check if has changed
-                if (_previousRightHandPosition != _rightHandTransform.localPosition)
+                if (_previousRightHandPosition != _rightHandTransform.localPosition || _rightHandTransform.localPosition != Vector3.zero)
                 {
                     package.RightHandPosition = GetScaledPosition(_rightHandTransform.position, false);
                     _previousRightHandPosition = _rightHandTransform.localPosition;
