@@ -158,7 +158,11 @@ namespace BelvoTo.Multiplayer.PlayerHandling
         }
 
         public void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
-        public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
+        public void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) {
+            if (PhotonPlayer != null && targetPlayer != null && targetPlayer.ActorNumber == PhotonPlayer.ActorNumber) {
+                AssignedPlayerIndex = PlayerIndexAssigner.GetIdForPlayer(PhotonPlayer);
+            }
+        }
         public void OnMasterClientSwitched(Player newMasterClient) { }
 
         private void OnUserDisconnectedFromRoom() {
