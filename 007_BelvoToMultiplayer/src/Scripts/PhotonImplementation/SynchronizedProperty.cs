@@ -22,7 +22,10 @@ namespace BelvoTo.Multiplayer.Scripts.PhotonImplementation
             _currentValue = initialValue;
             _onValueChanged = onValueChanged;
 
-            SetValue(_currentValue);
+            if (_photonView.IsMine)
+            {
+                SetValue(_currentValue);
+            }
         }
 
         public void SetValue(T value)
