@@ -71,7 +71,10 @@ namespace BelvoTo.Multiplayer.Scripts.PhotonImplementation
                 NetworkValue = LocalValue;
             }
 
-            yield return Wait;
+            while (PhotonNetwork.CurrentRoom == null || !PhotonNetwork.CurrentRoom.CustomProperties.ContainsKey(_key))
+            {
+                yield return Wait;
+            }
 
             SetValue(NetworkValue);
 
