@@ -35,11 +35,11 @@ namespace BelvoTo.Multiplayer.Utilities
         {
             if (Input.GetKeyDown(KeyCode.P) && _beaconObject != null)
             {
-                _beaconObject.SetActive(true);
+                SetBeaconActiveLocal(true);
             }
             else if (Input.GetKeyUp(KeyCode.P)&& _beaconObject != null)
             {
-                _beaconObject.SetActive(false);
+                SetBeaconActiveLocal(false);
             }
             
             if(_billboard)
