@@ -67,7 +67,7 @@ namespace BelvoTo.Multiplayer.Utilities
         /// null pointer objects.
         /// </summary>
         void Awake() {
-            if (disablePointers) {
+            if (disablePointers || _pointerLine != null) {
                 return;
             }
 
