@@ -34,6 +34,14 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
             SynergyStateManager.WaitForSingleton<PlatformState>(this, () =>
                 {
                     _platformState = SynergyStateManager.GetSingleton<PlatformState>(false);
+                    // Tips may have arrived before the platform state; fill the stack now.
+                    if (_tipState?.Tips?.Value?.tips?.Count > 0)
+                    {
+                        for (int i = 0; i < _amountOfTipsStacked; i++)
+                        {
+                            GenerateNewPreloadedTip();
+                        }
+                    }
                 });
             
             
@@ -151,6 +159,12 @@ namespace BelvoTo.Synergy.Shared.TipsAndTricks
             if (_tipState.Tips?.Value?.tips == null || _tipState.Tips.Value.tips.Count == 0)
             {
                 Debug.LogError("No tips available");
+                return;
+            }
+
+            if (_platformState == null)
+            {
+                Debug.Log("Platform state not ready yet");
                 return;
             }
 
