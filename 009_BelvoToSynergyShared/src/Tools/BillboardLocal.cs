@@ -54,9 +54,9 @@ namespace BelvoTo.Synergy.Shared.Tools
             // Get a Vector that points from this object to the target.
             Vector3 camDirection = targetTransform.position - transform.position;
 
-            // Camera.main is read here even when another target is set, so this throws if there is
-            // no main camera.
-            Vector3 upDirection = Camera.main.transform.up;
+            // The main camera's up is used when there is one; otherwise the target's up is used.
+            Camera mainCamera = Camera.main;
+            Vector3 upDirection = (mainCamera != null) ? mainCamera.transform.up : targetTransform.up;
 
             // Axis zeroing must happen in parent space, so a rotated parent does not skew which
             // local axis is locked.
