@@ -85,9 +85,8 @@ namespace BelvoTo.Synergy.Shared.Tools
             {
                 distance = 100;
                 normal = (_pointerOrigin.forward * -1);
-                // On a miss this is 100 units along the reversed forward from the world origin,
-                // not from the pointer.
-                reticlePoint = normal * distance;
+                // On a miss this is 100 units along the forward from the pointer.
+                reticlePoint = _pointerOrigin.position + _pointerOrigin.forward * distance;
             }
 
             _beamPosition = _pointerOrigin.position + _pointerOrigin.forward * distance;
