@@ -41,10 +41,11 @@ namespace BelvoTo.Synergy.Shared
             public List<int> Pointers = new List<int>();
 
             /// <summary>
-            /// Set only when the TriggerInfo is created, so both the show delay and the max show
-            /// time count from the first hover.
+            /// Set only when the TriggerInfo is created, so the show delay counts from the first
+            /// hover.
             /// </summary>
             public float TriggerTime { get; internal set; }
+            internal float OpenTime;
             public bool TimeOutEnabled = true;
 
             internal void UpdateDisplay()
@@ -238,6 +239,7 @@ namespace BelvoTo.Synergy.Shared
                         tInfo.Trigger.TriggerImmediately)
                     {
 
+                        tInfo.OpenTime = time;
                         tInfo.OpenDisplay(_tooltipPrefab, _fadeInSeconds, _fadeOutSeconds, OnDestroyDisplay, (GameObject g) =>
                         {
                             OnToolTipInitialized?.Invoke(g);
@@ -249,7 +251,7 @@ namespace BelvoTo.Synergy.Shared
                 {
                     if (tInfo.TimeOutEnabled)
                     {
-                        if (time - tInfo.TriggerTime > _showMaxTime)
+                        if (time - tInfo.OpenTime > _showMaxTime)
                         {
                             DisableTrigger(tInfo.Trigger);
                             // Returns right away because DisableTrigger removes from
