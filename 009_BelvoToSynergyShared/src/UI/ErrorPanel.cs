@@ -32,6 +32,7 @@ namespace BelvoTo.Synergy.Shared.UI
                 _closeCallback += OnClose;
             }
 
+            _closeButton.onClick.RemoveListener(DoClose);
             _closeButton.onClick.AddListener(DoClose);
             _messageText.text = message;
             _closeButtonText.text = buttonText;
