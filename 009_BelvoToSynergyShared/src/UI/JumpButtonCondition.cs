@@ -55,10 +55,9 @@ namespace BelvoTo.Synergy.Shared.UI
         public bool IsJumpingAllowed(BackendFileInfo backendFileInfo)
         {
             SynergySessionState synergySessionState = SynergyStateManager.GetSingleton<SynergySessionState>(false);
-            // Uses exact equality on the whole permission value. With the author in session, only
-            // a value equal to exactly MovePrivateSpaces or exactly MoveSpaces passes; a
-            // combination of both matches neither.
-            if((bool)synergySessionState.AuthorInSession && PermissionManager.UserPermission != UserPermission.MovePrivateSpaces && PermissionManager.UserPermission != UserPermission.MoveSpaces)
+            // Tests the permission value as flags. With the author in session, a value holding
+            // MovePrivateSpaces or MoveSpaces (alone or combined) passes.
+            if((bool)synergySessionState.AuthorInSession && (PermissionManager.UserPermission & (UserPermission.MovePrivateSpaces | UserPermission.MoveSpaces)) == 0)
             {
                 return false;
             }
