@@ -313,7 +313,7 @@ namespace BelvoTo.Synergy.Shared.UI
                 {
                     var rect = rectTransform.rect;
                     // UI bounds come from the rect with zero depth.
-                    bounds = new Bounds(new Vector3(rect.x, rect.y, 0), new Vector3(rect.width, rect.height, 0f));
+                    bounds = new Bounds(new Vector3(rect.center.x, rect.center.y, 0), new Vector3(rect.width, rect.height, 0f));
                 }
                 else
                 {
@@ -623,7 +623,7 @@ namespace BelvoTo.Synergy.Shared.UI
 
                         var distance = Vector3.Distance(origin, t.point);
 
-                        if (distance > yOffset)
+                        if (yOffset == float.MinValue || distance < yOffset)
                         {
                             yOffset = distance;
                         }
