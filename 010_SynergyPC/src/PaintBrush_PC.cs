@@ -73,6 +73,8 @@ namespace Synergy.PC
             //Enable mrtk pointers
             MRTK_DisableAllPointers.EnablePointers($"paintbrush{GetInstanceID().ToString()}");
 
+            CoreServices.InputSystem?.UnregisterHandler<IMixedRealityInputHandler>(this);
+
             if (_penTip != null)
             {
                 _penTip.HideDrawingLock(); //hides drawing the line until it is back near the user
