@@ -148,7 +148,7 @@ namespace BelvoTo.Common.Multiplayer
                 {
                     if (_viewerRoot.IsScenarioStep)
                     {
-                        _internetBrowserManager.GetBrowserState(this, _viewerRoot);
+                        _internetBrowserManager?.GetBrowserState(this, _viewerRoot);
                     }
                 }
                 else
@@ -924,7 +924,7 @@ namespace BelvoTo.Common.Multiplayer
             _url = _webView.WebView.Url;
             _pageTitle = eventArgs.Value;
             SetBrowserUiInfo(_url, eventArgs.Value);
-            _internetBrowserManager.SynchronizeBrowserData(_viewerRoot, _url, _pageTitle);
+            _internetBrowserManager?.SynchronizeBrowserData(_viewerRoot, _url, _pageTitle);
             UpdateFormattedDisplayName();
         }
 
@@ -1062,7 +1062,7 @@ namespace BelvoTo.Common.Multiplayer
 
         public override void DestroyViewer()
         {
-            _internetBrowserManager.DeregisterBrowserInstance(_viewerRoot);
+            _internetBrowserManager?.DeregisterBrowserInstance(_viewerRoot);
             base.DestroyViewer();
         }
 
