@@ -107,6 +107,7 @@ namespace Modules.StreamingConnectionManager
         /// returned 0 and leaves it only after LeaveChannelEx returned 0.
         /// </summary>
         private Dictionary<string, ChannelMediaOptions> _channelsByName = new Dictionary<string, ChannelMediaOptions>();
+        private Dictionary<string, int> _joinedActorNumbers = new Dictionary<string, int>();
         private bool _initialized;
 
         /// <summary>
@@ -503,6 +504,7 @@ namespace Modules.StreamingConnectionManager
 
             //Successfully joined the channel, add it to the available channels
             _channelsByName.Add(channelName, connectionOptions);
+            _joinedActorNumbers[channelName] = photonActorNumber;
             UpdateChannelList();
             
             return true;
@@ -525,7 +527,7 @@ namespace Modules.StreamingConnectionManager
         private bool LeaveChannel(string channelName)
         {
             bool result = false;
-            int photonActorNumber = PhotonNetwork.LocalPlayer.ActorNumber;
+            _joinedActorNumbers.TryGetValue(channelName, out int photonActorNumber);
             
             // Find channel with same ID, if none can be found, cancel the operation as the user aren't a member of that channel
             if (!_channelsByName.TryGetValue(channelName, out ChannelMediaOptions connectionOptions))
@@ -540,6 +542,7 @@ namespace Modules.StreamingConnectionManager
             if (result)
             {
                 _channelsByName.Remove(channelName);
+                _joinedActorNumbers.Remove(channelName);
                 UpdateChannelList();
 
                 new CustomAnalyticsEvent("Left Agora channel", new Dictionary<string, object>
