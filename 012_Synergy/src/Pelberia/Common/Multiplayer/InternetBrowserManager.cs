@@ -435,12 +435,13 @@ namespace Synergy.Common.Multiplayer
             // whether the local player held control before the change.
             CallInformActiveUserChangedPopup(activePlayerId);
 
-            // The capture coroutines are stopped only when the browser id changes. On a same-id
-            // update, the capture loop is restarted further down without stopping the old one.
-            if (activeBrowserId != _activeBrowserId)
+            // The capture coroutines are stopped on every update, so a change of owner or a
+            // repeated request never leaves an old capture loop running.
+            if (_browserStreamCoroutine != null || _activeBrowserMemoryWatcherCoroutine != null)
             {
                 if(_browserStreamCoroutine != null)
                     StopCoroutine(_browserStreamCoroutine);
+                _browserStreamCoroutine = null;
 
                 if (_activeBrowserMemoryWatcherCoroutine != null)
                 {
