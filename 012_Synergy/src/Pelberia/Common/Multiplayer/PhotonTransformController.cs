@@ -104,11 +104,12 @@ namespace Synergy.Common.Multiplayer
                     this._doSync = false;
                     this.enabled = false;
                 }
-                else if (_disableNetworkIfViewerIsChild && _viewerRoot.transform.parent != null)
+                else if (_disableNetworkIfViewerIsChild)
                 {
                     // The search starts at the parent so this viewer's own CommonViewerRoot is not
                     // counted.
-                    _viewerIsChild = _viewerRoot.transform.parent.GetComponentInParent<CommonViewerRoot>() != null;
+                    _viewerIsChild = _viewerRoot.transform.parent != null &&
+                        _viewerRoot.transform.parent.GetComponentInParent<CommonViewerRoot>() != null;
 
                     if (_viewerIsChild)
                     {
