@@ -76,6 +76,8 @@ public class PhotonDebuggingHelper : MonoBehaviourPunCallbacks
     private void StartSending()
     {
         Debug.Log("[PhotonDebug] Starting message stress test...");
+        if (_currentIndex >= totalMessages)
+            ResetState();
         _isSending = true;
         _sendRoutine = StartCoroutine(SendMessagesCoroutine());
     }
