@@ -151,7 +151,7 @@ namespace Synergy.Common.Multiplayer
                 return;
             }
 
-            BoxModel.SetActive(false);
+            BoxModel.SetActive(!settings.TransparentBackground);
             HaloCanvas.SetActive(settings.ShowHalo);
         }
 
