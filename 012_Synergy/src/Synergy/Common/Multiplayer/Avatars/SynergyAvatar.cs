@@ -834,12 +834,12 @@ namespace Synergy.Common.Multiplayer.Avatars
                     if (info.IsSpecialProcedureInfo)
                     {
                         GameObject procedureModel = _avatarManager.GetProcedureModel(info);
-                        components.AddRange(GetComponentsFromModel(info, procedureModel));
+                        AddWinningComponents(components, GetComponentsFromModel(info, procedureModel), info, infosByCategory);
                     }
                     else
                     {
                         List<AvatarComponent> loaded = await LoadFromBackend(loader, info, _avatarManager);
-                        components.AddRange(loaded);
+                        AddWinningComponents(components, loaded, info, infosByCategory);
                     }
                 }
             }
@@ -886,6 +886,22 @@ namespace Synergy.Common.Multiplayer.Avatars
             State.LoadState.Set(LoadingState.Ready, false);
         }
 
+        private void AddWinningComponents(List<AvatarComponent> target, List<AvatarComponent> fileComponents, BackendFileInfo info, Dictionary<string, BackendFileInfo> infosByCategory)
+        {
+            List<string> categoryTags = info.tags.Where(s => s.StartsWith(AvatarCategoryTagPrefix)).ToList();
+            for (int i = 0; i < fileComponents.Count; i++)
+            {
+                if (infosByCategory[categoryTags[i]].id == info.id)
+                {
+                    target.Add(fileComponents[i]);
+                }
+                else if (fileComponents[i].Parent == null)
+                {
+                    _componentsToDestroy.Add(fileComponents[i]);
+                }
+            }
+        }
+
         private void DestroyComponent(AvatarComponent comp)
         {
             if (comp.Model != null)
@@ -917,12 +933,13 @@ namespace Synergy.Common.Multiplayer.Avatars
 
                 if (component.Entry.FadeOutOnSelf)
                 {
-                    string id = component.Info.id;
+                    BackendFileInfo info = component.Info ?? component.Parent?.Info;
+                    string id = info.id;
                     if (!_currentFadeStates.TryGetValue(id, out FadeState fadeState))
                     {
                         fadeState = new FadeState();
                         fadeState.Id = id;
-                        if (component.Info?.tags != null && component.Info.tags.Contains("|milarex|avatarvisual"))
+                        if (info?.tags != null && info.tags.Contains("|milarex|avatarvisual"))
                         {
                             fadeState.FadeStart = -100f;
                         }
@@ -931,7 +948,7 @@ namespace Synergy.Common.Multiplayer.Avatars
                             fadeState.FadeStart = Time.time;
                         }
                     }
-                    newFadeStates.Add(id, fadeState);
+                    newFadeStates[id] = fadeState;
                     StartCoroutine(FadeObjects(renderers, fadeState));
                 }
             }
@@ -1328,7 +1345,7 @@ namespace Synergy.Common.Multiplayer.Avatars
         }
 
         /// <summary>
-        /// Hair, beard and shirt take the first added object, so an empty added list throws here.
+        /// Hair, beard and shirt take the first added object, and keep their renderer when none was added.
         /// Head items split their objects into a head renderer, which supplies the face texture,
         /// and eye renderers that share one eye material. Eyes items contribute only a texture and
         /// then hide themselves.
@@ -1338,13 +1355,13 @@ namespace Synergy.Common.Multiplayer.Avatars
             switch (eq.EType)
             {
                 case EquipmentType.Hair:
-                    _hairVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    _hairVisuals = addedObjects.Count > 0 ? addedObjects[0].GetComponent<Renderer>() : _hairVisuals;
                     break;
                 case EquipmentType.Beard:
-                    _beardVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    _beardVisuals = addedObjects.Count > 0 ? addedObjects[0].GetComponent<Renderer>() : _beardVisuals;
                     break;
                 case EquipmentType.Shirts:
-                    _clothingVisuals = addedObjects?[0]?.GetComponent<Renderer>();
+                    _clothingVisuals = addedObjects.Count > 0 ? addedObjects[0].GetComponent<Renderer>() : _clothingVisuals;
                     break;
                 case EquipmentType.Head:
                     foreach (GameObject added in addedObjects)
@@ -1896,12 +1913,12 @@ namespace Synergy.Common.Multiplayer.Avatars
         /// </summary>
         private SkinnedMeshRenderer AddOrReplaceHand(SkinnedMeshRenderer newVisuals, AvatarHand hand, bool replace)
         {
-            Debug.Log("AddOrReplaceHand " + hand.name + " Replace " + replace.ToString() + " with " + newVisuals.name);
+            Debug.Log("AddOrReplaceHand " + hand?.name + " Replace " + replace.ToString() + " with " + newVisuals.name);
             string oldVisualsName = "hands:Rhand";
             Transform visualsParent = hand?.AvatarHandVisuals?.transform;
             if (visualsParent == null)
             {
-                Debug.LogError("Could not find visuals under dest parent " + hand.name + hand.GetInstanceID().ToString());
+                Debug.LogError("Could not find visuals under dest parent " + hand?.name + hand?.GetInstanceID().ToString());
                 return null;
             }
 
