@@ -94,6 +94,10 @@ namespace App.Tests
             var beacon = controller.GetComponentInChildren<BelvoTo.Multiplayer.Utilities.PlayerBeacon>(true).transform.Find("Beacon");
             Assert.True(beacon.gameObject.activeSelf);
             Assert.Equal("BeaconSignaling", beacon.GetComponent<MeshRenderer>().material.name);
+
+            // Bo sends its avatar settings again, as after changing its avatar.
+            var settings = Synergy.SynergyAppState.Avatars.AvatarSettings.SerializeToByteArray(Synergy.Common.Multiplayer.CurrentPlayerSettings.Instance.AvatarSettings);
+            matchMaker.GetComponent<Synergy.Common.Multiplayer.Avatars.AvatarSettingsSynchronizer>().photonView.RPC("NewAvatarSetting", RpcTarget.All, 2, settings);
             Assert.True(Errors.Count <= 1, string.Join("\n", Errors));
         }
 

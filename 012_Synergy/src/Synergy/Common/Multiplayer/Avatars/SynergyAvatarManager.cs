@@ -168,13 +168,13 @@ namespace Synergy.Common.Multiplayer.Avatars
         }
 
         /// <summary>
-        /// Dictionary.Add throws if the same actor id sends settings twice before the room is left
+        /// Settings sent again by the same actor id replace the earlier ones until the room is left
         /// and the dictionary cleared.
         /// </summary>
         private void NewAvatarSetting(int id, byte[] settingsSerialized)
         {
             AvatarSettings setting = AvatarSettings.Deserialize(settingsSerialized);
-            _sharedAvatarSettings.Add(id, setting);
+            _sharedAvatarSettings[id] = setting;
         }
 
         /// <summary>
