@@ -133,7 +133,9 @@ namespace Synergy.Common.Multiplayer {
         [PunRPC]
         private void RpcSpawnSuccess(string viewerId, string callbackKey) {
             _onSpawnSuccess?.Invoke(viewerId);
-            OnSpawnSuccessEvent?.Invoke(viewerId);
+            if(_onSpawnSuccess == null) {
+                OnSpawnSuccessEvent?.Invoke(viewerId);
+            }
 
             if(callbackKey != null && _spawnCallbacks.ContainsKey(callbackKey)) {
                 _spawnCallbacks[callbackKey]?.Invoke(viewerId);
