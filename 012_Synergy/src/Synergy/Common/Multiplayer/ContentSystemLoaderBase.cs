@@ -328,6 +328,7 @@ namespace Synergy.Common.Multiplayer
             // properties; other clients ask the multiplayer state for the master's space setup and
             // load from the JSON it returns.
             yield return new WaitForEndOfFrame();
+            while (_userState == null) yield return null;
             
             if (PhotonNetwork.IsMasterClient)
             {
@@ -410,7 +411,7 @@ namespace Synergy.Common.Multiplayer
             string selectedContentSpaceKey;
             matchmaker.TryGetRoomProperty<string>("Conference_Selected_ContentSpace_Key", out selectedContentSpaceKey);
             
-            _downloadClockState.CallbackHandler?.StartDownloadClock();
+            _downloadClockState?.CallbackHandler?.StartDownloadClock();
 
             if (string.IsNullOrEmpty(selectedContentSpaceKey))
             {
