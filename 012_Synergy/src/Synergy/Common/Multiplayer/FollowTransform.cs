@@ -18,12 +18,13 @@ namespace Synergy.Common.Multiplayer
 			}
 
 			transform.position = _targetTransform.position;
-			// Components are mixed directly without normalizing, so freezing axes on a non-trivial
-			// rotation gives a non-unit quaternion. W always comes from the target.
-			Quaternion newRotation = new Quaternion(_freezeXRotation ? transform.rotation.x : _targetTransform.rotation.x,
-				_freezeYRotation ? transform.rotation.y : _targetTransform.rotation.y,
-				_freezeZRotation ? transform.rotation.z : _targetTransform.rotation.z,
-				_targetTransform.rotation.w);
+			// Euler angles are mixed per axis, so frozen axes keep their current angle
+			// and the result is always a valid rotation.
+			Vector3 currentEuler = transform.eulerAngles;
+			Vector3 targetEuler = _targetTransform.eulerAngles;
+			Quaternion newRotation = Quaternion.Euler(_freezeXRotation ? currentEuler.x : targetEuler.x,
+				_freezeYRotation ? currentEuler.y : targetEuler.y,
+				_freezeZRotation ? currentEuler.z : targetEuler.z);
 			transform.rotation = newRotation;
 		}
 
