@@ -12,9 +12,17 @@ namespace Synergy.Common.Multiplayer
         protected virtual void Awake()
         {
             _synergyMultiplayer = MonoSingleton<SynergyMultiplayerManager>.Instance;
-            // The handler is never removed, so the manager keeps a reference to this component
+            // The handler is removed in OnDestroy, so the manager does not keep a reference to this component
             // after it is destroyed.
             _synergyMultiplayer.OnJumpStateChanged += JumpStateChanged;
+        }
+
+        protected virtual void OnDestroy()
+        {
+            if (_synergyMultiplayer != null)
+            {
+                _synergyMultiplayer.OnJumpStateChanged -= JumpStateChanged;
+            }
         }
 
         private void JumpStateChanged(SynergyMultiplayerManager.JumpStateEnum newstate, SynergyMultiplayerManager.JumpStateEnum oldstate)
