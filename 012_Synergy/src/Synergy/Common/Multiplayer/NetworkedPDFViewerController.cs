@@ -119,6 +119,7 @@ namespace Synergy.Common.Multiplayer
             }
             else
             {
+                _isInitialized = false;
                 GetHostState();
             }
         }
