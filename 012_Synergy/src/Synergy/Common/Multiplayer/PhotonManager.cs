@@ -425,6 +425,8 @@ namespace Synergy.Common.Multiplayer
 
         public void OnDisconnected(DisconnectCause cause)
         {
+            _roomlist = null;
+
             // Shutdown disconnects skip the failure callback and DisconnectedEvent so listeners
             // are not run during quit.
             if (PlatformState.IsQuitting)
@@ -447,6 +449,9 @@ namespace Synergy.Common.Multiplayer
         {
             Debug.Log("PUN: Joined lobby");
 
+            // The lobby sends its full room list after joining, so the stored list starts empty.
+            _roomlist = null;
+
             _connectionSuccess?.Invoke();
             _connectionSuccess = null;
 
@@ -459,6 +464,7 @@ namespace Synergy.Common.Multiplayer
 
         public void OnLeftLobby()
         {
+            _roomlist = null;
         }
 
         public void OnCreateRoomFailed(short returnCode, string message)
@@ -534,6 +540,11 @@ namespace Synergy.Common.Multiplayer
 
             _joinSessionFailure?.Invoke();
             _joinSessionFailure = null;
+
+            if (_autoJoinRandomRoom)
+            {
+                OnPhotonRandomJoinFailed(null);
+            }
         }
 
         public void OnLeftRoom()
@@ -559,8 +570,8 @@ namespace Synergy.Common.Multiplayer
         }
 
         /// <summary>
-        /// PUN 2 reports random-join failure through OnJoinRandomFailed, which does not call this
-        /// method, so nothing here runs the create fallback.
+        /// PUN 2 reports random-join failure through OnJoinRandomFailed, which calls this
+        /// method to run the create fallback when auto random join is enabled.
         /// </summary>
         public void OnPhotonRandomJoinFailed(object[] codeAndMsg)
         {
@@ -571,9 +582,17 @@ namespace Synergy.Common.Multiplayer
 
         public void OnRoomListUpdate(List<RoomInfo> roomList)
         {
-            // PUN passes only changed room entries in each update, and this replaces the stored
-            // list with the latest batch.
-            _roomlist = roomList;
+            // PUN passes only changed room entries in each update, so they are merged into the
+            // stored list and removed rooms are dropped.
+            _roomlist = _roomlist ?? new List<RoomInfo>();
+            foreach (var info in roomList)
+            {
+                _roomlist.RemoveAll(r => r.Name == info.Name);
+                if (!info.RemovedFromList)
+                {
+                    _roomlist.Add(info);
+                }
+            }
         }
 
         public void OnPlayerEnteredRoom(Player newPlayer)
