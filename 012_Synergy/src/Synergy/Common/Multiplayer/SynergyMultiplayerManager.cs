@@ -879,7 +879,8 @@ namespace Synergy.Common.Multiplayer
 
             // Returns early on repeated notifications once a first decision has been applied, so
             // connect and disconnect run only on a change.
-            if (showMultiplayer == _showMultiplayer && _showMultiplayerInitialized)
+            if (showMultiplayer == _showMultiplayer && _showMultiplayerInitialized &&
+                (showMultiplayer || _connectingRoutine == null))
                 { return; }
 
             _showMultiplayerInitialized = true;
