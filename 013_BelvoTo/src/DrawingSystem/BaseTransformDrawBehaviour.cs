@@ -42,6 +42,8 @@ namespace BelvoTo.DrawingSystem
         protected PointExtruder _extruder;
         
         private Material              _material;
+        private Material              _renderQueueBaseMaterial;
+        private Material              _renderQueueCopyMaterial;
 
         /// <summary>
         /// Tells the drawer that he should start drawing, but only once he has
@@ -193,9 +195,12 @@ namespace BelvoTo.DrawingSystem
             // then +2.
             if (_doIncrementRenderQueue)
             {
-                _material               = new Material(_material);
+                if (_material != _renderQueueCopyMaterial)
+                    _renderQueueBaseMaterial = _material;
+                _material               = new Material(_renderQueueBaseMaterial);
                 _material.renderQueue  += _renderQueueIncrement;
                 _renderQueueIncrement  += 1;
+                _renderQueueCopyMaterial = _material;
             }
 
             _extruder = new PointExtruder(_shape, _material, _parentAnchor, _addCollider,
