@@ -187,9 +187,12 @@ namespace BelvoTo.DrawingSystem.Example
 					offset -= -35f;
 					if (GUI.Button(new Rect(10f, offset, 140f, 25f), "Clear"))
 					{
-						// Clearing while drawing leaves the drawer tracing; only the button state
-						// is reset.
-						_drawing = false;
+						// Clearing while drawing stops the drawer first, which also resets the
+						// button state.
+						if (_drawing)
+						{
+							StopDrawing();
+						}
 						foreach (GameObject drawContainer in _drawings)
 						{
 							Destroy(drawContainer);
