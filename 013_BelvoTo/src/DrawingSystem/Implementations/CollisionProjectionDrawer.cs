@@ -27,7 +27,7 @@ namespace BelvoTo.DrawingSystem.Implementations
         private readonly bool                      _reparentOnStopTrace;
 
         /// <summary>
-        /// Set only by the tag mode, so reparenting on stop applies only there.
+        /// Set at each successful snap, and used as the new parent when tracing stops.
         /// </summary>
         private Collider _lastDrawnCollider;
 
@@ -147,6 +147,7 @@ namespace BelvoTo.DrawingSystem.Implementations
             var distance = _distanceThresholdSqr;
             if (Validate(_collider, position, ref distance, ref newPosition))
             {
+                _lastDrawnCollider = _collider;
                 CalculateNormal(_collider, newPosition);
                 return true;
             }
@@ -202,6 +203,7 @@ namespace BelvoTo.DrawingSystem.Implementations
 
             if (hitTarget == null) return false;
 
+            _lastDrawnCollider = hitTarget;
             CalculateNormal(hitTarget, newPosition);
             return true;
         }
