@@ -41,7 +41,7 @@ namespace BelvoTo.DrawingSystem.Implementations
 
          // The indicator gets its own material copy so SetDrawingIndicatorColor never tints the
          // drawing material.
-         _indicatorMainMaterial = new Material(material);
+         _indicatorMainMaterial = material != null ? new Material(material) : null;
          _drawingIndicator = CreateDrawingIndicator(tracer, shape, _indicatorMainMaterial, indicatorLineMaterial);
          
          // Stays subscribed until Destroy is called, which also removes the handler.
