@@ -386,6 +386,7 @@ namespace BelvoTo.DrawingSystem
             _currentPoints.AddRange(points);
             OnPointsAdded?.Invoke(points);
             Append();
+            Draw();
             GetNewMesh();
         }
 
@@ -406,9 +407,9 @@ namespace BelvoTo.DrawingSystem
                     _uvs.Add(new Vector2(_shape.UCoord[i], p * EdgeLoopMuliplier));
                 }
 
-                // When ConnectToPrevious is false, the loop is added with no triangles, which
-                // leaves a gap in the stroke.
-                if (_currentPoints[p].ConnectToPrevious) {
+                // When the next point's ConnectToPrevious is false, no triangles join the loops,
+                // which leaves a gap in the stroke.
+                if (_currentPoints[p + 1].ConnectToPrevious) {
                     for (var i = 0; i < _shape.Lines.Length - 1; i += 2)
                     {
                         // Each pair of Lines entries is one shape edge. Adding Verts.Length picks
