@@ -38,7 +38,7 @@ namespace BelvoTo.Utilities
                 // The collider depth comes from the absolute offset y. A zero offset gets 0.001 so
                 // the box never becomes flat, for example an offset y of -0.2 gives a depth of
                 // 0.2.
-                colliderSize.y   = _offset.y == 0.0f ? 0.001f : Mathf.Abs(_offset.y);
+                colliderSize.z   = _offset.y == 0.0f ? 0.001f : Mathf.Abs(_offset.y);
                 boxCollider.size = colliderSize;
             }
         }
