@@ -80,8 +80,10 @@ namespace VRMeetingRoom.AnimationSystem
             {
                 // The ghost is drawn at the world-space center of the target bounds, not at the
                 // transform's pivot, so it stays centered on objects whose pivot is offset.
-                var highlightPosition = _selectedBoundsControl.TargetBounds.transform
-                    .TransformPoint(_selectedBoundsControl.TargetBounds.center);
+                var highlightPosition = _selectedBoundsControl != null
+                    ? _selectedBoundsControl.TargetBounds.transform
+                        .TransformPoint(_selectedBoundsControl.TargetBounds.center)
+                    : _selectedObject.transform.position;
                 _objectHighlightRenderer.DrawGhostObject(highlightPosition, _selectedObject.transform.rotation);
             }
         }
@@ -156,10 +158,9 @@ namespace VRMeetingRoom.AnimationSystem
                         return;
                     }
 
-                    // This passes the manipulator's own GameObject. That can differ from the
-                    // stored host object when HostTransform points elsewhere.
-                    AnimationPointerDownEvent?.Invoke(eventData.Pointer.Result.Details.Object
-                        .GetComponentInParent<ObjectManipulator>().gameObject);
+                    // This passes the stored host object, which IsValidAnimationEvent has matched
+                    // against the manipulator's HostTransform.
+                    AnimationPointerDownEvent?.Invoke(_selectedObject);
                     break;
             }
         }
@@ -215,8 +216,7 @@ namespace VRMeetingRoom.AnimationSystem
                 return;
             }
 
-            AnimationPointerDragEvent?.Invoke(eventData.Pointer.Result.Details.Object
-                .GetComponentInParent<ObjectManipulator>().gameObject);
+            AnimationPointerDragEvent?.Invoke(_selectedObject);
         }
 
         public void OnPointerUp(MixedRealityPointerEventData eventData)
@@ -226,8 +226,7 @@ namespace VRMeetingRoom.AnimationSystem
                 return;
             }
 
-            AnimationPointerUpEvent?.Invoke(eventData.Pointer.Result.Details.Object
-                .GetComponentInParent<ObjectManipulator>().gameObject);
+            AnimationPointerUpEvent?.Invoke(_selectedObject);
         }
 
         public void OnPointerClicked(MixedRealityPointerEventData eventData)
