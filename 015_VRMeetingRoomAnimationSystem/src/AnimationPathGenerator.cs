@@ -58,9 +58,10 @@ namespace VRMeetingRoom.AnimationSystem
                 {
                     // Each step's time is its share of the total length. For example, segments of
                     // 1 m and 3 m over 8 s give keys at 0, 2 and 8. If every point is the same,
-                    // pathLength is 0 and this gives NaN.
-                    var oneKeyframeStepTime =
-                        Vector3.Distance(inputPoints[i - 1], inputPoints[i]) / pathLength * durationSeconds;
+                    // pathLength is 0 and the steps are spread evenly instead.
+                    var oneKeyframeStepTime = pathLength > 0
+                        ? Vector3.Distance(inputPoints[i - 1], inputPoints[i]) / pathLength * durationSeconds
+                        : durationSeconds / (keyframeCount - 1);
                     keyframeTime += oneKeyframeStepTime;
                 }
                 else
