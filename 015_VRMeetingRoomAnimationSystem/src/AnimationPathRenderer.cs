@@ -162,11 +162,13 @@ namespace VRMeetingRoom.AnimationSystem
                 _meshFilter = GetComponent<MeshFilter>();
                 _meshRenderer = GetComponent<MeshRenderer>();
                 
-                // The renderer is only added alongside a missing filter. A filter present without
-                // a renderer leaves _meshRenderer null.
+                // Each missing component is added on its own.
                 if (_meshFilter == null)
                 {
                     _meshFilter = gameObject.AddComponent<MeshFilter>();
+                }
+                if (_meshRenderer == null)
+                {
                     _meshRenderer = gameObject.AddComponent<MeshRenderer>();
                 }
 
