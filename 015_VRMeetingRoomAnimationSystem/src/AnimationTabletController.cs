@@ -833,7 +833,8 @@ namespace VRMeetingRoom.AnimationSystem
             // Title field doesn't exit form edit mode, title is only changed after pressing submit in the keyboard
             if (isNumber)
             {
-                if (float.TryParse(newInput, out var time))
+                if (float.TryParse(newInput, NumberStyles.Float | NumberStyles.AllowThousands,
+                        CultureInfo.CreateSpecificCulture("en-US"), out var time))
                 {
                     inputField.text = time.ToString("N2", CultureInfo.CreateSpecificCulture("en-US"));
                 }
@@ -859,7 +860,8 @@ namespace VRMeetingRoom.AnimationSystem
         {
             HideKeyboard();
 
-            if (!float.TryParse(submittedValue, out var time))
+            if (!float.TryParse(submittedValue, NumberStyles.Float | NumberStyles.AllowThousands,
+                    CultureInfo.CreateSpecificCulture("en-US"), out var time))
             {
                 Debug.LogError("AnimationTabletController: New animation duration couldn't be parsed",
                     this);
