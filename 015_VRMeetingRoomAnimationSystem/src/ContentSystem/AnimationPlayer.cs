@@ -31,6 +31,7 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
         private bool _isPlaying;
         private bool _autoPlayEnabled;
         private bool _resetNextFrame;
+        private bool _wasPlayingBeforeSave;
 
         private float _interpolationTime;
 
@@ -81,8 +82,9 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
                 }
                 else
                 {
-                    // A non-looping path stays playing at its clamped end time, so this branch
-                    // runs again on every later frame until the player is paused or reset.
+                    // A non-looping path stops at its clamped end pose and reports the finish once.
+                    _resetNextFrame = false;
+                    _isPlaying = false;
                     AnimationFinishedEvent?.Invoke();
                 }
             }
@@ -114,9 +116,12 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 
         public void Play()
         {
-            // Captures the base orientation each time, so offsets follow the object's current
-            // rotation rather than the one at load.
-            _lastAnimationOrientation = _animatedObject.transform.localRotation;
+            // Captures the base orientation when no path offset is applied, so offsets follow the
+            // object's current rotation rather than the one at load.
+            if(_lastEvaluationPosition == Vector3.zero && _lastEvaluationRotation == Quaternion.identity)
+            {
+                _lastAnimationOrientation = _animatedObject.transform.localRotation;
+            }
             _isPlaying = true;
         }
 
@@ -226,6 +231,7 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
         {
             // Resets to the start pose so the saved content holds the object's rest pose rather
             // than a mid-animation one.
+            _wasPlayingBeforeSave = _isPlaying;
             Pause();
 
             ResetAnimation();
@@ -233,7 +239,10 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 
         private void RerunAnimsAfterContentSave()
         {
-            Play();
+            if(_wasPlayingBeforeSave && _animationPath != null && _animatedObject != null)
+            {
+                Play();
+            }
         }
     }
 }
