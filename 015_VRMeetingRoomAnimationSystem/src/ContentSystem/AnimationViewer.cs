@@ -231,7 +231,10 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
                 // unsaved bytes.
                 setup.UnsavedRevision = setup.SavedRevision;
 
-                _playerReference.SetAnimationData(_currentAnimationFile.Animations[_currentAnimationIndex]);
+                if (_currentAnimationIndex >= 0 && _currentAnimationIndex < _currentAnimationFile.Animations.Length)
+                {
+                    _playerReference.SetAnimationData(_currentAnimationFile.Animations[_currentAnimationIndex]);
+                }
             }
 
             contentLoadedSuccessfully?.Invoke();
@@ -275,7 +278,7 @@ namespace VRMeetingRoom.AnimationSystem.ContentSystem
 
         private long GetDataRevision()
         {
-            return _currentAnimationFile.Revision;
+            return _currentAnimationFile?.Revision ?? default(long);
         }
 
         private byte[] PackData()
