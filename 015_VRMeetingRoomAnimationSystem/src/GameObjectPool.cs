@@ -78,11 +78,10 @@ namespace VRMeetingRoom.AnimationSystem
         public void Return(GameObject instance)
         {
             // The Count check skips the linear Contains scan on an empty pool. A duplicate return
-            // would let Get hand the same object out twice, so it is destroyed instead.
+            // would let Get hand the same object out twice, so it is ignored instead.
             if(_instanceStack.Count > 0 && _instanceStack.Contains(instance))
             {
-                Debug.LogError($"ObjectPool: Trying to return an object that is already in the pool, destroying the object instead");
-                GameObject.Destroy(instance);
+                Debug.LogError($"ObjectPool: Trying to return an object that is already in the pool, ignoring the return instead");
                 return;
             }
             else if(_instanceStack.Count < _maxSize)
