@@ -47,6 +47,17 @@ namespace App.Tests
             handles.ScaleStopped.Invoke();
             Assert.Equal(new[] { 0f, 1f }, editor.GetKeyframeProgressPoints());
             Assert.True(editor.GetAnimationDuration() > 0);
+
+            // Cleared, a new recording records again.
+            editor.ClearAnimationData();
+            selector.SelectObjectThroughBurgerMenu(viewer);
+            editor.StartNewAnimation(viewer, null);
+            selector.SetSelectorState(AnimationObjectSelector.SelectorState.Animating);
+            handles.ScaleStarted.Invoke();
+            viewer.transform.localScale *= 2;
+            Engine.Frame();
+            handles.ScaleStopped.Invoke();
+            Assert.Equal(new[] { 0f, 1f }, editor.GetKeyframeProgressPoints());
         }
     }
 }

@@ -181,6 +181,8 @@ namespace VRMeetingRoom.AnimationSystem
                                   currentAnimationData.SampledRotations[currentAnimationData.SampledRotations.Length - 1]);
             // Built unconditionally. This assumes the loaded animation has at least two keyframes.
             GenerateAnimationPath(objectIndex);
+            _currentActiveKeyframeIndex = currentAnimationData.SampledPositions.Length - 1;
+            _animationInterpolationTime = currentAnimationData.DurationSeconds;
 
             KeyframesChangedEvent?.Invoke();
         }
@@ -587,9 +589,9 @@ namespace VRMeetingRoom.AnimationSystem
                 {
                     BoxCollider objectBounds = _currentAnimationObjectBounds.TargetBounds;
                     // Stored keys are local offsets from the object. They are rebuilt in world
-                    // space around the bounds center, rotated by the object's localRotation, to
+                    // space around the bounds center, transformed by the object's world transform, to
                     // match the bounds-center positions that AddSamplePoint records.
-                    Vector3 keyframeWorldPosition = objectBounds.transform.TransformPoint(objectBounds.center) + (_currentAnimationObject.transform.localRotation * existingData.PositionKeys[i]);
+                    Vector3 keyframeWorldPosition = objectBounds.transform.TransformPoint(objectBounds.center) + _currentAnimationObject.transform.TransformVector(existingData.PositionKeys[i]);
                     Quaternion keyframeWorldRotation = _currentAnimationObject.transform.rotation * existingData.RotationKeys[i];
                     ObjectAnimationKeyframePoint newKeyframe = CreateSamplePoint(objectIndex, _currentAnimationObject, i, keyframeWorldPosition, keyframeWorldRotation, dataObject.transform);
                     newKeyframe.SetKeyframeUIMode(ObjectAnimationKeyframePoint.KeyframeUIMode.MiddleKeyframe);
@@ -674,6 +676,7 @@ namespace VRMeetingRoom.AnimationSystem
             _playAnimation = false;
             _animationInterpolationTime = 0f;
             _animationDragActive = false;
+            _currentActiveKeyframeIndex = 0;
         }
 
         private void UpdateAnimationObject(AnimationPath animationPath, bool useEasingMethod)
@@ -1053,7 +1056,7 @@ namespace VRMeetingRoom.AnimationSystem
                     {
                         UpdateAnimationObject(animationData.SampledPositions[keyframeIndex - 1], animationData.SampledRotations[keyframeIndex - 1]);
                         // This sets 1 second, not progress 1. It is overwritten a few lines below
-                        // once the path is regenerated, but it stands when only one keyframe
+                        // once the path is regenerated, or reset to 0 when only one keyframe
                         // remains.
                         _animationInterpolationTime = 1f;
                     }
@@ -1081,7 +1084,7 @@ namespace VRMeetingRoom.AnimationSystem
                 if (deletingLastKeyframe)
                 {
                     // Re-assign interpolation time to match last keyframe after path regeneration
-                    _animationInterpolationTime = animationData.AnimationPath.GetTimeAtKeyframe(_currentActiveKeyframeIndex);
+                    _animationInterpolationTime = animationData.AnimationPath.GetTimeAtKeyframe(Mathf.Min(_currentActiveKeyframeIndex, animationData.SampledPositions.Length - 1));
                 }
 
                 // Reselects when the deleted keyframe was at or before the active one, or just
@@ -1093,6 +1096,17 @@ namespace VRMeetingRoom.AnimationSystem
                 }
                 
                 AnimationProgressChangedEvent?.Invoke(animationData.AnimationPath.GetProgressAtKeyframe(_currentActiveKeyframeIndex));
+            }
+            else
+            {
+                if (animationData.PathRenderer != null)
+                {
+                    Destroy(animationData.PathRenderer.gameObject);
+                }
+                animationData.PathRenderer = null;
+                animationData.AnimationPath = null;
+                _currentActiveKeyframeIndex = 0;
+                _animationInterpolationTime = 0f;
             }
 
             KeyframesChangedEvent?.Invoke();
