@@ -22,7 +22,10 @@ namespace VRMeetingRoom.AnimationSystem.Serialization
 		/// </summary>
 		~AnimationFile()
 		{
-			UnsubscribeEvents();
+			if (_animations != null)
+			{
+				UnsubscribeEvents();
+			}
 		}
 
 		public static AnimationFile CreateNew(AnimationData[] animations)
