@@ -79,12 +79,12 @@ namespace VRMeetingRoom.AnimationSystem.Test
         }
         
         /// <summary>
-        /// On ties the check falls through to z, so (2,2,1) returns 1.
+        /// On ties the first tied axis is returned, so (2,2,1) returns 2.
         /// </summary>
         private float GetLargestAxis(Vector3 input)
         {
-            if (input.x > input.y && input.x > input.z) return input.x;
-            if (input.y > input.x && input.y > input.z) return input.y;
+            if (input.x >= input.y && input.x >= input.z) return input.x;
+            if (input.y >= input.x && input.y >= input.z) return input.y;
             return input.z;
         }
         
