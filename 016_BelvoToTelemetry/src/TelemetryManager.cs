@@ -192,7 +192,7 @@ namespace BelvoTo.Telemetry
             // empty.
             if (missingSpans.Count == 0 | dontDownload)
             {
-                foreach (var tel in GetTelemetryListForId(id))
+                foreach (var tel in GetTelemetryListForId(id) ?? new List<Telemetry>())
                 {
                     if (tel.UtcTimeStamp > fromTime & tel.UtcTimeStamp < toTime) returnTelemetry.Add(tel);
                 }
@@ -280,17 +280,22 @@ namespace BelvoTo.Telemetry
 
         private void PreloadTelemetry()
         {
-            if (_initializeWithHoursData == 0)
+            if (_initializeWithHoursData == 0 || _installationData.AllTelemetry.Count == 0)
             {
                 OnEndpointReady();
                 return;
             }
 
+            var remainingPreloads = _installationData.AllTelemetry.Count;
             foreach (string id in _installationData.AllTelemetry.Keys)
             {
-                // OnEndpointReady is passed to every device's download, so it, and every queued
-                // call, runs once per device.
-                DownloadSpanForId(id, DateTime.UtcNow - TimeSpan.FromHours(_initializeWithHoursData), DateTime.UtcNow, _endpointUpdateFrequenzy, OnEndpointReady);
+                // OnEndpointReady, and every queued call, runs once after the last device's
+                // download returns.
+                DownloadSpanForId(id, DateTime.UtcNow - TimeSpan.FromHours(_initializeWithHoursData), DateTime.UtcNow, _endpointUpdateFrequenzy, () =>
+                {
+                    remainingPreloads--;
+                    if (remainingPreloads == 0) OnEndpointReady();
+                });
             }
         }
 
@@ -353,9 +358,9 @@ namespace BelvoTo.Telemetry
 
         private void RecieveDataSpanForId(List<Telemetry> telemetry, string id, DateTime from, DateTime to, Action onNewDataAvailable)
         {
-            // Records the requested range as fetched even when the response is empty, so the same
-            // range is not asked for again.
-            UpdateDataSpansForId(id, from, to);
+            // For a known device, records the requested range as fetched even when the response
+            // is empty, so the same range is not asked for again.
+            if (_installationData.AllTelemetry.ContainsKey(id)) UpdateDataSpansForId(id, from, to);
 
             if (telemetry.Count < 1)
             {
@@ -373,6 +378,7 @@ namespace BelvoTo.Telemetry
                 _installationData.AllTelemetry.Add(id, new TelemetrySpan());
                 _installationData.AllTelemetry[id].DeviceName = id;
                 _installationData.AllTelemetry[id].AddTelemetry(telemetry);
+                UpdateDataSpansForId(id, from, to);
             }
 
 
@@ -470,9 +476,9 @@ namespace BelvoTo.Telemetry
             {
                 availableDateSpans.Add(newSpan);
             }
-            else if (newSpan.ToTime < newSpan.FromTime)
+            else if (newSpan.ToTime < availableDateSpans[0].FromTime)
             {
-                availableDateSpans.Add(newSpan);
+                availableDateSpans.Insert(0, newSpan);
                 Debug.Log("Joinspan is first in list");
                 inserted = true;
             }
@@ -492,8 +498,8 @@ namespace BelvoTo.Telemetry
 
                 if (!inserted)
                 {
-                    // Otherwise the span goes in before the last element.
-                    availableDateSpans.Insert(availableDateSpans.Count - 1, newSpan);
+                    // Otherwise the span goes in after the last element.
+                    availableDateSpans.Add(newSpan);
                 }
             }
 
