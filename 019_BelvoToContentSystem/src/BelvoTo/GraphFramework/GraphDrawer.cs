@@ -321,7 +321,7 @@ namespace BelvoTo.GraphFramework
                 // perpendicular offset.
                 dot = Vector2.Dot(incoming.normalized, prev.normalized);
 
-                if (dot != 1 && dot != -1)
+                if (!Mathf.Approximately(Mathf.Abs(dot), 1f))
                 {
                     cross = anchor + (perpdir * _meshLineWidth);
 
@@ -363,6 +363,10 @@ namespace BelvoTo.GraphFramework
                 data[data.Count - 1].y - vertices[vertIndex].y, 0);
             vertices[vertIndex + 1] = vertices[vertIndex] + dir * 2;
 
+            distpoints += Vector3.Distance(data[data.Count - 1], data[data.Count - 2]) * uvScale;
+            pointAttributes[vertIndex] = new Vector2(distpoints, 1);
+            pointAttributes[vertIndex + 1] = new Vector2(distpoints, 0);
+
             // edge 
             triangles[triIndex + 0] = vertIndex - 2;
             triangles[triIndex + 1] = vertIndex + 0;
@@ -372,6 +376,8 @@ namespace BelvoTo.GraphFramework
             triangles[triIndex + 5] = vertIndex + 1;
 
             //generate mesh
+            if (_lineMesh != null)
+                Destroy(_lineMesh);
             _lineMesh = new Mesh();
             _lineMesh.Clear();
             _lineMesh.vertices = vertices;
@@ -432,6 +438,8 @@ namespace BelvoTo.GraphFramework
             }
             
             //generate mesh
+            if (_lineMesh != null)
+                Destroy(_lineMesh);
             _lineMesh = new Mesh();
             _lineMesh.Clear();
             _lineMesh.vertices = vertices;
@@ -502,6 +510,8 @@ namespace BelvoTo.GraphFramework
 
                 // Built inside the loop, so a new mesh is made for every point; only the last one,
                 // holding all points, is kept.
+                if (_pointsMesh != null)
+                    Destroy(_pointsMesh);
                 _pointsMesh = new Mesh();
                 _pointsMesh.Clear();
                 _pointsMesh.vertices = vertices;
@@ -596,6 +606,8 @@ namespace BelvoTo.GraphFramework
             }
 
             // Create a new mesh and override the gameobject's mesh.
+            if (_pointsMesh != null)
+                Destroy(_pointsMesh);
             _pointsMesh = new Mesh();
             _pointsMesh.Clear();
             _pointsMesh.vertices = vertices;
