@@ -56,8 +56,8 @@ namespace BelvoTo.GraphFramework
         private GameObject YAxis0Label;
 
         /// <summary>
-        /// Keyed by label, so adding a second line with a label that is already present throws from
-        /// Dictionary.Add.
+        /// Keyed by label, so adding a second line with a label that is already present throws an
+        /// ArgumentException.
         /// </summary>
         Dictionary<string, GraphInfo> Lines = new Dictionary<string, GraphInfo>();
 
@@ -111,11 +111,16 @@ namespace BelvoTo.GraphFramework
                 return;
             }
 
+            if (Lines.ContainsKey(lable))
+            {
+                throw new System.ArgumentException("A line with this label already exists.", "lable");
+            }
+
             GraphInfo graphInfo = new GraphInfo(xMin, xMax, yMin, yMax);
             graphInfo.color = linecolor;
 
-            // Labels are created before the line is registered, so a duplicate label still leaves
-            // axes and labels updated before Lines.Add throws.
+            // Labels are created before the line is registered; a duplicate label is rejected
+            // above, before any axes or labels are touched.
             DrawAxis();
 
             //Normalize data into range 0-1
@@ -135,8 +140,7 @@ namespace BelvoTo.GraphFramework
 
             //Draw the line;
             graphInfo.graph = DrawLine(graphInfo.NormalizedData, lable, LineType);
-            // The drawer and line label already exist at this point, so a throw here leaves them
-            // orphaned.
+            // Duplicate labels were rejected above, so this Add does not throw for them.
             Lines.Add(lable, graphInfo);
             LineOrder.Add(lable);
 
