@@ -177,6 +177,24 @@ namespace App.Tests
         }
 
         [Fact]
+        public void A_deleted_environment_viewer_is_left_out_of_the_saved_space()
+        {
+            InLobby();
+            var environment = Storage.GetNewestFileInfoAsync("quick-ar-environment", OperationPriority.High);
+            Assert.True(Engine.RunUntil(() => environment.IsCompleted, 600));
+            var viewer = ContentViewerSetup.WrapBackendFileInfo(environment.Result.Item1);
+            viewer.EnvironmentViewer = true;
+            BackendFileInfo saved = null;
+            ContentSystem.ContentSaver.SaveContentSpace(new ContentSpaceSetup { Title = "Hall", EnvironmentViewers = { viewer } }, null, f => saved = f, null, null, e => throw new Exception(e.ToString()));
+            Session.CallbackHandler.StartExistingContentSpaceSession(Wait(() => saved), "Hall", "");
+            Loaded();
+
+            ((CommonViewerRoot)Spaces.ActiveContentSpace.GetEnvironmentViewers().Single()).DestroyViewer(true);
+            Engine.RunFrames(5);
+            Assert.Empty(Spaces.ActiveContentSpace.GetContentSpaceSetup().EnvironmentViewers);
+        }
+
+        [Fact]
         public void A_placed_video_takes_its_shape_and_length_from_the_file_and_loops_or_stops_at_its_end()
         {
             InLobby();

@@ -522,15 +522,6 @@ namespace BelvoTo.ContentSystem
 
             setups.AddRange(_addedEnvironmentViewers);
 
-            // A non-empty environment list from the loaded setup takes priority, so live
-            // environment viewers and those added through AddEnvironmentViewerToSetup are only
-            // saved when the loaded setup has none.
-            if (_loadedSetup != null &&
-                _loadedSetup.EnvironmentViewers != null &&
-                _loadedSetup.EnvironmentViewers.Count > 0)
-            {
-                return _loadedSetup.EnvironmentViewers;
-            }
             return setups;
         }
 
@@ -745,11 +736,11 @@ namespace BelvoTo.ContentSystem
             if (category == ViewerCategory.Permanent)
             {
                 // The sort puts procedure viewers first. OrderByDescending is stable, so all other
-                // viewers keep their saved order. FirstOrDefault throws on null when a setup has
-                // no content setups, and that exception is not caught by the loop below.
+                // viewers keep their saved order. A setup with no content setups is not treated as
+                // a procedure.
                 contentViewerSetups =
                     contentViewerSetups.OrderByDescending(
-                    c => c.ContentSetups.FirstOrDefault().ContentType == ContentType.Procedure);
+                    c => c.ContentSetups.FirstOrDefault()?.ContentType == ContentType.Procedure);
             }
             foreach (var setup in contentViewerSetups)
             {
@@ -1170,10 +1161,6 @@ namespace BelvoTo.ContentSystem
             var masterTransform = GetMasterAnchor();
             relativePosition = masterTransform.InverseTransformPoint(worldPosition);
             relativeRotation = Quaternion.Inverse(masterTransform.rotation) * worldRotation;
-            // The two lines above are overwritten here, so callers always receive Vector3.forward
-            // and Quaternion.identity whatever the inputs.
-            relativePosition = Vector3.forward;
-            relativeRotation = Quaternion.identity;
         }
 
         public void NotifyWorldMapChanges(Transform worldMapCenter)
