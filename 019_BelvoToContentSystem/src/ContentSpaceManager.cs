@@ -800,8 +800,7 @@ namespace BelvoTo.ContentSystem
         }
 
         /// <summary>
-        /// Changes only the metadata title. The file's tags and languages are passed as empty
-        /// lists.
+        /// Changes only the metadata title. The file's tags and languages are passed as they are.
         /// </summary>
         public void RenameContentSpaceFile(BackendFileInfo file, string newSpaceName)
         {
@@ -818,7 +817,7 @@ namespace BelvoTo.ContentSystem
             // This edits the file's own metadata object in place, not a copy.
             var copyCustomMetaData = file.MetaData;
             copyCustomMetaData.Title = newSpaceName;
-            _storageManager.ModifyFileFullCall(new List<string>(), new List<string>(), file,
+            _storageManager.ModifyFileFullCall(file.tags, file.languages, file,
                                                null,
                                                null, null, null, null,
                                                copyCustomMetaData,
@@ -1771,7 +1770,7 @@ namespace BelvoTo.ContentSystem
 
         /// <summary>
         /// Downloads and loads the space's world map with content hidden. If the download fails the
-        /// task never completes, because the error path does not set a result.
+        /// content is shown again and the task fails with an exception.
         /// </summary>
         public async Task<AnchorWorldMapManager.WorldMapInitializationResult> RunAnchorPlacement()
         {
@@ -1790,6 +1789,8 @@ namespace BelvoTo.ContentSystem
                 }, (string error) =>
                 {
                     Debug.LogError("[Anchor] Could not download world map - " + error);
+                    ToggleContent(true);
+                    taskCompletionSource.TrySetException(new Exception(error));
                 });
             return await taskCompletionSource.Task;
         }
