@@ -243,6 +243,7 @@ namespace BelvoTo.ContentSystem
             {
                 // Deserialize all drawings
                 List<DrawingItem> drawings = GetDrawingItems();
+                if (drawings.Count == 0) { Drawings = null; return; }
 
                 // Save all drawings as a byte array of bytes
                 var bytes = DrawingItem.GetSaveBytes(drawings, 1);
