@@ -233,10 +233,11 @@ namespace BelvoTo.ContentSystem
                 SpawnedContentViewer = InstantiateNetworkObject(prefabtospawn, parent, contentViewerSetup.UniqueId);
             }
 
-            // The error is only logged. A null result still reaches GetComponent on the next line.
+            // The error is logged and null is returned when no object was found or created.
             if (SpawnedContentViewer == null)
             {
                 Debug.LogError("Failed to Instantiate/Find GameObject for " + prefabtospawn.name + " - " + contentViewerSetup.UniqueId);
+                return null;
             }
 
             IContentViewer baseViewer = SpawnedContentViewer.GetComponent<IContentViewer>();
