@@ -289,8 +289,8 @@ namespace BelvoTo.ContentSystem.DataManagement
 
         void UploadFile(string fileName, BackendFileInfo existingFile, string json, List<string> tags, byte[] thumbnailBytes, byte[] panoramaThumbnailBytes, CustomMetaData metaData, Action<BackendFileInfo> onContentSaved, Action<SynergyHttpError> onError, Action<float> onProgress = null)
         {
-            // ASCII encoding replaces non-ASCII characters in the JSON with '?'.
-            byte[] fileBytes = Encoding.ASCII.GetBytes(json);
+            // UTF-8 encoding keeps non-ASCII characters in the JSON intact.
+            byte[] fileBytes = Encoding.UTF8.GetBytes(json);
             UploadFile(fileName, existingFile, fileBytes, tags, thumbnailBytes, panoramaThumbnailBytes, metaData, onContentSaved, onError, onProgress);
         }
 
