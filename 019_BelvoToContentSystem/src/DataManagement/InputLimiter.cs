@@ -258,6 +258,8 @@ namespace BelvoTo.ContentSystem.DataManagement
             }
             else if (type == typeof(int) || type == typeof(long))
             {
+                if (decimal.TryParse(inputString, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal testDecimal))
+                    return System.Math.Round(testDecimal).ToString(CultureInfo.InvariantCulture);
                 return LimitNumberPrecision(inputString, 0);
             }
 
