@@ -359,11 +359,10 @@ namespace BelvoTo.ContentSystem.DataManagement
                     }
                 }
                 
+                setup.SetTypeAndFileSize();
                 var sqe = new SizeQueueEntry(setup, OperationPriority.Low, null, null, null);
                 if (_preBookedEntries.TryAdd(setup, sqe))
                 {
-                    sqe.Setup.SetTypeAndFileSize();
-
                     if (procedureViewer != null)
                     {
                         progressToUse.AddChild(sqe.Setup.File.fileSize, sqe.Progress);
@@ -654,7 +653,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             }
             else
             {
-                sqe.OnError(modelErr);
+                sqe.OnError?.Invoke(modelErr);
             }
 
             // removeChildren is false because a model has no child setup in the progress map.
@@ -752,14 +751,14 @@ namespace BelvoTo.ContentSystem.DataManagement
                             "File " + setup.LocalFilePath + " did not load as Texture2D");
                     }
 
-                    sqe.OnError(texErr);
+                    sqe.OnError?.Invoke(texErr);
                 }
             }
             catch (Exception e)
             {
                 Debug.LogError("Error during load callback " + e);
                 // texErr may still be null if the exception came from the awaited call itself.
-                sqe.OnError(texErr);
+                sqe.OnError?.Invoke(texErr);
             }
 
             RemoveFromLoading(sqe, false);
@@ -884,7 +883,9 @@ namespace BelvoTo.ContentSystem.DataManagement
             {
                 while (_sizeQueue.Count > 0)
                 {
-                    sqesToError.Add(_sizeQueue.Pop());
+                    var queuedSqe = _sizeQueue.Pop();
+                    sqesToError.Add(queuedSqe);
+                    RemoveFromProgress(queuedSqe.Setup);
                 }
             }
 
@@ -959,7 +960,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             catch (Exception e)
             {
                 Debug.LogError("OnComplete failed for setup " + e);
-                sqe.OnError(new SynergyHttpError((SynergyErrorStatus)SynergyCustomErrors.SetContentFailedError,
+                sqe.OnError?.Invoke(new SynergyHttpError((SynergyErrorStatus)SynergyCustomErrors.SetContentFailedError,
                     e.ToString()));
             }
 
@@ -1164,6 +1165,20 @@ namespace BelvoTo.ContentSystem.DataManagement
 
             if (CheckForCancel(setup))
             {
+                try
+                {
+                    var cancelledBundle = assetRequest.assetBundle;
+                    if (cancelledBundle != null)
+                    {
+                        cancelledBundle.Unload(false);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+
+                Destroy(modelGo);
                 yield break;
             }
             progressHolder.SetProgress(0.5f);
