@@ -28,7 +28,8 @@ namespace BelvoTo.ContentSystem.Drawing
                 else if (_surface != value)
                 {
                     var controller = GetComponent<InteractionController>() ?? GetComponentInParent<InteractionController>();
-                    controller.InteractionAllowedChanged -= OnControllerInteractionChange;
+                    if (controller != null)
+                        controller.InteractionAllowedChanged -= OnControllerInteractionChange;
                     _surface = value;
                     if(value == null)
                         return;
