@@ -174,7 +174,8 @@ namespace Modules.ContentSystem {
 
         private void EnsureOutlineExists()
         {
-            // Built only once. Later calls reuse it and only change its points.
+            // Built once per space. Later calls for the same space reuse it and only change its points.
+            if (_outlineGo != null && _outlineGo.transform.parent != _currentSpace.transform) DestroyBounds();
             if (_outlineGo != null && _line != null) return;
 
             _outlineGo = new GameObject("BoundsOutline");
