@@ -28,6 +28,10 @@ namespace BelvoTo.ContentSystem {
         public OfflineProgressTrackerStep AddStep() {
             var newStep = new OfflineProgressTrackerStep();
             _activeSteps.Add(newStep);
+            if (_delayedFinishCoroutine != null) {
+                CoroutineRunner.StopCoroutine(_delayedFinishCoroutine);
+                _delayedFinishCoroutine = null;
+            }
             // A new unresolved step lowers the ratio, e.g. 2 of 2 done becomes 2 of 3, about 0.67.
             ReportProgress();
             return newStep;
