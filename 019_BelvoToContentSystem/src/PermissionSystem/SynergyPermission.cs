@@ -28,11 +28,12 @@ namespace BelvoTo.ContentSystem.PermissionSystem
 					return;
 				_overrideBlockPermission = value;
 				
-				if (_permissionEnabled == !value) //User class gets this from PermissionManager.GlobalBlock, so we invert it
+				bool enabled = PermissionManager.HasPermission(this);
+				if (_permissionEnabled == enabled) //Recomputed from PermissionManager, which also checks the required role
 					return;
-				// Here the cache follows the override flag alone. The next global change
-				// recomputes it from PermissionManager.
-				_permissionEnabled = !value;
+				// Here the cache is recomputed from PermissionManager, the same way a
+				// global change recomputes it.
+				_permissionEnabled = enabled;
 				_permissionStateChanged?.Invoke(_permissionEnabled);
 			}
 		}
