@@ -436,7 +436,7 @@ namespace BelvoTo.ContentSystem.Scenarios
 
             if (sendEvent) {
                 ScenarioOpened?.Invoke();
-                ScenarioPlayStarted?.Invoke(_activeScenario.FileInfo.id);
+                ScenarioPlayStarted?.Invoke(_activeScenario.FileInfo?.id);
             }
         }
 
