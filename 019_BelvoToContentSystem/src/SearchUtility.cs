@@ -78,7 +78,7 @@ namespace BelvoTo.ContentSystem
 
         /// <summary>
         /// Uses the shared builder, so this is not reentrant or thread-safe. An unclosed '&lt;'
-        /// drops the rest of the text.
+        /// is kept as plain text.
         /// </summary>
         private static string StripOldFormatting(string text)
         {
@@ -94,8 +94,18 @@ namespace BelvoTo.ContentSystem
                     var tagEnd = text.IndexOf('>', tagStart);
                     if (tagEnd < 0)
                     {
-                        // Invalid formatting, just stop here.
+                        // Not a tag, keep the rest as plain text.
+                        _sb.Append(text.Substring(tagStart));
                         break;
+                    }
+
+                    var nextStart = text.IndexOf('<', tagStart + 1);
+                    if (nextStart >= 0 && nextStart < tagEnd)
+                    {
+                        // This '<' is not a tag start, keep it as plain text.
+                        _sb.Append(text.Substring(tagStart, nextStart - tagStart));
+                        readStart = nextStart;
+                        continue;
                     }
 
                     readStart = tagEnd + 1;
