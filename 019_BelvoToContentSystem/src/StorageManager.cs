@@ -31,11 +31,11 @@ namespace BelvoTo.ContentSystem
             // Set to null so that each world load has to do its own version check.
             ResolvedVersion = null;
 
-            // The error callback always returns true and onNetworkError is never invoked, so
-            // network failures are not reported to the caller here.
+            // The error callback always returns true and passes network failures to
+            // onNetworkError so the caller is told about them.
             CheckVersion(
                 () => { onSuccess?.Invoke(); },
-                error => true);
+                error => { onNetworkError?.Invoke(error); return true; });
         }
 
         public BackendConnection GetBackend()
