@@ -326,7 +326,10 @@ namespace BelvoTo.ContentSystem.Tags
         private void OnGotTags(Dictionary<string, int> obj)
         {
             // Removing the old containers first keeps a repeated fetch from duplicating tags.
+            List<string> excludedBeforeClear = new List<string>(ExcludedTags);
             Clear();
+            ExcludedTags.Clear();
+            ExcludedTags.AddRange(excludedBeforeClear);
             _getTagsRetryCount = 0;
             int index = 0;
             List<string> stored = _storeLocalIncludes ? GetStoredLocalIncludeTags() : new List<string>();
