@@ -23,6 +23,7 @@ namespace BelvoTo.ContentSystem.Tags
         public readonly List<TagButton> ActiveButtons = new List<TagButton>();
         private int _currentResultCount;
         private bool _isSearching;
+        private bool _listenersAdded;
 
         /// <summary>
         /// A new subscriber is called at once with the current searching state, before it is added,
@@ -75,14 +76,16 @@ namespace BelvoTo.ContentSystem.Tags
         private event Action<int> _resultCountChanged;
 
         /// <summary>
-        /// Listeners are wired here only when an input field is set in the inspector; otherwise
+        /// Listeners are wired here only when an input field is set in the inspector and
+        /// SetInputField has not already wired them; otherwise
         /// SetInputField wires them, and it subscribes to the content events only on its first
         /// call, so neither path subscribes twice.
         /// </summary>
         private void Start()
         {
-            if (_inputField != null)
+            if (_inputField != null && !_listenersAdded)
             {
+                _listenersAdded = true;
                 _inputField.onValueChanged.AddListener(OnSearchInputChanged);
                 _inputField.onSelect.AddListener(OnSelect);
 
@@ -126,6 +129,7 @@ namespace BelvoTo.ContentSystem.Tags
 
             if(firstRun)
             {
+                _listenersAdded = true;
                 ContentAdded += OnContentAdded;
                 ContentRemoved += OnContentRemoved;
                 ContentSelected += OnContentSelected;
