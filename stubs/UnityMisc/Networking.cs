@@ -30,6 +30,7 @@ namespace UnityEngine.Networking
         public bool isNetworkError { get; private set; }
         public bool isHttpError { get; private set; }
         public string error { get; private set; }
+        public long responseCode { get; private set; }
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest { _url = uri, downloadHandler = new DownloadHandler() };
         public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s);
@@ -42,7 +43,7 @@ namespace UnityEngine.Networking
             task.ContinueWith(t => Engine.Post(() =>
             {
                 var r = t.Result;
-                (isNetworkError, isHttpError, error) = (r.code == 0, r.code >= 400, r.error);
+                (isNetworkError, isHttpError, error, responseCode) = (r.code == 0, r.code >= 400, r.error, r.code);
                 if (downloadHandler != null) downloadHandler.data = r.data;
                 op.Complete();
             }));

@@ -160,12 +160,18 @@ namespace BelvoTo.ContentSystem.Testing
         }
 
         /// <summary>
-        /// The callback runs whether or not the request succeeded; callers read
+        /// The callback runs only when the request succeeded; callers read
         /// downloadHandler.text without checking the result.
         /// </summary>
         private IEnumerator ExecuteWebrequest(UnityWebRequest request, Action<UnityWebRequest> onRequestComplete)
         {
             yield return request.SendWebRequest();
+
+            if (!string.IsNullOrEmpty(request.error) || request.responseCode < 200 || request.responseCode >= 300)
+            {
+                Debug.LogWarning("Request failed (" + request.responseCode + "): " + request.error);
+                yield break;
+            }
 
             onRequestComplete(request);
         }
