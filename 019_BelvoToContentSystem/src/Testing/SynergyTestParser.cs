@@ -4,6 +4,7 @@ using BelvoTo.Telemetry;
 using BelvoTo.UnityUtil;
 using UnityEngine;
 using System.Linq;
+using System.Globalization;
 
 namespace BelvoTo.ContentSystem.Testing
 {
@@ -59,9 +60,9 @@ namespace BelvoTo.ContentSystem.Testing
                         if (pair.Value != null)
                         {
                             var telemetry = new Telemetry.Telemetry();
-                            // float.Parse uses the current culture, so decimal separators depend
-                            // on the device locale.
-                            telemetry.Value = float.Parse(pair.Value);
+                            // float.Parse uses the invariant culture, so decimal separators do not
+                            // depend on the device locale.
+                            telemetry.Value = float.Parse(pair.Value, CultureInfo.InvariantCulture);
                             // Same "device-key" form that GetNewestTelemetryForSingleData splits
                             // on '-'.
                             telemetry.DeviceName = payload.deviceId + "-" + pair.Key;
@@ -97,7 +98,7 @@ namespace BelvoTo.ContentSystem.Testing
                             var parsedTelemetry = new Telemetry.Telemetry();
                             // A null value still emits a Telemetry with the default Value of 0.
                             if (odata.Value != null)
-                                parsedTelemetry.Value = float.Parse(odata.Value);
+                                parsedTelemetry.Value = float.Parse(odata.Value, CultureInfo.InvariantCulture);
                             parsedTelemetry.DeviceName = payload.deviceId + "-" + odata.Key;
                             parsedTelemetry.UtcTimeStamp = payload.eventUtcTime.UtcDateTime;
                             parsedTelemetry.Unit = "";
@@ -131,7 +132,7 @@ namespace BelvoTo.ContentSystem.Testing
                                 {
                                 var telemetry = new Telemetry.Telemetry();
                                 if (odata.Value != null)
-                                     telemetry.Value = float.Parse(odata.Value);
+                                     telemetry.Value = float.Parse(odata.Value, CultureInfo.InvariantCulture);
                                 telemetry.DeviceName = payload.deviceId + "-" + odata.Key;
                                 telemetry.UtcTimeStamp = payload.eventUtcTime.UtcDateTime;
                                 telemetry.Unit = "";
