@@ -696,7 +696,8 @@ namespace BelvoTo.ContentSystem.UI
                 return;
             }
 
-            var contentControlUiElement = eventData.Pointer.Result.Details.Object.GetComponentInParent<ContentControlUiElement>();
+            var hitObject = eventData.Pointer.Result.Details.Object;
+            var contentControlUiElement = hitObject != null ? hitObject.GetComponentInParent<ContentControlUiElement>() : null;
             if(contentControlUiElement == null)
             {
                 SetAnimationClipSelection(false);
