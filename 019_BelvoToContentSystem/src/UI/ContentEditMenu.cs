@@ -826,6 +826,15 @@ namespace BelvoTo.ContentSystem.UI
                     if (button != null) button.IsDisabled = true;
                 }  
             }
+            else
+            {
+                foreach (WristButton button in _disableWhenLocked)
+                {
+                    if (button == null || !button.IsDisabled) continue;
+                    button.IsDisabled = false;
+                    button.SetButtonActive(true);
+                }
+            }
         }        
 
         private bool ViewerHasDrawings()
