@@ -112,7 +112,8 @@ namespace BelvoTo.ContentSystem.UI
 		{
 			if (!hasEditPermissions)
 			{
-				UpdateOnScreenControlsVisibility(BoundsVisibilityPointerID, false);
+				_showOnScreenControlsActivePointers.Clear();
+				_screenButtons.SetActive(false);
 			}
 		}
 
