@@ -595,7 +595,8 @@ namespace BelvoTo.ContentSystem.UI
 			)
 			{
 				// A click on any element under a ContentControlUiElement keeps the slider open.
-				if (eventData.Pointer.Result.Details.Object.GetComponentInParent<ContentControlUiElement>() == null)
+				var hitObject = eventData.Pointer.Result.Details.Object;
+				if (hitObject == null || hitObject.GetComponentInParent<ContentControlUiElement>() == null)
 				{
 					SetVolumeSliderActiveState(false);
 				}
