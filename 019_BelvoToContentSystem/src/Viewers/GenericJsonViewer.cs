@@ -151,16 +151,27 @@ namespace BelvoTo.ContentSystem.Viewers
             Debug.Log("GenericJsonViewer LoadContent ");
             // Reading the instance forces the manager singleton to exist before loading continues.
             _ = ContentSystemManager.Instance;
-            // load the contents of the file from the cache path (where the downloaded file is stored)
-            var fileContents = File.ReadAllBytes(setup.CachePath);
-            // convert the downloaded file contents into a usable string
-            var jsonStr = Encoding.UTF8.GetString(fileContents);
+            bool contentLoaded;
+            SynergyHttpError contentLoadErrorMessage;
+            try
+            {
+                // load the contents of the file from the cache path (where the downloaded file is stored)
+                var fileContents = File.ReadAllBytes(setup.CachePath);
+                // convert the downloaded file contents into a usable string
+                var jsonStr = Encoding.UTF8.GetString(fileContents);
 
-            await UnpackJson(jsonStr);
+                await UnpackJson(jsonStr);
 
-            // Success requires both the flag and a null error; any error, even with the flag set,
-            // goes to the error callback.
-            var (contentLoaded, contentLoadErrorMessage) = await ContentLoaded();
+                // Success requires both the flag and a null error; any error, even with the flag set,
+                // goes to the error callback.
+                (contentLoaded, contentLoadErrorMessage) = await ContentLoaded();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                contentLoadError?.Invoke(null);
+                return;
+            }
 
             if (contentLoaded && contentLoadErrorMessage == null)
             {
