@@ -373,6 +373,7 @@ namespace BelvoTo.ContentSystem.Viewers
             if (IsEnvironmentViewer || IsEnvironmentLocked)
             {
                 StartCoroutine(AddMeshCollidersLazily(contentSetup, IsEnvironmentLocked, IsEnvironmentViewer));
+                hasFinished = !gameObject.activeInHierarchy;
 
                 //Disable for scales , should be enabled for initial raycasts 
                  if (_modelColliderObject != null)
