@@ -268,6 +268,8 @@ namespace BelvoTo.ContentSystem.Viewers
                     newTexture.filterMode = FilterMode.Trilinear;
                 }
 
+                if (_pdfImage.texture != null && _pdfImage.texture != newTexture)
+                    Destroy(_pdfImage.texture);
                 _pdfImage.texture = newTexture;
                 
                 onDone();
