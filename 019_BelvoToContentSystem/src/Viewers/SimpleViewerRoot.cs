@@ -154,12 +154,12 @@ namespace BelvoTo.ContentSystem.Viewers
         {
             foreach (Transform t in transform)
             {
-                // Only each direct child's own renderer is re-enabled; deeper renderers disabled
-                // with colliders kept stay off unless otherwise enabled.
-                var r = t.GetComponent<Renderer>();
-                if (r != null)
+                // Every renderer under each child is re-enabled, matching those disabled when
+                // colliders were kept.
+                Renderer[] renderers = t.gameObject.GetComponentsInChildren<Renderer>();
+                for (int i = 0; i < renderers.Length; ++i)
                 {
-                    r.enabled = true;
+                    renderers[i].enabled = true;
                 }
 
                 t.gameObject.SetActive(true);
