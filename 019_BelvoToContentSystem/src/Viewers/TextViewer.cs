@@ -40,6 +40,7 @@ namespace BelvoTo.ContentSystem.Viewers
         private bool _wasCloned;
 
         private bool _textContentRectInitializing;
+        private bool _applySetupStateWhenReady;
         private Vector2 _initialScale;
         private UiKeyboard.UiKeyboard _currentKeyboard;
 
@@ -175,11 +176,21 @@ namespace BelvoTo.ContentSystem.Viewers
                 {
                     TextContentInputField.onDeselect.AddListener(TextFieldDeselected);
                 }
+
+                if (_applySetupStateWhenReady && TextViewerContentRect != null)
+                {
+                    _applySetupStateWhenReady = false;
+                    ApplyNewState(TextViewerSetup.TextContent, TextViewerSetup.TextSize);
+                    TextViewerContentRect.sizeDelta = TextViewerSetup.RectSizeDelta;
+                }
             });
         }
         
         private void LateUpdate()
         {
+            if (TextViewerContentRect == null)
+                return;
+
             ShowAndHideScrollbar();
 
             // Any resize of the content rect scrolls to the bottom and records the new size, so it
@@ -197,6 +208,12 @@ namespace BelvoTo.ContentSystem.Viewers
 
             OnTextViewerContentChanged -= FindCorrectPointStepSize;
             OnTextViewerContentChanged -= StartMoveCaretToBottomCoroutine;
+
+            if (_currentKeyboard != null)
+            {
+                _currentKeyboard.OnInputSubmit -= TextFieldDeselected;
+                _currentKeyboard = null;
+            }
             
             if (_viewerRoot != null)
             {
@@ -378,7 +395,7 @@ namespace BelvoTo.ContentSystem.Viewers
         protected override void LoadContentForType()
         {
             _contentParent.transform.localScale = new Vector3(1, 1, 1);
-            OnTextViewerLoaded();
+            SynergyStateManager.WaitForSingleton<PlatformState>(this, OnTextViewerLoaded);
         }
 
         public override void Setup(Transform contentParent, IContentViewer viewerRoot, ContentSetup contentSetup, out SynergyHttpError setupError)
@@ -386,12 +403,19 @@ namespace BelvoTo.ContentSystem.Viewers
             base.Setup(contentParent, viewerRoot, contentSetup, out setupError);
 
             // Setup may run before Awake, so initialization can start here. TextViewerContentRect
-            // is set inside a callback, so it may still be null on the next lines.
+            // is set inside a callback; while it is still null, the stored state is applied there.
             if (!_textContentRectInitializing)
                 InitializeTextContentRect();
 
-            ApplyNewState(TextViewerSetup.TextContent, TextViewerSetup.TextSize);
-            TextViewerContentRect.sizeDelta = TextViewerSetup.RectSizeDelta;
+            if (TextViewerContentRect != null)
+            {
+                ApplyNewState(TextViewerSetup.TextContent, TextViewerSetup.TextSize);
+                TextViewerContentRect.sizeDelta = TextViewerSetup.RectSizeDelta;
+            }
+            else
+            {
+                _applySetupStateWhenReady = true;
+            }
 
             if (_viewerRoot != null)
             {
