@@ -864,7 +864,7 @@ namespace BelvoTo.ContentSystem.Viewers
                 // so the controls stay on the visible side.
                 if (_flip2DViewerUiToVisibleSide)
                 {
-                    if (Vector2.Dot(toCameraPlane, forwardPlane) > 0)
+                    if (Vector2.Dot(toCameraPlane, forwardPlane) < 0)
                     {
                         forwardPlane = -forwardPlane;
                     }
