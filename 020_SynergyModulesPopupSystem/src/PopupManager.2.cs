@@ -65,6 +65,8 @@ namespace Synergy.Modules.PopupSystem
 
         // current popups
         private readonly Dictionary<string, SynergyPopup> _popups = new Dictionary<string, SynergyPopup>();
+        private readonly Dictionary<string, TaskCompletionSource<int>> _pendingRequests = new Dictionary<string, TaskCompletionSource<int>>();
+        private readonly Dictionary<string, TaskCompletionSource<string>> _pendingInputRequests = new Dictionary<string, TaskCompletionSource<string>>();
         private SynergyPopup _currentCountdownPopup;
         private SynergyPopup _currentInputPopup;
         private SynergyPopup _currentCustomPopup;
@@ -330,8 +332,12 @@ namespace Synergy.Modules.PopupSystem
         /// <returns>Returns the index of the clicked button.</returns>
         public async Task<int> CallRequestPopupAsync(RequestPopupSettings settings, string id = null)
         {
-            // Any popup still registered under the same id is closed first, so one id maps to at
-            // most one open popup. When id is null, ClosePopupWithId returns at once.
+            // Any popup still registered under the same id is closed first and its pending task is
+            // cancelled, so one id maps to at most one open popup. When id is null, ClosePopupWithId returns at once.
+            if (id != null && _pendingRequests.Remove(id, out TaskCompletionSource<int> previousTcs))
+            {
+                previousTcs.TrySetCanceled();
+            }
             ClosePopupWithId(id);
 
             TaskCompletionSource<int> tcs = new TaskCompletionSource<int>();
@@ -352,6 +358,7 @@ namespace Synergy.Modules.PopupSystem
                     if (id != null)
                     {
                         _popups.Remove(id);
+                        _pendingRequests.Remove(id);
                     }
                     // SetResult throws if the task was already completed, so a second click on any
                     // button of the same popup would throw here. Each button captures its own
@@ -372,10 +379,11 @@ namespace Synergy.Modules.PopupSystem
                 // this point cannot have removed the id yet. The button handler removes the id so
                 // that a later ClosePopupWithId on it does nothing.
                 _popups[id] = popupToClose;
+                _pendingRequests[id] = tcs;
             }
 
-            // The await only finishes when a button is pressed. If the popup is closed by id or
-            // destroyed another way, this task never completes.
+            // The await finishes when a button is pressed, or is cancelled when a new request uses
+            // the same id. If the popup is closed by id or destroyed another way, this task never completes.
             return await tcs.Task;
         }
 
@@ -503,6 +511,10 @@ namespace Synergy.Modules.PopupSystem
             SynergyPopup.ColorTheme colorTheme = SynergyPopup.ColorTheme.Bright, string id = null,
             bool blockBackground = false)
         {
+            if (id != null && _pendingInputRequests.Remove(id, out TaskCompletionSource<string> previousTcs))
+            {
+                previousTcs.TrySetCanceled();
+            }
             ClosePopupWithId(id);
 
             TaskCompletionSource<string> tcs = new TaskCompletionSource<string>();
@@ -525,6 +537,7 @@ namespace Synergy.Modules.PopupSystem
                     if (id != null)
                     {
                         _popups.Remove(id);
+                        _pendingInputRequests.Remove(id);
                     }
                     //With more than one button, the first button is assumed to be the cancel button and returns null
                     tcs.SetResult(buttons.Count > 1 && capturedIndex <= 0 ? null : enteredString);
@@ -543,6 +556,7 @@ namespace Synergy.Modules.PopupSystem
             if (id != null)
             {
                 _popups[id] = popup;
+                _pendingInputRequests[id] = tcs;
             }
 
             return await tcs.Task;
