@@ -60,8 +60,8 @@ namespace BelvoTo.DrawingSynchronization
 			_drawer.DrawOriginPoint.transform.SetParent(_model.transform, true);
 			_resetDrawOriginPointPos = _drawer.DrawOriginPoint.transform.localPosition;
 
-			_drawer.OnHitDrawingSurface += OnHitSurface;
-			_drawer.OnRemovedFromDrawingSurface += OnRemovedFromSurface;
+			_drawer.OnHitDrawingSurface += RaiseHitSurface;
+			_drawer.OnRemovedFromDrawingSurface += RaiseRemovedFromSurface;
 
 			if (!photonView.IsMine)
 			{
@@ -73,8 +73,18 @@ namespace BelvoTo.DrawingSynchronization
 
 		private void OnDestroy()
 		{
-			_drawer.OnHitDrawingSurface -= OnHitSurface;
-			_drawer.OnRemovedFromDrawingSurface -= OnRemovedFromSurface;
+			_drawer.OnHitDrawingSurface -= RaiseHitSurface;
+			_drawer.OnRemovedFromDrawingSurface -= RaiseRemovedFromSurface;
+		}
+
+		private void RaiseHitSurface()
+		{
+			OnHitSurface?.Invoke();
+		}
+
+		private void RaiseRemovedFromSurface()
+		{
+			OnRemovedFromSurface?.Invoke();
 		}
 
 		private void Update()
@@ -116,7 +126,8 @@ namespace BelvoTo.DrawingSynchronization
 					_drawer.Drawer.SetDrawingIndicatorTracing(_drawer.Drawer.IsTracing);
 					foreach (var hit in hits)
 					{
-						if (IsSurfaceDrawable(hit.transform.GetComponentInChildren<Projection2DSurface>()))
+						var hitSurface = hit.transform.GetComponentInChildren<Projection2DSurface>();
+						if (hitSurface != null && IsSurfaceDrawable(hitSurface))
 						{
 							foundHit = hit;
 							found = true;
