@@ -313,11 +313,11 @@ namespace BelvoTo.DrawingSynchronization {
 
         public override void SetDrawingIndicatorColor(Color color) {
             base.SetDrawingIndicatorColor(color);
-            _synergyDrawingIndicator.SetColor(color);
+            if (_synergyDrawingIndicator != null) _synergyDrawingIndicator.SetColor(color);
         }
         
         internal void SetDrawingIndicatorTracing(bool tracing) {
-            _synergyDrawingIndicator.SetTracing(tracing);
+            if (_synergyDrawingIndicator != null) _synergyDrawingIndicator.SetTracing(tracing);
         }
         
         protected override GameObject CreateDrawingIndicator(
