@@ -295,7 +295,7 @@ namespace BelvoTo.XRCore.Emulators
             float moveDistance = moveDirection.magnitude + 0.01f;
 
             RaycastHit sphereCastHit;
-            if (Physics.SphereCast(new Ray(oldPosition + Vector3.up * HeadTransform.localPosition.y, moveDirection.normalized), _collisionRadius, out sphereCastHit, moveDistance, _collisionLayerMask, QueryTriggerInteraction.Ignore))
+            if (Physics.SphereCast(new Ray(oldPosition + Vector3.up * _collisionHeightAboveFloor, moveDirection.normalized), _collisionRadius, out sphereCastHit, moveDistance, _collisionLayerMask, QueryTriggerInteraction.Ignore))
             {
                 Vector3 normal = sphereCastHit.normal;
                 // Flattening the normal keeps sliding horizontal, so sloped surfaces do not push
