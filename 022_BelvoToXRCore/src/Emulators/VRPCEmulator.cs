@@ -132,9 +132,8 @@ namespace BelvoTo.XRCore.Emulators
             Vector3 currentRotation;
 
             // Any touch on PC switches to touch input for the frame; otherwise mouse and keys are
-            // used. This reads _platformState before its wait callback has run, so it must be set
-            // by then.
-            var usingTouchOnPC = _platformState.IsPC && Input.touchCount > 0;
+            // used. Until the _platformState wait callback has run, mouse and keys are used.
+            var usingTouchOnPC = _platformState != null && _platformState.IsPC && Input.touchCount > 0;
 
             if (usingTouchOnPC)
             {
@@ -742,8 +741,8 @@ namespace BelvoTo.XRCore.Emulators
 
         private bool AreAllMouseButtonsUp()
         {
-            // This is true only in a frame where both buttons are released at the same time.
-            return Input.GetMouseButtonUp(0) && Input.GetMouseButtonUp(1);
+            // This is true only in the frame where the last held button is released.
+            return (Input.GetMouseButtonUp(0) || Input.GetMouseButtonUp(1)) && !Input.GetMouseButton(0) && !Input.GetMouseButton(1);
         }
 
 #endregion
