@@ -429,8 +429,8 @@ namespace BelvoTo.XRCore.Menu
             {
                 _leftHandTransform = null;
 
-                // With deletion off, the scene-assigned menu is moved to the parent object so it
-                // survives without the controller.
+                // With deletion off, the menu is kept as the scene menu and moved to the parent
+                // object so it survives without the controller.
                 if (_deleteOnDisappear)
                 {
                     if (_leftWristMenu != null)
@@ -439,7 +439,10 @@ namespace BelvoTo.XRCore.Menu
                 else
                 {
                     //use cockpit menu
-                    _leftMenu.transform.SetParent(_menuParentObject);
+                    if (_leftMenu == null)
+                        _leftMenu = _leftWristMenu;
+                    if (_leftMenu != null)
+                        _leftMenu.transform.SetParent(_menuParentObject);
                 }
                 // Cleared in both branches so the next appearance creates or fetches the menu
                 // again.
@@ -458,7 +461,10 @@ namespace BelvoTo.XRCore.Menu
                 else
                 {
                     //use cockpit menu
-                    _rightMenu.transform.SetParent(_menuParentObject);
+                    if (_rightMenu == null)
+                        _rightMenu = _rightWristMenu;
+                    if (_rightMenu != null)
+                        _rightMenu.transform.SetParent(_menuParentObject);
                 }
                 _rightWristMenu = null;
             }
@@ -500,7 +506,7 @@ namespace BelvoTo.XRCore.Menu
             if (Application.isEditor)
             {
                 var wristMenuKeyPressed = Input.GetKeyDown(_editorMenuKey);
-                if (wristMenuKeyPressed)
+                if (wristMenuKeyPressed && EditorMenu != null)
                 {
                     if (_forcedOpen)
                     {
@@ -544,7 +550,7 @@ namespace BelvoTo.XRCore.Menu
             var rotationMaxRight = MaxAngle;
 
             // The right wrist's show window is shifted from the left one: Horizontal 180..270
-            // becomes 90..180, Vertical becomes 385..475.
+            // becomes 90..180, Vertical is shifted by 205 and wrapped into 0..360, becoming 25..115.
             switch (_mirrorLayout)
             {
                 case Mirror.Horizontal:
@@ -553,8 +559,8 @@ namespace BelvoTo.XRCore.Menu
                     break;
 
                 case Mirror.Vertical:
-                    rotationMinRight += 205f;
-                    rotationMaxRight += 205f;
+                    rotationMinRight = Mathf.Repeat(rotationMinRight + 205f, 360f);
+                    rotationMaxRight = rotationMinRight + (MaxAngle - MinAngle);
                     break;
             }
 
