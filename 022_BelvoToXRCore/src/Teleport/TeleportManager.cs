@@ -359,6 +359,13 @@ namespace BelvoTo.XRCore.Teleport
                 step += Time.deltaTime / Mathf.Max(time, 0.001f);
                 step = Mathf.Clamp01(step);
                 _deviceManager.SetFootPosition(Vector3.Lerp(startPosition, destination, step));
+
+                // Check if the state has broken case for non VR devices
+                if (!_platformState.IsVR.Value && _teleporting)
+                {
+                    _teleporting = false;
+                }
+
                 yield return null;
             }
 
