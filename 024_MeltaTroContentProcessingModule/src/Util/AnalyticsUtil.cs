@@ -54,9 +54,9 @@ namespace MeltaTro.ContentProcessingModule.Util
                 return result;
             }
 
-            // Decimal and DateTime are not primitive, so they are turned into property
-            // dictionaries.
-            if (type.IsPrimitive || type == typeof(string))
+            // Decimal is not primitive, so it is turned into a property dictionary; DateTime is
+            // returned as it is.
+            if (type.IsPrimitive || type == typeof(string) || type == typeof(DateTime))
             {
                 return obj;
             }
