@@ -89,7 +89,11 @@ namespace Synergy.CsharpUtil.AsyncHelpers
                 catch (System.OperationCanceledException)
                 {
                     RemoveActorKey(_waiters, actorKey);
-                    ReleaseOrDestroy();
+                    if (_destroyed && _waiters.Count == 0)
+                    {
+                        _useLock.Dispose();
+                        _cts.Dispose();
+                    }
                     return null;
                 }
                 // WaitAsync can succeed just before Destroy cancels, so this re-check stops a
