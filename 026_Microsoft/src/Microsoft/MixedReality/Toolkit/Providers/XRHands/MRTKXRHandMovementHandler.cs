@@ -294,11 +294,12 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
                 _deviceManager = deviceManager;
                 _controller = controller;
                 _handMovementVisualizer = handMovementVisualizer;
+                System.GC.SuppressFinalize(this);
             }
 
             /// <summary>
-            /// Finalizer also clears visuals, so it may run on the finalizer thread after the scene
-            /// objects are gone.
+            /// Finalization is suppressed in the constructor; visuals are cleared through CleanUp,
+            /// which the owning component calls from OnDestroy.
             /// </summary>
             ~State()
             {
