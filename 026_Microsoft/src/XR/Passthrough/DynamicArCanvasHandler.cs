@@ -185,6 +185,11 @@ namespace XR.Passthrough
 
         private bool IsPassthroughCurrentlyEnabled()
         {
+            if (_platformState == null || _userState == null)
+            {
+                return false;
+            }
+
             return PassthroughController.IsInPassthrough(_platformState, _userState);
         }
 
