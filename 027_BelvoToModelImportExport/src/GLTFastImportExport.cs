@@ -74,7 +74,7 @@ namespace BelvoTo.ModelImportExport
                 // Instantiating in separate GameObject to allow for proper destruction
                 var instantiationSettings = new InstantiationSettings()
                 {
-                    Mask = ComponentType.Animation | ComponentType.Camera, // limit instantiation to animation and cameras
+                    Mask = ComponentType.Mesh | ComponentType.Animation | ComponentType.Camera, // limit instantiation to meshes, animation and cameras
                 };
                 var instantiator = new GameObjectInstantiator(
                     importer,

@@ -74,7 +74,7 @@ namespace GLTFast
     public enum NameImportMethod { Original }
 
     [Flags]
-    public enum ComponentType { None = 0, Animation = 1, Camera = 2 }
+    public enum ComponentType { None = 0, Mesh = 1, Animation = 2, Camera = 4, All = ~0 }
 
     public class ImportSettings
     {
@@ -86,7 +86,7 @@ namespace GLTFast
 
     public class InstantiationSettings
     {
-        public ComponentType Mask = ComponentType.Animation | ComponentType.Camera;
+        public ComponentType Mask = ComponentType.All;
     }
 
     public abstract class GltfImportBase : IDisposable
@@ -124,7 +124,7 @@ namespace GLTFast
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (Model == null || sceneIndex < 0 || sceneIndex >= Model.LogicalScenes.Count) return Task.FromResult(false);
-            m_MeshAssignments = GltfLoader.Instantiate(Model, sceneIndex, instantiator.Parent);
+            m_MeshAssignments = GltfLoader.Instantiate(Model, sceneIndex, instantiator.Parent, null, (instantiator.Settings.Mask & ComponentType.Mesh) != 0);
             instantiator.SceneInstance = new GameObjectSceneInstance();
             return Task.FromResult(true);
         }
@@ -162,9 +162,11 @@ namespace GLTFast
         public GameObjectInstantiator(GltfImportBase gltf, Transform parent, ICodeLogger logger = null, InstantiationSettings settings = null)
         {
             Parent = parent;
+            Settings = settings ?? new InstantiationSettings();
         }
 
         internal Transform Parent { get; }
+        internal InstantiationSettings Settings { get; }
         public GameObjectSceneInstance SceneInstance { get; internal set; }
     }
 

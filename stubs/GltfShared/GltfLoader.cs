@@ -28,20 +28,21 @@ namespace UnityEngine.StandIn
             return root;
         }
 
-        /// <summary>Builds a scene (-1: the default one, else the first) under parent; returns the meshes made, one per glTF mesh.</summary>
-        public static List<Mesh> Instantiate(ModelRoot model, int sceneIndex, Transform parent, Material defaultMaterial = null)
+        /// <summary>Builds a scene (-1: the default one, else the first) under parent, its nodes' meshes only when withMeshes;
+        /// returns the meshes made, one per glTF mesh.</summary>
+        public static List<Mesh> Instantiate(ModelRoot model, int sceneIndex, Transform parent, Material defaultMaterial = null, bool withMeshes = true)
         {
             var scene = sceneIndex >= 0 && sceneIndex < model.LogicalScenes.Count ? model.LogicalScenes[sceneIndex]
                 : model.DefaultScene ?? model.LogicalScenes.FirstOrDefault();
             var meshes = new Dictionary<SharpGLTF.Schema2.Mesh, Mesh>();
             var materials = new Dictionary<SharpGLTF.Schema2.Material, Material>();
             if (scene != null)
-                foreach (var node in scene.VisualChildren) Build(node, parent, meshes, materials, defaultMaterial);
+                foreach (var node in scene.VisualChildren) Build(node, parent, meshes, materials, defaultMaterial, withMeshes);
             return meshes.Values.ToList();
         }
 
         static void Build(Node node, Transform parent, Dictionary<SharpGLTF.Schema2.Mesh, Mesh> meshes,
-            Dictionary<SharpGLTF.Schema2.Material, Material> materials, Material defaultMaterial)
+            Dictionary<SharpGLTF.Schema2.Material, Material> materials, Material defaultMaterial, bool withMeshes)
         {
             var go = new GameObject(string.IsNullOrEmpty(node.Name) ? "Node" + node.LogicalIndex : node.Name);
             var t = go.transform;
@@ -50,7 +51,7 @@ namespace UnityEngine.StandIn
             t.localPosition = new Vector3(-lt.Translation.X, lt.Translation.Y, lt.Translation.Z);
             t.localRotation = new Quaternion(lt.Rotation.X, -lt.Rotation.Y, -lt.Rotation.Z, lt.Rotation.W);
             t.localScale = new Vector3(lt.Scale.X, lt.Scale.Y, lt.Scale.Z);
-            if (node.Mesh != null)
+            if (node.Mesh != null && withMeshes)
             {
                 if (!meshes.TryGetValue(node.Mesh, out var mesh)) meshes[node.Mesh] = mesh = ToMesh(node.Mesh);
                 go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -58,7 +59,7 @@ namespace UnityEngine.StandIn
                     .Where(p => p.DrawPrimitiveType == SharpGLTF.Schema2.PrimitiveType.TRIANGLES)
                     .Select(p => p.Material == null ? defaultMaterial ?? Plain("Default", Color.white) : ToMaterial(p.Material, materials)).ToArray();
             }
-            foreach (var child in node.VisualChildren) Build(child, t, meshes, materials, defaultMaterial);
+            foreach (var child in node.VisualChildren) Build(child, t, meshes, materials, defaultMaterial, withMeshes);
         }
 
         static Material Plain(string name, Color color) => new Material(Shader.Find("Standard")) { name = name, color = color };
