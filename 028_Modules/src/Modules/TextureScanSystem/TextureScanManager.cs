@@ -213,6 +213,7 @@ namespace Modules.TextureScanSystem
                 // processing stay within the budget. The scan has already been stopped inside
                 // UpdateLimits.
                 _meshesTouchedByImages.Remove(meshFilter);
+                _sourceMeshes.Remove(meshFilter.sharedMesh);
                 return false;
             }
 
@@ -282,6 +283,11 @@ namespace Modules.TextureScanSystem
             // Mesh callbacks can fire during this await. _textureScanRunning is already true, so
             // meshes added here are tracked.
             await _meshManager.StartMeshGeneration();
+
+            if (!_textureScanRunning)
+            {
+                return;
+            }
             
             // Any photo loop left over from an earlier session is stopped first, so only one timer
             // ever takes photos.
