@@ -71,7 +71,7 @@ namespace BelvoTo.ModelImportExport
             {
                 // When the object is to be disabled it is loaded inactive, so no components run on
                 // it before SetActive(false) below.
-                await importer.LoadSceneAsync(-1, !_disableGameobjectOnImport);
+                await importer.LoadSceneAsync(-1, !_disableGameobjectOnImport, cancellationToken: cancellationToken);
                 
                 if (_disableGameobjectOnImport)
                 {
@@ -159,7 +159,7 @@ namespace BelvoTo.ModelImportExport
                     : null,
                 ExportInactivePrimitives = false,
             
-                AsyncCoroutineHelper = gameObject.GetComponent<AsyncCoroutineHelper>() ?? gameObject.AddComponent<AsyncCoroutineHelper>(),
+                AsyncCoroutineHelper = gameObject.TryGetComponent(out AsyncCoroutineHelper existingHelper) ? existingHelper : gameObject.AddComponent<AsyncCoroutineHelper>(),
                 OnProgress = (string s, float v) =>
                 {
                     progressDelegate?.Invoke(s,v);

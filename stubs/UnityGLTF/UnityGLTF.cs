@@ -81,9 +81,10 @@ namespace UnityGLTF
         public string CustomShaderName { get; set; }
         public GameObject CreatedObject { get; private set; }
 
-        /// <summary>Builds the scene (-1: the default one); an inactive root when showSceneObj is false.</summary>
-        public Task LoadSceneAsync(int sceneIndex = -1, bool showSceneObj = true)
+        /// <summary>Builds the scene (-1: the default one); an inactive root when showSceneObj is false. A cancelled token stops it.</summary>
+        public Task LoadSceneAsync(int sceneIndex = -1, bool showSceneObj = true, System.Threading.CancellationToken cancellationToken = default)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             var model = GltfLoader.Read(_path);
             var go = new GameObject(Path.GetFileNameWithoutExtension(_path));
             go.SetActive(showSceneObj);
