@@ -191,7 +191,7 @@ namespace BelvoTo.GenericWristMenu
 			_subButtons.Clear();
 			// Only direct children of the sub-category root that carry a WristButton become
 			// sub-buttons. This runs recursively, with this button passed as the parent.
-			for(int i = 0; i < _subCategroyRoot.childCount; i++)
+			for(int i = 0; _subCategroyRoot != null && i < _subCategroyRoot.childCount; i++)
 			{
 				var child = _subCategroyRoot.GetChild(i);
 				var childButton = child.GetComponent<WristButton>();
@@ -288,6 +288,11 @@ namespace BelvoTo.GenericWristMenu
 			}
 			else
 			{
+				if(_3DContent != null)
+				{
+					_3DContent.SetActive(false);
+				}
+
 				if(_content != null)
 				{
 					_content.SetActive(true);
@@ -295,6 +300,7 @@ namespace BelvoTo.GenericWristMenu
 
 				if(_alwaysShowSubCategory && _subCategroyRoot != null)
 				{
+					_subCategroyRoot.gameObject.SetActive(true);
 					ShowChildren();
 				}
 			}
