@@ -92,7 +92,7 @@ public class HighLightRender : MonoBehaviour
 
     public void OnPostRender()
     {
-        if (_highlightQualitySetting == HighlightQualitySetting.High && !disableHighlightVisuals) {
+        if (_highlightQualitySetting == HighlightQualitySetting.High && !disableHighlightVisuals && highlightMaterial != null) {
             RenderHighlightHighQuality();
         }
     }
@@ -305,6 +305,10 @@ public class HighLightRender : MonoBehaviour
 		if (subscriber != null) {
             // find all renderer
 			var renderersToDraw = subscriber.GetComponentsInChildren<Renderer>().ToArray();
+
+            if (renderersToDraw.Length == 0) {
+                return;
+            }
 
             // find center
             Vector3 center = GetCenterOfRenderers(renderersToDraw);
