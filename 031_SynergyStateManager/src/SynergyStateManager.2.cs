@@ -85,8 +85,8 @@ namespace Synergy.StateManager
 
         internal static void RemoveFromSingletons(StateHolderBase stateHolderBase)
         {
-            // Only the entry for the concrete type is removed. A mismatched holder is logged but
-            // its entry is still removed.
+            // The entry for the concrete type is removed, then ancestor entries that map to this
+            // holder. A mismatched holder is logged but its entry is still removed.
             Type type = stateHolderBase.GetType();
             if (_singletons.TryGetValue(type, out var prevHolder))
             {
@@ -99,6 +99,20 @@ namespace Synergy.StateManager
             }
             // Watchers are notified even when nothing was registered.
             NotifySingletonWatchers(type);
+            // Ancestors registered during the same walk as the concrete type.
+            Type baseType = type.BaseType;
+            while (baseType != null &&
+                   !(baseType.IsGenericType && baseType.BaseType == typeof(StateHolderBase)) &&
+                   baseType != typeof(System.Object))
+            {
+                if (_singletons.TryGetValue(baseType, out var ancestorHolder) && ancestorHolder == stateHolderBase)
+                {
+                    _singletons.Remove(baseType);
+                    SingletonFieldDictionary.Remove(baseType.Name);
+                    NotifySingletonWatchers(baseType);
+                }
+                baseType = baseType.BaseType;
+            }
         }
 
         /// <summary>
