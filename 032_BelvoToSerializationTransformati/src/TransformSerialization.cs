@@ -156,17 +156,17 @@ namespace BelvoTo.Serialization.Transformation {
 
             var updated = new TransformData(Content.None);
 
-            // These compare and copy world position and rotation while scale uses local scale.
+            // These compare and copy local position, rotation and scale.
             // Vector3 and Quaternion equality in Unity is approximate, so very small movements
             // count as unchanged.
-            if (_refTransform.position != LocalPosition) {
+            if (_refTransform.localPosition != LocalPosition) {
                 updated._type |= Content.Position;
-                updated.LocalPosition = _refTransform.position;
+                updated.LocalPosition = _refTransform.localPosition;
             }
 
-            if (_refTransform.rotation != LocalRotation) {
+            if (_refTransform.localRotation != LocalRotation) {
                 updated._type |= Content.Rotation;
-                updated.LocalRotation = _refTransform.rotation;
+                updated.LocalRotation = _refTransform.localRotation;
             }
 
             if (_refTransform.localScale != LocalScale) {
@@ -190,11 +190,11 @@ namespace BelvoTo.Serialization.Transformation {
         /// </summary>
         public void ApplyTo(Transform toTransform) {
             if (this._type.IsFlagSet(Content.Position)) {
-                toTransform.position = LocalPosition;
+                toTransform.localPosition = LocalPosition;
             }
 
             if (this._type.IsFlagSet(Content.Rotation)) {
-                toTransform.rotation = LocalRotation;
+                toTransform.localRotation = LocalRotation;
             }
 
             if (this._type.IsFlagSet(Content.Scale)) {
