@@ -114,7 +114,8 @@ namespace BelvoTo.UnityUtil
         {
             rect.pivot = _pivot;
 
-            var childScaledSize = rect.sizeDelta;
+            var childScaledSize = new Vector2(rect.sizeDelta.x * rect.localScale.x,
+                rect.sizeDelta.y * rect.localScale.y);
 
             rect.transform.localPosition = GetNewPosition(ref localCorners, childScaledSize, ref distance, padElement);
         }
