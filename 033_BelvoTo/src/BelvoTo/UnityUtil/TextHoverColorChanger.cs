@@ -41,6 +41,11 @@ namespace BelvoTo.UnityUtil
             }
         }
 
+        private void OnDisable()
+        {
+            OnPointerExit(null);
+        }
+
         public void OnPointerEnter(PointerEventData eventData)
         {
             if (_text != null)
