@@ -47,6 +47,7 @@ namespace Utilities.Serialization
             {
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.SurrogateSelector = _surrogateSelector;
+                formatter.Binder = gateway.CreateBinder();
                 memoryStream.Write(byteArray, 0, byteArray.Length);
                 memoryStream.Seek(0, SeekOrigin.Begin);
                 return (T)formatter.Deserialize(memoryStream);
@@ -126,6 +127,32 @@ namespace Utilities.Serialization
                 }
 
                 return true;
+            }
+
+            internal SerializationBinder CreateBinder()
+            {
+                return new VerifiedTypesBinder(this);
+            }
+
+            private sealed class VerifiedTypesBinder : SerializationBinder
+            {
+                private readonly IBinaryFormatterGateway _gateway;
+
+                public VerifiedTypesBinder(IBinaryFormatterGateway gateway)
+                {
+                    _gateway = gateway;
+                }
+
+                public override Type BindToType(string assemblyName, string typeName)
+                {
+                    if (!_gateway.GetValidClasses().Contains(typeName) &&
+                        !_gateway.GetNamespacesPostfixedWithAddendum().Contains(assemblyName))
+                    {
+                        throw new SerializationException("Type not permitted while deserializing: " + typeName);
+                    }
+
+                    return null;
+                }
             }
 
             private string[] GetNamespacesPostfixedWithAddendum()
