@@ -309,6 +309,7 @@ namespace BelvoTo.UiKeyboard
 			closeKeyboard.OnSpacePressed = null;
 			closeKeyboard.OnBackspacePressed = null;
 			closeKeyboard.InputField = null;
+			closeKeyboard.TargetInputField = null;
 			closeKeyboard.OnLeftArrowPressed = null;
 			closeKeyboard.OnRightArrowPressed = null;
 
