@@ -194,7 +194,7 @@ namespace BelvoTo.UiKeyboard
             {
                 // A point equal to the character count has no characterInfo entry. In that case
                 // the caret position is left unchanged and the default offset of 0.5 is used.
-                if (_insertPoint >= 0 && _insertPoint < textInfo.characterInfo.Length)
+                if (_insertPoint >= 0 && _insertPoint < textInfo.characterCount)
                 {
                     inputDisplayField.caretPosition = _insertPoint;
                     TMP_CharacterInfo charInfo = textInfo.characterInfo[_insertPoint];
@@ -749,7 +749,7 @@ namespace BelvoTo.UiKeyboard
             // A zero-width space (U+200B) just before the insert point is deleted together with
             // one neighbouring character, so a single press removes two characters and moves the
             // insert point back by two.
-            int modifyLength = (input[_insertPoint - 1] == '\u200B') ? 2 : 1; 
+            int modifyLength = Mathf.Min((input[_insertPoint - 1] == '\u200B') ? 2 : 1, input.Length); 
             
             if (_insertPoint != input.Length)
             {
