@@ -263,7 +263,7 @@ public class UiKeyboardKey : MonoBehaviour, IPointerDownHandler, IPointerUpHandl
         var modifiedColors = _button.colors;
         modifiedColors.highlightedColor = modifiedColors.selectedColor = modifiedColors.pressedColor;
         modifiedColors.normalColor = modifiedColors.highlightedColor;
-        _button.colors = _originalButtonColor;
+        _button.colors = modifiedColors;
         yield return new WaitForSeconds(StartEventsAfterHoldSeconds - 0.05f);
         _button.colors = _originalButtonColor;
         _nearInteractablePressedCoroutine = null;
