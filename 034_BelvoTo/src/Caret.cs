@@ -40,19 +40,22 @@ public class Caret : MonoBehaviour
         var t = _inputField.text;
         // Measures a single "|" to get a line height that fits the current font.
         var textInfo = _text.GetTextInfo("|");
+        var c = textInfo.characterInfo[0];
+        var height = c.topRight.y - c.bottomRight.y;
 
         // Clearing then restoring the text rebuilds the field's layout after the measuring call,
         // without firing change events.
         _inputField.SetTextWithoutNotify(null);
         _inputField.SetTextWithoutNotify(t);
 
-        var c = textInfo.characterInfo[0];
-        var height = c.topRight.y - c.bottomRight.y;
         _rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
     }
 
     private void LateUpdate()
     {
+        if (_text == null)
+            return;
+
         // Font size or rect changes move lines, so height and position must be recomputed.
         if (_fontSize != _text.fontSize || _rectPos != _text.rectTransform.rect)
         {
