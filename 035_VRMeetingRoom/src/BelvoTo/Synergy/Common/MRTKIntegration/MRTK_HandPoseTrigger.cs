@@ -201,14 +201,14 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
 
         /// <summary>
         /// Returns whether the list changed. A null configuration removes every entry for this
-        /// pointer; otherwise an entry is appended without removing older ones, so a pointer can
-        /// have several entries.
+        /// pointer; otherwise the pointer's older entries are replaced by a single new entry.
         /// </summary>
         private bool ProcessOnFocusChanged(List<HandPoseConfigurationsData> list, FocusEventData eventData, HandPoseConfiguration configuration)
         {
             if (configuration == null)
                 return list.RemoveAll(x => ReferenceEquals(x.mixedRealityPointer, eventData.Pointer)) > 0;
 
+            list.RemoveAll(x => ReferenceEquals(x.mixedRealityPointer, eventData.Pointer));
             list.Add(new HandPoseConfigurationsData
             {
                 mixedRealityPointer = eventData.Pointer,
