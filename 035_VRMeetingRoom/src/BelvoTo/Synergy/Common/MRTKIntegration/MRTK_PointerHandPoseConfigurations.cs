@@ -106,9 +106,10 @@ namespace BelvoTo.Synergy.Common.MRTKIntegration
         private HandPoseConfiguration CheckForOverride(GameObject focusedObject, IMixedRealityPointer mixedRealityPointer)
         {
             HandPoseConfiguration result = null;
-            // focusedObject is not null-checked here and is dereferenced even when the pointer
-            // focuses nothing.
-            var handPoseOverride = focusedObject.GetComponentInParent<MRTK_HandPoseOverrider>();
+            // When the pointer focuses nothing there is no override to look up.
+            var handPoseOverride = focusedObject != null
+                ? focusedObject.GetComponentInParent<MRTK_HandPoseOverrider>()
+                : null;
             if (handPoseOverride != null && !handPoseOverride.BeingDestroyed &&
                 handPoseOverride.GetHandPoseConfiguration(mixedRealityPointer, out var configurationTuple))
             {
