@@ -14,6 +14,7 @@ namespace Unity.Collections
     {
         T[] _array;
         public NativeArray(T[] array, Allocator allocator) { _array = (T[])array.Clone(); }
+        public NativeArray(NativeArray<T> array, Allocator allocator) : this(array._array, allocator) { }
         public void CopyTo(T[] array) => _array.CopyTo(array, 0);
         public T[] ToArray() => (T[])_array.Clone();
         public void Dispose() => _array = null;

@@ -142,7 +142,7 @@ namespace Pelberia.Common
                 image.ConvertAsync(conversionParams, (s, _, data) =>
                 {
                     status = s;
-                    RawDataBuffer = data;
+                    if (s == XRCpuImage.AsyncConversionStatus.Ready) RawDataBuffer = new NativeArray<byte>(data, Allocator.Persistent);
                     conversionTcs.SetResult(true);
                 });
                 
@@ -377,9 +377,9 @@ namespace Pelberia.Common
 
         /// <summary>
         /// Returns nothing unless at least one plane hit exists, so a feature-point-only raycast
-        /// yields no position. The plane hit is always returned as the first value; a feature point
-        /// is paired only if its distance along the ray is within 0.15 m of the plane hit, and the
-        /// closest such point wins.
+        /// yields no position. The plane hit is always returned as the second value; the first value
+        /// is a feature point whose distance along the ray is within 0.15 m of the plane hit, the
+        /// closest such point winning, or the plane hit when there is none.
         /// </summary>
         private (ARRaycastHit? anyHit, ARRaycastHit? planeHit) GetBestHit(List<ARRaycastHit> hits)
         {
@@ -399,7 +399,7 @@ namespace Pelberia.Common
             ARRaycastHit bestPlaneHit = planeHits[0];
             if (featurePointHits.Count == 0)
             {
-                return (bestPlaneHit, null);
+                return (bestPlaneHit, bestPlaneHit);
             }
 
             ARRaycastHit? bestFeatureHit = null;
@@ -416,7 +416,7 @@ namespace Pelberia.Common
                 minDist = dist;
             }
 
-            return (bestPlaneHit, bestFeatureHit);
+            return (bestFeatureHit ?? bestPlaneHit, bestPlaneHit);
         }
 
         private bool TryEstimateQrCodeForward(Vector3 qrWorldCenterPosition, out Vector3 planeForward, out bool isWall,
