@@ -40,7 +40,7 @@ namespace Synergy.Common
 			if (_contentSpaceManager == null)
 			{
 				_contentSpaceManager = commonSetup.ContentSpaceManager;
-				_contentSpaceManager.AnchorSystem.OnWorldMapCreated += AnchorMapHasMinimumData;
+				_contentSpaceManager.AnchorSystem.OnWorldMapCreated += () => AnchorMapHasMinimumData?.Invoke();
 			}
 			if (_contentSystemManager == null)
 			{
