@@ -75,9 +75,9 @@ namespace Synergy.Common
             }
 
             Vector3 normal;
-            // The centroid is taken over all candidate points, not only the inliers, so outliers
-            // shift the centre used for the covariance.
-            if (!TryFitPlane(plane, CalculateCentroid(FeaturePoints), out normal))
+            // The centroid is taken over the inliers only, so outliers do not shift the centre
+            // used for the covariance.
+            if (!TryFitPlane(plane, CalculateCentroid(plane), out normal))
             {
                 Debug.LogWarning($"[QR] Could not fit points to plane");
                 return false;
