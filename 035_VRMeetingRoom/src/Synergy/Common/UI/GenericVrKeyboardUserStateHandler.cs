@@ -163,6 +163,7 @@ namespace Synergy.Common.UI
                 // watch instead of being skipped as a repeat.
                 _latestWatched = null;
                 StopCoroutine(_delayedCloser);
+                _delayedCloser = null;
             }
             inputField.onSubmit.Invoke(inputField.text);
         }
