@@ -69,8 +69,8 @@ namespace VRMeetingRoom.Avatar {
             _equipmentVisibleOnSelf = referenceManager.PlatformSpecifics.EquipmentVisibleOnSelf;
             _settings = CurrentPlayerSettings.Instance.AvatarSettings;
             // This handler is added without removing it first, while the colors handler below is
-            // removed and then added. Each call to ActivateHandsForAvailableControllers adds
-            // RefreshHands once more.
+            // removed and then added. Each call to ActivateHandsForAvailableControllers removes
+            // RefreshHands and adds it again.
             _settings.OnSettingsChanged += RefreshHands;
             _settings.OnColorsChanged -= RefreshHandsColors;
             _settings.OnColorsChanged += RefreshHandsColors;
@@ -162,6 +162,7 @@ namespace VRMeetingRoom.Avatar {
 
         public void ActivateHandsForAvailableControllers() {
             _settings = MonoSingleton<CurrentPlayerSettings>.Instance.AvatarSettings;
+            _settings.OnSettingsChanged -= RefreshHands;
             _settings.OnSettingsChanged += RefreshHands;
             
             // GetDevice is called again for the argument instead of reusing the checked result.
@@ -310,6 +311,15 @@ namespace VRMeetingRoom.Avatar {
             }
 
             _controllerListenerAdded = false;
+
+            if (_xrDeviceManager != null) {
+                _xrDeviceManager.DeviceAppeared -= this.OnControllerAdded;
+            }
+
+            if (_settings != null) {
+                _settings.OnSettingsChanged -= RefreshHands;
+                _settings.OnColorsChanged -= RefreshHandsColors;
+            }
 
             SynergyStateManager.ClearAllSubscriptions(this);
             CurrentPlayerSettings.Instance.OnAvatarSettingsChanged -= OnAvatarSettingsChanged;
