@@ -55,7 +55,7 @@ namespace VRMeetingRoom.ContentSystem
                 Debug.Log("Making 'fake' teleport plane, since we have no real environment");
                 // With a locked coordinate system, the plane goes to the origin, and the changed
                 // position is also used for the others below.
-                if ((bool)_anchorAlignmentState.LockCoordinateSystem) position = new Vector3(0, 0, 0);
+                if (_anchorAlignmentState != null && (bool)_anchorAlignmentState.LockCoordinateSystem) position = new Vector3(0, 0, 0);
                 // At most one plane exists per room, because of the null check and because it is
                 // cleared when leaving the room.
                 _teleportPlane = Instantiate(_teleportPlanePrefab, position, Quaternion.identity);
