@@ -145,9 +145,12 @@ namespace VRMeetingRoom.MRTKIntegration
         
         public override void ActivateControllerRumble(float duration, float amplitude, bool leftHand, bool rightHand)
         {
-            // Handedness is never Both here: if leftHand is false the right hand rumbles even when
-            // rightHand is false too.
-            ActivateControllerRumble(duration, amplitude, leftHand ? Handedness.Left : Handedness.Right);
+            // Nothing rumbles when neither hand is requested.
+            if (!leftHand && !rightHand)
+            {
+                return;
+            }
+            ActivateControllerRumble(duration, amplitude, leftHand && rightHand ? Handedness.Both : leftHand ? Handedness.Left : Handedness.Right);
         }
         
         public void ActivateControllerRumble(float duration, float amplitude, Handedness handedness)
