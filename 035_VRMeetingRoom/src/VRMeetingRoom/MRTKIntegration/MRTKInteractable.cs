@@ -62,9 +62,9 @@ namespace VRMeetingRoom.MRTKIntegration
 
         public void OnPointerDown(MixedRealityPointerEventData eventData)
         {
-            // Pointer data is stored before the grab checks, so a down event that is then rejected
-            // still replaces the pointer used by the interactor position getters.
-            _currentPointerData = new MRTKPointerData(eventData.Pointer, eventData.Pointer.Result.Details.Point);
+            // Pointer data is stored only after the grab checks pass, so a down event that is
+            // rejected keeps the pointer used by the interactor position getters.
+            var pointerData = new MRTKPointerData(eventData.Pointer, eventData.Pointer.Result.Details.Point);
 
             PointerDown?.Invoke();
             // Check if near interaction or far interaction is used
@@ -79,6 +79,8 @@ namespace VRMeetingRoom.MRTKIntegration
                 if (!_isGrabbable || !_isRemoteInteractable) return;
                 _isDirectGrabbed = false;
             }
+
+            _currentPointerData = pointerData;
 
             // invert the grip rotation in hand, create a local concept as reference for moving and rotating
             Quaternion gripRotationInHand = Quaternion.identity;
@@ -97,9 +99,8 @@ namespace VRMeetingRoom.MRTKIntegration
             // turns.
             _pointerLocalGrabPoint = Quaternion.Inverse(eventData.Pointer.Rotation) * (_currentPointerData.GrabPoint - eventData.Pointer.Position);
             // Right after the grab, GrabPoint minus pointer position equals the rotated local grab
-            // point, so the two terms cancel and the first drag frame lands on the pointer
-            // position.
-            _grabToObject = eventData.Pointer.Position - _currentPointerData.GrabPoint; // calculate the position between the current grabbing point of the pointer and the center of the object
+            // point, so the first drag frame lands on the object's own position.
+            _grabToObject = this.transform.position - _currentPointerData.GrabPoint; // calculate the position between the current grabbing point of the pointer and the center of the object
 
             _isGrabbed = true;
             this.OnGrabbed?.Invoke();
@@ -143,10 +144,9 @@ namespace VRMeetingRoom.MRTKIntegration
         {
             PointerUp?.Invoke();
 
-            // Sphere pointers release only direct grabs, poke pointers never release, and other
-            // pointers release only far grabs, so a far pointer's up event cannot drop an object
-            // held in the hand.
-            if (eventData.Pointer is SpherePointer)
+            // Sphere and poke pointers release only direct grabs, and other pointers release only
+            // far grabs, so a far pointer's up event cannot drop an object held in the hand.
+            if (eventData.Pointer is SpherePointer || eventData.Pointer is PokePointer)
             {
                 if (!_isDirectGrabbed) return;
                 _isGrabbed = false;
