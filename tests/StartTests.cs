@@ -51,6 +51,14 @@ namespace App.Tests
             Assert.False(PhotonNetwork.IsConnected);
         }
 
+        [Fact]
+        public void FromTheLobby_TheUserSwitchesToOfflineMode()
+        {
+            StartInLobby();
+            UserState.CallbackHandler.UserSetFlowState(SynergyUserState.FlowState.ChangeToOfflineMode);
+            Assert.True(Engine.RunUntil(() => Log.Contains("ConnectWithOfflineMode True"), 300));
+        }
+
         // The auto-launch flag is read from the process's own command line: the host is run with a link.
         [Fact]
         public void OfflineStart_WithAnAutoLaunchLink_SkipsItWithAPopup()

@@ -164,7 +164,7 @@ namespace VRMeetingRoom
                 // drive the hand light-probe mode.
                 SynergyStateManager.Subscribe<ReferenceManager>(this, SpawnHands, _userState.ConnectionState);
                 SynergyStateManager.Subscribe<ReferenceManager>(this, ChangeLoadingAvatarHands, _userState.UserLoadingBoxState, _userState.BasicLightsActive);
-                SynergyStateManager.Subscribe<ReferenceManager>(this, ChangeOfflineMode, _userState.UserLoginState);
+                SynergyStateManager.Subscribe<ReferenceManager>(this, ChangeOfflineMode, _userState.UserLoginState, _userState.UserFlowState);
             }
             else
             {
@@ -360,7 +360,10 @@ namespace VRMeetingRoom
         private void ChangeToOfflineMode()
         {
             SpecialStateEntryPoint.SetupOfflineMode(_userState);
-            PhotonOfflineModeHandler.ConnectWithOfflineMode(true);
+            if (PhotonOfflineModeHandler != null)
+            {
+                PhotonOfflineModeHandler.ConnectWithOfflineMode(true);
+            }
         }
 
         private void ChangeToOnlineMode()
