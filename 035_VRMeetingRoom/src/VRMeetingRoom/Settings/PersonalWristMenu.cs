@@ -134,10 +134,14 @@ namespace VRMeetingRoom.Settings
 
         private void SetupFallbackSpawnObject()
         {
-            // This moves the camera rig head itself, and every call lowers it a further 0.3 and
-            // moves it 0.3 forward.
-            _fallbackSpawnTransformGameObject = MonoSingleton<BaseXRDeviceManager>.Instance.CameraRigHead.gameObject;
-            _fallbackSpawnTransformGameObject.transform.localPosition = new UnityEngine.Vector3(_fallbackSpawnTransformGameObject.transform.localPosition.x, _fallbackSpawnTransformGameObject.transform.localPosition.y - 0.3f, _fallbackSpawnTransformGameObject.transform.localPosition.z + 0.3f);
+            // A child of the camera rig head, placed once 0.3 below and 0.3 in front of it.
+            if (_fallbackSpawnTransformGameObject != null)
+            {
+                return;
+            }
+            _fallbackSpawnTransformGameObject = new GameObject("FallbackSpawnTransform");
+            _fallbackSpawnTransformGameObject.transform.SetParent(MonoSingleton<BaseXRDeviceManager>.Instance.CameraRigHead.transform, false);
+            _fallbackSpawnTransformGameObject.transform.localPosition = new UnityEngine.Vector3(0f, -0.3f, 0.3f);
         }
     }
 }
