@@ -260,10 +260,10 @@ namespace VRMeetingRoom.UI
             }
 
             float closestHit = _forwardDistance;
-            // Half the rect size in local units, giving the centre and four corners to cast
+            // Half the rect size in world units, giving the centre and four corners to cast
             // towards.
-            float xStep = rt.sizeDelta.x * 0.5f;
-            float yStep = rt.sizeDelta.y * 0.5f;
+            float xStep = rt.sizeDelta.x * 0.5f * rt.lossyScale.x;
+            float yStep = rt.sizeDelta.y * 0.5f * rt.lossyScale.y;
             Vector3[] points = new Vector3[]
             {
                 new Vector3(0, 0, 0),
