@@ -24,8 +24,8 @@ namespace VisionOS.ManualAlignment
         }
 
         /// <summary>
-        /// One entry per hand. The first pointer seen for a hand is kept, and later pointers only
-        /// toggle its grab flag.
+        /// One entry per hand. The latest pointer seen for a hand is kept, and every pointer of
+        /// that hand toggles its grab flag.
         /// </summary>
         private readonly Dictionary<XRNode, ControllerState> _controllerStates = new();
 
@@ -120,10 +120,13 @@ namespace VisionOS.ManualAlignment
                 ? XRNode.LeftHand
                 : XRNode.RightHand;
 
-            // The stored pointer is returned even when a different pointer raised the event, so
+            // The stored state is reused and takes the pointer that raised the event, so
             // IsGrabbed is shared by all pointers of one hand.
             if (_controllerStates.TryGetValue(node, out var existing))
+            {
+                existing.Pointer = pointer;
                 return existing;
+            }
 
             var state = new ControllerState { Node = node, Pointer = pointer };
             _controllerStates[node] = state;
