@@ -149,7 +149,7 @@ namespace App.Tests
         public void Each_viewer_placed_in_a_new_space_is_back_with_its_type_and_position_after_save_and_reopen()
         {
             InLobby();
-            OpenNewSpace();
+            OpenNewSpace().Title = "Pumpenhaus Süd";
             var files = new (ContentViewerSetup, ContentType)[]
             {
                 (ContentViewerSetup.WrapBackendFileInfo(Upload("pump.png", Png())), ContentType.Image),
@@ -168,6 +168,7 @@ namespace App.Tests
 
             var space = Reopen(Save());
 
+            Assert.Equal("Pumpenhaus Süd", space.Title);
             Engine.RunFrames(30);
             var viewers = space.GetActivePermanentViewers().OrderBy(v => v.GetTransform().localPosition.x).ToList();
             Assert.Equal(files.Select(f => f.Item2), viewers.Select(v => v.GetContentType()));

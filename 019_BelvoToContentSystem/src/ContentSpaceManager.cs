@@ -556,7 +556,7 @@ namespace BelvoTo.ContentSystem
             // include the download time.
             var loadTime = Time.time - _contentSpaceLoadStartTime;
 
-            _storageManager.ReadFileAsAsciiString(fileInfo,
+            _storageManager.ReadFileAsUTF8String(fileInfo,
                                                   priority: OperationPriority.High,
                                                   fileContent =>
                                                   {
@@ -831,7 +831,7 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public void CopyContentSpaceFile(BackendFileInfo originalSpaceFile, string copyName, Action<BackendFileInfo> onDone, Action<SynergyHttpError> onError)
         {
-            _storageManager.ReadFileAsAsciiString(originalSpaceFile,
+            _storageManager.ReadFileAsUTF8String(originalSpaceFile,
                                                   OperationPriority.High,
                                                   (string fileAsString) =>
                                                   {
@@ -845,10 +845,10 @@ namespace BelvoTo.ContentSystem
                                                       {
                                                           // Serialized with type names and nulls, so
                                                           // polymorphic setups survive the round trip. The
-                                                          // result is encoded as ASCII to match how space
+                                                          // result is encoded as UTF-8 to match how space
                                                           // files are read.
                                                           var modifiedFileBytesString = JsonHelper.ToJson(contentSpaceSetupCopy, false, TypeNameHandling.Auto, NullValueHandling.Include);
-                                                          var modifiedFileBytes = Encoding.ASCII.GetBytes(modifiedFileBytesString);
+                                                          var modifiedFileBytes = Encoding.UTF8.GetBytes(modifiedFileBytesString);
 
                                                           _storageManager.GetThumbnail(originalSpaceFile,
                                                                                        (DisplayThumbnail) =>
@@ -1028,7 +1028,7 @@ namespace BelvoTo.ContentSystem
         /// </summary>
         public void DeleteContentSpace(BackendFileInfo contentSpaceFile, Action onComplete, Action<SynergyHttpError> onError)
         {
-            _storageManager.ReadFileAsAsciiString(contentSpaceFile,
+            _storageManager.ReadFileAsUTF8String(contentSpaceFile,
                                                   OperationPriority.High,
                                                   contentSpaceString =>
                                                   {
@@ -1589,7 +1589,7 @@ namespace BelvoTo.ContentSystem
                 (BackendFileInfo info) =>
                 {
                     HealthyEnvironment = true;
-                    _storageManager.ReadFileAsAsciiString(info, OperationPriority.High,
+                    _storageManager.ReadFileAsUTF8String(info, OperationPriority.High,
                     (string fileWrapper) =>
                     {
                         FilePlatformWrapper platformFile = JsonHelper.FromJson<FilePlatformWrapper>(fileWrapper);
@@ -2518,7 +2518,7 @@ namespace BelvoTo.ContentSystem
 
         public void CopyScenario(BackendFileInfo selectedScenarioFile, string newScenarioName, Action scenarioReady)
         {
-            _storageManager.ReadFileAsAsciiString(selectedScenarioFile,
+            _storageManager.ReadFileAsUTF8String(selectedScenarioFile,
                                                   OperationPriority.High,
                                                   scenarioJSON =>
                                                   {

@@ -1012,7 +1012,7 @@ namespace BelvoTo.ContentSystem.DataManagement
 
             _storageManager.GetNewestFileInfo(fileinfo.id, OperationPriority.High, newInfo =>
                 {
-                    _storageManager.ReadFileAsAsciiString(newInfo, priority, json =>
+                    _storageManager.ReadFileAsUTF8String(newInfo, priority, json =>
                     {
                         ContentScenarioSetup scenarioSetup = ContentScenarioSetup.DecodeFromJson(json);
                         RefreshScenarioFileInfo(scenarioSetup, () =>
@@ -1854,7 +1854,7 @@ namespace BelvoTo.ContentSystem.DataManagement
             _backend.GetNewestFileInfo(
                 id_backupEnv,
                 OperationPriority.Low,
-                (info) => _storageManager.ReadFileAsAsciiString(info, OperationPriority.Low,
+                (info) => _storageManager.ReadFileAsUTF8String(info, OperationPriority.Low,
                     (json) => {
                         try
                         {

@@ -66,7 +66,7 @@ namespace BelvoTo.ContentSystem.Viewers
             // The file contents are ignored. A successful read only confirms that the target file
             // exists and then starts the thumbnail request; a failed read marks the portal as
             // missing.
-            ContentSystemManager.Instance.StorageManager.ReadFileAsAsciiString(_roomFileInfo, OperationPriority.Medium,
+            ContentSystemManager.Instance.StorageManager.ReadFileAsUTF8String(_roomFileInfo, OperationPriority.Medium,
                                                                                 envData =>  // check if env setup file exists
                                                                                 OnGetFreshEnvFileInfo(contentSetup.File),
                                                                                 OnPortalSpaceFileError);
