@@ -730,7 +730,7 @@ namespace Synergy.Common.Multiplayer
             var parent = contentSpace.GetViewerParent(ViewerCategory.Permanent);
             
             var contentViewer =  spawner.GetContentViewerSpawner().SpawnContentViewerFromSetup(viewerSetup, parent, 
-                contentSpace).GetComponent<IContentViewer>();
+                contentSpace)?.GetComponent<IContentViewer>();
             contentSpace.AddContentViewer(contentViewer, ViewerCategory.Permanent);
         }
 
