@@ -69,7 +69,9 @@ namespace VRMeetingRoom.AnimationSystem
                 Quaternion oldRotation = transform.rotation;
 
                 // The TargetBounds center is local, so TransformPoint converts it to world space.
-                Vector3 newPosition = _animationObjectBounds.TargetBounds.transform.TransformPoint(_animationObjectBounds.TargetBounds.center);
+                Vector3 newPosition = _animationObjectBounds != null
+                    ? _animationObjectBounds.TargetBounds.transform.TransformPoint(_animationObjectBounds.TargetBounds.center)
+                    : _animationObject.transform.position;
                 transform.SetPositionAndRotation(newPosition, _animationObject.transform.rotation);
 
                 if (newPosition != oldPosition || Quaternion.Angle(transform.rotation, oldRotation) > 0.01f)
