@@ -27,7 +27,7 @@ namespace BelvoTo.ContentSystem.Drawing
                 }
                 else if (_surface != value)
                 {
-                    var controller = GetComponent<InteractionController>() ?? GetComponentInParent<InteractionController>();
+                    var controller = TryGetComponent(out InteractionController ownController) ? ownController : GetComponentInParent<InteractionController>();
                     if (controller != null)
                         controller.InteractionAllowedChanged -= OnControllerInteractionChange;
                     _surface = value;
@@ -43,7 +43,7 @@ namespace BelvoTo.ContentSystem.Drawing
 
         private void Init()
         {
-            var controller = GetComponent<InteractionController>() ?? GetComponentInParent<InteractionController>();
+            var controller = TryGetComponent(out InteractionController ownController) ? ownController : GetComponentInParent<InteractionController>();
             if (controller != null)
             {
                 controller.InteractionAllowedChanged += OnControllerInteractionChange;
