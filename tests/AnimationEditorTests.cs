@@ -1,4 +1,4 @@
-// Job of the animation editor (issue 16): a keyframe recorded while a viewer's object is scaled by its
+// Job of the animation editor: a keyframe recorded while a viewer's object is scaled by its
 // bounds handles, in the start's scene.
 using System;
 using System.Linq;

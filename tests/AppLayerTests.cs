@@ -1,4 +1,4 @@
-// Jobs of the app layer (issue 8), from the start's scene: test runner, keyboard.
+// Jobs of the app layer, from the start's scene: test runner, keyboard.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

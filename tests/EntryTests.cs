@@ -1,4 +1,4 @@
-// Jobs of the entry point (issue 15): deep links, the command-line launch, PINs, offline mode and
+// Jobs of the entry point: deep links, the command-line launch, PINs, offline mode and
 // analytics, from the start's scene against the stand-in backend.
 using System.Collections.Generic;
 using System.IO;

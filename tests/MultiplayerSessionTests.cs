@@ -1,4 +1,4 @@
-// Issue 14's jobs: the session's avatars, voice, video chat and shared browser, run from the start's scene
+// Jobs of the session: avatars, voice, video chat and shared browser, run from the start's scene
 // (lobby, a space's session joined as the UI joins it); PunDriver plays the other player.
 using System;
 using System.Linq;

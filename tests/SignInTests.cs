@@ -1,4 +1,4 @@
-// Jobs of the sign-in (issue 16): UserManager answers the login panel's calls (the user state's
+// Jobs of the sign-in: UserManager answers the login panel's calls (the user state's
 // callback handler) against the stand-in identity server, in the start's scene.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs of the start (issue 9): the scene of host/Scene.cs run as the host runs it, against the
+// Jobs of the start: the scene of host/Scene.cs run as the host runs it, against the
 // stand-in backend.
 using System;
 using System.Collections.Generic;
