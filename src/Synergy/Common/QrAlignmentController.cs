@@ -377,8 +377,8 @@ namespace Synergy.Common
                 }
 
                 // Check if near the plane facing the camera
-                var camPosition = ARCamera.transform.forward;
-                var pointToPlaneDist = Mathf.Abs(Vector3.Dot(point - qrWorldCenterPosition, camPosition));
+                var camForward = ARCamera.transform.forward;
+                var pointToPlaneDist = Mathf.Abs(Vector3.Dot(point - qrWorldCenterPosition, camForward));
                 if (pointToPlaneDist > 0.03f)
                 {
                     continue;
