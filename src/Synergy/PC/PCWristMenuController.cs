@@ -210,7 +210,7 @@ namespace Synergy.PC
         private void OnConnectionStateChange()
         {
             if (_synergyUserState.ConnectionState.Value != SynergyUserState.NetworkState.TryingToConnect &&
-                (int)_synergyUserState.ConnectionState.Value != (int)SynergyUserState.NetworkState.Leaving)
+                _synergyUserState.ConnectionState.Value != SynergyUserState.NetworkState.Leaving)
             {
                 VisibilityState.AllowedLock.LockForKey("ConnectionState");
                 _hideHud = true;
