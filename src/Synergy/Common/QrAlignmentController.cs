@@ -337,8 +337,7 @@ namespace Synergy.Common
                 var normalizedX = center.x / imageWidth;
                 var normalizedY = center.y / imageHeight;
 
-                var finalNorm = new Vector2(normalizedX, normalizedY);
-                return finalNorm;
+                return new Vector2(normalizedX, normalizedY);
             }
 
             // Fallback to simple average
@@ -356,8 +355,7 @@ namespace Synergy.Common
             var fallbackNormalizedX = fallbackPoint.x / imageWidth;
             var fallbackNormalizedY = fallbackPoint.y / imageHeight;
 
-            var fallbackNorm = new Vector2(fallbackNormalizedX, fallbackNormalizedY);
-            return fallbackNorm;
+            return new Vector2(fallbackNormalizedX, fallbackNormalizedY);
         }
 
         /// <summary>

@@ -137,8 +137,7 @@ namespace Synergy.Common
                                 new PopupButton("Ok", () => { }, global::Common.CVI.StylableButton.ColorTheme.Red)
                             }
                         };
-                        RequestPopupSettings requestSettings = settings;
-                        MonoSingleton<PopupManager>.Instance.CallRequestPopup(requestSettings);
+                        MonoSingleton<PopupManager>.Instance.CallRequestPopup(settings);
                     }
                 }
                 catch (Exception e)

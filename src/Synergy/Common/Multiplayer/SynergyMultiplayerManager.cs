@@ -701,8 +701,7 @@ namespace Synergy.Common.Multiplayer
             SetNextSessionSpaceId(ConstructSessionSpaceId(contentSpaceFile.id));
             SetSynergyCreateProperties(null, contentSpaceFile, includeSharedWorkSpace);
 
-            var sessionName  = GetUserNickname();
-            _sessionName = sessionName;
+            _sessionName = GetUserNickname();
             string password = null;
             int maxUsers = 4;
 

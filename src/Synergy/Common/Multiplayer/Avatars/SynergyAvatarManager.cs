@@ -149,8 +149,7 @@ namespace Synergy.Common.Multiplayer.Avatars
             List<string> includeTags = null, List<string> excludeTags = null)
         {
             newAvatar = null;
-            var source = _neutralAvatar;
-            newAvatar = Instantiate(source);
+            newAvatar = Instantiate(_neutralAvatar);
 
 
             newAvatar.Initialize(this);
