@@ -451,14 +451,14 @@ public class HighLightRender : MonoBehaviour
     /// </summary>
     private static int numberOfSampleForCircleAtIndex(int iCircleIndex, float quality)
     {
-        int numberOfSamples = (int)Mathf.Round(getCircumferencIntegereByCircleIndex(iCircleIndex) * quality);
+        int numberOfSamples = (int)Mathf.Round(getCircumferenceByCircleIndex(iCircleIndex) * quality);
         if (numberOfSamples < 4) {
            numberOfSamples = 4; 
         }
         return numberOfSamples;
     }
 
-    private static int getCircumferencIntegereByCircleIndex(int cIdx)
+    private static int getCircumferenceByCircleIndex(int cIdx)
     {
         return cIdx + 1;
     }

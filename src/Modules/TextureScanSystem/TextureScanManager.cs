@@ -249,9 +249,9 @@ namespace Modules.TextureScanSystem
         {
             float map_usage = 0;
 
-            foreach (float vdr in _meshesTouchedByImages.Values)
+            foreach (float meshMapUsage in _meshesTouchedByImages.Values)
             {
-                map_usage += vdr;
+                map_usage += meshMapUsage;
             }
 
             return map_usage;

@@ -283,9 +283,9 @@ namespace VRMeetingRoom.Lobby
         private void OnUserDisplayNameChanged()
         {
             // If the settings are null, a null name is passed to the matchmaker and PlayerPrefs.
-            string _displayName = _userSettings?.UserDisplayName.Value;
-            _matchMaker.UserDisplayName = _displayName;
-            PlayerPrefs.SetString("Prefs_Username_k10bg091j2b", _displayName);
+            string displayName = _userSettings?.UserDisplayName.Value;
+            _matchMaker.UserDisplayName = displayName;
+            PlayerPrefs.SetString("Prefs_Username_k10bg091j2b", displayName);
         }
 
         // This function is used to position the users depending on how they arrived to the reception
