@@ -73,11 +73,11 @@ namespace VRMeetingRoom.InteractiveObjects
 
 
                 // The offset is added to world x only.
-                bool transformUnchanged = LerpEraserToTarget(_transformLerpSpeed, _rotateLerpSpeed, new Vector3(dynamicDeviceTransform.position.x + _lerpPosOffset, dynamicDeviceTransform.position.y, dynamicDeviceTransform.position.z), dynamicDeviceTransform.rotation);
-                bool scaleUnchanged = DownScaleEraser(_scaleLerpSpeed);
+                bool transformDone = LerpEraserToTarget(_transformLerpSpeed, _rotateLerpSpeed, new Vector3(dynamicDeviceTransform.position.x + _lerpPosOffset, dynamicDeviceTransform.position.y, dynamicDeviceTransform.position.z), dynamicDeviceTransform.rotation);
+                bool scaleDone = DownScaleEraser(_scaleLerpSpeed);
 
                 // Returning stops as soon as either helper reports false.
-                if (!transformUnchanged || !scaleUnchanged)
+                if (!transformDone || !scaleDone)
                 {
                     SetEraserReleaseBehaviour(false);
                 }

@@ -349,10 +349,10 @@ namespace Microsoft.MixedReality.Toolkit.Providers.XRHands
         private void UpdatePalm()
         {
             // Each flag is true when its joint exists in _jointPoses. Both are required.
-            var okayToHaveNoPalm = TryGetJoint(TrackedHandJoint.MiddleKnuckle, out var palm);
-            var okayToHaveNoWrist = TryGetJoint(TrackedHandJoint.Wrist, out var wrist);
+            var hasPalm = TryGetJoint(TrackedHandJoint.MiddleKnuckle, out var palm);
+            var hasWrist = TryGetJoint(TrackedHandJoint.Wrist, out var wrist);
 
-            if (!okayToHaveNoPalm || !okayToHaveNoWrist)
+            if (!hasPalm || !hasWrist)
             {
                 // required joints were not available
                 return;
