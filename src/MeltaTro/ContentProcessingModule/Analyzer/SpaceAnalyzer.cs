@@ -253,32 +253,24 @@ namespace MeltaTro.ContentProcessingModule.Analyzer
         {
             // Summing into a long keeps totals of several gigabytes from overflowing. Every
             // metadata here is read directly, so each report must carry non-null Metadata.
-            var sizeInspector = GetAllContentMetadata(spaceReport).Aggregate(0L, (current, metadata) => current + metadata.MemoryUsage);
-            return sizeInspector;
+            return GetAllContentMetadata(spaceReport).Aggregate(0L, (current, metadata) => current + metadata.MemoryUsage);
         }
 
         public static long GetContentDownloadSize(SpaceReport spaceReport)
         {
-            var sizeInspector = GetAllContentMetadata(spaceReport).Aggregate(0L, (current, metadata) => current + metadata.DownloadSize);
-            return sizeInspector;
+            return GetAllContentMetadata(spaceReport).Aggregate(0L, (current, metadata) => current + metadata.DownloadSize);
         }
 
         public static int GetContentDrawcalls(SpaceReport spaceReport)
         {
-            var drawcallInspector =
-                spaceReport.ProcedureReports.Aggregate(0, (current, report) => current + report.Metadata?.TotalDrawCalls ?? 0) +
+            return spaceReport.ProcedureReports.Aggregate(0, (current, report) => current + report.Metadata?.TotalDrawCalls ?? 0) +
                 spaceReport.ModelReports.Aggregate(0, (current, report) => current + report.Metadata?.DrawCallCount ?? 0);
-
-            return drawcallInspector;
         }
 
         public static int GetContentTris(SpaceReport spaceReport)
         {
-            var triangleInspector =
-                spaceReport.ProcedureReports.Aggregate(0, (current, report) => current + report.Metadata?.TotalTriangles ?? 0) +
+            return spaceReport.ProcedureReports.Aggregate(0, (current, report) => current + report.Metadata?.TotalTriangles ?? 0) +
                 spaceReport.ModelReports.Aggregate(0, (current, report) => current + report.Metadata?.TriangleCount ?? 0);
-
-            return triangleInspector;
         }
 
         private static long GetEnvironmentMemoryUsage(SpaceReport spaceReport)

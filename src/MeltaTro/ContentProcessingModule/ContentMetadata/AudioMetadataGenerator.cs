@@ -55,8 +55,7 @@ namespace MeltaTro.ContentProcessingModule.ContentMetadata
                 throw new System.Exception($"Error parsing audio: {contentPath}");
             }
 
-            var item = JObject.Parse(processOutput);
-            return item;
+            return JObject.Parse(processOutput);
         }
 
         private static string QuoteArgument(string value)

@@ -34,11 +34,9 @@ namespace VRMeetingRoom.UI.Keyboard
             Debug.Log("Keyboard Setup");
             // Closes any open keyboard before the state is available.
             SetKeyboardNotActive();
-            var platform = await SynergyStateManager.GetSingletonAsync<VrKeyboardState>(this);
-            _keyboardState = platform;
+            _keyboardState = await SynergyStateManager.GetSingletonAsync<VrKeyboardState>(this);
 
-            var platformState = await SynergyStateManager.GetSingletonAsync<PlatformState>(this);
-            _platformState = platformState;
+            _platformState = await SynergyStateManager.GetSingletonAsync<PlatformState>(this);
 
             SynergyStateManager.Subscribe<VrKeyboardState>(_keyboardState, OnKeyboardFocusChanged,
                                                            _keyboardState.CurrentFocus);
