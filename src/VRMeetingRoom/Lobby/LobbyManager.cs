@@ -136,7 +136,7 @@ namespace VRMeetingRoom.Lobby
         {
             if (_userState.UserFlowState.Value != SynergyUserState.FlowState.Normal ||
                 _userState.UserLoginState.Value != SynergyUserState.LoginState.HasAppSettings ||
-                (int)_userState.ConnectionState.Value > 16)
+                _userState.ConnectionState.Value > SynergyUserState.NetworkState.Connected)
             {
                 return false;
             }
