@@ -38,7 +38,7 @@ namespace BelvoTo.InternalBackend.LoadingSystem
 
             // Records a timestamp, label and optional length; -20 marks "no length" so that the
             // log leaves it out. More than 100000 events would run past the end of the arrays.
-            void Ek(string msg, int length = -20)
+            void RecordEvent(string msg, int length = -20)
             {
                 millisecs[events] = timer.ElapsedMilliseconds;
                 eventTags[events] = msg;
@@ -64,35 +64,35 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                             semaphore.Release();
                         });
 
-                        Ek("Got cts");
+                        RecordEvent("Got cts");
                         using (HttpClient client = SXRHTTP.NewHttpClient())
                         {
-                            Ek("Got HttpClient");
+                            RecordEvent("Got HttpClient");
                             // The client timeout covers the request as a whole, so a slow body
                             // read can also be cut off at 10 seconds.
                             client.Timeout = TimeSpan.FromSeconds(10); // This does cancellation after 10 seconds
-                            Ek("Set Timeout", (int)client.Timeout.TotalMilliseconds);
+                            RecordEvent("Set Timeout", (int)client.Timeout.TotalMilliseconds);
 
                             // Tmp file for blatting to
                             string tempPath = Application.temporaryCachePath + "/" + Guid.NewGuid().ToString();
-                            Ek("Got tempPath");
+                            RecordEvent("Got tempPath");
                             using (FileStream output = new FileStream(tempPath, FileMode.Create, FileAccess.ReadWrite))
                             {
-                                Ek("Opened output");
+                                RecordEvent("Opened output");
                                 using (Stream input = await client.GetStreamAsync(url))
                                 {
-                                    Ek("Got async stream");
+                                    RecordEvent("Got async stream");
 
                                     // Because the token is cancelled before the release, this wait
                                     // throws, and the exception is caught and logged as an event.
                                     await semaphore.WaitAsync(cToken);
-                                    Ek("Got semaphore");
+                                    RecordEvent("Got semaphore");
 
                                     // Network streams often cannot report a length and throw here,
                                     // which the outer catch records; -10 stays as the logged
                                     // value.
                                     inputLength = input.Length;
-                                    Ek("Got input length");
+                                    RecordEvent("Got input length");
 
                                     int readSoFar = 0;
                                     while (true)
@@ -106,13 +106,13 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                                                                                                                                       // or run until cancel
                                         if (chunkLength == 0)
                                         {
-                                            Ek("Got Eof");
+                                            RecordEvent("Got Eof");
                                             break;// Eof
                                         }
 
                                         if (cToken.IsCancellationRequested) { throw new Exception("Cancelled token test"); }
 
-                                        Ek("Got ", chunkLength);
+                                        RecordEvent("Got ", chunkLength);
                                         readSoFar += chunkLength;
                                     }
 
@@ -120,10 +120,10 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                                     // if reading fails or is cancelled.
                                     await output.WriteAsync(buffer, 0, readSoFar);
 
-                                    Ek("Wrote output");
+                                    RecordEvent("Wrote output");
 
                                     await cancelTask;
-                                    Ek("Awaited cancelTask");
+                                    RecordEvent("Awaited cancelTask");
 
                                 }
                             }
@@ -133,7 +133,7 @@ namespace BelvoTo.InternalBackend.LoadingSystem
             }
             catch (Exception e)
             {
-                Ek(e.ToString());
+                RecordEvent(e.ToString());
             }
 
             // The log is printed after the try block, so the timings come out whether the run
