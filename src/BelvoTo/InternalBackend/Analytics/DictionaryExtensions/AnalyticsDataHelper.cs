@@ -59,12 +59,12 @@ namespace BelvoTo.InternalBackend.Analytics.DictionaryExtensions
                     {
                         // Numbers are added one after another, not swapped in. A taken "k" tries
                         // "k0", then "k01", then "k012".
-                        var iM2 = 0;
-                        key += iM2;
+                        var suffix = 0;
+                        key += suffix;
                         while (target.ContainsKey(key))
                         {
-                            iM2++;
-                            key += iM2;
+                            suffix++;
+                            key += suffix;
                         }
                         break;
                     }
