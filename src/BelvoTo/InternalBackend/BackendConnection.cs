@@ -1366,12 +1366,12 @@ namespace BelvoTo.InternalBackend
 
             ProgressHolder refreshProgress = new ProgressHolder("RundownRefresh");
             progressHolder.AddChild(0.2f, refreshProgress);
-            var (refreshedInfo, refreryError) = await RunRefreshInfoRequest(fileInfo.id, priority, (f) => { });
-            if (refreryError != null)
+            var (refreshedInfo, refreshError) = await RunRefreshInfoRequest(fileInfo.id, priority, (f) => { });
+            if (refreshError != null)
             {
 
                 progressHolder.SetFinished();
-                return refreryError;
+                return refreshError;
             }
             refreshProgress.SetFinished();
 
