@@ -586,12 +586,10 @@ namespace BelvoTo.InternalBackend.LoadingSystem
                                     var buffer = bufferSet[produceIndex];
                                     produceIndex = (produceIndex + 1) % bufferRounds;
 
-                                    long bufferLen = buffer.Buffer.Length;
-
                                     int bytesRead;
                                     try
                                     {
-                                        bytesRead = await input.ReadAsync(buffer.Buffer, 0, (int) bufferLen);
+                                        bytesRead = await input.ReadAsync(buffer.Buffer, 0, buffer.Buffer.Length);
                                     }
                                     catch (Exception)
                                     {

@@ -586,7 +586,7 @@ namespace BelvoTo.XRCore.Emulators
             var ray = _camera.ScreenPointToRay(screenPosition);
             // Touch has no pointer-down object, so it raycasts with raycastMask and then prefers a
             // UI-layer child of the hit.
-            if (Physics.Raycast(ray, out var hit, Mathf.Infinity, (int)raycastMask))
+            if (Physics.Raycast(ray, out var hit, Mathf.Infinity, raycastMask))
             {
                 GameObject hitObject = hit.collider.gameObject;
                 // Raycast to find the Extrusion behind the Label in Scene
