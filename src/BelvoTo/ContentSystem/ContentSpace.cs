@@ -1112,19 +1112,19 @@ namespace BelvoTo.ContentSystem
                     continue;
                 }
 
-                var shouldShip = false;
+                var shouldSkip = false;
                 // Drawings equal to one already kept are skipped, so each distinct drawing is
                 // serialized only once.
                 foreach (DrawingItem alreadySaved in cachedDrawings)
                 {
                     if (drawing.Equals(alreadySaved))
                     {
-                        shouldShip = true;
+                        shouldSkip = true;
                         break;
                     }
                 }
 
-                if (shouldShip)
+                if (shouldSkip)
                 {
                     Debug.Log("Skipped drawing cause it is similar to another drawing");
                     continue;
