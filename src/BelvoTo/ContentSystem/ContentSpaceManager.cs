@@ -628,7 +628,7 @@ namespace BelvoTo.ContentSystem
                 {
                     // The version is set before the await, so the space is marked as anchor system
                     // 3 even if the upload then fails.
-                    ActiveContentSpace.AnchorSystemVersion = 3;
+                    ActiveContentSpace.AnchorSystemVersion = CurrentAnchorSystemVersion;
                     var id = await saveTask;
                     Debug.Log("[Anchor] Successfully saved the world map. ID: " + id);
                     ActiveContentSpace.WorldAnchorId = id;
