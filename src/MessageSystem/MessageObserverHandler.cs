@@ -9,7 +9,6 @@ namespace MessageSystem {
     /// Wraps a callback as an observer bound to the thread that created it.
     /// </summary>
     public class MessageObserverHandler : IMessageObserver {
-        private static object threadLockMessageBox = new object();
         /// <summary>
         /// Static, so shared by all handlers: while any handler's callback runs, another handler
         /// called on its own thread queues the message instead of running it.
@@ -55,8 +54,8 @@ namespace MessageSystem {
                 isAlreadyCalling = false;
             } else {
 
-                lock ( threadLockMessageBox ) {
-                    MessageBox.Add(messageContent);         //add the event to the messages pool                            
+                lock ( MessageBox ) {
+                    MessageBox.Add(new KeyValuePair<MessageID, object>(messageID, messageContent));         //add the event to the messages pool                            
                 }
             }
         }

@@ -22,13 +22,14 @@ namespace MessageSystem
                 
 		public void ProcessSubscribe()
 		{
+			lock(ThreadLockObserverList)
 			lock(ThreadLockSubcribeList)
 			{
 				if(subcribeList.Count > 0) {
 					foreach(IMessageObserver iMessageObserver in subcribeList)
 					{
-						// Takes the observer-list lock while holding the subscribe-list lock, so
-						// lock order is always queue list first, then observer list.
+						// The observer-list lock is taken first, as DispatchMessages takes it, so
+						// lock order is always observer list first, then queue list.
 						DeferredSetSubscribeToMessageState(true, iMessageObserver);
 					}
 					subcribeList.Clear();
@@ -38,6 +39,7 @@ namespace MessageSystem
 
 		public void ProcessUnsubscribe()
 		{
+			lock(ThreadLockObserverList)
 			lock(ThreadLockUnsubcribeList)
 			{
 				if(unsubcribeList.Count > 0){
@@ -92,9 +94,8 @@ namespace MessageSystem
 						{
 							int messagesInMailbox = 0;
 							object[] objectArray = null;
-							// Same lock already held, so this is re-entrant; the mailbox itself is
-							// filled under a different lock in MessageObserverHandler.
-							lock(ThreadLockObserverList)
+							// The mailbox list itself is the lock, as MessageObserverHandler fills it.
+							lock(observer.MessageBox)
 							{
 								messagesInMailbox = observer.MessageBox.Count;
 								// Copied and cleared so callbacks that send new messages add to an
@@ -106,8 +107,9 @@ namespace MessageSystem
 							{
 								for(int i = 0; i < messagesInMailbox; ++i)
 								{
-									// Each queued payload is delivered once, in arrival order.
-									observer.OnMessageReceived((MessageID)messageIndex, objectArray[i]); //call the OnMessageReceived function with main thread.
+									// Each queued payload is delivered once, in arrival order, under the id it was sent with.
+									var queued = (KeyValuePair<MessageID, object>)objectArray[i];
+									observer.OnMessageReceived(queued.Key, queued.Value); //call the OnMessageReceived function with main thread.
 								}                           
 							}
 						}
