@@ -31,6 +31,16 @@ namespace App.Tests
         }
 
         [Fact]
+        public void Path_points_lie_a_segment_apart_from_the_start_and_the_last_is_the_paths_end()
+        {
+            var line = new[] { Vector3.zero, new Vector3(1, 0, 0), new Vector3(2, 0, 0) };
+            var still = new[] { Quaternion.identity, Quaternion.identity, Quaternion.identity };
+            Assert.Equal(line, AnimationPathGenerator.GetAnimationPathPoints(line, still, 1, false)); // 2 m in whole segments
+            var partial = AnimationPathGenerator.GetAnimationPathPoints(line, still, 0.8f, false); // 0, 0.8, 1.6 and the end
+            Assert.Equal((4, line[2]), (partial.Length, partial.Last()));
+        }
+
+        [Fact]
         public void Every_easing_gives_start_at_0_and_end_at_1()
         {
             foreach (EasingFunction.Ease ease in Enum.GetValues(typeof(EasingFunction.Ease)))

@@ -164,10 +164,10 @@ namespace VRMeetingRoom.AnimationSystem
             // smoothing, the actual spacing between the returned points is only approximately
             // segmentSize.
             var segmentDurationSeconds = (segmentSize / pathLength) * animationPath.DurationSeconds;
-            // For example, a 2.5 m path with 1 m segments gives 3 points at 0, 1 and the end. The
-            // start point is included, but the end point is added only when the last segment is
-            // partial.
-            var segmentCount = Mathf.CeilToInt(pathLength / segmentSize);
+            // For example, a 2.5 m path with 1 m segments gives 4 points at 0, 1, 2 and the end,
+            // and a 2 m path gives 3 points at 0, 1 and the end. Both the start and the end point
+            // are included.
+            var segmentCount = Mathf.CeilToInt(pathLength / segmentSize) + 1;
             var lastSegmentIsIncomplete = pathLength % segmentSize > 0;
             var animationPathPoints = new Vector3[segmentCount];
 
