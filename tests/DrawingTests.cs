@@ -48,6 +48,28 @@ namespace App.Tests
         }
 
         [Fact]
+        public void A_space_whose_drawing_file_was_deleted_meanwhile_fails_to_save_and_reports_the_error()
+        {
+            InLobby();
+            OpenNewSpace();
+            IContentViewer drawing = null;
+            DrawingSystem.Instance.SpawnDrawing(new Vector3(0, 1, 1), Quaternion.identity, null, v => drawing = v);
+            var state = Wait(() => drawing).GetTransform().GetComponentInChildren<DrawingState>();
+            state.AddDrawingItem(Stroke(Color.red, 3, 0, drawing.UniqueID));
+            Save();
+            bool deleted = false; // the file browser deletes the drawing's file
+            Storage.DeleteFile(drawing.GetContentSetups()[0].File, BelvoTo.InternalBackend.OperationPriority.High, () => deleted = true, e => throw new Exception(e.ToString()));
+            Assert.True(Engine.RunUntil(() => deleted, 600));
+
+            state.AddDrawingItem(Stroke(Color.blue, 5, 1, drawing.UniqueID));
+            BelvoTo.InternalBackend.BackendFileInfo saved = null;
+            BelvoTo.InternalBackend.SynergyHttpError failure = null;
+            Spaces.SaveContentSpace(null, null, false, f => saved = f, onError: e => failure = e);
+            Assert.Equal(BelvoTo.InternalBackend.SynergyErrorStatus.NotFound, Wait(() => failure).StatusCode);
+            Assert.Null(saved);
+        }
+
+        [Fact]
         public void An_old_space_with_a_drawings_list_opens_with_those_strokes_in_a_drawing_viewer()
         {
             InLobby();

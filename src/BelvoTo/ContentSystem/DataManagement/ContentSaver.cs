@@ -61,12 +61,14 @@ namespace BelvoTo.ContentSystem.DataManagement
 
             SaveUnsavedSubFiles(contentSpaceSetup, tracker);
 
-            // Continues after sub-files finish even when some failed; the error is only logged.
+            // A failed sub-file fails the save with its error, and the space is not uploaded.
             tracker.CallbackWhenComplete((t, errorList) =>
             {
                 if (errorList.Count > 0)
                 {
                     Debug.LogError("Failed to save some subfiles");
+                    onError?.Invoke(errorList[0] as SynergyHttpError);
+                    return;
                 }
 
                 // The orphan list is cleared before serialising so it is not written into the
