@@ -394,7 +394,7 @@ namespace BelvoTo.ContentSystem
                 contentResult = viewerSpawner.SpawnContentViewerWorldPosition(viewerSetup, parentTransform, this, position, rotation, contentViewerId);
             }
 
-            if (!contentResult.WasSpawned) { return contentResult; }
+            if (contentResult?.WasSpawned != true) { return contentResult; }
 
             var contentViewer = contentResult.SpawnedObject.GetComponent<IContentViewer>();
 

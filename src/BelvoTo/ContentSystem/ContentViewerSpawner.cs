@@ -342,6 +342,7 @@ namespace BelvoTo.ContentSystem
             if (SpawnedContentViewer == null)
             {
                 Debug.LogError("Failed to Instantiate/Find GameObject for " + prefabtospawn.name);
+                return null;
             }
 
             IContentViewer cv = SpawnedContentViewer.GetComponent<IContentViewer>();
@@ -555,7 +556,7 @@ namespace BelvoTo.ContentSystem
 
             // WasSpawned being false means an existing object was reused. That object is assumed
             // to already be a scenario step, so no step is added.
-            if (!result.WasSpawned)
+            if (result?.WasSpawned != true)
             {
                 // Only added from local list if it was already spawned. Therefore no reason to do any scenario stuff because it will already be added and set beforehand
                 return result;
