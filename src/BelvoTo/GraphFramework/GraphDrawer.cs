@@ -97,9 +97,9 @@ namespace BelvoTo.GraphFramework
 
         private void InitializeData(List<Vector2> RecievedData)
         {
-            // The list is kept by reference and scaled in place, so the caller's points change as
-            // well.
-            data = RecievedData;
+            // A copy is scaled, so the caller's points stay as given and a redraw of the same list
+            // scales them once.
+            data = new List<Vector2>(RecievedData);
         }
 
         /// <summary>
