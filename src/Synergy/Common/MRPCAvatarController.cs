@@ -103,7 +103,7 @@ namespace Synergy.Common
 				TransformPackage transformPackage = TransformPackage.CreateNew();
 				transformPackage.HeadPosition = this._head.transform.position;
 				transformPackage.HeadRotation = this._head.transform.rotation;
-				transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.InvalidOwner, true);
+				transformPackage.SetValid(TransformPackage.InvalidFlagsEnum.InvalidOwner, false);
 				return transformPackage;
 			}
 			else
