@@ -26,8 +26,8 @@ public class AnalyticsManager: MonoBehaviour
     }
 
     /// <summary>
-    /// Subscribing before _backendSettings is fetched means a login callback raised in between
-    /// would read a null settings holder.
+    /// Subscribes only after _backendSettings is fetched, because the subscription calls back at
+    /// once and a login callback reads the settings holder.
     /// </summary>
     private async Task SetupStateHolders()
     {
@@ -35,12 +35,12 @@ public class AnalyticsManager: MonoBehaviour
         {
             _userState = await SynergyStateManager.GetSingletonAsync<SynergyUserState>(this);
         }
-        SynergyStateManager.Subscribe(this, OnUserLoginStateChanged, _userState.UserLoginState);
 
         if (_backendSettings == null)
         {
             _backendSettings = await SynergyStateManager.GetSingletonAsync<SynergyBackendUserSettings>(this);
         }
+        SynergyStateManager.Subscribe(this, OnUserLoginStateChanged, _userState.UserLoginState);
     }
 
     private void OnApplicationQuit()
