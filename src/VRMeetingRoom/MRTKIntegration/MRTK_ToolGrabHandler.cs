@@ -127,10 +127,9 @@ namespace VRMeetingRoom.MRTKIntegration
         /// <inheritdoc/>
         void IMixedRealityPointerHandler.OnPointerUp(MixedRealityPointerEventData eventData)
         {
-            // Events already marked used skip the filters, so a release still runs when the same
-            // up event arrives both here and through the global check.
-            if ((CannotUsePointerEvent(eventData) || _activePointer != eventData.Pointer) 
-                && !eventData.used) return;
+            // Only the pointer holding the tool releases it. When the same up event arrives both
+            // here and through the global check, the second finds no active pointer.
+            if (CannotUsePointerEvent(eventData) || _activePointer != eventData.Pointer) return;
 
             _activePointer = null;
 
@@ -157,8 +156,8 @@ namespace VRMeetingRoom.MRTKIntegration
         {
             if(pointer == null || pointer.Controller == null) return false;
 
-            // Both and Any must equal the controller's handedness exactly; they do not match a
-            // single left or right controller.
+            // Handedness is a set of flags, so Both and Any match a single left or right
+            // controller.
             switch (handedness)
             {
                 case Handedness.None:
@@ -168,7 +167,7 @@ namespace VRMeetingRoom.MRTKIntegration
                 case Handedness.Right:
                 case Handedness.Both:
                 case Handedness.Any:
-                    return handedness == pointer.Controller.ControllerHandedness;
+                    return (handedness & pointer.Controller.ControllerHandedness) != 0;
             }
 
             return false;
