@@ -100,7 +100,7 @@ namespace VRMeetingRoom.CreateArSpaceUI
                 _scanController.AnchorMapHasMinimumData += OnAnchorMapReadyToSave;
             }
 
-            // This subscription is not removed in OnDisable.
+            // This subscription is not removed in OnDestroy.
             MonoSingleton<ContentSpaceManager>.Instance.AnchorSystem.OnWorldMapCreated += OnAnchorCreated;
         }
 
@@ -273,8 +273,8 @@ namespace VRMeetingRoom.CreateArSpaceUI
                 defaultInputString: "AR_" + $"{DateTime.Now:MM_d_HH_mm_ss}",
                 userInput: (text) =>
                 {
-                    // Captured by the Save lambda, so Save sends the latest typed text; with no
-                    // typing it stays empty, not the default.
+                    // Captured by the Save lambda, so Save sends the latest typed text; the popup
+                    // calls this with the default at once, so with no typing Save sends the default.
                     userInput = text;
                 },
                 type: PopupManager.MessageType.warning,
@@ -360,9 +360,10 @@ namespace VRMeetingRoom.CreateArSpaceUI
         }
 
         /// <summary>
-        /// State subscriptions are cleared on disable and are set up again only in Awake.
+        /// State subscriptions are set up once in Awake, so they are cleared only at destroy and
+        /// last while the object is inactive.
         /// </summary>
-        private void OnDisable()
+        private void OnDestroy()
         {
             ClearStateHolderSubscriptions();
 
