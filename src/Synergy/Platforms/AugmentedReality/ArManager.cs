@@ -564,7 +564,10 @@ namespace Synergy.Platforms.AugmentedReality
             
             StartCoroutine(CoroutineRunner.RunAfterSeconds(() =>
             {
-                _arPlaneUpdatesToSend.HasAny();
+                if (_arPlaneUpdatesToSend.HasAny())
+                {
+                    _multiplayerStateManager.SendArPlanesUpdate(JsonHelper.ToJson(_arPlaneUpdatesToSend));
+                }
                 // Clearing the batch here makes the next plane event start a fresh batch and, once
                 // its slot is reached, schedule a new delayed callback.
                 _arPlaneUpdatesToSend = null;
