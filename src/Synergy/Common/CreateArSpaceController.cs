@@ -67,9 +67,9 @@ namespace Synergy.Common
                 return;
             }
 
-            // Creation starts only from the None substate. It is set to Creating after the QR
-            // prompt, and ReturnToLobby resets it to None, so repeated flow notifications while
-            // this runs do not start a second creation.
+            // Creation starts only from the None substate. CreateARSpace moves it past None before
+            // its first await, and ReturnToLobby resets it to None, so repeated flow notifications
+            // while this runs do not start a second creation.
             if (_userState.UserCreateArSpaceSubState.Value == SynergyUserState.CreateArSpaceSubState.None)
             {
                 await CreateARSpace();
@@ -97,6 +97,7 @@ namespace Synergy.Common
 
         private async Task CreateARSpace()
         {
+            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.RunningARSetup);
             // Any space that is still active is ended first, so the temporary space is not created
             // on top of it.
             if (MonoSingleton<ContentSpaceManager>.Instance.ActiveContentSpace != null)
@@ -124,9 +125,6 @@ namespace Synergy.Common
 
             //ask for qr space
             bool qrChoice = await AskIfQrSpace();
-            // The substate moves past None only after the QR question is answered. Notifications
-            // that arrive while the prompt is open still see None.
-            _userState.UserCreateArSpaceSubState.Set(SynergyUserState.CreateArSpaceSubState.RunningARSetup);
 
             // check if user is still in CreateArSpace flow state
             if (_userState.UserFlowState.Value == SynergyUserState.FlowState.CreateARSpace)
