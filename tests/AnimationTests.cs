@@ -38,6 +38,7 @@ namespace App.Tests
             Assert.Equal(line, AnimationPathGenerator.GetAnimationPathPoints(line, still, 1, false)); // 2 m in whole segments
             var partial = AnimationPathGenerator.GetAnimationPathPoints(line, still, 0.8f, false); // 0, 0.8, 1.6 and the end
             Assert.Equal((4, line[2]), (partial.Length, partial.Last()));
+            Assert.Equal(new[] { line[1] }, AnimationPathGenerator.GetAnimationPathPoints(new[] { line[1], line[1] }, still[1..], 1, false)); // turning in place
         }
 
         [Fact]

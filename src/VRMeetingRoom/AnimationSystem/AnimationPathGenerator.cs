@@ -166,17 +166,14 @@ namespace VRMeetingRoom.AnimationSystem
             var segmentDurationSeconds = (segmentSize / pathLength) * animationPath.DurationSeconds;
             // For example, a 2.5 m path with 1 m segments gives 4 points at 0, 1, 2 and the end,
             // and a 2 m path gives 3 points at 0, 1 and the end. Both the start and the end point
-            // are included.
+            // are included; a path of no length gives its one point.
             var segmentCount = Mathf.CeilToInt(pathLength / segmentSize) + 1;
-            var lastSegmentIsIncomplete = pathLength % segmentSize > 0;
             var animationPathPoints = new Vector3[segmentCount];
 
             for (var i = 0; i < segmentCount; i++)
             {
                 var time = 0f;
-                // This uses a non-short-circuit &, which has the same result here because both
-                // operands are bool.
-                if (i == segmentCount - 1 & lastSegmentIsIncomplete)
+                if (i == segmentCount - 1)
                 {
                     time = animationPath.DurationSeconds;
                 }
