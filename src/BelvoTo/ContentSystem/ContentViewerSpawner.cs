@@ -555,7 +555,7 @@ namespace BelvoTo.ContentSystem
             ContentResult result = SpawnContentViewerWorldPosition(viewerSetup, parent, contentSpace, position, rotation, contentViewerId);
 
             // WasSpawned being false means an existing object was reused. That object is assumed
-            // to already be a scenario step, so no step is added.
+            // to already be a scenario step, so no step is added. A null result spawned nothing.
             if (result?.WasSpawned != true)
             {
                 // Only added from local list if it was already spawned. Therefore no reason to do any scenario stuff because it will already be added and set beforehand
